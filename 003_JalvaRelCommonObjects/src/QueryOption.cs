@@ -1,0 +1,11 @@
+using System.Collections.Concurrent;
+
+using netExtensionLib.Cache;
+
+namespace JalvaRel.CommonObjects
+{
+    /// <summary>
+    /// All is zero, the value an unset field of this type holds by default.
+    /// </summary>
+    public enum QueryOption { All, ByItem, ByGroup, ByDevice, ByObject, }
+}

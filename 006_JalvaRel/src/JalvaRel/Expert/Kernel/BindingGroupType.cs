@@ -1,0 +1,33 @@
+namespace Jalvarel.Expert.Kernel
+{
+    /// <summary>
+    /// Тип привязчика.
+    /// </summary>
+    public enum BindingGroupType : byte
+    {
+        /// <summary>
+        /// Не привязан
+        /// </summary>
+        None = 0,
+
+        /// <summary>
+        /// Обычная привязка к устройству
+        /// </summary>
+        DeviceKey = 1,
+
+        /// <summary>
+        /// Обычная привязка к тегу
+        /// </summary>
+        TagAddress = 2,
+
+        /// <summary>
+        /// Обязательная привязка к устройству
+        /// </summary>
+        DeviceKeyMandatory = 3,
+
+        /// <summary>
+        /// Обязательная привязка к тегу
+        /// </summary>
+        TagAddressMandatory = 4,
+    }
+}

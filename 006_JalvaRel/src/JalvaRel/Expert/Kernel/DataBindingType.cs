@@ -1,0 +1,33 @@
+namespace Jalvarel.Expert.Kernel
+{
+    /// <summary>
+    /// Тип привязки.
+    /// </summary>
+    public enum DataBindingType : byte
+    {
+        /// <summary>
+        /// Устройства    
+        /// </summary>
+        InternalDeviceSignal = 0,
+
+        /// <summary>
+        /// Устройства    
+        /// </summary>
+        Device = 1,
+
+        /// <summary>
+        /// Подсистемы     
+        /// </summary>
+        Subsystem = 2,
+
+        /// <summary>
+        /// Внешнее устройства    
+        /// </summary>
+        ExternalDeviceSignal = 3,
+
+        /// <summary>
+        /// Использовать ссылку на другую привязку
+        /// </summary>
+        BindingShare = 4,
+    }
+}

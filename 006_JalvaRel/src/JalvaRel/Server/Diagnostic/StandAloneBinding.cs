@@ -1,0 +1,22 @@
+namespace JalvaRel.Server.Diagnostic
+{
+    public class StandAloneBinding
+    {
+        public uint Id { get; set; }
+
+        public uint RuleId { get; set; }
+
+
+        /// <summary>
+        /// Nullable ExternalRuleId allows a binding without an external rule.
+        /// </summary>
+        public uint DeviceUniqueKey { get; set; }
+
+        /// <summary>
+        /// Null means no external rule is bound.
+        /// </summary>
+        public uint? ExternalRuleId { get; set; }
+
+        public object Tag { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace JalvaRel.Server.Routes
+{
+    class ConcurentDictionary
+    {
+    }
+}

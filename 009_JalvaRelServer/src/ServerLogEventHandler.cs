@@ -1,0 +1,9 @@
+namespace JalvaRel.Server
+{
+    /// <summary>
+    /// Делегат обработки события получения исходящих данных от драйвера микро сервера 
+    /// </summary>
+    /// <param name="sender">Объект вызвавший событие</param>
+    /// <param name="e">Аргументы события</param>
+    public delegate void ServerLogEventHandler(object sender, ServerLogEventArgs e);
+}

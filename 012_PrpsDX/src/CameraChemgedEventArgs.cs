@@ -1,0 +1,9 @@
+using System.Windows.Media.Media3D;
+
+namespace PrpsDX
+{
+    /// <summary>
+    /// Signature for handlers that are notified when the camera changes.
+    /// </summary>
+    public delegate void CameraChemgedEventHandler(object sender, CameraChemgedEventArgs e);
+}

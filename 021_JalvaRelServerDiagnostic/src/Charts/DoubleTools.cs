@@ -1,0 +1,29 @@
+namespace JalvaRel.Server.Diagnostic.Charts
+{
+    internal static class DoubleTools
+    {
+        public static double Scale(this double value, double min, double max, double minScale, double maxScale)
+        {
+            // Maps linearly. For example, 5 in 0..10 mapped onto 0..100 gives 50.
+            var result = minScale + (value - min) / (max - min) * (maxScale - minScale);
+
+            // When min equals max, the division gives NaN or infinity, and minScale is returned.
+            if (double.IsNaN(result) || double.IsInfinity(result))
+            {
+                return minScale;
+            }
+
+            if (result < minScale)
+            {
+                return minScale;
+            }
+
+            if (result > maxScale)
+            {
+                return maxScale;
+            }
+
+            return result;
+        }
+    }
+}

@@ -1,0 +1,116 @@
+using System.Windows.Media.Media3D;
+using HelixToolkit.Wpf;
+
+namespace JalvaRel.Server.Diagnostic.Tools.C3D
+{
+    public static class MatrixTools
+    {
+        /// <summary>
+        /// Works in place, row by row. Each cell sees neighbours already smoothed before it and raw
+        /// neighbours after it.
+        /// </summary>
+        public static void Interpolate(this float[,] matrix, float factor)
+        {
+            var mx = matrix.GetLength(0);
+            var my = matrix.GetLength(1);
+
+            for (int x = 0; x < mx; x++)
+            {
+                for (var y = 0; y < my; y++)
+                {
+                    InterpolateItem(matrix, x, y, mx, my, factor);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Blends the cell toward the mean of its nonzero in-range neighbours among the eight
+        /// around it. Factor 0 keeps the cell, 1 replaces it. A cell of 0.2 with neighbours 0.6 and
+        /// 1.0 and factor 0.5 becomes 0.5. A zero cell can be raised this way.
+        /// </summary>
+        public static void InterpolateItem( this float[,] matrix, int x, int y, int xl, int yl, float factor)
+        {
+            float sumNeigbours = 0;
+            float neigbourCount = 0;
+
+            float item;
+
+            if (TryGetNeighbour(matrix, x + 1, y, xl, yl, out item))
+            {
+                sumNeigbours += item;
+                neigbourCount++;
+            }
+
+            if (TryGetNeighbour(matrix, x - 1, y, xl, yl, out item))
+            {
+                sumNeigbours += item;
+                neigbourCount++;
+            }
+
+            if (TryGetNeighbour(matrix, x, y + 1, xl, yl, out item))
+            {
+                sumNeigbours += item;
+                neigbourCount++;
+            }
+
+            if (TryGetNeighbour(matrix, x, y - 1, xl, yl, out item))
+            {
+                sumNeigbours += item;
+                neigbourCount++;
+            }
+
+            if (TryGetNeighbour(matrix, x + 1, y +1, xl, yl, out item))
+            {
+                sumNeigbours += item;
+                neigbourCount++;
+            }
+
+            if (TryGetNeighbour(matrix, x + 1, y - 1, xl, yl, out item))
+            {
+                sumNeigbours += item;
+                neigbourCount++;
+            }
+
+            if (TryGetNeighbour(matrix, x - 1, y + 1, xl, yl, out item))
+            {
+                sumNeigbours += item;
+                neigbourCount++;
+            }
+
+
+            if (TryGetNeighbour(matrix, x - 1, y - 1, xl, yl, out item))
+            {
+                sumNeigbours += item;
+                neigbourCount++;
+            }
+
+            // When every neighbour is zero or out of range the cell is left unchanged.
+            if (sumNeigbours == 0 || neigbourCount == 0)
+            {
+                return;
+            }
+
+            matrix[x, y] = matrix[x, y] * ( 1 - factor) + sumNeigbours / neigbourCount * factor;
+        }
+
+        /// <summary>
+        /// Returns false, with item 0, for positions outside the matrix and for zero cells.
+        /// </summary>
+        private static bool TryGetNeighbour(float[,] matrix, int x, int y, int xl, int yl, out float item)
+        {
+            item = 0;
+            if (x < 0 || y < 0 || x > xl - 1 || y > yl - 1)
+            {
+                return false;
+            }
+            
+            if (matrix[x, y] == 0)
+            {
+                return false;
+            }
+
+            item = matrix[x, y];
+            return true;
+        }
+    }
+}

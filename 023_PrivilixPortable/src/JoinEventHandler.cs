@@ -1,0 +1,9 @@
+using Privilix.Portable.Threes;
+
+namespace Privilix.Portable
+{
+    /// <summary>
+    /// Handler for a join of measurements; the details travel in JoinEventArgs.
+    /// </summary>
+    public delegate void JoinEventHandler(object sender, JoinEventArgs e);
+}

@@ -1,0 +1,9 @@
+using Privilix.Portable.Threes;
+
+namespace Privilix.Portable
+{
+    /// <summary>
+    /// Handler for a click on a plotted point; the arguments carry the point.
+    /// </summary>
+    public delegate void PointClickEventHandler(object sender, PointClickEventArgs e);
+}
