@@ -15,6 +15,8 @@ namespace JalvaRel.Reporting
         public byte G { get; set; }
         public byte B { get; set; }
 
+        public static ColorEd Black => new ColorEd(255, 0, 0, 0);
+
         /// <summary>
         /// Reads the value as ARGB, high byte first: 0xFF102030 gives A 255, R 0x10, G 0x20, B
         /// 0x30.

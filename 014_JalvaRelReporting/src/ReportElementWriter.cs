@@ -177,10 +177,10 @@ namespace JalvaRel.Reporting
         case ReportElementType.TABLE_HEADER:
         case ReportElementType.BOLD_TABLE_HEADER:
         case ReportElementType.BOLD_INTERNAL_HEADER:
-          doc.AddBreakingParagraph(string.Empty, 12, ColorsEd.Black, FontWeightEd.Normal, TextAlignmentEd.Center);
+          doc.AddBreakingParagraph(string.Empty, 12, ColorEd.Black, FontWeightEd.Normal, TextAlignmentEd.Center);
           break;
         default:
-          doc.AddParagraph(string.Empty, 12, ColorsEd.Black, FontWeightEd.Normal, TextAlignmentEd.Center);
+          doc.AddParagraph(string.Empty, 12, ColorEd.Black, FontWeightEd.Normal, TextAlignmentEd.Center);
           break;
       }
     }
