@@ -1,0 +1,50 @@
+// Start of the stand-in Modbus device: mono ModbusDevice.exe <port> [tcp|rtu] [unit id] [device type] [values...]
+// values: hr:<address>=<v>[,<v>...] (holding registers), ir: (input registers), co: (coils, 0/1), di: (discrete inputs),
+// text:<NAME>=<reply> (answer to "NAME ?;"). It serves until the process is stopped.
+using System;
+using System.Linq;
+using System.Threading;
+
+namespace ModbusDevice
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            if (args.Length == 0)
+            {
+                Console.Error.WriteLine("usage: ModbusDevice <port> [tcp|rtu] [unit id] [device type] [hr:|ir:|co:|di:<address>=<v>,... | text:<NAME>=<reply>]...");
+                return 1;
+            }
+            var rtu = args.Length > 1 && args[1].Equals("rtu", StringComparison.OrdinalIgnoreCase);
+            var unit = args.Length > 2 ? byte.Parse(args[2]) : (byte)1;
+            var type = args.Length > 3 ? args[3] : "GISDM";
+            var device = new StandInDevice(int.Parse(args[0]), rtu, unit, type);
+            foreach (var value in args.Skip(4))
+            {
+                var kind = value.Substring(0, value.IndexOf(':'));
+                var assignment = value.Substring(kind.Length + 1).Split(new[] { '=' }, 2);
+                if (kind == "text")
+                {
+                    device.Texts[assignment[0].ToUpperInvariant()] = assignment[1];
+                    continue;
+                }
+                var index = int.Parse(assignment[0]) + 1;
+                foreach (var item in assignment[1].Split(','))
+                {
+                    switch (kind)
+                    {
+                        case "hr": device.DataStore.HoldingRegisters[index++] = ushort.Parse(item); break;
+                        case "ir": device.DataStore.InputRegisters[index++] = ushort.Parse(item); break;
+                        case "co": device.DataStore.CoilDiscretes[index++] = item == "1"; break;
+                        case "di": device.DataStore.InputDiscretes[index++] = item == "1"; break;
+                        default: throw new ArgumentException("unknown value kind: " + value);
+                    }
+                }
+            }
+            Console.WriteLine($"Modbus device {type} (unit {unit}, {(rtu ? "RTU over TCP" : "Modbus TCP")}) on 127.0.0.1:{device.Port}");
+            Thread.Sleep(Timeout.Infinite);
+            return 0;
+        }
+    }
+}

@@ -1,0 +1,101 @@
+// Stand-in for an instrument of the maker (e.g. a GIS-DM) on Modbus: a plain device on loopback that keeps its values
+// in memory and returns what was set. Modbus TCP or RTU over TCP on 127.0.0.1:<port>.
+//  - Registers, coils, inputs: DataStore (NModbus4 indexing: address a at index a + 1); masters write them with the
+//    standard functions.
+//  - Function 71 text commands "NAME args;": stored under NAME and echoed; "NAME ?;" answers what is stored under NAME
+//    ("DEVICETYPE ?;" answers "DEVICETYPE <type>;" from the start), else "ERROR 002 Unknown command;".
+//  - Function 72: the payload stored under (command, param1, param2); none stored: exception 2.
+//  - Function 73: resources stored under (command, param1, param2); a request with data writes it at Offset, one
+//    without data reads up to Size bytes from Offset; a resource never set is empty.
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Modbus;
+using Modbus.Custom;
+using Modbus.Data;
+using Modbus.Device;
+
+namespace ModbusDevice
+{
+    public class StandInDevice : IDisposable
+    {
+        // Byte for byte, so texts in any code page come back as they were sent.
+        private static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
+        private readonly ModbusSlave _slave;
+
+        /// <summary>Port 0 takes a free port (see Port).</summary>
+        public StandInDevice(int port, bool rtu, byte unitId = 1, string deviceType = "GISDM", int size = 65535)
+        {
+            DataStore = new DataStore(size);
+            Texts["DEVICETYPE"] = $"DEVICETYPE {deviceType};";
+            _slave = new ModbusSlave(unitId, DataStore)
+            {
+                UserStrFunction = request => Latin1.GetBytes(Answer(Latin1.GetString(request))),
+                UserBinFunction = (command, param1, param2, data) =>
+                    Binaries.TryGetValue(Tuple.Create(command, param1, param2), out var payload) ? payload : throw new SlaveException(72, 2),
+                F73Function = Transfer
+            };
+            var listener = new TcpListener(IPAddress.Loopback, port);
+            _slave.Listen(listener, rtu);
+            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        }
+
+        public int Port { get; }
+
+        public DataStore DataStore { get; }
+
+        public ConcurrentDictionary<string, string> Texts { get; } = new ConcurrentDictionary<string, string>();
+
+        public ConcurrentDictionary<Tuple<ushort, ushort, ushort>, byte[]> Binaries { get; } = new ConcurrentDictionary<Tuple<ushort, ushort, ushort>, byte[]>();
+
+        public ConcurrentDictionary<Tuple<ushort, ushort, ushort>, byte[]> Resources { get; } = new ConcurrentDictionary<Tuple<ushort, ushort, ushort>, byte[]>();
+
+        private string Answer(string command)
+        {
+            command = command.Trim();
+            var parts = command.TrimEnd(';').Split(new[] { ' ' }, 2);
+            var name = parts[0].ToUpperInvariant();
+            if (parts.Length > 1 && parts[1].Trim() == "?")
+            {
+                return Texts.TryGetValue(name, out var text) ? text : "ERROR 002 Unknown command;";
+            }
+            Texts[name] = command;
+            return command;
+        }
+
+        private F73Data Transfer(F73Data request)
+        {
+            var key = Tuple.Create(request.Command, request.Param1, request.Param2);
+            var reply = new F73Data(request.Command, request.Param1, request.Param2, request.Offset);
+            lock (Resources)
+            {
+                var resource = Resources.TryGetValue(key, out var stored) ? stored : new byte[0];
+                if (request.Data.Length > 0)
+                {
+                    var length = Math.Max(resource.Length, (int)request.Offset + request.Data.Length);
+                    Array.Resize(ref resource, length);
+                    request.Data.CopyTo(resource, (int)request.Offset);
+                    Resources[key] = resource;
+                }
+                else if (request.Offset > resource.Length)
+                {
+                    throw new SlaveException(73, 2);
+                }
+                else
+                {
+                    reply.Data = resource.Skip((int)request.Offset).Take((int)Math.Min(request.Size, int.MaxValue)).ToArray();
+                }
+                reply.Size = (uint)resource.Length;
+            }
+            return reply;
+        }
+
+        public void Dispose()
+        {
+            _slave.Dispose();
+        }
+    }
+}
