@@ -9,6 +9,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
+using TORROZO.Conversion.ZaltadexOld;
 
 namespace TORROZO.Conversion.Zaltadex
 {

@@ -1,4 +1,3 @@
-using TORROZO.Conversion.Standard;
 using TORROZO.Core.Enums;
 using System;
 

@@ -1,6 +1,5 @@
 using JalvaRel.Data;
 using JalvaRel.Data.CommonDataModel;
-using JalvaRel.PdExpert;
 using Ionic.Zlib;
 using Newtonsoft.Json;
 using System;
@@ -11,6 +10,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
+using TORROZO.Conversion.ZaltadexOld;
 
 namespace TORROZO.Conversion
 {

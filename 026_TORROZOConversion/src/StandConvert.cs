@@ -226,6 +226,11 @@ namespace TORROZO.Conversion
         AC_Feature = 49,
         AC_Phase = 50,
         AC_Pulse = 51,
+        /// <summary>
+        /// Flight-time pattern; it is stored as AC_Pulse, in the ACFlyPattern block.
+        /// </summary>
+        AC_Flytime = AC_Pulse,
+        AC_Fly = AC_Pulse,
         AC_Waveform = 52,
         AC_PRPD = 53,
         AC_PRPS = 54,
@@ -235,6 +240,10 @@ namespace TORROZO.Conversion
         /// </summary>
         TEV_Multi = 64,
         TEV_Amp = 65,
+        /// <summary>
+        /// TEV amplitude pattern under the name the Zaltadex export uses.
+        /// </summary>
+        AC_TEV = TEV_Amp,
         TEV_PRPD = 66,
         TEV_PRPS = 67,
 
@@ -275,6 +284,7 @@ namespace TORROZO.Conversion
         /// Default is 255, not 0, so a zero byte does not mean "no weather".
         /// </summary>
         Default = 255,
+        Unknow = Default,
         Sunny = 1,
         Overcast = 2,
         Rainy = 3,
@@ -558,6 +568,15 @@ namespace TORROZO.Conversion
         type_int64,
         type_float,
         type_double,
+        /// <summary>
+        /// Names the converters use for the same codes.
+        /// </summary>
+        Byte = type_uint8,
+        INT32 = type_int32,
+        FLOAT = type_float,
+        int8 = type_int8,
+        int32 = type_int32,
+        Single = type_float,
     }
 
     /// <summary>

@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using JalvaRel.PdExpert;
 using JalvaRel.Data;
 
 namespace TORROZO.Conversion.Caldario

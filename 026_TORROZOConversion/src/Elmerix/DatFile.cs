@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
+using TORROZO.Conversion.ZaltadexOld;
 
 namespace TORROZO.Conversion.Elmerix
 {

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
+using TORROZO.Conversion.ZaltadexOld;
 
 namespace TORROZO.Conversion.Elmerix
 {

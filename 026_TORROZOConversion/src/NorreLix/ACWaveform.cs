@@ -2,7 +2,6 @@ using System;
 using System.Runtime.InteropServices;
 
 using TORROZO;
-using TORROZO.Settings;
 
 namespace TORROZO.Conversion.NorreLix {
     /// <summary>

@@ -1,5 +1,4 @@
 using TORROZO;
-using TORROZO.Settings;
 
 namespace TORROZO.Conversion.NorreLix {
     /// <summary>

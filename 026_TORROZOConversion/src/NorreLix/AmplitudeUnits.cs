@@ -1,5 +1,4 @@
 using TORROZO;
-using TORROZO.Settings;
 
 namespace TORROZO.Conversion.NorreLix {
     //3.3.2. 幅值单位

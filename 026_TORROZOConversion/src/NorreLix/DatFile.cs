@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 
 using JalvaRel.Data;
 
-using netExtensionLib.Standard;
 
 namespace TORROZO.Conversion.NorreLix
 {

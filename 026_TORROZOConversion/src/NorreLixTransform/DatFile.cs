@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Runtime.InteropServices;
 
-using JalvaRel.Data.Extensions;
 
 namespace TORROZO.Conversion.NorreLixTransform
 {

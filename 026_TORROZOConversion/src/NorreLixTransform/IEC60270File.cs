@@ -1,4 +1,3 @@
-using JalvaRel.Data.Extensions;
 using System;
 using System.IO.Compression;
 

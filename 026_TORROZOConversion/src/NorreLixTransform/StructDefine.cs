@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using JalvaRel.PdExpert;
 using JalvaRel.Data;
 
 namespace TORROZO.Conversion.NorreLixTransform

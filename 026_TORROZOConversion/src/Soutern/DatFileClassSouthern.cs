@@ -1,5 +1,4 @@
 using TORROZO;
-using TORROZO.Settings;
 using TORROZO.Conversion.NorreLix;
 
 namespace TORROZO.Conversion.Soutern {

@@ -1,7 +1,6 @@
 using System;
 
 using TORROZO;
-using TORROZO.Settings;
 using TORROZO.Conversion.NorreLix;
 
 namespace TORROZO.Conversion.ZaltadexOld {

@@ -2,7 +2,6 @@ using System;
 using System.Runtime.InteropServices;
 
 using TORROZO;
-using TORROZO.Settings;
 using TORROZO.Conversion.NorreLix;
 
 namespace TORROZO.Conversion.ZaltadexOld {

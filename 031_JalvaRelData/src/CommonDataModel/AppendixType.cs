@@ -1,0 +1,8 @@
+namespace JalvaRel.Data.CommonDataModel
+{
+    public enum AppendixType
+    {
+        Waveform,
+        WaveformSync
+    }
+}
