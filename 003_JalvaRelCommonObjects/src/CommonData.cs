@@ -1,4 +1,3 @@
-using Jalvarel.Data;
 using JalvaRel.CommonInterfaces;
 
 namespace JalvaRel.CommonObjects

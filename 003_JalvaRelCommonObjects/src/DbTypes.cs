@@ -1,5 +1,4 @@
 using JalvaRel.CommonInterfaces;
-using netExtensionLib.Cache;
 
 namespace JalvaRel.CommonObjects
 {

@@ -1,4 +1,3 @@
-using Jalvarel.Data;
 
 using netExtensionLib;
 

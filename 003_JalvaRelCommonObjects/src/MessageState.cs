@@ -197,7 +197,7 @@ namespace JalvaRel.CommonObjects
             set
             {
                 _value = value;
-                OnPropertyChanged("State");
+                OnPropertyChanged("Value");
             }
         }
         private double? _value;

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 
-using netExtensionLib.Cache;
 
 namespace JalvaRel.CommonObjects
 {
