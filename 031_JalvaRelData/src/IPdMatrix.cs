@@ -1,0 +1,31 @@
+using System.Collections.Generic;
+
+namespace JalvaRel.Data
+{
+    /// <summary>
+    /// A PRPD matrix measured by a device: Mx phase cells over one mains period by My amplitude cells
+    /// from MinAmp to MaxAmp, stored as its non-empty cells.
+    /// </summary>
+    public interface IPdMatrix
+    {
+        int Channel { get; }
+        bool IsEnabled { get; }
+        bool IsHf { get; }
+        MeasurementType MeasurementType { get; }
+        ExpertUsage Usage { get; }
+        string Class { get; }
+        double Energy { get; }
+        ExpertThreshold Threshold { get; }
+        double Amplitude { get; }
+        int Mx { get; }
+        int My { get; }
+        double MinAmp { get; }
+        double MaxAmp { get; }
+
+        /// <summary>
+        /// Measurement length in seconds.
+        /// </summary>
+        double MeasurementLenght { get; }
+        List<DevicePdMatrixItem> Items { get; }
+    }
+}

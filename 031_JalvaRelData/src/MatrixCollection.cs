@@ -1,0 +1,17 @@
+using System.Collections.Generic;
+
+namespace JalvaRel.Data
+{
+    /// <summary>
+    /// The PRPD matrices of a device.
+    /// </summary>
+    public class MatrixCollection : List<IPdMatrix>
+    {
+        public MatrixCollection(object owner)
+        {
+            Owner = owner;
+        }
+
+        public object Owner { get; }
+    }
+}

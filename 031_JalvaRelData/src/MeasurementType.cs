@@ -1,0 +1,16 @@
+namespace JalvaRel.Data
+{
+    /// <summary>
+    /// Unit and kind of the amplitudes of a PD channel or matrix.
+    /// </summary>
+    public enum MeasurementType
+    {
+        NotSet,
+        Decibel,
+        TransformerDBuV,
+        TransformerMv,
+        TEV,
+        CablesHF,
+        UHF,
+    }
+}

@@ -1,0 +1,90 @@
+using System;
+using System.Numerics;
+
+namespace JalvaRel.Data
+{
+    /// <summary>
+    /// Spectrum of the phase distribution of a PRPD matrix ([phase, amplitude]): a pattern tied to the
+    /// mains repeats once (50 Hz) or twice (100 Hz) per period. The distribution is zero-padded to four
+    /// times its length, so spectrum bin 4h is harmonic h of the mains frequency.
+    /// </summary>
+    public static class PDProcessor50100
+    {
+        private const int Padding = 4;
+        private const int Harmonics = 12;
+        private const int MinSourceLength = 64;
+
+        public class Result
+        {
+            /// <summary>
+            /// Magnitudes of the padded spectrum, normalised by the number of phase cells.
+            /// </summary>
+            public double[] Source { get; set; }
+
+            /// <summary>
+            /// Complex harmonics 0..12 of the mains frequency, normalised by the number of phase cells.
+            /// </summary>
+            public Complex[] Components { get; set; }
+
+            /// <summary>
+            /// 50 Hz and 100 Hz components as percent of the mean (harmonic 0); 0 when below the
+            /// threshold ratio.
+            /// </summary>
+            public double Percent50 { get; set; }
+            public double Percent100 { get; set; }
+        }
+
+        /// <param name="matrix">counts by [phase, amplitude] over one mains period</param>
+        /// <param name="frequency">mains frequency in Hz</param>
+        /// <param name="threshold">smallest ratio of a component to the mean that counts</param>
+        public static Result ProcessMatrix(double[,] matrix, double frequency, double threshold)
+        {
+            int n = matrix.GetLength(0);
+            int w = matrix.GetLength(1);
+            var distribution = new double[n];
+            for (int i = 0; i < n; i++)
+                for (int j = 0; j < w; j++)
+                    distribution[i] += matrix[i, j];
+
+            int padded = n * Padding;
+            int bins = Math.Max(padded / 2 + 1, MinSourceLength);
+            var result = new Result
+            {
+                Source = new double[bins],
+                Components = new Complex[Harmonics + 1],
+            };
+            if (n == 0) return result;
+
+            for (int k = 0; k < bins; k++)
+            {
+                var c = Dft(distribution, k, padded) / n;
+                result.Source[k] = c.Magnitude;
+                if (k % Padding == 0 && k / Padding <= Harmonics)
+                    result.Components[k / Padding] = c;
+            }
+
+            var mean = result.Components[0].Magnitude;
+            if (mean > 0)
+            {
+                var r50 = Dft(distribution, Padding * 50.0 / frequency, padded).Magnitude / n / mean;
+                var r100 = Dft(distribution, Padding * 100.0 / frequency, padded).Magnitude / n / mean;
+                result.Percent50 = r50 >= threshold ? r50 * 100 : 0;
+                result.Percent100 = r100 >= threshold ? r100 * 100 : 0;
+            }
+            return result;
+        }
+
+        private static Complex Dft(double[] data, double bin, int length)
+        {
+            double re = 0, im = 0;
+            for (int i = 0; i < data.Length; i++)
+            {
+                if (data[i] == 0) continue;
+                var a = -2 * Math.PI * bin * i / length;
+                re += data[i] * Math.Cos(a);
+                im += data[i] * Math.Sin(a);
+            }
+            return new Complex(re, im);
+        }
+    }
+}

@@ -1,0 +1,29 @@
+using System.Collections;
+using System.Collections.Generic;
+
+namespace JalvaRel.Data
+{
+    /// <summary>
+    /// A device's PD channels by number, enumerated in channel order, with the device's matrices.
+    /// </summary>
+    public class PdChannelCollection<T> : IPdDevice<T> where T : IComplexPulse
+    {
+        private readonly SortedDictionary<int, PdChannel<T>> _channels = new SortedDictionary<int, PdChannel<T>>();
+
+        public MatrixCollection Matrix { get; set; }
+
+        /// <summary>
+        /// Mains period in seconds.
+        /// </summary>
+        public double Period { get; set; } = 0.02;
+
+        public void Add(int number, PdChannel<T> channel)
+        {
+            _channels[number] = channel;
+        }
+
+        public IEnumerator<PdChannel<T>> GetEnumerator() => _channels.Values.GetEnumerator();
+
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+}
