@@ -3,6 +3,7 @@ namespace JalvaRel.Data
     public static class ComplexPulseTools
     {
         /// <summary>
+<<<<<<< HEAD
         /// A pulse is used for patterns unless a filter disabled it.
         /// </summary>
         public static bool CanUsePulse(this IComplexPulse pulse)
@@ -31,6 +32,13 @@ namespace JalvaRel.Data
             if (from == ChannelPhase.NotDefine || to == ChannelPhase.NotDefine)
                 return phase;
             return ShiftPhase(phase, 120.0 * ((int)from - (int)to));
+=======
+        /// A pulse passes the filters when it is valid or selected.
+        /// </summary>
+        public static bool CanUsePulse(this IComplexPulse pulse)
+        {
+            return pulse.FilterState == FilterState.IS_VALID || pulse.FilterState == FilterState.Selected;
+>>>>>>> main
         }
     }
 }

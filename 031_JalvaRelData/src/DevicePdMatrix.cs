@@ -2,11 +2,20 @@ using System.Collections.Generic;
 
 namespace JalvaRel.Data
 {
+<<<<<<< HEAD
     /// <summary>
     /// A PD matrix as a device delivers it, with the measurement settings it was taken with.
     /// </summary>
     public class DevicePdMatrix : IPdMatrix
     {
+=======
+    public class DevicePdMatrix : IPdMatrix
+    {
+        public DevicePdMatrix()
+        {
+        }
+
+>>>>>>> main
         public DevicePdMatrix(MatrixCollection owner)
         {
             Owner = owner;
@@ -14,6 +23,7 @@ namespace JalvaRel.Data
 
         public MatrixCollection Owner { get; }
         public int Channel { get; set; }
+<<<<<<< HEAD
         public MeasurementType MeasurementType { get; set; }
         public ExpertUsage Usage { get; set; }
         public ExpertThreshold Threshold { get; set; }
@@ -52,5 +62,21 @@ namespace JalvaRel.Data
         /// True when the amplitude rows were converted from a logarithmic to a linear scale.
         /// </summary>
         public bool LogarithmicConversionApplied { get; set; }
+=======
+        public bool IsEnabled { get; set; }
+        public bool IsHf { get; set; }
+        public MeasurementType MeasurementType { get; set; }
+        public ExpertUsage Usage { get; set; }
+        public string Class { get; set; }
+        public double Energy { get; set; }
+        public ExpertThreshold Threshold { get; set; }
+        public double Amplitude { get; set; }
+        public int Mx { get; set; }
+        public int My { get; set; }
+        public double MinAmp { get; set; }
+        public double MaxAmp { get; set; }
+        public double MeasurementLenght { get; set; }
+        public List<DevicePdMatrixItem> Items { get; } = new List<DevicePdMatrixItem>();
+>>>>>>> main
     }
 }

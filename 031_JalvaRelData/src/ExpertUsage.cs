@@ -1,6 +1,7 @@
 namespace JalvaRel.Data
 {
     /// <summary>
+<<<<<<< HEAD
     /// Which PD expert rule set a matrix is judged by.
     /// </summary>
     public enum ExpertUsage
@@ -10,5 +11,23 @@ namespace JalvaRel.Data
         Cable,
         TransformerHF,
         TransformerDL
+=======
+    /// Which kind of PRPD pattern a classifier and its thresholds are meant for. The Auto values are
+    /// resolved by the expert from the channel or matrix (HF or low-frequency).
+    /// </summary>
+    public enum ExpertUsage
+    {
+        Auto,
+        AutoHfLow,
+        AutoLow,
+        AutoHf,
+        PrpdAcoustic,
+        TransformerDL,
+        TransformerHF,
+        TEV,
+        UHF,
+        Cable,
+        All,
+>>>>>>> main
     }
 }

@@ -1,3 +1,4 @@
+<<<<<<< HEAD
 namespace JalvaRel.Data
 {
     /// <summary>
@@ -16,5 +17,17 @@ namespace JalvaRel.Data
         /// </summary>
         CommonDataModel.TransportMatrix TransportMatrixSource { get; set; }
         object Tag { get; set; }
+=======
+using System.Collections.Generic;
+
+namespace JalvaRel.Data
+{
+    /// <summary>
+    /// The PD data of one device: its channels of pulses and its PRPD matrices.
+    /// </summary>
+    public interface IPdDevice<T> : IEnumerable<PdChannel<T>> where T : IComplexPulse
+    {
+        MatrixCollection Matrix { get; }
+>>>>>>> main
     }
 }

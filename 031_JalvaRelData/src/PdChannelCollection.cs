@@ -4,6 +4,7 @@ using System.Collections.Generic;
 namespace JalvaRel.Data
 {
     /// <summary>
+<<<<<<< HEAD
     /// The channels of one device dataset, keyed by channel number; enumerating it gives the
     /// channels in the order they were added.
     /// </summary>
@@ -27,6 +28,25 @@ namespace JalvaRel.Data
         public void Add(int number, PdChannel<T> channel) => _channels.Add(number, channel);
 
         public bool TryGetValue(int number, out PdChannel<T> channel) => _channels.TryGetValue(number, out channel);
+=======
+    /// A device's PD channels by number, enumerated in channel order, with the device's matrices.
+    /// </summary>
+    public class PdChannelCollection<T> : IPdDevice<T> where T : IComplexPulse
+    {
+        private readonly SortedDictionary<int, PdChannel<T>> _channels = new SortedDictionary<int, PdChannel<T>>();
+
+        public MatrixCollection Matrix { get; set; }
+
+        /// <summary>
+        /// Mains period in seconds.
+        /// </summary>
+        public double Period { get; set; } = 0.02;
+
+        public void Add(int number, PdChannel<T> channel)
+        {
+            _channels[number] = channel;
+        }
+>>>>>>> main
 
         public IEnumerator<PdChannel<T>> GetEnumerator() => _channels.Values.GetEnumerator();
 
