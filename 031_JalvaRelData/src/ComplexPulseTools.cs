@@ -3,12 +3,11 @@ namespace JalvaRel.Data
     public static class ComplexPulseTools
     {
         /// <summary>
-<<<<<<< HEAD
-        /// A pulse is used for patterns unless a filter disabled it.
+        /// A pulse passes the filters when it is valid or selected.
         /// </summary>
         public static bool CanUsePulse(this IComplexPulse pulse)
         {
-            return pulse != null && pulse.FilterState != FilterState.Disabled;
+            return pulse.FilterState == FilterState.IS_VALID || pulse.FilterState == FilterState.Selected;
         }
 
         /// <summary>
@@ -32,13 +31,6 @@ namespace JalvaRel.Data
             if (from == ChannelPhase.NotDefine || to == ChannelPhase.NotDefine)
                 return phase;
             return ShiftPhase(phase, 120.0 * ((int)from - (int)to));
-=======
-        /// A pulse passes the filters when it is valid or selected.
-        /// </summary>
-        public static bool CanUsePulse(this IComplexPulse pulse)
-        {
-            return pulse.FilterState == FilterState.IS_VALID || pulse.FilterState == FilterState.Selected;
->>>>>>> main
         }
     }
 }

@@ -2,20 +2,12 @@ using System.Collections.Generic;
 
 namespace JalvaRel.Data
 {
-<<<<<<< HEAD
-    /// <summary>
-    /// A PD matrix as a device delivers it, with the measurement settings it was taken with.
-    /// </summary>
-    public class DevicePdMatrix : IPdMatrix
-    {
-=======
     public class DevicePdMatrix : IPdMatrix
     {
         public DevicePdMatrix()
         {
         }
 
->>>>>>> main
         public DevicePdMatrix(MatrixCollection owner)
         {
             Owner = owner;
@@ -23,46 +15,6 @@ namespace JalvaRel.Data
 
         public MatrixCollection Owner { get; }
         public int Channel { get; set; }
-<<<<<<< HEAD
-        public MeasurementType MeasurementType { get; set; }
-        public ExpertUsage Usage { get; set; }
-        public ExpertThreshold Threshold { get; set; }
-        public double MinAmp { get; set; }
-        public double MaxAmp { get; set; }
-        public int Mx { get; set; }
-        public int My { get; set; }
-        public List<DevicePdMatrixItem> Items { get; } = new List<DevicePdMatrixItem>();
-        public double ChannelShift { get; set; }
-        public double? AdditionalShift { get; set; }
-        public ChannelPhase ChannelPhase { get; set; }
-        public ChannelPhase ChannelPhaseUser { get; set; }
-        public CommonDataModel.TransportMatrix TransportMatrixSource { get; set; }
-        public FlyTimeMatrix FlyMap { get; set; }
-        /// <summary>
-        /// Rated voltage of the object, kV.
-        /// </summary>
-        public double RatedVoltage { get; set; }
-        /// <summary>
-        /// Mains frequency, Hz.
-        /// </summary>
-        public double Freq { get; set; }
-        public double Sens { get; set; }
-        public bool IsEnabled { get; set; }
-        public bool IsHf { get; set; }
-        /// <summary>
-        /// Measurement length, s.
-        /// </summary>
-        public double MeasurementLenght { get; set; }
-        /// <summary>
-        /// Largest amplitude in the matrix, and the same value as the Q0.2 level.
-        /// </summary>
-        public double Amplitude { get; set; }
-        public double Q02mV { get; set; }
-        /// <summary>
-        /// True when the amplitude rows were converted from a logarithmic to a linear scale.
-        /// </summary>
-        public bool LogarithmicConversionApplied { get; set; }
-=======
         public bool IsEnabled { get; set; }
         public bool IsHf { get; set; }
         public MeasurementType MeasurementType { get; set; }
@@ -77,6 +29,28 @@ namespace JalvaRel.Data
         public double MaxAmp { get; set; }
         public double MeasurementLenght { get; set; }
         public List<DevicePdMatrixItem> Items { get; } = new List<DevicePdMatrixItem>();
->>>>>>> main
+        public double ChannelShift { get; set; }
+        public double? AdditionalShift { get; set; }
+        public ChannelPhase ChannelPhase { get; set; }
+        public ChannelPhase ChannelPhaseUser { get; set; }
+        public CommonDataModel.TransportMatrix TransportMatrixSource { get; set; }
+        public FlyTimeMatrix FlyMap { get; set; }
+
+        /// <summary>
+        /// Rated voltage of the object (kV), mains frequency (Hz) and sensor sensitivity.
+        /// </summary>
+        public double RatedVoltage { get; set; }
+        public double Freq { get; set; }
+        public double Sens { get; set; }
+
+        /// <summary>
+        /// The Q0.2 level; the importers set it to the largest amplitude.
+        /// </summary>
+        public double Q02mV { get; set; }
+
+        /// <summary>
+        /// True when the amplitude rows were converted from a logarithmic to a linear scale.
+        /// </summary>
+        public bool LogarithmicConversionApplied { get; set; }
     }
 }

@@ -1,17 +1,6 @@
 namespace JalvaRel.Data
 {
     /// <summary>
-<<<<<<< HEAD
-    /// Which PD expert rule set a matrix is judged by.
-    /// </summary>
-    public enum ExpertUsage
-    {
-        UHF,
-        TEV,
-        Cable,
-        TransformerHF,
-        TransformerDL
-=======
     /// Which kind of PRPD pattern a classifier and its thresholds are meant for. The Auto values are
     /// resolved by the expert from the channel or matrix (HF or low-frequency).
     /// </summary>
@@ -28,6 +17,5 @@ namespace JalvaRel.Data
         UHF,
         Cable,
         All,
->>>>>>> main
     }
 }

@@ -1,11 +1,11 @@
 using System;
-<<<<<<< HEAD
 using System.Runtime.InteropServices;
 
 namespace JalvaRel.Data
 {
     /// <summary>
-    /// Byte images of marshalled (Pack = 1) structures, as stored in device and data files.
+    /// Number helpers, and byte images of marshalled (Pack = 1) structures as device and data files
+    /// store them.
     /// </summary>
     public static class Extensions
     {
@@ -42,12 +42,8 @@ namespace JalvaRel.Data
             {
                 handle.Free();
             }
-=======
+        }
 
-namespace JalvaRel.Data
-{
-    public static class Extensions
-    {
         /// <summary>
         /// Rounds to a precision chosen from the magnitude: 1234.56 gives 1235, 0.01234 gives
         /// 0.0123.
@@ -67,7 +63,6 @@ namespace JalvaRel.Data
                 return Math.Round(value, 4);
             else
                 return Math.Round(value, 6);
->>>>>>> main
         }
     }
 }

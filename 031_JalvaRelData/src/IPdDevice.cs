@@ -1,23 +1,3 @@
-<<<<<<< HEAD
-namespace JalvaRel.Data
-{
-    /// <summary>
-    /// One device dataset: mains period, PRPD matrices and appendices, apart from its pulses.
-    /// </summary>
-    public interface IPdDevice
-    {
-        /// <summary>
-        /// Mains period in seconds (0.02 at 50 Hz).
-        /// </summary>
-        double Period { get; set; }
-        MatrixCollection Matrix { get; set; }
-        CommonDataModel.AppendixCollection Appendix { get; set; }
-        /// <summary>
-        /// The matrix the dataset was received in; null when it came as pulses.
-        /// </summary>
-        CommonDataModel.TransportMatrix TransportMatrixSource { get; set; }
-        object Tag { get; set; }
-=======
 using System.Collections.Generic;
 
 namespace JalvaRel.Data
@@ -28,6 +8,16 @@ namespace JalvaRel.Data
     public interface IPdDevice<T> : IEnumerable<PdChannel<T>> where T : IComplexPulse
     {
         MatrixCollection Matrix { get; }
->>>>>>> main
+
+        /// <summary>
+        /// Mains period in seconds (0.02 at 50 Hz).
+        /// </summary>
+        double Period { get; }
+        CommonDataModel.AppendixCollection Appendix { get; }
+        /// <summary>
+        /// The matrix the dataset was received in; null when it came as pulses.
+        /// </summary>
+        CommonDataModel.TransportMatrix TransportMatrixSource { get; }
+        object Tag { get; }
     }
 }

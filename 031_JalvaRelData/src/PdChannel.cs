@@ -2,14 +2,10 @@ using System.Collections.Generic;
 
 namespace JalvaRel.Data
 {
-<<<<<<< HEAD
-    public class PdChannel<T> : List<T>, IPdChannel<T>
-=======
     /// <summary>
     /// The pulses of one PD channel of a device.
     /// </summary>
-    public class PdChannel<T> : List<T> where T : IComplexPulse
->>>>>>> main
+    public class PdChannel<T> : List<T>, IPdChannel<T> where T : IComplexPulse
     {
         public PdChannel(int number, PdChannelCollection<T> owner)
         {
@@ -19,20 +15,18 @@ namespace JalvaRel.Data
 
         public int Number { get; }
         public PdChannelCollection<T> Owner { get; }
-<<<<<<< HEAD
-        public bool IsHF { get; set; }
-        public bool IsEnabled { get; set; }
-        public MeasurementType MeasurementType { get; set; }
-        public double MeasureLength { get; set; }
-=======
         public bool IsEnabled { get; set; }
         public bool IsHF { get; set; }
         public MeasurementType MeasurementType { get; set; }
 
         /// <summary>
+        /// Length of the measurement in seconds.
+        /// </summary>
+        public double MeasureLength { get; set; }
+
+        /// <summary>
         /// A class set by hand; when present the expert takes it instead of classifying.
         /// </summary>
         public string Class { get; set; }
->>>>>>> main
     }
 }

@@ -4,31 +4,6 @@ using System.Collections.Generic;
 namespace JalvaRel.Data
 {
     /// <summary>
-<<<<<<< HEAD
-    /// The channels of one device dataset, keyed by channel number; enumerating it gives the
-    /// channels in the order they were added.
-    /// </summary>
-    public class PdChannelCollection<T> : IPdDevice<T>
-    {
-        public double Period { get; set; }
-        public MatrixCollection Matrix { get; set; }
-        public CommonDataModel.AppendixCollection Appendix { get; set; }
-        public CommonDataModel.TransportMatrix TransportMatrixSource { get; set; }
-        public object Tag { get; set; }
-
-        private readonly Dictionary<int, PdChannel<T>> _channels = new Dictionary<int, PdChannel<T>>();
-
-        /// <summary>
-        /// Pulse forms stored apart from the pulses; null when the dataset has none.
-        /// </summary>
-        public PdWaveform Waveform { get; set; }
-
-        public IEnumerable<PdChannel<T>> Values => _channels.Values;
-
-        public void Add(int number, PdChannel<T> channel) => _channels.Add(number, channel);
-
-        public bool TryGetValue(int number, out PdChannel<T> channel) => _channels.TryGetValue(number, out channel);
-=======
     /// A device's PD channels by number, enumerated in channel order, with the device's matrices.
     /// </summary>
     public class PdChannelCollection<T> : IPdDevice<T> where T : IComplexPulse
@@ -42,11 +17,23 @@ namespace JalvaRel.Data
         /// </summary>
         public double Period { get; set; } = 0.02;
 
+        public CommonDataModel.AppendixCollection Appendix { get; set; }
+        public CommonDataModel.TransportMatrix TransportMatrixSource { get; set; }
+        public object Tag { get; set; }
+
+        /// <summary>
+        /// Pulse forms stored apart from the pulses; null when the dataset has none.
+        /// </summary>
+        public PdWaveform Waveform { get; set; }
+
+        public IEnumerable<PdChannel<T>> Values => _channels.Values;
+
         public void Add(int number, PdChannel<T> channel)
         {
             _channels[number] = channel;
         }
->>>>>>> main
+
+        public bool TryGetValue(int number, out PdChannel<T> channel) => _channels.TryGetValue(number, out channel);
 
         public IEnumerator<PdChannel<T>> GetEnumerator() => _channels.Values.GetEnumerator();
 
