@@ -9,7 +9,6 @@ using System.Windows.Shapes;
 using JalvaRel.Circuit;
 using JalvaRel.Circuit.CircuitMan;
 using JalvaRel.Circuit.Join;
-using JalvaRel.ExtLib.Standard;
 
 namespace JalvaRel.Circuit.Join
 {
