@@ -27,5 +27,24 @@ namespace JalvaRel.Data
         /// </summary>
         double MeasurementLenght { get; }
         List<DevicePdMatrixItem> Items { get; }
+
+        /// <summary>
+        /// Phase shift (degrees) of the channel's sensor against the sync signal, and an extra
+        /// shift set for the dataset, if any.
+        /// </summary>
+        double ChannelShift { get; }
+        double? AdditionalShift { get; }
+
+        /// <summary>
+        /// Mains phase the channel is connected to, and the phase the user wants it shown against.
+        /// </summary>
+        ChannelPhase ChannelPhase { get; }
+        ChannelPhase ChannelPhaseUser { get; }
+        CommonDataModel.TransportMatrix TransportMatrixSource { get; }
+
+        /// <summary>
+        /// Flight-time map of the channel (acoustic), if the device gave one.
+        /// </summary>
+        FlyTimeMatrix FlyMap { get; }
     }
 }
