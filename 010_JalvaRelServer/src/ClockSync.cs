@@ -8,7 +8,7 @@ using System.Collections.Concurrent;
 using System.Threading;
 using System.Runtime.InteropServices;
 
-namespace JalvaRel.Server
+namespace JalvaRel.Server.DB
 {
     /// <summary>
     /// Сервис, котроый может привести к месту время устройств

@@ -1,7 +1,7 @@
 using JalvaRel.Data;
 using System;
 
-namespace JalvaRel.Server
+namespace JalvaRel.Server.DB
 {
     /// <summary>
     /// Holds one lazily created storage; a null current means the next Current read calls

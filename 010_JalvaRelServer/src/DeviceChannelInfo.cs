@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using JalvaRel.Reporting;
 
-namespace JalvaRel.Server
+namespace JalvaRel.Server.DB
 {
     /// <summary>
     /// Extension for channel, contains runtime information

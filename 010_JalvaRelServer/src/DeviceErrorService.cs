@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace JalvaRel.Server
+namespace JalvaRel.Server.DB
 {
     /// <summary>
     /// Tracks error and ready messages per device and raises an alarm only after they last past a

@@ -3,7 +3,7 @@ using System;
 using System.Text;
 using System.Linq;
 
-namespace JalvaRel.Server
+namespace JalvaRel.Server.DB
 {
     /// <summary>
     /// Sends pause and resume text commands, only for the listed device types; other types are

@@ -1,7 +1,7 @@
 using JalvaRel.Data;
 using System;
 
-namespace JalvaRel.Server
+namespace JalvaRel.Server.DB
 {
     /// <summary>
     /// Записи о сообщениях с датами происхождения и последнего формирования

@@ -1,4 +1,4 @@
-namespace JalvaRel.Server
+namespace JalvaRel.Server.DB
 {
     /// <summary>
     /// Links a group master id with the register condition that makes it active.

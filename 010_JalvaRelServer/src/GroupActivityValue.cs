@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 
-namespace JalvaRel.Server
+namespace JalvaRel.Server.DB
 {
     /// <summary>
     /// Register condition read from text such as "100;5" or "100;5;&lt;&gt;"; the type defaults to

@@ -1,7 +1,7 @@
 using JalvaRel.Data;
 using System;
 
-namespace JalvaRel.Server
+namespace JalvaRel.Server.DB
 {
     /// <summary>
     /// Threshold setting for one register: alarm type and mode, the compared value and optional

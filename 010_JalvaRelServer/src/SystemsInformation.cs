@@ -33,9 +33,4 @@ namespace JalvaRel.Server
             }
         }
     }
-
-    public class WindowsSystemInformation : ISystemInformation
-    {
-        
-    }
 }

@@ -1,4 +1,4 @@
-using DevicObjectChannelInfo = JalvaRel.Server.Commands.DevicObjectChannelInfo;
+using DevicObjectChannelInfo = JalvaRel.Server.Diagnostic.DevicObjectChannelInfo;
 using System;
 using System.Collections.Generic;
 using System.Data;
