@@ -1,0 +1,4 @@
+namespace JalvaRel.IO.Core
+{
+    public delegate void ReaderErrorEventHandler(object sender, ReaderErrorEventArgs e);
+}

@@ -1,0 +1,4 @@
+namespace JalvaRel.IO.Core
+{
+    public delegate void ReaderResultEventHandler(object sender, ReaderResultEventArgs e);
+}
