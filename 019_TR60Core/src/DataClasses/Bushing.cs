@@ -1,0 +1,22 @@
+namespace TR60.Core
+{
+    /// <summary>
+    /// Bushing at x, y, z with extent lenx, leny, lenz and radius in metres.
+    /// </summary>
+    public class Bushing
+    {
+        public int n { get; set; }
+        public double x { get; set; }
+        public double y { get; set; }
+        public double z { get; set; }
+        public double lenx { get; set; }
+        public double leny { get; set; }
+        public double lenz { get; set; }
+        public double radius { get; set; }
+        public double rho { get; set; }
+        public byte R { get; set; }
+        public byte G { get; set; }
+        public byte B { get; set; }
+        public byte trans { get; set; }
+    }
+}

@@ -1,0 +1,13 @@
+namespace JalvaRel.Data
+{
+    /// <summary>
+    /// Filtering mark of a pulse.
+    /// </summary>
+    public enum FilterState
+    {
+        IS_VALID,
+        Selected,
+        Side,
+        Disabled
+    }
+}

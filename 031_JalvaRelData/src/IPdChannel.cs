@@ -1,0 +1,14 @@
+using System.Collections.Generic;
+
+namespace JalvaRel.Data
+{
+    /// <summary>
+    /// The pulses of one measurement channel.
+    /// </summary>
+    public interface IPdChannel<T> : IList<T>
+    {
+        int Number { get; }
+        bool IsHF { get; set; }
+        bool IsEnabled { get; set; }
+    }
+}
