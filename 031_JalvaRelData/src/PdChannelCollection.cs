@@ -4,12 +4,18 @@ using System.Collections.Generic;
 namespace JalvaRel.Data
 {
     /// <summary>
-    /// The channels of one device dataset, keyed by channel number; enumerating it gives the
-    /// channels in the order they were added.
+    /// A device's PD channels by number, enumerated in channel order, with the device's matrices.
     /// </summary>
-    public class PdChannelCollection<T> : IEnumerable<PdChannel<T>>
+    public class PdChannelCollection<T> : IPdDevice<T> where T : IComplexPulse
     {
-        private readonly Dictionary<int, PdChannel<T>> _channels = new Dictionary<int, PdChannel<T>>();
+        private readonly SortedDictionary<int, PdChannel<T>> _channels = new SortedDictionary<int, PdChannel<T>>();
+
+        public MatrixCollection Matrix { get; set; }
+
+        /// <summary>
+        /// Mains period in seconds.
+        /// </summary>
+        public double Period { get; set; } = 0.02;
 
         /// <summary>
         /// Pulse forms stored apart from the pulses; null when the dataset has none.
@@ -18,9 +24,12 @@ namespace JalvaRel.Data
 
         public IEnumerable<PdChannel<T>> Values => _channels.Values;
 
-        public void Add(int number, PdChannel<T> channel) => _channels.Add(number, channel);
-
         public bool TryGetValue(int number, out PdChannel<T> channel) => _channels.TryGetValue(number, out channel);
+
+        public void Add(int number, PdChannel<T> channel)
+        {
+            _channels[number] = channel;
+        }
 
         public IEnumerator<PdChannel<T>> GetEnumerator() => _channels.Values.GetEnumerator();
 

@@ -74,9 +74,12 @@ namespace TR60.Core.Tests
 
         class Pulse : IComplexPulse
         {
-            public IPdChannel<IComplexPulse> Owner { get; set; }
+            public PdChannel<IComplexPulse> Owner { get; set; }
             public double ActualAmplitude { get; set; }
             public double TimeOfArrival { get; set; }
+            public double Phase => 0;
+            public double Amplitude => ActualAmplitude;
+            public double Time => TimeOfArrival / 1000;
             public FilterState FilterState { get; set; }
         }
 
