@@ -12,5 +12,12 @@ namespace JalvaRel.Data
         TEV,
         CablesHF,
         UHF,
+        HF,
+        TeV,
+        AE,
+        AC,
+        PD_AC,
+        PD_AV,
+        LineFilter,
     }
 }

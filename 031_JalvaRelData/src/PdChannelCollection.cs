@@ -17,6 +17,10 @@ namespace JalvaRel.Data
         /// </summary>
         public double Period { get; set; } = 0.02;
 
+        public CommonDataModel.AppendixCollection Appendix { get; set; }
+        public CommonDataModel.TransportMatrix TransportMatrixSource { get; set; }
+        public object Tag { get; set; }
+
         /// <summary>
         /// Pulse forms stored apart from the pulses; null when the dataset has none.
         /// </summary>
@@ -24,12 +28,12 @@ namespace JalvaRel.Data
 
         public IEnumerable<PdChannel<T>> Values => _channels.Values;
 
-        public bool TryGetValue(int number, out PdChannel<T> channel) => _channels.TryGetValue(number, out channel);
-
         public void Add(int number, PdChannel<T> channel)
         {
             _channels[number] = channel;
         }
+
+        public bool TryGetValue(int number, out PdChannel<T> channel) => _channels.TryGetValue(number, out channel);
 
         public IEnumerator<PdChannel<T>> GetEnumerator() => _channels.Values.GetEnumerator();
 

@@ -77,6 +77,7 @@ namespace TR60.Core.Tests
             public PdChannel<IComplexPulse> Owner { get; set; }
             public double ActualAmplitude { get; set; }
             public double TimeOfArrival { get; set; }
+            public double ActualTimeOfArrival => TimeOfArrival;
             public double Phase => 0;
             public double Amplitude => ActualAmplitude;
             public double Time => TimeOfArrival / 1000;
