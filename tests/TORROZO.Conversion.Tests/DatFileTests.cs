@@ -21,6 +21,7 @@ namespace TORROZO.Conversion.Tests
             public double Time => ActualTimeOfArrival / 1000;
             public double ActualAmplitude { get; set; }
             public double ActualTimeOfArrival { get; set; }
+            public double TimeOfArrival => ActualTimeOfArrival;
             public FilterState FilterState { get; set; }
             public PdChannel<IComplexPulse> Owner { get; set; }
         }
