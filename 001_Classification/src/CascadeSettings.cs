@@ -1,6 +1,5 @@
 using Accord.Neuro;
 using JalvaRel.Data;
-using JalvaRel.Data.Misc;
 using JalvaRel.PdExpert;
 using netExtensionLib.Xml;
 using System;

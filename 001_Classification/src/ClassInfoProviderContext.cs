@@ -1,5 +1,4 @@
 using JalvaRel.PdExpert;
-using JalvaRel.RepositoryModel;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;

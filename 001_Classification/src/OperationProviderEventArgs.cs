@@ -1,5 +1,4 @@
 using JalvaRel.PdExpert;
-using JalvaRel.RepositoryModel;
 using System;
 
 namespace Classification

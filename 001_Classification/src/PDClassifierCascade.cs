@@ -1,7 +1,6 @@
 using Accord.MachineLearning;
 using Accord.Neuro;
 using Accord.Neuro.Learning;
-using Accord.Statistics.Components;
 using JalvaRel.PdExpert;
 using System;
 using System.Collections.Generic;

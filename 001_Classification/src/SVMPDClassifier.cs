@@ -1,8 +1,6 @@
 using Accord.IO;
-using Accord.MachineLearning.DecisionTrees;
 using Accord.MachineLearning.VectorMachines;
 using Accord.Statistics.Kernels;
-using JalvaRel.Data.CommonDataModel;
 using JalvaRel.PdExpert;
 using System;
 using System.Collections.Generic;

@@ -1,0 +1,105 @@
+using System;
+using JalvaRel.Data;
+
+namespace JalvaRel.PdExpert
+{
+    /// <summary>
+    /// The PRPD pattern of a PD domain: counts by [phase, amplitude] (Mx phase cells, My amplitude
+    /// cells from Min to Max) with its power figures. A pulse's energy is its amplitude for HF data,
+    /// otherwise its dBm amplitude converted to volts.
+    /// </summary>
+    public class PDMatrix
+    {
+        public PDMatrix(double[,] data, double min, double max, bool isHf, double duration)
+        {
+            Data = data;
+            Min = min;
+            Max = max;
+            IsHf = isHf;
+            Duration = duration;
+        }
+
+        public double[,] Data { get; }
+        public int Mx => Data.GetLength(0);
+        public int My => Data.GetLength(1);
+        public double Min { get; }
+        public double Max { get; }
+        public bool IsHf { get; }
+
+        /// <summary>Measurement length in seconds.</summary>
+        public double Duration { get; }
+
+        public double TotalPower { get; set; }
+        public double TotalPowerUnfiltered { get; set; }
+
+        /// <summary>Where the pattern came from (a device IPdMatrix, or null for pulses).</summary>
+        public object Source { get; set; }
+
+        /// <summary>
+        /// Maps value linearly from [a1, a2] onto [b1, b2].
+        /// </summary>
+        public static double Scale(double value, double a1, double a2, double b1, double b2)
+        {
+            return (value - a1) / (a2 - a1) * (b2 - b1) + b1;
+        }
+
+        public static PDMatrix Convert(TransferMatrix tm, double energy)
+        {
+            return new PDMatrix((double[,])tm.Matrix.Clone(), tm.Min, tm.Max, tm.IsHf, tm.Duration)
+            {
+                Source = tm.Source,
+                TotalPower = energy,
+            };
+        }
+
+        public double AmplitudeOf(int column) => Scale(column, 0, Math.Max(1, My - 1), Min, Max);
+
+        private double Energy(double amp, double count) => (IsHf ? amp : amp.FromDbmsVolts()) * count;
+
+        /// <summary>
+        /// Power and count-weighted mean amplitude of the cells with phase index in
+        /// [phase.Min, phase.Max) and amplitude index in [amp.Min, amp.Max).
+        /// </summary>
+        public void GetPower(PdRange phase, PdRange amp, out double power, out double avgAmp)
+        {
+            power = 0;
+            double sum = 0, count = 0;
+            for (int i = Math.Max(0, (int)phase.Min); i < Math.Min(Mx, (int)phase.Max); i++)
+                for (int j = Math.Max(0, (int)amp.Min); j < Math.Min(My, (int)amp.Max); j++)
+                {
+                    var c = Data[i, j];
+                    if (c == 0) continue;
+                    var a = AmplitudeOf(j);
+                    power += Energy(a, c);
+                    sum += a * c;
+                    count += c;
+                }
+            avgAmp = count > 0 ? sum / count : 0;
+        }
+
+        public double CalculateAvgAmp()
+        {
+            GetPower(new PdRange(0, Mx), new PdRange(0, My), out _, out var avgAmp);
+            return avgAmp;
+        }
+
+        /// <summary>
+        /// The amplitude exceeded at a rate of 0.2 pulses per second (at least by the largest
+        /// pulse): counts are summed from the top amplitude down until they reach 0.2 * Duration.
+        /// An empty pattern gives Min.
+        /// </summary>
+        public double CalculateQ02()
+        {
+            var needed = Math.Max(1, 0.2 * Duration);
+            double count = 0;
+            for (int j = My - 1; j >= 0; j--)
+            {
+                for (int i = 0; i < Mx; i++)
+                    count += Data[i, j];
+                if (count >= needed)
+                    return AmplitudeOf(j);
+            }
+            return Min;
+        }
+    }
+}

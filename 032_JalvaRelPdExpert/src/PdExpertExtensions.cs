@@ -1,0 +1,17 @@
+using System;
+
+namespace JalvaRel.PdExpert
+{
+    public static class PdExpertExtensions
+    {
+        /// <summary>
+        /// dBm to watts: 30 dBm gives 1 W.
+        /// </summary>
+        public static double FromDbmsPwr(this double ampInDbm) => Math.Pow(10, ampInDbm / 10) / 1000;
+
+        /// <summary>
+        /// dBm to RMS volts across 50 ohms: 30 dBm gives sqrt(50 * 1), about 7.07 V.
+        /// </summary>
+        public static double FromDbmsVolts(this double ampInDbm) => Math.Sqrt(50 * FromDbmsPwr(ampInDbm));
+    }
+}
