@@ -29,5 +29,28 @@ namespace JalvaRel.Data
         public double MaxAmp { get; set; }
         public double MeasurementLenght { get; set; }
         public List<DevicePdMatrixItem> Items { get; } = new List<DevicePdMatrixItem>();
+        public double ChannelShift { get; set; }
+        public double? AdditionalShift { get; set; }
+        public ChannelPhase ChannelPhase { get; set; }
+        public ChannelPhase ChannelPhaseUser { get; set; }
+        public CommonDataModel.TransportMatrix TransportMatrixSource { get; set; }
+        public FlyTimeMatrix FlyMap { get; set; }
+
+        /// <summary>
+        /// Rated voltage of the object (kV), mains frequency (Hz) and sensor sensitivity.
+        /// </summary>
+        public double RatedVoltage { get; set; }
+        public double Freq { get; set; }
+        public double Sens { get; set; }
+
+        /// <summary>
+        /// The Q0.2 level; the importers set it to the largest amplitude.
+        /// </summary>
+        public double Q02mV { get; set; }
+
+        /// <summary>
+        /// True when the amplitude rows were converted from a logarithmic to a linear scale.
+        /// </summary>
+        public bool LogarithmicConversionApplied { get; set; }
     }
 }

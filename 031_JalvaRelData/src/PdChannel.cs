@@ -5,7 +5,7 @@ namespace JalvaRel.Data
     /// <summary>
     /// The pulses of one PD channel of a device.
     /// </summary>
-    public class PdChannel<T> : List<T> where T : IComplexPulse
+    public class PdChannel<T> : List<T>, IPdChannel<T> where T : IComplexPulse
     {
         public PdChannel(int number, PdChannelCollection<T> owner)
         {
@@ -18,6 +18,11 @@ namespace JalvaRel.Data
         public bool IsEnabled { get; set; }
         public bool IsHF { get; set; }
         public MeasurementType MeasurementType { get; set; }
+
+        /// <summary>
+        /// Length of the measurement in seconds.
+        /// </summary>
+        public double MeasureLength { get; set; }
 
         /// <summary>
         /// A class set by hand; when present the expert takes it instead of classifying.
