@@ -23,6 +23,7 @@ namespace JalvaRel.Classification.Tests
             public double Time { get; set; }
             public double ActualAmplitude => Amplitude;
             public double ActualTimeOfArrival => Time * 1000;
+            public double TimeOfArrival => Time * 1000;
             public FilterState FilterState { get; set; }
             public PdChannel<IComplexPulse> Owner { get; set; }
         }
