@@ -227,7 +227,7 @@ namespace Classification
 
         public TestingResult Testing(TrainingResult trainingresult, IEnumerable<ClassInfo> classInfo)
         {
-            IClassifier classifier = new PDClassifierCascade();
+            IClassifier classifier = (IClassifier)Activator.CreateInstance(GetType());
             classifier.Init(trainingresult.Settings);
             var result = ClassifierTools.CalculateTestErrors(classifier, trainingresult, classInfo, "6 - external disturbance");
             StringBuilder builder = new StringBuilder();

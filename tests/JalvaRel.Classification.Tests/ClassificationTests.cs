@@ -158,3 +158,20 @@ namespace JalvaRel.Classification.Tests
         }
     }
 }
+
+namespace JalvaRel.Classification.Tests
+{
+    public class CascadeTests
+    {
+        [Fact]
+        public void CascadeSubclassTestsWithItsOwnStageFeatures()
+        {
+            // The PRPD cascade's first stage sees only 8 features; its self-test must use them too.
+            var classifier = new PDClassifierCascadePRPD();
+            bool abort = false;
+            int epochs = 0;
+            var training = classifier.Training(null, Examples(classifier, 3, 1), ref abort, e => { if (++epochs % 40 == 0) abort = true; }, 0.05);
+            Assert.Equal(6, classifier.Testing(training, Examples(classifier, 2, 2)).Count);
+        }
+    }
+}
