@@ -22,6 +22,7 @@ namespace JalvaRel.Classification.Tests
             bool abort = false;
             int epochs = 0;
             Training = classifier.Training(null, Examples(classifier, 12, 1), ref abort, e => { if (++epochs >= 3000) abort = true; }, 0.05);
+            Training.Settings.ClassifierType = typeof(PDClassifier).FullName;
             Epochs = epochs;
             Testing = classifier.Testing(Training, Examples(classifier, 10, 2));
         }
@@ -90,8 +91,9 @@ namespace JalvaRel.Classification.Tests
         [Fact]
         public void WholeDeviceIsClassifiedPerEnabledChannel()
         {
+            // As the server starts it: no type given, the classifier named in the settings is found by reflection.
             var settings = Settings(_net.Training.Settings);
-            var plugin = InitPlugin(typeof(PDClassifier), settings);
+            var plugin = InitPlugin(null, settings);
             var r = new Random(20);
             var device = new PdChannelCollection<IComplexPulse>();
             device.Matrix = new MatrixCollection(device);
