@@ -670,7 +670,7 @@ namespace Jalvarel.Expert.Kernel
                         TrendCalculator.AvgTrendCalc(ref firstMin, ref first, ref second, ref lastX, ref lastY,
                             ref sumXi,
                             ref sumYi,
-                            ref sumXYtiMin, ref sumXXti, ref baseA, ref storedSecond, ref storedFirst, ref sumXYti,
+                            ref sumXYtiMin, ref sumXXti, ref baseA, ref sumXYti, ref storedFirst, ref storedSecond,
                             ref sumXiMin, ref sumYiMin, ref sumXXtiMin,
                             ref countMin, ref count, result, uhf ? -70 : 0.001))
                     {

@@ -321,7 +321,7 @@ namespace Jalvarel.Expert.Kernel
                 var last = _reportElements.Source[_reportElements.Source.Count - 1];
                 last.InsertTag = insertTag;
                 last.InsertAfterTag = insertAfterTag;
-                last.Tag = tag;
+                last.Tag = (ReportElementTag)tag;
             }
         }
 
@@ -487,7 +487,7 @@ namespace Jalvarel.Expert.Kernel
         /// </summary>
         public void ReportSpace(string group = null)
         {
-            _reportElements.Add(new ReportElement(string.Empty, ReportElementType.NULL)
+            _reportElements.Add(new ReportElement(string.Empty, ReportElementType.VOID)
             {
                 Group = group,
                 Order = _order

@@ -241,14 +241,14 @@ namespace Jalvarel.Expert.Kernel
                                     // newline.
                                     if (addednl)
                                     {
-                                        AddElement(string.Empty, ord++, ReportElementType.NewLine);
+                                        AddElement(string.Empty, ord++, ReportElementType.VOID);
                                     }
                                     addednl = true;
 
-                                    AddElement(header, ord++, ReportElementType.Title1);
-                                    AddElement(string.Empty, ord++, ReportElementType.NewLine);
-                                    AddElement(headerMeasure, ord++, ReportElementType.Text);
-                                    AddElement(string.Empty, ord++, ReportElementType.NewLine);
+                                    AddElement(header, ord++, ReportElementType.HEADER);
+                                    AddElement(string.Empty, ord++, ReportElementType.VOID);
+                                    AddElement(headerMeasure, ord++, ReportElementType.TEXT);
+                                    AddElement(string.Empty, ord++, ReportElementType.VOID);
 
                                     if (lockedStates != null && groupHeaderProvider.GroupReportHeader.IsLockedStateDefined)
                                     {
@@ -288,16 +288,16 @@ namespace Jalvarel.Expert.Kernel
                                                     // StateLock arguments are {0} channel, {1} lock
                                                     // text, {2} caller, {3} comment and {4} time.
                                                     string hl = string.Format(format, channelName, lockedBy, l.Caller, l.Comment, l.Time.ToString());
-                                                    AddElement(hl, ord++, ReportElementType.Text);
-                                                    AddElement(string.Empty, ord++, ReportElementType.NewLine);
+                                                    AddElement(hl, ord++, ReportElementType.TEXT);
+                                                    AddElement(string.Empty, ord++, ReportElementType.VOID);
                                                 }
                                                 else
                                                 {
                                                     // LockRelease arguments are {0} channel, {1} caller,
                                                     // {2} comment and {3} time.
                                                     string hl = string.Format(groupHeaderProvider.Expressions.Get(groupHeaderProvider.GroupReportHeader.LockRelease), channelName, l.Caller, l.Comment, l.Time.ToString());
-                                                    AddElement(hl, ord++, ReportElementType.Text);
-                                                    AddElement(string.Empty, ord++, ReportElementType.NewLine);
+                                                    AddElement(hl, ord++, ReportElementType.TEXT);
+                                                    AddElement(string.Empty, ord++, ReportElementType.VOID);
                                                     locksReleased++;
                                                 }
                                             }
@@ -322,16 +322,16 @@ namespace Jalvarel.Expert.Kernel
                                     switch (currentState)
                                     {
                                         case 1:
-                                            AddElement(headerWarn, ord++, ReportElementType.Title2);
+                                            AddElement(headerWarn, ord++, ReportElementType.INTERNAL_HEADER);
                                             break;
                                         case 2:
-                                            AddElement(headerAlarm, ord++, ReportElementType.Title2);
+                                            AddElement(headerAlarm, ord++, ReportElementType.INTERNAL_HEADER);
                                             break;
                                         default:
-                                            AddElement(headerOk, ord++, ReportElementType.Title2);
+                                            AddElement(headerOk, ord++, ReportElementType.INTERNAL_HEADER);
                                             break;
                                     }
-                                    AddElement(string.Empty, ord++, ReportElementType.NewLine);
+                                    AddElement(string.Empty, ord++, ReportElementType.VOID);
 
                                     foreach (var r in result)
                                     {

@@ -1,0 +1,17 @@
+namespace JalvaRel.Data
+{
+    /// <summary>
+    /// Kind of the monitored equipment.
+    /// </summary>
+    public enum GeneralEquipmentType
+    {
+        Unknown = 0,
+        PowerTransformer,
+        Cable,
+        GIS,
+        Engine,
+        OverheadPowerLines,
+        PulseSource,
+        Any,
+    }
+}

@@ -1,0 +1,9 @@
+namespace JalvaRel.PdExpert
+{
+    /// <summary>
+    /// A set of partial discharge pulses (phase, amplitude) forming a PRPD pattern.
+    /// </summary>
+    public class PDDomain
+    {
+    }
+}

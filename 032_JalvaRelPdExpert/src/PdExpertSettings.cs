@@ -1,0 +1,9 @@
+namespace JalvaRel.PdExpert
+{
+    /// <summary>
+    /// Settings of the partial discharge expert.
+    /// </summary>
+    public class PdExpertSettings
+    {
+    }
+}
