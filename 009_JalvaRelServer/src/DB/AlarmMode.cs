@@ -9,6 +9,7 @@ namespace JalvaRel.Server.DB
         /// Values start at 1, so 0 matches no mode.
         /// </summary>
         MORE = 1,
-        LESS = 2
+        LESS = 2,
+        Minimum = LESS
     }
 }

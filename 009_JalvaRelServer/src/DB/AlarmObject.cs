@@ -12,5 +12,17 @@ namespace JalvaRel.Server.DB
         /// Для сгенерированных значений по командам телеуправления
         /// </summary>
         LOG,
+
+        // The names of the newer server: the kinds of sender, and the list each kind is kept in.
+        Device = DEVICE,
+        Item = ITEM,
+        Sensor = ITEM,
+        ExpertMachine = OBJECT,
+        DiagnosticsEntry = OBJECT,
+        ComplexSignal = LOG,
+        MainAlarmList = ITEM,
+        DeviceAlarmList = DEVICE,
+        ObjectAlarmList = OBJECT,
+        LogAlarmList = LOG,
     }
 }

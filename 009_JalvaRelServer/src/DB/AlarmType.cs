@@ -9,6 +9,8 @@ namespace JalvaRel.Server.DB
         /// Values start at 1, so 0 matches no type.
         /// </summary>
         WARNING = 1,
-        ALARM = 2
+        ALARM = 2,
+        NonCritical = WARNING,
+        Critical = ALARM
     }
 }

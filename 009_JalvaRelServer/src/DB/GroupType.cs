@@ -33,6 +33,20 @@ namespace JalvaRel.Server.DB
         /// <summary>
         /// Группа текущих значений параметров мониторинга
         /// </summary>
-        MonitoringCurrent = 6
+        MonitoringCurrent = 6,
+
+        Total = 7,
+
+        Avg = 8,
+
+        Function = 9,
+
+        AllValues = 10,
+
+        Conditions = 11,
+
+        IndicationMonitoring = 12,
+
+        计算变量 = 13
     }
 }

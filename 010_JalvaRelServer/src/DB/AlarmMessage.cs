@@ -17,7 +17,7 @@ namespace JalvaRel.Server.DB
             get { return _states; }
         }
 
-        public JalvaRel.Data.AlarmObject ObjectType { get; set; } = JalvaRel.Data.AlarmObject.Sensor;
+        public AlarmObject ObjectType { get; set; } = AlarmObject.Sensor;
         private long _id = long.MinValue;
         public long SignalId { get; set; }
 

@@ -8,6 +8,7 @@ namespace JalvaRel.Server.Relay
         ValueIn,
         StateIn,
         StateInConfirm,
-        StateInConfirmOnly
+        StateInConfirmOnly,
+        StateInPrivilix
     }
 }
