@@ -81,11 +81,19 @@ namespace JalvaRel.Classification.Tests
         }
 
         [Fact]
-        public void LowAmplitudeCoronaFallsBackToExternalDisturbance()
+        public void ThresholdsStepCoronaDown()
         {
+            // Too low an amplitude: no lower corona level, so it is reported as external disturbance.
             var settings = Settings(_net.Training.Settings, ampThreshold: 1000);
             var plugin = InitPlugin(typeof(PDClassifier), settings);
             Assert.Equal("External disturbance", ClassifyMatrix(plugin, settings, DeviceMatrix(CoronaPulses(new Random(10)))).Name);
+
+            // Too few pulses: nothing is left to report.
+            settings = Settings(_net.Training.Settings);
+            settings.ClassifierMappings[0].Thresholds[0].PulseCountThreshold = 1000;
+            plugin = InitPlugin(typeof(PDClassifier), settings);
+            var tm = TransferMatrix.Convert(DeviceMatrix(CoronaPulses(new Random(10))), 256, 128, true);
+            Assert.Empty(plugin.Analize(new PDDomain(0, null, PDMatrix.Convert(tm, 0)), settings, tm, ExpertUsage.AutoHf));
         }
 
         [Fact]
@@ -109,6 +117,7 @@ namespace JalvaRel.Classification.Tests
 
             var only1 = plugin.Analize(device, settings, ProcessingMode.Signals, new uint[] { 1 }, true);
             Assert.Equal(new[] { 1 }, only1.Domains.Keys.ToArray());
+            Assert.Empty(plugin.Analize(new PdChannelCollection<IComplexPulse>(), settings, ProcessingMode.Signals, null, true).Domains);
         }
 
         [Fact]
