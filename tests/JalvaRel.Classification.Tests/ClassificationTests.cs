@@ -22,6 +22,7 @@ namespace JalvaRel.Classification.Tests
             bool abort = false;
             int epochs = 0;
             Training = classifier.Training(null, Examples(classifier, 12, 1), ref abort, e => { if (++epochs >= 3000) abort = true; }, 0.05);
+            Training.Settings.ClassifierType = typeof(PDClassifier).FullName;
             Epochs = epochs;
             Testing = classifier.Testing(Training, Examples(classifier, 10, 2));
         }
@@ -80,18 +81,27 @@ namespace JalvaRel.Classification.Tests
         }
 
         [Fact]
-        public void LowAmplitudeCoronaFallsBackToExternalDisturbance()
+        public void ThresholdsStepCoronaDown()
         {
+            // Too low an amplitude: no lower corona level, so it is reported as external disturbance.
             var settings = Settings(_net.Training.Settings, ampThreshold: 1000);
             var plugin = InitPlugin(typeof(PDClassifier), settings);
             Assert.Equal("External disturbance", ClassifyMatrix(plugin, settings, DeviceMatrix(CoronaPulses(new Random(10)))).Name);
+
+            // Too few pulses: nothing is left to report.
+            settings = Settings(_net.Training.Settings);
+            settings.ClassifierMappings[0].Thresholds[0].PulseCountThreshold = 1000;
+            plugin = InitPlugin(typeof(PDClassifier), settings);
+            var tm = TransferMatrix.Convert(DeviceMatrix(CoronaPulses(new Random(10))), 256, 128, true);
+            Assert.Empty(plugin.Analize(new PDDomain(0, null, PDMatrix.Convert(tm, 0)), settings, tm, ExpertUsage.AutoHf));
         }
 
         [Fact]
         public void WholeDeviceIsClassifiedPerEnabledChannel()
         {
+            // As the server starts it: no type given, the classifier named in the settings is found by reflection.
             var settings = Settings(_net.Training.Settings);
-            var plugin = InitPlugin(typeof(PDClassifier), settings);
+            var plugin = InitPlugin(null, settings);
             var r = new Random(20);
             var device = new PdChannelCollection<IComplexPulse>();
             device.Matrix = new MatrixCollection(device);
@@ -107,6 +117,7 @@ namespace JalvaRel.Classification.Tests
 
             var only1 = plugin.Analize(device, settings, ProcessingMode.Signals, new uint[] { 1 }, true);
             Assert.Equal(new[] { 1 }, only1.Domains.Keys.ToArray());
+            Assert.Empty(plugin.Analize(new PdChannelCollection<IComplexPulse>(), settings, ProcessingMode.Signals, null, true).Domains);
         }
 
         [Fact]
