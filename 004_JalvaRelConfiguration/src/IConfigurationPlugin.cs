@@ -16,7 +16,15 @@ namespace JalvaRel.Configuration
         /// <summary>
         /// Not a concrete level of its own; it asks for the highest level available.
         /// </summary>
-        HighestAvailable
+        HighestAvailable,
+        /// <summary>
+        /// Read-only view of the settings.
+        /// </summary>
+        Show,
+        /// <summary>
+        /// The owner of the device: full access.
+        /// </summary>
+        Owner
     }
 
     public enum PluginType
@@ -29,6 +37,19 @@ namespace JalvaRel.Configuration
         /// плагин может только распознавать тип конфига
         /// </summary>
         TypeResolveOnly,
+        /// <summary>
+        /// плагин настройки устройства
+        /// </summary>
+        DeviceConfiguration,
+        Configuration,
+        /// <summary>
+        /// распознаёт и показывает
+        /// </summary>
+        Both,
+        /// <summary>
+        /// плагин просмотра записей прибора
+        /// </summary>
+        RecionBrowser,
     }
 
     public interface IDeviceConfigurationPlugin
@@ -38,7 +59,7 @@ namespace JalvaRel.Configuration
         //если нужна инициализация с процессом, перед попыткой открыть плагин - верните команду, иначе null
         string PreShowCommand { get; }
         // Возвращает либо null, либо конфиг прибора и описание, что нужно сделать
-        ConfigurationResult Show(byte[] config, CultureInfo culture, AccessLevel access, object caller, object connectionSettingsCallback, object other_param = null);
+        ConfigurationResult Show(byte[] config, CultureInfo culture, AccessLevel access, object caller, object connectionSettingsCallback);
 
         /// <summary>
         /// Tells whether Show can display settings or the plugin only recognises the config type.
