@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 using JalvaRel.Data;
-using JalvaRel.Data.CommonDataModel.DeviceMeasurement;
 using JalvaRel.IO.F73;
 
 namespace JalvaRel.Server.DB

@@ -7,7 +7,7 @@ using System.Text;
 using System.Threading.Tasks;
 using JalvaRel.Circuit;
 using JalvaRel.Data;
-using JalvaRel.Data.PrivilixConstants;
+using static JalvaRel.Data.PrivilixConstants;
 using JalvaRel.IO.F73;
 using JalvaRel.Reporting;
 using JalvaRel.Server.ComplexSignals;

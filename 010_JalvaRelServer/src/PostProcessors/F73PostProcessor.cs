@@ -1,6 +1,6 @@
 using JalvaRel.Data;
 using JalvaRel.Data.CommonDataModel;
-using JalvaRel.Data.PrivilixConstants;
+using static JalvaRel.Data.PrivilixConstants;
 using JalvaRel.Data.PDSingnalHandlers.DALNORIOSignalHandler;
 using JalvaRel.Data.IXVANOR;
 using JalvaRel.IO.F73;

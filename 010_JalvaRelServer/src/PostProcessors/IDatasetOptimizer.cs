@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using JalvaRel.Data.CommonDataModel.DeviceMeasurement;
+using static JalvaRel.Data.CommonDataModel.DeviceMeasurement;
 
 namespace JalvaRel.Server.PostProcessors
 {

@@ -1,0 +1,240 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using JalvaRel.IO.Core;
+using Modbus.Custom;
+using Modbus.Device;
+using Modbus.Utility;
+
+namespace JalvaRel.IO.F73
+{
+    /// <summary>
+    /// Reads and writes the device resources that Modbus function 73 transfers in blocks (Modbus.Custom.F73Data): a
+    /// resource is named by (command, param1, param2) and read or written from an offset.
+    /// Resources the reader uses:
+    /// <list type="bullet">
+    /// <item>(1, 0, 0): the device configuration. Its CRC (ConfigCrc) is 0x10000 | the Modbus CRC-16 of the bytes, so a
+    /// configuration row in dat_signals has a type above 65535.</item>
+    /// <item>(4, 0, 0): the dataset index, 8 bytes an entry: device time (Unix seconds, 32 bits), dataset number
+    /// (16 bits), block count (16 bits).</item>
+    /// <item>(4, n, b): block b (from 0) of dataset n: type (32 bits), archived flag (1 byte), then the data.</item>
+    /// </list>
+    /// Numbers are high byte first.
+    /// </summary>
+    public class Function73Reader : ICustomReader<F73ExecutionCondition, Function73Result>
+    {
+        public const ushort ConfigCommand = 1;
+        public const ushort DatasetCommand = 4;
+        private const int DefaultBlockSize = 230;
+        private const int IndexEntrySize = 8;
+        private const int BlockHeaderSize = 5;
+
+        /// <summary>
+        /// Bytes per transfer when above 0 (a server setting); otherwise DefaultBlockSize.
+        /// </summary>
+        public static int ForceBlockSize { get; set; }
+
+        private static int BlockSize => ForceBlockSize > 0 ? ForceBlockSize : DefaultBlockSize;
+
+        public event ReaderResultEventHandler Result;
+
+        public int Priority { get; set; }
+
+        public ExecutionState Execute(byte slaveAddress, IExecutionContext context, ModbusMaster master)
+        {
+            return Execute(slaveAddress, (F73ExecutionCondition)context, master);
+        }
+
+        /// <summary>
+        /// Command 1: reads the configuration and hands it on (Result) when its CRC differs from ConfigCrc.
+        /// Command 4: hands on each selected dataset newer than From (Result), oldest first; the state tells the time of
+        /// the last and the bytes of all.
+        /// </summary>
+        public ExecutionState Execute(byte slaveAddress, F73ExecutionCondition context, ModbusMaster master)
+        {
+            var state = new ExecutionState();
+            switch (context.Command73)
+            {
+                case ConfigCommand:
+                    var config = ReadResource(slaveAddress, master, ConfigCommand, 0, 0, null);
+                    if (config.Length == 0)
+                    {
+                        return state;
+                    }
+                    var crc = GetConfigCrc(config);
+                    state.GotResult = true;
+                    state.Time = DateTime.Now;
+                    state.DataSize = config.Length;
+                    state.IsResultNew = crc != context.ConfigCrc;
+                    if (state.IsResultNew)
+                    {
+                        OnResult(new Function73Result { Time = state.Time, Config = config, ConfigCrc = crc });
+                    }
+                    return state;
+                case DatasetCommand:
+                    var index = ReadIndex(slaveAddress, master).OrderBy(e => e.Item1).ToList();
+                    state.GotResult = index.Count > 0;
+                    IEnumerable<Tuple<DateTime, ushort, ushort>> selected = context.ReadSignalCase == ReadSignalCase.AllLost
+                        ? index
+                        : index.Where(e => e.Item1 > context.From);
+                    if (context.ReadSignalCase == ReadSignalCase.LastMeasure)
+                    {
+                        selected = selected.Skip(Math.Max(0, selected.Count() - 1));
+                    }
+                    foreach (var entry in selected.ToList())
+                    {
+                        var result = new Function73ResultBlocks { Time = entry.Item1 };
+                        for (ushort b = 0; b < entry.Item3; b++)
+                        {
+                            var bytes = ReadResource(slaveAddress, master, DatasetCommand, entry.Item2, b, null);
+                            if (bytes.Length < BlockHeaderSize)
+                            {
+                                throw new InvalidDataException($"Block {b} of dataset {entry.Item2} has {bytes.Length} bytes.");
+                            }
+                            result.Blocks.Add(new F73Block(bytes.Skip(BlockHeaderSize).ToArray(), (int)GetNumber(bytes, 0, 4), bytes[4] != 0));
+                            state.DataSize += bytes.Length - BlockHeaderSize;
+                        }
+                        state.IsResultNew = true;
+                        state.Time = entry.Item1;
+                        OnResult(result);
+                    }
+                    return state;
+                default:
+                    throw new ArgumentException($"Function 73 command {context.Command73} is not read by Execute.");
+            }
+        }
+
+        private void OnResult(Function73Result result)
+        {
+            Result?.Invoke(this, new ReaderResultEventArgs(result));
+        }
+
+        public static int GetConfigCrc(byte[] config)
+        {
+            var crc = ModbusUtility.CalculateCrc(config);
+            return 0x10000 | crc[0] | (crc[1] << 8);
+        }
+
+        private static List<Tuple<DateTime, ushort, ushort>> ReadIndex(byte slaveAddress, ModbusMaster master)
+        {
+            var bytes = ReadResource(slaveAddress, master, DatasetCommand, 0, 0, null);
+            var entries = new List<Tuple<DateTime, ushort, ushort>>();
+            for (int i = 0; i + IndexEntrySize <= bytes.Length; i += IndexEntrySize)
+            {
+                var time = DateTimeOffset.FromUnixTimeSeconds(GetNumber(bytes, i, 4)).DateTime;
+                entries.Add(Tuple.Create(time, (ushort)GetNumber(bytes, i + 4, 2), (ushort)GetNumber(bytes, i + 6, 2)));
+            }
+            return entries;
+        }
+
+        /// <summary>
+        /// Reads a resource block by block: size bytes, or the whole resource when size is null.
+        /// </summary>
+        private static byte[] ReadResource(byte slaveAddress, ModbusMaster master, ushort command, ushort param1, ushort param2, uint? size)
+        {
+            var data = new List<byte>();
+            uint total = size ?? uint.MaxValue;
+            while (data.Count < total)
+            {
+                var request = new F73Data(command, param1, param2, (uint)data.Count) { Size = (uint)Math.Min(BlockSize, total - data.Count) };
+                var reply = master.F73FunctionCode(slaveAddress, request);
+                if (size == null)
+                {
+                    total = reply.Size;
+                }
+                if (reply.Data.Length == 0)
+                {
+                    break;
+                }
+                data.AddRange(reply.Data);
+            }
+            return data.ToArray();
+        }
+
+        /// <summary>
+        /// Writes data to a resource block by block; returns the resource's size after the last write.
+        /// </summary>
+        private static uint WriteResource(byte slaveAddress, ModbusMaster master, ushort command, uint offset, byte[] data)
+        {
+            uint resourceSize = 0;
+            for (int done = 0; done < data.Length || done == 0; )
+            {
+                var part = data.Skip(done).Take(BlockSize).ToArray();
+                resourceSize = master.F73FunctionCode(slaveAddress, new F73Data(command, 0, 0, offset + (uint)done, part)).Size;
+                done += part.Length;
+                if (part.Length == 0)
+                {
+                    break;
+                }
+            }
+            return resourceSize;
+        }
+
+        /// <summary>
+        /// Reads a device resource (e.g. the configuration, or a route) named by the command and parameters of
+        /// request. With a header (the four registers the device shows from 32000), its third register is the size;
+        /// otherwise the whole resource is read. progress gets the bytes read so far.
+        /// </summary>
+        public static byte[] ReadComplexConfig(byte slaveAddress, ModbusMaster master, F73Data request, ushort[] header, Action<int> progress = null)
+        {
+            uint? size = header != null && header.Length > 2 && header[2] > 0 ? header[2] : (uint?)null;
+            var data = ReadResource(slaveAddress, master, request.Command, request.Param1, request.Param2, size);
+            progress?.Invoke(data.Length);
+            return data;
+        }
+
+        /// <summary>
+        /// Writes a configuration (or route) to the device resource of the command; size is the bytes written. With
+        /// checkSize the device must report the resource at that size.
+        /// </summary>
+        public static void WriteComplexConfig(byte slaveAddress, ModbusMaster master, byte[] data, out uint size, bool checkSize, uint command)
+        {
+            var resourceSize = WriteResource(slaveAddress, master, (ushort)command, 0, data);
+            size = (uint)data.Length;
+            if (checkSize && resourceSize < size)
+            {
+                throw new IOException($"Device holds {resourceSize} of {size} bytes written.");
+            }
+        }
+
+        /// <summary>
+        /// Tells the device to take the written configuration of the given size: the apply command carries the size
+        /// (32 bits) at the offset.
+        /// </summary>
+        public static void ApplyComplexConfig(byte slaveAddress, ModbusMaster master, uint size, uint offset, bool checkSize, uint command)
+        {
+            var bytes = new[] { (byte)(size >> 24), (byte)(size >> 16), (byte)(size >> 8), (byte)size };
+            var resourceSize = WriteResource(slaveAddress, master, (ushort)command, offset, bytes);
+            if (checkSize && resourceSize < offset + 4)
+            {
+                throw new IOException("Device did not take the apply command.");
+            }
+        }
+
+        /// <summary>
+        /// Reads size bytes of resource (command, param1, param2), or with data writes data there and returns what the
+        /// device answers. Null when the device has nothing.
+        /// </summary>
+        public static byte[] CustomCommand(byte slaveAddress, ModbusMaster master, ushort param1, ushort param2, uint size, ushort command, byte[] data)
+        {
+            if (data != null)
+            {
+                var reply = master.F73FunctionCode(slaveAddress, new F73Data(command, param1, param2, 0, data));
+                return reply.Data;
+            }
+            var bytes = ReadResource(slaveAddress, master, command, param1, param2, size);
+            return bytes.Length > 0 ? bytes : null;
+        }
+
+        private static uint GetNumber(byte[] bytes, int offset, int length)
+        {
+            uint value = 0;
+            for (int i = 0; i < length; i++)
+            {
+                value = (value << 8) | bytes[offset + i];
+            }
+            return value;
+        }
+    }
+}
