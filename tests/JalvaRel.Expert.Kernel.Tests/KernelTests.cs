@@ -123,14 +123,14 @@ namespace JalvaRel.Expert.Kernel.Tests
             var adapter = new Adapter();
             using (var collection = Load(adapter))
             {
-                adapter.Locks.Add(new ExpertStateLock { State = 2, Channel = 0, Caller = "user" });
+                adapter.Locks.Add(new ExpertStateLock(0, 11, 2) { Caller = "user" });
                 var output = collection.Execute(Caller(3));
                 Assert.Equal(SubsystemCollectionOutputType.UserLock, output.Type);
                 Assert.Contains("T1/Phase A: locked alarm by user", output.OrderedReport.Select(e => e.Text));
                 Assert.Contains("Alarm", output.OrderedReport.Select(e => e.Text));
                 Assert.Equal(2, output.Result["A"].ChannelStates[0]);
 
-                adapter.Locks[0].State = 0;
+                adapter.Locks[0] = new ExpertStateLock(0, 11, 0);
                 output = collection.Execute(Caller(3));
                 Assert.Equal(SubsystemCollectionOutputType.UserUnlock, output.Type);
                 Assert.Contains("Released T1/Phase A", output.OrderedReport.Select(e => e.Text));
