@@ -1,4 +1,3 @@
-using DALNORIO.AppLevel.Data.Interfaces;
 using System;
 
 namespace DALNORIO.AppLevel.Data

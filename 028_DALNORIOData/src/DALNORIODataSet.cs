@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using JalvaRel.Data;
-using JalvaRel.Data.IO;
 using DALNORIO.Data.Common;
 using DALNORIO.Data.Stack;
 using PDUnit.Communication.Controller;

@@ -1430,9 +1430,9 @@ namespace DALNORIO.Data
                        
                         // Compare levels are capped at 16383 before they are sent. An input of
                         // 65535 goes out as 16383.
-                        start.cmpP = (ushort) Math.Min(16383, startup.cmpP);
+                        start.cmpP = (ushort) Math.Min(16383, (int)startup.cmpP);
                         start.cmpN = startup.cmpN;
-                        start.zone_cmpP = (ushort) Math.Min(16383, startup.zone_cmpP);
+                        start.zone_cmpP = (ushort) Math.Min(16383, (int)startup.zone_cmpP);
                         start.zone_cmpN = startup.zone_cmpN;
                         start.zone_plus0 = startup.zone_plus0;
                         start.zone_minus0 = startup.zone_minus0;

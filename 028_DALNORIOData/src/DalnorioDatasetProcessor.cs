@@ -45,7 +45,7 @@ namespace DALNORIO.Data
         {
             try
             {
-                foreach (var plugin in netExtensionLib.Plugin.PluginLoader.Current.ActivaleAll<IDalnorioDatasetProcessor>(SearchOption.AllDirectories))
+                foreach (var plugin in RENVITOR.Data.Utils.PluginLoader.Current.ActivaleAll<IDalnorioDatasetProcessor>(SearchOption.AllDirectories))
                 {
                     Plugins.Add(plugin);                    
                 }

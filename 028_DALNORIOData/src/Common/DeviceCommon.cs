@@ -73,6 +73,8 @@ namespace DALNORIO.Data.Common {
         HF0 = 9,
         UHF1 = 10,
         UHF2 = 11,
+        UHF50 = 12,
+        UHFEmulator = 13,
         /// <summary>
         /// None sits at 255, the top of the byte range, so that it stays apart from the real
         /// measurement codes.

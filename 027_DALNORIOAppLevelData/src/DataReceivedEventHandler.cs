@@ -1,0 +1,4 @@
+namespace DALNORIO.AppLevel.Data
+{
+    public delegate void DataReceivedEventHandler(object sender, DataReceivedEventArgs e);
+}

@@ -1,0 +1,8 @@
+namespace DALNORIO.Data.Common
+{
+    public enum DALNORIOWfStartType : byte
+    {
+        Disabled = 0,
+        Default = 1,
+    }
+}

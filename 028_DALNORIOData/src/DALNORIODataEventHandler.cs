@@ -1,0 +1,4 @@
+namespace DALNORIO.Data
+{
+    public delegate void DALNORIODataEventHandler(object sender, DALNORIODataEventArgs e);
+}

@@ -1,0 +1,9 @@
+namespace DALNORIO.Data
+{
+    public enum DALNORIOLogType
+    {
+        Info = 0,
+        Warning = 1,
+        Error = 2,
+    }
+}

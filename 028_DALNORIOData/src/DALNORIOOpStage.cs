@@ -1,0 +1,7 @@
+namespace DALNORIO.Data
+{
+    public enum DALNORIOOpStage
+    {
+        None = 0,
+    }
+}

@@ -1,0 +1,4 @@
+namespace DALNORIO.Data
+{
+    public delegate void DALNORIOServerConnectionFlow(object sender, byte[] rawData);
+}

@@ -1,0 +1,7 @@
+namespace DALNORIO.Data
+{
+    public enum DALNORIOSubtype
+    {
+        UHF = 0,
+    }
+}

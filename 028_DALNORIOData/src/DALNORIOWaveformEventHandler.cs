@@ -1,0 +1,4 @@
+namespace DALNORIO.Data
+{
+    public delegate void DALNORIOWaveformEventHandler(object sender, DALNORIOWaveformEventArgs e);
+}

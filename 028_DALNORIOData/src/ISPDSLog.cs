@@ -1,0 +1,9 @@
+namespace DALNORIO.Data
+{
+    /// <summary>
+    /// Server log handed to dataset processors.
+    /// </summary>
+    public interface ISPDSLog
+    {
+    }
+}

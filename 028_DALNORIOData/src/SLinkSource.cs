@@ -1,0 +1,8 @@
+namespace DALNORIO.Data
+{
+    public enum SLinkSource
+    {
+        External = 0,
+        Base64 = 1,
+    }
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace DALNORIO.Data.Wireless
+{
+    public class SensorInfoEventArgs : EventArgs
+    {
+    }
+}

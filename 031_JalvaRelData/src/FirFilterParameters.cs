@@ -1,0 +1,9 @@
+namespace JalvaRel.Data
+{
+    /// <summary>
+    /// FIR filter state reported by a waveform controller.
+    /// </summary>
+    public class FirFilterParameters
+    {
+    }
+}

@@ -1,0 +1,103 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace JalvaRel.Data
+{
+    /// <summary>
+    /// Sorts pulses into at most a fixed number of groups by shape: a pulse joins the group whose
+    /// last pulse correlates best with it when the correlation reaches the threshold; otherwise it
+    /// opens a new group, or joins the best group when all groups are taken.
+    /// </summary>
+    public class FixedPulseGroupDivider
+    {
+        private readonly object _lock = new object();
+        private readonly List<PulseGroup> _groups = new List<PulseGroup>();
+        private int _nextId;
+
+        public int Id { get; set; }
+
+        public double Dt { get; private set; }
+
+        public IEnumerable<PulseGroup> Groups
+        {
+            get { lock (_lock) return _groups.ToList(); }
+        }
+
+        public void AddPulse(float[] pulse, bool groupPulses, double dt, double threshold = 0.5, int maxGroups = 32)
+        {
+            if (pulse == null || pulse.Length == 0) return;
+            lock (_lock)
+            {
+                Dt = dt;
+                PulseGroup best = null;
+                var bestR = double.MinValue;
+                foreach (var g in _groups)
+                {
+                    var r = groupPulses ? Correlation(g.Back(), pulse) : 1.0;
+                    if (r > bestR)
+                    {
+                        bestR = r;
+                        best = g;
+                    }
+                }
+
+                if (best == null || (bestR < threshold && _groups.Count < maxGroups))
+                {
+                    best = new PulseGroup(this, _nextId++);
+                    _groups.Add(best);
+                }
+                best.Add(pulse);
+            }
+        }
+
+        /// <summary>
+        /// Pearson correlation over the common length; 0 when either pulse is flat.
+        /// </summary>
+        public static double Correlation(float[] a, float[] b)
+        {
+            var n = Math.Min(a.Length, b.Length);
+            if (n == 0) return 0;
+            double ma = 0, mb = 0;
+            for (int i = 0; i < n; i++) { ma += a[i]; mb += b[i]; }
+            ma /= n; mb /= n;
+            double sab = 0, saa = 0, sbb = 0;
+            for (int i = 0; i < n; i++)
+            {
+                var da = a[i] - ma;
+                var db = b[i] - mb;
+                sab += da * db;
+                saa += da * da;
+                sbb += db * db;
+            }
+            if (saa <= 0 || sbb <= 0) return 0;
+            return sab / Math.Sqrt(saa * sbb);
+        }
+
+        public class PulseGroup
+        {
+            private float[] _last;
+
+            internal PulseGroup(FixedPulseGroupDivider parent, int id)
+            {
+                Parent = parent;
+                Id = id;
+            }
+
+            public FixedPulseGroupDivider Parent { get; }
+            public int Id { get; }
+            public int Count { get; private set; }
+
+            internal void Add(float[] pulse)
+            {
+                _last = pulse;
+                Count++;
+            }
+
+            /// <summary>
+            /// The latest pulse of the group.
+            /// </summary>
+            public float[] Back() => _last;
+        }
+    }
+}

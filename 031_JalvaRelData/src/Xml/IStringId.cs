@@ -1,0 +1,7 @@
+namespace JalvaRel.Data.Xml
+{
+    public interface IStringId
+    {
+        string Id { get; }
+    }
+}

@@ -1,0 +1,4 @@
+namespace TCPChannel
+{
+    public delegate void ChangeActive(IPort sender);
+}

@@ -1,0 +1,6 @@
+using System;
+
+namespace TCPChannel
+{
+    public delegate void Error(IPort sender, Exception e);
+}

@@ -1,0 +1,4 @@
+namespace TCPChannel
+{
+    public delegate void ReadData(IPort sender, byte[] buffer);
+}
