@@ -22,6 +22,7 @@ namespace JalvaRel.Classification.Tests
             bool abort = false;
             int epochs = 0;
             Training = classifier.Training(null, Examples(classifier, 12, 1), ref abort, e => { if (++epochs >= 3000) abort = true; }, 0.05);
+            Training.Settings.ClassifierType = typeof(PDClassifier).FullName;
             Epochs = epochs;
             Testing = classifier.Testing(Training, Examples(classifier, 10, 2));
         }
@@ -90,8 +91,9 @@ namespace JalvaRel.Classification.Tests
         [Fact]
         public void WholeDeviceIsClassifiedPerEnabledChannel()
         {
+            // As the server starts it: no type given, the classifier named in the settings is found by reflection.
             var settings = Settings(_net.Training.Settings);
-            var plugin = InitPlugin(typeof(PDClassifier), settings);
+            var plugin = InitPlugin(null, settings);
             var r = new Random(20);
             var device = new PdChannelCollection<IComplexPulse>();
             device.Matrix = new MatrixCollection(device);
@@ -155,6 +157,23 @@ namespace JalvaRel.Classification.Tests
             var hash = new byte[] { 1, 2, 3 };
             Assert.False((bool)check.Invoke(null, new object[] { "", hash }));
             Assert.False((bool)check.Invoke(null, new object[] { Convert.ToBase64String(new byte[] { 9, 9 }), hash }));
+        }
+    }
+}
+
+namespace JalvaRel.Classification.Tests
+{
+    public class CascadeTests
+    {
+        [Fact]
+        public void CascadeSubclassTestsWithItsOwnStageFeatures()
+        {
+            // The PRPD cascade's first stage sees only 8 features; its self-test must use them too.
+            var classifier = new PDClassifierCascadePRPD();
+            bool abort = false;
+            int epochs = 0;
+            var training = classifier.Training(null, Examples(classifier, 3, 1), ref abort, e => { if (++epochs % 40 == 0) abort = true; }, 0.05);
+            Assert.Equal(6, classifier.Testing(training, Examples(classifier, 2, 2)).Count);
         }
     }
 }
