@@ -34,7 +34,38 @@ namespace JalvaRel.Data
             var ordered = pulses.Where(p => p.CanUsePulse()).OrderBy(p => p.ActualTimeOfArrival).ToArray();
             for (var i = 1; i < ordered.Length; i++)
                 _points.Add(Tuple.Create((ordered[i].ActualTimeOfArrival - ordered[i - 1].ActualTimeOfArrival) * NsPerMs, ordered[i].ActualAmplitude));
+            Rebuild();
+        }
 
+        /// <summary>
+        /// Adds the pulses of a phase map payload[phase zone, period] (codes 1..65535 over
+        /// min..max, 0 = none) taken at mains frequency freq, in order of arrival, and rebuilds the
+        /// grid. Linear amplitudes (bipolar volts) count by magnitude; others are dBuV.
+        /// </summary>
+        public void Append(ushort[,] payload, double min, double max, double freq, bool linear)
+        {
+            var m = payload.GetLength(0);
+            var p = payload.GetLength(1);
+            if (m == 0 || freq <= 0) return;
+            AmpConvertion = !linear;
+            var periodMs = 1000.0 / freq;
+            double last = double.NaN;
+            for (int j = 0; j < p; j++)
+                for (int i = 0; i < m; i++)
+                {
+                    var v = payload[i, j];
+                    if (v == 0) continue;
+                    var amp = min + (v - 1) / 65534.0 * (max - min);
+                    var time = j * periodMs + i * periodMs / m;
+                    if (!double.IsNaN(last))
+                        _points.Add(Tuple.Create((time - last) * NsPerMs, linear ? Math.Abs(amp) : amp));
+                    last = time;
+                }
+            Rebuild();
+        }
+
+        private void Rebuild()
+        {
             Matrix = new int[Size, Size];
             if (_points.Count == 0)
                 return;
