@@ -89,7 +89,8 @@ CREATE TABLE dic_group (
   id_parent INT UNSIGNED DEFAULT NULL,
   s_name VARCHAR(255) NOT NULL DEFAULT '',
   channel INT UNSIGNED DEFAULT NULL,
-  type ENUM('Diagnostic','Archive','Current','Setup','Monitoring','MonitoringCurrent') NOT NULL DEFAULT 'Current',
+  type ENUM('Diagnostic','Archive','Current','Setup','Monitoring','MonitoringCurrent',
+    'Total','Avg','Function','AllValues','Conditions','IndicationMonitoring','计算变量') NOT NULL DEFAULT 'Current',
   PRIMARY KEY (id_group),
   KEY IX_dic_group_parent (id_parent)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
