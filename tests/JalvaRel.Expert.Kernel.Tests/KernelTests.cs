@@ -23,20 +23,20 @@ namespace JalvaRel.Expert.Kernel.Tests
             public FullPdInfo GetFullPdInfo(CallerInfo info, TimeSpan timespan) => null;
             public PdExpertSettings ForcedPdExpertSettings { get; set; }
             public PdExpertSettings GetPdExpertSettings(CallerInfo info) => null;
-            public List<ISignalValue> GetCustomVariableHistory(uint k0, uint k1, uint k2, string ks, DateTime from, DateTime to, bool throwError) => new List<ISignalValue>();
-            public void SetCustomVariable(uint k0, uint k1, uint k2, string ks, float value, DateTime time, DateTime timespan, bool singleValue) { }
+            public List<ISignalValue> GetCustomVariableHistory(uint k0, long k1, uint k2, string ks, DateTime from, DateTime to, bool throwError) => new List<ISignalValue>();
+            public void SetCustomVariable(uint k0, long k1, uint k2, string ks, float value, DateTime time, DateTime timespan, bool singleValue) { }
             public List<ISignalValue> History = new List<ISignalValue>();
-            public List<ISignalValue> GetHistory(ushort address, uint deviceKey, DateTime from, DateTime to) => History.ToList();
-            public ISignalValue GetLastValue(uint deviceKey, int address) => null;
-            public ISignalValue GetClosestValue(uint deviceKey, int address, DateTime time) => null;
-            public double GetHighestThreshold(uint deviceKey, int address) => 0;
-            public List<Tuple<int, double>> GetThresholds(uint deviceKey, int address) => new List<Tuple<int, double>>();
-            public List<GroupChanelSettings> GetGroupChannelSettings(uint deviceUniqueKey) => new List<GroupChanelSettings>();
-            public IEnumerable<KeyValuePair<uint, string>> GetChannelNames(uint deviceUniqueKey) => new[] { new KeyValuePair<uint, string>(0, "Phase A") };
+            public List<ISignalValue> GetHistory(ushort address, long deviceKey, DateTime from, DateTime to) => History.ToList();
+            public ISignalValue GetLastValue(long deviceKey, int address) => null;
+            public ISignalValue GetClosestValue(long deviceKey, int address, DateTime time) => null;
+            public double GetHighestThreshold(long deviceKey, int address) => 0;
+            public List<Tuple<int, double>> GetThresholds(long deviceKey, int address) => new List<Tuple<int, double>>();
+            public List<GroupChanelSettings> GetGroupChannelSettings(long deviceUniqueKey) => new List<GroupChanelSettings>();
+            public IEnumerable<KeyValuePair<uint, string>> GetChannelNames(long deviceUniqueKey) => new[] { new KeyValuePair<uint, string>(0, "Phase A") };
             public string PRPDToBase64(PDDomain pulses, double w, double h, PRPDSettings settings) => null;
             public string LocationResultToBase64(MotorLocationResult result, double w, double h) => null;
-            public List<ExpertStateLock> GetStateLocks(uint deviceKey, IEnumerable<uint> channels) => Locks;
-            public int GetEventCountBySubsystem(uint deviceKey, int channel, int subsystemId, DateTime min, DateTime max) => 0;
+            public List<ExpertStateLock> GetStateLocks(long deviceKey, IEnumerable<uint> channels) => Locks;
+            public int GetEventCountBySubsystem(long deviceKey, int channel, int subsystemId, DateTime min, DateTime max, int? state) => 0;
             public string GetObjectSettings(CallerInfo info, string key) => null;
         }
 

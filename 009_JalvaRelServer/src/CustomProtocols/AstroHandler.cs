@@ -50,6 +50,8 @@ namespace JalvaRel.Server.CustomProtocols
         public string ProtocolId { get { return null; } }
         public bool CanConvertValue { get { return false; } }
 
+        public bool CanLimitValue { get { return false; } }
+
         public virtual string DeviceType
         {
             get

@@ -26,6 +26,8 @@ namespace JalvaRel.Server.CustomProtocols
 
 		public bool CanConvertValue => false;
 
+		public bool CanLimitValue => false;
+
 		private void DisposeOld()
 		{
 			try

@@ -296,7 +296,7 @@ namespace JalvaRel.Server.Location
 		}
 		#endregion
 
-		public List<Tuple<DateTime, PdChannelCollection<IComplexPulse>>> GetDeviceData(uint deviceKey)
+		public List<Tuple<DateTime, PdChannelCollection<IComplexPulse>>> GetDeviceData(long deviceKey)
 		{
 			// Data for the device being processed is served from the range passed to Process;
 			// other devices are loaded from the database for 4 hours around _time with block types

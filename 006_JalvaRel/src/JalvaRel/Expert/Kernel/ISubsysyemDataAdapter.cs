@@ -39,17 +39,17 @@ namespace Jalvarel.Expert.Kernel
         /// A custom variable is identified by three numeric keys and a string key. throwError
         /// selects whether a failure throws.
         /// </summary>
-        List<ISignalValue> GetCustomVariableHistory(uint key_0, uint key_1, uint key_2, string key_string, DateTime from, DateTime to, bool throwError);
+        List<ISignalValue> GetCustomVariableHistory(uint key_0, long key_1, uint key_2, string key_string, DateTime from, DateTime to, bool throwError);
         /// <summary>
         /// Writes a custom variable under the same four-part key. singleValue selects whether only
         /// one value is kept.
         /// </summary>
-        void SetCustomVariable(uint key_0, uint key_1, uint key_2, string key_string, float value, DateTime time, DateTime timespan, bool singleValue);
+        void SetCustomVariable(uint key_0, long key_1, uint key_2, string key_string, float value, DateTime time, DateTime timespan, bool singleValue);
 
         /// <summary>
         /// Получает значения канала в период
         /// </summary>
-        List<ISignalValue> GetHistory(ushort address, uint deviceKey, DateTime from, DateTime to);
+        List<ISignalValue> GetHistory(ushort address, long deviceKey, DateTime from, DateTime to);
 
         /// <summary>
         /// Получают последнее на данный момент значение адреса у устройства.
@@ -57,12 +57,12 @@ namespace Jalvarel.Expert.Kernel
         /// <param name="deviceKey">Ключ устройства.</param>
         /// <param name="address">Адрес сигнала.</param>
         /// <returns>Возвращается ноль, если за период данные не обнаружены.</returns>
-        ISignalValue GetLastValue(uint deviceKey, int address);
+        ISignalValue GetLastValue(long deviceKey, int address);
 
         /// <summary>
         /// Возвращает значение ближайшее заданному времени.
         /// </summary>
-        ISignalValue GetClosestValue(uint deviceKey, int address, DateTime time);
+        ISignalValue GetClosestValue(long deviceKey, int address, DateTime time);
 
         /// <summary>
         /// Возвращает максимальный установленный порог для данного канала
@@ -70,7 +70,7 @@ namespace Jalvarel.Expert.Kernel
         /// <param name="deviceKey">Ключ устройства.</param>
         /// <param name="address">Адрес сигнала.</param>
         /// <returns>Порог был установлен и не равен нулю. </returns>
-        double GetHighestThreshold(uint deviceKey, int address);
+        double GetHighestThreshold(long deviceKey, int address);
 
         /// <summary>
         /// Возвращает порог для адреса и ключа устройства.
@@ -78,17 +78,17 @@ namespace Jalvarel.Expert.Kernel
         /// <param name="deviceKey">Ключ устройства.</param>
         /// <param name="address">Адрес сигнала.</param>
         /// <returns>Список тасок с Key - уровень порога и Value - порог. </returns>
-        List<Tuple<int, double>> GetThresholds(uint deviceKey, int address);
+        List<Tuple<int, double>> GetThresholds(long deviceKey, int address);
 
         /// <summary>
         /// Channel group settings of a device.
         /// </summary>
-        List<GroupChanelSettings> GetGroupChannelSettings(uint deviceUniqueKey);
+        List<GroupChanelSettings> GetGroupChannelSettings(long deviceUniqueKey);
 
         /// <summary>
         /// Channel number and name pairs of a device.
         /// </summary>
-        IEnumerable<KeyValuePair<uint, string>> GetChannelNames(uint deviceUniqueKey);
+        IEnumerable<KeyValuePair<uint, string>> GetChannelNames(long deviceUniqueKey);
 
         string PRPDToBase64(PDDomain pulses, double w, double h, PRPDSettings settings);
 
@@ -97,12 +97,12 @@ namespace Jalvarel.Expert.Kernel
         /// <summary>
         /// Current state locks for the given device channels.
         /// </summary>
-        List<ExpertStateLock> GetStateLocks(uint deviceKey, IEnumerable<uint> channels);
+        List<ExpertStateLock> GetStateLocks(long deviceKey, IEnumerable<uint> channels);
 
         /// <summary>
         /// Number of events of a subsystem on a device channel between min and max.
         /// </summary>
-        int GetEventCountBySubsystem(uint deviceKey, int channel, int subsystemId, DateTime min, DateTime max);
+        int GetEventCountBySubsystem(long deviceKey, int channel, int subsystemId, DateTime min, DateTime max, int? state = null);
         /// <summary>
         /// Object setting stored under key for the caller.
         /// </summary>
