@@ -1,4 +1,5 @@
 using JalvaRel.Data;
+using JalvaRel.Data.Processing;
 using Jalvarel.Expert.Kernel;
 using MySql.Data.MySqlClient;
 using netExtensionLib.Sql;

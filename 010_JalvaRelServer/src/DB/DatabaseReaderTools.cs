@@ -1,7 +1,7 @@
 using JalvaRel.Data;
 using JalvaRel.IO.Core;
 using JalvaRel.IO.F73;
-using JalvaRel.IO.Util;
+using JetBrains.Annotations;
 using JalvaRel.Server.PostProcessors;
 using MySql.Data.MySqlClient;
 using netExtensionLib.Sql;

@@ -1,0 +1,35 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+
+namespace JalvaRel.Data.CDMv2
+{
+    /// <summary>
+    /// One log entry of a CDM device as its registers from 1800 show it: first and last time (Unix seconds, 0 for
+    /// none), how often the event came, and its code.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct stCdmLog
+    {
+        public uint TimeFirstRaw;
+        public uint TimeLastRaw;
+        public uint EventCount;
+        public ushort Code;
+
+        public static int Size => Marshal.SizeOf(typeof(stCdmLog));
+
+        /// <summary>
+        /// Descriptions of the event codes that are known.
+        /// </summary>
+        public static Dictionary<ushort, string> ErrorCodes { get; } = new Dictionary<ushort, string>();
+
+        public DateTime? TimeFirst => ToTime(TimeFirstRaw);
+
+        public DateTime? TimeLast => ToTime(TimeLastRaw);
+
+        private static DateTime? ToTime(uint seconds)
+        {
+            return seconds == 0 ? (DateTime?)null : DateTimeOffset.FromUnixTimeSeconds(seconds).DateTime;
+        }
+    }
+}
