@@ -16,7 +16,8 @@ namespace RENVITOR.Data
         Server,
         Device,
         Dataset,
-        Communication
+        Communication,
+        Error
     }
 
     public enum RENVITORLogType

@@ -29,7 +29,7 @@ namespace RENVITOR.Data
         /// Does nothing when IsEnabled is false or no handler is attached. Handlers run
         /// synchronously on the caller's thread, before Append returns.
         /// </summary>
-        public void Append(string message, Exception exception, RENVITORLogCategory category, RENVITORLogType type)
+        public void Append(string message, Exception exception = null, RENVITORLogCategory category = RENVITORLogCategory.Server, RENVITORLogType type = RENVITORLogType.Info)
         {
             if (IsEnabled && this.Added != null)
             {
@@ -45,7 +45,7 @@ namespace RENVITOR.Data
         /// <summary>
         /// Extension on the exception itself; a null log is ignored, so callers need no null check.
         /// </summary>
-        public static void ErrorToLog(this Exception exception, RENVITORLog log, RENVITORLogCategory category, string message = null)
+        public static void ErrorToLog(this Exception exception, RENVITORLog log, RENVITORLogCategory category = RENVITORLogCategory.Error, string message = null)
             => log?.Append(message, exception, category, RENVITORLogType.Error);
 
         public static void WarningToLog(this Exception exception, RENVITORLog log, RENVITORLogCategory category, string message = null)
