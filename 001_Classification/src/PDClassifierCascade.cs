@@ -1,7 +1,6 @@
 using Accord.MachineLearning;
 using Accord.Neuro;
 using Accord.Neuro.Learning;
-using Accord.Statistics.Components;
 using JalvaRel.PdExpert;
 using System;
 using System.Collections.Generic;
@@ -228,7 +227,7 @@ namespace Classification
 
         public TestingResult Testing(TrainingResult trainingresult, IEnumerable<ClassInfo> classInfo)
         {
-            IClassifier classifier = new PDClassifierCascade();
+            IClassifier classifier = (IClassifier)Activator.CreateInstance(GetType());
             classifier.Init(trainingresult.Settings);
             var result = ClassifierTools.CalculateTestErrors(classifier, trainingresult, classInfo, "6 - external disturbance");
             StringBuilder builder = new StringBuilder();
