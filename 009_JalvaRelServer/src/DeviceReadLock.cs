@@ -25,7 +25,7 @@ namespace JalvaRel.Server
         /// <summary>
         /// Releasing first keeps each id to a single entry and restarts its 10-minute window.
         /// </summary>
-        public void WaitMany(IEnumerable<uint> devices)
+        public void WaitMany(IEnumerable<long> devices)
         {
             lock (_lock) {
                 try {
@@ -37,7 +37,7 @@ namespace JalvaRel.Server
             }
         }
         
-		public bool IsLocked(uint id)
+		public bool IsLocked(long id)
 		{
 			lock (_lock) {
 				// Expired entries count as unlocked even before Check removes them.
@@ -45,7 +45,7 @@ namespace JalvaRel.Server
 			}
 		}
 
-		public void Release(IEnumerable<uint> devices)
+		public void Release(IEnumerable<long> devices)
 		{
 			lock (_lock)
             {
@@ -97,12 +97,12 @@ namespace JalvaRel.Server
 	{
 		private static readonly TimeSpan LOCKSPAN = TimeSpan.FromMinutes(10);
 
-		public DeviceLock(uint id)
+		public DeviceLock(long id)
 		{
 			Id = id;
 		}
 		
-		public uint Id { get; private set; }
+		public long Id { get; private set; }
 
 		public bool IsExpired => DateTime.Now - _lockTime > LOCKSPAN;
 

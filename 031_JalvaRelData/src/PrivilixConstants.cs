@@ -31,7 +31,7 @@ namespace JalvaRel.Data
             /// <summary>
             /// The reference waveforms a RENVITOR MQTT device sent, one row per device key.
             /// </summary>
-            public static string RenvitorMqttReferenceFile(uint deviceKey)
+            public static string RenvitorMqttReferenceFile(long deviceKey)
             {
                 return "RENVITOR_MQTT_REFERENCE_" + deviceKey;
             }

@@ -18,7 +18,7 @@ namespace JalvaRel.Server.CustomProtocols
 		internal ConcurrentDictionary<string, RenvitorMqttReader> Readers { get; } = new ConcurrentDictionary<string, RenvitorMqttReader>();
 		private object CreateLock { get; } = new object();
 
-		protected abstract void ProcessData(DeviceData data, CustomMeasure measure, uint deviceKey);
+		protected abstract void ProcessData(DeviceData data, CustomMeasure measure, long deviceKey);
 
 		public CustomProtocolHandlerType Type => CustomProtocolHandlerType.Default;
 
@@ -45,7 +45,7 @@ namespace JalvaRel.Server.CustomProtocols
 			}
 		}
 
-		public virtual DeviceData BeforeSave(DeviceData data, uint deviceKey)
+		public virtual DeviceData BeforeSave(DeviceData data, long deviceKey)
 		{
 			return data;
 		}
@@ -123,7 +123,7 @@ namespace JalvaRel.Server.CustomProtocols
 			}
 		}
 
-		protected virtual void OutDebugMessage(Exception exc, uint device)
+		protected virtual void OutDebugMessage(Exception exc, long device)
 		{
 			ServerLog.Instance.Write("GLBMQTT: " + exc.ToString(), ServerLogType.DataRead, ServerLogGroup.Error, device);
 		}

@@ -410,11 +410,11 @@ namespace JalvaRel.Server.DB
         /// Cache of device links by unique key, shared by all threads; entries are only added,
         /// never removed here.
         /// </summary>
-        private static readonly ConcurrentDictionary<uint, LinkDevice> databaseMappings = new ConcurrentDictionary<uint, LinkDevice>();
+        private static readonly ConcurrentDictionary<long, LinkDevice> databaseMappings = new ConcurrentDictionary<long, LinkDevice>();
 
-        public static ConcurrentDictionary<uint, LinkDevice> DatabaseMappings => databaseMappings;
+        public static ConcurrentDictionary<long, LinkDevice> DatabaseMappings => databaseMappings;
 
-        public static bool GetLink(uint uk, out LinkDevice link)
+        public static bool GetLink(long uk, out LinkDevice link)
         { 
             if (databaseMappings.TryGetValue(uk, out link))
             {
@@ -461,10 +461,10 @@ namespace JalvaRel.Server.DB
 
     class LinkDevice
     {
-        public uint ID { get; set; }
-        public uint UK { get; set; }
-        public uint IDSource { get; set; }
-        public uint UKSource { get; set; }
+        public long ID { get; set; }
+        public long UK { get; set; }
+        public long IDSource { get; set; }
+        public long UKSource { get; set; }
     }
 
     public class ForecastBlock

@@ -9,6 +9,10 @@ namespace JalvaRel.Server.DB
     /// </summary>
     public class AlarmState : IAlarmState
     {
+        // States of an event message: opened and closed.
+        public const int NONE = 0;
+        public const int NEW = 1;
+
         private readonly List<IStateCondition> _conditions = new List<IStateCondition>();
 
         public AlarmState(AlarmMessage owner, int state, double value, DateTime time)

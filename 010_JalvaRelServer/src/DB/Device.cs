@@ -13,7 +13,11 @@ namespace JalvaRel.Server.DB
     {
         Ok = 0,
         GotErrors = 1,
-        Disconnected = 2
+        Disconnected = 2,
+        // The names DeviceErrorService switches on: an answer at once (state 0 closes the alarm), no answer after
+        // the connection-loss span.
+        ConnectionLost = Ok,
+        Ready = Disconnected
     }
 
     /// <summary>

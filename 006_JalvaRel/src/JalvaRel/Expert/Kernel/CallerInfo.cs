@@ -19,7 +19,7 @@ namespace Jalvarel.Expert.Kernel
         /// <summary>
         /// Идентификатор изделия/прибора
         /// </summary>
-        public uint DeviceUniqueKey { get; set; }
+        public long DeviceUniqueKey { get; set; }
         /// <summary>
         /// Идентификатор объекта
         /// </summary>

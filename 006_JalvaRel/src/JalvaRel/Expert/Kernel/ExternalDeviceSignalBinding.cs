@@ -10,10 +10,10 @@ namespace Jalvarel.Expert.Kernel
 
         public string Value { get; set; }
 
-        public uint SourceDeviceKey { get; set; }
+        public long SourceDeviceKey { get; set; }
 
         public string TargetDeviceType { get; set; }
 
-        public uint TargetDeviceKey { get; set; }
+        public long TargetDeviceKey { get; set; }
     }
 }

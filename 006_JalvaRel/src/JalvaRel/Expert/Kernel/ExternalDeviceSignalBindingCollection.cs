@@ -10,7 +10,7 @@ namespace Jalvarel.Expert.Kernel
         /// <summary>
         /// The first binding of the subsystem's signal key for the source device, or null.
         /// </summary>
-        public ExternalDeviceSignalBinding Get(string subsystemKey, string value, uint sourceDeviceKey)
+        public ExternalDeviceSignalBinding Get(string subsystemKey, string value, long sourceDeviceKey)
         {
             return Items.FirstOrDefault(i => i.SubsystemKey == subsystemKey && i.Value == value && i.SourceDeviceKey == sourceDeviceKey);
         }

@@ -10,7 +10,7 @@ namespace JalvaRel.Server.Diagnostic
         /// <summary>
         /// Nullable ExternalRuleId allows a binding without an external rule.
         /// </summary>
-        public uint DeviceUniqueKey { get; set; }
+        public long DeviceUniqueKey { get; set; }
 
         /// <summary>
         /// Null means no external rule is bound.

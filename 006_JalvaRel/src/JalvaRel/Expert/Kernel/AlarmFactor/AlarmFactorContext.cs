@@ -9,7 +9,7 @@ namespace Jalvarel.Expert.Kernel.AlarmFactor
     /// </summary>
     public sealed class AlarmFactorContext
     {
-        public AlarmFactorContext(DateTime time, uint objectId, uint deviceKey)
+        public AlarmFactorContext(DateTime time, long objectId, uint deviceKey)
         {
             Time = time;
             ObjectId = objectId;
@@ -18,7 +18,7 @@ namespace Jalvarel.Expert.Kernel.AlarmFactor
 
         public DateTime Time { get; }
 
-        public uint ObjectId { get; }
+        public long ObjectId { get; }
 
         public uint DeviceKey { get; }
 

@@ -1,4 +1,4 @@
-namespace JalvaRel.Data
+namespace JalvaRel.Server
 {
     /// <summary>
     /// Ids of the device attributes (dat_device_attribute.id_attribute) that the custom protocol handlers read.

@@ -1,4 +1,4 @@
-namespace JalvaRel.Data
+namespace JalvaRel.Server
 {
     /// <summary>
     /// Ids of the device attributes (dat_device_attribute.id_attribute) that tell how a device is reached and polled.

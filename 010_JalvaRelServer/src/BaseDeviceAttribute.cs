@@ -1,0 +1,13 @@
+namespace JalvaRel.Server
+{
+    /// <summary>
+    /// Ids of the device attributes (dat_device_attribute.id_attribute) that tell where a device behind a gateway is
+    /// reached: the gateway's address and port and the device's id there.
+    /// </summary>
+    public enum BaseDeviceAttribute : uint
+    {
+        Ip = 2,
+        Port = 3,
+        ConnectionDeviceId = 21
+    }
+}
