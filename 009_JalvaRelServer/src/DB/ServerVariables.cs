@@ -326,6 +326,24 @@ namespace JalvaRel.Server.DB
             }
         }
 
+        bool _ignoreReportSaving = false;
+        /// <summary>
+        /// Diagnostic results are stored without their report.
+        /// </summary>
+        [LocalizedCategory("SV_C_DataStore", typeof(Properties.Resources))]
+        public bool IgnoreReportSaving
+        {
+            get
+            {
+                return _ignoreReportSaving;
+            }
+            set
+            {
+                _ignoreReportSaving = value;
+                OnPropertyChanged("IgnoreReportSaving");
+            }
+        }
+
         bool optimizeDatasetSize = true;
         [LocalizedDisplayName("OptimizeDatasetSize", typeof(Properties.Resources))]
         [LocalizedCategory("SV_C_DataStore", typeof(Properties.Resources))]

@@ -46,7 +46,7 @@ namespace JalvaRel.Server.ExpertKernelInterop
             // The key holds the device, the call time and the window, so calls that differ in any
             // of them load separately, and an entry lives 20 seconds. Any exception in the load
             // becomes null, the same result as having no data.
-            return _cacheManager.GetOrAddGet(string.Format("PD{0}_{1}_{2}", info.DeviceUniqueKey, info.Time, timespan), TimeSpan.FromSeconds(20), isStatic: false, add: () =>
+            return _cacheManager.GetOrAddGet(string.Format("PD{0}_{1}_{2}", info.DeviceUniqueKey, info.Time, timespan), TimeSpan.FromSeconds(20), false, () =>
             {
                 try
                 {
@@ -129,7 +129,7 @@ namespace JalvaRel.Server.ExpertKernelInterop
                 // The value returned here is discarded. The call only fills the cache under the
                 // same key, so the lookup below finds the forced copy instead of loading stored
                 // settings, unless an entry for the key is already cached.
-                _cacheManager.GetOrAddGet(cacheKey, TimeSpan.FromMinutes(10), isStatic: true, add: () => 
+                _cacheManager.GetOrAddGet(cacheKey, TimeSpan.FromMinutes(10), true, () => 
                 {
                     // The round-trip through string serialization makes a separate copy, because
                     // PreparePdExpertSettings sets fields and appends channels. Working on
@@ -140,7 +140,7 @@ namespace JalvaRel.Server.ExpertKernelInterop
                 });
             }
 
-            return _cacheManager.GetOrAddGet(cacheKey, TimeSpan.FromMinutes(10), isStatic: true, add: () =>
+            return _cacheManager.GetOrAddGet(cacheKey, TimeSpan.FromMinutes(10), true, () =>
             {
                 return LoadPdExpertSettings(info, equipmentType);
             });            
@@ -177,7 +177,7 @@ namespace JalvaRel.Server.ExpertKernelInterop
             {
                 // Cached per key and object for 5 minutes. A failure yields null, the same as a
                 // missing setting.
-                return _cacheManager.GetOrAddGet(string.Format("GetObjectSettings{0}_{1}", key, info.ObjectId), TimeSpan.FromMinutes(5), isStatic: true, add: () =>
+                return _cacheManager.GetOrAddGet(string.Format("GetObjectSettings{0}_{1}", key, info.ObjectId), TimeSpan.FromMinutes(5), true, () =>
                 {
                     return JalvaRel.Server.DB.SqlCommands.GetObjectSettingByKey(info.ObjectId, key);
                 });
@@ -192,7 +192,7 @@ namespace JalvaRel.Server.ExpertKernelInterop
         {
             try
             {
-                return _cacheManager.GetOrAddGet(string.Format("GeneralEquipmentType_{0}_{1}", info.DeviceUniqueKey, info.ObjectId), TimeSpan.FromMinutes(10), isStatic: true, add: () =>
+                return _cacheManager.GetOrAddGet(string.Format("GeneralEquipmentType_{0}_{1}", info.DeviceUniqueKey, info.ObjectId), TimeSpan.FromMinutes(10), true, () =>
                 {
                     // The setting holds the enum's integer value. An empty value gives Unknown,
                     // and a non-numeric one throws into the catch below, also giving Unknown. Any
@@ -249,7 +249,7 @@ namespace JalvaRel.Server.ExpertKernelInterop
                 // The dates enter the key through their default string format, which drops
                 // fractional seconds. Requests whose bounds differ only below one second, such as
                 // 12:00:00.100 and 12:00:00.900, share one entry for 20 seconds.
-                return _cacheManager.GetOrAddGet(string.Format("H{0}_{1}_{2}_{3}", address, deviceKey, from, to), TimeSpan.FromSeconds(20), isStatic: false, add: () =>
+                return _cacheManager.GetOrAddGet(string.Format("H{0}_{1}_{2}_{3}", address, deviceKey, from, to), TimeSpan.FromSeconds(20), false, () =>
                 {
                     try
                     {
@@ -323,7 +323,7 @@ namespace JalvaRel.Server.ExpertKernelInterop
             {
                 // Cached 5 minutes. On a database failure an empty list comes back, the same as
                 // for a signal without thresholds.
-                return _cacheManager.GetOrAddGet(string.Format("THRESHOLDS{0}_{1}", deviceKey, address), TimeSpan.FromMinutes(5), isStatic: false, add: () =>
+                return _cacheManager.GetOrAddGet(string.Format("THRESHOLDS{0}_{1}", deviceKey, address), TimeSpan.FromMinutes(5), false, () =>
                 {
                     try
                     {
@@ -373,7 +373,7 @@ namespace JalvaRel.Server.ExpertKernelInterop
         /// <returns>Набор имен</returns>
         public IEnumerable<KeyValuePair<uint, string>> GetChannelNames(long deviceUniqueKey)
         {
-            return _cacheManager.GetOrAddGet(string.Format("CHANNELNAMES{0}", deviceUniqueKey), TimeSpan.FromMinutes(5), isStatic: false, add: () =>
+            return _cacheManager.GetOrAddGet(string.Format("CHANNELNAMES{0}", deviceUniqueKey), TimeSpan.FromMinutes(5), false, () =>
             {
                 // ToArray stores a finished snapshot, so repeated reads of the cached value do not
                 // run the query again.

@@ -20,6 +20,14 @@ namespace netExtensionLib.Asqr
         /// <param name="xScale">factor applied to x before fitting</param>
         /// <param name="yScale">factor applied to y before fitting (undone by Fi)</param>
         /// <param name="degree">polynomial degree; lowered to count - 1 for few points</param>
+        /// <summary>
+        /// Straight line through the points, every point of weight 1.
+        /// </summary>
+        public ASqr(double[,] points, int count)
+            : this(points, count, 1, 1, 1, 1)
+        {
+        }
+
         public ASqr(double[,] points, int count, double weight, double xScale, double yScale, int degree)
         {
             degree = Math.Max(0, Math.Min(degree, count - 1));

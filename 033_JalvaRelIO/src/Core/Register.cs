@@ -8,13 +8,13 @@ namespace JalvaRel.IO.Core
     /// </summary>
     public class Register
     {
-        public Register(ushort address, ModbusDefaultFunction function)
+        public Register(uint address, ModbusDefaultFunction function)
         {
             Address = address;
             Function = function;
         }
 
-        public ushort Address { get; }
+        public uint Address { get; }
 
         public ModbusDefaultFunction Function { get; set; }
 

@@ -10,7 +10,7 @@ namespace JalvaRel.IO.Core
     /// </summary>
     public class RegisterMap : IEnumerable<Register>
     {
-        private readonly Dictionary<ModbusDefaultFunction, SortedDictionary<ushort, Register>> _registers = new Dictionary<ModbusDefaultFunction, SortedDictionary<ushort, Register>>();
+        private readonly Dictionary<ModbusDefaultFunction, SortedDictionary<uint, Register>> _registers = new Dictionary<ModbusDefaultFunction, SortedDictionary<uint, Register>>();
 
         /// <summary>
         /// A register already in the map (same function and address) is kept.
@@ -19,7 +19,7 @@ namespace JalvaRel.IO.Core
         {
             if (!_registers.TryGetValue(register.Function, out var byAddress))
             {
-                _registers[register.Function] = byAddress = new SortedDictionary<ushort, Register>();
+                _registers[register.Function] = byAddress = new SortedDictionary<uint, Register>();
             }
             if (!byAddress.ContainsKey(register.Address))
             {
@@ -28,15 +28,23 @@ namespace JalvaRel.IO.Core
         }
 
         /// <summary>
-        /// The register after the given address, read by the same function as the register at that address; null
-        /// when there is none.
+        /// The register after the given address (see AddAddr).
         /// </summary>
-        public Register Next(ushort address)
+        public Register Next(uint address)
         {
-            var next = (ushort)(address + 1);
+            return AddAddr(address, 1);
+        }
+
+        /// <summary>
+        /// The register offset after the given address, read by the same function as the register at that address;
+        /// null when there is none.
+        /// </summary>
+        public Register AddAddr(uint address, int offset)
+        {
+            var other = (uint)(address + offset);
             return _registers.Values
                 .Where(r => r.ContainsKey(address))
-                .Select(r => r.TryGetValue(next, out var register) ? register : null)
+                .Select(r => r.TryGetValue(other, out var register) ? register : null)
                 .FirstOrDefault(r => r != null);
         }
 

@@ -34,14 +34,14 @@ namespace JalvaRel.IO.Core
                 var limit = function == ModbusDefaultFunction.ReadCoils || function == ModbusDefaultFunction.ReadDiscretInputs ? MaxBits : MaxRegisters;
                 foreach (var request in Split(group.OrderBy(r => r.Address).ToList(), limit))
                 {
-                    var start = request[0].Address;
+                    var start = (ushort)request[0].Address;
                     var count = (ushort)(request[request.Count - 1].Address - start + 1);
                     try
                     {
                         var values = ReadValues(master, function, slaveAddress, start, count);
                         foreach (var register in request)
                         {
-                            register.Value = values[register.Address - start];
+                            register.Value = values[(int)(register.Address - start)];
                         }
                     }
                     catch (Exception)

@@ -29,5 +29,8 @@ namespace Jalvarel.Expert.Kernel
         /// Использовать ссылку на другую привязку
         /// </summary>
         BindingShare = 4,
+        RelatedDevice = 5,
+        RelatedDeviceBySignal = 6,
+        MirrorDevice = 7,
     }
 }

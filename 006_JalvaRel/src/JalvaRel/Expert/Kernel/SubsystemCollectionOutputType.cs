@@ -19,5 +19,7 @@ namespace Jalvarel.Expert.Kernel
         /// Пользовательская разблоитровка ВСЕХ каналов подсистемы
         /// </summary>
         UserUnlock,
+        Rule,
+        RuleOutput,
     }
 }

@@ -20,5 +20,7 @@ namespace Jalvarel.Expert.Kernel
         /// Проверка определения привязки производится на каждый запуск подсистемы
         /// </summary>
         AnySignalDefinedRuntime = 2,
+        Skip = 3,
+        OnStateChanged = 4,
     }
 }

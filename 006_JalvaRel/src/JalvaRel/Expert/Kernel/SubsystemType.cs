@@ -15,5 +15,6 @@ namespace Jalvarel.Expert.Kernel
         /// Обычная
         /// </summary>
         Common,
+        Rule,
     }
 }

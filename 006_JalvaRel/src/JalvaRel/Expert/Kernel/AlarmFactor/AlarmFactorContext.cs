@@ -9,7 +9,7 @@ namespace Jalvarel.Expert.Kernel.AlarmFactor
     /// </summary>
     public sealed class AlarmFactorContext
     {
-        public AlarmFactorContext(DateTime time, long objectId, uint deviceKey)
+        public AlarmFactorContext(DateTime time, long objectId, long deviceKey)
         {
             Time = time;
             ObjectId = objectId;
@@ -20,7 +20,7 @@ namespace Jalvarel.Expert.Kernel.AlarmFactor
 
         public long ObjectId { get; }
 
-        public uint DeviceKey { get; }
+        public long DeviceKey { get; }
 
         /// <summary>
         /// Number of factors the processors computed into this context.

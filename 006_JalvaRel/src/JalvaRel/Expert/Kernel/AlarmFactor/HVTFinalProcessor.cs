@@ -27,7 +27,7 @@ namespace Jalvarel.Expert.Kernel.AlarmFactor
             List<AlarmFactorContext> result = new List<AlarmFactorContext>();
 
             List<FactorResult> results = new List<FactorResult>();
-            List<uint> devKeys = new List<uint>();
+            List<long> devKeys = new List<long>();
 
             // Within each key, the MostDangerous values of all contexts are averaged, so each key
             // counts once whatever its number of devices.

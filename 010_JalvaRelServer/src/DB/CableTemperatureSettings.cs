@@ -1,7 +1,8 @@
 using System.IO;
 using System.Xml.Serialization;
+using CableTemperature;
 
-namespace JalvaRel.Data
+namespace JalvaRel.Server.DB
 {
     /// <summary>
     /// Settings of a cable segment of a distributed temperature (DTS) line, kept as XML with the segment: the cable
@@ -34,6 +35,33 @@ namespace JalvaRel.Data
 
         public double Sg_k { get; set; }
 
+        public double GammaCu { get; set; }
+
+        public double R2 { get; set; }
+
+        public double R4 { get; set; }
+
+        public double Se_Cu { get; set; }
+
+        public double Lymda_Gr { get; set; }
+
+        /// <summary>
+        /// Laying depth, m.
+        /// </summary>
+        public double L { get; set; }
+
+        /// <summary>
+        /// Ground temperature at the laying depth.
+        /// </summary>
+        public double T0 { get; set; }
+
+        public CableConstruction Construction { get; set; }
+
+        /// <summary>
+        /// Rated current of the phase; null when not set (no permissible current then).
+        /// </summary>
+        public double? RatedCurrent { get; set; }
+
         /// <summary>
         /// Device whose signal gives the load current.
         /// </summary>
@@ -43,6 +71,13 @@ namespace JalvaRel.Data
         /// Address of the load current signal on that device.
         /// </summary>
         public int CurrenrAddress { get; set; }
+
+        /// <summary>
+        /// Device and address of the shield current signal.
+        /// </summary>
+        public int DeviceKeyShield { get; set; }
+
+        public int CurrenrAddressShield { get; set; }
 
         /// <summary>
         /// Velocity of propagation in the fibre.
