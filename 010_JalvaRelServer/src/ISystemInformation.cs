@@ -1,4 +1,3 @@
-using netExtensionLib.Diag;
 
 namespace JalvaRel.Server
 {

@@ -1,4 +1,5 @@
 using JalvaRel.Data;
+using RENVITOR.Data.Utils;
 using Ionic.Zlib;
 using Modbus.Device;
 

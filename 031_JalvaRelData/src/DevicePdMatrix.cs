@@ -42,6 +42,10 @@ namespace JalvaRel.Data
         public double RatedVoltage { get; set; }
         public double Freq { get; set; }
         public double Sens { get; set; }
+        /// <summary>
+        /// PD intensity of the pattern.
+        /// </summary>
+        public double PDI { get; set; }
 
         /// <summary>
         /// The Q0.2 level; the importers set it to the largest amplitude.

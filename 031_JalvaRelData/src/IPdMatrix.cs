@@ -20,6 +20,7 @@ namespace JalvaRel.Data
         int Mx { get; }
         int My { get; }
         double MinAmp { get; }
+        double Sens { get; }
         double MaxAmp { get; }
 
         /// <summary>

@@ -13,5 +13,10 @@ namespace JalvaRel.Data
         }
 
         public object Owner { get; }
+
+        /// <summary>
+        /// Mains frequency of the patterns, Hz.
+        /// </summary>
+        public double Frequency { get; set; } = 50;
     }
 }

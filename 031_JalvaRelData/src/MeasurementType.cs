@@ -19,5 +19,13 @@ namespace JalvaRel.Data
         PD_AC,
         PD_AV,
         LineFilter,
+        CouplingCapacitor,
+        Direct,
+        DirectExternal,
+        DirectUhf,
+        Electric,
+        NA,
+        PlugInLeader,
+        Reflected,
     }
 }

@@ -28,5 +28,32 @@ namespace JalvaRel.Data
         /// A class set by hand; when present the expert takes it instead of classifying.
         /// </summary>
         public string Class { get; set; }
+
+        /// <summary>
+        /// Sensitivity of the channel's sensor.
+        /// </summary>
+        public float Sens { get; set; }
+
+        /// <summary>
+        /// Amplitude at the bottom of the channel's scale and the factor of its unit.
+        /// </summary>
+        public double ScaleBase { get; set; }
+
+        public float ScaleFactor { get; set; } = 1.0f;
+
+        /// <summary>
+        /// Rated voltage of the equipment on the channel, kV.
+        /// </summary>
+        public double RatedVoltage { get; set; }
+
+        /// <summary>
+        /// Whether the channel's measurement is switched on at the device.
+        /// </summary>
+        public MeasurementTriggerType MeasurementTrigger { get; set; }
+
+        /// <summary>
+        /// The reflectogram measured on the channel, if any.
+        /// </summary>
+        public Reflectogram Reflectogram { get; set; }
     }
 }

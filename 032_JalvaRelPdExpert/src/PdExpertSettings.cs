@@ -1,4 +1,7 @@
 using System.Collections.Generic;
+using System.IO;
+using System.Xml.Serialization;
+using JalvaRel.Data;
 
 namespace JalvaRel.PdExpert
 {
@@ -11,6 +14,50 @@ namespace JalvaRel.PdExpert
         public ClassifierSettings ClassifierSettings { get; set; }
         public List<PatternTypeMapping> ClassifierMappings { get; set; } = new List<PatternTypeMapping>();
         public List<PdExpertSettings> AdditionalClassifiers { get; set; } = new List<PdExpertSettings>();
+
+        /// <summary>
+        /// Equipment the settings are applied to now (set by the caller, not stored).
+        /// </summary>
+        [XmlIgnore]
+        public GeneralEquipmentType CurrentEquipmentType { get; set; }
+
+        /// <summary>
+        /// Channels whose phase is shifted by a third of the period (set by the caller, not stored).
+        /// </summary>
+        [XmlIgnore]
+        public List<uint> TripeShiftChannels { get; } = new List<uint>();
+
+        /// <summary>
+        /// The settings as stored in data_store (XML bytes).
+        /// </summary>
+        public byte[] SaveBinary()
+        {
+            using (var stream = new MemoryStream())
+            {
+                new XmlSerializer(typeof(PdExpertSettings)).Serialize(stream, this);
+                return stream.ToArray();
+            }
+        }
+
+        /// <summary>
+        /// Null for empty or unreadable data.
+        /// </summary>
+        public static PdExpertSettings LoadBinary(byte[] data)
+        {
+            if (data == null || data.Length == 0)
+                return null;
+            try
+            {
+                using (var stream = new MemoryStream(data))
+                {
+                    return (PdExpertSettings)new XmlSerializer(typeof(PdExpertSettings)).Deserialize(stream);
+                }
+            }
+            catch (System.InvalidOperationException)
+            {
+                return null;
+            }
+        }
 
         /// <summary>
         /// This entry and every additional one that has a classifier.

@@ -1,5 +1,4 @@
 using System;
-using Calculations.TemperatureCalculation;
 
 namespace CableTemperature
 {
@@ -345,7 +344,7 @@ namespace CableTemperature
     {
         private InitialConditions _conditions = new InitialConditions();
         private Current _permissibleCurrent = new Current();
-        private uint _device;
+        private long _device;
         private int _offset;
         private double _kA;
         private double _kB;
@@ -392,7 +391,7 @@ namespace CableTemperature
         /// <summary>
         /// Устройство, к которому прикреплен данный алгоритм расчета
         /// </summary>
-        public uint Device
+        public long Device
         {
             get { return _device; }
             set { _device = value; }
@@ -407,7 +406,7 @@ namespace CableTemperature
             set { _offset = value; }
         }
 
-        public PermissibleCurrentCalculation(uint device, int offset, InitialConditions initialConditions)
+        public PermissibleCurrentCalculation(long device, int offset, InitialConditions initialConditions)
         {
             // Set through the property, not the field, so the derived values are built before
             // first use.

@@ -1,5 +1,4 @@
 using System;
-using Calculations.TemperatureCalculation;
 
 namespace CableTemperature
 {

@@ -1,7 +1,5 @@
-using JalvaRel.IO.Standard.Modbus.Master.CRC;
 using JalvaRel.Lora;
 using JalvaRel.Data;
-using JalvaRel.Server.DB.Sorters;
 using Modbus.Device;
 using Modbus.Message;
 
@@ -22,10 +20,7 @@ using System.Data;
 using System.Data.Common;
 
 using JalvaRel.Server.DB;
-using CT = JalvaRel.Server.ComplexSignals.ElectricValues.CurrentType;
 using JalvaRel.Server.ComplexSignals;
-using JalvaRel.Server.ComplexSignals.ElectricValues;
-using JalvaRel.Data.Standard;
 using Modbus.Utility;
 using netExtensionLib.Asqr;
 

@@ -43,7 +43,7 @@ namespace JalvaRel.Server.CustomProtocols
         /// </summary>
         /// <param name="data">данные осциллограмы</param>
         /// <param name="deviceKey">ключ прибора</param>
-        private static void TrySaveBaseWaveform(DeviceData data, uint deviceKey)
+        private static void TrySaveBaseWaveform(DeviceData data, long deviceKey)
         {
             try
             {
@@ -116,7 +116,7 @@ namespace JalvaRel.Server.CustomProtocols
         /// <param name="data">данные</param>
         /// <param name="deviceKey">ключ прибора</param>
         /// <returns>данные после обработки</returns>
-        public override DeviceData BeforeSave(DeviceData data, uint deviceKey)
+        public override DeviceData BeforeSave(DeviceData data, long deviceKey)
         {
             // Extraction runs before the base save so reference waveforms are stored separately
             // and are no longer present in the data passed on.
@@ -131,7 +131,7 @@ namespace JalvaRel.Server.CustomProtocols
         /// <param name="data">данные</param>
         /// <param name="measure">данне измерений для записи в БД</param>
         /// <param name="deviceKey">уникальный номер прибора</param>
-        protected override void ProcessData(DeviceData data, CustomMeasure measure, uint deviceKey)
+        protected override void ProcessData(DeviceData data, CustomMeasure measure, long deviceKey)
         {
             foreach (KeyValuePair<ushort, DeviceDataChannel> channel_data in data.Channels)
             {

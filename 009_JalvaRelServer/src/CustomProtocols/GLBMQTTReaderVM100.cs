@@ -1,7 +1,6 @@
 using RENVITOR.Data.Dataset;
 using RENVITOR.DataReader;
 using RENVITOR.DataReader.Standard;
-using netExtensionLib.CustomMath;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -24,7 +23,7 @@ namespace JalvaRel.Server.CustomProtocols
         /// <param name="data">данные</param>
         /// <param name="measure">данне измерений для записи в БД</param>
         /// <param name="deviceKey">уникальный номер прибора</param>
-        protected override void ProcessData(DeviceData data, CustomMeasure measure, uint deviceKey)
+        protected override void ProcessData(DeviceData data, CustomMeasure measure, long deviceKey)
         {
             foreach (KeyValuePair<ushort, DeviceDataChannel> channel_data in data.Channels)
             {

@@ -1,4 +1,3 @@
-using Jalvarel.Data.Standard.Db.Model.Base;
 
 namespace JalvaRel.Server.FiberSync
 {

@@ -482,7 +482,7 @@ namespace JalvaRel.Server.FiberSync
 					var id = device.Registers.FirstOrDefault();
 					if (id != null)
 					{
-						var msg = AlarmList.Log.Add(id.Id, 0, AlarmState.NEW, now, AlarmObject.LOG, null, null, true);
+						var msg = DataStorageService.Current.AlarmListLog.Add(id.Id, 0, AlarmState.NEW, now, AlarmObject.LOG, null, null, true);
 						if (msg == null)
 						{
 							return;
@@ -508,7 +508,7 @@ namespace JalvaRel.Server.FiberSync
 						s.UpdateConditions(nc);
 						// A NONE state one second later closes the NEW entry, so each resync shows
 						// as a short event.
-						AlarmList.Log.Add(id.Id, 0, AlarmState.NONE, now.AddSeconds(1), AlarmObject.LOG, null, null, true);
+						DataStorageService.Current.AlarmListLog.Add(id.Id, 0, AlarmState.NONE, now.AddSeconds(1), AlarmObject.LOG, null, null, true);
 					}
 				}
 			}

@@ -1,11 +1,6 @@
 using JalvaRel.Circuit;
-using JalvaRel.Math;
 using JalvaRel.Server.Cable;
 using JalvaRel.Server.DB;
-using netExtensionLib.Diag;
-using netExtensionLib.Enums;
-using netExtensionLib.Extensions;
-using netExtensionLib.Math;
 
 
 namespace CableTemperature

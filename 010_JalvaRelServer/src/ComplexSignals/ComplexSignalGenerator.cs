@@ -7,7 +7,6 @@ namespace JalvaRel.Server.ComplexSignals
 {
     using System.Collections.Generic;
     using System.Linq;
-    using WELVEVIO.Utilit;
     
 
 

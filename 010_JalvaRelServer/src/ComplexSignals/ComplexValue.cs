@@ -5,9 +5,9 @@ using System.Threading;
 using JalvaRel.Data;
 using System.Text;
 using JalvaRel.Server.DB;
-using JalvaRel.Data.Settings;
 using netExtensionLib.Asqr;
 using JalvaRel.Server.Diagnostic;
+using SqlCommands = JalvaRel.Server.DB.SqlCommands;
 using JalvaRel.Server.Location;
 
 namespace JalvaRel.Server.ComplexSignals

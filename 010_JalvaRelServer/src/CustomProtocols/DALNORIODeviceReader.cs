@@ -1,5 +1,5 @@
 using JalvaRel.Data.CommonDataModel;
-using JalvaRel.Data.Enums;
+using JalvaRel.Data;
 using JalvaRel.IO.F73;
 using JalvaRel.Server.DB;
 using DALNORIO.Data;

@@ -1,10 +1,6 @@
 using System;
 using JalvaRel.Data;
-using JalvaRel.IO.DtsBuffers;
-using JalvaRel.IO.ProtocolSchedulers.Classes;
 using JalvaRel.Server.DB;
-using netExtensionLib.Diag;
-using netExtensionLib.Extensions;
 
 namespace JalvaRel.Server.CustomProtocols
 {

@@ -1,7 +1,5 @@
 using JalvaRel.Data;
-using JalvaRel.IO.ProtocolSchedulers.Classes;
 using JalvaRel.Server.DB;
-using netExtensionLib.Extensions;
 
 
 namespace JalvaRel.Server.CustomProtocols

@@ -1,12 +1,8 @@
-using JalvaRel.Data.Tasks;
 using JalvaRel.IO;
 using JalvaRel.IO.Core;
 using JalvaRel.IO.F73;
 using JalvaRel.Lora;
 using JalvaRel.Server.DB;
-using JalvaRel.Server.Invadb;
-using JalvaRel.Server._DeviceConnectionProcessors;
-using JalvaRel.Size;
 using Modbus.Data;
 using System;
 using System.Collections.Concurrent;

@@ -1,20 +1,12 @@
 #define LOG_ALARMS
 
 using JalvaRel.Data;
-using RENVITOR.Data.Data;
-using RENVITOR.Data.Modbus;
-using netExtensionLib.Diag;
-using netExtensionLib.Extensions;
-using netExtensionLib.Diag.Exceptions;
 
 
 using MySql.Data.MySqlClient;
-using netExtensionLib.Enums;
-using netExtensionLib.Sql.Children;
 using System;
 using System.Collections.Generic;
 using System.Timers;
-using JalvaRel.Mathematics;
 
 namespace JalvaRel.Server.DB
 {

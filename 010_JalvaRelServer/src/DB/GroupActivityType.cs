@@ -1,13 +1,8 @@
 using JalvaRel.Circuit;
 using JalvaRel.Data;
 using JalvaRel.Server.Cable;
-using RENVITOR.Extensions;
 
-using netExtensionLib.Enums;
-using netExtensionLib.Extensions;
-using netExtensionLib.Math;
 using netExtensionLib.Sql;
-using netExtensionLib.Sql.Children;
 
 namespace JalvaRel.Server.DB
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using JalvaRel.Data;
 using JalvaRel.Server.ComplexSignals;
-using JalvaRel.Structures;
 using Modbus.Device;
 
 namespace JalvaRel.Server.DB

@@ -13,7 +13,6 @@ using JalvaRel.Reporting;
 using JalvaRel.Server.ComplexSignals;
 using JalvaRel.Server.Diagnostic;
 using JalvaRel.Server.Relay;
-using JalvaRel.Server.Validation;
 using Jalvarel.Expert.Kernel;
 using Jalvarel.Expert.Kernel.AlarmFactor;
 using MySql.Data.MySqlClient;

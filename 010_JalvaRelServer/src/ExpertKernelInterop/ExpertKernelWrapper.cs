@@ -2,8 +2,6 @@ using JalvaRel.Data;
 using JalvaRel.Reporting;
 using JalvaRel.Server.Diagnostic;
 using JalvaRel.Server.DB;
-using netExtensionLib.Cache;
-using netExtensionLib.Modbus;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -6,13 +6,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using JalvaRel.Server.DB;
-using TORROZO.Conversion.Standard;
-using JalvaRel.Server.Utilites;
 using JalvaRel.Data;
 using JalvaRel.Server.ComplexSignals;
-using netExtensionLib.Debug;
 using netExtensionLib.Plugin;
-using JalvaRel.IO.LoraEx;
 
 namespace JalvaRel.Server.PostProcessors
 {
@@ -469,8 +465,8 @@ namespace JalvaRel.Server.PostProcessors
                                 status,
                                 currentMeasureTime,
                                 item.WriteOnlyLastValues,
-                                saveAllValues: giveAllValues,
-                                abschange: item.AbsChange,
+                                isArchiveGroup: giveAllValues,
+                                absChange: item.AbsChange,
                                 deviceId: item.DeviceId
                                 ) && status >= 0)
                             {

@@ -1,5 +1,6 @@
 using JalvaRel.Data.CommonDataModel;
 using JalvaRel.Data;
+using RENVITOR.Data.Utils;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

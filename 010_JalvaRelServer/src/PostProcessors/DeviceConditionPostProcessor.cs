@@ -6,7 +6,6 @@ using System.Linq;
 using JalvaRel.IO.Core;
 using JalvaRel.Server.ConditionResolvers;
 using netExtensionLib.Plugin;
-using netExtensionLib.Debug;
 
 namespace JalvaRel.Server.PostProcessors
 {

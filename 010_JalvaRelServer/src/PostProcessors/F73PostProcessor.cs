@@ -1,11 +1,8 @@
 using JalvaRel.Data;
 using JalvaRel.Data.CommonDataModel;
 using static JalvaRel.Data.PrivilixConstants;
-using JalvaRel.Data.PDSingnalHandlers.DALNORIOSignalHandler;
 using JalvaRel.Data.IXVANOR;
 using JalvaRel.IO.F73;
-using JalvaRel.IO.Invadb;
-using JalvaRel.IO.PdExpert;
 using JalvaRel.Server.DB;
 using System;
 using System.Collections.Concurrent;

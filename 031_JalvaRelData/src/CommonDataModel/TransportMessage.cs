@@ -23,6 +23,15 @@ namespace JalvaRel.Data.CommonDataModel
         /// <summary>
         /// Inflates Data in place when it is marked compressed (zlib: 2-byte header, deflate body).
         /// </summary>
+        /// <summary>
+        /// The dataset bytes (its channel matrices, see TransportMatrix.ParseMultichannel), inflated if need be.
+        /// </summary>
+        public byte[] GetMatrix()
+        {
+            CheckDecompress();
+            return Data;
+        }
+
         public void CheckDecompress()
         {
             if (!IsCompressed || Data == null) return;

@@ -5,5 +5,18 @@ namespace JalvaRel.Data.Processing
     /// </summary>
     public class FullPdInfo
     {
+        /// <summary>
+        /// The span holds PD datasets (not only setups).
+        /// </summary>
+        public bool HasPdBlocks { get; set; }
+
+        public PdChannelCollection<IComplexPulse> PulseInfo { get; set; }
+
+        public PdSetupInfo SetupInfo { get; set; }
+
+        /// <summary>
+        /// The blocks the data was built from, as the adapter read them.
+        /// </summary>
+        public object Source { get; set; }
     }
 }
