@@ -5,6 +5,14 @@ namespace JalvaRel.Data
     public static class ComplexPulseTools
     {
         /// <summary>
+        /// A pulse is blocked when its channel's filter disabled it.
+        /// </summary>
+        public static bool IsNotBlocked(this IComplexPulse pulse)
+        {
+            return pulse.FilterState != FilterState.Disabled;
+        }
+
+        /// <summary>
         /// A pulse passes the filters when it is valid or selected.
         /// </summary>
         public static bool CanUsePulse(this IComplexPulse pulse)

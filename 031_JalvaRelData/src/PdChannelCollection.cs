@@ -6,7 +6,7 @@ namespace JalvaRel.Data
     /// <summary>
     /// A device's PD channels by number, enumerated in channel order, with the device's matrices.
     /// </summary>
-    public class PdChannelCollection<T> : IPdDevice<T> where T : IComplexPulse
+    public class PdChannelCollection<T> : IPdDevice<T>, IPdDevice where T : IComplexPulse
     {
         private readonly SortedDictionary<int, PdChannel<T>> _channels = new SortedDictionary<int, PdChannel<T>>();
 
@@ -25,6 +25,11 @@ namespace JalvaRel.Data
         /// Number of channels of the device.
         /// </summary>
         public int MaxChannels { get; set; }
+
+        /// <summary>
+        /// How the device synchronises to the mains (0 its own sync, 1 the mains, ...).
+        /// </summary>
+        public int SyncType { get; set; }
 
         /// <summary>
         /// Phase shift of the device's synchronisation, degrees.

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System;
 using JalvaRel.Data;
 
@@ -101,5 +102,19 @@ namespace JalvaRel.PdExpert
             }
             return Min;
         }
-    }
+    
+        /// <summary>
+        /// The pulses that fall into the pattern's non-empty cells (phase across, amplitude between Min and Max up).
+        /// </summary>
+        public IEnumerable<IComplexPulse> UseAsMask(IEnumerable<IComplexPulse> pulses)
+        {
+            foreach (var pulse in pulses)
+            {
+                var i = (int)Math.Floor((pulse.Phase % 360 + 360) % 360 / 360 * Mx);
+                var j = (int)Math.Round(Scale(pulse.ActualAmplitude, Min, Max, 0, Math.Max(1, My - 1)));
+                if (i >= 0 && i < Mx && j >= 0 && j < My && Data[i, j] > 0)
+                    yield return pulse;
+            }
+        }
+}
 }
