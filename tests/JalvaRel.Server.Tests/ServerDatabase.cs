@@ -1,0 +1,58 @@
+using System;
+using System.IO;
+using MySql.Data.MySqlClient;
+
+namespace JalvaRel.Server.Tests
+{
+    /// <summary>
+    /// A fresh MariaDB database from the server's schema.sql (dropped after). JALVAREL_TEST_DB overrides the server
+    /// connection (default: root over the local socket).
+    /// </summary>
+    public sealed class ServerDatabase : IDisposable
+    {
+        static readonly string Server = Environment.GetEnvironmentVariable("JALVAREL_TEST_DB")
+            ?? "Server=/run/mysqld/mysqld.sock;Protocol=unix;User Id=root;SslMode=Disabled";
+
+        public string Name { get; } = "server_test_" + Guid.NewGuid().ToString("N").Substring(0, 12);
+
+        public string ConnectionString => Server + ";Database=" + Name;
+
+        public ServerDatabase()
+        {
+            Run(Server, "create database " + Name);
+            using (var connection = new MySqlConnection(ConnectionString))
+            {
+                connection.Open();
+                new MySqlScript(connection, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "schema.sql"))).Execute();
+            }
+        }
+
+        public void Execute(string sql)
+        {
+            Run(ConnectionString, sql);
+        }
+
+        public object Scalar(string sql)
+        {
+            using (var connection = new MySqlConnection(ConnectionString))
+            {
+                connection.Open();
+                return new MySqlCommand(sql, connection).ExecuteScalar();
+            }
+        }
+
+        static void Run(string connectionString, string sql)
+        {
+            using (var connection = new MySqlConnection(connectionString))
+            {
+                connection.Open();
+                new MySqlCommand(sql, connection).ExecuteNonQuery();
+            }
+        }
+
+        public void Dispose()
+        {
+            Run(Server, "drop database if exists " + Name);
+        }
+    }
+}
