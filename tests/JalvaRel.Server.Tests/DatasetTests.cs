@@ -1,0 +1,66 @@
+using System;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using JalvaRel.IO.F73;
+using JalvaRel.Server.DB;
+using ModbusDevice;
+using Xunit;
+
+namespace JalvaRel.Server.Tests
+{
+    public class DatasetTests
+    {
+        static byte[] BigEndian(uint value, int length)
+        {
+            return Enumerable.Range(0, length).Select(i => (byte)(value >> (8 * (length - 1 - i)))).ToArray();
+        }
+
+        static byte[] Block(uint type, string data)
+        {
+            return BigEndian(type, 4).Concat(new byte[] { 0 }).Concat(Encoding.ASCII.GetBytes(data)).ToArray();
+        }
+
+        [Fact]
+        public void Function73ConfigAndNewDatasetsLandInDatSignals()
+        {
+            using (var db = new ServerDatabase())
+            using (var device = new StandInDevice(0, false, 1, "TIM3"))
+            {
+                var config = Encoding.ASCII.GetBytes("CONFIG-1");
+                var datasetTime = new DateTime(2026, 1, 2, 3, 4, 5);
+                device.Resources[Tuple.Create((ushort)1, (ushort)0, (ushort)0)] = config;
+                // One dataset (number 7) of two blocks at datasetTime.
+                device.Resources[Tuple.Create((ushort)4, (ushort)0, (ushort)0)] =
+                    BigEndian((uint)new DateTimeOffset(datasetTime, TimeSpan.Zero).ToUnixTimeSeconds(), 4).Concat(BigEndian(7, 2)).Concat(BigEndian(2, 2)).ToArray();
+                device.Resources[Tuple.Create((ushort)4, (ushort)7, (ushort)0)] = Block(0, "HEADER");
+                device.Resources[Tuple.Create((ushort)4, (ushort)7, (ushort)1)] = Block(1, "PULSES");
+                device.DataStore.HoldingRegisters[1] = 42;
+
+                db.Execute("insert into dat_device (id_device, s_type, s_name, addr, rate, unique_number, online) values (1, 'TIM3', 'f73', 1, 1, 2001, 1)");
+                db.Execute($"insert into dat_device_attribute (id_device, id_attribute, s_value) values (1, 2, '127.0.0.1'), (1, 3, '{device.Port}'), (1, 19, 'MODBUS TCP')");
+                db.Execute("insert into dic_group (id_group, s_name, type) values (1, 'archive', 'Archive')");
+                db.Execute("insert into dat_device_group (id_device, id_group) values (1, 1)");
+                db.Execute("insert into dat_item (id_item, id_group, addr, s_datatype) values (1, 1, 1, 'u_i16')");
+
+                using (var server = new MainMonitoringServer(db.ConnectionString))
+                {
+                    server.Start();
+                    var deadline = DateTime.Now.AddSeconds(40);
+                    while (DateTime.Now < deadline && Convert.ToInt64(db.Scalar("select count(*) from dat_signals where type < 65535")) < 2)
+                    {
+                        Thread.Sleep(250);
+                    }
+                }
+
+                Assert.Equal(Function73Reader.GetConfigCrc(config), Convert.ToInt32(db.Scalar("select type from dat_signals where type > 65535")));
+                Assert.Equal("HEADER", Encoding.ASCII.GetString((byte[])db.Scalar("select value from dat_signals where type = 0")));
+                Assert.Equal("PULSES", Encoding.ASCII.GetString((byte[])db.Scalar("select value from dat_signals where type = 1")));
+                Assert.Equal(datasetTime, Convert.ToDateTime(db.Scalar("select savetime from dat_signals where type = 0")));
+                Assert.Equal(datasetTime, Convert.ToDateTime(db.Scalar("select max(savetime) from dat_signals_time")));
+                // The archive register is read with the new dataset.
+                Assert.Equal(42.0, Convert.ToDouble(db.Scalar("select value from dat_measures_online where id_item = 1")));
+            }
+        }
+    }
+}
