@@ -27,6 +27,7 @@ namespace JalvaRel.Server.Host
             using (var server = new MainMonitoringServer(args[0]))
             {
                 server.Start();
+                Decimation.DatabaseDecimation.Initialize(args[0]);
                 Console.WriteLine("Server started; Ctrl+C or SIGTERM stops it.");
                 var signal = signals[UnixSignal.WaitAny(signals)];
                 Console.WriteLine("{0}: stopping the server.", signal.Signum);

@@ -43,7 +43,7 @@ namespace JalvaRel.Server.Decimation
 		/// <param name="mySelector"></param>
 		/// <param name="PRPDPackedSizeSelector"></param>
 		/// <returns></returns>
-		protected bool GetMergeList<T>(DeviceDecimationDataSeparated source, out IntermediatePrpd<T> interSource, out List<IntermediatePrpd<T>> mergeList, Func<T, int> channelCountSelector, Func<T, int> mxSelector, Func<T, int> mySelector, Func<T, int, uint> PRPDPackedSizeSelector)
+		protected bool GetMergeList<T>(DeviceDecimationDataSeparated source, out IntermediatePrpd<T> interSource, out List<IntermediatePrpd<T>> mergeList, Func<T, int> channelCountSelector = null, Func<T, int> mxSelector = null, Func<T, int> mySelector = null, Func<T, int, uint> PRPDPackedSizeSelector = null)
 		{
 			mergeList = new List<IntermediatePrpd<T>>();
 			// The kept set must parse; otherwise nothing merges. Merge items are grouped by time
@@ -88,7 +88,7 @@ namespace JalvaRel.Server.Decimation
 			var matrixBlock = items.FirstOrDefault(b => b.Type == 4);
 			if (matrixBlock == null)
 				return null;
-			var matrix = matrixBlock.IsCompressed ? JalvaRel.Data.CompressionUtils.DecompressDeflateStream(matrixBlock.Data) : matrixBlock.Data;
+			var matrix = matrixBlock.IsCompressed ? RENVITOR.Data.Utils.CompressionUtils.DecompressDeflateStream(matrixBlock.Data) : matrixBlock.Data;
 			if (matrix == null)
 				return null;
 
@@ -100,7 +100,7 @@ namespace JalvaRel.Server.Decimation
 				// Формальная проверка на случай отсутствия заголовка
 				if (mainHeaderBlock == null)
 					return null;
-				mainHeader = mainHeaderBlock.IsCompressed ? JalvaRel.Data.CompressionUtils.DecompressDeflateStream(mainHeaderBlock.Data) : mainHeaderBlock.Data;
+				mainHeader = mainHeaderBlock.IsCompressed ? RENVITOR.Data.Utils.CompressionUtils.DecompressDeflateStream(mainHeaderBlock.Data) : mainHeaderBlock.Data;
 				if (mainHeader == null)
 					return null;
 			}

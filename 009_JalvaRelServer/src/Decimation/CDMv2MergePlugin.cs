@@ -1,6 +1,6 @@
 using JalvaRel.Data;
 using JalvaRel.Data.CDMv2;
-using JalvaRel.Server.DB;
+using RENVITOR.Data.Utils;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -179,7 +179,7 @@ namespace JalvaRel.Server.Decimation
                         // ParseBlock reads back.
                         var arr = new byte[mx * my * 2];
                         Buffer.BlockCopy(buffer, 0, arr, 0, arr.Length);
-                        var bytes = SqlCommands.Compress(arr);
+                        var bytes = ServerUtils.Compress(arr);
                         buf.Write(bytes, 0, bytes.Length);
                         packedSize = (uint)bytes.Length;
                     }
@@ -196,7 +196,7 @@ namespace JalvaRel.Server.Decimation
                 {
                     list2.Add(new DeviceDecimationData
                     {
-                        Data = SqlCommands.Compress(buf.ToArray()),
+                        Data = ServerUtils.Compress(buf.ToArray()),
                         Id = key.Id,
                         IsCompressed = true,
                         Time = key.Time,
@@ -209,7 +209,7 @@ namespace JalvaRel.Server.Decimation
                 {
                     list2.Add(new DeviceDecimationData
                     {
-                        Data = SqlCommands.Compress(header.Serialize()),
+                        Data = ServerUtils.Compress(header.Serialize()),
                         Id = header_key.Id,
                         IsCompressed = true,
                         Time = header_key.Time,

@@ -1,5 +1,5 @@
 using JalvaRel.Data;
-using JalvaRel.Data.CommonDataModel.DeviceMeasurement;
+using static JalvaRel.Data.CommonDataModel.DeviceMeasurement;
 using JalvaRel.Data.IXVANOR;
 using JalvaRel.Server.PostProcessors;
 using System;
