@@ -117,7 +117,7 @@ CREATE TABLE dat_item (
   s_datatype ENUM('i_8','i_16','i_32','i_64','u_i8','u_i16','u_i32','u_i64','f',
     'i_8_invalid','i_16_invalid','i_32_invalid','i_64_invalid',
     'u_i8_invalid','u_i16_invalid','u_i32_invalid','u_i64_invalid','f_invalid',
-    'd_i','d_i1','u_i32i','i_32i',
+    'd_i1','d_i','u_i32i','i_32i',
     'modbus_float_msb_msw','modbus_float_msb_lsw','modbus_float_lsb_msw','modbus_float_lsb_lsw',
     'modbus_float_msb_msw_invalid','modbus_float_msb_lsw_invalid','modbus_float_lsb_msw_invalid','modbus_float_lsb_lsw_invalid')
     NOT NULL DEFAULT 'u_i16',
