@@ -44,10 +44,10 @@ namespace JalvaRel.Server.Exchange
                 if (find == null) return;
 
                 var diagRegisters = SqlCommands.GetSingleDevice(device.Id,
-                    SqlCommands.RegisterQueryMode.DiagnosticOnly).Registers;
+                    SqlCommands.RegisterQueryMode.IgnoreDiagnostic).Registers;
 
-                // Only diagnostic registers of group 计算变量 whose address has a link are written;
-                // other links for the device are ignored.
+                // Only registers of group 计算变量 whose address has a link are written; other
+                // links for the device are ignored.
                 var group = from a in diagRegisters
                     join b in find.Items on a.Address equals b.SourceAddress
                     where a.GroupType == GroupType.计算变量

@@ -1,6 +1,6 @@
 // Start of the stand-in Modbus device: mono ModbusDevice.exe <port> [tcp|rtu] [unit id] [device type] [values...]
 // values: hr:<address>=<v>[,<v>...] (holding registers), ir: (input registers), co: (coils, 0/1), di: (discrete inputs),
-// text:<NAME>=<reply> (answer to "NAME ?;"). It serves until the process is stopped.
+// text:<NAME>=<reply> (answer to "NAME ?;"), clock:<minutes> (device clock ahead of the host clock, negative: behind). It serves until the process is stopped.
 using System;
 using System.Linq;
 using System.Threading;
@@ -13,7 +13,7 @@ namespace ModbusDevice
         {
             if (args.Length == 0)
             {
-                Console.Error.WriteLine("usage: ModbusDevice <port> [tcp|rtu] [unit id] [device type] [hr:|ir:|co:|di:<address>=<v>,... | text:<NAME>=<reply>]...");
+                Console.Error.WriteLine("usage: ModbusDevice <port> [tcp|rtu] [unit id] [device type] [hr:|ir:|co:|di:<address>=<v>,... | text:<NAME>=<reply> | clock:<minutes>]...");
                 return 1;
             }
             var rtu = args.Length > 1 && args[1].Equals("rtu", StringComparison.OrdinalIgnoreCase);
@@ -24,6 +24,11 @@ namespace ModbusDevice
             {
                 var kind = value.Substring(0, value.IndexOf(':'));
                 var assignment = value.Substring(kind.Length + 1).Split(new[] { '=' }, 2);
+                if (kind == "clock")
+                {
+                    device.ClockOffset = TimeSpan.FromMinutes(double.Parse(value.Substring(kind.Length + 1), System.Globalization.CultureInfo.InvariantCulture));
+                    continue;
+                }
                 if (kind == "text")
                 {
                     device.Texts[assignment[0].ToUpperInvariant()] = assignment[1];

@@ -4,11 +4,14 @@
 //    standard functions.
 //  - Function 71 text commands "NAME args;": stored under NAME and echoed; "NAME ?;" answers what is stored under NAME
 //    ("DEVICETYPE ?;" answers "DEVICETYPE <type>;" from the start), else "ERROR 002 Unknown command;".
+//    The device clock runs from the host clock shifted by ClockOffset: "TIME ?;" answers "TIME yyyyMMdd HHmmss;",
+//    "TIME yyyyMMdd HHmmss;" sets it (and keeps running from there).
 //  - Function 72: the payload stored under (command, param1, param2); none stored: exception 2.
 //  - Function 73: resources stored under (command, param1, param2); a request with data writes it at Offset, one
 //    without data reads up to Size bytes from Offset; a resource never set is empty.
 using System;
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -47,6 +50,11 @@ namespace ModbusDevice
 
         public DataStore DataStore { get; }
 
+        /// <summary>How far the device clock is ahead of the host clock (negative: behind).</summary>
+        public TimeSpan ClockOffset { get; set; }
+
+        public DateTime Clock => DateTime.Now + ClockOffset;
+
         public ConcurrentDictionary<string, string> Texts { get; } = new ConcurrentDictionary<string, string>();
 
         public ConcurrentDictionary<Tuple<ushort, ushort, ushort>, byte[]> Binaries { get; } = new ConcurrentDictionary<Tuple<ushort, ushort, ushort>, byte[]>();
@@ -58,12 +66,30 @@ namespace ModbusDevice
             command = command.Trim();
             var parts = command.TrimEnd(';').Split(new[] { ' ' }, 2);
             var name = parts[0].ToUpperInvariant();
+            if (name == "TIME")
+            {
+                return Time(parts.Length > 1 ? parts[1].Trim() : "");
+            }
             if (parts.Length > 1 && parts[1].Trim() == "?")
             {
                 return Texts.TryGetValue(name, out var text) ? text : "ERROR 002 Unknown command;";
             }
             Texts[name] = command;
             return command;
+        }
+
+        private string Time(string argument)
+        {
+            if (argument == "?")
+            {
+                return $"TIME {Clock:yyyyMMdd HHmmss};";
+            }
+            if (!DateTime.TryParseExact(argument, "yyyyMMdd HHmmss", CultureInfo.InvariantCulture, DateTimeStyles.None, out var time))
+            {
+                return "ERROR 003 Bad argument;";
+            }
+            ClockOffset = time - DateTime.Now;
+            return $"TIME {argument};";
         }
 
         private F73Data Transfer(F73Data request)
