@@ -4240,7 +4240,8 @@ namespace JalvaRel.Server.DB
         public enum RegisterQueryMode
         {
             IgnoreDiagnostic,
-            DiagnosticOnly
+            DiagnosticOnly,
+            NoValues
         }
     }
 }

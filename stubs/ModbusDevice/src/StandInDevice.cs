@@ -4,9 +4,12 @@
 //    standard functions.
 //  - Function 71 text commands "NAME args;": stored under NAME and echoed; "NAME ?;" answers what is stored under NAME
 //    ("DEVICETYPE ?;" answers "DEVICETYPE <type>;" from the start), else "ERROR 002 Unknown command;".
-//  - Function 72: the payload stored under (command, param1, param2); none stored: exception 2.
+//    "ADDDIR "name";" and "REMOVEDIR "name";" add and remove a folder (at most 32; "ERROR ..." for a name it has or
+//    lacks); route commands: see DeviceRoutes.
+//  - Function 72: the payload stored under (command, param1, param2); none stored: exception 2. Folder n (0-31) is
+//    listed as command 28768, param1 n: its name.
 //  - Function 73: resources stored under (command, param1, param2); a request with data writes it at Offset, one
-//    without data reads up to Size bytes from Offset; a resource never set is empty.
+//    without data reads up to Size bytes from Offset; a resource never set is empty. Routes: see DeviceRoutes.
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
@@ -24,12 +27,15 @@ namespace ModbusDevice
     {
         // Byte for byte, so texts in any code page come back as they were sent.
         private static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
+        private const ushort FolderCommand = 28768;
+        private const int MaxFolders = 32;
         private readonly ModbusSlave _slave;
 
         /// <summary>Port 0 takes a free port (see Port).</summary>
         public StandInDevice(int port, bool rtu, byte unitId = 1, string deviceType = "GISDM", int size = 65535)
         {
             DataStore = new DataStore(size);
+            Routes = new DeviceRoutes(DataStore, Resources);
             Texts["DEVICETYPE"] = $"DEVICETYPE {deviceType};";
             _slave = new ModbusSlave(unitId, DataStore)
             {
@@ -53,17 +59,48 @@ namespace ModbusDevice
 
         public ConcurrentDictionary<Tuple<ushort, ushort, ushort>, byte[]> Resources { get; } = new ConcurrentDictionary<Tuple<ushort, ushort, ushort>, byte[]>();
 
+        public DeviceRoutes Routes { get; }
+
         private string Answer(string command)
         {
             command = command.Trim();
             var parts = command.TrimEnd(';').Split(new[] { ' ' }, 2);
             var name = parts[0].ToUpperInvariant();
+            var args = parts.Length > 1 ? parts[1].Trim() : string.Empty;
+            if (name == "ADDDIR" || name == "REMOVEDIR")
+            {
+                return Folder(name == "ADDDIR", args.Trim('"')) ? command : "ERROR 003 Folder command failed;";
+            }
+            if (Routes.TryAnswer(name, args, command, out var reply))
+            {
+                return reply;
+            }
             if (parts.Length > 1 && parts[1].Trim() == "?")
             {
                 return Texts.TryGetValue(name, out var text) ? text : "ERROR 002 Unknown command;";
             }
             Texts[name] = command;
             return command;
+        }
+
+        private bool Folder(bool add, string folder)
+        {
+            lock (Binaries)
+            {
+                var slots = Enumerable.Range(0, MaxFolders).Select(i => Tuple.Create(FolderCommand, (ushort)i, (ushort)0)).ToList();
+                var slot = slots.FirstOrDefault(s => Binaries.TryGetValue(s, out var name) && Latin1.GetString(name) == folder);
+                if (!add)
+                {
+                    return slot != null && Binaries.TryRemove(slot, out _);
+                }
+                var free = slots.FirstOrDefault(s => !Binaries.ContainsKey(s));
+                if (slot != null || free == null)
+                {
+                    return false;
+                }
+                Binaries[free] = Latin1.GetBytes(folder);
+                return true;
+            }
         }
 
         private F73Data Transfer(F73Data request)
@@ -79,6 +116,7 @@ namespace ModbusDevice
                     Array.Resize(ref resource, length);
                     request.Data.CopyTo(resource, (int)request.Offset);
                     Resources[key] = resource;
+                    Routes.Written(request.Command);
                 }
                 else if (request.Offset > resource.Length)
                 {

@@ -1,4 +1,7 @@
-// Stand-in for Modbus.Data.DataStore of the NModbus4 fork: the four tables a slave serves (addresses 0 to size - 1).
+// Stand-in for Modbus.Data.DataStore of the NModbus4 fork: the four tables a slave serves (addresses 0 to size - 1);
+// DataStoreWrittenTo tells of each write of a master (raised by the slave while it holds SyncRoot).
+using System;
+
 namespace Modbus.Data
 {
     public class DataStore
@@ -20,5 +23,12 @@ namespace Modbus.Data
         public ModbusDataCollection<ushort> InputRegisters { get; }
 
         public object SyncRoot { get; } = new object();
+
+        public event EventHandler<DataStoreEventArgs> DataStoreWrittenTo;
+
+        internal void OnWrittenTo(ModbusDataType modbusDataType, ushort startAddress, int count)
+        {
+            DataStoreWrittenTo?.Invoke(this, new DataStoreEventArgs(modbusDataType, startAddress, count));
+        }
     }
 }

@@ -116,6 +116,7 @@ namespace Modbus.Device
                         {
                             Check(function, DataStore.CoilDiscretes, Word(pdu, 1), 1);
                             DataStore.CoilDiscretes[Word(pdu, 1) + 1] = Word(pdu, 3) == 0xFF00;
+                            DataStore.OnWrittenTo(ModbusDataType.Coil, Word(pdu, 1), 1);
                         }
                         return pdu;
                     case 6:
@@ -123,6 +124,7 @@ namespace Modbus.Device
                         {
                             Check(function, DataStore.HoldingRegisters, Word(pdu, 1), 1);
                             DataStore.HoldingRegisters[Word(pdu, 1) + 1] = Word(pdu, 3);
+                            DataStore.OnWrittenTo(ModbusDataType.HoldingRegister, Word(pdu, 1), 1);
                         }
                         return pdu;
                     case 15:
@@ -133,6 +135,7 @@ namespace Modbus.Device
                             {
                                 DataStore.CoilDiscretes[Word(pdu, 1) + 1 + i] = (pdu[6 + i / 8] & (1 << (i % 8))) != 0;
                             }
+                            DataStore.OnWrittenTo(ModbusDataType.Coil, Word(pdu, 1), Word(pdu, 3));
                         }
                         return pdu.Take(5).ToArray();
                     case 16:
@@ -143,6 +146,7 @@ namespace Modbus.Device
                             {
                                 DataStore.HoldingRegisters[Word(pdu, 1) + 1 + i] = Word(pdu, 6 + 2 * i);
                             }
+                            DataStore.OnWrittenTo(ModbusDataType.HoldingRegister, Word(pdu, 1), Word(pdu, 3));
                         }
                         return pdu.Take(5).ToArray();
                     case 71 when UserStrFunction != null:
