@@ -4,6 +4,8 @@
 //    standard functions.
 //  - Function 71 text commands "NAME args;": stored under NAME and echoed; "NAME ?;" answers what is stored under NAME
 //    ("DEVICETYPE ?;" answers "DEVICETYPE <type>;" from the start), else "ERROR 002 Unknown command;".
+//    The device clock runs from the host clock shifted by ClockOffset: "TIME ?;" answers "TIME yyyyMMdd HHmmss;",
+//    "TIME yyyyMMdd HHmmss;" sets it (and keeps running from there).
 //    "ADDDIR "name";" and "REMOVEDIR "name";" add and remove a folder (at most 32; "ERROR ..." for a name it has or
 //    lacks); route commands: see DeviceRoutes.
 //  - Function 72: the payload stored under (command, param1, param2); none stored: exception 2. Folder n (0-31) is
@@ -12,6 +14,7 @@
 //    without data reads up to Size bytes from Offset; a resource never set is empty. Routes: see DeviceRoutes.
 using System;
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -53,6 +56,11 @@ namespace ModbusDevice
 
         public DataStore DataStore { get; }
 
+        /// <summary>How far the device clock is ahead of the host clock (negative: behind).</summary>
+        public TimeSpan ClockOffset { get; set; }
+
+        public DateTime Clock => DateTime.Now + ClockOffset;
+
         public ConcurrentDictionary<string, string> Texts { get; } = new ConcurrentDictionary<string, string>();
 
         public ConcurrentDictionary<Tuple<ushort, ushort, ushort>, byte[]> Binaries { get; } = new ConcurrentDictionary<Tuple<ushort, ushort, ushort>, byte[]>();
@@ -66,10 +74,14 @@ namespace ModbusDevice
             command = command.Trim();
             var parts = command.TrimEnd(';').Split(new[] { ' ' }, 2);
             var name = parts[0].ToUpperInvariant();
+            if (name == "TIME")
+            {
+                return Time(parts.Length > 1 ? parts[1].Trim() : "");
+            }
             var args = parts.Length > 1 ? parts[1].Trim() : string.Empty;
             if (name == "ADDDIR" || name == "REMOVEDIR")
             {
-                return Folder(name == "ADDDIR", args.Trim('"')) ? command : "ERROR 003 Folder command failed;";
+                return Folder(name == "ADDDIR", args.Trim('"')) ? command : "ERROR 006 Folder command failed;";
             }
             if (Routes.TryAnswer(name, args, command, out var reply))
             {
@@ -101,6 +113,20 @@ namespace ModbusDevice
                 Binaries[free] = Latin1.GetBytes(folder);
                 return true;
             }
+        }
+
+        private string Time(string argument)
+        {
+            if (argument == "?")
+            {
+                return $"TIME {Clock:yyyyMMdd HHmmss};";
+            }
+            if (!DateTime.TryParseExact(argument, "yyyyMMdd HHmmss", CultureInfo.InvariantCulture, DateTimeStyles.None, out var time))
+            {
+                return "ERROR 003 Bad argument;";
+            }
+            ClockOffset = time - DateTime.Now;
+            return $"TIME {argument};";
         }
 
         private F73Data Transfer(F73Data request)
