@@ -59,10 +59,11 @@ namespace ModbusDevice
         {
             _dataStore = dataStore;
             _resources = resources;
-            // Raised while the slave holds SyncRoot, the lock that guards the routes too.
+            // Raised while the slave holds SyncRoot, the lock that guards the routes too. 32019 reads 0 but right after
+            // a write of it.
             dataStore.DataStoreWrittenTo += (sender, e) =>
             {
-                if (e.ModbusDataType == ModbusDataType.HoldingRegister && e.StartAddress <= SelectRegister && SelectRegister < e.StartAddress + e.Count
+                if (e.ModbusDataType == ModbusDataType.HoldingRegister && e.StartAddress <= SelectRegister
                     && _dataStore.HoldingRegisters[SelectRegister + 1] != 0)
                 {
                     var index = _dataStore.HoldingRegisters[SelectRegister + 1] - 1;

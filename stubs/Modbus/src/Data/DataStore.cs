@@ -1,5 +1,5 @@
 // Stand-in for Modbus.Data.DataStore of the NModbus4 fork: the four tables a slave serves (addresses 0 to size - 1);
-// DataStoreWrittenTo tells of each write of a master (raised by the slave while it holds SyncRoot).
+// DataStoreWrittenTo is raised after a master's write (inside SyncRoot), as in NModbus4.
 using System;
 
 namespace Modbus.Data
@@ -26,9 +26,9 @@ namespace Modbus.Data
 
         public event EventHandler<DataStoreEventArgs> DataStoreWrittenTo;
 
-        internal void OnWrittenTo(ModbusDataType modbusDataType, ushort startAddress, int count)
+        internal void OnWrittenTo(ushort startAddress, ModbusDataType type)
         {
-            DataStoreWrittenTo?.Invoke(this, new DataStoreEventArgs(modbusDataType, startAddress, count));
+            DataStoreWrittenTo?.Invoke(this, new DataStoreEventArgs(startAddress, type));
         }
     }
 }

@@ -1,21 +1,18 @@
-// Stand-in for Modbus.Data.DataStoreEventArgs of the NModbus4 fork: which table and addresses a master wrote.
+// Stand-in for Modbus.Data.DataStoreEventArgs of the NModbus4 fork: which table a master wrote, and from which address.
 using System;
 
 namespace Modbus.Data
 {
     public class DataStoreEventArgs : EventArgs
     {
-        public DataStoreEventArgs(ModbusDataType modbusDataType, ushort startAddress, int count)
+        public DataStoreEventArgs(ushort startAddress, ModbusDataType modbusDataType)
         {
-            ModbusDataType = modbusDataType;
             StartAddress = startAddress;
-            Count = count;
+            ModbusDataType = modbusDataType;
         }
-
-        public ModbusDataType ModbusDataType { get; }
 
         public ushort StartAddress { get; }
 
-        public int Count { get; }
+        public ModbusDataType ModbusDataType { get; }
     }
 }

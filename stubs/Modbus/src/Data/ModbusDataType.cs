@@ -1,4 +1,4 @@
-// Stand-in for Modbus.Data.ModbusDataType of the NModbus4 fork: the table a DataStore event is about.
+// Stand-in for Modbus.Data.ModbusDataType of the NModbus4 fork: the four tables of a DataStore.
 namespace Modbus.Data
 {
     public enum ModbusDataType
