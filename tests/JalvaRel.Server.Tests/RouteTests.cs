@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using JalvaRel.Server.Routes;
 using Modbus.Device;
 using ModbusDevice;
+using netExtensionLib.Xml;
 using Xunit;
 
 namespace JalvaRel.Server.Tests
@@ -29,7 +30,9 @@ namespace JalvaRel.Server.Tests
             {
                 var route = NewRoute("Маршрут 1", "Cell A/Bay 1", "Cell A/Bay 2", "Cell B");
                 var bay = Point(route, "Cell A/Bay 2");
-                bay.Parameters = RoutePointParamList.Default3I();
+                // The point settings window edits a copy made through XML (as the folder attribute keeps the parameters).
+                bay.Parameters = RoutePointParamList.Default3I().StringSerializeAs().StringDeserializeAs<RoutePointParamList>();
+                Assert.Equal(3, bay.Parameters.Items.Count);
                 bay.Parameters[1] = "1";
                 bay.Parameters[3] = "5";
 
