@@ -33,17 +33,22 @@ namespace JalvaRel.Server.Tests
         }
 
         /// <summary>
-        /// One online device of the type with its attributes ("(1, id_attribute, value)") and items in a group of its own
-        /// (id_item = address). Handlers keep devices by id for the life of the process: each test takes other ids.
+        /// One online device of the type with its attributes ("(1, id_attribute, value)") and its items (id_item = address)
+        /// in a group of the type. Handlers keep devices by id for the life of the process: each test takes other ids.
         /// </summary>
-        static void AddDevice(ServerDatabase db, int id, string type, string attributes, params int[] addresses)
+        static void AddDevice(ServerDatabase db, int id, string type, string attributes, string groupType, params int[] addresses)
         {
             db.Execute($"insert into dat_device (id_device, s_type, s_name, addr, rate, unique_number, online) values ({id}, '{type}', 'd', 1, 1, {1000 + id}, 1)");
             db.Execute("insert into dat_device_attribute (id_device, id_attribute, s_value) values " + attributes.Replace("(1,", $"({id},"));
-            db.Execute($"insert into dic_group (id_group, s_name, type) values ({id}, 'g', 'Current')");
-            db.Execute($"insert into dat_device_group (id_device, id_group) values ({id}, {id})");
+            AddGroup(db, id, id, groupType, addresses);
+        }
+
+        static void AddGroup(ServerDatabase db, int device, int group, string groupType, params int[] addresses)
+        {
+            db.Execute($"insert into dic_group (id_group, s_name, type) values ({group}, 'g', '{groupType}')");
+            db.Execute($"insert into dat_device_group (id_device, id_group) values ({device}, {group})");
             foreach (var a in addresses)
-                db.Execute($"insert into dat_item (id_item, id_group, addr, s_datatype, scale_A, scale_B) values ({a}, {id}, {a}, 'u_i16', 1, 0)");
+                db.Execute($"insert into dat_item (id_item, id_group, addr, s_datatype, scale_A, scale_B) values ({a}, {group}, {a}, 'u_i16', 1, 0)");
         }
 
         [Fact]
@@ -58,7 +63,9 @@ namespace JalvaRel.Server.Tests
                 regs[101] = (ushort)(time >> 16); regs[102] = (ushort)time;
                 for (int i = 0; i < 8; i++) regs[103 + i] = (ushort)(10 * (i + 1));
                 for (int i = 0; i < 5; i++) regs[111 + i] = (ushort)(215 + i);
-                AddDevice(db, 11, "TGA-7", $"(1, 2, '127.0.0.1'), (1, 3, '{analyser.Port}')", 1, 7, 10, 101, 203, 1001);
+                // The stored measurements in a Current group (at their own times), the alarm code in a Monitoring group.
+                AddDevice(db, 11, "TGA-7", $"(1, 2, '127.0.0.1'), (1, 3, '{analyser.Port}')", "Current", 1, 7, 10, 101, 203);
+                AddGroup(db, 11, 12, "Monitoring", 1001);
                 using (var server = new MainMonitoringServer(db.ConnectionString))
                 {
                     server.Start();
@@ -71,6 +78,8 @@ namespace JalvaRel.Server.Tests
                 Assert.Equal(21.5, Convert.ToDouble(db.Scalar("select value from dat_measures_online where id_item = 101")), 3);
                 Assert.Equal(21.7, Convert.ToDouble(db.Scalar("select value from dat_measures_online where id_item = 203")), 3);
                 Assert.Equal(3.0, Convert.ToDouble(db.Scalar("select value from dat_measures_online where id_item = 1001")), 3);
+                Assert.Equal(DateTimeOffset.FromUnixTimeSeconds(time).LocalDateTime, Convert.ToDateTime(db.Scalar("select savetime from dat_measures where id_item = 1")));
+                Assert.False(DeviceErrorService.IsFaulted(11));
             }
         }
 
@@ -89,7 +98,7 @@ namespace JalvaRel.Server.Tests
                     command.Parameters.AddWithValue("@data", new ServerVariables { AuthUser = "privilix", AuthPass = "secret" }.ToByteArray());
                     command.ExecuteNonQuery();
                 }
-                AddDevice(db, 21, "VEGA-Server", $"(1, 2, '127.0.0.1'), (1, 3, '{vega.Port}'), (1, 21, '00112233')", 5000);
+                AddDevice(db, 21, "VEGA-Server", $"(1, 2, '127.0.0.1'), (1, 3, '{vega.Port}'), (1, 21, '00112233')", "Current", 5000);
                 using (var server = new MainMonitoringServer(db.ConnectionString))
                 {
                     server.Start();
@@ -98,6 +107,7 @@ namespace JalvaRel.Server.Tests
                 }
                 Assert.Equal(-70.0, Convert.ToDouble(db.Scalar("select value from dat_measures_online where id_item = 5000")), 3);
                 Assert.Equal("010203", BitConverter.ToString((byte[])db.Scalar("select value from dat_signals where id_device = 21 and type = 2")).Replace("-", ""));
+                Assert.False(DeviceErrorService.IsFaulted(21));
             }
         }
 
@@ -111,7 +121,7 @@ namespace JalvaRel.Server.Tests
                 var header = new TransportMatrixHeader { Channel = 1, Q02 = 12.5f, ExternalTemperature = 21.3f, ExternalHumidity = float.NaN, CurrentDatasetCount = 7 };
                 var dataset = header.Serialize().Concat(new byte[] { 0 }).ToArray();
                 dalnorio.Add("M-17", DateTime.Now.AddMinutes(-10), dataset);
-                AddDevice(db, 31, "DALNORIO", $"(1, 2, '127.0.0.1'), (1, 3, '{dalnorio.Port}'), (1, 21, 'M-17')", 51, 1000, 1001, 1002);
+                AddDevice(db, 31, "DALNORIO", $"(1, 2, '127.0.0.1'), (1, 3, '{dalnorio.Port}'), (1, 21, 'M-17')", "Current", 51, 1000, 1001, 1002);
                 using (var server = new MainMonitoringServer(db.ConnectionString))
                 {
                     server.Start();
@@ -124,6 +134,7 @@ namespace JalvaRel.Server.Tests
                 Assert.Null(db.Scalar("select value from dat_measures_online where id_item = 1001"));
                 Assert.Equal(7.0, Convert.ToDouble(db.Scalar("select value from dat_measures_online where id_item = 1002")), 3);
                 Assert.Equal(dataset, (byte[])db.Scalar("select value from dat_signals where id_device = 31 and type = 0"));
+                Assert.False(DeviceErrorService.IsFaulted(31));
             }
         }
 
@@ -143,7 +154,7 @@ namespace JalvaRel.Server.Tests
                 ied.Set(FunctionalConstraint.MX, "LD0/MMXU1.Hz.mag.f", MmsType.FLOAT, "50");
                 ied.Set(FunctionalConstraint.MX, "LD0/MMXU1.Hz.t", MmsType.UTC_TIME, time.ToUnixTimeMilliseconds().ToString());
                 ied.Set(FunctionalConstraint.MX, "LD0/MMXU1.Hz.q", MmsType.BIT_STRING, "QUESTIONABLE");
-                AddDevice(db, 41, "IED", $"(1, 2, '127.0.0.1'), (1, 3, '{ied.Port}'), (1, 19, 'IEC 61850 MMS Client')", 1, 2, 3);
+                AddDevice(db, 41, "IED", $"(1, 2, '127.0.0.1'), (1, 3, '{ied.Port}'), (1, 19, 'IEC 61850 MMS Client')", "Monitoring", 1, 2, 3);
                 db.Execute("update dat_item set sclpath = elt(addr, 'LD0$MMXU1$TotW', 'LD0/XCBR1.Pos', 'LD0/MMXU1.Hz')");
                 using (var server = new MainMonitoringServer(db.ConnectionString))
                 {
@@ -156,6 +167,7 @@ namespace JalvaRel.Server.Tests
                 Assert.Null(db.Scalar("select value from dat_measures_online where id_item = 3"));
                 Assert.Equal(time.LocalDateTime.ToString("yyyy-MM-dd HH:mm:ss"),
                     Convert.ToDateTime(db.Scalar("select savetime from dat_measures where id_item = 1")).ToString("yyyy-MM-dd HH:mm:ss"));
+                Assert.False(DeviceErrorService.IsFaulted(41));
             }
         }
 
@@ -168,8 +180,8 @@ namespace JalvaRel.Server.Tests
             listener.Stop();
             using (var db = new ServerDatabase())
             {
-                AddDevice(db, 71, "TGA-7", $"(1, 2, '127.0.0.1'), (1, 3, '{closedPort}')", 1);
-                AddDevice(db, 72, "IED", $"(1, 2, '127.0.0.1'), (1, 3, '{closedPort}'), (1, 19, 'IEC 61850 MMS Client')", 2);
+                AddDevice(db, 71, "TGA-7", $"(1, 2, '127.0.0.1'), (1, 3, '{closedPort}')", "Monitoring", 1);
+                AddDevice(db, 72, "IED", $"(1, 2, '127.0.0.1'), (1, 3, '{closedPort}'), (1, 19, 'IEC 61850 MMS Client')", "Monitoring", 2);
                 db.Execute("update dat_item set sclpath = 'LD0$MMXU1$TotW' where id_item = 2");
                 using (var server = new MainMonitoringServer(db.ConnectionString))
                 {

@@ -453,8 +453,8 @@ namespace JalvaRel.Server.CustomProtocols {
       foreach (var sclPath in sclPaths) {
         if (!Paths.ContainsKey(sclPath.Key)) {
           var path = sclPath.Value;
-          // Turns an MMS-style "LD$LN$FC$DO" path into "LD/LN.DO"; the second segment is dropped.
-          // For example "A$B$C$D" becomes "A/B.D".
+          // Turns an "LD$LN$DO..." path into "LD/LN.DO...": the first segment is followed by "/",
+          // the others are joined by ".". For example "LD0$MMXU1$TotW" becomes "LD0/MMXU1.TotW".
           if (path.Contains("$")) {
             var pathSplit = path.Split('$');
             var sBuilder = new StringBuilder();
