@@ -136,5 +136,68 @@ namespace JalvaRel.Server.Tests
                 }
             }
         }
+
+        [Fact]
+        public void AstroV2IsReadOnlyWhenItsStateIsReadyAndKeepsTheReflectogramAsABlock()
+        {
+            using (var db = new ServerDatabase())
+            using (var dts = new StandInDts(0, 2) { State = 2 })
+            {
+                dts.Temperatures[0] = Trace(0);
+                dts.Reflectograms[0] = Enumerable.Range(0, 30).Select(k => (ushort)(1000 + k)).ToArray();
+                Setup(db, "ASTROV2", dts.Port, 1, new ServerVariables { DouleCheck = false });
+                using (var server = new MainMonitoringServer(db.ConnectionString))
+                {
+                    server.Start();
+                    // Faulted (holding 3 = 2): nothing is read.
+                    Thread.Sleep(7000);
+                    Assert.Equal(0L, Convert.ToInt64(db.Scalar("select count(*) from distributed_monitoring")));
+
+                    dts.State = 1;
+                    Assert.Equal(21L, Convert.ToInt64(WaitFor(db, "select count(*) from distributed_monitoring where id_segment = 1", TimeSpan.FromSeconds(20), v => Convert.ToInt64(v) == 21)));
+                    Assert.Equal(40.0, Convert.ToDouble(WaitFor(db, "select value from dat_measures_online where id_item = 1", TimeSpan.FromSeconds(20))), 1);
+                    var block = (byte[])WaitFor(db, "select value from dat_signals where id_device = 1", TimeSpan.FromSeconds(20));
+                    Assert.NotNull(block);
+                }
+            }
+        }
+
+        [Fact]
+        public void AstroV3SavesTheTracesAsZippedCsvFiles()
+        {
+            var path = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "dts-" + Guid.NewGuid().ToString("N"))).FullName;
+            try
+            {
+                using (var db = new ServerDatabase())
+                using (var dts = new StandInDts(0, 1))
+                {
+                    dts.Temperatures[0] = Trace(0);
+                    Setup(db, "ASTROV3", dts.Port, 1, new ServerVariables { DouleCheck = false, SaveTemperatureInfoPath = path });
+                    using (var server = new MainMonitoringServer(db.ConnectionString))
+                    {
+                        server.Start();
+                        Assert.NotNull(WaitFor(db, "select value from distributed_monitoring where id_segment = 1 and distance = 10", TimeSpan.FromSeconds(40)));
+                        var watch = Stopwatch.StartNew();
+                        while (!Directory.Exists(Path.Combine(path, "2001")) || Directory.GetFiles(Path.Combine(path, "2001"), "D-2001-*.zip").Length == 0)
+                        {
+                            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(20));
+                            Thread.Sleep(250);
+                        }
+                        Thread.Sleep(500);
+                        using (var zip = System.IO.Compression.ZipFile.OpenRead(Directory.GetFiles(Path.Combine(path, "2001"), "D-2001-*.zip").First()))
+                        {
+                            var entry = zip.Entries.Single(e => e.Name.StartsWith("T-2001-0-"));
+                            var lines = new StreamReader(entry.Open()).ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                            Assert.Equal(21, lines.Length);
+                            Assert.Equal("10;40", lines[10].Trim());
+                        }
+                    }
+                }
+            }
+            finally
+            {
+                Directory.Delete(path, true);
+            }
+        }
     }
 }

@@ -4,7 +4,7 @@
 //  - holding 0: selected channel, one-based: c + 1 shows channel c's temperature trace in the input registers,
 //    c + 30001 its reflectogram in the same layout, c + 10001 its reflectogram as the V2 reads it
 //    (input 0 = point count, inputs 1.. = the points).
-//  - holding 1: averages (kept); holding 2: highest channel index; holding 3: state (0 init, 1 ready, 2 fault).
+//  - holding 1: averages (kept); holding 2: number of channels (the highest channel coil); holding 3: state (0 init, 1 ready, 2 fault).
 //  - coil 0: measurement on; coils 1..n: channel enabled; discrete input c + 1: channel c ready (enabled, measuring).
 //  - trace layout: input 0 = fibre-break step, input 1 + k = point k (temperature in signed hundredths of a degree,
 //    reflectogram as raw register values).
@@ -28,7 +28,7 @@ namespace AstroDts
         {
             _channels = channels;
             DataStore = new DataStore();
-            DataStore.HoldingRegisters[3] = (ushort)(channels - 1);
+            DataStore.HoldingRegisters[3] = (ushort)channels;
             State = 1;
             DataStore.DataStoreWrittenTo += (s, e) => Update();
             _slave = new ModbusSlave(unitId, DataStore);
