@@ -47,7 +47,8 @@ namespace JalvaRel.Server.Tests
                 {
                     server.Start();
                     var deadline = DateTime.Now.AddSeconds(40);
-                    while (DateTime.Now < deadline && Convert.ToInt64(db.Scalar("select count(*) from dat_signals where type < 65535")) < 2)
+                    while (DateTime.Now < deadline && (Convert.ToInt64(db.Scalar("select count(*) from dat_signals where type < 65535")) < 2 ||
+                           db.Scalar("select value from dat_measures_online where id_item = 1") == null))
                     {
                         Thread.Sleep(250);
                     }
