@@ -14,12 +14,12 @@ namespace JalvaRel.Server.Tests
     public class FiberSyncTests
     {
         /// <summary>A GIS-DM on fibre line 5 with fibre sync (SyncType bit 3), set up as a master of a line of one.</summary>
-        static StandInDevice FibreDevice(byte unit, string slaves)
+        static StandInDevice FibreDevice(byte unit, string slaves, int syncType = 8)
         {
             var setup = new stSetup
             {
                 SetupInfo = new stSetupInfo { FiberOpticCountDev = 1, ClientServer = new byte[] { 1, 0, 0, 0 } },
-                PDSetupInfo = new stPDSetupInfo { SyncType = 8, FiberNetID = 5 }
+                PDSetupInfo = new stPDSetupInfo { SyncType = syncType, FiberNetID = 5 }
             };
             setup.CalculateCrc();
             var config = setup.Serialize();
@@ -48,11 +48,14 @@ namespace JalvaRel.Server.Tests
             using (var db = new ServerDatabase())
             using (var first = FibreDevice(1, "SLAVES 1;"))
             using (var second = FibreDevice(2, "SLAVES 1;"))
+            using (var third = FibreDevice(3, "SLAVES 1;", 0))
             {
                 db.Execute("insert into dat_device (id_device, s_type, s_name, addr, rate, unique_number, online) values " +
-                           "(1, 'GIS-DM', 'first', 1, 60, 1001, 1), (2, 'GIS-DM', 'second', 2, 60, 1002, 1)");
+                           "(1, 'GIS-DM', 'first', 1, 60, 1001, 1), (2, 'GIS-DM', 'second', 2, 60, 1002, 1), " +
+                           "(3, 'GIS-DM', 'third', 3, 60, 1003, 1)");
                 db.Execute($"insert into dat_device_attribute (id_device, id_attribute, s_value) values (1, 2, '127.0.0.1'), (1, 3, '{first.Port}'), " +
-                           $"(1, 19, 'MODBUS TCP'), (2, 2, '127.0.0.1'), (2, 3, '{second.Port}'), (2, 19, 'MODBUS TCP')");
+                           $"(1, 19, 'MODBUS TCP'), (2, 2, '127.0.0.1'), (2, 3, '{second.Port}'), (2, 19, 'MODBUS TCP'), " +
+                           $"(3, 2, '127.0.0.1'), (3, 3, '{third.Port}'), (3, 19, 'MODBUS TCP')");
                 db.Execute("insert into dic_group (id_group, s_name, type) values (1, 'first', 'Monitoring'), (2, 'second', 'Monitoring')");
                 db.Execute("insert into dat_device_group (id_device, id_group) values (1, 1), (2, 2)");
                 db.Execute("insert into dat_item (id_item, id_group, addr, s_datatype) values (1, 1, 1, 'u_i16'), (2, 2, 1, 'u_i16')");
@@ -75,6 +78,8 @@ namespace JalvaRel.Server.Tests
                     Assert.Equal(new byte[] { 0, 0, 0, 13 }, second.Resources[Tuple.Create((ushort)3, (ushort)0, (ushort)0)]);
                     Assert.Equal("SLAVETIME 0;", second.Texts["SLAVETIME"]);
                     Thread.Sleep(1000);
+                    // A device without fibre sync (SyncType bit 3) on the same line is left as it is.
+                    Assert.False(third.Resources.ContainsKey(Tuple.Create((ushort)2, (ushort)0, (ushort)0)));
                     // Both resyncs are logged (log alarm list, on each device's first signal).
                     Assert.Equal("first,second", db.Scalar("select group_concat(distinct c.caller order by c.caller) from alarm_message m " +
                         "join alarm_state s on s.id_message = m.id join alarm_state_condition c on c.id_state = s.id where m.type_obj = 'LOG'"));
