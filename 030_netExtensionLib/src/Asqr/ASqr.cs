@@ -19,18 +19,18 @@ namespace netExtensionLib.Asqr
         /// <param name="weight">weight of every point in the sum of squares</param>
         /// <param name="xScale">factor applied to x before fitting</param>
         /// <param name="yScale">factor applied to y before fitting (undone by Fi)</param>
-        /// <param name="degree">polynomial degree; lowered to count - 1 for few points</param>
+        /// <param name="order">number of polynomial coefficients (2: a straight line); lowered to count for few points</param>
         /// <summary>
         /// Straight line through the points, every point of weight 1.
         /// </summary>
         public ASqr(double[,] points, int count)
-            : this(points, count, 1, 1, 1, 1)
+            : this(points, count, 1, 1, 1, 2)
         {
         }
 
-        public ASqr(double[,] points, int count, double weight, double xScale, double yScale, int degree)
+        public ASqr(double[,] points, int count, double weight, double xScale, double yScale, int order)
         {
-            degree = Math.Max(0, Math.Min(degree, count - 1));
+            int degree = Math.Max(0, Math.Min(order, count) - 1);
             _yScale = yScale == 0 ? 1 : yScale;
             XScale = xScale == 0 ? 1 : xScale;
             _xMin = double.MaxValue;
