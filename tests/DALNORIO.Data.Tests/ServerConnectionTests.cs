@@ -46,12 +46,14 @@ namespace DALNORIO.Data.Tests
                 Assert.Equal("Unknown device nope", e.Message);
             }
 
-            int closedPort;
-            using (var server = new StandInServer()) closedPort = StartServer(server);
-            using (var conn = new DALNORIOServerConnection("127.0.0.1", closedPort))
+            // A port held bound but not listening refuses connections, and no other test can take it meanwhile.
+            using (var closed = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.InterNetwork, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp))
             {
+                closed.Bind(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0));
+                var conn = new DALNORIOServerConnection("127.0.0.1", ((System.Net.IPEndPoint)closed.LocalEndPoint).Port);
                 Assert.False(conn.Connect(2000));
                 Assert.Throws<TimeoutException>(() => conn.Query("dev1", DateTime.Now, 2000));
+                conn.Dispose();
             }
         }
 
