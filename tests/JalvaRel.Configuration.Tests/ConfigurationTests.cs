@@ -39,6 +39,15 @@ namespace JalvaRel.Configuration.Tests
             Assert.Null(DeviceConfigurationPluginManager.Factory.ByType("testdevice"));
         }
 
+        [Fact]
+        public void ByTypeFindsTheDeviceEditorPluginInTheProgramFolder()
+        {
+            var plugin = DeviceConfigurationPluginManager.Factory.ByType("TDMM4PDv3");
+            Assert.Equal("JalvaRel.Devices.TDMM4V3.Plugin", plugin.GetType().FullName);
+            Assert.Equal("JalvaRel.Devices", plugin.GetType().Assembly.GetName().Name);
+            Assert.Equal(PluginType.Configuration, plugin.Type);
+        }
+
         [Theory]
         [InlineData("ru-RU", "SetupRu")]
         [InlineData("zh-CN", "SetupZh")]

@@ -11,6 +11,7 @@ namespace JalvaRel.Devices.TDMM4V3
     using System.Linq;
     using System.Runtime.CompilerServices;
     using System.Xml.Serialization;
+    using FirFilterType = JalvaRel.Data.FirFilterType;
 
     
     /// <summary>

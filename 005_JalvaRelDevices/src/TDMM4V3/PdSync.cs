@@ -1,3 +1,4 @@
+using JalvaRel.UI;
 using JalvaRel.Data.TDMM4PDv3;
 using System;
 using System.Collections;
