@@ -10,19 +10,6 @@ namespace JalvaRel.Server.Tests
 {
     public class ComplexSignalTests
     {
-        static object WaitFor(ServerDatabase db, string sql, TimeSpan timeout)
-        {
-            var watch = Stopwatch.StartNew();
-            while (watch.Elapsed < timeout)
-            {
-                var value = db.Scalar(sql);
-                if (value != null && value != DBNull.Value)
-                    return value;
-                Thread.Sleep(250);
-            }
-            return null;
-        }
-
         [Fact]
         public void StartComputesFormulaOnNewValuesAndBrokenFormulaDoesNotStopOthers()
         {
@@ -46,14 +33,14 @@ namespace JalvaRel.Server.Tests
                 using (var server = new MainMonitoringServer(db.ConnectionString))
                 {
                     server.Start();
-                    var value = WaitFor(db, "select value from dat_measures_online where id_item = 10", TimeSpan.FromSeconds(40));
+                    var value = db.WaitFor("select value from dat_measures_online where id_item = 10", TimeSpan.FromSeconds(40));
                     Assert.NotNull(value);
                     Assert.Equal(123.4 * 2 + 500, Convert.ToDouble(value), 2);
                     Assert.Null(db.Scalar("select value from dat_measures_online where id_item = 11"));
 
                     // A new value is computed again.
                     device.DataStore.HoldingRegisters[11] = 600;
-                    value = WaitFor(db, "select value from dat_measures_online where id_item = 10 and value > 800", TimeSpan.FromSeconds(20));
+                    value = db.WaitFor("select value from dat_measures_online where id_item = 10 and value > 800", TimeSpan.FromSeconds(20));
                     Assert.Equal(123.4 * 2 + 600, Convert.ToDouble(value), 2);
                     Assert.Equal(2L, Convert.ToInt64(db.Scalar("select count(*) from dat_measures where id_item = 10")));
                 }

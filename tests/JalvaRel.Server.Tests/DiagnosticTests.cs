@@ -14,19 +14,6 @@ namespace JalvaRel.Server.Tests
     {
         const string TYPE = "MODBUS TCP DEVICE";
 
-        static object WaitFor(ServerDatabase db, string sql, TimeSpan timeout)
-        {
-            var watch = Stopwatch.StartNew();
-            while (watch.Elapsed < timeout)
-            {
-                var value = db.Scalar(sql);
-                if (value != null && value != DBNull.Value)
-                    return value;
-                Thread.Sleep(250);
-            }
-            return null;
-        }
-
         /// <summary>A subsystem whose channel state is the bound register above the setting ALARM (1000 by default).</summary>
         static Subsystem Sub(string key, uint externalId)
         {
@@ -88,16 +75,16 @@ namespace JalvaRel.Server.Tests
                     // The kernel is loaded once a process; this test process may have loaded it from another database.
                     ExpertKernelWrapper.Reinit();
                     server.Start();
-                    var state = WaitFor(db, "select state from diag_result_state where rule_key = 5 and device_unique_key = 1001 and id_object = 3 and channel = 0", TimeSpan.FromSeconds(40));
+                    var state = db.WaitFor("select state from diag_result_state where rule_key = 5 and device_unique_key = 1001 and id_object = 3 and channel = 0", TimeSpan.FromSeconds(40));
                     Assert.Equal(2, Convert.ToInt32(state));
-                    var result = WaitFor(db, "select id_result from diag_result where expert_key = 5 and device_unique_key = 1001 and id_object = 3 and state = 2", TimeSpan.FromSeconds(10));
+                    var result = db.WaitFor("select id_result from diag_result where expert_key = 5 and device_unique_key = 1001 and id_object = 3 and state = 2", TimeSpan.FromSeconds(10));
                     Assert.NotNull(result);
                     Assert.Equal("PD value 500", db.Scalar($"select s_text from diag_result_report where id_result = {result} and s_text like 'PD%'"));
                     Assert.Null(db.Scalar("select state from diag_result_state where rule_key = 6"));
 
                     // A new value: the state, the result and its report are updated in place.
                     device.DataStore.HoldingRegisters[1] = 50;
-                    Assert.NotNull(WaitFor(db, "select 1 from diag_result_report where s_text = 'PD value 50'", TimeSpan.FromSeconds(20)));
+                    Assert.NotNull(db.WaitFor("select 1 from diag_result_report where s_text = 'PD value 50'", TimeSpan.FromSeconds(20)));
                     Assert.Equal(0, Convert.ToInt32(db.Scalar("select state from diag_result_state where rule_key = 5")));
                     Assert.Equal(1L, Convert.ToInt64(db.Scalar("select count(*) from diag_result_state where rule_key = 5")));
                     Assert.Equal(1L, Convert.ToInt64(db.Scalar("select count(*) from diag_result where expert_key = 5")));

@@ -15,19 +15,6 @@ namespace JalvaRel.Server.Tests
     /// <summary>ASTRO / ASTROV2 / ASTROV3 DTS units (stand-in on loopback) polled from the server's start.</summary>
     public class DtsTests
     {
-        static object WaitFor(ServerDatabase db, string sql, TimeSpan timeout, Func<object, bool> done = null)
-        {
-            var watch = Stopwatch.StartNew();
-            while (watch.Elapsed < timeout)
-            {
-                var value = db.Scalar(sql);
-                if (value != null && value != DBNull.Value && (done == null || done(value)))
-                    return value;
-                Thread.Sleep(250);
-            }
-            return null;
-        }
-
         static CableTemperatureSettings Cable() => new CableTemperatureSettings
         {
             AlfaG = 0.00393, Ccu = 385, Cpe = 2300, F = 50, K_sg = 1, Lymda_pe = 0.285, Plcu = 8900, Plpe = 920,
@@ -97,7 +84,7 @@ namespace JalvaRel.Server.Tests
                     server.Start();
 
                     // Channel 0's maximum and its distance, as the handler streams them (address 100 + 1, + 2).
-                    Assert.Equal(40.0, Convert.ToDouble(WaitFor(db, "select value from dat_measures_online where id_item = 1", TimeSpan.FromSeconds(40))), 1);
+                    Assert.Equal(40.0, Convert.ToDouble(db.WaitFor("select value from dat_measures_online where id_item = 1", TimeSpan.FromSeconds(40))), 1);
                     Assert.Equal(10.0, Convert.ToDouble(db.Scalar("select value from dat_measures_online where id_item = 2")), 1);
                     Assert.Equal(21L, Convert.ToInt64(db.Scalar("select count(*) from distributed_monitoring where id_segment = 1")));
                     Assert.Equal(27.0, Convert.ToDouble(db.Scalar("select value from distributed_monitoring where id_segment = 2 and distance = 20")), 1);
@@ -118,8 +105,8 @@ namespace JalvaRel.Server.Tests
                         IeA = 110, IeB = 110, IeC = 110, IgA = 800, IgB = 800, IgC = 800,
                         TgA = averages[0], TgB = averages[1], TgC = averages[2], TeA = averages[0], TeB = averages[1], TeC = averages[2]
                     });
-                    Assert.Equal(expected.IgA, Convert.ToDouble(WaitFor(db, "select value from dat_measures where id_item = 3 order by savetime limit 1", TimeSpan.FromSeconds(20))), 1);
-                    Assert.Equal(expected.IgC, Convert.ToDouble(WaitFor(db, "select value from dat_measures where id_item = 5 order by savetime limit 1", TimeSpan.FromSeconds(20))), 1);
+                    Assert.Equal(expected.IgA, Convert.ToDouble(db.WaitFor("select value from dat_measures where id_item = 3 order by savetime limit 1", TimeSpan.FromSeconds(20))), 1);
+                    Assert.Equal(expected.IgC, Convert.ToDouble(db.WaitFor("select value from dat_measures where id_item = 5 order by savetime limit 1", TimeSpan.FromSeconds(20))), 1);
 
                     // Core temperature from the load current (2000 A): the first poll seeds the model, the second gives the core.
                     var model = new TemperatureCalculator(1, new InputParameters(new TotalInitialParameters
@@ -130,7 +117,7 @@ namespace JalvaRel.Server.Tests
                     var surface = Trace(0).Take(21).ToArray();
                     model.Calculate(surface, 2000);
                     var core = model.Calculate(surface, 2000)[10];
-                    var hot = WaitFor(db, "select value from distributed_monitoring where id_segment = 1 and distance = 10", TimeSpan.FromSeconds(20), v => Convert.ToDouble(v) != 40.0);
+                    var hot = db.WaitFor("select value from distributed_monitoring where id_segment = 1 and distance = 10", TimeSpan.FromSeconds(20), v => Convert.ToDouble(v) != 40.0);
                     Assert.Equal(Math.Round(core, 1), Convert.ToDouble(hot), 1);
                     Assert.True(core > 40.0);
                 }
@@ -154,9 +141,9 @@ namespace JalvaRel.Server.Tests
                     Assert.Equal(0L, Convert.ToInt64(db.Scalar("select count(*) from distributed_monitoring")));
 
                     dts.State = 1;
-                    Assert.Equal(21L, Convert.ToInt64(WaitFor(db, "select count(*) from distributed_monitoring where id_segment = 1", TimeSpan.FromSeconds(20), v => Convert.ToInt64(v) == 21)));
-                    Assert.Equal(40.0, Convert.ToDouble(WaitFor(db, "select value from dat_measures_online where id_item = 1", TimeSpan.FromSeconds(20))), 1);
-                    var block = (byte[])WaitFor(db, "select value from dat_signals where id_device = 1", TimeSpan.FromSeconds(20));
+                    Assert.Equal(21L, Convert.ToInt64(db.WaitFor("select count(*) from distributed_monitoring where id_segment = 1", TimeSpan.FromSeconds(20), v => Convert.ToInt64(v) == 21)));
+                    Assert.Equal(40.0, Convert.ToDouble(db.WaitFor("select value from dat_measures_online where id_item = 1", TimeSpan.FromSeconds(20))), 1);
+                    var block = (byte[])db.WaitFor("select value from dat_signals where id_device = 1", TimeSpan.FromSeconds(20));
                     Assert.NotNull(block);
                 }
             }
@@ -176,7 +163,7 @@ namespace JalvaRel.Server.Tests
                     using (var server = new MainMonitoringServer(db.ConnectionString))
                     {
                         server.Start();
-                        Assert.NotNull(WaitFor(db, "select value from distributed_monitoring where id_segment = 1 and distance = 10", TimeSpan.FromSeconds(40)));
+                        Assert.NotNull(db.WaitFor("select value from distributed_monitoring where id_segment = 1 and distance = 10", TimeSpan.FromSeconds(40)));
                         var watch = Stopwatch.StartNew();
                         while (!Directory.Exists(Path.Combine(path, "2001")) || Directory.GetFiles(Path.Combine(path, "2001"), "D-2001-*.zip").Length == 0)
                         {

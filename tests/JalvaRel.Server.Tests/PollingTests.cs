@@ -9,20 +9,6 @@ namespace JalvaRel.Server.Tests
 {
     public class PollingTests
     {
-        /// <summary>Waits (at most timeout) until the query gives a value; null when it never does.</summary>
-        static object WaitFor(ServerDatabase db, string sql, TimeSpan timeout)
-        {
-            var watch = Stopwatch.StartNew();
-            while (watch.Elapsed < timeout)
-            {
-                var value = db.Scalar(sql);
-                if (value != null && value != DBNull.Value)
-                    return value;
-                Thread.Sleep(250);
-            }
-            return null;
-        }
-
         [Fact]
         public void StartPollsOnlineModbusTcpDeviceAndDisposeStopsIt()
         {
@@ -44,7 +30,7 @@ namespace JalvaRel.Server.Tests
                 using (var server = new MainMonitoringServer(db.ConnectionString))
                 {
                     server.Start();
-                    var value = WaitFor(db, "select value from dat_measures_online where id_item = 2", TimeSpan.FromSeconds(40));
+                    var value = db.WaitFor("select value from dat_measures_online where id_item = 2", TimeSpan.FromSeconds(40));
                     Assert.NotNull(value);
                     Assert.Equal(505.0, Convert.ToDouble(value), 3);
                     Assert.Equal(123.4, Convert.ToDouble(db.Scalar("select value from dat_measures_online where id_item = 1")), 3);

@@ -19,19 +19,6 @@ namespace JalvaRel.Server.Tests
 {
     public class ProtocolTests
     {
-        static object WaitFor(ServerDatabase db, string sql, TimeSpan timeout)
-        {
-            var watch = Stopwatch.StartNew();
-            while (watch.Elapsed < timeout)
-            {
-                var value = db.Scalar(sql);
-                if (value != null && value != DBNull.Value)
-                    return value;
-                Thread.Sleep(250);
-            }
-            return null;
-        }
-
         /// <summary>
         /// One online device of the type with its attributes ("(1, id_attribute, value)") and its items (id_item = address)
         /// in a group of the type. Handlers keep devices by id for the life of the process: each test takes other ids.
@@ -69,7 +56,7 @@ namespace JalvaRel.Server.Tests
                 using (var server = new MainMonitoringServer(db.ConnectionString))
                 {
                     server.Start();
-                    Assert.NotNull(WaitFor(db, "select value from dat_measures_online where id_item = 101", TimeSpan.FromSeconds(40)));
+                    Assert.NotNull(db.WaitFor("select value from dat_measures_online where id_item = 101", TimeSpan.FromSeconds(40)));
                     Thread.Sleep(500);
                 }
                 Assert.Equal(10.0, Convert.ToDouble(db.Scalar("select value from dat_measures_online where id_item = 1")), 3);
@@ -102,7 +89,7 @@ namespace JalvaRel.Server.Tests
                 using (var server = new MainMonitoringServer(db.ConnectionString))
                 {
                     server.Start();
-                    Assert.NotNull(WaitFor(db, "select value from dat_measures_online where id_item = 5000", TimeSpan.FromSeconds(40)));
+                    Assert.NotNull(db.WaitFor("select value from dat_measures_online where id_item = 5000", TimeSpan.FromSeconds(40)));
                     Thread.Sleep(500);
                 }
                 Assert.Equal(-70.0, Convert.ToDouble(db.Scalar("select value from dat_measures_online where id_item = 5000")), 3);
@@ -125,7 +112,7 @@ namespace JalvaRel.Server.Tests
                 using (var server = new MainMonitoringServer(db.ConnectionString))
                 {
                     server.Start();
-                    Assert.NotNull(WaitFor(db, "select value from dat_measures_online where id_item = 51", TimeSpan.FromSeconds(40)));
+                    Assert.NotNull(db.WaitFor("select value from dat_measures_online where id_item = 51", TimeSpan.FromSeconds(40)));
                     Thread.Sleep(500);
                 }
                 // Channel 1 of well-typed values: Q02 at 1 + 50; the external sensors and the dataset counter at 1000-1002.
@@ -159,7 +146,7 @@ namespace JalvaRel.Server.Tests
                 using (var server = new MainMonitoringServer(db.ConnectionString))
                 {
                     server.Start();
-                    Assert.NotNull(WaitFor(db, "select value from dat_measures_online where id_item = 2", TimeSpan.FromSeconds(40)));
+                    Assert.NotNull(db.WaitFor("select value from dat_measures_online where id_item = 2", TimeSpan.FromSeconds(40)));
                     Thread.Sleep(500);
                 }
                 Assert.Equal(12.5, Convert.ToDouble(db.Scalar("select value from dat_measures_online where id_item = 1")), 3);

@@ -41,6 +41,20 @@ namespace JalvaRel.Server.Tests
             }
         }
 
+        /// <summary>Waits (at most timeout) until the query gives a value that done accepts; null when it never does.</summary>
+        public object WaitFor(string sql, TimeSpan timeout, Func<object, bool> done = null)
+        {
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            while (watch.Elapsed < timeout)
+            {
+                var value = Scalar(sql);
+                if (value != null && value != DBNull.Value && (done == null || done(value)))
+                    return value;
+                System.Threading.Thread.Sleep(250);
+            }
+            return null;
+        }
+
         static void Run(string connectionString, string sql)
         {
             using (var connection = new MySqlConnection(connectionString))
