@@ -6,4 +6,11 @@ namespace PrpsDX
     /// Signature for handlers that are notified when the camera changes.
     /// </summary>
     public delegate void CameraChemgedEventHandler(object sender, CameraChemgedEventArgs e);
+
+    /// <summary>
+    /// Arguments of <see cref="CameraChemgedEventHandler"/>; nothing in the code reads a member of them.
+    /// </summary>
+    public class CameraChemgedEventArgs : System.EventArgs
+    {
+    }
 }

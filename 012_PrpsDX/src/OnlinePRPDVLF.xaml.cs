@@ -12,6 +12,7 @@ using OxyPlot.Series;
 using OxyPlot.Wpf;
 using HelixToolkit.Wpf.SharpDX;
 using SharpDX;
+using JalvaRel.Server.Diagnostic.Charts;
 
 namespace PrpsDX
 {
@@ -752,8 +753,8 @@ namespace PrpsDX
                 controller.BindMouseDown(OxyMouseButton.Left, OxyModifierKeys.Shift, PlotCommands.SnapTrack);
 
                 controller.BindKeyDown(OxyKey.Escape, PlotCommands.Reset);
-                controller.BindKeyDown(OxyKey.OemPlus, PlotCommands.ZoomIn);
-                controller.BindKeyDown(OxyKey.OemMinus, PlotCommands.ZoomOut);
+                controller.BindKeyDown(OxyKey.Add, PlotCommands.ZoomIn);
+                controller.BindKeyDown(OxyKey.Subtract, PlotCommands.ZoomOut);
 
                 // Touch input uses CustomTouchManipulator in place of the default touch handling.
                 controller.BindTouchDown(new DelegatePlotCommand<OxyTouchEventArgs>((v, c, args) =>

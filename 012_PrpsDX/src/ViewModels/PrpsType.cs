@@ -1,4 +1,3 @@
-using ModelDataStandard;
 using OxyPlot;
 using OxyPlot.Wpf;
 
