@@ -20,38 +20,6 @@ using TR60.Core;
 
 namespace TR60
 {
-    internal class VertexRandom : MIConvexHull.IVertex
-    {
-        private static Random R { get; } = new Random();
-
-        /// <summary>
-        /// Offsets each coordinate by a random amount in [0, 0.01), so input points that coincide
-        /// become distinct with near certainty.
-        /// </summary>
-        public VertexRandom(System.Windows.Media.Media3D.Point3D point) => Position = new[] { point.X + R.NextDouble() * 0.01, point.Y + R.NextDouble() * 0.01, point.Z + R.NextDouble() * 0.01 };
-
-        public double[] Position { get; }
-    }
-
-    internal class Vertex : MIConvexHull.IVertex
-    {
-        public Vertex(System.Windows.Media.Media3D.Point3D point) => Position = new[] { point.X, point.Y, point.Z };
-        public double[] Position { get; set; }
-    }
-
-    internal class Point3DComparer : System.Collections.Generic.IEqualityComparer<System.Windows.Media.Media3D.Point3D>
-    {
-        /// <summary>
-        /// Two points count as equal when they lie less than 1e-9 apart.
-        /// </summary>
-        bool System.Collections.Generic.IEqualityComparer<System.Windows.Media.Media3D.Point3D>.Equals(System.Windows.Media.Media3D.Point3D x, System.Windows.Media.Media3D.Point3D y) => (x - y).Length < 1.0E-09;
-        /// <summary>
-        /// The hash depends only on the distance from the origin, so points on the same sphere
-        /// share a bucket and Equals separates them.
-        /// </summary>
-        int System.Collections.Generic.IEqualityComparer<System.Windows.Media.Media3D.Point3D>.GetHashCode(System.Windows.Media.Media3D.Point3D obj) => obj.ToVector3D().LengthSquared.GetHashCode();
-    }
-
     /// <summary>
     /// Interaction logic for TR60DesignerControl.xaml
     /// </summary>
