@@ -3,6 +3,11 @@ using System.Globalization;
 using System.Reflection;
 using JalvaRel.Configuration;
 using JalvaRel.Configuration.Plugins;
+using JalvaRel.Data;
+using JalvaRel.Data.TDMM4PDv3;
+using JalvaRel.Devices.TDMM4V3;
+using Modbus.Utility;
+using System.Runtime.InteropServices;
 using Xunit;
 
 namespace JalvaRel.Configuration.Tests
@@ -46,6 +51,37 @@ namespace JalvaRel.Configuration.Tests
             Assert.Equal("JalvaRel.Devices.TDMM4V3.Plugin", plugin.GetType().FullName);
             Assert.Equal("JalvaRel.Devices", plugin.GetType().Assembly.GetName().Name);
             Assert.Equal(PluginType.Configuration, plugin.Type);
+        }
+
+        [Fact]
+        public void Tdmm4EditorWritesItsEditsBackWithTheBlocksCrc()
+        {
+            var block = new byte[Marshal.SizeOf(typeof(stSetup))];
+            var setup = block.Deserialize<stSetup>();
+            setup.Channels[1].On = 1;
+            setup.Channels[1].P[4] = 7;
+            setup.Channels[1].FreqLimts = new ushort[] { 500, 10000 };
+            setup.SetupInfo.SyncType = 0xF2;
+            block = setup.Serialize();
+
+            var vm = new TDMM4V3ViewModel(block);
+            Assert.True(vm.PD[1].IsEnabled);
+            Assert.False(vm.PD[0].IsEnabled);
+            Assert.Equal(7u, vm.PD[1].TAW);
+            Assert.Equal(0.5f, vm.PD[1].F1);
+            Assert.True(vm.Sync.Power);
+            vm.PD[1].TAW = 9;
+            vm.PD[1].F2 = 30;        // out of range: kept
+            vm.Sync.Manual = true;
+
+            var written = vm.GetSetup();
+            var back = written.Deserialize<stSetup>();
+            Assert.Equal(9u, back.Channels[1].P[4]);
+            Assert.Equal(10000, back.Channels[1].FreqLimts[1]);
+            Assert.Equal(0xF0, back.SetupInfo.SyncType);   // the source bits cleared, bits 4..7 kept
+            var crc = new[] { written[written.Length - 2], written[written.Length - 1] };
+            written[written.Length - 2] = written[written.Length - 1] = 0;
+            Assert.Equal(ModbusUtility.CalculateCrc(written), crc);
         }
 
         [Theory]

@@ -56,7 +56,7 @@ namespace JalvaRel.Devices.TDMM3V2
             ConfigurationResult result = new ConfigurationResult();
 
             // The Show level opens read-only; any other level allows editing.
-            MainWindow w = new MainWindow(config, access == AccessLevel.Show ? ContentVisible.R : ContentVisible.RW);
+            MainWindow w = new MainWindow(config, access == AccessLevel.Show ? ContentVisible.User : ContentVisible.All);
             w.Owner = caller as Window;
 
             if (w.ShowDialog() == true)
@@ -75,7 +75,7 @@ namespace JalvaRel.Devices.TDMM3V2
                 // Overwrites the caller's buffer from offset 0; config must be at least as long as
                 // setup or CopyTo throws.
                 setup.CopyTo(config, 0);
-                result.DialogResult = DialogResult.OK;
+                result.DialogResult = 1;
 
             }
 

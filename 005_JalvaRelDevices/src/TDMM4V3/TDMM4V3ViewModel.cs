@@ -66,9 +66,10 @@ namespace JalvaRel.Devices.TDMM4V3
                 PD[i].Set(ref setup.Channels[i], ref setup.ChFilters[i], ref setup.CDMFilter);
             }
             Sync.Set(ref setup.SetupInfo);
+            // As in the other editors, the CRC covers the block with its CRC field zeroed.
             setup.CRC = 0;
             var bytes = Serialize(setup);
-            var crc = ModbusUtility.CalculateCrc(bytes.Take(bytes.Length - 2).ToArray());
+            var crc = ModbusUtility.CalculateCrc(bytes);
             bytes[bytes.Length - 2] = crc[0];
             bytes[bytes.Length - 1] = crc[1];
             return bytes;
