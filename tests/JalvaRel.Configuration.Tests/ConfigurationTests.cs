@@ -5,7 +5,9 @@ using JalvaRel.Configuration;
 using JalvaRel.Configuration.Plugins;
 using JalvaRel.Data;
 using JalvaRel.Data.TDMM4PDv3;
+using JalvaRel.Devices.BdmMain.Models;
 using JalvaRel.Devices.TDMM4V3;
+using JalvaRel.Setup.Standard;
 using Modbus.Utility;
 using System.Runtime.InteropServices;
 using Xunit;
@@ -82,6 +84,26 @@ namespace JalvaRel.Configuration.Tests
             var crc = new[] { written[written.Length - 2], written[written.Length - 1] };
             written[written.Length - 2] = written[written.Length - 1] = 0;
             Assert.Equal(ModbusUtility.CalculateCrc(written), crc);
+        }
+
+        [Fact]
+        public void BdmEditorKeepsTheBlocksItemsAndRefusesASharedSlaveAddress()
+        {
+            var st = new byte[Marshal.SizeOf(typeof(SetBdmMainStruct))].Deserialize<SetBdmMainStruct>();
+            for (int i = 0; i < st.SlaveDevices.Length; i++) st.SlaveDevices[i].Type = (SlaveTypeBdmMainStruct)0xFF;
+            st.SlaveDevices[0] = new SlaveDeviceBdmMainStruct { Type = SlaveTypeBdmMainStruct.TDMM4PDv3, IsActive = 1, ModbusAddress = 5 };
+            st.Elements[0] = new ElementBdmMainStruct { Type = ElementTypeBdmMainStruct.PumpAlt, Coordinates = new CoordinatesBdmMainStruct { X = 2, Y = 3 } };
+            st.Texts[0].TextUp[0] = (byte)'T';
+
+            var setup = new BdmMainSetup(st);
+            Assert.Single(setup.SlaveDevices);
+            Assert.Equal("T", setup.Texts[0].TextUp.TrimEnd('\0'));
+            setup.Check();
+            var back = setup.GetBdmSetupStruct();
+            Assert.Equal(st.Serialize(), back.Serialize());
+
+            setup.SlaveDevices.Add(new SlaveDevice { IsActive = true, ModbusAddress = 5 });
+            Assert.Throws<Exception>(() => setup.Check());
         }
 
         [Theory]

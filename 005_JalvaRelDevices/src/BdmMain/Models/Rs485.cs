@@ -9,7 +9,7 @@ namespace JalvaRel.Devices.BdmMain.Models
         /// Only the baud rate has an explicit default; parity, data bits and stop bits start at
         /// their type's default value.
         /// </summary>
-        private UsartBaudRateBdmMainStruct _baudRate = UsartBaudRateBdmMainStruct.Rate115200;
+        private UsartBaudRateBdmMainStruct _baudRate = UsartBaudRateBdmMainStruct.Speed_115200bps;
         public UsartBaudRateBdmMainStruct BaudRate
         {
             get { return _baudRate; }

@@ -1,0 +1,19 @@
+using JalvaRel.Devices.BdmMain.Models;
+
+namespace JalvaRel.Devices.BdmMain.Views
+{
+    /// <summary>
+    /// Page of the BDMMain setup window; the window sets its DataContext to the current setup.
+    /// </summary>
+    public partial class SensorControl : ISetupPartControl
+    {
+        public SensorControl()
+        {
+            InitializeComponent();
+        }
+
+        public string Text => Properties.Resources.TemperatureStr;
+
+        public BdmMainSetup Setup => DataContext as BdmMainSetup;
+    }
+}
