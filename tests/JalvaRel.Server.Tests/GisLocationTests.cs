@@ -89,13 +89,10 @@ namespace JalvaRel.Server.Tests
                     using (var server = new MainMonitoringServer(db.ConnectionString))
                     {
                         server.Start();
-                        var watch = Stopwatch.StartNew();
-                        while (db.Scalar("select value from dat_measures_online where id_item = 10") == null && watch.Elapsed < TimeSpan.FromSeconds(40))
-                            Thread.Sleep(250);
                         // 30 ns at the SF6 speed (0.2997 m/ns) is 8.99 m of path difference (relative mode: the section is
                         // as long as the delays show); 9 m as the pulse line (0.5 m bins) gives it.
-                        Assert.Equal(9.0, Convert.ToDouble(db.Scalar("select value from dat_measures_online where id_item = 10")), 3);
-                        Assert.Equal(65535.0, Convert.ToDouble(db.Scalar("select value from dat_measures_online where id_item = 11")), 3);
+                        Assert.Equal(9.0, Convert.ToDouble(db.WaitFor("select value from dat_measures_online where id_item = 10", TimeSpan.FromSeconds(40))), 3);
+                        Assert.Equal(65535.0, Convert.ToDouble(db.WaitFor("select value from dat_measures_online where id_item = 11", TimeSpan.FromSeconds(20))), 3);
                     }
                 }
             }
