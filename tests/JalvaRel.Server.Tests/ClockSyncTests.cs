@@ -22,18 +22,6 @@ namespace JalvaRel.Server.Tests
             return device;
         }
 
-        static bool WaitUntil(Func<bool> condition)
-        {
-            var watch = Stopwatch.StartNew();
-            while (!condition())
-            {
-                if (watch.Elapsed > TimeSpan.FromSeconds(40))
-                    return false;
-                Thread.Sleep(250);
-            }
-            return true;
-        }
-
         static double Skew(StandInDevice device)
         {
             return Math.Abs((device.Clock - DateTime.Now).TotalSeconds);
@@ -51,8 +39,8 @@ namespace JalvaRel.Server.Tests
             using (var server = new MainMonitoringServer(db.ConnectionString))
             {
                 server.Start();
-                Assert.True(WaitUntil(() => Skew(behind) < 3));
-                Assert.True(WaitUntil(() => db.Scalar("select count(*) from dat_measures_online where id_item in (42, 43, 44)").Equals(3L)));
+                Assert.True(ServerDatabase.WaitUntil(() => Skew(behind) < 3));
+                Assert.True(ServerDatabase.WaitUntil(() => db.Scalar("select count(*) from dat_measures_online where id_item in (42, 43, 44)").Equals(3L)));
                 // Within the 10 s tolerance, and with sync disabled (attribute 16), the clock is left alone.
                 Assert.InRange(Skew(close), 4, 6);
                 Assert.InRange(Skew(disabled), 3590, 3610);

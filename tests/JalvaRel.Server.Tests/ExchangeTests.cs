@@ -10,18 +10,6 @@ namespace JalvaRel.Server.Tests
 {
     public class ExchangeTests
     {
-        static bool WaitUntil(Func<bool> condition)
-        {
-            var watch = Stopwatch.StartNew();
-            while (!condition())
-            {
-                if (watch.Elapsed > TimeSpan.FromSeconds(40))
-                    return false;
-                Thread.Sleep(250);
-            }
-            return true;
-        }
-
         /// <summary>An online Modbus TCP device on the stand-in, with its own root group of the given type.</summary>
         static void AddDevice(ServerDatabase db, int id, StandInDevice device, string groupType)
         {
@@ -58,7 +46,7 @@ namespace JalvaRel.Server.Tests
                     using (var server = new MainMonitoringServer(db.ConnectionString))
                     {
                         server.Start();
-                        Assert.True(WaitUntil(() => target.DataStore.HoldingRegisters[20] == 777));
+                        Assert.True(ServerDatabase.WaitUntil(() => target.DataStore.HoldingRegisters[20] == 777));
                     }
                     Assert.Equal(5, target.DataStore.HoldingRegisters[21]);
                 }
@@ -96,7 +84,7 @@ namespace JalvaRel.Server.Tests
                     using (var server = new MainMonitoringServer(db.ConnectionString))
                     {
                         server.Start();
-                        Assert.True(WaitUntil(() => device.Texts.ContainsKey("FINAL")));
+                        Assert.True(ServerDatabase.WaitUntil(() => device.Texts.ContainsKey("FINAL")));
                     }
                     Assert.Equal("MODE ON;", device.Texts["MODE"]);
                     Assert.True(device.Texts.ContainsKey("CHECK"));

@@ -32,18 +32,6 @@ namespace JalvaRel.Server.Tests
             }
         }
 
-        static bool WaitUntil(Func<bool> condition)
-        {
-            var watch = Stopwatch.StartNew();
-            while (!condition())
-            {
-                if (watch.Elapsed > TimeSpan.FromSeconds(40))
-                    return false;
-                Thread.Sleep(250);
-            }
-            return true;
-        }
-
         [Fact]
         public void RelayOfThePciCardFollowsABoundValueAcrossItsLimit()
         {
@@ -68,9 +56,9 @@ namespace JalvaRel.Server.Tests
                     using (server)
                     {
                         server.Start(db.ConnectionString);
-                        Assert.True(WaitUntil(() => server.Outputs == 1u << 3));
+                        Assert.True(ServerDatabase.WaitUntil(() => server.Outputs == 1u << 3));
                         device.DataStore.HoldingRegisters[1] = 50;
-                        Assert.True(WaitUntil(() => server.Outputs == 0));
+                        Assert.True(ServerDatabase.WaitUntil(() => server.Outputs == 0));
                     }
                 }
                 finally

@@ -55,6 +55,19 @@ namespace JalvaRel.Server.Tests
             return null;
         }
 
+        /// <summary>Waits at most 40 s until the condition holds; false when it never does.</summary>
+        public static bool WaitUntil(Func<bool> condition)
+        {
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (watch.Elapsed > TimeSpan.FromSeconds(40))
+                    return false;
+                System.Threading.Thread.Sleep(250);
+            }
+            return true;
+        }
+
         static void Run(string connectionString, string sql)
         {
             using (var connection = new MySqlConnection(connectionString))

@@ -8,18 +8,6 @@ namespace JalvaRel.Server.Tests
 {
     public class SetpointTests
     {
-        static bool WaitUntil(Func<bool> condition)
-        {
-            var deadline = DateTime.Now.AddSeconds(40);
-            while (DateTime.Now < deadline)
-            {
-                if (condition())
-                    return true;
-                Thread.Sleep(250);
-            }
-            return false;
-        }
-
         [Fact]
         public void ValuePastSetpointRaisesAlarmAndItsReturnEndsIt()
         {
@@ -38,15 +26,15 @@ namespace JalvaRel.Server.Tests
                 using (var server = new MainMonitoringServer(db.ConnectionString))
                 {
                     server.Start();
-                    Assert.True(WaitUntil(() => Convert.ToInt64(db.Scalar("select count(*) from alarm_state where state = 2")) > 0));
+                    Assert.True(ServerDatabase.WaitUntil(() => Convert.ToInt64(db.Scalar("select count(*) from alarm_state where state = 2")) > 0));
                     Assert.Equal("ITEM", db.Scalar("select type_obj from alarm_message where id_obj = 1"));
                     Assert.Equal(2, Convert.ToInt32(db.Scalar("select state from dat_measures_online where id_item = 1")));
 
                     device.DataStore.HoldingRegisters[1] = 700;
-                    Assert.True(WaitUntil(() => Convert.ToInt64(db.Scalar("select count(*) from alarm_state where state = 1")) > 0));
+                    Assert.True(ServerDatabase.WaitUntil(() => Convert.ToInt64(db.Scalar("select count(*) from alarm_state where state = 1")) > 0));
 
                     device.DataStore.HoldingRegisters[1] = 200;
-                    Assert.True(WaitUntil(() => db.Scalar("select date_end from alarm_message where id_obj = 1") != DBNull.Value));
+                    Assert.True(ServerDatabase.WaitUntil(() => db.Scalar("select date_end from alarm_message where id_obj = 1") != DBNull.Value));
                 }
             }
         }
