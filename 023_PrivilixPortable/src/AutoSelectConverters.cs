@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.Windows.Data;
-using CustomControls.WPF.Data;
 using System.Windows;
 using System.Windows.Media;
 

@@ -1,4 +1,3 @@
-using CustomControls.WPF.Theme.Silver.OxyPlotContainer;
 using JalvaRel.Data;
 using JalvaRel.Data.MTX;
 using JalvaRel.Data.IXVANOR;

@@ -1,4 +1,3 @@
-using JalvaRel.CommonControls.Dialog;
 using JalvaRel.CommonObjects;
 using JalvaRel.Data;
 using JalvaRel.Data.IXVANOR;
