@@ -5,10 +5,13 @@ using System.Windows.Controls;
 namespace JalvaRel.CommonControlos
 {
     /// <summary>
-    /// An overlay that covers its area while work runs and shows the work's message and progress.
+    /// An overlay that covers its area while work runs and shows the work's message and progress; both
+    /// are set from any thread (the work's own, too).
     /// </summary>
     public partial class DownloadControl : UserControl
     {
+        private bool _isBusy;
+
         public DownloadControl()
         {
             InitializeComponent();
@@ -16,24 +19,38 @@ namespace JalvaRel.CommonControlos
 
         public bool IsBusy
         {
-            get => Visibility == Visibility.Visible;
-            set => Visibility = value ? Visibility.Visible : Visibility.Collapsed;
+            get => _isBusy;
+            set
+            {
+                _isBusy = value;
+                OnUiThread(() => Visibility = value ? Visibility.Visible : Visibility.Collapsed);
+            }
         }
 
         /// <summary>
         /// Shows the message and the progress in percent (a running bar without a value when
-        /// indeterminate); callable from any thread.
+        /// indeterminate).
         /// </summary>
         public void Append(string text, double progress, bool isIndeterminate)
         {
-            if (!Dispatcher.CheckAccess())
+            OnUiThread(() =>
             {
-                Dispatcher.BeginInvoke(new Action(() => Append(text, progress, isIndeterminate)));
-                return;
+                textBox.Text = text;
+                progressBar.IsIndeterminate = isIndeterminate;
+                progressBar.Value = progress;
+            });
+        }
+
+        private void OnUiThread(Action action)
+        {
+            if (Dispatcher.CheckAccess())
+            {
+                action();
             }
-            textBox.Text = text;
-            progressBar.IsIndeterminate = isIndeterminate;
-            progressBar.Value = progress;
+            else
+            {
+                Dispatcher.BeginInvoke(action);
+            }
         }
     }
 }

@@ -60,7 +60,7 @@ namespace JalvaRel.CommonControlos
         }
 
         /// <summary>
-        /// Clears the chosen "last" range; the selector then stands for the picked days.
+        /// Clears the chosen "last" range; Start and End then stand for the picked days.
         /// </summary>
         public void UnsetAll()
         {
@@ -69,6 +69,19 @@ namespace JalvaRel.CommonControlos
                 radio.IsChecked = false;
             }
             TimeSelectionType = TimeSelectionType.Custom;
+            RefreshCurrentSelection();
+        }
+
+        /// <summary>
+        /// While the selector stands for the picked days, Start and End follow the pickers at once
+        /// (RefreshNeeded waits for Apply).
+        /// </summary>
+        private void Date_Changed(object sender, SelectionChangedEventArgs e)
+        {
+            if (TimeSelectionType == TimeSelectionType.Custom)
+            {
+                RefreshCurrentSelection();
+            }
         }
 
         private void Select_Click(object sender, RoutedEventArgs e)
@@ -78,8 +91,11 @@ namespace JalvaRel.CommonControlos
             {
                 UnsetAll();
             }
-            TimeSelectionType = type;
-            RefreshCurrentSelection();
+            else
+            {
+                TimeSelectionType = type;
+                RefreshCurrentSelection();
+            }
             RefreshNeeded?.Invoke(this, EventArgs.Empty);
         }
     }
