@@ -1,4 +1,3 @@
-using Privilix.Portable.Threes;
 
 namespace Privilix.Portable
 {

@@ -38,7 +38,6 @@ using JalvaRel.Server.Diagnostic.Tools;
 using System.Media;
 using JalvaRel.Data;
 using TR60;
-using Privilix.Portable.Server;
 using System.Management;
 using DRUsbNet;
 using Microsoft.Win32.SafeHandles;

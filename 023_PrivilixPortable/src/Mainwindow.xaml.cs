@@ -53,12 +53,10 @@ using GraphLib;
 using IEEE1128Lib;
 using Privilix.Portable.Battery;
 using Privilix.Portable.DataModel;
-using ImageExporter = Privilix.Portable.DataModel.ImageExporter;
 using IniFile = JalvaRel.Configuration.IniFile;
 
 using Privilix.Portable.ParamTrend;
 using Privilix.Portable.Properties;
-using Privilix.Portable.Voltage;
 using ModbusExtensions.Exceptions;
 using Modbus.Device;
 using netExtensionLib.Xml;
@@ -71,7 +69,6 @@ using TORROZO.Conversion.Standard;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using JalvaRel.IO.Streams.Spectrum;
-using Privilix.Portable.ModBus;
 
 namespace Privilix.Portable
 {

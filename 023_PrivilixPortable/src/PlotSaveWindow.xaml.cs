@@ -10,7 +10,6 @@ using OxyPlot.Axes;
 using OxyPlot.Legends;
 using OxyPlot.Wpf;
 using Privilix.Portable.Properties;
-using Privilix.Portable.Plot;
 using OxyPlot.Series;
 using Axis = OxyPlot.Axes.Axis;
 using LineSeries = OxyPlot.Series.LineSeries;

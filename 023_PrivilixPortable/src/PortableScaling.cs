@@ -396,6 +396,13 @@ namespace Privilix.Portable
             // them.
             this.Messages = messages.ToArray();
         }
+        /// <summary>
+        /// The error of a device read, as its message.
+        /// </summary>
+        public DeviceErrorEventArgs(Exception exception)
+            : this(new[] { exception.Message })
+        {
+        }
         public bool Exit { get; set; }
         public string[] Messages { get; private set; }
     }

@@ -18,7 +18,7 @@ namespace Privilix.Portable.CustomTools
     /// a folder the user picks. Subclasses only change the device type whose plugin reads the
     /// measurements.
     /// </summary>
-    public class ElmerixConverter
+    public class ElmerixConverter : ICustomTools
     {
         public string Title => Privilix.Portable.Properties.Resources.ConvertElmerix;
 

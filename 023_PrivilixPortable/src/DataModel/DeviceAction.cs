@@ -35,5 +35,9 @@ namespace Privilix.Portable.DataModel
         Transformer3dLocation,
         OnlineTest,
         VLFPDOnline,
+        // Named by the IDR-10 and 3I browsers; added at the end so the numbers above stay.
+        AalTest1,
+        AalTest2,
+        MeasureShow,
     }
 }

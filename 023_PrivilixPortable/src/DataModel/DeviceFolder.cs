@@ -6,7 +6,6 @@ using JalvaRel.Server.Diagnostic.Tools;
 using JalvaRel.Server.Routes;
 using JalvaRel.Server.Standard;
 using DSOFile;
-using Privilix.Portable.Connections.Registry;
 using Privilix.Portable.CustomReaders;
 using Privilix.Portable.Export;
 using netExtensionLib.Cache;
@@ -162,6 +161,14 @@ namespace Privilix.Portable.DataModel
             ParentDevice = device;
             ParentFolder = folder;
             _allChildren = new AllChildren(this);
+        }
+
+        /// <summary>
+        /// A top-level folder of the device.
+        /// </summary>
+        public DeviceFolder(PortableDevice device)
+            : this(device, null)
+        {
         }
 
         public DeviceFolder GetTopFolder()

@@ -150,7 +150,7 @@ namespace Privilix.Portable.DataModel
         /// <summary>
         /// Removal runs on a worker thread. A null or empty array does nothing.
         /// </summary>
-        public void Delete(MeasureInfo[] info)
+        public void Delete(params MeasureInfo[] info)
         {
             if (info == null || info.Length == 0) { return; }
             Task.Factory.StartNew(DeleteAsync, info);

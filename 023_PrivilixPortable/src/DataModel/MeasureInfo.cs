@@ -60,6 +60,14 @@ namespace Privilix.Portable.DataModel
 
 		}
 
+		/// <summary>
+		/// A stored measurement (not a recording).
+		/// </summary>
+		public MeasureInfo(DeviceFolder parent, DateTime time)
+			: this(parent, time, false)
+		{
+		}
+
 		private bool CheckIsTest(out MeasureType type)
 		{
 			type = MeasureType.Default;

@@ -21,6 +21,19 @@ namespace Privilix.Portable.DataModel
             _channel = channel;
         }
 
+        /// <summary>
+        /// A parameter of no channel (and, in the short form, of no group or unit).
+        /// </summary>
+        public NamedParameter(ushort id, string name, double value, DateTime time, string group, NamedParameterUnit unitKey)
+            : this(id, name, value, time, group, unitKey, ChannelUndefined)
+        {
+        }
+
+        public NamedParameter(ushort id, string name, double value, DateTime time)
+            : this(id, name, value, time, null, NamedParameterUnit.None, ChannelUndefined)
+        {
+        }
+
         public NamedParameterUnit UnitKey { get; private set; }
 
         public ushort Id { get; private set; }

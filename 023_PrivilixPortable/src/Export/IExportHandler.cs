@@ -1,5 +1,4 @@
 using Privilix.Portable.DataModel;
-using Privilix.Portable.ExportOperations;
 
 namespace Privilix.Portable.Export
 {

@@ -7,7 +7,6 @@ using JalvaRel.Server.Standard.Analysers;
 using JalvaRel.Server.Standard.UserControls.DeviceFolder;
 using JalvaRel.Server.Standard.UserControls.TimeLine;
 using Privilix.Portable.DataModel;
-using Privilix.Portable.Devices.DrWorks;
 using Privilix.Portable.Properties;
 using TORROZO.Conversion.Standard;
 using System;

@@ -13,7 +13,6 @@ using JalvaRel.Data;
 using System.Windows.Media;
 using Privilix.Portable.Properties;
 using JalvaRel.CommonControlos;
-using Privilix.Portable.Importing;
 using PrpsDX.Common;
 using CircularGauge.Core;
 using CircularGauge.Core.TickMarkCaptions;
@@ -39,6 +38,7 @@ using JalvaRel.Data.Properties;
 using System.Windows.Input;
 using MessageBox = System.Windows.MessageBox;
 using MessageBoxOptions = System.Windows.MessageBoxOptions;
+using DoubleCollection = Privilix.Portable.DataModel.DoubleCollection;
 
 namespace Privilix.Portable.Plugins
 {

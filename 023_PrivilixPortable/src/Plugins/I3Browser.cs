@@ -40,6 +40,28 @@ namespace Privilix.Portable.Plugins
         }
 
         /// <summary>
+        /// The type follows the channel modes of the header (acoustic over TEV over RF), and the channels
+        /// whose mode is not None are the enabled ones. Without a header the measurement holds settings
+        /// when a block type is ushort.MaxValue or above.
+        /// </summary>
+        public MeasureHeaderParameters ParseHeader(DeviceMeasurement measurement, DateTime time)
+        {
+            var result = new MeasureHeaderParameters();
+            var header = GetHeader(measurement);
+            if (header != null)
+            {
+                var modes = new[] { ModeToChannel(false, header.setup.channelMode), ModeToChannel(true, header.setup.channelMode) };
+                result.MeasureType = GetMeasureType(modes);
+                result.EnabledChannels = Enumerable.Range(0, modes.Length).Where(i => !IsNone(modes[i])).Select(i => (ushort)i).ToArray();
+            }
+            else if (measurement.Blocks.Any(b => b.Type >= ushort.MaxValue))
+            {
+                result.MeasureType = MeasureType.Settings;
+            }
+            return result;
+        }
+
+        /// <summary>
         /// Shows the setup dialog on the UI thread and blocks the calling thread until it closes.
         /// Returns 1 if the user accepted, and the edited setup is then written back into the
         /// caller's array in place. Returns 0 on cancel, and the array is left as it was.

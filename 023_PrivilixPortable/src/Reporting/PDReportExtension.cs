@@ -23,7 +23,6 @@ using System.Text;
 using OxyPlot;
 using OxyPlot.Axes;
 using System.Threading.Tasks;
-using Privilix.Portable.Classes;
 
 namespace Privilix.Portable.Reporting
 {

@@ -1,0 +1,51 @@
+using DSOFile;
+
+namespace Privilix.Portable.DataModel
+{
+    /// <summary>
+    /// The part of DeviceFolder that its other part calls and the checkout lacked.
+    /// </summary>
+    public sealed partial class DeviceFolder
+    {
+        /// <summary>
+        /// Writes an OLE custom property attached to the folder path (a null value removes it), the
+        /// counterpart of GetNtfsAttribute; the name matches case-insensitively. Errors reach the caller.
+        /// </summary>
+        private void SetNtfsAttribute(string key, object value)
+        {
+            lock (_ioLock)
+            {
+                OleDocumentProperties properties = new OleDocumentProperties();
+                properties.Open(GetFullPath(), false, dsoFileOpenOptions.dsoOptionDefault);
+                try
+                {
+                    CustomProperty found = null;
+                    foreach (CustomProperty property in properties.CustomProperties)
+                    {
+                        if (property.Name.ToLowerInvariant() == key.ToLowerInvariant())
+                        {
+                            found = property;
+                            break;
+                        }
+                    }
+                    if (value == null)
+                    {
+                        found?.Remove();
+                    }
+                    else if (found != null)
+                    {
+                        found.Value = value;
+                    }
+                    else
+                    {
+                        properties.CustomProperties.Add(key, ref value);
+                    }
+                }
+                finally
+                {
+                    properties.Close(true);
+                }
+            }
+        }
+    }
+}
