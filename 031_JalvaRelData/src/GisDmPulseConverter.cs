@@ -1,4 +1,4 @@
-using System;
+using JalvaRel.Data.IXVANOR;
 
 namespace JalvaRel.Data
 {
@@ -8,12 +8,12 @@ namespace JalvaRel.Data
     public static class GisDmPulseConverter
     {
         /// <summary>
-        /// The GIS-DM pulse block layout is not part of this library: every block is refused (NotSupportedException),
-        /// and callers keep the block as it came.
+        /// The block (GisDmPulseBlock, either format) in the column format, whose like values lie side by side and pack
+        /// far better; a block that cannot be read throws (callers keep it as it came).
         /// </summary>
         public static byte[] RepackPulseBlock(byte[] block)
         {
-            throw new NotSupportedException("GIS-DM pulse blocks are not repacked.");
+            return GisDmPulseBlock.Read(block).ToColumns();
         }
     }
 }

@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using JalvaRel.Data;
 using JalvaRel.IO.F73;
 using JalvaRel.Server.DB;
 using ModbusDevice;
@@ -61,6 +63,34 @@ namespace JalvaRel.Server.Tests
                 Assert.Equal(datasetTime, Convert.ToDateTime(db.Scalar("select max(savetime) from dat_signals_time")));
                 // The archive register is read with the new dataset.
                 Assert.Equal(42.0, Convert.ToDouble(db.Scalar("select value from dat_measures_online where id_item = 1")));
+            }
+        }
+
+        [Fact]
+        public void GisDmDatasetIsStoredWithItsPulseBlocksRepacked()
+        {
+            using (var db = new ServerDatabase())
+            using (var device = new StandInDevice(0, false, 1, "GIS-DM"))
+            {
+                var time = new DateTime(2026, 1, 2, 3, 4, 5);
+                var pulses = Enumerable.Range(0, 30).Select(i => Tuple.Create(i % 2, 7.3 * i, -60f + i)).ToList();
+                PdDatasets.Add(device, time, PdDatasets.Blocks("GIS-DM", 77, time, pulses));
+                db.Execute("insert into dat_device (id_device, s_type, s_name, addr, rate, unique_number, online) values (1, 'GIS-DM', 'bay', 1, 1, 2001, 1)");
+                db.Execute($"insert into dat_device_attribute (id_device, id_attribute, s_value) values (1, 2, '127.0.0.1'), (1, 3, '{device.Port}'), (1, 19, 'MODBUS TCP')");
+
+                // The server's defaults (Use7zip, OptimizeDatasetSize): the dataset is one LZMA row (type 3) of optimized blocks.
+                using (var server = new MainMonitoringServer(db.ConnectionString))
+                {
+                    server.Start();
+                    db.WaitFor("select value from dat_signals where type = 3", TimeSpan.FromSeconds(40));
+                }
+
+                var blocks = BlockCompressor.GetBlocks((byte[])db.Scalar("select value from dat_signals where type = 3")).ToList();
+                Assert.All(blocks.Where(b => b.Type == 1), b => Assert.Equal(JalvaRel.Data.IXVANOR.GisDmPulseBlock.ColumnFormat, b.GetData()[0]));
+                var signals = DefaultHandlers.Items.GetSignals("GIS-DM", blocks.First(b => b.Type == 0).GetData(), blocks.Where(b => b.Type == 1).Select(b => b.GetData()).ToList(),
+                    null, null, blocks.First(b => b.Type == 4).GetData(), null);
+                Assert.Equal(pulses.Select(p => p.Item3), signals.SelectMany(c => c).OrderBy(p => p.TimeOfArrival).Select(p => (float)p.Amplitude));
+                Assert.Equal(time, Convert.ToDateTime(db.Scalar("select starttime from dat_signals where type = 3")));
             }
         }
     }

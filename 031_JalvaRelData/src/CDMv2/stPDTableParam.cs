@@ -4,7 +4,9 @@ namespace JalvaRel.Data.CDMv2
 {
     /// <summary>
     /// One channel's PRPD table in a CDM dataset: on/off, amplitude range (±MaxVoltage), averaged periods, PDI and
-    /// Q02 (mV), and where its packed table lies in the matrix block (byte shift and packed size).
+    /// Q02 (mV), and where its packed table lies in the matrix block (byte shift and packed size); then the channel's
+    /// sensor sensitivity (nC per V), the trends (hundredths a year) and jumps (%) of PDI and Q02, the positive and
+    /// negative pulses counted, and the reflectogram blocks saved.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public struct stPDTableParam
@@ -16,5 +18,13 @@ namespace JalvaRel.Data.CDMv2
         public float Q02mV;
         public uint PackedTableShift;
         public uint PackedTableSize;
+        public float ChannelSensitivity;
+        public short PDI_t;
+        public short Q02_t;
+        public short PDI_j;
+        public short Q02_j;
+        public uint SumPDPlus;
+        public uint SumPDMinus;
+        public ushort TDRBlocks;
     }
 }

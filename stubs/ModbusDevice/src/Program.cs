@@ -1,7 +1,12 @@
 // Start of the stand-in Modbus device: mono ModbusDevice.exe <port> [tcp|rtu] [unit id] [device type] [values...]
 // values: hr:<address>=<v>[,<v>...] (holding registers), ir: (input registers), co: (coils, 0/1), di: (discrete inputs),
-// text:<NAME>=<reply> (answer to "NAME ?;"), clock:<minutes> (device clock ahead of the host clock, negative: behind). It serves until the process is stopped.
+// text:<NAME>=<reply> (answer to "NAME ?;"), clock:<minutes> (device clock ahead of the host clock, negative: behind),
+// pd:<channel>=<ms>/<amplitude>,... (pulses of one PD dataset, in the device type's layout (PdDatasets), measured at the
+// start of the minute the device starts in, device clock, as a monitor measuring on its timer).
+// It serves until the process is stopped.
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 
@@ -20,6 +25,7 @@ namespace ModbusDevice
             var unit = args.Length > 2 ? byte.Parse(args[2]) : (byte)1;
             var type = args.Length > 3 ? args[3] : "GISDM";
             var device = new StandInDevice(int.Parse(args[0]), rtu, unit, type);
+            var pulses = new List<Tuple<int, double, float>>();
             foreach (var value in args.Skip(4))
             {
                 var kind = value.Substring(0, value.IndexOf(':'));
@@ -34,6 +40,12 @@ namespace ModbusDevice
                     device.Texts[assignment[0].ToUpperInvariant()] = assignment[1];
                     continue;
                 }
+                if (kind == "pd")
+                {
+                    pulses.AddRange(assignment[1].Split(',').Select(p => p.Split('/'))
+                        .Select(p => Tuple.Create(int.Parse(assignment[0]), double.Parse(p[0], CultureInfo.InvariantCulture), float.Parse(p[1], CultureInfo.InvariantCulture))));
+                    continue;
+                }
                 var index = int.Parse(assignment[0]) + 1;
                 foreach (var item in assignment[1].Split(','))
                 {
@@ -46,6 +58,11 @@ namespace ModbusDevice
                         default: throw new ArgumentException("unknown value kind: " + value);
                     }
                 }
+            }
+            if (pulses.Count > 0)
+            {
+                var time = device.Clock.AddTicks(-(device.Clock.Ticks % TimeSpan.TicksPerMinute));
+                PdDatasets.Add(device, time, PdDatasets.Blocks(type, unit, time, pulses));
             }
             Console.WriteLine($"Modbus device {type} (unit {unit}, {(rtu ? "RTU over TCP" : "Modbus TCP")}) on 127.0.0.1:{device.Port}");
             Thread.Sleep(Timeout.Infinite);

@@ -1,0 +1,27 @@
+using System.Runtime.InteropServices;
+
+namespace JalvaRel.Data.IXVANOR
+{
+    /// <summary>
+    /// Main header block (type 0) of an IXVANOR-class dataset (GIS-DM, CDR, MDR, PDAnalyzer, PDAnalyzer3, PD61, PD71T,
+    /// PD72, TDMM3F): the device id, when the measurement started (StartTime, Unix seconds of the device clock), how it
+    /// was started (MeasurementTriggerType) and synchronised (SyncType, at Frequency Hz), the PD parameters of its
+    /// channels, and the temperatures (°C + 70) and humidities (%) of its sensors. Little-endian, packed.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct stParameters
+    {
+        public uint DeviceID;
+        public uint StartTime;
+        public byte MeasurementTriggerType;
+        public byte SyncType;
+        public float Frequency;
+        public stPDParameters PDParameters;
+
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 8)]
+        public byte[] Temperature;
+
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 2)]
+        public byte[] Humidity;
+    }
+}
