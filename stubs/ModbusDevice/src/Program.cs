@@ -61,7 +61,8 @@ namespace ModbusDevice
             }
             if (pulses.Count > 0)
             {
-                var time = device.Clock.AddTicks(-(device.Clock.Ticks % TimeSpan.TicksPerMinute));
+                var clock = device.Clock;
+                var time = clock.AddTicks(-(clock.Ticks % TimeSpan.TicksPerMinute));
                 PdDatasets.Add(device, time, PdDatasets.Blocks(type, unit, time, pulses));
             }
             Console.WriteLine($"Modbus device {type} (unit {unit}, {(rtu ? "RTU over TCP" : "Modbus TCP")}) on 127.0.0.1:{device.Port}");
