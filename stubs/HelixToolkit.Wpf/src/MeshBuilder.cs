@@ -11,6 +11,11 @@ namespace HelixToolkit.Wpf
 
         public Point3DCollection Positions { get; } = new Point3DCollection();
 
+        // Normals and texture coordinates are never made here; the flags are kept for the callers that set them.
+        public bool CreateNormals { get; set; }
+
+        public bool CreateTextureCoordinates { get; set; }
+
         public Int32Collection TriangleIndices { get; } = new Int32Collection();
 
         public void AddQuad(Point3D p0, Point3D p1, Point3D p2, Point3D p3)
@@ -29,15 +34,29 @@ namespace HelixToolkit.Wpf
         /// </summary>
         public void AddBox(Point3D center, double xlength, double ylength, double zlength)
         {
+            this.AddBox(center, xlength, ylength, zlength, BoxFaces.All);
+        }
+
+        /// <summary>
+        /// The chosen outward faces of a box of xlength, ylength and zlength around center.
+        /// </summary>
+        public void AddBox(Point3D center, double xlength, double ylength, double zlength, BoxFaces faces)
+        {
             double x0 = center.X - xlength / 2, x1 = center.X + xlength / 2;
             double y0 = center.Y - ylength / 2, y1 = center.Y + ylength / 2;
             double z0 = center.Z - zlength / 2, z1 = center.Z + zlength / 2;
-            this.AddQuad(new Point3D(x0, y0, z1), new Point3D(x1, y0, z1), new Point3D(x1, y1, z1), new Point3D(x0, y1, z1));
-            this.AddQuad(new Point3D(x0, y1, z0), new Point3D(x1, y1, z0), new Point3D(x1, y0, z0), new Point3D(x0, y0, z0));
-            this.AddQuad(new Point3D(x0, y0, z0), new Point3D(x1, y0, z0), new Point3D(x1, y0, z1), new Point3D(x0, y0, z1));
-            this.AddQuad(new Point3D(x1, y1, z0), new Point3D(x0, y1, z0), new Point3D(x0, y1, z1), new Point3D(x1, y1, z1));
-            this.AddQuad(new Point3D(x0, y1, z0), new Point3D(x0, y0, z0), new Point3D(x0, y0, z1), new Point3D(x0, y1, z1));
-            this.AddQuad(new Point3D(x1, y0, z0), new Point3D(x1, y1, z0), new Point3D(x1, y1, z1), new Point3D(x1, y0, z1));
+            if ((faces & BoxFaces.Top) != 0)
+                this.AddQuad(new Point3D(x0, y0, z1), new Point3D(x1, y0, z1), new Point3D(x1, y1, z1), new Point3D(x0, y1, z1));
+            if ((faces & BoxFaces.Bottom) != 0)
+                this.AddQuad(new Point3D(x0, y1, z0), new Point3D(x1, y1, z0), new Point3D(x1, y0, z0), new Point3D(x0, y0, z0));
+            if ((faces & BoxFaces.Left) != 0)
+                this.AddQuad(new Point3D(x0, y0, z0), new Point3D(x1, y0, z0), new Point3D(x1, y0, z1), new Point3D(x0, y0, z1));
+            if ((faces & BoxFaces.Right) != 0)
+                this.AddQuad(new Point3D(x1, y1, z0), new Point3D(x0, y1, z0), new Point3D(x0, y1, z1), new Point3D(x1, y1, z1));
+            if ((faces & BoxFaces.Back) != 0)
+                this.AddQuad(new Point3D(x0, y1, z0), new Point3D(x0, y0, z0), new Point3D(x0, y0, z1), new Point3D(x0, y1, z1));
+            if ((faces & BoxFaces.Front) != 0)
+                this.AddQuad(new Point3D(x1, y0, z0), new Point3D(x1, y1, z0), new Point3D(x1, y1, z1), new Point3D(x1, y0, z1));
         }
 
         /// <summary>
@@ -75,13 +94,8 @@ namespace HelixToolkit.Wpf
         /// </summary>
         public void AddPipe(Point3D point1, Point3D point2, double diameter)
         {
-            var axis = point2 - point1;
-            if (axis.Length == 0)
+            if (!Across(point1, point2, out var u, out var v))
                 return;
-            axis.Normalize();
-            var u = Vector3D.CrossProduct(axis, Math.Abs(axis.Z) < 0.9 ? new Vector3D(0, 0, 1) : new Vector3D(1, 0, 0));
-            u.Normalize();
-            var v = Vector3D.CrossProduct(axis, u);
             var r = diameter / 2;
             var start = this.Positions.Count;
             this.Positions.Add(point1);
@@ -103,9 +117,45 @@ namespace HelixToolkit.Wpf
             }
         }
 
-        public MeshGeometry3D ToMesh()
+        /// <summary>
+        /// A tube with a hole of innerDiameter from point1 to point2: outer and inner walls and the two rings at the ends.
+        /// </summary>
+        public void AddPipe(Point3D point1, Point3D point2, double innerDiameter, double diameter)
         {
-            return new MeshGeometry3D { Positions = this.Positions.Clone(), TriangleIndices = this.TriangleIndices.Clone() };
+            if (!Across(point1, point2, out var u, out var v))
+                return;
+            for (var j = 0; j < Divisions; j++)
+            {
+                double a = 2 * Math.PI * j / Divisions, b = 2 * Math.PI * (j + 1) / Divisions;
+                Vector3D da = u * Math.Cos(a) + v * Math.Sin(a), db = u * Math.Cos(b) + v * Math.Sin(b);
+                double r = diameter / 2, ri = innerDiameter / 2;
+                this.AddQuad(point1 + da * r, point1 + db * r, point2 + db * r, point2 + da * r);
+                this.AddQuad(point2 + da * ri, point2 + db * ri, point1 + db * ri, point1 + da * ri);
+                this.AddQuad(point1 + db * r, point1 + da * r, point1 + da * ri, point1 + db * ri);
+                this.AddQuad(point2 + da * r, point2 + db * r, point2 + db * ri, point2 + da * ri);
+            }
+        }
+
+        // Two unit vectors across the axis from point1 to point2, square to it and to each other; false for a zero axis.
+        private static bool Across(Point3D point1, Point3D point2, out Vector3D u, out Vector3D v)
+        {
+            var axis = point2 - point1;
+            u = v = default(Vector3D);
+            if (axis.Length == 0)
+                return false;
+            axis.Normalize();
+            u = Vector3D.CrossProduct(axis, Math.Abs(axis.Z) < 0.9 ? new Vector3D(0, 0, 1) : new Vector3D(1, 0, 0));
+            u.Normalize();
+            v = Vector3D.CrossProduct(axis, u);
+            return true;
+        }
+
+        public MeshGeometry3D ToMesh(bool freeze = false)
+        {
+            var mesh = new MeshGeometry3D { Positions = this.Positions.Clone(), TriangleIndices = this.TriangleIndices.Clone() };
+            if (freeze)
+                mesh.Freeze();
+            return mesh;
         }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for HelixToolkit.Wpf.PipeVisual3D: a closed cylinder from Point1 to Point2.
+// Stand-in for HelixToolkit.Wpf.PipeVisual3D: a closed cylinder from Point1 to Point2, a tube when InnerDiameter is set.
 using System.Windows.Media.Media3D;
 
 namespace HelixToolkit.Wpf
@@ -6,7 +6,7 @@ namespace HelixToolkit.Wpf
     public class PipeVisual3D : MeshElement3D
     {
         private Point3D point1, point2 = new Point3D(0, 0, 10);
-        private double diameter = 1;
+        private double diameter = 1, innerDiameter;
 
         public PipeVisual3D() => this.UpdateModel();
 
@@ -16,10 +16,15 @@ namespace HelixToolkit.Wpf
 
         public double Diameter { get => this.diameter; set { this.diameter = value; this.UpdateModel(); } }
 
+        public double InnerDiameter { get => this.innerDiameter; set { this.innerDiameter = value; this.UpdateModel(); } }
+
         protected override MeshGeometry3D Tessellate()
         {
             var builder = new MeshBuilder();
-            builder.AddPipe(this.point1, this.point2, this.diameter);
+            if (this.innerDiameter > 0)
+                builder.AddPipe(this.point1, this.point2, this.innerDiameter, this.diameter);
+            else
+                builder.AddPipe(this.point1, this.point2, this.diameter);
             return builder.ToMesh();
         }
     }

@@ -1,8 +1,11 @@
 // Stand-in for OxyPlot.Wpf.PlotView (OxyPlot.Wpf 2.2, not served): a WPF control that hosts a PlotModel and its
 // controller. It keeps the model attached and updates it on InvalidatePlot; it draws nothing (a plain renderer stand-in).
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Markup;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
 
 [assembly: XmlnsDefinition("http://oxyplot.org/wpf", "OxyPlot.Wpf")]
 
@@ -10,19 +13,15 @@ namespace OxyPlot.Wpf
 {
     public class PlotView : Control, IPlotView
     {
+        public static readonly DependencyProperty ModelProperty =
+            DependencyProperty.Register(nameof(Model), typeof(PlotModel), typeof(PlotView), new PropertyMetadata(null, OnModelChanged));
+
         private PlotModel model;
 
         public PlotModel Model
         {
-            get => this.model;
-            set
-            {
-                if (this.model == value) return;
-                ((IPlotModel)this.model)?.AttachPlotView(null);
-                this.model = value;
-                ((IPlotModel)this.model)?.AttachPlotView(this);
-                this.InvalidatePlot(true);
-            }
+            get => (PlotModel)this.GetValue(ModelProperty);
+            set => this.SetValue(ModelProperty, value);
         }
 
         public IPlotController Controller { get; set; }
@@ -59,6 +58,29 @@ namespace OxyPlot.Wpf
         public void SetClipboardText(string text)
         {
             Clipboard.SetText(text);
+        }
+
+        /// <summary>
+        /// Saves the view as a PNG of the given size. The stand-in draws no plot, so the image holds the control as shown.
+        /// </summary>
+        public void SaveBitmap(string fileName, int width, int height)
+        {
+            var bitmap = new RenderTargetBitmap(width, height, 96, 96, PixelFormats.Pbgra32);
+            bitmap.Render(this);
+            var encoder = new PngBitmapEncoder();
+            encoder.Frames.Add(BitmapFrame.Create(bitmap));
+            using (var stream = File.Create(fileName))
+                encoder.Save(stream);
+        }
+
+        // The model set or bound is detached from its former view and attached to this one, then updated.
+        private static void OnModelChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            var view = (PlotView)d;
+            ((IPlotModel)view.model)?.AttachPlotView(null);
+            view.model = (PlotModel)e.NewValue;
+            ((IPlotModel)view.model)?.AttachPlotView(view);
+            view.InvalidatePlot(true);
         }
     }
 }
