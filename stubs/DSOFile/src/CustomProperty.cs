@@ -3,8 +3,20 @@ namespace DSOFile
 {
     public class CustomProperty
     {
+        private readonly CustomProperties owner;
+
+        internal CustomProperty(CustomProperties owner)
+        {
+            this.owner = owner;
+        }
+
         public string Name { get; set; }
 
         public object Value { get; set; }
+
+        public void Remove()
+        {
+            this.owner.Remove(this);
+        }
     }
 }
