@@ -71,7 +71,7 @@ namespace Privilix.Portable.Properties {
         
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("0")]
+        [global::System.Configuration.DefaultSettingValueAttribute("2")]
         public global::System.Double SwitchHeight {
             get {
                 return ((global::System.Double)(this["SwitchHeight"]));
