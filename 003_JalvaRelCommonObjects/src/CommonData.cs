@@ -6,7 +6,7 @@ namespace JalvaRel.CommonObjects
     /// Members take implicit values from zero, so inserting or reordering members changes any
     /// numbers already stored or compared.
     /// </summary>
-    public enum RawDataMode { SettingsOnly, DataOnly, All }
+    public enum RawDataMode { SettingsOnly, DataOnly, All, SettingsIncluded, Detail, File }
     public enum SignalSelectionMode { All, WithTrendGroups }
     public enum AdapterConnectionType { MySql, Modbus, Undefined, }
     public enum DistPhase : uint { A, B, C, }

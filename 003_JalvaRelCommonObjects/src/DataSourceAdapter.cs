@@ -15,7 +15,7 @@ namespace JalvaRel.CommonObjects
                 // Assigning null is ignored and keeps the previous adapter.
                 if (value != null)
                 {
-                    current = new DataAdapterCacheWrapper(value);
+                    current = value is IAdapterConnection ? new DataAdapterConnectionCacheWrapper(value) : new DataAdapterCacheWrapper(value);
                 }
             }
         }

@@ -43,6 +43,16 @@ namespace JalvaRel.CommonObjects
         /// </summary>
         public bool IsVirtual { get; set; }
 
+        /// <summary>
+        /// A device of a virtual type (no hardware behind it, its values are computed), set by the data source.
+        /// </summary>
+        public bool IsTypeVirtual { get; set; }
+
+        /// <summary>
+        /// Connection attributes of the device, filled by the data source.
+        /// </summary>
+        public DbItemCollection<DeviceAttribute> Attributes { get; set; } = new DbItemCollection<DeviceAttribute>(true);
+
         public bool HasTrendGroups => Children.SelectMany(g => g.GetAllSignals()).Any(s => s.HasTrendGroups);
 
         public bool IsSetpointsLoaded { get; private set; }

@@ -41,5 +41,35 @@ namespace JalvaRel.CommonObjects
         IEnumerable<Message> GetMessageRange(DateTime from, DateTime to, MessageQuerySettings settings, params long[] ids);
 
         IEnumerable<ExtendedValue> GetDeviceValuesByAddrs(long deviceUniqueNumber, IEnumerable<int> addresses);
+
+        IEnumerable<RawDataItem> GetRawDataItem(long deviceId, DateTime time, bool decompress = true, RawDataMode mode = RawDataMode.All);
+
+        /// <summary>
+        /// The lines (cable routes) with their segments; deviceId null gives all of them.
+        /// </summary>
+        List<DistObject> GetDistObjects(long? deviceId);
+
+        byte[] Compress(byte[] data);
+
+        StoredData GetStoredData(string key);
+
+        void SetStoredData(StoredData data);
+
+        /// <summary>
+        /// SHA1 of the stored data under key; null or empty when nothing is stored.
+        /// </summary>
+        string GetStoredDataSHA1(string key);
+
+        string GetObjectSettingByKey(long objectId, string key);
+
+        void SetObjectSetting(long objectId, string key, string value);
+
+        IEnumerable<ObjectChannelInfo> GetObectChannelInfo(long deviceId);
+
+        IEnumerable<ExtendedValue> GetDeviceValues(long deviceUniqueNumber);
+
+        IEnumerable<ExtendedValue> GetDeviceValuesByAddrsOnDate(long deviceUniqueNumber, IEnumerable<int> addresses, DateTime time);
+
+        HistoryItem[] GetHistory(DateTime from, DateTime to, long signalId);
     }
 }

@@ -61,5 +61,17 @@ namespace JalvaRel.CommonObjects.Tests
         public IEnumerable<IExpertState> GetExpertStates(long[] deviceKeys) => throw new NotSupportedException();
         public IEnumerable<Message> GetMessageRange(DateTime from, DateTime to, MessageQuerySettings settings, params long[] ids) => throw new NotSupportedException();
         public IEnumerable<ExtendedValue> GetDeviceValuesByAddrs(long deviceUniqueNumber, IEnumerable<int> addresses) => throw new NotSupportedException();
+        public IEnumerable<RawDataItem> GetRawDataItem(long deviceId, DateTime time, bool decompress, RawDataMode mode) => throw new NotSupportedException();
+        public List<DistObject> GetDistObjects(long? deviceId) => throw new NotSupportedException();
+        public byte[] Compress(byte[] data) => throw new NotSupportedException();
+        public StoredData GetStoredData(string key) => throw new NotSupportedException();
+        public void SetStoredData(StoredData data) => throw new NotSupportedException();
+        public string GetStoredDataSHA1(string key) => throw new NotSupportedException();
+        public string GetObjectSettingByKey(long objectId, string key) => throw new NotSupportedException();
+        public void SetObjectSetting(long objectId, string key, string value) => throw new NotSupportedException();
+        public IEnumerable<ObjectChannelInfo> GetObectChannelInfo(long deviceId) => throw new NotSupportedException();
+        public IEnumerable<ExtendedValue> GetDeviceValues(long deviceUniqueNumber) => throw new NotSupportedException();
+        public IEnumerable<ExtendedValue> GetDeviceValuesByAddrsOnDate(long deviceUniqueNumber, IEnumerable<int> addresses, DateTime time) => throw new NotSupportedException();
+        public HistoryItem[] GetHistory(DateTime from, DateTime to, long signalId) => throw new NotSupportedException();
     }
 }

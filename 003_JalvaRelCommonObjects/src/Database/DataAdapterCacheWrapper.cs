@@ -9,7 +9,7 @@ namespace JalvaRel.CommonObjects.Database
     /// <see cref="DataChace"/> so every caller works on the same, lazily loaded objects; values,
     /// states and messages are always read through.
     /// </summary>
-    public sealed class DataAdapterCacheWrapper : IDataSourceAdapter
+    public class DataAdapterCacheWrapper : IDataSourceAdapter
     {
         /// <summary>
         /// The tree is dropped when it has not been asked for during this time.
@@ -48,5 +48,31 @@ namespace JalvaRel.CommonObjects.Database
 
         public IEnumerable<ExtendedValue> GetDeviceValuesByAddrs(long deviceUniqueNumber, IEnumerable<int> addresses)
             => _source.GetDeviceValuesByAddrs(deviceUniqueNumber, addresses);
+
+        public IEnumerable<RawDataItem> GetRawDataItem(long deviceId, DateTime time, bool decompress = true, RawDataMode mode = RawDataMode.All)
+            => _source.GetRawDataItem(deviceId, time, decompress, mode);
+
+        public List<DistObject> GetDistObjects(long? deviceId) => _source.GetDistObjects(deviceId);
+
+        public byte[] Compress(byte[] data) => _source.Compress(data);
+
+        public StoredData GetStoredData(string key) => _source.GetStoredData(key);
+
+        public void SetStoredData(StoredData data) => _source.SetStoredData(data);
+
+        public string GetStoredDataSHA1(string key) => _source.GetStoredDataSHA1(key);
+
+        public string GetObjectSettingByKey(long objectId, string key) => _source.GetObjectSettingByKey(objectId, key);
+
+        public void SetObjectSetting(long objectId, string key, string value) => _source.SetObjectSetting(objectId, key, value);
+
+        public IEnumerable<ObjectChannelInfo> GetObectChannelInfo(long deviceId) => _source.GetObectChannelInfo(deviceId);
+
+        public IEnumerable<ExtendedValue> GetDeviceValues(long deviceUniqueNumber) => _source.GetDeviceValues(deviceUniqueNumber);
+
+        public IEnumerable<ExtendedValue> GetDeviceValuesByAddrsOnDate(long deviceUniqueNumber, IEnumerable<int> addresses, DateTime time)
+            => _source.GetDeviceValuesByAddrsOnDate(deviceUniqueNumber, addresses, time);
+
+        public HistoryItem[] GetHistory(DateTime from, DateTime to, long signalId) => _source.GetHistory(from, to, signalId);
     }
 }

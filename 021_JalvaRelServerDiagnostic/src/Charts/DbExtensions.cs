@@ -5,7 +5,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
 {
     public static class DbExtensions
     {
-        public static bool ContainsKey(this DbItemCollection<DeviceAttribute> items, int key)
+        public static bool ContainsKey(this DbItemCollection<CommonObjects.DeviceAttribute> items, int key)
         {
             return items.Any(a => a.Id == key);
         }
@@ -14,7 +14,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
         /// Returns the first matching value; a missing attribute gives an empty string, which
         /// Convert.ToInt32 rejects.
         /// </summary>
-        public static string GetAttribute(this DbItemCollection<DeviceAttribute> items, int key)
+        public static string GetAttribute(this DbItemCollection<CommonObjects.DeviceAttribute> items, int key)
         {
             var first = items.FirstOrDefault(i => i.Id == key);
             if (first != null)

@@ -7,7 +7,6 @@ using JalvaRel.PdExpert;
 using JalvaRel.Server.DB;
 using System.Collections.ObjectModel;
 using System.Threading.Tasks;
-using JalvaRel.Resources.Colors;
 
 namespace JalvaRel.Server.Diagnostic.Tools
 {

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using JalvaRel.Resources.Colors;
 using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Series;

@@ -6,7 +6,6 @@ using JalvaRel.Data.DiLin;
 using JalvaRel.CommonInterfaces;
 using Odyssey.Graphics.Charts;
 using Odyssey.Graphics.Charts.Animation;
-using JalvaRel.Resources.Colors;
 using System.IO;
 using System.Runtime.InteropServices;
 using JalvaRel.Data;

@@ -1,4 +1,3 @@
-using JalvaRel.Resources.Colors;
 using System;
 using System.Globalization;
 using System.Windows.Data;

@@ -22,6 +22,23 @@ namespace netExtensionLib.Colors
         }
 
         /// <summary>
+        /// The PRPD palette as WPF colours.
+        /// </summary>
+        public static Color[] PrpdWPF(int numberOfColors)
+        {
+            var palette = PRPD(numberOfColors);
+            var result = new Color[palette.Length];
+            for (int i = 0; i < palette.Length; i++)
+                result[i] = palette[i].ToWpfColor();
+            return result;
+        }
+
+        public static Color ToWpfColor(this System.Drawing.Color color)
+        {
+            return Color.FromArgb(color.A, color.R, color.G, color.B);
+        }
+
+        /// <summary>
         /// Spreads the anchors evenly over the palette and blends linearly between neighbours.
         /// </summary>
         private static System.Drawing.Color[] Interpolate(int paletteSize, params System.Drawing.Color[] colors)

@@ -1,6 +1,6 @@
 using System;
 
-namespace JalvaRel.CommonInterfaces
+namespace JalvaRel.CommonObjects.Selectors
 {
     /// <summary>
     /// What a signal details browser is asked to show: a device and a moment.

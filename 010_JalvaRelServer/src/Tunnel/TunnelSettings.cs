@@ -1,0 +1,80 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Xml.Serialization;
+
+namespace JalvaRel.Server.Tunnel
+{
+    /// <summary>
+    /// Where and how clients reach devices through the server's tunnel (data_store key
+    /// TULNNELSETTINGS, XML): the tunnel host and port, the encryption and its password, the high half
+    /// of the tunnel address, the conditions on the database server name under which the tunnel is
+    /// used, and routing rules by client subnet.
+    /// </summary>
+    public class TunnelSettings
+    {
+        /// <summary>
+        /// The settings in use by this client (loaded once).
+        /// </summary>
+        [XmlIgnore]
+        public static TunnelSettings Current { get; set; }
+
+        public string Host { get; set; }
+
+        public int Port { get; set; }
+
+        public TunnelEncryption Encryption { get; set; }
+
+        public string Password { get; set; }
+
+        public uint AddressAdditional { get; set; }
+
+        public List<TunnelSettingsCondition> Conditions { get; set; } = new List<TunnelSettingsCondition>();
+
+        public List<TunnelRoutingRule> RoutingRules { get; set; } = new List<TunnelRoutingRule>();
+
+        /// <summary>
+        /// The host of the first routing rule for a subnet of this machine, else Host.
+        /// </summary>
+        [XmlIgnore]
+        public string ActualHost => TunnelRoutingTools.Route(RoutingRules ?? new List<TunnelRoutingRule>()) ?? Host;
+
+        /// <summary>
+        /// True when a condition holds for the database server name (Equals: the name is the
+        /// condition's host, NotEquals: it is not, case ignored).
+        /// </summary>
+        public bool TunnelNeeded(string server)
+        {
+            return (Conditions ?? new List<TunnelSettingsCondition>()).Any(c =>
+                string.Equals(server, c.Host, StringComparison.OrdinalIgnoreCase) == (c.Condition == TunnelCondition.Equals));
+        }
+
+        /// <summary>
+        /// Tunnel on the local host; used whenever the database server is not the local host. No file
+        /// gives the tunnel's default port; 8502 is taken.
+        /// </summary>
+        public static TunnelSettings Default()
+        {
+            var settings = new TunnelSettings { Host = "127.0.0.1", Port = 8502, Encryption = TunnelEncryption.None, Password = string.Empty };
+            settings.Conditions.Add(new TunnelSettingsCondition());
+            return settings;
+        }
+
+        /// <summary>
+        /// With silent, unreadable data gives null instead of an exception.
+        /// </summary>
+        public static TunnelSettings LoadBinary(byte[] data, bool silent)
+        {
+            try
+            {
+                using (var stream = new MemoryStream(data))
+                    return (TunnelSettings)new XmlSerializer(typeof(TunnelSettings)).Deserialize(stream);
+            }
+            catch (InvalidOperationException) when (silent)
+            {
+                return null;
+            }
+        }
+    }
+}
