@@ -53,6 +53,25 @@ namespace JalvaRel.CommonObjects
         /// </summary>
         public DbItemCollection<DeviceAttribute> Attributes { get; set; } = new DbItemCollection<DeviceAttribute>(true);
 
+        /// <summary>
+        /// Modbus slave address of the device (dat_device.addr), set by the data source.
+        /// </summary>
+        public int DeviceModebusAddress { get; set; }
+
+        /// <summary>
+        /// The names of the site objects from the root down and the device's, joined by "/".
+        /// </summary>
+        public string FullName
+        {
+            get
+            {
+                var names = new List<string> { Name };
+                for (var o = Owner; o != null; o = o.Owner)
+                    names.Insert(0, o.Name);
+                return string.Join("/", names);
+            }
+        }
+
         public bool HasTrendGroups => Children.SelectMany(g => g.GetAllSignals()).Any(s => s.HasTrendGroups);
 
         public bool IsSetpointsLoaded { get; private set; }

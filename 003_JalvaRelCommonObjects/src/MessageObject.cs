@@ -11,6 +11,6 @@ namespace JalvaRel.CommonObjects
         public const int LOG = 4;
     }
 
-    public enum MessageQuerySettings { IgnoreConfirmed, WithConfirmed, NonFinalized, IgnoreConfirmedByDevice, WithConfirmedByDevice, NonConfirmedByDevice, FautedByDevice, ObjectAll, ObjectNew, LogAll, NonFinalizedByObject, ByStateId, }
+    public enum MessageQuerySettings { IgnoreConfirmed, WithConfirmed, NonFinalized, IgnoreConfirmedByDevice, WithConfirmedByDevice, NonConfirmedByDevice, FautedByDevice, ObjectAll, ObjectNew, LogAll, NonFinalizedByObject, ByStateId, Active = 0x100, ActiveMessages = Active, WithStates = 0x200, }
     public delegate void MessageAddedEventHandler(object sender, MessageAddedEventArgs e);
 }

@@ -80,6 +80,14 @@ namespace JalvaRel.Location
         }
 
         /// <summary>
+        /// Metres from the start of the route to the first node of the pair.
+        /// </summary>
+        public double GetOffsetTo(LocationPair pair)
+        {
+            return AbsDistance(pair.Item0);
+        }
+
+        /// <summary>
         /// Metres to the farthest node.
         /// </summary>
         public double MaxDistance()

@@ -42,19 +42,5 @@ namespace JalvaRel.Data
                 return phase;
             return ShiftPhase(phase, 120.0 * ((int)from - (int)to));
         }
-    
-        /// <summary>
-        /// The amplitude exceeded at a rate of 0.2 pulses per second over the channel's measurement time (at least by
-        /// the largest pulse), as PDMatrix.CalculateQ02 does for a pattern; NaN for no pulses.
-        /// </summary>
-        public static double GetQ02(this IEnumerable<IComplexPulse> pulses)
-        {
-            var sorted = pulses.Select(p => p.ActualAmplitude).OrderByDescending(a => a).ToList();
-            if (sorted.Count == 0)
-                return double.NaN;
-            var duration = pulses.First().Owner?.MeasureLength ?? 0;
-            var needed = (int)System.Math.Ceiling(System.Math.Max(1, 0.2 * duration));
-            return sorted[System.Math.Min(needed, sorted.Count) - 1];
-        }
 }
 }

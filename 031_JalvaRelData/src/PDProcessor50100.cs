@@ -34,6 +34,18 @@ namespace JalvaRel.Data
             public double Percent100 { get; set; }
         }
 
+        /// <summary>
+        /// The same for a pattern of whole pulse counts (PdExpert's TransferMatrix).
+        /// </summary>
+        public static Result ProcessMatrix(uint[,] matrix, double frequency, double threshold)
+        {
+            var counts = new double[matrix.GetLength(0), matrix.GetLength(1)];
+            for (int i = 0; i < matrix.GetLength(0); i++)
+                for (int j = 0; j < matrix.GetLength(1); j++)
+                    counts[i, j] = matrix[i, j];
+            return ProcessMatrix(counts, frequency, threshold);
+        }
+
         /// <param name="matrix">counts by [phase, amplitude] over one mains period</param>
         /// <param name="frequency">mains frequency in Hz</param>
         /// <param name="threshold">smallest ratio of a component to the mean that counts</param>

@@ -33,6 +33,11 @@ namespace JalvaRel.PdExpert
             public double DefectReliability { get; set; }
             public bool IsDefect { get; set; }
             public bool IsPhaseUndefined { get; set; }
+
+            /// <summary>Degrees the zones were moved by for this result (0, 120 or 240 with triple shift).</summary>
+            public double Shift { get; set; }
+            public List<Rule> PassedRules { get; } = new List<Rule>();
+            public List<Rule> MissedRules { get; } = new List<Rule>();
         }
     }
 }

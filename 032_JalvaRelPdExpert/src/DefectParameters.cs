@@ -1,7 +1,7 @@
 namespace JalvaRel.PdExpert
 {
     /// <summary>
-    /// Parameters a defect was found with.
+    /// Parameters a defect was found with: the figures of its four zones (by zone id).
     /// </summary>
     public class DefectParameters
     {
@@ -10,6 +10,14 @@ namespace JalvaRel.PdExpert
             Defect = defect;
         }
 
+        public DefectParameters(PdDefect defect, ZoneParameters[] items)
+            : this(defect)
+        {
+            Items = items;
+        }
+
         public PdDefect Defect { get; }
+
+        public ZoneParameters[] Items { get; }
     }
 }

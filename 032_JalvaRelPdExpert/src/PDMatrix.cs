@@ -44,13 +44,44 @@ namespace JalvaRel.PdExpert
             return (value - a1) / (a2 - a1) * (b2 - b1) + b1;
         }
 
+        /// <summary>
+        /// The pattern of a transfer matrix. One made from a device matrix counts as converted from the
+        /// channel's matrix and takes its sensitivity.
+        /// </summary>
         public static PDMatrix Convert(TransferMatrix tm, double energy)
         {
-            return new PDMatrix((double[,])tm.Matrix.Clone(), tm.Min, tm.Max, tm.IsHf, tm.Duration)
+            var data = new double[tm.Matrix.GetLength(0), tm.Matrix.GetLength(1)];
+            for (int i = 0; i < data.GetLength(0); i++)
+                for (int j = 0; j < data.GetLength(1); j++)
+                    data[i, j] = tm.Matrix[i, j];
+            return new PDMatrix(data, tm.Min, tm.Max, tm.IsHf, tm.Duration)
             {
                 Source = tm.Source,
                 TotalPower = energy,
+                ConversionType = tm.Source != null ? MatricConversionType.Channel : MatricConversionType.Normal,
+                Sens = tm.Source != null && tm.Source.Sens > 0 ? tm.Source.Sens : 1,
             };
+        }
+
+        public MatricConversionType ConversionType { get; set; }
+
+        /// <summary>
+        /// HF patterns are in volts, others in dBm.
+        /// </summary>
+        public PDMatrixScaleType ScaleType => IsHf ? PDMatrixScaleType.Amplitude : PDMatrixScaleType.Decibel;
+
+        /// <summary>
+        /// Sensitivity of the channel (nC per volt for HF).
+        /// </summary>
+        public double Sens { get; set; } = 1;
+
+        /// <summary>
+        /// Q02, in nC (times Sens) for an HF pattern when convertVToNC is set.
+        /// </summary>
+        public double CalculateQ02(bool convertVToNC)
+        {
+            var q02 = CalculateQ02();
+            return convertVToNC && ScaleType == PDMatrixScaleType.Amplitude ? q02 * Sens : q02;
         }
 
         public double AmplitudeOf(int column) => Scale(column, 0, Math.Max(1, My - 1), Min, Max);
@@ -59,14 +90,14 @@ namespace JalvaRel.PdExpert
 
         /// <summary>
         /// Power and count-weighted mean amplitude of the cells with phase index in
-        /// [phase.Min, phase.Max) and amplitude index in [amp.Min, amp.Max).
+        /// [phase.From, phase.To) and amplitude index in [amp.From, amp.To).
         /// </summary>
         public void GetPower(PdRange phase, PdRange amp, out double power, out double avgAmp)
         {
             power = 0;
             double sum = 0, count = 0;
-            for (int i = Math.Max(0, (int)phase.Min); i < Math.Min(Mx, (int)phase.Max); i++)
-                for (int j = Math.Max(0, (int)amp.Min); j < Math.Min(My, (int)amp.Max); j++)
+            for (int i = Math.Max(0, (int)phase.From); i < Math.Min(Mx, (int)phase.To); i++)
+                for (int j = Math.Max(0, (int)amp.From); j < Math.Min(My, (int)amp.To); j++)
                 {
                     var c = Data[i, j];
                     if (c == 0) continue;

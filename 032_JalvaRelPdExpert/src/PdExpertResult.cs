@@ -17,19 +17,37 @@ namespace JalvaRel.PdExpert
         }
 
         public PdExpertSettings Settings { get; }
-        public SortedDictionary<int, List<PDDomain>> Domains { get; } = new SortedDictionary<int, List<PDDomain>>();
+        public SortedDictionary<int, List<PDDomain>> Groups { get; } = new SortedDictionary<int, List<PDDomain>>();
 
         public void AddDomain(int channel, PDDomain domain)
         {
             lock (_lock)
             {
-                if (!Domains.TryGetValue(channel, out var list))
-                    Domains.Add(channel, list = new List<PDDomain>());
+                if (!Groups.TryGetValue(channel, out var list))
+                    Groups.Add(channel, list = new List<PDDomain>());
                 list.Add(domain);
             }
         }
 
-        public IEnumerable<PdDefect> Defects => Domains.Values.SelectMany(d => d)
+        public IEnumerable<PdDefect> Defects => Groups.Values.SelectMany(d => d)
             .SelectMany(d => d.DefectDescription).SelectMany(d => d.Items).Select(i => i.Defect);
+
+        /// <summary>
+        /// One description per rule result of every domain, with its power as a share of its channel's
+        /// power. onlyDefects leaves out the results that did not pass.
+        /// </summary>
+        public IEnumerable<ResultDescription> GetResultDescription(bool onlyDefects)
+        {
+            var result = new List<ResultDescription>();
+            foreach (var channel in Groups)
+            {
+                var channelPower = channel.Value.Sum(d => d.GetPoints().Sum(p => p.energy));
+                foreach (var domain in channel.Value)
+                    foreach (var item in domain.DefectDescription.SelectMany(d => d.Items))
+                        if (item.Defect != null && (!onlyDefects || item.IsDefect))
+                            result.Add(new ResultDescription(this, channel.Key, domain, item, channelPower));
+            }
+            return result;
+        }
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.IO;
 using System.Xml.Serialization;
 using JalvaRel.Data;
@@ -14,6 +15,24 @@ namespace JalvaRel.PdExpert
         public ClassifierSettings ClassifierSettings { get; set; }
         public List<PatternTypeMapping> ClassifierMappings { get; set; } = new List<PatternTypeMapping>();
         public List<PdExpertSettings> AdditionalClassifiers { get; set; } = new List<PdExpertSettings>();
+
+        /// <summary>
+        /// The defects the rules diagnose (the .pdes rule set).
+        /// </summary>
+        public ObservableCollection<PdDefect> Defects { get; set; } = new ObservableCollection<PdDefect>();
+
+        /// <summary>
+        /// Culture name of the texts of the rule set (e.g. "en-US"); empty for the default.
+        /// </summary>
+        public string Culture { get; set; }
+
+        public string Version { get; set; }
+
+        /// <summary>
+        /// Names of the phases on the device the settings are applied to (set by the caller, not stored).
+        /// </summary>
+        [XmlIgnore]
+        public Dictionary<ChannelPhase, string> PhaseNames { get; } = new Dictionary<ChannelPhase, string>();
 
         /// <summary>
         /// Equipment the settings are applied to now (set by the caller, not stored).
@@ -57,6 +76,15 @@ namespace JalvaRel.PdExpert
             {
                 return null;
             }
+        }
+
+        /// <summary>
+        /// Reads a .pdes file (the settings as XML).
+        /// </summary>
+        public static PdExpertSettings FromFile(string path)
+        {
+            using (var stream = File.OpenRead(path))
+                return (PdExpertSettings)new XmlSerializer(typeof(PdExpertSettings)).Deserialize(stream);
         }
 
         /// <summary>

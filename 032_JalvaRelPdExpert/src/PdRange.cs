@@ -1,7 +1,8 @@
 namespace JalvaRel.PdExpert
 {
     /// <summary>
-    /// A range from Min to Max (phase in degrees, or cell indexes).
+    /// A range from From to To (phase in degrees, where From above To wraps over 360, or cell
+    /// indexes).
     /// </summary>
     public class PdRange
     {
@@ -9,15 +10,23 @@ namespace JalvaRel.PdExpert
         {
         }
 
-        public PdRange(double min, double max)
+        public PdRange(double from, double to)
         {
-            Min = min;
-            Max = max;
+            From = from;
+            To = to;
         }
 
-        public double Min { get; set; }
-        public double Max { get; set; }
+        public double From { get; set; }
+        public double To { get; set; }
 
-        public override string ToString() => $"{Min}..{Max}";
+        /// <summary>
+        /// Whether the phase lies in the range, the range wrapping over 360 when From is above To.
+        /// </summary>
+        public bool ContainsPhase(double phase)
+        {
+            return From <= To ? phase >= From && phase <= To : phase >= From || phase <= To;
+        }
+
+        public override string ToString() => $"{From}..{To}";
     }
 }

@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using JalvaRel.Data;
 
 namespace JalvaRel.PdExpert
 {
@@ -12,5 +14,14 @@ namespace JalvaRel.PdExpert
         public double Amp { get; set; }
 
         public double Pwr { get; set; }
+
+        /// <summary>
+        /// Adds the pulses of a channel at a dataset time; no channel adds nothing.
+        /// </summary>
+        public void Add(IEnumerable<IComplexPulse> pulses, DateTime time)
+        {
+            if (pulses != null)
+                Items.Add(new PulseGroupItem(pulses, time));
+        }
     }
 }

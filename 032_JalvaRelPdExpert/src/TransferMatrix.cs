@@ -11,7 +11,8 @@ namespace JalvaRel.PdExpert
     /// </summary>
     public class TransferMatrix
     {
-        public double[,] Matrix { get; set; }
+        /// <summary>Pulse counts by [phase, amplitude].</summary>
+        public uint[,] Matrix { get; set; }
         public double Min { get; set; }
         public double Max { get; set; }
         public bool IsHf { get; set; }
@@ -27,10 +28,32 @@ namespace JalvaRel.PdExpert
 
         public int GetCount()
         {
-            double sum = 0;
+            long sum = 0;
             foreach (var v in Matrix)
                 sum += v;
-            return (int)Math.Round(sum);
+            return (int)sum;
+        }
+
+        /// <summary>
+        /// Removes the noise band: from the bottom up, amplitude rows with pulses in more than half of
+        /// the phase cells (noise has no phase position) are cleared, and FilterLevel becomes the
+        /// amplitude above the last of them. Stops at the first row that is not noise.
+        /// </summary>
+        public void Filter()
+        {
+            int mx = Matrix.GetLength(0), my = Matrix.GetLength(1);
+            for (int j = 0; j < my; j++)
+            {
+                int filled = 0;
+                for (int i = 0; i < mx; i++)
+                    if (Matrix[i, j] > 0)
+                        filled++;
+                if (filled * 2 <= mx)
+                    break;
+                for (int i = 0; i < mx; i++)
+                    Matrix[i, j] = 0;
+                FilterLevel = PDMatrix.Scale(j + 1, 0, Math.Max(1, my - 1), Min, Max);
+            }
         }
 
         /// <summary>
@@ -44,7 +67,7 @@ namespace JalvaRel.PdExpert
 
             var result = new TransferMatrix
             {
-                Matrix = new double[mx, my],
+                Matrix = new uint[mx, my],
                 Min = matrix.MinAmp,
                 Max = matrix.MaxAmp,
                 IsHf = matrix.IsHf,
@@ -57,7 +80,7 @@ namespace JalvaRel.PdExpert
                 var y = (int)Math.Round(PDMatrix.Scale(item.Y, 0, Math.Max(1, matrix.My - 1), 0, my - 1));
                 if (x < 0 || x >= mx || y < 0 || y >= my)
                     continue;
-                result.Matrix[x, y] += item.Count;
+                result.Matrix[x, y] += (uint)Math.Max(0, item.Count);
             }
             return result;
         }
@@ -80,7 +103,7 @@ namespace JalvaRel.PdExpert
         /// </summary>
         internal static TransferMatrix FromPulses(IReadOnlyCollection<IComplexPulse> pulses, bool isHf, int mx, int my, double period)
         {
-            var result = new TransferMatrix { Matrix = new double[mx, my], IsHf = isHf };
+            var result = new TransferMatrix { Matrix = new uint[mx, my], IsHf = isHf };
             if (pulses.Count == 0)
                 return result;
 
@@ -115,7 +138,7 @@ namespace JalvaRel.PdExpert
             var max = Math.Max(-source.Min, source.Max);
             var result = new TransferMatrix
             {
-                Matrix = new double[h, w],
+                Matrix = new uint[h, w],
                 Min = 0,
                 Max = max,
                 IsHf = source.IsHf,

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace JalvaRel.CommonObjects.Selectors
 {
@@ -12,5 +13,34 @@ namespace JalvaRel.CommonObjects.Selectors
         public string DeviceType { get; set; }
 
         public DateTime Time { get; set; }
+
+        public string DeviceName { get; set; }
+
+        /// <summary>
+        /// The site object the device is shown under.
+        /// </summary>
+        public GeoObject SourceObject { get; set; }
+
+        /// <summary>
+        /// Channels to show; null for all.
+        /// </summary>
+        public uint[] Channels { get; set; }
+
+        /// <summary>
+        /// Show only Channels, even where the data has others enabled.
+        /// </summary>
+        public bool ForceChannelSelection { get; set; }
+
+        /// <summary>
+        /// Neighbouring devices whose PD can be shown beside this one.
+        /// </summary>
+        public List<SignalBrowserContext> Neighbours { get; } = new List<SignalBrowserContext>();
+
+        /// <summary>
+        /// Window size as a share of the screen; null for the default size.
+        /// </summary>
+        public double? WindowScale { get; set; }
+
+        public bool IsMaximized { get; set; }
     }
 }

@@ -109,7 +109,7 @@ namespace JalvaRel.Server.Diagnostic.Tools
                 {
                     var adapter = DataSourceAdapter.Current;
                     IPdExpertResultProvider collector = PdExpertResultProvider.Init();
-                    Device device = Extensions.GetDeviceById(DataSourceAdapter.Current.GetRootObjects(), this._context.DeviceId);
+                    Device device = CommonObjects.Extensions.GetDeviceById(DataSourceAdapter.Current.GetRootObjects(), this._context.DeviceId);
                     var context = new PdExtensionContext()
                     {
                         ChannelNames = this._sourceData?.ChannelNames,

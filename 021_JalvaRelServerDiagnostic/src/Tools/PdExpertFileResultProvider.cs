@@ -53,7 +53,7 @@ namespace JalvaRel.Server.Diagnostic.Tools
             try
             {
                 List<ResultDescription> list = new List<ResultDescription>();
-                PdExpert.PdExpert expert = new PdExpert.PdExpert() { Mode = mode, UseFilters = useFilters };
+                JalvaRel.PdExpert.PdExpert expert = new JalvaRel.PdExpert.PdExpert() { Mode = mode, UseFilters = useFilters };
                 PdExpertSettings settings = this.GetSettings();
                 if (settings != null)
                 {
@@ -119,7 +119,7 @@ namespace JalvaRel.Server.Diagnostic.Tools
                     {
 
 
-                        PdExpert.PdExpert expert = new PdExpert.PdExpert() { UseFilters = useFilters };
+                        JalvaRel.PdExpert.PdExpert expert = new JalvaRel.PdExpert.PdExpert() { UseFilters = useFilters };
                         var ch = all.FirstOrDefault(c => c.Number == channel);
                         // When no channel matches, SelectChannel yields null and the lookup
                         // throws; the catch then leaves the shift set partly cleared.
