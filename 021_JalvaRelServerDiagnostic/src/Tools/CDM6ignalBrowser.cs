@@ -27,7 +27,7 @@ namespace JalvaRel.Server.Diagnostic.Tools
 
         protected virtual int Start => 5225;
         public override List<SignalHandlerDataBlock> GetCustomBlocks(
-            IEnumerable<RawDataItem> items)
+            IEnumerable<JalvaRel.CommonInterfaces.RawDataItem> items)
         {
             return new List<SignalHandlerDataBlock>(items.Where(b => b.Type == 8 || b.Type == 16).Select(b => new SignalHandlerDataBlock(b.Data, b.Type)));
         }
