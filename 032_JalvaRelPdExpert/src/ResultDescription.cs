@@ -39,6 +39,8 @@ namespace JalvaRel.PdExpert
         public double PowerFromGroup { get; set; }
         public bool IsPhaseUndefined { get; }
 
+        public string ReliabilityString => $"{Reliability:0.#}%";
+
         /// <summary>
         /// The phase the defect was found on under triple shift: a shift of 0° is phase A, 120° B,
         /// 240° C.

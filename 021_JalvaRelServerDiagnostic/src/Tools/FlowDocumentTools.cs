@@ -10,7 +10,6 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Xps;
-using netExtensionLib.Xps;
 using JalvaRel.IO;
 using JalvaRel.Reporting;
 
