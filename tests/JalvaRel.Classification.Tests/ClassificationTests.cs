@@ -111,13 +111,13 @@ namespace JalvaRel.Classification.Tests
 
             // No matrices: Decompose falls back to the channels' pulses.
             var result = plugin.Analize(device, settings, ProcessingMode.Decompose, null, true);
-            Assert.Equal(new[] { 0, 1 }, result.Domains.Keys.ToArray());
-            Assert.Equal(Corona, result.Domains[0].Single().ClassificationResult.SelectedOrConverted.Class);
-            Assert.Equal(Disturbance, result.Domains[1].Single().ClassificationResult.SelectedOrConverted.Class);
+            Assert.Equal(new[] { 0, 1 }, result.Groups.Keys.ToArray());
+            Assert.Equal(Corona, result.Groups[0].Single().ClassificationResult.SelectedOrConverted.Class);
+            Assert.Equal(Disturbance, result.Groups[1].Single().ClassificationResult.SelectedOrConverted.Class);
 
             var only1 = plugin.Analize(device, settings, ProcessingMode.Signals, new uint[] { 1 }, true);
-            Assert.Equal(new[] { 1 }, only1.Domains.Keys.ToArray());
-            Assert.Empty(plugin.Analize(new PdChannelCollection<IComplexPulse>(), settings, ProcessingMode.Signals, null, true).Domains);
+            Assert.Equal(new[] { 1 }, only1.Groups.Keys.ToArray());
+            Assert.Empty(plugin.Analize(new PdChannelCollection<IComplexPulse>(), settings, ProcessingMode.Signals, null, true).Groups);
         }
 
         [Fact]
