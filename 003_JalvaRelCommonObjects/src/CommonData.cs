@@ -11,5 +11,5 @@ namespace JalvaRel.CommonObjects
     public enum AdapterConnectionType { MySql, Modbus, Undefined, }
     public enum DistPhase : uint { A, B, C, }
     public enum DeviceStatus { Good, GotErrors, Inactive, }
-    public enum JointType : uint { Default, SingleType, MultipleType, CableToAir, AirToCable, }
+    public enum JointType : uint { Default, SingleType, MultipleType, CableToAir, AirToCable, Horizontal, ManualJoint, Closed, Dirty, }
 }
