@@ -4,7 +4,6 @@ using JalvaRel.Data.IXVANOR;
 using JalvaRel.Filtering;
 using JalvaRel.IO.F73;
 using JalvaRel.Location;
-using JalvaRel.PdExpert.Shared.VisualModels;
 using JalvaRel.Server.Diagnostic.Tools.Properties;
 using Odyssey.Controls;
 using OxyPlot;

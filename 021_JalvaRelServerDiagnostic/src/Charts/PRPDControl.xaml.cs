@@ -22,7 +22,6 @@ using JalvaRel.PdExpert;
 using JalvaRel.Server.Diagnostic.Tools.Charts;
 using JalvaRel.Server.Diagnostic.Tools.Properties;
 using netExtensionLib.Audio;
-using netExtensionLib.net4.Data;
 using netExtensionLib.net4.Wpf;
 using OxyPlot;
 using OxyPlot.Annotations;

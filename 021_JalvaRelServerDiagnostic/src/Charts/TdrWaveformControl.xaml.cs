@@ -1,6 +1,5 @@
 using JalvaRel.Data.RFM;
 using JalvaRel.Server.Diagnostic.Tools.Properties;
-using JalvaRel.Windows.Controls;
 using OxyPlot;
 using OxyPlot.Annotations;
 using OxyPlot.Axes;

@@ -2,7 +2,6 @@ namespace JalvaRel.Server.Diagnostic.Tools
 {
     using JalvaRel.CommonInterfaces;
     using JalvaRel.CommonObjects;
-    using JalvaRel.CommonServices;
     using JalvaRel.Reporting;
     using System;
     using System.Collections.Generic;

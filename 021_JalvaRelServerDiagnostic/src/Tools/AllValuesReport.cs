@@ -1,5 +1,4 @@
 using JalvaRel.CommonObjects;
-using JalvaRel.CommonObjects.Reports;
 using JalvaRel.CommonInterfaces;
 using JalvaRel.Reporting;
 using JalvaRel.Server.Diagnostic.Tools.Properties;

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Media;
 using JalvaRel.CommonObjects;
-using JalvaRel.CommonObjects.Reports;
 using JalvaRel.Reporting;
 using JalvaRel.Server.Diagnostic.Tools.Properties;
 using Brushes = System.Windows.Media.Brushes;

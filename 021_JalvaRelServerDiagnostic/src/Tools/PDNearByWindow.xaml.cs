@@ -2,7 +2,6 @@ namespace JalvaRel.Server.Diagnostic.Tools
 {
     using JalvaRel.CommonObjects;
     using JalvaRel.CommonObjects.Selectors;
-    using JalvaRel.CommonServices;
     using JalvaRel.Data;
     using JalvaRel.Server.Diagnostic.Charts;
     using System;

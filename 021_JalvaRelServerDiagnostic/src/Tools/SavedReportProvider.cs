@@ -4,11 +4,8 @@ using System.Linq;
 using System.Threading;
 using netExtensionLib;
 using JalvaRel.CommonObjects;
-using JalvaRel.CommonObjects.Model.Devices;
 using netExtensionLib.Xml;
-using JalvaRel.CommonObjects.Model;
 using JalvaRel.Reporting;
-using netExtensionLib.Storages;
 
 namespace JalvaRel.Server.Diagnostic.Tools
 {
