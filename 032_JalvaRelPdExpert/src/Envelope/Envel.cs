@@ -62,7 +62,8 @@ namespace JalvaRel.PdExpert
         /// <summary>
         /// Finds the patterns: peaks of the smoothed envelope (moving average over window bins) of at
         /// least formula.PeakLevel of the highest, each paired with the peak nearest half a period
-        /// later (within formula.PairTolerance bins); a peak takes part in one pattern only.
+        /// later (within formula.PairTolerance bins), strongest first; a peak inside the humps of a
+        /// pattern takes part in no other.
         /// </summary>
         internal void FindCombs(EnvelFormula formula, int window)
         {
@@ -83,9 +84,10 @@ namespace JalvaRel.PdExpert
                     .OrderBy(p => Distance(p, (a + Bins / 2) % Bins)).Cast<int?>().FirstOrDefault();
                 if (b == null)
                     continue;
-                used.Add(a);
-                used.Add(b.Value);
-                Combs.Add(new EnvelPattern(this, smooth, Math.Min(a, b.Value), Math.Max(a, b.Value)));
+                var pattern = new EnvelPattern(this, smooth, Math.Min(a, b.Value), Math.Max(a, b.Value));
+                Combs.Add(pattern);
+                // Lesser peaks inside the humps belong to this pattern.
+                used.UnionWith(pattern.Bins());
             }
         }
 

@@ -6,7 +6,8 @@ namespace JalvaRel.PdExpert
 {
     /// <summary>
     /// A pattern of an envelope: hump A at bin A and hump B at bin B, half a period later. A hump spans
-    /// the bins around its peak where the smoothed envelope stays above half the peak.
+    /// the bins around its peak where the smoothed envelope stays above half the peak, at most 45° to
+    /// either side.
     /// </summary>
     public class EnvelPattern
     {
@@ -111,9 +112,9 @@ namespace JalvaRel.PdExpert
         {
             var half = smooth[peak] / 2;
             int from = peak, to = peak;
-            while (Envel.Distance(from - 1, peak) < Envel.Bins / 4 && smooth[(from - 1 + Envel.Bins) % Envel.Bins] > half)
+            while (Envel.Distance(from - 1, peak) <= Envel.Bins / 8 && smooth[(from - 1 + Envel.Bins) % Envel.Bins] > half)
                 from--;
-            while (Envel.Distance(to + 1, peak) < Envel.Bins / 4 && smooth[(to + 1) % Envel.Bins] > half)
+            while (Envel.Distance(to + 1, peak) <= Envel.Bins / 8 && smooth[(to + 1) % Envel.Bins] > half)
                 to++;
             return Enumerable.Range(from, to - from + 1).Select(i => (i + Envel.Bins) % Envel.Bins).ToArray();
         }
