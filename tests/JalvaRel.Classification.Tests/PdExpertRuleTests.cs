@@ -65,6 +65,11 @@ namespace JalvaRel.Classification.Tests
             Assert.Equal(PdExpert.PdExpert.DefaultName, Found(result, 2).Defect.Name);
             Assert.Equal(1, Found(result, 3).Defect.Id);
             Assert.Equal(ChannelPhase.B, Found(result, 3).DeterminePhaseFromShift());
+            // In Matrix mode the measured matrix of the channel is diagnosed instead of its pulses.
+            device.Matrix = new MatrixCollection(device) { DeviceMatrix(InternalPulses(new Random(7))) };
+            var byMatrix = new PdExpert.PdExpert { Mode = ProcessingMode.Matrix, EnabledChannels = new uint[] { 0 } }.Analize(device, settings);
+            Assert.Equal(1, Found(byMatrix, 0).Defect.Id);
+            Assert.Equal(MatricConversionType.Channel, Found(byMatrix, 0).Domain.Matrix.ConversionType);
             // The failed defect of channel 0 keeps its missed rule for the details window.
             var corona = result.Groups[0].Single().DefectDescription.SelectMany(d => d.Items).Single(i => i.Defect.Id == 2);
             Assert.False(corona.IsDefect);
