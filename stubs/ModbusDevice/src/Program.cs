@@ -1,6 +1,7 @@
 // Start of the stand-in Modbus device: mono ModbusDevice.exe <port> [tcp|rtu] [unit id] [device type] [values...]
 // values: hr:<address>=<v>[,<v>...] (holding registers), ir: (input registers), co: (coils, 0/1), di: (discrete inputs),
-// text:<NAME>=<reply> (answer to "NAME ?;"), clock:<minutes> (device clock ahead of the host clock, negative: behind). It serves until the process is stopped.
+// text:<NAME>=<reply> (answer to "NAME ?;"), clock:<minutes> (device clock ahead of the host clock, negative: behind),
+// live:<channels> (streams live PD frames of that many channels, see LiveFrames). It serves until the process is stopped.
 using System;
 using System.Linq;
 using System.Threading;
@@ -13,13 +14,14 @@ namespace ModbusDevice
         {
             if (args.Length == 0)
             {
-                Console.Error.WriteLine("usage: ModbusDevice <port> [tcp|rtu] [unit id] [device type] [hr:|ir:|co:|di:<address>=<v>,... | text:<NAME>=<reply> | clock:<minutes>]...");
+                Console.Error.WriteLine("usage: ModbusDevice <port> [tcp|rtu] [unit id] [device type] [hr:|ir:|co:|di:<address>=<v>,... | text:<NAME>=<reply> | clock:<minutes> | live:<channels>]...");
                 return 1;
             }
             var rtu = args.Length > 1 && args[1].Equals("rtu", StringComparison.OrdinalIgnoreCase);
             var unit = args.Length > 2 ? byte.Parse(args[2]) : (byte)1;
             var type = args.Length > 3 ? args[3] : "GISDM";
             var device = new StandInDevice(int.Parse(args[0]), rtu, unit, type);
+            LiveFrames live = null;
             foreach (var value in args.Skip(4))
             {
                 var kind = value.Substring(0, value.IndexOf(':'));
@@ -27,6 +29,11 @@ namespace ModbusDevice
                 if (kind == "clock")
                 {
                     device.ClockOffset = TimeSpan.FromMinutes(double.Parse(value.Substring(kind.Length + 1), System.Globalization.CultureInfo.InvariantCulture));
+                    continue;
+                }
+                if (kind == "live")
+                {
+                    live = new LiveFrames(device, int.Parse(value.Substring(kind.Length + 1)));
                     continue;
                 }
                 if (kind == "text")
@@ -49,6 +56,7 @@ namespace ModbusDevice
             }
             Console.WriteLine($"Modbus device {type} (unit {unit}, {(rtu ? "RTU over TCP" : "Modbus TCP")}) on 127.0.0.1:{device.Port}");
             Thread.Sleep(Timeout.Infinite);
+            GC.KeepAlive(live);
             return 0;
         }
     }

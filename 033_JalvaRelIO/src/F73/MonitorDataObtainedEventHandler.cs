@@ -1,0 +1,4 @@
+namespace JalvaRel.IO.F73
+{
+    public delegate void MonitorDataObtainedEventHandler(object sender, MonitorDataObtainedEventArgs e);
+}
