@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using FFT;
 
 namespace JalvaRel.Data
@@ -6,21 +7,16 @@ namespace JalvaRel.Data
     public static class PulseFrequencyCalculator
     {
         /// <summary>
-        /// The main frequency of a pulse form in MHz: the peak of its spectrum (Hann window, padded to a power of two),
-        /// refined between the neighbouring bins. dt is the sample period in ns; removeMean takes the form's mean
-        /// off first. NaN for fewer than 4 samples or a flat form.
+        /// The main frequency of a pulse form in MHz: the energy-weighted mean frequency of its spectrum (Hann window,
+        /// padded to a power of two), so a damped oscillation gives its own frequency and a single hump about the
+        /// inverse of its length. dt is the sample period in ns; removeMean takes the form's mean off first. NaN for
+        /// fewer than 4 samples or a flat form.
         /// </summary>
         public static double GetFrequencyMhz(double[] signal, double dt, bool removeMean)
         {
             if (signal == null || signal.Length < 4 || dt <= 0)
                 return double.NaN;
-            double mean = 0;
-            if (removeMean)
-            {
-                foreach (var v in signal)
-                    mean += v;
-                mean /= signal.Length;
-            }
+            double mean = removeMean ? signal.Average() : 0;
             int n = 1;
             while (n < signal.Length)
                 n <<= 1;
@@ -31,24 +27,17 @@ namespace JalvaRel.Data
                 data[i] = new Complex((signal[i] - mean) * window, 0);
             }
             FourierTransform.FFT(data, FourierTransform.Direction.Forward);
-            int peak = 0;
+            double energy = 0, weighted = 0;
             for (int k = 1; k < n / 2; k++)
             {
-                if (data[k].Magnitude > data[peak].Magnitude)
-                    peak = k;
+                var e = data[k].Magnitude * data[k].Magnitude;
+                energy += e;
+                weighted += k * e;
             }
-            if (data[peak].Magnitude == 0)
+            if (energy == 0)
                 return double.NaN;
-            double bin = peak;
-            if (peak > 0 && peak < n / 2 - 1)
-            {
-                double a = data[peak - 1].Magnitude, b = data[peak].Magnitude, c = data[peak + 1].Magnitude;
-                var denominator = a - 2 * b + c;
-                if (denominator != 0)
-                    bin += 0.5 * (a - c) / denominator;
-            }
-            // bin / (n * dt ns) is in GHz.
-            return bin / (n * dt) * 1000;
+            // A bin k stands for k / (n * dt ns), in GHz.
+            return weighted / energy / (n * dt) * 1000;
         }
     }
 }

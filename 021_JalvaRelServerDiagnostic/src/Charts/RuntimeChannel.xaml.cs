@@ -28,7 +28,6 @@ namespace JalvaRel.Server.Diagnostic.Charts {
     using Microsoft.Win32;
     using System.Windows.Input;
     using JalvaRel.Filtering;
-    using JalvaRel.IO.Standard;
     using JalvaRel.CommonObjects;
     using System.Collections.ObjectModel;
     using System.Threading.Tasks;
