@@ -37,7 +37,7 @@ namespace JalvaRel.IO.F73
         private readonly object _modbus = new object();
         private Thread _thread;
         private volatile bool _stop;
-        private int? _channelSent, _groupSent;
+        private int? _channelSent;
         private bool? _tdrSent, _filterSent;
         private ushort? _sizeSent;
 
@@ -76,7 +76,7 @@ namespace JalvaRel.IO.F73
             lock (_modbus)
             {
                 Master = master;
-                _channelSent = _groupSent = null;
+                _channelSent = null;
                 _tdrSent = _filterSent = null;
                 _sizeSent = null;
                 ReadSettings();
@@ -132,7 +132,6 @@ namespace JalvaRel.IO.F73
             lock (_modbus)
             {
                 Master.WriteSingleRegister(SlaveAddress, GroupRegister, (ushort)id);
-                _groupSent = id;
                 if (CurrentGroupSettings != null)
                     CurrentGroupSettings.SelectedGroupId = id;
             }
@@ -203,7 +202,6 @@ namespace JalvaRel.IO.F73
                     collection.Groups[group.Id] = group;
                 }
                 CurrentGroupSettings = collection;
-                _groupSent = collection.SelectedGroupId;
             }
         }
 
