@@ -79,7 +79,7 @@ namespace TORROZO.Conversion.Tests
             var device = Device(2, out var channel);
             var ac = new AcousticDevice { new AcousticChannel { Number = 2, SamplingRate = 1000000 } };
             for (int i = 0; i < 10; i++)
-                ac[0].Points.Add(new AcousticChannel.Point { Amplitude = i });
+                ac[0].Points.Add(new BaseAcousticPoint(i, i, 50, ac[0]));
             var dat = DatFileConverter.ConvertAC(device, channel, ac, new UserCodeICU(), new LogicalNode(), Time, null, 1, 0.5f, 0.1f, 0.2f);
             AssertFrame(dat);
             var file = Read(dat);

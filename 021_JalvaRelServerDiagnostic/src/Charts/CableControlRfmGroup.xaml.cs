@@ -12,7 +12,6 @@ using JalvaRel.CommonObjects;
 using JalvaRel.Data;
 using JalvaRel.Data.RFM;
 using JalvaRel.Data.RFM.Models;
-using PdDisplay = JalvaRel.Data.PdDisplay;
 using JalvaRel.Location;
 using JalvaRel.PdExpert;
 using JalvaRel.Server.Diagnostic.Tools.Properties;
