@@ -43,6 +43,35 @@ namespace JalvaRel.CommonObjects
         /// </summary>
         public bool IsVirtual { get; set; }
 
+        /// <summary>
+        /// A device of a virtual type (no hardware behind it, its values are computed), set by the data source.
+        /// </summary>
+        public bool IsTypeVirtual { get; set; }
+
+        /// <summary>
+        /// Connection attributes of the device, filled by the data source.
+        /// </summary>
+        public DbItemCollection<DeviceAttribute> Attributes { get; set; } = new DbItemCollection<DeviceAttribute>(true);
+
+        /// <summary>
+        /// Modbus slave address of the device (dat_device.addr), set by the data source.
+        /// </summary>
+        public int DeviceModebusAddress { get; set; }
+
+        /// <summary>
+        /// The names of the site objects from the root down and the device's, joined by "/".
+        /// </summary>
+        public string FullName
+        {
+            get
+            {
+                var names = new List<string> { Name };
+                for (var o = Owner; o != null; o = o.Owner)
+                    names.Insert(0, o.Name);
+                return string.Join("/", names);
+            }
+        }
+
         public bool HasTrendGroups => Children.SelectMany(g => g.GetAllSignals()).Any(s => s.HasTrendGroups);
 
         public bool IsSetpointsLoaded { get; private set; }
