@@ -25,13 +25,13 @@ namespace Jalvarel.Expert.Kernel.Tools
                 canvas.DrawLine(0, height / 2f, width, height / 2f, axis);
                 if (points.Length > 0)
                 {
-                    var min = points.Min(p => p.Amplitude);
-                    var max = points.Max(p => p.Amplitude);
+                    var min = points.Min(p => p.ActualAmplitude);
+                    var max = points.Max(p => p.ActualAmplitude);
                     var span = max > min ? max - min : 1;
                     foreach (var pulse in points)
                     {
                         var x = (float)((pulse.Phase % 360 + 360) % 360 / 360 * (width - 1));
-                        var y = (float)((height - 1) * (1 - (pulse.Amplitude - min) / span));
+                        var y = (float)((height - 1) * (1 - (pulse.ActualAmplitude - min) / span));
                         canvas.DrawCircle(x, y, 1.5f, paint);
                     }
                 }

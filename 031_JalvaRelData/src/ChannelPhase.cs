@@ -8,6 +8,15 @@ namespace JalvaRel.Data
         NotDefine,
         A,
         B,
-        C
+        C,
+
+        // Phases the three-phase PRPD view places at their angle: A 0, B 120, C 240 degrees and the line voltages
+        // AB 60, BC 180, CA 300 degrees.
+        ChanA,
+        ChanB,
+        ChanC,
+        ChanAb,
+        ChanBc,
+        ChanCa
     }
 }

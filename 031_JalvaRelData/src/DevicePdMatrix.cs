@@ -56,5 +56,10 @@ namespace JalvaRel.Data
         /// True when the amplitude rows were converted from a logarithmic to a linear scale.
         /// </summary>
         public bool LogarithmicConversionApplied { get; set; }
+
+        public double? ActualPulseCount { get; set; }
+        public bool? Reconstructed { get; set; }
+        public bool RearrangePrpdAtDisplay { get; set; }
+        public double? NoiseLevelUser { get; set; }
     }
 }

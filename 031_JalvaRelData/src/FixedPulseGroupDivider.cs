@@ -12,25 +12,30 @@ namespace JalvaRel.Data
     public class FixedPulseGroupDivider
     {
         private readonly object _lock = new object();
-        private readonly List<PulseGroup> _groups = new List<PulseGroup>();
+        private readonly List<FixedPulseGroup> _groups = new List<FixedPulseGroup>();
         private int _nextId;
 
         public int Id { get; set; }
 
         public double Dt { get; private set; }
 
-        public IEnumerable<PulseGroup> Groups
+        public IEnumerable<FixedPulseGroup> Groups
         {
             get { lock (_lock) return _groups.ToList(); }
         }
 
         public void AddPulse(float[] pulse, bool groupPulses, double dt, double threshold = 0.5, int maxGroups = 32)
         {
+            AddPulse(pulse?.Select(v => (double)v).ToArray(), groupPulses, dt, threshold, maxGroups);
+        }
+
+        public void AddPulse(double[] pulse, bool groupPulses, double dt, double threshold = 0.5, int maxGroups = 32)
+        {
             if (pulse == null || pulse.Length == 0) return;
             lock (_lock)
             {
                 Dt = dt;
-                PulseGroup best = null;
+                FixedPulseGroup best = null;
                 var bestR = double.MinValue;
                 foreach (var g in _groups)
                 {
@@ -44,7 +49,7 @@ namespace JalvaRel.Data
 
                 if (best == null || (bestR < threshold && _groups.Count < maxGroups))
                 {
-                    best = new PulseGroup(this, _nextId++);
+                    best = new FixedPulseGroup(this, _nextId++);
                     _groups.Add(best);
                 }
                 best.Add(pulse);
@@ -54,7 +59,7 @@ namespace JalvaRel.Data
         /// <summary>
         /// Pearson correlation over the common length; 0 when either pulse is flat.
         /// </summary>
-        public static double Correlation(float[] a, float[] b)
+        public static double Correlation(double[] a, double[] b)
         {
             var n = Math.Min(a.Length, b.Length);
             if (n == 0) return 0;
@@ -72,32 +77,6 @@ namespace JalvaRel.Data
             }
             if (saa <= 0 || sbb <= 0) return 0;
             return sab / Math.Sqrt(saa * sbb);
-        }
-
-        public class PulseGroup
-        {
-            private float[] _last;
-
-            internal PulseGroup(FixedPulseGroupDivider parent, int id)
-            {
-                Parent = parent;
-                Id = id;
-            }
-
-            public FixedPulseGroupDivider Parent { get; }
-            public int Id { get; }
-            public int Count { get; private set; }
-
-            internal void Add(float[] pulse)
-            {
-                _last = pulse;
-                Count++;
-            }
-
-            /// <summary>
-            /// The latest pulse of the group.
-            /// </summary>
-            public float[] Back() => _last;
         }
     }
 }

@@ -13,5 +13,8 @@ namespace JalvaRel.Data
         OverheadPowerLines,
         PulseSource,
         Any,
+        None = Unknown,
+        UNKNOWN = Unknown,
+        Undefined = Unknown,
     }
 }

@@ -5,7 +5,7 @@ namespace JalvaRel.Data
     /// <summary>
     /// The pulses of one measurement channel.
     /// </summary>
-    public interface IPdChannel<T> : IList<T>
+    public interface IPdChannel<T> : IList<T> where T : IComplexPulse
     {
         int Number { get; }
         bool IsHF { get; set; }
@@ -15,5 +15,22 @@ namespace JalvaRel.Data
         /// Length of the measurement in seconds.
         /// </summary>
         double MeasureLength { get; set; }
+
+        /// <summary>
+        /// The device the channel belongs to.
+        /// </summary>
+        IPdDevice<T> Owner { get; }
+
+        /// <summary>
+        /// Amplitude at the bottom of the channel's scale (negative for a bipolar scale).
+        /// </summary>
+        double ScaleBase { get; }
+
+        /// <summary>
+        /// Mains phase the channel is connected to, and the phase the user wants it shown against.
+        /// </summary>
+        ChannelPhase ChannelPhase { get; }
+        ChannelPhase ChannelPhaseUser { get; set; }
+        MeasurementTriggerType MeasurementTrigger { get; }
     }
 }

@@ -7,5 +7,17 @@ namespace JalvaRel.Data
     public interface IPdDevice
     {
         int SyncType { get; }
+
+        MatrixCollection Matrix { get; }
+
+        /// <summary>
+        /// Mains period in seconds.
+        /// </summary>
+        double Period { get; }
+
+        /// <summary>
+        /// Pulse forms stored apart from the pulses; null when the dataset has none.
+        /// </summary>
+        PdWaveform Waveform { get; }
     }
 }

@@ -19,5 +19,26 @@ namespace JalvaRel.Data
         /// </summary>
         CommonDataModel.TransportMatrix TransportMatrixSource { get; }
         object Tag { get; }
+
+        PdDeviceAttributes Attributes { get; }
+        int MaxChannels { get; }
+        int SyncType { get; }
+
+        /// <summary>
+        /// Phase shift of the device's synchronisation (degrees), and the user's own value for the dataset if set.
+        /// </summary>
+        double PhaseShift { get; }
+        double? PhaseShiftCustom { get; }
+        PdWaveform Waveform { get; }
+
+        /// <summary>
+        /// Sampling period of the pulse forms, ns.
+        /// </summary>
+        double WaveformSamplingPeriod { get; }
+
+        /// <summary>
+        /// The pulse forms were read into the pulses already (no PdWaveform block left to unpack).
+        /// </summary>
+        bool WaveformsLoaded { get; }
     }
 }

@@ -18,5 +18,10 @@ namespace JalvaRel.Data
         /// Mains frequency of the patterns, Hz.
         /// </summary>
         public double Frequency { get; set; } = 50;
+
+        /// <summary>
+        /// Seconds the matrices were accumulated over in all (NaN when the device does not say).
+        /// </summary>
+        public double TotalMeasurementLength { get; set; } = double.NaN;
     }
 }

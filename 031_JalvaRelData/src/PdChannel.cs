@@ -15,7 +15,15 @@ namespace JalvaRel.Data
 
         public int Number { get; }
         public PdChannelCollection<T> Owner { get; }
-        public bool IsEnabled { get; set; }
+
+        IPdDevice<T> IPdChannel<T>.Owner => Owner;
+
+        private bool _isEnabled;
+
+        /// <summary>
+        /// A channel the device measured is shown unless the user switched it off (IsManuallyDisabled).
+        /// </summary>
+        public bool IsEnabled { get => _isEnabled && !IsManuallyDisabled; set => _isEnabled = value; }
         public bool IsHF { get; set; }
         public MeasurementType MeasurementType { get; set; }
 
@@ -55,5 +63,33 @@ namespace JalvaRel.Data
         /// The reflectogram measured on the channel, if any.
         /// </summary>
         public Reflectogram Reflectogram { get; set; }
+
+        /// <summary>
+        /// Switched off by the viewer (not by the device); IsEnabled is false while set.
+        /// </summary>
+        public bool IsManuallyDisabled { get; set; }
+
+        /// <summary>
+        /// The sensitivity the dataset came with, kept while the user's Sens differs from it.
+        /// </summary>
+        public float? SensDefault { get; set; }
+
+        public ChannelPhase ChannelPhase { get; set; }
+        public ChannelPhase ChannelPhaseUser { get; set; }
+
+        /// <summary>
+        /// Noise level the user set for the expert (in the channel's unit); null when not set.
+        /// </summary>
+        public double? NoiseLevelUser { get; set; }
+
+        /// <summary>
+        /// The channel's own choice of the expert's 120-degree (three-phase) shift; null follows the global setting.
+        /// </summary>
+        public bool? PdExpertForce120Shift { get; set; }
+
+        /// <summary>
+        /// Sound of the channel (acoustic sensors), if recorded.
+        /// </summary>
+        public AudioSignal Audio { get; set; }
     }
 }

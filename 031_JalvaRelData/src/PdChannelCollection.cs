@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace JalvaRel.Data
 {
@@ -44,6 +45,58 @@ namespace JalvaRel.Data
         /// Pulse forms stored apart from the pulses; null when the dataset has none.
         /// </summary>
         public PdWaveform Waveform { get; set; }
+
+        public double? PhaseShiftCustom { get; set; }
+
+        /// <summary>
+        /// Sampling period of the pulse forms, ns (10 ns when the device does not say).
+        /// </summary>
+        public double WaveformSamplingPeriod { get; set; } = 10;
+
+        public bool WaveformsLoaded { get; set; }
+
+        /// <summary>
+        /// Adds the channels (and matrices) of another device after the last channel here, renumbered from the
+        /// next free number, and returns for each its number there (Key) and its number here (Value).
+        /// </summary>
+        public List<KeyValuePair<int, int>> Append(IPdDevice<T> other)
+        {
+            var result = new List<KeyValuePair<int, int>>();
+            var next = _channels.Count == 0 ? 0 : _channels.Keys.Max() + 1;
+            if (Matrix != null && Matrix.Count > 0)
+                next = System.Math.Max(next, Matrix.Max(m => m.Channel) + 1);
+            var numbers = other.Select(c => c.Number);
+            if (other.Matrix != null)
+                numbers = numbers.Concat(other.Matrix.Select(m => m.Channel));
+            foreach (var number in numbers.Distinct().OrderBy(n => n))
+                result.Add(new KeyValuePair<int, int>(number, next + number));
+            var map = result.ToDictionary(p => p.Key, p => p.Value);
+            foreach (var channel in other)
+            {
+                var copy = new PdChannel<T>(map[channel.Number], this)
+                {
+                    IsEnabled = channel.IsEnabled, IsHF = channel.IsHF, MeasurementType = channel.MeasurementType,
+                    MeasureLength = channel.MeasureLength, Class = channel.Class, Sens = channel.Sens, ScaleBase = channel.ScaleBase,
+                    ScaleFactor = channel.ScaleFactor, RatedVoltage = channel.RatedVoltage, MeasurementTrigger = channel.MeasurementTrigger,
+                    Reflectogram = channel.Reflectogram, ChannelPhase = channel.ChannelPhase, ChannelPhaseUser = channel.ChannelPhaseUser,
+                    Audio = channel.Audio
+                };
+                copy.AddRange(channel);
+                _channels[copy.Number] = copy;
+            }
+            if (other.Matrix != null)
+            {
+                if (Matrix == null)
+                    Matrix = new MatrixCollection(this);
+                foreach (var matrix in other.Matrix)
+                {
+                    if (matrix is DevicePdMatrix device)
+                        device.Channel = map[matrix.Channel];
+                    Matrix.Add(matrix);
+                }
+            }
+            return result;
+        }
 
         public IEnumerable<PdChannel<T>> Values => _channels.Values;
 

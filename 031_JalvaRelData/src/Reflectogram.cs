@@ -8,5 +8,25 @@ namespace JalvaRel.Data
     public class Reflectogram
     {
         public List<double> Items { get; } = new List<double>();
+
+        /// <summary>
+        /// Sampling period of the reflectogram's signals.
+        /// </summary>
+        public double Dt { get; set; }
+
+        /// <summary>
+        /// Devices started together (one synchronous start) share this id; null when the device was started alone.
+        /// </summary>
+        public int? SyncGroupId { get; set; }
+
+        /// <summary>
+        /// The signals may be summed into groups (false when the device sent them already averaged).
+        /// </summary>
+        public bool CanAccumulate { get; set; } = true;
+
+        /// <summary>
+        /// This device started the synchronous start its group belongs to.
+        /// </summary>
+        public bool IsWaveformMaster { get; set; }
     }
 }

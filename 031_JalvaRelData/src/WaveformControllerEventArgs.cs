@@ -13,6 +13,6 @@ namespace JalvaRel.Data
         public int Count { get; set; }
         public byte Channel { get; set; }
         public double Dt { get; set; }
-        public float[] Source { get; set; }
+        public double[] Source { get; set; }
     }
 }

@@ -84,18 +84,18 @@ namespace JalvaRel.PdExpert
             if (pulses.Count == 0)
                 return result;
 
-            result.Min = pulses.Min(p => p.Amplitude);
-            result.Max = pulses.Max(p => p.Amplitude);
+            result.Min = pulses.Min(p => p.ActualAmplitude);
+            result.Max = pulses.Max(p => p.ActualAmplitude);
             if (result.Max <= result.Min)
                 result.Max = result.Min + 1;
-            result.Duration = pulses.Max(p => p.Time) - pulses.Min(p => p.Time) + period;
+            result.Duration = (pulses.Max(p => p.ActualTimeOfArrival) - pulses.Min(p => p.ActualTimeOfArrival)) / 1000 + period;
 
             foreach (var p in pulses)
             {
                 var phase = p.Phase % 360;
                 if (phase < 0) phase += 360;
                 var x = (int)Math.Round(PDMatrix.Scale(phase, 0, 360, 0, mx - 1));
-                var y = (int)Math.Round(PDMatrix.Scale(p.Amplitude, result.Min, result.Max, 0, my - 1));
+                var y = (int)Math.Round(PDMatrix.Scale(p.ActualAmplitude, result.Min, result.Max, 0, my - 1));
                 result.Matrix[x, y]++;
             }
             return result;

@@ -25,7 +25,10 @@ namespace JalvaRel.Classification.Tests
             public double ActualTimeOfArrival => Time * 1000;
             public double TimeOfArrival => Time * 1000;
             public FilterState FilterState { get; set; }
-            public PdChannel<IComplexPulse> Owner { get; set; }
+            public IPdChannel<IComplexPulse> Owner { get; set; }
+            public double AdditionalShift { get; set; }
+            public float TimeDelay => 0;
+            public float Duration => 0;
         }
 
         private static double Gauss(Random r) => Math.Sqrt(-2 * Math.Log(1 - r.NextDouble())) * Math.Cos(2 * Math.PI * r.NextDouble());

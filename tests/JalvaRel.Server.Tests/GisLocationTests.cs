@@ -23,7 +23,10 @@ namespace JalvaRel.Server.Tests
             public double ActualTimeOfArrival { get; set; }
             public double TimeOfArrival => ActualTimeOfArrival;
             public FilterState FilterState { get; set; }
-            public PdChannel<IComplexPulse> Owner { get; set; }
+            public IPdChannel<IComplexPulse> Owner { get; set; }
+            public double AdditionalShift { get; set; }
+            public float TimeDelay => 0;
+            public float Duration => 0;
         }
 
         /// <summary>

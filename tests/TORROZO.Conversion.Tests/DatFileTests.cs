@@ -23,7 +23,10 @@ namespace TORROZO.Conversion.Tests
             public double ActualTimeOfArrival { get; set; }
             public double TimeOfArrival => ActualTimeOfArrival;
             public FilterState FilterState { get; set; }
-            public PdChannel<IComplexPulse> Owner { get; set; }
+            public IPdChannel<IComplexPulse> Owner { get; set; }
+            public double AdditionalShift { get; set; }
+            public float TimeDelay => 0;
+            public float Duration => 0;
         }
 
         static readonly DateTime Time = new DateTime(2024, 3, 4, 5, 6, 7, 89);

@@ -74,7 +74,10 @@ namespace TR60.Core.Tests
 
         class Pulse : IComplexPulse
         {
-            public PdChannel<IComplexPulse> Owner { get; set; }
+            public IPdChannel<IComplexPulse> Owner { get; set; }
+            public double AdditionalShift { get; set; }
+            public float TimeDelay => 0;
+            public float Duration => 0;
             public double ActualAmplitude { get; set; }
             public double TimeOfArrival { get; set; }
             public double ActualTimeOfArrival => TimeOfArrival;

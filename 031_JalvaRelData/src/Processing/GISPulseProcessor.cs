@@ -2,9 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using JalvaRel.Data;
-using JalvaRel.Data.Processing;
 
-namespace JalvaRel.PdExpert
+namespace JalvaRel.Data.Processing
 {
     /// <summary>
     /// Locates discharges between two sensors of a GIS by the difference of the pulses' arrival times.
@@ -20,11 +19,11 @@ namespace JalvaRel.PdExpert
         /// Pairs each pulse of sensor 0 with the nearest pulse of sensor 1 whose arrival differs by no more than the
         /// settings' pairing window (each sensor-1 pulse used once). Null when no pair is found. Both sensors must use
         /// the same synchronisation (syncType) for their times to compare; filter, when given, keeps only the
-        /// sensor-0 pulses inside its pattern.
+        /// sensor-0 pulses that are also in it.
         /// </summary>
-        public GISPulseProcessorResult Process(IEnumerable<IComplexPulse> pulses0, IEnumerable<IComplexPulse> pulses1, GISPulseProcessorSettings settings, DateTime time, int syncType, PDMatrix filter)
+        public GISPulseProcessorResult Process(IEnumerable<IComplexPulse> pulses0, IEnumerable<IComplexPulse> pulses1, GISPulseProcessorSettings settings, DateTime time, int syncType, IEnumerable<IComplexPulse> filter)
         {
-            var source = (filter == null ? pulses0 : filter.UseAsMask(pulses0)).OrderBy(p => p.TimeOfArrival).ToList();
+            var source = (filter == null ? pulses0 : pulses0.Intersect(filter)).OrderBy(p => p.TimeOfArrival).ToList();
             var targets = pulses1.OrderBy(p => p.TimeOfArrival).ToList();
             var used = new bool[targets.Count];
             var window = settings.MaxDelay;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using JalvaRel.Data;
 
-namespace JalvaRel.PdExpert
+namespace JalvaRel.Data.Processing
 {
     /// <summary>
     /// The pulses of a sensor's channel in one dataset, with the dataset's time.

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using JalvaRel.Data.Processing;
+using System.Xml.Serialization;
 
-namespace JalvaRel.PdExpert
+namespace JalvaRel.Data.Processing
 {
     /// <summary>
     /// Settings of the time-of-arrival location between two sensors. A pulse reaching sensor 1 Δt ns after sensor 0
@@ -17,6 +17,26 @@ namespace JalvaRel.PdExpert
         public const double LightSpeed = 0.299792458;
 
         public bool IsRelative { get; set; }
+
+        /// <summary>
+        /// The section length is known (Distance): the opposite of IsRelative.
+        /// </summary>
+        [XmlIgnore]
+        public bool IsAbsolute { get => !IsRelative; set => IsRelative = !value; }
+
+        /// <summary>
+        /// Of each result only its strongest signal (GISPulseProcessorResult.Max) is used.
+        /// </summary>
+        public bool AutomaticFiltration { get; set; }
+
+        /// <summary>
+        /// The sensors' delays are given in ns (Offset0/Offset1) instead of cable metres.
+        /// </summary>
+        public bool OffsetInNs { get; set; }
+
+        public double Offset0 { get; set; }
+
+        public double Offset1 { get; set; }
 
         public bool OffsetInM { get; set; }
 
@@ -37,6 +57,8 @@ namespace JalvaRel.PdExpert
         /// </summary>
         public double CorrectedDifference(double difference)
         {
+            if (OffsetInNs)
+                difference -= Offset1 - Offset0;
             if (!OffsetInM)
                 return difference;
             return difference - (Offset1Meters - Offset0Meters) / ShortFactorSensor.Speed;
@@ -45,7 +67,8 @@ namespace JalvaRel.PdExpert
         /// <summary>
         /// Longest pairing window, ns.
         /// </summary>
-        public double MaxDelay => Distance / ShortFactor.Speed + Math.Abs(Offset1Meters - Offset0Meters) / ShortFactorSensor.Speed;
+        public double MaxDelay => Distance / ShortFactor.Speed + Math.Abs(Offset1Meters - Offset0Meters) / ShortFactorSensor.Speed
+                                  + (OffsetInNs ? Math.Abs(Offset1 - Offset0) : 0);
 
         /// <summary>
         /// The section length the delays show: the largest travelled distance of the pairs, up to MaxDistance.
@@ -59,13 +82,22 @@ namespace JalvaRel.PdExpert
         }
 
         /// <summary>
-        /// distance: L + v·Δt (twice the distance from sensor 0; L is maxDistance in relative mode, MaxDistance
-        /// otherwise); sensorDistance: v·Δt, the difference of the paths to the two sensors.
+        /// sensorDistance: v·Δt, the difference of the paths to the two sensors. distance: in relative mode
+        /// maxDistance + v·Δt, twice the distance from sensor 0 (the callers halve it); in absolute mode the distance
+        /// from sensor 0 itself, (Distance + v·Δt) / 2 over the known section length Distance.
         /// </summary>
         public void GetDistance(double difference, double maxDistance, out double distance, out double sensorDistance)
         {
             sensorDistance = CorrectedDifference(difference) * ShortFactor.Speed;
-            distance = (IsRelative ? maxDistance : MaxDistance) + sensorDistance;
+            distance = IsRelative ? maxDistance + sensorDistance : (Distance + sensorDistance) / 2;
+        }
+
+        /// <summary>
+        /// GetDistance under the name the viewer calls it.
+        /// </summary>
+        public void GetActualDistanceDistance(double difference, double maxDistance, out double distance, out double sensorDistance)
+        {
+            GetDistance(difference, maxDistance, out distance, out sensorDistance);
         }
     }
 }

@@ -1,7 +1,7 @@
 using System;
-using JalvaRel.Data.Processing;
+using System.Linq;
 
-namespace JalvaRel.PdExpert
+namespace JalvaRel.Data.Processing
 {
     /// <summary>
     /// The pulses of one moment seen on both sensors: their arrival differences.
@@ -11,5 +11,10 @@ namespace JalvaRel.PdExpert
         public DateTime Time { get; set; }
 
         public GisResultDiff[] Signals { get; set; }
+
+        /// <summary>
+        /// The signal with the most pairs (null when there are none).
+        /// </summary>
+        public GisResultDiff Max => Signals?.OrderByDescending(s => s.Items.Count).FirstOrDefault();
     }
 }

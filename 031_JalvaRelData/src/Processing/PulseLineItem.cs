@@ -1,4 +1,4 @@
-namespace JalvaRel.PdExpert
+namespace JalvaRel.Data.Processing
 {
     /// <summary>
     /// One bin of a location histogram: how many located pulses lie at Meters.

@@ -1,4 +1,4 @@
-namespace JalvaRel.PdExpert
+namespace JalvaRel.Data.Processing
 {
     /// <summary>
     /// A named slowing factor of a medium (speed of light / propagation speed), e.g. SF6 1.0003 or cable 1.42.
@@ -18,6 +18,11 @@ namespace JalvaRel.PdExpert
         public string Name { get; set; }
 
         public double Value { get; set; } = 1.0;
+
+        /// <summary>
+        /// Language (two-letter) the name is written in; empty for a factor of every language.
+        /// </summary>
+        public string Lang { get; set; }
 
         /// <summary>
         /// Propagation speed in the medium, m/ns.
