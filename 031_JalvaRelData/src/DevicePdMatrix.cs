@@ -61,5 +61,10 @@ namespace JalvaRel.Data
         public bool? Reconstructed { get; set; }
         public bool RearrangePrpdAtDisplay { get; set; }
         public double? NoiseLevelUser { get; set; }
+
+        /// <summary>
+        /// The phase-frequency table the device sent with the matrix, if any.
+        /// </summary>
+        public FrequencyTable FrequencyTable { get; set; }
     }
 }

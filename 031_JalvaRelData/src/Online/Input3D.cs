@@ -1,0 +1,14 @@
+namespace JalvaRel.Data.Online
+{
+    /// <summary>
+    /// A pulse of the live 3-D PRPD: amplitude in display units, phase (degrees) and the mains period it fell in.
+    /// </summary>
+    public class Input3D
+    {
+        public float Amp { get; set; }
+
+        public float Phase { get; set; }
+
+        public float Period { get; set; }
+    }
+}
