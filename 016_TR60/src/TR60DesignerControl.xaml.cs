@@ -15,7 +15,7 @@ using System.Timers;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using JalvaRel.Data.CommonDataModel.DeviceMeasurement;
+using static JalvaRel.Data.CommonDataModel.DeviceMeasurement;
 using TR60.Core;
 
 namespace TR60

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using JalvaRel.Data.CommonDataModel;
 using JalvaRel.Server.Diagnostic.Charts;
 using Privilix.Portable.DataModel;
+using DeviceMeasurement = Privilix.Portable.DataModel.DeviceMeasurement;
 using Privilix.Portable.Properties;
 using netExtensionLib.Xml;
 using System.IO;

@@ -1,5 +1,5 @@
 using JalvaRel.Data;
-using JalvaRel.Data.Processing.PDSensorPack;
+using static JalvaRel.Data.Processing.PDSensorPack;
 using JalvaRel.Server.Diagnostic.Tools.Properties;
 using netExtensionLib.Colors;
 using HelixToolkit.Wpf;

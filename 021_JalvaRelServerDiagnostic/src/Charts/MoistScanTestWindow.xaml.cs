@@ -1,4 +1,4 @@
-using JalvaRel.Data.Processing.LocationUnit3D;
+using static JalvaRel.Data.Processing.LocationUnit3D;
 using OxyPlot;
 using OxyPlot.Annotations;
 using System;

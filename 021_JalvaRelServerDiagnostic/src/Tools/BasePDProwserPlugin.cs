@@ -2,7 +2,7 @@ using JalvaRel.CommonInterfaces;
 using JalvaRel.CommonObjects;
 using JalvaRel.CommonObjects.Selectors;
 using JalvaRel.Data;
-using JalvaRel.Data.CommonDataModel.DeviceMeasurement;
+using static JalvaRel.Data.CommonDataModel.DeviceMeasurement;
 using JalvaRel.Data.DefaultHandlers;
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,7 @@
 using JalvaRel.CommonObjects;
 using JalvaRel.CommonObjects.Selectors;
 using JalvaRel.Data;
-using JalvaRel.Data.CommonDataModel.DeviceMeasurement;
+using static JalvaRel.Data.CommonDataModel.DeviceMeasurement;
 using JalvaRel.Data.DefaultHandlers;
 using MySql.Data.MySqlClient;
 using System;

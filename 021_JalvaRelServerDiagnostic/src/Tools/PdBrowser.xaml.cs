@@ -1,7 +1,7 @@
 using JalvaRel.CommonObjects;
 using JalvaRel.CommonObjects.Selectors;
 using JalvaRel.Data;
-using JalvaRel.Data.CommonDataModel.DeviceMeasurement;
+using DeviceMeasurement = JalvaRel.Data.CommonDataModel.DeviceMeasurement;
 using JalvaRel.Data.Processing;
 using JalvaRel.PdExpert;
 using JalvaRel.Server.Diagnostic.Charts;

@@ -7,6 +7,7 @@ using JalvaRel.Server.Standard.Analysers;
 using JalvaRel.Server.Standard.UserControls.DeviceFolder;
 using JalvaRel.Server.Standard.UserControls.TimeLine;
 using Privilix.Portable.DataModel;
+using DeviceMeasurement = Privilix.Portable.DataModel.DeviceMeasurement;
 using Privilix.Portable.Devices.DrWorks;
 using Privilix.Portable.Properties;
 using TORROZO.Conversion.Standard;
