@@ -32,5 +32,10 @@ namespace JalvaRel.Data
         ChannelPhase ChannelPhase { get; }
         ChannelPhase ChannelPhaseUser { get; set; }
         MeasurementTriggerType MeasurementTrigger { get; }
+
+        /// <summary>
+        /// Sensitivity of the channel's sensor (nC per V).
+        /// </summary>
+        float Sens { get; }
     }
 }

@@ -18,6 +18,6 @@ namespace JalvaRel.Data
         /// <summary>
         /// Pulse forms stored apart from the pulses; null when the dataset has none.
         /// </summary>
-        PdWaveform Waveform { get; }
+        PdWaveform Waveform { get; set; }
     }
 }

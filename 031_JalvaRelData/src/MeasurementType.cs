@@ -60,5 +60,6 @@ namespace JalvaRel.Data
         TukConnectSin,
         KgsSin,
         Goose,
+        Power,
     }
 }

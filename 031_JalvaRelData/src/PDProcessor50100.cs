@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Numerics;
 
 namespace JalvaRel.Data
@@ -32,6 +33,56 @@ namespace JalvaRel.Data
             /// </summary>
             public double Percent50 { get; set; }
             public double Percent100 { get; set; }
+
+            /// <summary>
+            /// The mains frequency the components refer to, Hz.
+            /// </summary>
+            public double Freq { get; set; }
+        }
+
+        /// <summary>
+        /// ProcessMatrix over the phases of the pulses (one cell a degree) at the mains frequency of their device
+        /// (50 Hz when it is not known).
+        /// </summary>
+        public static Result Calculate(IEnumerable<IComplexPulse> pulses, double threshold)
+        {
+            var distribution = new double[360, 1];
+            double frequency = 50;
+            foreach (var pulse in pulses)
+            {
+                var period = pulse.Owner?.Owner?.Period ?? 0;
+                if (period > 0)
+                    frequency = 1 / period;
+                var phase = (int)Math.Floor(pulse.Phase.ShiftPhase(0));
+                distribution[Math.Min(phase, 359), 0]++;
+            }
+            return ProcessMatrix(distribution, frequency, threshold);
+        }
+
+        /// <summary>
+        /// ProcessMatrix over the cells of a device matrix at the frequency of its collection (50 Hz without one).
+        /// </summary>
+        public static Result Calculate(IPdMatrix matrix, double threshold)
+        {
+            var data = new double[Math.Max(matrix.Mx, 1), Math.Max(matrix.My, 1)];
+            foreach (var item in matrix.Items)
+            {
+                if (item.X >= 0 && item.X < matrix.Mx && item.Y >= 0 && item.Y < matrix.My)
+                    data[item.X, item.Y] += item.Count;
+            }
+            return ProcessMatrix(data, matrix.Owner?.Frequency ?? 50, threshold);
+        }
+
+        /// <summary>
+        /// ProcessMatrix over counts held as unsigned integers.
+        /// </summary>
+        public static Result ProcessMatrix(uint[,] matrix, double frequency, double threshold)
+        {
+            var data = new double[matrix.GetLength(0), matrix.GetLength(1)];
+            for (int i = 0; i < matrix.GetLength(0); i++)
+                for (int j = 0; j < matrix.GetLength(1); j++)
+                    data[i, j] = matrix[i, j];
+            return ProcessMatrix(data, frequency, threshold);
         }
 
         /// <param name="matrix">counts by [phase, amplitude] over one mains period</param>
@@ -50,6 +101,7 @@ namespace JalvaRel.Data
             int bins = Math.Max(padded / 2 + 1, MinSourceLength);
             var result = new Result
             {
+                Freq = frequency,
                 Source = new double[bins],
                 Components = new Complex[Harmonics + 1],
             };

@@ -13,6 +13,7 @@ using System.Windows.Media;
 using System.Xml.Linq;
 using System.Xml.XPath;
 using JalvaRel.Data;
+using CableTemperatureSettings = JalvaRel.Server.DB.CableTemperatureSettings;
 using JalvaRel.Data.PdDisplay;
 using JalvaRel.Data.PdExpertStructures.RFM;
 using JalvaRel.Data.RFM;

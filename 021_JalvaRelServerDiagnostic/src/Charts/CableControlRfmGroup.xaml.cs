@@ -10,6 +10,8 @@ using System.Windows.Input;
 using JalvaRel.CommonControlos;
 using JalvaRel.CommonObjects;
 using JalvaRel.Data;
+using PdDisplay = JalvaRel.Data.PdDisplay;
+using CableTemperatureSettings = JalvaRel.Server.DB.CableTemperatureSettings;
 using JalvaRel.Data.RFM;
 using JalvaRel.Data.RFM.Models;
 using JalvaRel.Location;

@@ -5,7 +5,8 @@ namespace JalvaRel.Data.CDMv2
 {
     /// <summary>
     /// PD part of a CDM dataset header: PRPD table resolutions, the seconds of PRPD saved, and one table entry per
-    /// channel (the tables themselves are deflate-packed ushort[phase, amplitude] blocks in the matrix block).
+    /// channel (the tables themselves are deflate-packed ushort[phase, amplitude] blocks in the matrix block), then the
+    /// mains frequency (Hz) the tables were synchronised to.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public struct stPDParameters
@@ -18,5 +19,7 @@ namespace JalvaRel.Data.CDMv2
 
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = ChannelCount)]
         public stPDTableParam[] PDTableParam;
+
+        public float Frequency;
     }
 }

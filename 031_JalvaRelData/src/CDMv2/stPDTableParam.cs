@@ -6,7 +6,7 @@ namespace JalvaRel.Data.CDMv2
     /// One channel's PRPD table in a CDM dataset: on/off, amplitude range (±MaxVoltage), averaged periods, PDI and
     /// Q02 (mV), and where its packed table lies in the matrix block (byte shift and packed size); then the channel's
     /// sensor sensitivity (nC per V), the trends (hundredths a year) and jumps (%) of PDI and Q02, the positive and
-    /// negative pulses counted, and the reflectogram blocks saved.
+    /// negative pulses counted, the reflectogram blocks saved and the rated voltage of the object (kV).
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public struct stPDTableParam
@@ -26,5 +26,6 @@ namespace JalvaRel.Data.CDMv2
         public uint SumPDPlus;
         public uint SumPDMinus;
         public ushort TDRBlocks;
+        public float RatedVoltage;
     }
 }

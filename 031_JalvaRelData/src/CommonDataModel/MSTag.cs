@@ -19,6 +19,11 @@ namespace JalvaRel.Data.CommonDataModel
         /// <summary>
         /// A copy of the tag for another mod.
         /// </summary>
+        public MSTag Clone()
+        {
+            return Clone(Mod);
+        }
+
         public MSTag Clone(int mod)
         {
             return new MSTag { Tag = Tag, Key = Key, Val = Val, Mod = mod };

@@ -10,5 +10,10 @@ namespace JalvaRel.Data.Online
         public float Phase { get; set; }
 
         public float Period { get; set; }
+
+        /// <summary>
+        /// A point the view adds itself (not a measured pulse).
+        /// </summary>
+        public bool IsVirtual { get; set; }
     }
 }

@@ -41,5 +41,10 @@ namespace JalvaRel.Data.PdDisplay
         public bool ReflectogramNeeded { get; set; } = true;
 
         public bool SeparateReflectogramNeeded { get; set; } = true;
+
+        /// <summary>
+        /// The view the cable tab shows the reflectograms in.
+        /// </summary>
+        public RfmControlType ReflectogramType { get; set; } = RfmControlType.ResultGroup;
     }
 }

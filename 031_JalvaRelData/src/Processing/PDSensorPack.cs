@@ -1,4 +1,7 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Xml.Serialization;
 using System.Linq;
 
 namespace JalvaRel.Data.Processing
@@ -55,6 +58,33 @@ namespace JalvaRel.Data.Processing
         public double SW { get; set; }
 
         public double DeltaZ { get; set; }
+
+        /// <summary>
+        /// The pack from its XML (ToXml); null for empty or unreadable text.
+        /// </summary>
+        public static PDSensorPack FromXml(string xml)
+        {
+            if (string.IsNullOrWhiteSpace(xml))
+                return null;
+            try
+            {
+                using (var reader = new StringReader(xml))
+                    return (PDSensorPack)new XmlSerializer(typeof(PDSensorPack)).Deserialize(reader);
+            }
+            catch (InvalidOperationException)
+            {
+                return null;
+            }
+        }
+
+        public string ToXml()
+        {
+            using (var writer = new StringWriter())
+            {
+                new XmlSerializer(typeof(PDSensorPack)).Serialize(writer, this);
+                return writer.ToString();
+            }
+        }
 
         /// <summary>
         /// The space the cube view draws: the checked sensors by channel and the object size.
