@@ -73,18 +73,6 @@ namespace JalvaRel.Data
             return ProcessMatrix(data, matrix.Owner?.Frequency ?? 50, threshold);
         }
 
-        /// <summary>
-        /// ProcessMatrix over counts held as unsigned integers.
-        /// </summary>
-        public static Result ProcessMatrix(uint[,] matrix, double frequency, double threshold)
-        {
-            var data = new double[matrix.GetLength(0), matrix.GetLength(1)];
-            for (int i = 0; i < matrix.GetLength(0); i++)
-                for (int j = 0; j < matrix.GetLength(1); j++)
-                    data[i, j] = matrix[i, j];
-            return ProcessMatrix(data, frequency, threshold);
-        }
-
         /// <param name="matrix">counts by [phase, amplitude] over one mains period</param>
         /// <param name="frequency">mains frequency in Hz</param>
         /// <param name="threshold">smallest ratio of a component to the mean that counts</param>

@@ -26,10 +26,10 @@ namespace JalvaRel.Data.Processing
         /// <summary>
         /// Adds the pulses of a channel's dataset taken at time; a missing channel adds nothing.
         /// </summary>
-        public void Add(PdChannel<IComplexPulse> channel, DateTime time)
+        public void Add(IEnumerable<IComplexPulse> pulses, DateTime time)
         {
-            if (channel != null)
-                Items.Add(new PulseGroupItem(channel, time));
+            if (pulses != null)
+                Items.Add(new PulseGroupItem(pulses, time));
         }
     }
 }
