@@ -131,11 +131,12 @@ namespace JalvaRel.Data
         /// </summary>
         public static double ShiftPhase(this double phase, ChannelPhase from, ChannelPhase to)
         {
+            if (from != ChannelPhase.NotDefine && to != ChannelPhase.NotDefine && (from > ChannelPhase.C || to > ChannelPhase.C))
+                return ShiftPhase(phase, PhaseAngle(from) - PhaseAngle(to));
             if (from == ChannelPhase.NotDefine || to == ChannelPhase.NotDefine)
                 return phase;
-            return ShiftPhase(phase, PhaseAngle(from) - PhaseAngle(to));
+            return ShiftPhase(phase, 120.0 * ((int)from - (int)to));
         }
-
     
         /// <summary>
         /// The amplitude exceeded at a rate of 0.2 pulses per second over the channel's measurement time (at least by
