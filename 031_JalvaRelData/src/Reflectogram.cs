@@ -28,5 +28,10 @@ namespace JalvaRel.Data
         /// This device started the synchronous start its group belongs to.
         /// </summary>
         public bool IsWaveformMaster { get; set; }
+
+        /// <summary>
+        /// The trigger windows the device recorded the signals in.
+        /// </summary>
+        public ReflectogramParameters Parameters { get; set; } = new ReflectogramParameters();
     }
 }
