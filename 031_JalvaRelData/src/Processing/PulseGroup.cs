@@ -1,8 +1,7 @@
 using System;
 using System.Collections.Generic;
-using JalvaRel.Data;
 
-namespace JalvaRel.PdExpert
+namespace JalvaRel.Data.Processing
 {
     /// <summary>
     /// The datasets of one sensor over a span, with its largest Q02 amplitude and power.
@@ -16,7 +15,16 @@ namespace JalvaRel.PdExpert
         public double Pwr { get; set; }
 
         /// <summary>
-        /// Adds the pulses of a channel at a dataset time; no channel adds nothing.
+        /// Channel of the sensor, the device it belongs to (a key of the caller's) and what the caller keeps with it.
+        /// </summary>
+        public int Channel { get; set; }
+
+        public string DeviceKey { get; set; }
+
+        public object Tag { get; set; }
+
+        /// <summary>
+        /// Adds the pulses of a channel's dataset taken at time; a missing channel adds nothing.
         /// </summary>
         public void Add(IEnumerable<IComplexPulse> pulses, DateTime time)
         {
