@@ -1,8 +1,8 @@
 using JalvaRel.CommonObjects;
 using JalvaRel.CommonObjects.Selectors;
 using JalvaRel.Data;
-using JalvaRel.Data.CommonDataModel.DeviceMeasurement;
-using JalvaRel.Data.DefaultHandlers;
+using static JalvaRel.Data.CommonDataModel.DeviceMeasurement;
+using static JalvaRel.Data.DefaultHandlers;
 using MySql.Data.MySqlClient;
 using System;
 using System.Collections.Generic;
