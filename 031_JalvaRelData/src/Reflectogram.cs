@@ -3,11 +3,11 @@ using System.Collections.Generic;
 namespace JalvaRel.Data
 {
     /// <summary>
-    /// A reflectogram measured on a channel: the reflected amplitude at each distance step.
+    /// A reflectogram measured on a channel: the signals it recorded after its triggers (Items).
     /// </summary>
     public class Reflectogram
     {
-        public List<double> Items { get; } = new List<double>();
+        public List<RfmDataItem> Items { get; } = new List<RfmDataItem>();
 
         /// <summary>
         /// Sampling period of the reflectogram's signals.
