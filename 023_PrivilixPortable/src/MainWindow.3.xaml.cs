@@ -34,6 +34,7 @@ using System.Windows.Media.Media3D;
 using System.Windows.Threading;
 using System.Xml.Serialization;
 using JalvaRel.IO;
+using JalvaRel.IO.JS;
 using JalvaRel.Server.Diagnostic.Tools;
 using System.Media;
 using JalvaRel.Data;

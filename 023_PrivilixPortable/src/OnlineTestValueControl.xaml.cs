@@ -57,6 +57,14 @@ namespace Privilix.Portable
     /// </summary>
     class OnlineTestStateConverter : IValueConverter
     {
+        /// <summary>
+        /// The parameter that asks for the status text (any non-null parameter does).
+        /// </summary>
+        public enum StatusConverterType
+        {
+            Description
+        }
+
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
             if (parameter is null)

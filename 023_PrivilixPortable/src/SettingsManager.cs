@@ -108,7 +108,7 @@ namespace Privilix.Portable
 			}
 		}
 
-		public static bool CanHandleDeviceTypeDelay(JalvaRel.IO.IDeviceConnection device, int usbdelay)
+		public static bool CanHandleDeviceTypeDelay(JalvaRel.IO.IDeviceConnection device, int usbdelay = 1000)
 		{
 			using (var master = device.ValdConnection.CreateModbusMasterDelay(usbdelay))
 			{

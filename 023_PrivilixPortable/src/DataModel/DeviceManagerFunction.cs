@@ -10,6 +10,11 @@ namespace Privilix.Portable.DataModel
         /// <summary>
         /// Корректировка измерений.
         /// </summary>
-        PostProcessMeasurementBlocks
+        PostProcessMeasurementBlocks,
+
+        /// <summary>
+        /// The manager picks the folder a measurement is saved in (the DIMLOC browser names it).
+        /// </summary>
+        GetFolder
     }
 }

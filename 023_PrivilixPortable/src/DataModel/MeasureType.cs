@@ -46,6 +46,9 @@ namespace Privilix.Portable.DataModel
         /// <summary>
         /// Add new types after this member so the stored values of existing types do not shift.
         /// </summary>
-        Test
+        Test,
+        // Named by the device tree dialog and the PD report; added at the end so the stored values stay.
+        EMI,
+        ZoneHF
     }
 }

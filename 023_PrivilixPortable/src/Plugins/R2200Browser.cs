@@ -391,7 +391,7 @@ namespace Privilix.Portable.Plugins
 				{
 					try
 					{
-						this.ConfigWindow.SetupExternalWindow(wnd, hwnd, null, info.Parent, windows);
+						ConfigWindow.SetupExternalWindow(wnd, hwnd, null, info.Parent, windows);
 					}
 					catch
 					{

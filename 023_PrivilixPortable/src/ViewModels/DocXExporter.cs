@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
 using JalvaRel.Reporting;
+using JalvaRel.Server.Diagnostic.Tools;
 using Novacode;
 
 namespace Privilix.Portable.ViewModels
