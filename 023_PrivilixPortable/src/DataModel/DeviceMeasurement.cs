@@ -10,6 +10,13 @@ namespace Privilix.Portable.DataModel {
     public sealed class DeviceMeasurement : JalvaRel.Data.CommonDataModel.DeviceMeasurement {
         private PortableDevice _parentDevice;
 
+        /// <summary>
+        /// Block types the header cache names: Data is the header block (type 0), the only one it keeps.
+        /// </summary>
+        public static class BlockType {
+            public const int Data = 0;
+        }
+
         public DeviceMeasurement() {
         }
 
