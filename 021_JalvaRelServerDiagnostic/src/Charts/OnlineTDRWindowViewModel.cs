@@ -3,6 +3,7 @@ using JalvaRel.Data.CommonDataModel;
 using JalvaRel.Data.RFM;
 using JalvaRel.Data.IXVANOR;
 using JalvaRel.Filtering;
+using FirFilterSettings = JalvaRel.Devices.TDMM4V3.FirFilterSettings;
 using JalvaRel.IO.F73;
 using JalvaRel.Location;
 using JalvaRel.Server.Diagnostic.Tools.Properties;

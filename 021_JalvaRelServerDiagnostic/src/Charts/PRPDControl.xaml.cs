@@ -28,7 +28,7 @@ using OxyPlot;
 using OxyPlot.Annotations;
 using OxyPlot.Axes;
 using OxyPlot.Series;
-using AreaSeriesSelect = JalvaRel.Server.Diagnostic.Tools.Charts.AreaSeriesSelect;
+using AreaSeriesSelect = JalvaRel.Server.Diagnostic.Charts.AreaSeriesSelect;
 
 namespace JalvaRel.Server.Diagnostic.Charts
 {

@@ -7,6 +7,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
         /// </summary>
         Regular,
         Grid,
-        Matrix
+        Matrix,
+        Combine
     }
 }

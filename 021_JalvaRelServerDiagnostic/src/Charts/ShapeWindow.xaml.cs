@@ -8,10 +8,10 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using ClosedXML.Excel;
-using Properties = JalvaRel.Server.Diagnostic.Tools.Properties;
 
 namespace JalvaRel.Server.Diagnostic.Charts
 {
+    using Properties = JalvaRel.Server.Diagnostic.Tools.Properties;
     /// <summary>
     /// Interaction logic for ShapeWindow.xaml
     /// </summary>

@@ -12,10 +12,10 @@ using System.Windows;
 using System.Windows.Controls;
 using LegendPlacement = OxyPlot.Legends.LegendPlacement;
 using LegendPosition = OxyPlot.Legends.LegendPosition;
-using Properties = JalvaRel.Server.Diagnostic.Tools.Properties;
 
 namespace JalvaRel.Server.Diagnostic.Charts
 {
+    using Properties = JalvaRel.Server.Diagnostic.Tools.Properties;
     /// <summary>
     /// Interaction logic for ShapeWindowPlot.xaml
     /// </summary>

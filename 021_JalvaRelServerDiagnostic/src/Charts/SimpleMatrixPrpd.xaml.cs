@@ -8,10 +8,10 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using Properties = JalvaRel.Server.Diagnostic.Tools.Properties;
 
 namespace JalvaRel.Server.Diagnostic.Charts
 {
+    using Properties = JalvaRel.Server.Diagnostic.Tools.Properties;
     /// <summary>
     /// Interaction logic for SimpleMatrixPrpd.xaml
     /// </summary>

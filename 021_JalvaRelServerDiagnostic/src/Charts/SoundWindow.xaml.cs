@@ -4,10 +4,10 @@ using OxyPlot.Wpf;
 using System;
 using System.Windows;
 using System.Windows.Input;
-using Properties = JalvaRel.Server.Diagnostic.Tools.Properties;
 
 namespace JalvaRel.Server.Diagnostic.Charts
 {
+    using Properties = JalvaRel.Server.Diagnostic.Tools.Properties;
     /// <summary>
     /// Логика взаимодействия для SoundWindow.xaml
     /// </summary>

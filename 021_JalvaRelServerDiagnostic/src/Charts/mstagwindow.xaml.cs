@@ -8,10 +8,10 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using JalvaRel.Data.CommonDataModel;
-using Properties = JalvaRel.Server.Diagnostic.Tools.Properties;
 
 namespace JalvaRel.Server.Diagnostic.Charts
 {
+    using Properties = JalvaRel.Server.Diagnostic.Tools.Properties;
 	/// <summary>
 	/// Interaction logic for MSTagWindow.xaml
 	/// </summary>

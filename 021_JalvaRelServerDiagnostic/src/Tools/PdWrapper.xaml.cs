@@ -816,9 +816,9 @@ namespace JalvaRel.Server.Diagnostic.Tools
                             pdControl.IsAmplitudeInNc = Settings.Default.ConvertVToNC;
                             pdControl.IsFiltered = Settings.Default.ShowFilteredOnly;
                             pdControl.PointSize = Settings.Default.PointSize;
-                            // The grid option draws the sine background; otherwise the line mode
-                            // is used.
-                            pdControl.Mode = Settings.Default.IsGrid ? PRPDMode.Sin : PRPDMode.Line;
+                            // The grid option draws the heat-map grid; otherwise the regular
+                            // scatter is used.
+                            pdControl.Mode = Settings.Default.IsGrid ? PRPDMode.Grid : PRPDMode.Regular;
                             pdControl.ItemsSource = pulses;
                             _resetDataPrpd = false;
                         }
@@ -1056,7 +1056,7 @@ namespace JalvaRel.Server.Diagnostic.Tools
             {
                 Settings.Default.IsGrid = useGrid.IsChecked.GetValueOrDefault();
 
-                var prpdMode = useGrid.IsChecked.GetValueOrDefault() ? PRPDMode.Sin : PRPDMode.Line;
+                var prpdMode = useGrid.IsChecked.GetValueOrDefault() ? PRPDMode.Grid : PRPDMode.Regular;
                 if (pdControl != null) pdControl.Mode = prpdMode;
                 pdExpertControl.SetMode(prpdMode);
             }

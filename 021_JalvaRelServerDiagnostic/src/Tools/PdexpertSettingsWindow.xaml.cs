@@ -25,6 +25,22 @@ namespace JalvaRel.Server.Diagnostic.Tools
         private readonly PdExpertSettings _settings;
         private PDExpertTestWindow _testWindow;
 
+        /// <summary>
+        /// Edits the defects of settings in place. allSettings holds every defect in use (new ids
+        /// go above all of them) and the base defects that inherited rules and the tester resolve
+        /// against. With a selected defect the window opens on it alone; without a device loader
+        /// the tester does not open.
+        /// </summary>
+        public PdExpertSettingsWindow(PdExpertSettings settings, PdDefect selected, PdExpertSettings allSettings, IPdDeviceLoader pdDeviceLoader)
+        {
+            _settings = settings;
+            _selected = selected;
+            _allSettings = allSettings;
+            _searchParents = allSettings.Defects.ToList();
+            _pdDeviceLoader = pdDeviceLoader;
+            InitializeComponent();
+        }
+
         public Visibility ScopeVisibility => Visibility.Collapsed;
 
         public PdExpertSettings Settings => _settings;

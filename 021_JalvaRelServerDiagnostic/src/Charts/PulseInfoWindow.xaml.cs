@@ -1,0 +1,33 @@
+using System.Collections.Generic;
+using System.Windows;
+using JalvaRel.Data;
+using JalvaRel.Server.Diagnostic.Tools.Properties;
+
+namespace JalvaRel.Server.Diagnostic.Charts
+{
+    /// <summary>
+    /// The values of one pulse: its channel, phase, amplitude (as measured and corrected) and
+    /// time of arrival.
+    /// </summary>
+    public partial class PulseInfoWindow : Window
+    {
+        public PulseInfoWindow(IComplexPulse pulse)
+        {
+            InitializeComponent();
+            Title = Resources.PulseViews;
+            list.ItemsSource = GetRows(pulse);
+        }
+
+        internal static List<KeyValuePair<string, string>> GetRows(IComplexPulse pulse)
+        {
+            var rows = new List<KeyValuePair<string, string>>();
+            if (pulse.Owner != null)
+                rows.Add(new KeyValuePair<string, string>(Resources.Channel, (pulse.Owner.Number + 1).ToString()));
+            rows.Add(new KeyValuePair<string, string>(Resources.Phase, pulse.Phase.ToString("0.##")));
+            rows.Add(new KeyValuePair<string, string>(Resources.Amplitude, pulse.Amplitude.ToString("G5")));
+            rows.Add(new KeyValuePair<string, string>(Resources.AmplitudeShort, pulse.ActualAmplitude.ToString("G5")));
+            rows.Add(new KeyValuePair<string, string>(Resources.TOA, pulse.ActualTimeOfArrival.ToString("G8")));
+            return rows;
+        }
+    }
+}
