@@ -22,6 +22,9 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using netExtensionLib.Xml;
+using DistObject = JalvaRel.CommonObjects.DistObject;
+using DistSegment = JalvaRel.CommonObjects.DistSegment;
+using Extensions = JalvaRel.CommonObjects.Extensions;
 
 namespace JalvaRel.Server.Diagnostic.Tools
 {
