@@ -1,7 +1,6 @@
 using System.Threading.Tasks;
 using System.Windows.Controls;
 using JalvaRel.Data;
-using JalvaRel.Server.Diagnostic.Tools.Properties;
 using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Series;
@@ -37,8 +36,8 @@ namespace JalvaRel.Server.Diagnostic.Charts
         private static PlotModel CreateModel(IPdMatrix matrix)
         {
             var model = new PlotModel();
-            model.Axes.Add(new LinearAxis { Position = AxisPosition.Bottom, Title = Resources.Amplitude });
-            model.Axes.Add(new LinearAxis { Position = AxisPosition.Left, Title = Resources.Count, Minimum = 0 });
+            model.Axes.Add(new LinearAxis { Position = AxisPosition.Bottom, Title = Tools.Properties.Resources.Amplitude });
+            model.Axes.Add(new LinearAxis { Position = AxisPosition.Left, Title = Tools.Properties.Resources.Count, Minimum = 0 });
             var series = new StairStepSeries();
             var levels = Levels(matrix);
             var step = (matrix.MaxAmp - matrix.MinAmp) / levels.Length;

@@ -1,7 +1,6 @@
 using System.Threading.Tasks;
 using System.Windows.Controls;
 using JalvaRel.Data;
-using JalvaRel.Server.Diagnostic.Tools.Properties;
 using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Series;
@@ -33,8 +32,8 @@ namespace JalvaRel.Server.Diagnostic.Charts
                     data[x, y] = map.Matrix[x, y];
             var model = new PlotModel();
             model.Axes.Add(new LinearColorAxis { Position = AxisPosition.Right, Palette = OxyPalettes.Jet(200), LowColor = OxyColors.White, Minimum = 0.5 });
-            model.Axes.Add(new LinearAxis { Position = AxisPosition.Bottom, Title = Resources.FlyMap });
-            model.Axes.Add(new LinearAxis { Position = AxisPosition.Left, Title = Resources.Amplitude });
+            model.Axes.Add(new LinearAxis { Position = AxisPosition.Bottom, Title = Tools.Properties.Resources.FlyMap });
+            model.Axes.Add(new LinearAxis { Position = AxisPosition.Left, Title = Tools.Properties.Resources.Amplitude });
             model.Series.Add(new HeatMapSeries { X0 = map.MinX, X1 = map.MaxX, Y0 = map.MinY, Y1 = map.MaxY, Data = data, Interpolate = false });
             return model;
         }

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using JalvaRel.Data;
-using JalvaRel.Server.Diagnostic.Tools.Properties;
 
 namespace JalvaRel.Server.Diagnostic.Charts
 {
@@ -138,7 +137,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
         private FrameworkElement CreateControl(PdChannel<IComplexPulse> channel)
         {
             var text = ChannelNames != null && ChannelNames.TryGetValue(channel.Number, out var name)
-                ? name : $"{Resources.Channel} {channel.Number + 1}";
+                ? name : $"{Tools.Properties.Resources.Channel} {channel.Number + 1}";
             IEnumerable<IComplexPulse> pulses = channel;
             if (IsFiltered)
                 pulses = channel.Where(p => p.CanUsePulse()).ToList();

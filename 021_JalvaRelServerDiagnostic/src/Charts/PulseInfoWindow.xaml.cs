@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Windows;
 using JalvaRel.Data;
-using JalvaRel.Server.Diagnostic.Tools.Properties;
 
 namespace JalvaRel.Server.Diagnostic.Charts
 {
@@ -14,7 +13,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
         public PulseInfoWindow(IComplexPulse pulse)
         {
             InitializeComponent();
-            Title = Resources.PulseViews;
+            Title = Tools.Properties.Resources.PulseViews;
             list.ItemsSource = GetRows(pulse);
         }
 
@@ -22,11 +21,11 @@ namespace JalvaRel.Server.Diagnostic.Charts
         {
             var rows = new List<KeyValuePair<string, string>>();
             if (pulse.Owner != null)
-                rows.Add(new KeyValuePair<string, string>(Resources.Channel, (pulse.Owner.Number + 1).ToString()));
-            rows.Add(new KeyValuePair<string, string>(Resources.Phase, pulse.Phase.ToString("0.##")));
-            rows.Add(new KeyValuePair<string, string>(Resources.Amplitude, pulse.Amplitude.ToString("G5")));
-            rows.Add(new KeyValuePair<string, string>(Resources.AmplitudeShort, pulse.ActualAmplitude.ToString("G5")));
-            rows.Add(new KeyValuePair<string, string>(Resources.TOA, pulse.ActualTimeOfArrival.ToString("G8")));
+                rows.Add(new KeyValuePair<string, string>(Tools.Properties.Resources.Channel, (pulse.Owner.Number + 1).ToString()));
+            rows.Add(new KeyValuePair<string, string>(Tools.Properties.Resources.Phase, pulse.Phase.ToString("0.##")));
+            rows.Add(new KeyValuePair<string, string>(Tools.Properties.Resources.Amplitude, pulse.Amplitude.ToString("G5")));
+            rows.Add(new KeyValuePair<string, string>(Tools.Properties.Resources.AmplitudeShort, pulse.ActualAmplitude.ToString("G5")));
+            rows.Add(new KeyValuePair<string, string>(Tools.Properties.Resources.TOA, pulse.ActualTimeOfArrival.ToString("G8")));
             return rows;
         }
     }

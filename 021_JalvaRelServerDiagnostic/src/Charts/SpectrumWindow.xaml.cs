@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using JalvaRel.Data;
-using JalvaRel.Server.Diagnostic.Tools.Properties;
 using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Series;
@@ -25,8 +24,8 @@ namespace JalvaRel.Server.Diagnostic.Charts
         internal static PlotModel CreateModel(IList<IAcousticPoint> points)
         {
             var model = new PlotModel();
-            model.Axes.Add(new LinearAxis { Position = AxisPosition.Bottom, Title = Resources.Hz });
-            model.Axes.Add(new LinearAxis { Position = AxisPosition.Left, Title = Resources.Amplitude });
+            model.Axes.Add(new LinearAxis { Position = AxisPosition.Bottom, Title = Tools.Properties.Resources.Hz });
+            model.Axes.Add(new LinearAxis { Position = AxisPosition.Left, Title = Tools.Properties.Resources.Amplitude });
             var spectrum = FFT50100Control.Forward(points);
             var duration = points.Last().Time - points.First().Time;
             if (spectrum.Length < 2 || duration <= 0)

@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using JalvaRel.Data;
 using JalvaRel.Server.Diagnostic.Charts;
-using JalvaRel.Server.Diagnostic.Tools.Properties;
 using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Series;
@@ -29,7 +28,7 @@ namespace JalvaRel.Server.Diagnostic.Tools
             _pulses = pulses;
             channelBox.ItemsSource = pulses.Where(c => c.IsEnabled)
                 .Select(c => new KeyValuePair<int, string>(c.Number, channelNames != null && channelNames.TryGetValue(c.Number, out var name)
-                    ? name : $"{Resources.Channel} {c.Number + 1}"))
+                    ? name : $"{Properties.Resources.Channel} {c.Number + 1}"))
                 .ToList();
             polarityBox.ItemsSource = Enum.GetValues(typeof(PdhPolarity));
             polarityBox.SelectedItem = PdhPolarity.All;
@@ -62,12 +61,12 @@ namespace JalvaRel.Server.Diagnostic.Tools
             var channel = _pulses.First(c => c.Number == item.Key);
             var max = channel.Count > 0 ? channel.Max(p => Math.Abs(p.Amplitude)) : 0;
             var model = new PlotModel { Title = item.Value };
-            model.Axes.Add(new LinearAxis { Position = AxisPosition.Bottom, Title = Resources.Amplitude });
-            model.Axes.Add(new LinearAxis { Position = AxisPosition.Left, Title = Resources.Count, Minimum = 0 });
+            model.Axes.Add(new LinearAxis { Position = AxisPosition.Bottom, Title = Properties.Resources.Amplitude });
+            model.Axes.Add(new LinearAxis { Position = AxisPosition.Left, Title = Properties.Resources.Count, Minimum = 0 });
             if (polarity == PdhPolarity.All)
             {
-                model.Series.Add(CreateSeries(Histogram(channel, PdhPolarity.Pos, max), max, Resources.PolarityPos));
-                model.Series.Add(CreateSeries(Histogram(channel, PdhPolarity.Neg, max), max, Resources.PolarityNeg));
+                model.Series.Add(CreateSeries(Histogram(channel, PdhPolarity.Pos, max), max, Properties.Resources.PolarityPos));
+                model.Series.Add(CreateSeries(Histogram(channel, PdhPolarity.Neg, max), max, Properties.Resources.PolarityNeg));
             }
             else
                 model.Series.Add(CreateSeries(Histogram(channel, polarity, max), max, polarity.ToString()));

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Controls;
 using JalvaRel.Data;
-using JalvaRel.Server.Diagnostic.Tools.Properties;
 
 namespace JalvaRel.Server.Diagnostic.Tools.C3D
 {
@@ -80,7 +79,7 @@ namespace JalvaRel.Server.Diagnostic.Tools.C3D
         private string GetName(PdChannel<IComplexPulse> channel)
         {
             return ChannelNames != null && ChannelNames.TryGetValue(channel.Number, out var name)
-                ? name : $"{Resources.Channel} {channel.Number + 1}";
+                ? name : $"{Properties.Resources.Channel} {channel.Number + 1}";
         }
 
         private void AddTab(int channel, string name, IEnumerable<IComplexPulse> pulses)

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using JalvaRel.Data;
-using JalvaRel.Server.Diagnostic.Tools.Properties;
 using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Series;
@@ -66,9 +65,9 @@ namespace JalvaRel.Server.Diagnostic.Tools.C3D
             if (pulses == null)
                 return null;
             var model = new PlotModel();
-            model.Axes.Add(new LinearAxis { Position = AxisPosition.Bottom, Title = $"T, {Resources.Ns}" });
-            model.Axes.Add(new LinearAxis { Position = AxisPosition.Left, Title = $"F, {Resources.MHZ}" });
-            model.Axes.Add(new LinearColorAxis { Position = AxisPosition.Right, Palette = OxyPalettes.Jet(100), Title = Resources.Amplitude });
+            model.Axes.Add(new LinearAxis { Position = AxisPosition.Bottom, Title = $"T, {Properties.Resources.Ns}" });
+            model.Axes.Add(new LinearAxis { Position = AxisPosition.Left, Title = $"F, {Properties.Resources.MHZ}" });
+            model.Axes.Add(new LinearColorAxis { Position = AxisPosition.Right, Palette = OxyPalettes.Jet(100), Title = Properties.Resources.Amplitude });
             var series = new ScatterSeries { MarkerType = MarkerType.Circle, MarkerSize = 2 };
             foreach (var pulse in pulses.Where(p => !filtered || p.CanUsePulse()))
             {

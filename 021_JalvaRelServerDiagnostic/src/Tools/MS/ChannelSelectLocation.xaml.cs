@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using JalvaRel.CommonObjects;
 using JalvaRel.Server.Diagnostic.Charts.Objects;
-using JalvaRel.Server.Diagnostic.Tools.Properties;
 
 namespace JalvaRel.Server.Diagnostic.MS
 {
@@ -53,7 +52,7 @@ namespace JalvaRel.Server.Diagnostic.MS
                 channels = device.GetSignals().Select(s => s.Channel ?? s.Owner?.Channel).Where(c => c.HasValue).Select(c => c.Value).ToList();
             var info = new DeviceLocationInfo { SourceDevice = device };
             foreach (var channel in channels.Distinct().OrderBy(c => c))
-                info.Channels.Add(new DeviceLocationChannel { Index = channel, Name = $"{Resources.Channel} {channel + 1}" });
+                info.Channels.Add(new DeviceLocationChannel { Index = channel, Name = $"{Tools.Properties.Resources.Channel} {channel + 1}" });
             return info;
         }
 
