@@ -29,5 +29,11 @@ namespace Jalvarel.Expert.Kernel
         /// Обязательная привязка к тегу
         /// </summary>
         TagAddressMandatory = 4,
+
+        // The names the diagnostic tools (021) give the same kinds: a device address is a tag address, an init
+        // binding a mandatory one.
+        DeviceAddress = TagAddress,
+        InitDeviceKey = DeviceKeyMandatory,
+        InitDeviceAddress = TagAddressMandatory,
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Linq;
 
 namespace Jalvarel.Expert.Kernel
 {
@@ -12,5 +13,13 @@ namespace Jalvarel.Expert.Kernel
         public string Value { get; set; }
 
         public ObservableCollection<DataBinding> Items { get; set; } = new ObservableCollection<DataBinding>();
+
+        /// <summary>
+        /// A device-type binding naming deviceType: the kernel runs its subsystem for that device type.
+        /// </summary>
+        public bool IsSelectableForDevice(string deviceType)
+        {
+            return Type == DataBindingType.Device && Items.Any(i => i.DeviceType == deviceType);
+        }
     }
 }

@@ -1,9 +1,15 @@
 using System.Collections.ObjectModel;
+using System.Linq;
 
 namespace Jalvarel.Expert.Kernel
 {
     public sealed class DataBindingSetCollection
     {
         public ObservableCollection<DataBindingSet> Items { get; set; } = new ObservableCollection<DataBindingSet>();
+
+        public bool CanSelectForDevice(string deviceType)
+        {
+            return Items.Any(i => i.IsSelectableForDevice(deviceType));
+        }
     }
 }

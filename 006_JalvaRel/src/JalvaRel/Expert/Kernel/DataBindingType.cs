@@ -32,5 +32,13 @@ namespace Jalvarel.Expert.Kernel
         RelatedDevice = 5,
         RelatedDeviceBySignal = 6,
         MirrorDevice = 7,
+
+        // The names the diagnostic tools (021) give the same kinds: the device types a subsystem runs on, the stored
+        // device values it reads, and the subsystems (rules) it depends on.
+        DeviceType = Device,
+        DatabaseValue = InternalDeviceSignal,
+        SubRule = Subsystem,
+        Condition = 8,
+        Range = 9,
     }
 }

@@ -16,5 +16,8 @@ namespace Jalvarel.Expert.Kernel
         /// </summary>
         Common,
         Rule,
+
+        // The diagnostic tools' (021) name for a subsystem that affects the equipment state.
+        Local = State,
     }
 }
