@@ -29,6 +29,7 @@ using OxyPlot.Annotations;
 using OxyPlot.Axes;
 using OxyPlot.Series;
 using AreaSeriesSelect = JalvaRel.Server.Diagnostic.Charts.AreaSeriesSelect;
+using MatrixTools = JalvaRel.Server.Diagnostic.Tools.C3D.MatrixTools;
 
 namespace JalvaRel.Server.Diagnostic.Charts
 {

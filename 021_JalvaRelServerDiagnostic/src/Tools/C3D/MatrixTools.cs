@@ -112,5 +112,41 @@ namespace JalvaRel.Server.Diagnostic.Tools.C3D
             item = matrix[x, y];
             return true;
         }
+
+        /// <summary>
+        /// Smooths a density grid (PRPD colours) in place: each cell of the first width x height
+        /// cells takes fx of the mean of its left and right neighbours and fy of the mean of those
+        /// above and below (within the grid), the rest from itself, all from the values before
+        /// the pass. A lone cell of 1 with factors 0.2 keeps 0.6 and gives 0.1 to each neighbour.
+        /// </summary>
+        public static void BilinearInterpolation(double[,] matrix, int width, int height, float fx, float fy)
+        {
+            var source = (double[,])matrix.Clone();
+            for (int x = 0; x < width; x++)
+            {
+                for (int y = 0; y < height; y++)
+                {
+                    var left = x > 0 ? source[x - 1, y] : 0;
+                    var right = x < width - 1 ? source[x + 1, y] : 0;
+                    var down = y > 0 ? source[x, y - 1] : 0;
+                    var up = y < height - 1 ? source[x, y + 1] : 0;
+                    matrix[x, y] = source[x, y] * (1 - fx - fy) + (left + right) / 2 * fx + (down + up) / 2 * fy;
+                }
+            }
+        }
+
+        /// <summary>
+        /// The largest value of the up to eight cells around (x, y) within the first width x
+        /// height cells; 0 when there is none.
+        /// </summary>
+        public static double GetMaxFromSurround(double[,] matrix, int x, int y, int width, int height)
+        {
+            double max = 0;
+            for (int i = x - 1; i <= x + 1; i++)
+                for (int j = y - 1; j <= y + 1; j++)
+                    if ((i != x || j != y) && i >= 0 && j >= 0 && i < width && j < height)
+                        max = System.Math.Max(max, matrix[i, j]);
+            return max;
+        }
     }
 }
