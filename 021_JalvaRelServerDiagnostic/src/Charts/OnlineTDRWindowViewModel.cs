@@ -1568,7 +1568,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
                 };
                 // Band pass skips the coefficient calculation and sends fixed taps: only the last
                 // tap is set, to short.MaxValue, with zero DC gain.
-                if (firSettings.Type == JalvaRel.IO.F73.FirFilterType.BandPass)
+                if (firSettings.Type == JalvaRel.Data.FirFilterType.BandPass)
                 {
                     settings.Taps[6] = 32767;
                     settings.DCGain = 0;
@@ -1667,7 +1667,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
         {
             CutoffLowMhz = 4,
             CutoffHighMhz = 25,
-            Type = JalvaRel.IO.F73.FirFilterType.BandPass
+            Type = JalvaRel.Data.FirFilterType.BandPass
         };
 
         private bool _useFir;

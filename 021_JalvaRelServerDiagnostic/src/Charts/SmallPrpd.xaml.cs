@@ -191,7 +191,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
                 {
                     return ChannelNames[(int)Channel];
                 }
-                return $"{global::JalvaRel.Server.Diagnostic.Tools.Properties.Resources.Channel} {Channel + 1}";
+                return $"{(global::JalvaRel.Server.Diagnostic.Tools.Properties.Resources.Channel)} {Channel + 1}";
             }
         }
 

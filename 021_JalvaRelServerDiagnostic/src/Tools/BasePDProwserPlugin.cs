@@ -3,7 +3,7 @@ using JalvaRel.CommonObjects;
 using JalvaRel.CommonObjects.Selectors;
 using JalvaRel.Data;
 using JalvaRel.Data.CommonDataModel.DeviceMeasurement;
-using JalvaRel.Data.DefaultHandlers;
+using static JalvaRel.Data.DefaultHandlers;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -2,7 +2,7 @@ using JalvaRel.CommonObjects;
 using JalvaRel.CommonObjects.Selectors;
 using JalvaRel.Data;
 using JalvaRel.Data.CommonDataModel.DeviceMeasurement;
-using JalvaRel.Data.DefaultHandlers;
+using static JalvaRel.Data.DefaultHandlers;
 using MySql.Data.MySqlClient;
 using System;
 using System.Collections.Generic;
