@@ -32,6 +32,13 @@ namespace JalvaRel.Reporting
             this.Width = width;
         }
 
+        /// <summary>
+        /// A column of width 1 (the widths are shares of the page width).
+        /// </summary>
+        public DataColumnExt(string name) : this(name, 1)
+        {
+        }
+
         public bool IsUiElement
         {
             get => _isUiElement;

@@ -38,6 +38,23 @@ namespace JalvaRel.Reporting
 
     Base64Image,
     Separator,
+
+    // The names the diagnostic report writer (021) gives the same elements, as it draws them (ReportElementWriter's
+    // cases): paragraphs and headings, tables' cells, spacer, line, picture and the dropped integral text.
+    HeaderParagraph = HEADER,
+    Paragraph = INTERNAL_HEADER,
+    MiddleParagraph = TABLE_HEADER,
+    HeaderTableName = BOLD_TABLE_HEADER,
+    TableName = BOLD_INTERNAL_HEADER,
+    RedLineTableName = COMMENT,
+    BoldParagraph = BOLD_TEXT,
+    Break = VOID,
+    RedLine = Separator,
+    Image = Base64Image,
+    Informal = INTAGRAL_TEXT,
+    Simple = TEXT,
+    Bold = BOLD_TEXT,
+    TableHeader = TABLE_HEADER,
   }
 
   /// <summary>

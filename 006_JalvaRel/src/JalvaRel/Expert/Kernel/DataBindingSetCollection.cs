@@ -11,5 +11,13 @@ namespace Jalvarel.Expert.Kernel
         {
             return Items.Any(i => i.IsSelectableForDevice(deviceType));
         }
+
+        /// <summary>
+        /// Whether a subsystem binding (the subsystems the kernel resolves first) names the subsystem key.
+        /// </summary>
+        public bool DependsOfSubsystem(string key)
+        {
+            return Items.Any(i => i.Type == DataBindingType.Subsystem && i.Value == key);
+        }
     }
 }

@@ -7,7 +7,7 @@ namespace JalvaRel.Server.Diagnostic
     {
         private uint _deviceKey;
         private uint _objectId;
-        private uint _idStandAlone;
+        private long _idStandAlone;
         private uint _idExternal;
         private string _key;
         /// <summary>
@@ -28,7 +28,7 @@ namespace JalvaRel.Server.Diagnostic
             set => _objectId = value;
         }
 
-        public uint IdStandAlone
+        public long IdStandAlone
         {
             get => _idStandAlone;
             set => _idStandAlone = value;
