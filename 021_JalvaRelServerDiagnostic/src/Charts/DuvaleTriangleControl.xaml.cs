@@ -10,6 +10,7 @@ using OxyPlot.Series;
 using System.Windows.Media;
 using OxyPlot.Wpf;
 using Point = System.Windows.Point;
+using SelectionMode = OxyPlot.SelectionMode;
 using System.Threading.Tasks;
 using JalvaRel.Server.Diagnostic.Tools.Properties;
 
@@ -139,7 +140,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
             }
             catch (Exception ex)
             {
-                MessageBox.Show(ex.Message, Resources.Error, MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show(ex.Message, Tools.Properties.Resources.Error, MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {

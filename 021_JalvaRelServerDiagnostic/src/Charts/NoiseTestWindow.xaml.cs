@@ -15,6 +15,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Media;
+using FontWeights = System.Windows.FontWeights;
+using VerticalAlignment = System.Windows.VerticalAlignment;
 
 namespace JalvaRel.Server.Diagnostic.Charts
 {

@@ -217,13 +217,13 @@ namespace JalvaRel.Server.Diagnostic.Tools
 
                                     // The threshold is the first usable setpoint whose type equals
                                     // the current state. If there is none, the cell is left empty.
-                                    var state = a.Signal.Setpoints.FirstOrDefault(s => s.CanUse && s.Type == a.Message.CurrentState);
+                                    var setpoint = a.Signal.Setpoints.FirstOrDefault(s => s.CanUse && s.Type == a.Message.CurrentState);
 
                                     table.Rows.Add(
                                         sigName,
                                         a.Signal.Device.Name,
                                         $"{a.Message.LastState.Value:0.00} {a.Signal.Units}",
-                                        state == null ? null : SetpointString(state, a.Signal.Units),
+                                        setpoint == null ? null : SetpointString(setpoint, a.Signal.Units),
                                         $"{a.Message.CreationTime.ToShortDateString()} {a.Message.CreationTime.ToLongTimeString()}");
                                 }
                                 catch
