@@ -32,5 +32,19 @@ namespace HelixToolkit.Wpf
                 group.Freeze();
             return group;
         }
+
+        /// <summary>
+        /// A material group of the brush (lit by ambient light of grey level ambient) and a white highlight of the given
+        /// specular power; an animated brush needs freeze false.
+        /// </summary>
+        public static Material CreateMaterial(Brush brush, double specularPower, byte ambient, bool freeze)
+        {
+            var group = new MaterialGroup();
+            group.Children.Add(new DiffuseMaterial(brush) { AmbientColor = Color.FromRgb(ambient, ambient, ambient) });
+            group.Children.Add(new SpecularMaterial(Brushes.White, specularPower));
+            if (freeze)
+                group.Freeze();
+            return group;
+        }
     }
 }
