@@ -5,7 +5,7 @@ using JalvaRel.Data;
 namespace JalvaRel.Server.Diagnostic.Charts
 {
     /// <summary>
-    /// The values of one pulse: its channel, phase, amplitude (as measured and corrected) and
+    /// The values of one pulse: its channel, phase, amplitude and
     /// time of arrival.
     /// </summary>
     public partial class PulseInfoWindow : Window
@@ -23,8 +23,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
             if (pulse.Owner != null)
                 rows.Add(new KeyValuePair<string, string>(Tools.Properties.Resources.Channel, (pulse.Owner.Number + 1).ToString()));
             rows.Add(new KeyValuePair<string, string>(Tools.Properties.Resources.Phase, pulse.Phase.ToString("0.##")));
-            rows.Add(new KeyValuePair<string, string>(Tools.Properties.Resources.Amplitude, pulse.Amplitude.ToString("G5")));
-            rows.Add(new KeyValuePair<string, string>(Tools.Properties.Resources.AmplitudeShort, pulse.ActualAmplitude.ToString("G5")));
+            rows.Add(new KeyValuePair<string, string>(Tools.Properties.Resources.Amplitude, pulse.ActualAmplitude.ToString("G5")));
             rows.Add(new KeyValuePair<string, string>(Tools.Properties.Resources.TOA, pulse.ActualTimeOfArrival.ToString("G8")));
             return rows;
         }

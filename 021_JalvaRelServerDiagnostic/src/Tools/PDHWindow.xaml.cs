@@ -46,7 +46,7 @@ namespace JalvaRel.Server.Diagnostic.Tools
                 return counts;
             foreach (var pulse in pulses)
             {
-                var amp = pulse.Amplitude;
+                var amp = pulse.ActualAmplitude;
                 if (polarity == PdhPolarity.Pos && amp <= 0 || polarity == PdhPolarity.Neg && amp >= 0)
                     continue;
                 counts[Math.Min(Bins - 1, (int)(Math.Abs(amp) / max * Bins))]++;
@@ -59,7 +59,7 @@ namespace JalvaRel.Server.Diagnostic.Tools
             if (!(channelBox.SelectedItem is KeyValuePair<int, string> item) || !(polarityBox.SelectedItem is PdhPolarity polarity))
                 return;
             var channel = _pulses.First(c => c.Number == item.Key);
-            var max = channel.Count > 0 ? channel.Max(p => Math.Abs(p.Amplitude)) : 0;
+            var max = channel.Count > 0 ? channel.Max(p => Math.Abs(p.ActualAmplitude)) : 0;
             var model = new PlotModel { Title = item.Value };
             model.Axes.Add(new LinearAxis { Position = AxisPosition.Bottom, Title = Properties.Resources.Amplitude });
             model.Axes.Add(new LinearAxis { Position = AxisPosition.Left, Title = Properties.Resources.Count, Minimum = 0 });
