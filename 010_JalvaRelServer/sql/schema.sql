@@ -165,10 +165,12 @@ CREATE TABLE dat_item_block (
 -- Values
 
 CREATE TABLE dat_measures (
+  id_measure BIGINT UNSIGNED NOT NULL AUTO_INCREMENT,
   id_item INT UNSIGNED NOT NULL,
   savetime DATETIME NOT NULL,
   value DOUBLE NOT NULL,
   state INT NOT NULL DEFAULT 0,
+  PRIMARY KEY (id_measure),
   KEY IX_dat_measures_item_time (id_item, savetime)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
 
