@@ -5,7 +5,6 @@ using JalvaRel.Filtering;
 using FirFilterSettings = JalvaRel.Devices.TDMM4V3.FirFilterSettings;
 using JalvaRel.IO.F73;
 using JalvaRel.Location;
-using JalvaRel.PdExpert.Shared.VisualModels;
 using JalvaRel.Server.Diagnostic.Tools.Properties;
 using Odyssey.Controls;
 using OxyPlot;
