@@ -1,7 +1,7 @@
 using System.Globalization;
 using System.Windows;
 
-namespace JalvaRel.Server.Diagnostic.Tools
+namespace JalvaRel.Server.Diagnostic.Tools.Reports
 {
     /// <summary>
     /// Shows the report of a description in another culture: a report viewer over the provider

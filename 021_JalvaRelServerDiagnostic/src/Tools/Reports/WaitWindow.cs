@@ -1,4 +1,4 @@
-namespace JalvaRel.Server.Diagnostic.Tools
+namespace JalvaRel.Server.Diagnostic.Tools.Reports
 {
     /// <summary>
     /// The busy window the report viewer shows on its own thread (AsyncWindow) while a report is

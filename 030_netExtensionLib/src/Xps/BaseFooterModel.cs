@@ -1,4 +1,4 @@
-namespace JalvaRel.Server.Diagnostic.Tools.Reports
+namespace netExtensionLib.Xps
 {
     /// <summary>
     /// What a report page shows below its content: its number and the page count.

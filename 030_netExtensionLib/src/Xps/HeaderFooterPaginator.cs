@@ -4,12 +4,12 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
 
-namespace JalvaRel.Server.Diagnostic.Tools.Reports
+namespace netExtensionLib.Xps
 {
     /// <summary>
     /// Pages of a flow document with a header (THeader) in the top padding and a footer (TFooter)
-    /// in the bottom padding of each page. Pages are numbered from firstPageNumber; the header
-    /// title is the title of the window that holds owner.
+    /// in the bottom padding of each page. Pages are numbered from firstPageNumber; the header's
+    /// window title is that of the window that holds owner.
     /// </summary>
     public class HeaderFooterPaginator<THeader, TFooter> : DocumentPaginator
         where THeader : BaseHeaderModel, new()

@@ -5,7 +5,7 @@ using System.Net.Mail;
 using System.Windows;
 using JalvaRel.Server.DB;
 
-namespace JalvaRel.Server.Diagnostic.Tools
+namespace JalvaRel.Server.Diagnostic.Tools.Reports
 {
     /// <summary>
     /// Sends a report file as an e-mail attachment through the mail server of the server
