@@ -11,5 +11,10 @@ namespace JalvaRel.CommonObjects
     {
         public const int MORE = 1;
         public const int LESS = 2;
+
+        // The setpoint's alarm level (dat_item_setpoint.type, as the server's AlarmType), the names the threshold
+        // report (021) reads.
+        public const int Warning = 1;
+        public const int Alarming = 2;
     }
 }

@@ -31,6 +31,14 @@ namespace JalvaRel.CommonControlos
         /// <summary>When above 0, both Y bounds are widened to multiples of it.</summary>
         public double Step { get; set; }
 
+        /// <summary>Forced Y range shared with other charts (common scale); NaN leaves the fitted bound.</summary>
+        public double PlotMin { get; set; } = double.NaN;
+        public double PlotMax { get; set; } = double.NaN;
+
+        /// <summary>The Y range the points gave at the last fit, before PlotMin/PlotMax; NaN before any.</summary>
+        public double ActualPlotMin { get; private set; } = double.NaN;
+        public double ActualPlotMax { get; private set; } = double.NaN;
+
         public double MinX { get; private set; }
         public double MaxX { get; private set; }
         public double MinY { get; private set; }
@@ -70,8 +78,10 @@ namespace JalvaRel.CommonControlos
             {
                 top = bottom + (Step > 0 ? Step : 1);
             }
-            MinY = bottom;
-            MaxY = top;
+            ActualPlotMin = bottom;
+            ActualPlotMax = top;
+            MinY = double.IsNaN(PlotMin) ? bottom : PlotMin;
+            MaxY = double.IsNaN(PlotMax) ? top : PlotMax;
         }
     }
 }

@@ -289,7 +289,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
 			// are not painted.
 			colorAxis.Minimum = 1e-10;
 			colorAxis.IsAxisVisible = false;
-			colorAxis.Title = Resources.Count;
+			colorAxis.Title = Tools.Properties.Resources.Count;
 			colorAxis.TitleFontSize = 1;
 			colorAxis.TitleColor = OxyColors.Transparent;
 			model.Axes.Add(colorAxis);
@@ -300,7 +300,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
 				MinorGridlineStyle = LineStyle.None,
 				MinorGridlineColor = OxyColor.FromArgb(128, 211, 211, 211),
 				TextColor = OxyColors.Red,
-				Title = string.Format("{0}, %", Resources.Amplitude),
+				Title = string.Format("{0}, %", Tools.Properties.Resources.Amplitude),
 				TickStyle = TickStyle.Inside,
 				Minimum = 0,
 				Maximum = 100
@@ -317,7 +317,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
 				TextColor = OxyColors.Blue,
 				MajorStep = 45,
 				MinorStep = 15,
-				Title = Resources.Phase,
+				Title = Tools.Properties.Resources.Phase,
 				TickStyle = TickStyle.Inside,
 				Minimum = 0,
 				Maximum = 360
@@ -327,7 +327,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
 			var s1 = new HeatMapSeries
 			{
 				Interpolate = true,
-				CoordinateDefinition = HeatMapCoordinateDefinition.Corners,
+				CoordinateDefinition = HeatMapCoordinateDefinition.Edge,
 			};
 
 			var w = 360;
@@ -398,7 +398,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
 				MinorGridlineStyle = LineStyle.None,
 				MinorGridlineColor = OxyColor.FromArgb(128, 211, 211, 211),
 				TextColor = OxyColors.Red,
-				Title = Resources.AmpMv,
+				Title = Tools.Properties.Resources.AmpMv,
 				TickStyle = TickStyle.Inside
 			};
 			model.Axes.Add(yAxis);
@@ -411,7 +411,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
 				Position = AxisPosition.Bottom,
 				AxisTitleDistance = 0,
 				TextColor = OxyColors.Blue,
-				Title = Resources.TimeMs,
+				Title = Tools.Properties.Resources.TimeMs,
 				TickStyle = TickStyle.Inside,
 			};
 			model.Axes.Add(xAxis);
@@ -567,9 +567,9 @@ namespace JalvaRel.Server.Diagnostic.Charts
 				// Cursors can cross, so the text always shows the smaller value as X1.
 				var cur21 = Math.Min(cursor1.X, cursor2.X);
 				var cur22 = Math.Max(cursor1.X, cursor2.X);
-				x1v.Text = string.Format("{0} {1}", Math.Round(cur21, 3), Resources.Miliseconds);
-				x2v.Text = string.Format("{0} {1}", Math.Round(cur22, 3), Resources.Miliseconds);
-				x2x1v.Text = string.Format("{0} {1}", Math.Round(cur22 - cur21, 3), Resources.Miliseconds);
+				x1v.Text = string.Format("{0} {1}", Math.Round(cur21, 3), Tools.Properties.Resources.Miliseconds);
+				x2v.Text = string.Format("{0} {1}", Math.Round(cur22, 3), Tools.Properties.Resources.Miliseconds);
+				x2x1v.Text = string.Format("{0} {1}", Math.Round(cur22 - cur21, 3), Tools.Properties.Resources.Miliseconds);
 			}
 			catch { }
 		}
@@ -696,7 +696,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
 				}
 				catch (Exception bll)
 				{
-					MessageBox.Show(bll.Message, Resources.Error, MessageBoxButton.OK, MessageBoxImage.Error);
+					MessageBox.Show(bll.Message, Tools.Properties.Resources.Error, MessageBoxButton.OK, MessageBoxImage.Error);
 				}
 			}
 		}
@@ -845,7 +845,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
 				}
 				catch (Exception bll)
 				{
-					MessageBox.Show(bll.Message, Resources.Error, MessageBoxButton.OK, MessageBoxImage.Error);
+					MessageBox.Show(bll.Message, Tools.Properties.Resources.Error, MessageBoxButton.OK, MessageBoxImage.Error);
 				}
 			}
 		}
@@ -1000,13 +1000,13 @@ namespace JalvaRel.Server.Diagnostic.Charts
 									tbl.TableName = filter.Title;
 									if (hz)
 									{
-										tbl.Columns.Add(Resources.Hz, typeof(double));
+										tbl.Columns.Add(Tools.Properties.Resources.Hz, typeof(double));
 									}
 									else
 									{
-										tbl.Columns.Add(Resources.TimeMs, typeof(double));
+										tbl.Columns.Add(Tools.Properties.Resources.TimeMs, typeof(double));
 									}
-									tbl.Columns.Add(Resources.Value, typeof(double));
+									tbl.Columns.Add(Tools.Properties.Resources.Value, typeof(double));
 									foreach (var point in filter.Points)
 									{
 										tbl.Rows.Add(point.X, point.Y);
@@ -1027,7 +1027,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
 			}
 			catch (Exception bll)
 			{
-				MessageBox.Show(bll.Message, Resources.Error, MessageBoxButton.OK, MessageBoxImage.Error);
+				MessageBox.Show(bll.Message, Tools.Properties.Resources.Error, MessageBoxButton.OK, MessageBoxImage.Error);
 			}
 		}
 

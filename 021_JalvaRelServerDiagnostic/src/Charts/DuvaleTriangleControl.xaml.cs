@@ -10,7 +10,6 @@ using OxyPlot.Series;
 using System.Windows.Media;
 using OxyPlot.Wpf;
 using Point = System.Windows.Point;
-using SelectionMode = OxyPlot.SelectionMode;
 using System.Threading.Tasks;
 using JalvaRel.Server.Diagnostic.Tools.Properties;
 
@@ -81,7 +80,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
                 // The half-transparent fill keeps the grey outline and the sample points visible
                 // through the zones. The area is stored in Tag so showPopup_Click can find each
                 // polygon's zone.
-                var pa = new PolygonAnnotation() { Selectable = true, SelectionMode = SelectionMode.None, TextColor = OxyColors.Black, FontWeight = 2, FontSize = 18, Text = area.Name, Stroke = OxyColors.DodgerBlue, Fill = OxyColor.FromArgb(128, area.Fill.R, area.Fill.G, area.Fill.B) };
+                var pa = new PolygonAnnotation() { Selectable = true, TextColor = OxyColors.Black, FontWeight = 2, FontSize = 18, Text = area.Name, Stroke = OxyColors.DodgerBlue, Fill = OxyColor.FromArgb(128, area.Fill.R, area.Fill.G, area.Fill.B) };
                 pa.Layer = AnnotationLayer.BelowAxes;
                 pa.Tag = area;
                 foreach (var item in area.Points)

@@ -6,6 +6,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
         /// Sector is zero and therefore the default value.
         /// </summary>
         Sector,
-        PD
+        PD,
+        Corona
     }
 }

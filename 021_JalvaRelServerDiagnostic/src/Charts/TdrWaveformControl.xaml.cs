@@ -532,7 +532,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
                         // changes whenever the line length or the short factor changes.
                         model.Annotations.Add(new LineAnnotation()
                         {
-                            Text = Resources.EndOfCable,
+                            Text = Tools.Properties.Resources.EndOfCable,
                             TextColor = OxyColors.White,
                             Type = LineAnnotationType.Vertical,
                             Layer = AnnotationLayer.AboveSeries,
@@ -576,7 +576,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
                     MajorGridlineStyle = LineStyle.Solid,
                     MinorGridlineStyle = LineStyle.Solid,
                     MinorGridlineColor = OxyColor.FromArgb(128, 211, 211, 211),
-                    Title = $"{Resources.Amplitude}, {Resources.mV}"
+                    Title = $"{Tools.Properties.Resources.Amplitude}, {Tools.Properties.Resources.mV}"
                 });
                 model.Axes.Add(new LinearAxis
                 {
@@ -585,7 +585,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
                     MinorGridlineColor = OxyColor.FromArgb(128, 211, 211, 211),
                     Position = AxisPosition.Bottom,
                     AxisTitleDistance = 0,
-                    Title = $"{Resources.Time}, {Resources.Ns}",
+                    Title = $"{Tools.Properties.Resources.Time}, {Tools.Properties.Resources.Ns}",
                     TickStyle = TickStyle.Inside
                 });
 
@@ -599,7 +599,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
                 {
                     model.Annotations.Add(new LineAnnotation()
                     {
-                        Text = Resources.EndOfCable,
+                        Text = Tools.Properties.Resources.EndOfCable,
                         Type = LineAnnotationType.Vertical,
                         Layer = AnnotationLayer.AboveSeries,
                         Color = OxyColors.Purple,
@@ -619,7 +619,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
                         StrokeThickness = 2,
                         Color = OxyColors.Blue,
                         Decimator = Decimator.Decimate,
-                        Title = Resources.AveragedPulses
+                        Title = Tools.Properties.Resources.AveragedPulses
                     };
 
                     for (int i = 0; i < context.Avg.Length; i++)
@@ -687,11 +687,11 @@ namespace JalvaRel.Server.Diagnostic.Charts
                             {
                                 case RfmModelResultType.StartOfPulse:
                                     color = OxyColors.Purple;
-                                    text = Resources.StartOfPulse;
+                                    text = Tools.Properties.Resources.StartOfPulse;
                                     break;
                                 case RfmModelResultType.ReflectionFromFarEnd:
                                     color = OxyColors.DodgerBlue;
-                                    text = Resources.ReflectionFromFarEnd;
+                                    text = Tools.Properties.Resources.ReflectionFromFarEnd;
                                     break;
                             }
                             var an = GetAnnotation(x, color, 1.1, false, text);

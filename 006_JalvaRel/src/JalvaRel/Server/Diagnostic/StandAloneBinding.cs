@@ -2,7 +2,7 @@ namespace JalvaRel.Server.Diagnostic
 {
     public class StandAloneBinding
     {
-        public uint Id { get; set; }
+        public long Id { get; set; }
 
         public uint RuleId { get; set; }
 
