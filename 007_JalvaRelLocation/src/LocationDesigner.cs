@@ -146,7 +146,7 @@ namespace JalvaRel.Location
         /// <summary>
         /// Moves the slider; with notify the LocationSliderValueChanged event is raised.
         /// </summary>
-        public void SetSliderPosition(double meters, bool notify)
+        public void SetSliderPosition(double meters, bool notify = false)
         {
             CurrentSliderPosition = meters;
             PlaceSlider();
