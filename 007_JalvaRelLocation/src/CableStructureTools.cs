@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.IO;
 using System.Threading.Tasks;
 using System.Xml.Linq;
@@ -30,7 +31,7 @@ namespace JalvaRel.Location
                         new XAttribute("Channel", context.Channel),
                         new XAttribute("Len", context.Len),
                         new XAttribute("Vop", context.Vop),
-                        Array.ConvertAll(context.Joints ?? new double[0], j => new XElement("Joint", j)))
+                        (context.Joints ?? new double[0]).Select(j => new XElement("Joint", j)))
                         .Save(Path.Combine(LocationShematicDatabase.Root, $"cable_{context.DeviceId}_{context.Channel}.xml"));
                 }
                 catch (Exception ex)

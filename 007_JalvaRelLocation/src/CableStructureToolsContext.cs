@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace JalvaRel.Location
 {
@@ -16,7 +17,7 @@ namespace JalvaRel.Location
 
         public double Vop { get; set; }
 
-        public double[] Joints { get; set; }
+        public IEnumerable<double> Joints { get; set; }
 
         public Action<Exception> ErrorHandler { get; set; }
     }

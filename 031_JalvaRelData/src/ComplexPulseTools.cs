@@ -37,20 +37,6 @@ namespace JalvaRel.Data
         }
 
         /// <summary>
-        /// GetQ02 over the absolute amplitudes (useAbsolute) or the signed ones (largest first, as for dBm values).
-        /// </summary>
-        public static double GetQ02Signed(this IEnumerable<IComplexPulse> pulses, bool useAbsolute)
-        {
-            var list = pulses.ToList();
-            var sorted = list.Select(p => useAbsolute ? System.Math.Abs(p.ActualAmplitude) : p.ActualAmplitude).OrderByDescending(a => a).ToList();
-            if (sorted.Count == 0)
-                return double.NaN;
-            var duration = list[0].Owner?.MeasureLength ?? 0;
-            var needed = (int)System.Math.Ceiling(System.Math.Max(1, 0.2 * duration));
-            return sorted[System.Math.Min(needed, sorted.Count) - 1];
-        }
-
-        /// <summary>
         /// The phase shift the dataset is shown with: the user's own value when set, else the device's.
         /// </summary>
         public static double GetPhaseShift(this IPdDevice<IComplexPulse> device)

@@ -36,6 +36,14 @@ namespace JalvaRel.Data
         }
 
         /// <summary>
+        /// GetSignalsNoError under the name the viewers call it with a measurement's stored blocks.
+        /// </summary>
+        public IPdDevice<IComplexPulse> GetSignals(string deviceType, IEnumerable<IDataBlock> blocks)
+        {
+            return GetSignalsNoError(deviceType, blocks);
+        }
+
+        /// <summary>
         /// The PD data of a dataset's blocks; null when the type has no handler or the blocks cannot be read.
         /// </summary>
         public IPdDevice<IComplexPulse> GetSignalsNoError(string deviceType, IEnumerable<IDataBlock> blocks)

@@ -6,6 +6,8 @@ namespace JalvaRel.Data
     public enum MeasurementTriggerType
     {
         Disable = 0,
-        Enable = 1
+        Enable = 1,
+        // Pulse on demand: the channel records bursts it is triggered for (the PRPD shows them as a burst).
+        POD = 2
     }
 }

@@ -25,5 +25,10 @@ namespace JalvaRel.Server.Diagnostic.Charts
 
             return result;
         }
+
+        /// <summary>
+        /// JalvaRel.Data's rounding to the significant digits, which the charts call through this class.
+        /// </summary>
+        public static double SmartRound(double value) => JalvaRel.Data.DoubleTools.SmartRound(value);
     }
 }

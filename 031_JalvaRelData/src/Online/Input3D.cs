@@ -5,7 +5,7 @@ namespace JalvaRel.Data.Online
     /// </summary>
     public class Input3D
     {
-        public float Amp { get; set; }
+        public double Amp { get; set; }
 
         public float Phase { get; set; }
 

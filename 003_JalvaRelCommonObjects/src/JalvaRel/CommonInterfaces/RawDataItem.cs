@@ -5,7 +5,7 @@ namespace JalvaRel.CommonInterfaces
     /// <summary>
     /// One stored block of raw measurement data of a device.
     /// </summary>
-    public class RawDataItem
+    public class RawDataItem : JalvaRel.Data.IDataBlock
     {
         public long Id { get; set; }
 
@@ -20,5 +20,7 @@ namespace JalvaRel.CommonInterfaces
         public DateTime Savetime { get; set; }
 
         public DateTime Starttime { get; set; }
+
+        public byte[] GetData() => Data;
     }
 }

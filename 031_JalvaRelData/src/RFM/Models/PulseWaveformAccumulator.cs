@@ -52,7 +52,7 @@ namespace JalvaRel.Data.RFM.Models
             return result;
         }
 
-        private static IEnumerable<Tuple<IComplexPulse, float[]>> Forms(PdChannel<IComplexPulse> channel)
+        private static IEnumerable<Tuple<IComplexPulse, double[]>> Forms(PdChannel<IComplexPulse> channel)
         {
             foreach (var pulse in channel)
             {
