@@ -30,5 +30,12 @@ namespace JalvaRel.Server.Diagnostic.Charts
         /// JalvaRel.Data's rounding to the significant digits, which the charts call through this class.
         /// </summary>
         public static double SmartRound(double value) => JalvaRel.Data.DoubleTools.SmartRound(value);
+
+        /// <summary>
+        /// The value as the PRPD label shows it: a dash when there is none (NaN, e.g. the peak of a chart without
+        /// pulses), else the number.
+        /// </summary>
+        public static string CheckNanText(this double value) =>
+            double.IsNaN(value) ? "-" : value.ToString(System.Globalization.CultureInfo.CurrentCulture);
     }
 }

@@ -2,7 +2,6 @@ using JalvaRel.Data;
 using JalvaRel.Location;
 using JalvaRel.PdExpert;
 using JalvaRel.Server.Diagnostic.Tools;
-using JalvaRel.Server.Standard;
 using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Series;

@@ -101,7 +101,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
 			var p = 0;
 			foreach (var package in rfm.Packages.ToArray())
 			{
-				var peaks = FindPeaksAbs(package.Points.Select(i => i.Y).ToArray(), 5).ToArray();
+				var peaks = FindPeaksAbs(package.Points.Select(i => (double)i.Y).ToArray(), 5).ToArray();
 				var sin = package.Sin * sinToNs;
 				for (var i = 0; i < peaks.Length; i++)
 				{

@@ -4,7 +4,6 @@ using JalvaRel.CommonObjects;
 using JalvaRel.Data;
 using JalvaRel.PdExpert;
 using JalvaRel.Server.Diagnostic.Tools.Properties;
-using JalvaRel.Server.Standard;
 using Jalvarel.Expert.Kernel;
 using Microsoft.Win32;
 using System;
