@@ -5,6 +5,6 @@ namespace JalvaRel.Data
     /// </summary>
     public struct ADCPoint
     {
-        public double Y;
+        public float Y;
     }
 }

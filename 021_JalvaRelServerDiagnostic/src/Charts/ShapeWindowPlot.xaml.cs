@@ -222,7 +222,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
             {
                 // A frequency is added to the title only for HF channels, and only when the
                 // calculator returns a number rather than NaN.
-                var frequency = PulseFrequencyCalculator.GetFrequencyMhz(source.Points.Select(p => p.Y).ToArray(), sampling, true);
+                var frequency = PulseFrequencyCalculator.GetFrequencyMhz(source.Points.Select(p => (double)p.Y).ToArray(), sampling, true);
 
                 if (!double.IsNaN(frequency))
                 {
@@ -232,7 +232,8 @@ namespace JalvaRel.Server.Diagnostic.Charts
 
             foreach (var point in source.Points)
             {
-                var corrected = point.Y;
+                // The samples are floats (ADCPoint); the scaled level is a double.
+                double corrected = point.Y;
                 // Sensitivity scaling applies only to HF channels, and only when the ConvertVToNC
                 // setting is on.
                 if (convertVtoNcs && Properties.Settings.Default.ConvertVToNC)

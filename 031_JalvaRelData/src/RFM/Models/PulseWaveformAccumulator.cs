@@ -57,7 +57,7 @@ namespace JalvaRel.Data.RFM.Models
             foreach (var pulse in channel)
             {
                 if (pulse is IPulseSource source && source.Points != null && source.Points.Count > 0)
-                    yield return Tuple.Create(pulse, source.Points.Select(p => p.Y).ToArray());
+                    yield return Tuple.Create(pulse, source.Points.Select(p => (double)p.Y).ToArray());
             }
         }
     }
