@@ -68,7 +68,7 @@ namespace JalvaRel.Server.Diagnostic.Tools.Tests
             {
                 InvadbSchemeValidator.Validate(db.ConnectionString);
                 new TestSite(db.ConnectionString);
-                db.Execute("insert into dat_device (id_device, s_type, s_name) values (3, 'CDM-6/15/30/45', 'cdm')");
+                db.Execute("insert into dat_device (id_device, s_type, s_name) values (3, 'CDM-6/15/30/45', 'cdm'), (4, 'CDM-6/15/30/45', 'other')");
                 db.Execute("insert into dat_signals_info (id_device, savetime, channel) values (3, '2026-01-01 10:00', 0), (3, '2026-01-01 11:00', 1), " +
                            "(3, '2026-01-01 12:00', 0), (3, '2026-01-02 10:00', 0), (4, '2026-01-01 10:30', 0)");
 

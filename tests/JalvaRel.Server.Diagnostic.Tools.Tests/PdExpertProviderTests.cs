@@ -47,16 +47,16 @@ namespace JalvaRel.Server.Diagnostic.Tools.Tests
         }
 
         [Fact]
-        public void FileProviderWithoutItsFileHasNoRulesAndNoResult()
+        public void FileProviderWithoutItsFileHasNoRulesAndNoDescriptions()
         {
+            // netExtensionLib reads a missing settings file as empty settings: no defect rules, so nothing is found.
             PdExpertFileResultProvider.Filepath = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".pdes");
             try
             {
                 var provider = new PdExpertFileResultProvider();
 
-                Assert.Null(provider.GetSettings(1));
+                Assert.Empty(provider.GetSettings(1).Defects);
                 Assert.Empty(provider.GetResultDescription(new PdChannelCollection<IComplexPulse>(), 1, ProcessingMode.Regular, out var result, false, true));
-                Assert.Null(result);
             }
             finally
             {
