@@ -2,7 +2,6 @@ using JalvaRel.Data;
 using JalvaRel.Location;
 using JalvaRel.PdExpert;
 using JalvaRel.Server.Diagnostic.Tools;
-using JalvaRel.Server.Standard;
 using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Series;
@@ -15,6 +14,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Media;
+using FontWeights = System.Windows.FontWeights;
+using VerticalAlignment = System.Windows.VerticalAlignment;
 
 namespace JalvaRel.Server.Diagnostic.Charts
 {

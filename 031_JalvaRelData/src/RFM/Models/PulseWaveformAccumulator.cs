@@ -52,12 +52,12 @@ namespace JalvaRel.Data.RFM.Models
             return result;
         }
 
-        private static IEnumerable<Tuple<IComplexPulse, float[]>> Forms(PdChannel<IComplexPulse> channel)
+        private static IEnumerable<Tuple<IComplexPulse, double[]>> Forms(PdChannel<IComplexPulse> channel)
         {
             foreach (var pulse in channel)
             {
                 if (pulse is IPulseSource source && source.Points != null && source.Points.Count > 0)
-                    yield return Tuple.Create(pulse, source.Points.Select(p => p.Y).ToArray());
+                    yield return Tuple.Create(pulse, source.Points.Select(p => (double)p.Y).ToArray());
             }
         }
     }
