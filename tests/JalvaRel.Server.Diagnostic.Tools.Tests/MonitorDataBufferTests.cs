@@ -1,11 +1,12 @@
 using System;
 using System.Linq;
 using System.Threading;
+using JalvaRel.Data;
 using JalvaRel.Data.IXVANOR;
 using JalvaRel.Server.Diagnostic.Charts;
 using Xunit;
 
-namespace JalvaRel.Data.Tests
+namespace JalvaRel.Server.Diagnostic.Tools.Tests
 {
     public class MonitorDataBufferTests
     {
