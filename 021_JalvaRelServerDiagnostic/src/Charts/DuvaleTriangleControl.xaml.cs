@@ -80,7 +80,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
                 // The half-transparent fill keeps the grey outline and the sample points visible
                 // through the zones. The area is stored in Tag so showPopup_Click can find each
                 // polygon's zone.
-                var pa = new PolygonAnnotation() { Selectable = true, SelectionMode = SelectionMode.None, TextColor = OxyColors.Black, FontWeight = 2, FontSize = 18, Text = area.Name, Stroke = OxyColors.DodgerBlue, Fill = OxyColor.FromArgb(128, area.Fill.R, area.Fill.G, area.Fill.B) };
+                var pa = new PolygonAnnotation() { Selectable = true, TextColor = OxyColors.Black, FontWeight = 2, FontSize = 18, Text = area.Name, Stroke = OxyColors.DodgerBlue, Fill = OxyColor.FromArgb(128, area.Fill.R, area.Fill.G, area.Fill.B) };
                 pa.Layer = AnnotationLayer.BelowAxes;
                 pa.Tag = area;
                 foreach (var item in area.Points)
@@ -139,7 +139,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
             }
             catch (Exception ex)
             {
-                MessageBox.Show(ex.Message, Resources.Error, MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show(ex.Message, Tools.Properties.Resources.Error, MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {
