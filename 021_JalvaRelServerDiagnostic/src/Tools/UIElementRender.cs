@@ -8,11 +8,11 @@ namespace JalvaRel.Server.Diagnostic.Tools
 {
     /// <summary>
     /// Renders an element to PNG at 96 dpi at its laid-out size; an element not yet laid out is
-    /// laid out at the size it asks for first.
+    /// laid out at the size it asks for first. 023 calls it as an extension (element.GetPngImage()).
     /// </summary>
     public static class UIElementRender
     {
-        public static byte[] GetPngImage(UIElement element)
+        public static byte[] GetPngImage(this UIElement element)
         {
             var size = element.RenderSize;
             if (size.Width <= 0 || size.Height <= 0)

@@ -48,7 +48,7 @@ namespace netExtensionLib.Xps
         public override DocumentPage GetPage(int pageNumber)
         {
             var page = _paginator.GetPage(pageNumber);
-            var header = new THeader { Title = Window.GetWindow(_owner)?.Title, Time = DateTime.Now };
+            var header = new THeader { Title = System.Windows.Window.GetWindow(_owner)?.Title, Time = DateTime.Now };
             var footer = new TFooter { PageNumber = pageNumber + _firstPageNumber, PageCount = PageCount + _firstPageNumber - 1 };
             var visual = new ContainerVisual();
             visual.Children.Add(page.Visual);
