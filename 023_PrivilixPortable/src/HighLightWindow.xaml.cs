@@ -26,14 +26,14 @@ namespace Privilix.Portable
 
                         var colors = new[]
                         {
-                                new HighlightColor(Colors.Transparent, true, Resources.None),
-                                new HighlightColor(Colors.Red, false, Resources.StateAlarm),
-                                new HighlightColor(Colors.Orange, false, Resources.StateWarning),
-                                new HighlightColor(Colors.Green, false, Resources.StateNorm),
-                                new HighlightColor(Colors.Gray, false, Resources.StateUndefined),
-                                new HighlightColor(Colors.Blue, false, Resources.StateInfo + " 1"),
-                                new HighlightColor(Colors.Purple, false, Resources.StateInfo + " 2"),
-                                new HighlightColor(Colors.DodgerBlue, false, Resources.StateInfo + " 3"),
+                                new HighlightColor(Colors.Transparent, true, Properties.Resources.None),
+                                new HighlightColor(Colors.Red, false, Properties.Resources.StateAlarm),
+                                new HighlightColor(Colors.Orange, false, Properties.Resources.StateWarning),
+                                new HighlightColor(Colors.Green, false, Properties.Resources.StateNorm),
+                                new HighlightColor(Colors.Gray, false, Properties.Resources.StateUndefined),
+                                new HighlightColor(Colors.Blue, false, Properties.Resources.StateInfo + " 1"),
+                                new HighlightColor(Colors.Purple, false, Properties.Resources.StateInfo + " 2"),
+                                new HighlightColor(Colors.DodgerBlue, false, Properties.Resources.StateInfo + " 3"),
                         };
 
                         colorList.ItemsSource = colors;

@@ -230,7 +230,7 @@ namespace Privilix.Portable
 
                             this.Markers[position].TextOrientation = AnnotationTextOrientation.AlongLine;
 
-                            this.Markers[position].TextHorizontalAlignment = HorizontalAlignment.Right;
+                            this.Markers[position].TextHorizontalAlignment = OxyPlot.HorizontalAlignment.Right;
 
                             this.Markers[position].TextColor = OxyColors.Red;
 
@@ -370,7 +370,7 @@ namespace Privilix.Portable
 
                     TextColor = OxyColors.Red,
 
-                    Title = Resources.Meter,
+                    Title = JalvaRel.Server.Diagnostic.Tools.Properties.Resources.Meter,
 
                     TickStyle = TickStyle.Inside,
 
@@ -393,7 +393,7 @@ namespace Privilix.Portable
 
                     TextColor = OxyColors.Red,
 
-                    Title = Resources.PC,
+                    Title = JalvaRel.Server.Diagnostic.Tools.Properties.Resources.PC,
 
                     TickStyle = TickStyle.Inside
                 };

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -45,6 +46,16 @@ namespace JalvaRel.Server.Diagnostic.Charts
             {
                 MessageBox.Show(exc.Message, Tools.Properties.Resources.Error, MessageBoxButton.OK, MessageBoxImage.Error);
             }
+        }
+
+        /// <summary>
+        /// Draws points located elsewhere (a device's own location result) with the device's sensors;
+        /// nothing is solved, so the progress bar stays hidden.
+        /// </summary>
+        public void Draw(AcousticDevice device, IEnumerable<SensorPoint> points)
+        {
+            progress.Visibility = Visibility.Collapsed;
+            cube.Draw(device.LocationInfo, points);
         }
 
         private void Tool_Progress(object sender, LocationProgressEventArgs e)

@@ -9,6 +9,13 @@ namespace JalvaRel.Server.Diagnostic.Charts
         Stop,
         Pause,
         GainReadNeeded,
-        GainWriteNeeded
+        GainWriteNeeded,
+
+        // The names 023's online window gives the same actions.
+        Reading = Start,
+        NoReading = Stop,
+        Play = Pause,
+        GainRequested = GainReadNeeded,
+        GainChanged = GainWriteNeeded
     }
 }

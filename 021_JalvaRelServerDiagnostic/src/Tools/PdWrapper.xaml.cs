@@ -384,6 +384,14 @@ namespace JalvaRel.Server.Diagnostic.Tools
         public List<ScaleSettingsViewModel> ScaleSettingsByType { get; private set; }
 
         /// <summary>
+        /// The form 023's browsers call: no device id, no channel names, one measurement on its own.
+        /// </summary>
+        public void AppendPulses(IPdDevice<IComplexPulse> pulses, DateTime savetime, string deviceType)
+        {
+            AppendPulses(pulses, savetime, deviceType, null, new Dictionary<int, string>(), false);
+        }
+
+        /// <summary>
         /// Loads one data set into every tab and returns with the most suitable tab selected.
         /// Several steps depend on their order. Scale-setting handlers come off before the list is
         /// replaced. The previous `_pulses` gets its manual channel flags restored before the field

@@ -133,7 +133,7 @@ namespace Privilix.Portable.DataModel
         {
             try
             {
-                JalvaRel.Server.Diagnostic.Tools.ErrorSync.Factory.OnDataReadError(e.Exception);
+                ErrorSync.Factory.OnDataReadError(e.Exception);
             } catch { }
         }
 

@@ -191,7 +191,7 @@ namespace Privilix.Portable.Reporting {
                             }
                         }
                         document.Info.Elements.SetString("/Producer", "EXAMPLEVENDOR");
-                        document.Info.Elements.SetString("/Creator", String.Format("{0} ({1})", JalvaRel.CommonObjects.CustomVersionInfo.Current.Name, JalvaRel.CommonObjects.CustomVersionInfo.Current.Version));
+                        document.Info.Elements.SetString("/Creator", String.Format("{0} ({1})", CustomVersionInfo.Current.Name, CustomVersionInfo.Current.Version));
                         document.Save(filename);
                     }
                 }
