@@ -13,6 +13,7 @@ using System.Windows.Shell;
 using System.Windows.Threading;
 using JalvaRel.Data.IXVANOR;
 using JalvaRel.IO;
+using JalvaRel.IO.Core;
 using JalvaRel.IO.F73;
 using JalvaRel.Location;
 using JalvaRel.PdExpert;

@@ -2,6 +2,7 @@ using JalvaRel;
 using JalvaRel.Data;
 using JalvaRel.Data.IXVANOR;
 using JalvaRel.IO;
+using JalvaRel.IO.Core;
 using JalvaRel.IO.F73;
 using JalvaRel.IO.OnlineTest;
 using JalvaRel.Server.Diagnostic.Tools;

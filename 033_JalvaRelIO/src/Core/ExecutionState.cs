@@ -1,4 +1,5 @@
 using System;
+using JalvaRel.IO.F73;
 
 namespace JalvaRel.IO.Core
 {
@@ -20,5 +21,10 @@ namespace JalvaRel.IO.Core
         /// Bytes received.
         /// </summary>
         public long DataSize { get; set; }
+
+        /// <summary>
+        /// The last dataset a function-73 read handed on; null when none.
+        /// </summary>
+        public Function73ResultBlocks BlockResult { get; set; }
     }
 }

@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
+using System.Threading;
 using JalvaRel.IO.Core;
+using Modbus;
 using Modbus.Custom;
 using Modbus.Device;
 using Modbus.Utility;
@@ -21,6 +24,9 @@ namespace JalvaRel.IO.F73
     /// <item>(4, n, b): block b (from 0) of dataset n: type (32 bits), archived flag (1 byte), then the data.</item>
     /// </list>
     /// Numbers are high byte first.
+    /// A dataset whose block the device refuses or gives too short is corrupt: ReadErrorHandler, when set, decides
+    /// (ErrorHandlerAction); otherwise the read fails. With InfiniteRetries a transfer that fails on the line is tried
+    /// again (after Error) until it passes or IsAborted, on a new master from ReconnectHandler when one is set.
     /// </summary>
     public class Function73Reader : ICustomReader<F73ExecutionCondition, Function73Result>
     {
@@ -29,6 +35,7 @@ namespace JalvaRel.IO.F73
         private const int DefaultBlockSize = 230;
         private const int IndexEntrySize = 8;
         private const int BlockHeaderSize = 5;
+        private const int RetryPause = 1000;
 
         /// <summary>
         /// Bytes per transfer when above 0 (a server setting); otherwise DefaultBlockSize.
@@ -39,7 +46,44 @@ namespace JalvaRel.IO.F73
 
         public event ReaderResultEventHandler Result;
 
+        /// <summary>
+        /// Part of the datasets of a command-4 read handed on so far (0 when it starts).
+        /// </summary>
+        public event EventHandler<F73ProgressEventArgs> ProgressChanged;
+
+        /// <summary>
+        /// A transfer failed and is tried again, or a dataset was corrupt and goes to ReadErrorHandler.
+        /// </summary>
+        public event ReaderErrorEventHandler Error;
+
+        /// <summary>
+        /// Decides about a corrupt dataset; null: the read fails with the error.
+        /// </summary>
+        public static Func<ErrorHandlerAction> ReadErrorHandler { get; set; }
+
         public int Priority { get; set; }
+
+        /// <summary>
+        /// Stops a read in progress (Execute then returns what it has handed on); cleared by the caller.
+        /// </summary>
+        public bool IsAborted { get; set; }
+
+        public bool InfiniteRetries { get; set; }
+
+        /// <summary>
+        /// Makes a new master when a transfer failed on the line (with InfiniteRetries).
+        /// </summary>
+        public Func<ModbusMaster> ReconnectHandler { get; set; }
+
+        /// <summary>
+        /// The caller's master is not disposed when a new one replaces it.
+        /// </summary>
+        public bool KeepMasterAliveOnReconnect { get; set; }
+
+        /// <summary>
+        /// The master of the latest Execute (a reconnected one once replaced).
+        /// </summary>
+        public ModbusMaster CurrentMaster { get; private set; }
 
         public ExecutionState Execute(byte slaveAddress, IExecutionContext context, ModbusMaster master)
         {
@@ -54,13 +98,34 @@ namespace JalvaRel.IO.F73
         public ExecutionState Execute(byte slaveAddress, F73ExecutionCondition context, ModbusMaster master)
         {
             var state = new ExecutionState();
+            CurrentMaster = master;
+            try
+            {
+                Execute(slaveAddress, context, state);
+            }
+            catch (OperationCanceledException) when (IsAborted)
+            {
+            }
+            finally
+            {
+                if (CurrentMaster != master)
+                {
+                    CurrentMaster?.Dispose();
+                }
+            }
+            return state;
+        }
+
+        private void Execute(byte slaveAddress, F73ExecutionCondition context, ExecutionState state)
+        {
+            Func<F73Data, F73Data> transfer = request => Transfer(slaveAddress, request);
             switch (context.Command73)
             {
                 case ConfigCommand:
-                    var config = ReadResource(slaveAddress, master, ConfigCommand, 0, 0, null);
+                    var config = ReadResource(transfer, ConfigCommand, 0, 0, null);
                     if (config.Length == 0)
                     {
-                        return state;
+                        return;
                     }
                     var crc = GetConfigCrc(config);
                     state.GotResult = true;
@@ -71,9 +136,9 @@ namespace JalvaRel.IO.F73
                     {
                         OnResult(new Function73Result { Time = state.Time, Config = config, ConfigCrc = crc });
                     }
-                    return state;
+                    return;
                 case DatasetCommand:
-                    var index = ReadIndex(slaveAddress, master).OrderBy(e => e.Item1).ToList();
+                    var index = ReadIndex(transfer).OrderBy(e => e.Item1).ToList();
                     state.GotResult = index.Count > 0;
                     IEnumerable<Tuple<DateTime, ushort, ushort>> selected = context.ReadSignalCase == ReadSignalCase.AllLost
                         ? index
@@ -82,31 +147,128 @@ namespace JalvaRel.IO.F73
                     {
                         selected = selected.Skip(Math.Max(0, selected.Count() - 1));
                     }
-                    foreach (var entry in selected.ToList())
+                    var entries = selected.ToList();
+                    ProgressChanged?.Invoke(this, new F73ProgressEventArgs(0));
+                    for (int i = 0; i < entries.Count; i++)
                     {
-                        var result = new Function73ResultBlocks { Time = entry.Item1 };
-                        for (ushort b = 0; b < entry.Item3; b++)
+                        var result = ReadDataset(transfer, entries[i], state, done => ProgressChanged?.Invoke(this, new F73ProgressEventArgs((i + done) / entries.Count)));
+                        if (result == null)
                         {
-                            var bytes = ReadResource(slaveAddress, master, DatasetCommand, entry.Item2, b, null);
-                            if (bytes.Length < BlockHeaderSize)
-                            {
-                                throw new InvalidDataException($"Block {b} of dataset {entry.Item2} has {bytes.Length} bytes.");
-                            }
-                            result.Blocks.Add(new F73Block(bytes.Skip(BlockHeaderSize).ToArray(), (int)GetNumber(bytes, 0, 4), bytes[4] != 0));
-                            state.DataSize += bytes.Length - BlockHeaderSize;
+                            return;
                         }
                         state.IsResultNew = true;
-                        state.Time = entry.Item1;
+                        state.Time = entries[i].Item1;
+                        state.BlockResult = result;
                         OnResult(result);
                     }
-                    return state;
+                    return;
                 default:
                     throw new ArgumentException($"Function 73 command {context.Command73} is not read by Execute.");
             }
         }
 
+        /// <summary>
+        /// The blocks of an index entry; a corrupt dataset as ReadErrorHandler says: declared empty, read again, or
+        /// null (Cancel).
+        /// </summary>
+        private Function73ResultBlocks ReadDataset(Func<F73Data, F73Data> transfer, Tuple<DateTime, ushort, ushort> entry, ExecutionState state, Action<double> progress)
+        {
+            while (true)
+            {
+                var result = new Function73ResultBlocks { Time = entry.Item1 };
+                try
+                {
+                    for (ushort b = 0; b < entry.Item3; b++)
+                    {
+                        var bytes = ReadResource(transfer, DatasetCommand, entry.Item2, b, null);
+                        if (bytes.Length < BlockHeaderSize)
+                        {
+                            throw new InvalidDataException($"Block {b} of dataset {entry.Item2} has {bytes.Length} bytes.");
+                        }
+                        result.Blocks.Add(new F73Block(bytes.Skip(BlockHeaderSize).ToArray(), (int)GetNumber(bytes, 0, 4), bytes[4] != 0) { SaveTime = entry.Item1 });
+                        state.DataSize += bytes.Length - BlockHeaderSize;
+                        progress((b + 1d) / entry.Item3);
+                    }
+                    return result;
+                }
+                catch (Exception ex) when ((ex is InvalidDataException || ex is SlaveException) && ReadErrorHandler != null)
+                {
+                    Error?.Invoke(this, new ReaderErrorEventArgs(ex));
+                    switch (ReadErrorHandler())
+                    {
+                        case ErrorHandlerAction.Continue:
+                            return new Function73ResultBlocks { Time = entry.Item1 };
+                        case ErrorHandlerAction.Cancel:
+                            return null;
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Dataset times newer than from (and not after to) that the device holds, oldest first; none when abort is set.
+        /// </summary>
+        public List<DateTime> ReadSignalHeaders(byte slaveAddress, DateTime from, ModbusMaster master, ref bool abort, DateTime? to)
+        {
+            if (abort)
+            {
+                return new List<DateTime>();
+            }
+            return ReadIndex(request => master.F73FunctionCode(slaveAddress, request))
+                .Select(e => e.Item1)
+                .Where(t => t > from && (to == null || t <= to))
+                .OrderBy(t => t)
+                .ToList();
+        }
+
+        /// <summary>
+        /// One block transfer on CurrentMaster; with InfiniteRetries a failure on the line is reported (Error) and tried
+        /// again, on a new master when ReconnectHandler is set, until it passes or IsAborted.
+        /// </summary>
+        private F73Data Transfer(byte slaveAddress, F73Data request)
+        {
+            var callerMaster = CurrentMaster;
+            while (true)
+            {
+                if (IsAborted)
+                {
+                    throw new OperationCanceledException();
+                }
+                try
+                {
+                    if (CurrentMaster == null)
+                    {
+                        CurrentMaster = ReconnectHandler();
+                    }
+                    return CurrentMaster.F73FunctionCode(slaveAddress, request);
+                }
+                catch (Exception ex) when (InfiniteRetries && IsLineError(ex))
+                {
+                    Error?.Invoke(this, new ReaderErrorEventArgs(ex));
+                    for (int waited = 0; waited < RetryPause && !IsAborted; waited += 100)
+                    {
+                        Thread.Sleep(100);
+                    }
+                    if (ReconnectHandler != null)
+                    {
+                        if (CurrentMaster != callerMaster || !KeepMasterAliveOnReconnect)
+                        {
+                            CurrentMaster?.Dispose();
+                        }
+                        CurrentMaster = null;
+                    }
+                }
+            }
+        }
+
+        private static bool IsLineError(Exception ex)
+        {
+            return ex is IOException || ex is TimeoutException || ex is SocketException || ex is ObjectDisposedException || ex is InvalidOperationException;
+        }
+
         private void OnResult(Function73Result result)
         {
+            result.Master = CurrentMaster;
             Result?.Invoke(this, new ReaderResultEventArgs(result));
         }
 
@@ -116,9 +278,9 @@ namespace JalvaRel.IO.F73
             return 0x10000 | crc[0] | (crc[1] << 8);
         }
 
-        private static List<Tuple<DateTime, ushort, ushort>> ReadIndex(byte slaveAddress, ModbusMaster master)
+        private static List<Tuple<DateTime, ushort, ushort>> ReadIndex(Func<F73Data, F73Data> transfer)
         {
-            var bytes = ReadResource(slaveAddress, master, DatasetCommand, 0, 0, null);
+            var bytes = ReadResource(transfer, DatasetCommand, 0, 0, null);
             var entries = new List<Tuple<DateTime, ushort, ushort>>();
             for (int i = 0; i + IndexEntrySize <= bytes.Length; i += IndexEntrySize)
             {
@@ -133,12 +295,17 @@ namespace JalvaRel.IO.F73
         /// </summary>
         private static byte[] ReadResource(byte slaveAddress, ModbusMaster master, ushort command, ushort param1, ushort param2, uint? size)
         {
+            return ReadResource(request => master.F73FunctionCode(slaveAddress, request), command, param1, param2, size);
+        }
+
+        private static byte[] ReadResource(Func<F73Data, F73Data> transfer, ushort command, ushort param1, ushort param2, uint? size)
+        {
             var data = new List<byte>();
             uint total = size ?? uint.MaxValue;
             while (data.Count < total)
             {
                 var request = new F73Data(command, param1, param2, (uint)data.Count) { Size = (uint)Math.Min(BlockSize, total - data.Count) };
-                var reply = master.F73FunctionCode(slaveAddress, request);
+                var reply = transfer(request);
                 if (size == null)
                 {
                     total = reply.Size;

@@ -1,5 +1,6 @@
 using System;
 using JalvaRel.IO.Core;
+using Modbus.Device;
 
 namespace JalvaRel.IO.F73
 {
@@ -14,5 +15,10 @@ namespace JalvaRel.IO.F73
         public byte[] Config { get; set; }
 
         public int ConfigCrc { get; set; }
+
+        /// <summary>
+        /// The master the result was read on (the reader's CurrentMaster then).
+        /// </summary>
+        public ModbusMaster Master { get; set; }
     }
 }

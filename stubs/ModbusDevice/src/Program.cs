@@ -1,6 +1,8 @@
 // Start of the stand-in Modbus device: mono ModbusDevice.exe <port> [tcp|rtu] [unit id] [device type] [values...]
 // values: hr:<address>=<v>[,<v>...] (holding registers), ir: (input registers), co: (coils, 0/1), di: (discrete inputs),
-// text:<NAME>=<reply> (answer to "NAME ?;"), clock:<minutes> (device clock ahead of the host clock, negative: behind). It serves until the process is stopped.
+// text:<NAME>=<reply> (answer to "NAME ?;"), clock:<minutes> (device clock ahead of the host clock, negative: behind),
+// single:<block type>=<hex bytes> (a block of the dataset "SINGLE;" makes), measure:<seconds> (how long it runs). It
+// serves until the process is stopped.
 using System;
 using System.Linq;
 using System.Threading;
@@ -13,7 +15,7 @@ namespace ModbusDevice
         {
             if (args.Length == 0)
             {
-                Console.Error.WriteLine("usage: ModbusDevice <port> [tcp|rtu] [unit id] [device type] [hr:|ir:|co:|di:<address>=<v>,... | text:<NAME>=<reply> | clock:<minutes>]...");
+                Console.Error.WriteLine("usage: ModbusDevice <port> [tcp|rtu] [unit id] [device type] [hr:|ir:|co:|di:<address>=<v>,... | text:<NAME>=<reply> | clock:<minutes> | single:<type>=<hex> | measure:<seconds>]...");
                 return 1;
             }
             var rtu = args.Length > 1 && args[1].Equals("rtu", StringComparison.OrdinalIgnoreCase);
@@ -27,6 +29,18 @@ namespace ModbusDevice
                 if (kind == "clock")
                 {
                     device.ClockOffset = TimeSpan.FromMinutes(double.Parse(value.Substring(kind.Length + 1), System.Globalization.CultureInfo.InvariantCulture));
+                    continue;
+                }
+                if (kind == "single")
+                {
+                    var hex = assignment[1];
+                    var data = Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(2 * i, 2), 16)).ToArray();
+                    device.SingleBlocks = (device.SingleBlocks ?? new (int, bool, byte[])[0]).Concat(new[] { (int.Parse(assignment[0]), false, data) }).ToArray();
+                    continue;
+                }
+                if (kind == "measure")
+                {
+                    device.MeasureTime = TimeSpan.FromSeconds(double.Parse(assignment[0], System.Globalization.CultureInfo.InvariantCulture));
                     continue;
                 }
                 if (kind == "text")

@@ -12,6 +12,12 @@
 //    listed as command 28768, param1 n: its name.
 //  - Function 73: resources stored under (command, param1, param2); a request with data writes it at Offset, one
 //    without data reads up to Size bytes from Offset; a resource never set is empty. Routes: see DeviceRoutes.
+//    The configuration is resource 1 (its presence and size in registers 32000 and 32002); one written to resource 2
+//    is taken when its size (32 bits, high byte first) is written to resource 3.
+//    Datasets (AddDataset) are resources 4: the index (4, 0, 0) of 8-byte entries (time as Unix seconds of the
+//    device's wall clock, dataset number, block count) and block b of dataset n at (4, n, b): type (32 bits), archived
+//    flag, data. "CLEAR;" drops them all. "SINGLE;" starts a measurement of MeasureTime: "BUSY ?;" answers
+//    "BUSY 1;" until it ends, then a dataset of SingleBlocks (if set) stamped with the device clock is added.
 using System;
 using System.Collections.Concurrent;
 using System.Globalization;
@@ -69,6 +75,70 @@ namespace ModbusDevice
 
         public DeviceRoutes Routes { get; }
 
+        /// <summary>How long a single measurement ("SINGLE;") runs.</summary>
+        public TimeSpan MeasureTime { get; set; }
+
+        /// <summary>The blocks of the dataset a single measurement makes; null: it makes none.</summary>
+        public (int Type, bool Archived, byte[] Data)[] SingleBlocks { get; set; }
+
+        private DateTime? _measureEnd;
+
+        /// <summary>Stores a dataset of the given blocks at time (device wall clock); returns its number.</summary>
+        public ushort AddDataset(DateTime time, params (int Type, bool Archived, byte[] Data)[] blocks)
+        {
+            lock (Resources)
+            {
+                var indexKey = Tuple.Create((ushort)4, (ushort)0, (ushort)0);
+                var index = Resources.TryGetValue(indexKey, out var stored) ? stored : new byte[0];
+                var number = (ushort)(Resources.Keys.Where(k => k.Item1 == 4).Select(k => (int)k.Item2).DefaultIfEmpty(0).Max() + 1);
+                var seconds = (uint)new DateTimeOffset(time, TimeSpan.Zero).ToUnixTimeSeconds();
+                Resources[indexKey] = index.Concat(BigEndian(seconds, 4)).Concat(BigEndian(number, 2)).Concat(BigEndian((uint)blocks.Length, 2)).ToArray();
+                for (int b = 0; b < blocks.Length; b++)
+                {
+                    Resources[Tuple.Create((ushort)4, number, (ushort)b)] = BigEndian((uint)blocks[b].Type, 4)
+                        .Concat(new[] { blocks[b].Archived ? (byte)1 : (byte)0 }).Concat(blocks[b].Data).ToArray();
+                }
+                return number;
+            }
+        }
+
+        private static byte[] BigEndian(uint value, int length)
+        {
+            return Enumerable.Range(0, length).Select(i => (byte)(value >> (8 * (length - 1 - i)))).ToArray();
+        }
+
+        /// <summary>SINGLE, BUSY while a measurement runs, and CLEAR; null for other commands.</summary>
+        private string Measure(string name, string args, string command)
+        {
+            lock (Resources)
+            {
+                if (_measureEnd != null && Clock >= _measureEnd)
+                {
+                    if (SingleBlocks != null)
+                    {
+                        AddDataset(_measureEnd.Value, SingleBlocks);
+                    }
+                    _measureEnd = null;
+                }
+                switch (name)
+                {
+                    case "SINGLE" when args.Length == 0:
+                        _measureEnd = Clock + MeasureTime;
+                        return command;
+                    case "BUSY":
+                        return _measureEnd != null ? "BUSY 1;" : null;
+                    case "CLEAR" when args.Length == 0:
+                        foreach (var key in Resources.Keys.Where(k => k.Item1 == 4).ToList())
+                        {
+                            Resources.TryRemove(key, out _);
+                        }
+                        return command;
+                    default:
+                        return null;
+                }
+            }
+        }
+
         private string Answer(string command)
         {
             command = command.Trim();
@@ -82,6 +152,10 @@ namespace ModbusDevice
             if (name == "ADDDIR" || name == "REMOVEDIR")
             {
                 return Folder(name == "ADDDIR", args.Trim('"')) ? command : "ERROR 006 Folder command failed;";
+            }
+            if (Measure(name, args, command) is string measured)
+            {
+                return measured;
             }
             if (Routes.TryAnswer(name, args, command, out var reply))
             {
@@ -143,6 +217,7 @@ namespace ModbusDevice
                     request.Data.CopyTo(resource, (int)request.Offset);
                     Resources[key] = resource;
                     Routes.Written(request.Command);
+                    ApplyConfig(request.Command);
                 }
                 else if (request.Offset > resource.Length)
                 {
@@ -155,6 +230,23 @@ namespace ModbusDevice
                 reply.Size = (uint)resource.Length;
             }
             return reply;
+        }
+
+        /// <summary>After a write to resource 3: the configuration written to resource 2 becomes resource 1.</summary>
+        private void ApplyConfig(ushort command)
+        {
+            if (command != 3 || !Resources.TryGetValue(Tuple.Create((ushort)3, (ushort)0, (ushort)0), out var apply) || apply.Length < 4
+                || !Resources.TryGetValue(Tuple.Create((ushort)2, (ushort)0, (ushort)0), out var written))
+            {
+                return;
+            }
+            var size = Math.Min(written.Length, (apply[0] << 24) | (apply[1] << 16) | (apply[2] << 8) | apply[3]);
+            Resources[Tuple.Create((ushort)1, (ushort)0, (ushort)0)] = written.Take(size).ToArray();
+            lock (DataStore.SyncRoot)
+            {
+                DataStore.HoldingRegisters[32001] = 1;
+                DataStore.HoldingRegisters[32003] = (ushort)size;
+            }
         }
 
         public void Dispose()
