@@ -70,7 +70,6 @@ using TORROZO.Conversion.Zaltadex;
 using TORROZO.Conversion.Standard;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using JalvaRel.IO.Streams.Spectrum;
 using Privilix.Portable.ModBus;
 
 namespace Privilix.Portable

@@ -1,5 +1,4 @@
 using JalvaRel.IO;
-using JalvaRel.IO.Tools.Devices;
 using Modbus.Device;
 
 namespace Privilix.Portable.Battery

@@ -4,7 +4,6 @@ using Modbus.Extensions.Enron;
 using Modbus.Message;
 using JalvaRel.PdExpert.TR60;
 using Modbus.Utility;
-using JalvaRel.IO.Tools.Devices;
 using JalvaRel.IO;
 
 

@@ -64,7 +64,7 @@ namespace JalvaRel.IO.OnlineTest
         /// <summary>
         /// Keeps the last seconds of every trend.
         /// </summary>
-        public void Cleanup(int seconds)
+        public void Cleanup(double seconds)
         {
             var from = Now.AddSeconds(-seconds);
             foreach (var value in Values.Values)
