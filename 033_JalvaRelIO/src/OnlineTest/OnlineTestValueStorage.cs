@@ -88,17 +88,17 @@ namespace JalvaRel.IO.OnlineTest
         }
 
         /// <summary>
-        /// The latest value of key when its newest point is at most maxAge seconds old.
+        /// The newest point of key when it is at most maxAge seconds old.
         /// </summary>
         public bool GetCurrentValue(int key, out double value, int maxAge)
         {
             value = double.NaN;
-            if (!Values.TryGetValue(key, out var item) || item.Trend.IsEmpty || item.Trend.Keys.Max() < Now.AddSeconds(-maxAge))
+            if (!Values.TryGetValue(key, out var item) || item.Trend.IsEmpty)
             {
                 return false;
             }
-            value = item.Value;
-            return true;
+            var newest = item.Trend.Keys.Max();
+            return newest >= Now.AddSeconds(-maxAge) && item.Trend.TryGetValue(newest, out value);
         }
 
         /// <summary>
