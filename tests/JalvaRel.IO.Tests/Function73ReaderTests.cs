@@ -15,9 +15,14 @@ namespace JalvaRel.IO.Tests
     {
         private static readonly DateTime T0 = new DateTime(2026, 1, 2, 3, 4, 5);
 
-        private static (int, bool, byte[]) Block(int type, string data)
+        private static Tuple<int, byte[]> Block(int type, string data)
         {
-            return (type, false, Encoding.ASCII.GetBytes(data));
+            return Tuple.Create(type, Encoding.ASCII.GetBytes(data));
+        }
+
+        private static void AddDataset(StandInDevice device, DateTime time, params Tuple<int, byte[]>[] blocks)
+        {
+            PdDatasets.Add(device, time, blocks);
         }
 
         private static ConnectionSettings Tcp(StandInDevice device)
@@ -37,9 +42,9 @@ namespace JalvaRel.IO.Tests
         {
             using (var device = new StandInDevice(0, false))
             {
-                device.AddDataset(T0.AddMinutes(2), Block(0, "HEADER-2"), Block(1, "PULSES-2"));
-                device.AddDataset(T0, Block(0, "HEADER-0"));
-                device.AddDataset(T0.AddMinutes(1), Block(0, "HEADER-1"));
+                AddDataset(device, T0.AddMinutes(2), Block(0, "HEADER-2"), Block(1, "PULSES-2"));
+                AddDataset(device, T0, Block(0, "HEADER-0"));
+                AddDataset(device, T0.AddMinutes(1), Block(0, "HEADER-1"));
                 var settings = Tcp(device);
                 using (var master = settings.CreateModbusMaster())
                 {
@@ -75,11 +80,11 @@ namespace JalvaRel.IO.Tests
         {
             using (var device = new StandInDevice(0, false))
             {
-                device.AddDataset(T0, Block(0, "HEADER-0"));
-                var corrupt = device.AddDataset(T0.AddMinutes(1), Block(0, "HEADER-1"), Block(1, "PULSES-1"));
-                device.AddDataset(T0.AddMinutes(2), Block(0, "HEADER-2"));
+                AddDataset(device, T0, Block(0, "HEADER-0"));
+                AddDataset(device, T0.AddMinutes(1), Block(0, "HEADER-1"), Block(1, "PULSES-1"));
+                AddDataset(device, T0.AddMinutes(2), Block(0, "HEADER-2"));
                 // The device lost the second block of the middle dataset.
-                device.Resources.TryRemove(Tuple.Create((ushort)4, corrupt, (ushort)1), out _);
+                device.Resources.TryRemove(Tuple.Create((ushort)4, (ushort)2, (ushort)1), out _);
                 var settings = Tcp(device);
                 var all = new F73ExecutionCondition { Command73 = 4, ReadSignalCase = ReadSignalCase.AllLost };
                 var answers = new Queue<ErrorHandlerAction>();
@@ -126,7 +131,7 @@ namespace JalvaRel.IO.Tests
         public void ReadThatLosesTheLineReconnectsAndAnAbortedOneStops()
         {
             var device = new StandInDevice(0, false);
-            device.AddDataset(T0, Block(0, "HEADER-0"));
+            AddDataset(device, T0, Block(0, "HEADER-0"));
             var settings = Tcp(device);
             var reader = new Function73Reader { InfiniteRetries = true, ReconnectHandler = settings.CreateModbusMaster };
             var results = Collect(reader);

@@ -1,9 +1,12 @@
 // Start of the stand-in Modbus device: mono ModbusDevice.exe <port> [tcp|rtu] [unit id] [device type] [values...]
 // values: hr:<address>=<v>[,<v>...] (holding registers), ir: (input registers), co: (coils, 0/1), di: (discrete inputs),
 // text:<NAME>=<reply> (answer to "NAME ?;"), clock:<minutes> (device clock ahead of the host clock, negative: behind),
-// single:<block type>=<hex bytes> (a block of the dataset "SINGLE;" makes), measure:<seconds> (how long it runs). It
-// serves until the process is stopped.
+// pd:<channel>=<ms>/<amplitude>,... (pulses of one PD dataset, in the device type's layout (PdDatasets), measured at the
+// start of the minute the device starts in, device clock, as a monitor measuring on its timer; "SINGLE;" measures them
+// again), measure:<seconds> (how long "SINGLE;" runs). It serves until the process is stopped.
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 
@@ -15,13 +18,14 @@ namespace ModbusDevice
         {
             if (args.Length == 0)
             {
-                Console.Error.WriteLine("usage: ModbusDevice <port> [tcp|rtu] [unit id] [device type] [hr:|ir:|co:|di:<address>=<v>,... | text:<NAME>=<reply> | clock:<minutes> | single:<type>=<hex> | measure:<seconds>]...");
+                Console.Error.WriteLine("usage: ModbusDevice <port> [tcp|rtu] [unit id] [device type] [hr:|ir:|co:|di:<address>=<v>,... | text:<NAME>=<reply> | clock:<minutes> | pd:<channel>=<ms>/<amplitude>,... | measure:<seconds>]...");
                 return 1;
             }
             var rtu = args.Length > 1 && args[1].Equals("rtu", StringComparison.OrdinalIgnoreCase);
             var unit = args.Length > 2 ? byte.Parse(args[2]) : (byte)1;
             var type = args.Length > 3 ? args[3] : "GISDM";
             var device = new StandInDevice(int.Parse(args[0]), rtu, unit, type);
+            var pulses = new List<Tuple<int, double, float>>();
             foreach (var value in args.Skip(4))
             {
                 var kind = value.Substring(0, value.IndexOf(':'));
@@ -31,21 +35,20 @@ namespace ModbusDevice
                     device.ClockOffset = TimeSpan.FromMinutes(double.Parse(value.Substring(kind.Length + 1), System.Globalization.CultureInfo.InvariantCulture));
                     continue;
                 }
-                if (kind == "single")
+                if (kind == "text")
                 {
-                    var hex = assignment[1];
-                    var data = Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(2 * i, 2), 16)).ToArray();
-                    device.SingleBlocks = (device.SingleBlocks ?? new (int, bool, byte[])[0]).Concat(new[] { (int.Parse(assignment[0]), false, data) }).ToArray();
+                    device.Texts[assignment[0].ToUpperInvariant()] = assignment[1];
                     continue;
                 }
                 if (kind == "measure")
                 {
-                    device.MeasureTime = TimeSpan.FromSeconds(double.Parse(assignment[0], System.Globalization.CultureInfo.InvariantCulture));
+                    device.MeasureTime = TimeSpan.FromSeconds(double.Parse(assignment[0], CultureInfo.InvariantCulture));
                     continue;
                 }
-                if (kind == "text")
+                if (kind == "pd")
                 {
-                    device.Texts[assignment[0].ToUpperInvariant()] = assignment[1];
+                    pulses.AddRange(assignment[1].Split(',').Select(p => p.Split('/'))
+                        .Select(p => Tuple.Create(int.Parse(assignment[0]), double.Parse(p[0], CultureInfo.InvariantCulture), float.Parse(p[1], CultureInfo.InvariantCulture))));
                     continue;
                 }
                 var index = int.Parse(assignment[0]) + 1;
@@ -60,6 +63,13 @@ namespace ModbusDevice
                         default: throw new ArgumentException("unknown value kind: " + value);
                     }
                 }
+            }
+            if (pulses.Count > 0)
+            {
+                var clock = device.Clock;
+                var time = clock.AddTicks(-(clock.Ticks % TimeSpan.TicksPerMinute));
+                PdDatasets.Add(device, time, PdDatasets.Blocks(type, unit, time, pulses));
+                device.SinglePulses = pulses;
             }
             Console.WriteLine($"Modbus device {type} (unit {unit}, {(rtu ? "RTU over TCP" : "Modbus TCP")}) on 127.0.0.1:{device.Port}");
             Thread.Sleep(Timeout.Infinite);

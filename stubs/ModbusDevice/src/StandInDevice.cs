@@ -14,12 +14,12 @@
 //    without data reads up to Size bytes from Offset; a resource never set is empty. Routes: see DeviceRoutes.
 //    The configuration is resource 1 (its presence and size in registers 32000 and 32002); one written to resource 2
 //    is taken when its size (32 bits, high byte first) is written to resource 3.
-//    Datasets (AddDataset) are resources 4: the index (4, 0, 0) of 8-byte entries (time as Unix seconds of the
-//    device's wall clock, dataset number, block count) and block b of dataset n at (4, n, b): type (32 bits), archived
-//    flag, data. "CLEAR;" drops them all. "SINGLE;" starts a measurement of MeasureTime: "BUSY ?;" answers
-//    "BUSY 1;" until it ends, then a dataset of SingleBlocks (if set) stamped with the device clock is added.
+//    Datasets (PdDatasets) are resources 4; "CLEAR;" drops them all. "SINGLE;" starts a measurement of MeasureTime:
+//    "BUSY ?;" answers "BUSY 1;" until it ends, then a PD dataset of SinglePulses (if set) stamped with the device
+//    clock is added.
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Net;
@@ -39,10 +39,12 @@ namespace ModbusDevice
         private const ushort FolderCommand = 28768;
         private const int MaxFolders = 32;
         private readonly ModbusSlave _slave;
+        private readonly string _deviceType;
 
         /// <summary>Port 0 takes a free port (see Port).</summary>
         public StandInDevice(int port, bool rtu, byte unitId = 1, string deviceType = "GISDM", int size = 65535)
         {
+            _deviceType = deviceType;
             DataStore = new DataStore(size);
             Routes = new DeviceRoutes(DataStore, Resources);
             Texts["DEVICETYPE"] = $"DEVICETYPE {deviceType};";
@@ -78,34 +80,11 @@ namespace ModbusDevice
         /// <summary>How long a single measurement ("SINGLE;") runs.</summary>
         public TimeSpan MeasureTime { get; set; }
 
-        /// <summary>The blocks of the dataset a single measurement makes; null: it makes none.</summary>
-        public (int Type, bool Archived, byte[] Data)[] SingleBlocks { get; set; }
+        /// <summary>The pulses (channel, ms, amplitude) of the PD dataset a single measurement makes (PdDatasets, in the
+        /// layout of the device type); null: it makes none.</summary>
+        public List<Tuple<int, double, float>> SinglePulses { get; set; }
 
         private DateTime? _measureEnd;
-
-        /// <summary>Stores a dataset of the given blocks at time (device wall clock); returns its number.</summary>
-        public ushort AddDataset(DateTime time, params (int Type, bool Archived, byte[] Data)[] blocks)
-        {
-            lock (Resources)
-            {
-                var indexKey = Tuple.Create((ushort)4, (ushort)0, (ushort)0);
-                var index = Resources.TryGetValue(indexKey, out var stored) ? stored : new byte[0];
-                var number = (ushort)(Resources.Keys.Where(k => k.Item1 == 4).Select(k => (int)k.Item2).DefaultIfEmpty(0).Max() + 1);
-                var seconds = (uint)new DateTimeOffset(time, TimeSpan.Zero).ToUnixTimeSeconds();
-                Resources[indexKey] = index.Concat(BigEndian(seconds, 4)).Concat(BigEndian(number, 2)).Concat(BigEndian((uint)blocks.Length, 2)).ToArray();
-                for (int b = 0; b < blocks.Length; b++)
-                {
-                    Resources[Tuple.Create((ushort)4, number, (ushort)b)] = BigEndian((uint)blocks[b].Type, 4)
-                        .Concat(new[] { blocks[b].Archived ? (byte)1 : (byte)0 }).Concat(blocks[b].Data).ToArray();
-                }
-                return number;
-            }
-        }
-
-        private static byte[] BigEndian(uint value, int length)
-        {
-            return Enumerable.Range(0, length).Select(i => (byte)(value >> (8 * (length - 1 - i)))).ToArray();
-        }
 
         /// <summary>SINGLE, BUSY while a measurement runs, and CLEAR; null for other commands.</summary>
         private string Measure(string name, string args, string command)
@@ -114,9 +93,10 @@ namespace ModbusDevice
             {
                 if (_measureEnd != null && Clock >= _measureEnd)
                 {
-                    if (SingleBlocks != null)
+                    if (SinglePulses != null)
                     {
-                        AddDataset(_measureEnd.Value, SingleBlocks);
+                        var start = _measureEnd.Value - MeasureTime;
+                        PdDatasets.Add(this, _measureEnd.Value, PdDatasets.Blocks(_deviceType, _slave.UnitId, start, SinglePulses));
                     }
                     _measureEnd = null;
                 }
