@@ -8,7 +8,6 @@ using JalvaRel.Data;
 using JalvaRel.Data.PD;
 using JalvaRel.InitialDataViewer.Plugins;
 using JalvaRel.IO;
-using JalvaRel.IO.Vmd.Classification;
 using JalvaRel.PdExpert;
 using JalvaRel.PdManager.Version4;
 using JalvaRel.PdManager.Version4.Dialogs;
