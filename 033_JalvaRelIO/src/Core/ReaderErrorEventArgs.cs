@@ -10,5 +10,18 @@ namespace JalvaRel.IO.Core
         }
 
         public Exception Exception { get; }
+
+        /// <summary>
+        /// A device error register read (a monitoring reader's ErrorRegister).
+        /// </summary>
+        public ReaderErrorEventArgs(ushort? errors)
+        {
+            Errors = errors;
+        }
+
+        /// <summary>
+        /// The value of the device's error register; null when none was read.
+        /// </summary>
+        public ushort? Errors { get; }
     }
 }
