@@ -8,15 +8,21 @@ namespace JalvaRel.Data
     /// </summary>
     public class ComplexPulse : IComplexPulse, IPulseSource
     {
+        private readonly double _phase;
+
         public ComplexPulse(PdChannel<IComplexPulse> owner, double phase, double amplitude, double timeOfArrival)
         {
             Owner = owner;
-            Phase = phase;
+            _phase = phase;
             Amplitude = amplitude;
             TimeOfArrival = timeOfArrival;
         }
 
-        public double Phase { get; }
+        /// <summary>
+        /// The decoded phase moved by AdditionalShift.
+        /// </summary>
+        public double Phase => _phase.ShiftPhase(AdditionalShift);
+        public double AdditionalShift { get; set; }
         public double Amplitude { get; }
 
         /// <summary>
@@ -28,6 +34,13 @@ namespace JalvaRel.Data
         public double TimeOfArrival { get; }
         public FilterState FilterState { get; set; }
         public PdChannel<IComplexPulse> Owner { get; }
+        IPdChannel<IComplexPulse> IComplexPulse.Owner => Owner;
+
+        /// <summary>
+        /// The datasets give no form timing of their own.
+        /// </summary>
+        public float TimeDelay => 0;
+        public float Duration => 0;
         public List<ADCPoint> Points { get; set; } = new List<ADCPoint>();
     }
 }
