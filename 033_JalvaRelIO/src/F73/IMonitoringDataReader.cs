@@ -51,5 +51,22 @@ namespace JalvaRel.IO.F73
         /// Connects through Callback and starts reading; false when it cannot.
         /// </summary>
         bool Start();
+
+        /// <summary>
+        /// Reads the device's battery and GPS state on the reader's master; its result goes with the frames.
+        /// </summary>
+        Func<ModbusMaster, object> BatteryCallback { get; set; }
+
+        /// <summary>
+        /// The holding register with the device's error bits (DeviceError tells its value); null: none.
+        /// </summary>
+        ushort? ErrorRegister { get; set; }
+
+        PDGain GetGain();
+
+        /// <summary>
+        /// Sets the device's gain; returns the gain it has then.
+        /// </summary>
+        PDGain SetGain(PDGain gain);
     }
 }

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace JalvaRel.IO.F73
 {
     /// <summary>
-    /// The live reader of each device type that has one.
+    /// The live reader of each device type: its own, or the default one.
     /// </summary>
     public static class MonitoringDataReaderPlugins
     {
@@ -17,13 +17,13 @@ namespace JalvaRel.IO.F73
         };
 
         /// <summary>
-        /// A new reader for the device type; NotSupportedException for a type without live data.
+        /// A new reader for the device type; the DefaultMonitoringDataReader for a type without its own.
         /// </summary>
         public static IMonitoringDataReader GetMonitorDataReader(string deviceType)
         {
             Func<IMonitoringDataReader> create;
             if (deviceType == null || !Readers.TryGetValue(deviceType, out create))
-                throw new NotSupportedException($"No live data reader for device type {deviceType}.");
+                return new DefaultMonitoringDataReader();
             return create();
         }
     }
