@@ -126,16 +126,22 @@ namespace JalvaRel.IO.Tests
                 using (var stream = new FileStream(file, FileMode.Append))
                     stream.Write(new byte[] { 0, 0, 1, 0, 7 }, 0, 5);
 
+                int footer;
                 using (var player = new RuntimePlayer(file, false))
+                {
                     Assert.Equal(2, player.Convert());
+                    footer = player.File.ReadFooter().Length;
+                }
 
                 var bytes = File.ReadAllBytes(file);
-                // Footer: 2 entries of 16 bytes, the count and "MSRI" right after the second frame.
-                Assert.Equal(length + 2 * 16 + 4 + 4, bytes.Length);
+                // Tail: 2 entries of 16 bytes, the matrix footer, its length, the count and "MSRI" right after the second frame.
+                Assert.Equal(length + 2 * 16 + footer + 4 + 4 + 4, bytes.Length);
                 Assert.Equal("MSRI", System.Text.Encoding.ASCII.GetString(bytes, bytes.Length - 4, 4));
                 Assert.Equal(2, bytes[bytes.Length - 5]);
+                // Converting again writes the same tail anew.
                 using (var player = new RuntimePlayer(file, false))
-                    Assert.Equal(-1, player.Convert());
+                    Assert.Equal(2, player.Convert());
+                Assert.Equal(bytes.Length, new FileInfo(file).Length);
             }
             finally
             {

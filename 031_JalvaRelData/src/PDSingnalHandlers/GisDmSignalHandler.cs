@@ -74,7 +74,7 @@ namespace JalvaRel.Data.PDSingnalHandlers
             channel.Sens = sensitivity;
         }
 
-        private static MatrixCollection ReadMatrix(byte[] data, PdChannelCollection<IComplexPulse> device, double frequency)
+        public static MatrixCollection ReadMatrix(byte[] data, PdChannelCollection<IComplexPulse> device, double frequency)
         {
             var tables = data.Deserialize<stAvgPDTables>();
             var result = new MatrixCollection(device) { Frequency = frequency };
