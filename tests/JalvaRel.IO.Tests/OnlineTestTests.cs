@@ -1,7 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.IO;
 using System.Linq;
 using System.Threading;
+using JalvaRel.Data;
+using JalvaRel.Data.IXVANOR;
+using JalvaRel.IO.F73;
 using JalvaRel.IO.OnlineTest;
 using ModbusDevice;
 using Xunit;
@@ -112,6 +117,69 @@ namespace JalvaRel.IO.Tests
                     }
                     Assert.Equal(12.5, voltage);
                 }
+            }
+        }
+        [Fact]
+        public void RecordedTestPlaysBackWithItsValuesAndSettings()
+        {
+            var temp = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            var folder = Path.Combine(temp, "rec");
+            Directory.CreateDirectory(folder);
+            try
+            {
+                var settings = new OnlineTestSettings { SelectedPdChannel = 2 };
+                settings.Templates.Add(DefaultTemplate());
+                settings.Templates[0].Name = "Cable 10 kV";
+                var storage = new OnlineTestValueStorage();
+                var start = new DateTime(2026, 5, 1, 10, 0, 0);
+                DateTime created;
+                using (var recorder = new OnlineTestPlayerComplex(settings, storage, temp))
+                {
+                    for (int i = 0; i < 2; i++)
+                    {
+                        var frame = new MonitorDataDescriptor { Time = start.AddMilliseconds(100 * i), Freq = 50 };
+                        frame.Data.Add(new MonitorData(frame) { Channel = 2, IsEnabled = true, IsReady = true });
+                        storage.Append(10 * (i + 1), frame.Time, (int)OnlineTestParameter.Q02);
+                        storage.Append(5, start, (int)OnlineTestParameter.Voltage);
+                        recorder.AppendAsync(new MonitorDataObtainedEventArgs(frame)).Wait();
+                    }
+                    recorder.SaveToAsync(folder).Wait();
+                    created = recorder.CreationTime;
+                }
+                var name = Path.Combine(folder, created.Ticks.ToString());
+
+                using (var player = new OnlineTestPlayerComplex(name + ".msrt", name + ".msot"))
+                {
+                    var stored = new List<(DateTime, List<OnlineTestStoredValue>)>();
+                    player.NewStorageValues += (sender, e) => { lock (stored) stored.Add(e); };
+                    player.LoadAsync().Wait();
+                    Assert.Equal("Cable 10 kV", player.Settings.Templates.Single().Name);
+                    Assert.Equal(3, player.Settings.Templates[0].Thresholds.Count);
+                    Assert.Equal((start, start.AddMilliseconds(100)), (player.PdPlayer.Min, player.PdPlayer.Max));
+                    var deadline = DateTime.Now.AddSeconds(5);
+                    while (DateTime.Now < deadline && stored.Count < 2)
+                        Thread.Sleep(20);
+                    player.PdPlayer.IsPaused = true;
+                    lock (stored)
+                    {
+                        // The voltage once (it did not change), the charge with each frame.
+                        Assert.Equal(new[] { 2, 1 }, stored.Take(2).Select(s => s.Item2.Count));
+                        Assert.Equal(20, stored[1].Item2.Single().Value);
+                    }
+                }
+
+                // The export fills the storage of a player of its own at once.
+                using (var player = new OnlineTestPlayerComplex(name + ".msrt", name + ".msot"))
+                {
+                    player.LoadAsync().Wait();
+                    player.PdPlayer.IsPaused = true;
+                    player.FillStorageAsync().Wait();
+                    Assert.Equal(new[] { 10.0, 20.0 }, player.Storage.Values[(int)OnlineTestParameter.Q02].Trend.OrderBy(p => p.Key).Select(p => p.Value));
+                }
+            }
+            finally
+            {
+                Directory.Delete(temp, true);
             }
         }
     }
