@@ -14,7 +14,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 using JalvaRel.IO;
-using JalvaRel.IO.Standard;
 using Privilix.Portable.DataModel;
 using Privilix.Portable.Properties;
 using Ionic.Zip;
