@@ -3,6 +3,7 @@ using JalvaRel.Data.CommonDataModel;
 using JalvaRel.Data.RFM;
 using JalvaRel.Data.IXVANOR;
 using JalvaRel.Filtering;
+using FirFilterSettings = JalvaRel.Devices.TDMM4V3.FirFilterSettings;
 using JalvaRel.IO.F73;
 using JalvaRel.Location;
 using JalvaRel.Server.Diagnostic.Tools.Properties;
@@ -1567,7 +1568,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
                 };
                 // Band pass skips the coefficient calculation and sends fixed taps: only the last
                 // tap is set, to short.MaxValue, with zero DC gain.
-                if (firSettings.Type == JalvaRel.IO.F73.FirFilterType.BandPass)
+                if (firSettings.Type == JalvaRel.Data.FirFilterType.BandPass)
                 {
                     settings.Taps[6] = 32767;
                     settings.DCGain = 0;
@@ -1666,7 +1667,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
         {
             CutoffLowMhz = 4,
             CutoffHighMhz = 25,
-            Type = JalvaRel.IO.F73.FirFilterType.BandPass
+            Type = JalvaRel.Data.FirFilterType.BandPass
         };
 
         private bool _useFir;
