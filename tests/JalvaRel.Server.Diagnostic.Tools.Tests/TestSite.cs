@@ -30,6 +30,11 @@ namespace JalvaRel.Server.Diagnostic.Tools.Tests
 
         public List<RawDataItem> RawItems { get; } = new List<RawDataItem>();
 
+        /// <summary>The setpoints, current values (DeviceId = the device's id) and active messages a test gives.</summary>
+        public List<Setpoint> Setpoints { get; } = new List<Setpoint>();
+        public List<ExtendedValue> Values { get; } = new List<ExtendedValue>();
+        public List<Message> Messages { get; } = new List<Message>();
+
         /// <summary>A device on the site with one group (of channel) holding signals at the addresses, ids id·100 + address.</summary>
         public Device AddDevice(long id, long uniqueNumber, string type, int? channel = null, params int[] addresses)
         {
@@ -45,7 +50,7 @@ namespace JalvaRel.Server.Diagnostic.Tools.Tests
         public List<GeoObject> GetRootObjects() => new List<GeoObject> { _site };
         public IEnumerable<GeoObject> GetChildObjects(GeoObject owner) => new GeoObject[0];
         public IEnumerable<Device> GetDevices(GeoObject owner) => owner.Id == _site.Id ? _devices : new List<Device>();
-        public IEnumerable<Setpoint> GetSetpoints(Device device) => new Setpoint[0];
+        public IEnumerable<Setpoint> GetSetpoints(Device device) => Setpoints.Where(s => s.DeviceId == device.Id).ToList();
         public IEnumerable<ObjectChannelInfo> GetObectChannelInfo(long deviceId) => new ObjectChannelInfo[0];
         public LocalRoleManager GetRoleManager(string mySqlUser) => new LocalRoleManager();
 
@@ -88,15 +93,18 @@ namespace JalvaRel.Server.Diagnostic.Tools.Tests
 
         public IEnumerable<ExtendedValue> GetValues(long id, QueryOption option) => throw new NotSupportedException();
         public IEnumerable<ObjectAttribute> GetAttributes(ObjectAttribute owner) => throw new NotSupportedException();
-        public IEnumerable<IExpertState> GetExpertStates(long[] deviceKeys) => throw new NotSupportedException();
-        public IEnumerable<Message> GetMessageRange(DateTime from, DateTime to, MessageQuerySettings settings, params long[] ids) => throw new NotSupportedException();
-        public IEnumerable<ExtendedValue> GetDeviceValuesByAddrs(long deviceUniqueNumber, IEnumerable<int> addresses) => throw new NotSupportedException();
+        public IEnumerable<IExpertState> GetExpertStates(long[] deviceKeys) => new IExpertState[0];
+        public IEnumerable<Message> GetMessageRange(DateTime from, DateTime to, MessageQuerySettings settings, params long[] ids) => Messages;
+        public IEnumerable<ExtendedValue> GetDeviceValuesByAddrs(long deviceUniqueNumber, IEnumerable<int> addresses) =>
+            GetDeviceValues(deviceUniqueNumber).Where(v => addresses.Contains(v.Address)).ToList();
         public List<DistObject> GetDistObjects(long? deviceId) => throw new NotSupportedException();
         public byte[] Compress(byte[] data) => throw new NotSupportedException();
         public string GetObjectSettingByKey(long objectId, string key) => throw new NotSupportedException();
         public void SetObjectSetting(long objectId, string key, string value) => throw new NotSupportedException();
-        public IEnumerable<ExtendedValue> GetDeviceValues(long deviceUniqueNumber) => throw new NotSupportedException();
-        public IEnumerable<ExtendedValue> GetDeviceValuesByAddrsOnDate(long deviceUniqueNumber, IEnumerable<int> addresses, DateTime time) => throw new NotSupportedException();
+        public IEnumerable<ExtendedValue> GetDeviceValues(long deviceUniqueNumber) =>
+            Values.Where(v => _devices.Any(d => d.Id == v.DeviceId && d.DeviceUniqueNumber == deviceUniqueNumber)).ToList();
+        public IEnumerable<ExtendedValue> GetDeviceValuesByAddrsOnDate(long deviceUniqueNumber, IEnumerable<int> addresses, DateTime time) =>
+            GetDeviceValuesByAddrs(deviceUniqueNumber, addresses).Where(v => v.Time <= time).ToList();
         public HistoryItem[] GetHistory(DateTime from, DateTime to, long signalId) => throw new NotSupportedException();
     }
 }

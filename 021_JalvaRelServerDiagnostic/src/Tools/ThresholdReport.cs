@@ -26,7 +26,8 @@ namespace JalvaRel.Server.Diagnostic.Tools
             var devices = DataSourceAdapter.Current.GetRootObjects().SelectMany(o => o.GetInternalDevices())
                 .Where(d => LocalRoleManager.Current.IsDeviceIdPermitted(d.Id));
             foreach (var device in devices)
-                foreach (var signal in device.GetSignals())
+                // A signal without setpoints has none loaded (null), as AllValuesReport takes it.
+                foreach (var signal in device.GetSignals().Where(s => s.Setpoints != null))
                     foreach (var setpoint in signal.Setpoints.Where(s => s.CanUse))
                         Setpoints.Add(new ObjectSetpoint { ObjectId = device.Owner.Id, Signal = signal, Setpoint = setpoint });
             ChannelInfo.AddRange(SqlCommands.GetAllChannelInfo());
