@@ -12,8 +12,14 @@
 //    listed as command 28768, param1 n: its name.
 //  - Function 73: resources stored under (command, param1, param2); a request with data writes it at Offset, one
 //    without data reads up to Size bytes from Offset; a resource never set is empty. Routes: see DeviceRoutes.
+//    The configuration is resource 1 (its presence and size in registers 32000 and 32002); one written to resource 2
+//    is taken when its size (32 bits, high byte first) is written to resource 3.
+//    Datasets (PdDatasets) are resources 4; "CLEAR;" drops them all. "SINGLE;" starts a measurement of MeasureTime:
+//    "BUSY ?;" answers "BUSY 1;" until it ends, then a PD dataset of SinglePulses (if set) stamped with the device
+//    clock is added.
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Net;
@@ -33,10 +39,12 @@ namespace ModbusDevice
         private const ushort FolderCommand = 28768;
         private const int MaxFolders = 32;
         private readonly ModbusSlave _slave;
+        private readonly string _deviceType;
 
         /// <summary>Port 0 takes a free port (see Port).</summary>
         public StandInDevice(int port, bool rtu, byte unitId = 1, string deviceType = "GISDM", int size = 65535)
         {
+            _deviceType = deviceType;
             DataStore = new DataStore(size);
             Routes = new DeviceRoutes(DataStore, Resources);
             Texts["DEVICETYPE"] = $"DEVICETYPE {deviceType};";
@@ -69,6 +77,48 @@ namespace ModbusDevice
 
         public DeviceRoutes Routes { get; }
 
+        /// <summary>How long a single measurement ("SINGLE;") runs.</summary>
+        public TimeSpan MeasureTime { get; set; }
+
+        /// <summary>The pulses (channel, ms, amplitude) of the PD dataset a single measurement makes (PdDatasets, in the
+        /// layout of the device type); null: it makes none.</summary>
+        public List<Tuple<int, double, float>> SinglePulses { get; set; }
+
+        private DateTime? _measureEnd;
+
+        /// <summary>SINGLE, BUSY while a measurement runs, and CLEAR; null for other commands.</summary>
+        private string Measure(string name, string args, string command)
+        {
+            lock (Resources)
+            {
+                if (_measureEnd != null && Clock >= _measureEnd)
+                {
+                    if (SinglePulses != null)
+                    {
+                        var start = _measureEnd.Value - MeasureTime;
+                        PdDatasets.Add(this, _measureEnd.Value, PdDatasets.Blocks(_deviceType, _slave.UnitId, start, SinglePulses));
+                    }
+                    _measureEnd = null;
+                }
+                switch (name)
+                {
+                    case "SINGLE" when args.Length == 0:
+                        _measureEnd = Clock + MeasureTime;
+                        return command;
+                    case "BUSY":
+                        return _measureEnd != null ? "BUSY 1;" : null;
+                    case "CLEAR" when args.Length == 0:
+                        foreach (var key in Resources.Keys.Where(k => k.Item1 == 4).ToList())
+                        {
+                            Resources.TryRemove(key, out _);
+                        }
+                        return command;
+                    default:
+                        return null;
+                }
+            }
+        }
+
         private string Answer(string command)
         {
             command = command.Trim();
@@ -82,6 +132,10 @@ namespace ModbusDevice
             if (name == "ADDDIR" || name == "REMOVEDIR")
             {
                 return Folder(name == "ADDDIR", args.Trim('"')) ? command : "ERROR 006 Folder command failed;";
+            }
+            if (Measure(name, args, command) is string measured)
+            {
+                return measured;
             }
             if (Routes.TryAnswer(name, args, command, out var reply))
             {
@@ -143,6 +197,7 @@ namespace ModbusDevice
                     request.Data.CopyTo(resource, (int)request.Offset);
                     Resources[key] = resource;
                     Routes.Written(request.Command);
+                    ApplyConfig(request.Command);
                 }
                 else if (request.Offset > resource.Length)
                 {
@@ -155,6 +210,23 @@ namespace ModbusDevice
                 reply.Size = (uint)resource.Length;
             }
             return reply;
+        }
+
+        /// <summary>After a write to resource 3: the configuration written to resource 2 becomes resource 1.</summary>
+        private void ApplyConfig(ushort command)
+        {
+            if (command != 3 || !Resources.TryGetValue(Tuple.Create((ushort)3, (ushort)0, (ushort)0), out var apply) || apply.Length < 4
+                || !Resources.TryGetValue(Tuple.Create((ushort)2, (ushort)0, (ushort)0), out var written))
+            {
+                return;
+            }
+            var size = Math.Min(written.Length, (apply[0] << 24) | (apply[1] << 16) | (apply[2] << 8) | apply[3]);
+            Resources[Tuple.Create((ushort)1, (ushort)0, (ushort)0)] = written.Take(size).ToArray();
+            lock (DataStore.SyncRoot)
+            {
+                DataStore.HoldingRegisters[32001] = 1;
+                DataStore.HoldingRegisters[32003] = (ushort)size;
+            }
         }
 
         public void Dispose()
