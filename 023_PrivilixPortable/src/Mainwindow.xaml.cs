@@ -68,7 +68,6 @@ using TORROZO.Conversion.Zaltadex;
 using TORROZO.Conversion.Standard;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using JalvaRel.IO.Streams.Spectrum;
 
 namespace Privilix.Portable
 {

@@ -2,9 +2,9 @@
 // values: hr:<address>=<v>[,<v>...] (holding registers), ir: (input registers), co: (coils, 0/1), di: (discrete inputs),
 // text:<NAME>=<reply> (answer to "NAME ?;"), clock:<minutes> (device clock ahead of the host clock, negative: behind),
 // pd:<channel>=<ms>/<amplitude>,... (pulses of one PD dataset, in the device type's layout (PdDatasets), measured at the
-// start of the minute the device starts in, device clock, as a monitor measuring on its timer),
-// live:<channels> (streams live PD frames of that many channels, see LiveFrames).
-// It serves until the process is stopped.
+// start of the minute the device starts in, device clock, as a monitor measuring on its timer; "SINGLE;" measures them
+// again), measure:<seconds> (how long "SINGLE;" runs), live:<channels> (streams live PD frames of that many channels,
+// see LiveFrames). It serves until the process is stopped.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -19,7 +19,7 @@ namespace ModbusDevice
         {
             if (args.Length == 0)
             {
-                Console.Error.WriteLine("usage: ModbusDevice <port> [tcp|rtu] [unit id] [device type] [hr:|ir:|co:|di:<address>=<v>,... | text:<NAME>=<reply> | clock:<minutes> | live:<channels>]...");
+                Console.Error.WriteLine("usage: ModbusDevice <port> [tcp|rtu] [unit id] [device type] [hr:|ir:|co:|di:<address>=<v>,... | text:<NAME>=<reply> | clock:<minutes> | pd:<channel>=<ms>/<amplitude>,... | measure:<seconds> | live:<channels>]...");
                 return 1;
             }
             var rtu = args.Length > 1 && args[1].Equals("rtu", StringComparison.OrdinalIgnoreCase);
@@ -47,6 +47,11 @@ namespace ModbusDevice
                     device.Texts[assignment[0].ToUpperInvariant()] = assignment[1];
                     continue;
                 }
+                if (kind == "measure")
+                {
+                    device.MeasureTime = TimeSpan.FromSeconds(double.Parse(assignment[0], CultureInfo.InvariantCulture));
+                    continue;
+                }
                 if (kind == "pd")
                 {
                     pulses.AddRange(assignment[1].Split(',').Select(p => p.Split('/'))
@@ -71,6 +76,7 @@ namespace ModbusDevice
                 var clock = device.Clock;
                 var time = clock.AddTicks(-(clock.Ticks % TimeSpan.TicksPerMinute));
                 PdDatasets.Add(device, time, PdDatasets.Blocks(type, unit, time, pulses));
+                device.SinglePulses = pulses;
             }
             Console.WriteLine($"Modbus device {type} (unit {unit}, {(rtu ? "RTU over TCP" : "Modbus TCP")}) on 127.0.0.1:{device.Port}");
             Thread.Sleep(Timeout.Infinite);
