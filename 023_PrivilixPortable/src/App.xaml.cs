@@ -3,7 +3,7 @@ using JalvaRel.Location;
 using JalvaRel.PdExpert;
 using JalvaRel.Server.Diagnostic.Tools;
 using Jalvarel.Expert.Kernel;
-using netExtensionLib.Win32;
+using netExtensionLib.Window;
 using System.Windows;
 
 namespace Privilix.Portable

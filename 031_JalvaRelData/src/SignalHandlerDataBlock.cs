@@ -5,6 +5,16 @@ namespace JalvaRel.Data
     /// </summary>
     public class SignalHandlerDataBlock
     {
+        public SignalHandlerDataBlock()
+        {
+        }
+
+        public SignalHandlerDataBlock(byte[] data, int type)
+        {
+            Data = data;
+            Type = type;
+        }
+
         public int Type { get; set; }
 
         public byte[] Data { get; set; }

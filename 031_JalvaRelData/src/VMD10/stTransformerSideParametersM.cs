@@ -4,7 +4,8 @@ using System.Runtime.InteropServices;
 namespace JalvaRel.Data.VMD10
 {
     /// <summary>
-    /// Measured values of one transformer side: the loss tangent per phase (A, B, C). The capacitance
+    /// Measured values of one transformer side: the loss tangent, the angle of the loss current (degrees) and the
+    /// current amplitude (mA) per phase (A, B, C). The capacitance
     /// unit labels (C_mkF, C_nF, C_pF) are set by the host in its language.
     /// </summary>
     [Serializable]
@@ -17,5 +18,11 @@ namespace JalvaRel.Data.VMD10
 
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 3)]
         public float[] Tg;
+
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 3)]
+        public float[] AngleMinus;
+
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 3)]
+        public float[] CurrentAmplitudemA;
     }
 }

@@ -75,7 +75,7 @@ namespace JalvaRel.Data
             }
             PdSettingsManager.Configure();
             PdSettingsManager.ConfigureEquipment(measurement.ParentFolder ?? callerFolder);
-            var device = GetData<IPdDevice<IComplexPulse>>(measurement);
+            var device = GetPdDevice(measurement);
             if (device == null)
             {
                 AddVoidBlock(parent, null);
@@ -120,20 +120,27 @@ namespace JalvaRel.Data
         }
 
         /// <summary>
-        /// The PD data (IPdDevice&lt;IComplexPulse&gt;) of a measurement with a header and pulse or matrix blocks;
-        /// default for anything else.
+        /// The PD data (IPdDevice&lt;IComplexPulse&gt;) of the measurement; default for anything else.
         /// </summary>
         public virtual T GetData<T>(DeviceMeasurement measurement)
         {
             if (typeof(T) != typeof(IPdDevice<IComplexPulse>) || measurement == null)
                 return default(T);
+            return (T)(object)GetPdDevice(measurement);
+        }
+
+        /// <summary>
+        /// Decodes a measurement with a header and pulse or matrix blocks (GetSignals); null for any other.
+        /// </summary>
+        protected IPdDevice<IComplexPulse> GetPdDevice(DeviceMeasurement measurement)
+        {
             var header = measurement.Blocks.FirstOrDefault(b => b.Type == 0);
             var pulses = measurement.Blocks.Where(b => b.Type == PulseBlockType).Select(b => b.GetData()).ToList();
             var source = measurement.Blocks.FirstOrDefault(b => b.Type == SourceBlockType);
             var matrix = measurement.Blocks.Where(b => b.Type == MatrixBlockType).Select(b => b.GetData()).FirstOrDefault();
             if (header == null || (!ValidatePulseBlocks(pulses) && matrix == null))
-                return default(T);
-            return (T)(object)GetSignals(DeviceType, header.GetData(), pulses, null, source?.GetData(), matrix, measurement);
+                return null;
+            return GetSignals(DeviceType, header.GetData(), pulses, null, source?.GetData(), matrix, measurement);
         }
 
         /// <summary>
@@ -286,7 +293,7 @@ namespace JalvaRel.Data
                     var wrapper = parent.Content as PdWrapper;
                     var joined = join && wrapper != null ? _shown as PdChannelCollection<IComplexPulse> : null;
                     IPdDevice<IComplexPulse> added;
-                    if (joined != null && (added = GetData<IPdDevice<IComplexPulse>>(data)) != null)
+                    if (joined != null && (added = GetPdDevice(data)) != null)
                     {
                         joined.Join(added, false, true);
                         wrapper.AppendPulses(joined, measurement.Time, DeviceType, null, GetChannelNames(measurement.Parent), true);
