@@ -27,6 +27,21 @@ namespace JalvaRel.Data.CDMv2
 
         public DateTime? TimeLast => ToTime(TimeLastRaw);
 
+        /// <summary>
+        /// The first time as text (yyyy-MM-dd HH:mm:ss), empty for none.
+        /// </summary>
+        public string TimeFirstText() => ToText(TimeFirst);
+
+        /// <summary>
+        /// The last time as text (yyyy-MM-dd HH:mm:ss), empty for none.
+        /// </summary>
+        public string TimeLastText() => ToText(TimeLast);
+
+        private static string ToText(DateTime? time)
+        {
+            return time?.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture) ?? string.Empty;
+        }
+
         private static DateTime? ToTime(uint seconds)
         {
             return seconds == 0 ? (DateTime?)null : DateTimeOffset.FromUnixTimeSeconds(seconds).DateTime;

@@ -18,5 +18,12 @@ namespace JalvaRel.Data.CDMv2
 
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = ChannelCount)]
         public stPDTableParam[] PDTableParam;
+
+        // The PDI trend thresholds (hundredths a year) and jump thresholds (%), warning then alarm.
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 2)]
+        public ushort[] PSpeed;
+
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 2)]
+        public ushort[] PJump;
     }
 }

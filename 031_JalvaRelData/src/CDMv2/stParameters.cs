@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Runtime.InteropServices;
 
 namespace JalvaRel.Data.CDMv2
@@ -17,5 +18,23 @@ namespace JalvaRel.Data.CDMv2
         public byte SyncType;
         public float Frequency;
         public stPDParameters PDParameters;
+
+        // The sensors' temperatures (°C + 70) and humidities (%), and the alarms that are on (bit 10 Q02 level,
+        // 11 PDI level, 14 Q02 jump, 15 PDI jump).
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 8)]
+        public byte[] Temperature;
+
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 2)]
+        public byte[] Humidity;
+
+        public ushort AlarmEnable;
+
+        /// <summary>
+        /// Whether an enabled channel saved reflectogram (TDR) blocks.
+        /// </summary>
+        public bool HasRfm()
+        {
+            return PDParameters.PDTableParam != null && PDParameters.PDTableParam.Any(p => p.On == 1 && p.TDRBlocks > 0);
+        }
     }
 }

@@ -18,5 +18,8 @@ namespace JalvaRel.Data.IXVANOR
 
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = ChannelCount)]
         public stChPDParameters[] Param;
+
+        // The phase shift of the measurement (degrees) that the application sets when it compresses a folder.
+        public short PhaseShift;
     }
 }

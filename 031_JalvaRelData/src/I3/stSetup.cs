@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using JalvaRel.Server.Routes;
 
 namespace JalvaRel.Data.I3
 {
@@ -7,7 +6,7 @@ namespace JalvaRel.Data.I3
     /// Setup of a 3I (its configuration block, and the copy in each measurement header). Little-endian, packed: the
     /// channel mode (DeviceChannelMode), the units and the scale of the display, the warning and alarm levels
     /// (0 none, 1-7 the levels of I3Browser.Thresholds), the buzzer, full (1) or short measurement, and the RFID tag
-    /// last read (the point's nameplate). It holds the server's DeviceChannelMode, so it sits in the application.
+    /// last read (the point's nameplate).
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public struct stSetup
