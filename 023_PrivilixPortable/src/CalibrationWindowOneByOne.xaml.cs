@@ -15,7 +15,6 @@ using System.Windows.Data;
 namespace Privilix.Portable
 {
     using JalvaRel.IO;
-    using Calibration;
     using Privilix.Portable.Calibration;
 
     public partial class CalibrationWindowOneByOne : Window, INotifyPropertyChanged

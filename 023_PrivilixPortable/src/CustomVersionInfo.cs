@@ -1,5 +1,4 @@
 using System;
-using netExtensionLib.Win.Versions;
 using JalvaRel.PdExpert;
 using netExtensionLib.Xml;
 using JalvaRel.CommonControlos;

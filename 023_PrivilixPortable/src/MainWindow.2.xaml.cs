@@ -20,7 +20,6 @@ using Privilix.Portable.Properties;
 using Ionic.Zip;
 using Microsoft.Win32;
 using netExtensionLib.Collections;
-using netExtensionLib.Linq;
 using netExtensionLib.Xml;
 using Timer = System.Timers.Timer;
 

@@ -22,9 +22,6 @@ using System.Windows.Input;
 using Privilix.Portable.Properties;
 using JalvaRel.Data;
 using Privilix.Portable.Calibration;
-using JalvaRel.PdExpert.Standard.HardwareLocation.ChinaFuDa;
-using JalvaRel.Server.Diagnostic.Abstracts;
-using JalvaRel.Server.Diagnostic.OverHeat;
 
 namespace Privilix.Portable
 {

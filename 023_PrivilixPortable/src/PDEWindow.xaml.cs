@@ -16,7 +16,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
-using JalvaRel.Server.Standard;
 
 namespace Privilix.Portable
 {

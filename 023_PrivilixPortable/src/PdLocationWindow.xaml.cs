@@ -3,7 +3,6 @@ using JalvaRel.Data;
 using JalvaRel.Data.Processing;
 using JalvaRel.Location;
 using JalvaRel.Server.Diagnostic.Charts;
-using JalvaRel.Server.Diagnostic.Charts.Implementation;
 using Privilix.Portable.Contexts;
 using Privilix.Portable.DataModel;
 using Privilix.Portable.Properties;

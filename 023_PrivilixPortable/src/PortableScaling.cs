@@ -6,14 +6,9 @@ using System.Threading;
 using JalvaRel.Configuration;
 using JalvaRel.Data.Processing;
 using JalvaRel.Data.Standard;
-using JalvaRel.Diagnostic.Tools;
-using JalvaRel.Object;
-using JalvaRel.PdExpert.Standard;
-using JalvaRel.RemoteSystem.Standard;
 using netExtensionLib;
 using System.Windows.Threading;
 using System.Windows;
-using JalvaRel.Data.Processing.Converters;
 
 namespace Privilix.Portable
 {

@@ -5,11 +5,6 @@ using System.Windows;
 using JalvaRel.Configuration;
 using JalvaRel.Data.Processing;
 using JalvaRel.Data.Standard;
-using JalvaRel.Diagnostic.Tools;
-using JalvaRel.Object;
-using JalvaRel.PdExpert.Standard;
-using JalvaRel.RemoteSystem.Standard;
-using netExtensionLib.Win.Forms;
 using Odyssey;
 using System.Management;
 

@@ -2,7 +2,6 @@ using Privilix.Portable.Battery;
 using Modbus.Device;
 using Modbus.Extensions.Enron;
 using Modbus.Message;
-using JalvaRel.PdExpert.TR60;
 using Modbus.Utility;
 using JalvaRel.IO.Tools.Devices;
 using JalvaRel.IO;

@@ -1,5 +1,5 @@
 using JalvaRel.Data;
-using JalvaRel.Data.Extensions;
+using static JalvaRel.Data.Extensions;
 using Privilix.Portable.DataModel;
 using Modbus.Device;
 using TORROZO.Conversion.Zaltadex;

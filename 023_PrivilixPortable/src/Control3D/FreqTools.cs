@@ -1,9 +1,8 @@
 using System;
 using System.Collections.Generic;
 using JalvaRel.Data;
-using TORROZO.Conversion.CoreComplex;
 using System.Collections;
-using JalvaRel.Data.Extensions;
+using static JalvaRel.Data.Extensions;
 
 namespace Privilix.Portable.Control3D
 {

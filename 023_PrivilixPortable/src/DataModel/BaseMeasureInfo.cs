@@ -1,14 +1,9 @@
 using System.Xml.Serialization;
 using JalvaRel.Data;
 using JalvaRel.Data.CommonDataModel;
-using JalvaRel.Data.SmartDataModel;
 using JalvaRel.Location;
 using JalvaRel.Server;
-using JalvaRel.Server.Classification;
-using JalvaRel.Server.DataAccess;
 using JalvaRel.Server.Diagnostic;
-using JalvaRel.Tools;
-using netExtensionLib.IO;
 using netExtensionLib.Xml;
 
 namespace Privilix.Portable.DataModel {

@@ -1,4 +1,3 @@
-using TR60.Core.DataClasses;
 
 namespace Privilix.Portable.DataModel
 {

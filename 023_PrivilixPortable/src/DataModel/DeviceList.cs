@@ -2,9 +2,7 @@ using System.Collections.ObjectModel;
 using JalvaRel;
 using JalvaRel.Data;
 using JalvaRel.Data.CommonDataModel;
-using JalvaRel.Data.SmartDataModel;
 using JalvaRel.Server;
-using JalvaRel.Server.DataAccess;
 using netExtensionLib.Xml;
 
 namespace Privilix.Portable.DataModel {

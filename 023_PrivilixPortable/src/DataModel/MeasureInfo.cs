@@ -14,7 +14,6 @@ using JalvaRel.IO;
 using JalvaRel.Server.Diagnostic.Tools;
 using Privilix.Portable.Properties;
 using TR60.Core;
-using MarcinWrocki;
 using netExtensionLib.Xml;
 namespace Privilix.Portable.DataModel
 {

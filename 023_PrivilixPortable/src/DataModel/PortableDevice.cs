@@ -1,7 +1,5 @@
 using Privilix.Portable.Battery;
 using Privilix.Portable.Properties;
-using MarcinWrocki;
-using MarcinWrocki.Eventing;
 using netExtensionLib.Xml;
 using System;
 using System.Collections.Generic;

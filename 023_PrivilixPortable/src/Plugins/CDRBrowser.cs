@@ -1,6 +1,5 @@
 using Privilix.Portable.DataModel;
 using Privilix.Portable.Properties;
-using JalvaRel.Data.CDR;
 using JalvaRel.Data;
 
 namespace Privilix.Portable.Plugins

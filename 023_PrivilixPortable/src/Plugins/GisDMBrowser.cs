@@ -5,7 +5,6 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Controls;
 using Privilix.Portable.DataModel;
-using System.BlackBox;
 using JalvaRel.IO;
 using System.Windows;
 using JalvaRel.Server.Diagnostic.Tools;
@@ -14,7 +13,6 @@ using System.Windows.Media;
 using Privilix.Portable.Properties;
 using JalvaRel.CommonControlos;
 using Privilix.Portable.Importing;
-using PrpsDX.Common;
 using CircularGauge.Core;
 using CircularGauge.Core.TickMarkCaptions;
 using System.Windows.Media.Effects;
@@ -27,18 +25,16 @@ using System.Threading;
 using Modbus;
 using Modbus.Message;
 using JalvaRel.Server.DB;
-using JalvaRel.Data.DevelopTools;
 using System.Net.NetworkInformation;
 using System.Windows.Threading;
 using JalvaRel.Configuration;
-using System.BlackBox.Data;
 using JalvaRel.IO.Dump.Info;
 using netExtensionLib.Xml;
 using System.Windows.Controls.Primitives;
-using JalvaRel.Data.Properties;
 using System.Windows.Input;
 using MessageBox = System.Windows.MessageBox;
 using MessageBoxOptions = System.Windows.MessageBoxOptions;
+using DoubleCollection = Privilix.Portable.DataModel.DoubleCollection;
 
 namespace Privilix.Portable.Plugins
 {

@@ -1,5 +1,4 @@
 using Privilix.Portable.DataModel;
-using JalvaRel.Data.MDR;
 using JalvaRel.Data;
 using Privilix.Portable.Properties;
 

@@ -1,6 +1,5 @@
 using JalvaRel.Data;
 using JalvaRel.Data.CDMv2;
-using JalvaRel.Data.PAv3;
 
 using Privilix.Portable.DataModel;
 

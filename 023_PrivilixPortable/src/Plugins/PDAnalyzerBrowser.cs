@@ -1,6 +1,5 @@
 using Privilix.Portable.DataModel;
 using Privilix.Portable.Properties;
-using JalvaRel.Data.PDA;
 using JalvaRel.Data;
 
 namespace Privilix.Portable.Plugins

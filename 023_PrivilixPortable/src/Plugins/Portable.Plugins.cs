@@ -8,14 +8,9 @@ using JalvaRel.CommonObjects;
 using JalvaRel.Configuration;
 using JalvaRel.Data;
 using JalvaRel.Data.AR700;
-using JalvaRel.Data.CDM15;
-using JalvaRel.Data.CDM30;
 using JalvaRel.IO;
-using JalvaRel.PdConventions;
 using JalvaRel.PdExpert;
 
-using JalvaRel.TORROZO.Conversion.Standard;
-using JalvaRel.TORROZO.Conversion.Zaltadex;
 using JalvaRel.Server.Diagnostic.Charts;
 using JalvaRel.Server.Diagnostic.Tools;
 using OxyPlot;
@@ -24,7 +19,6 @@ using OxyPlot.Series;
 using Privilix.Portable.Properties;
 using Privilix.Portable.DataModel;
 
-using PulseDensityMapConfig = JalvaRel.Data.PulseDensityMapConfig;
 
 using JalvaRel.Plugins.Vmd;
 using Jalvarel.Expert.Kernel.Tools.Standard;
@@ -32,10 +26,7 @@ using DRUsbNet.Standard;
 using System.Threading.Tasks;
 
 
-using JalvaRel.Server.Diagnostic.Readers.PDC;
 using System.Xml.Serialization;
-using JalvaRel.Server.Diagnostic.Writers.PDC;
-using JalvaRel.Server.Diagnostic.Acoustic;
 
 using JalvaRel.Server.Diagnostic;
 using System.Windows;

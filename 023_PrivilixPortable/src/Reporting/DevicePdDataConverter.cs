@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using JalvaRel.Data;
-using JalvaRel.Data.DefaultHandlers;
+using static JalvaRel.Data.DefaultHandlers;
 using JalvaRel.PdExpert;
 using Privilix.Portable.DataModel;
 using Privilix.Portable.Properties;
