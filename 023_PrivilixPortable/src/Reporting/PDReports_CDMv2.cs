@@ -4,6 +4,9 @@ using System.Linq;
 
 using JalvaRel.Data;
 using JalvaRel.PdExpert;
+using CDMv2 = JalvaRel.Data.CDMv2;
+using CDM45 = JalvaRel.Data.CDM45;
+using CDM30 = JalvaRel.Data.CDM30;
 
 namespace Privilix.Portable.Reporting
 {

@@ -1,4 +1,4 @@
-namespace JalvaRel.PdExpert
+namespace Privilix.Portable.Reporting
 {
     /// <summary>
     /// Settings of a folder's PD report: the report's header and title (the folder names when empty) and closing
