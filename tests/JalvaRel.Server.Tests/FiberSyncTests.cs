@@ -75,7 +75,7 @@ namespace JalvaRel.Server.Tests
                     Assert.Equal(0, slave.SetupInfo.ClientServer[0]);
                     Assert.Equal(1, slave.SetupInfo.FiberOpticCountDev);
                     // Each write is applied (its size to the apply resource) and the device is released.
-                    Assert.Equal(new byte[] { 0, 0, 0, 13 }, second.Resources[Tuple.Create((ushort)3, (ushort)0, (ushort)0)]);
+                    Assert.Equal(new byte[] { 0, 0, 0, (byte)System.Runtime.InteropServices.Marshal.SizeOf(typeof(stSetup)) }, second.Resources[Tuple.Create((ushort)3, (ushort)0, (ushort)0)]);
                     Assert.Equal("SLAVETIME 0;", second.Texts["SLAVETIME"]);
                     Thread.Sleep(1000);
                     // A device without fibre sync (SyncType bit 3) on the same line is left as it is.

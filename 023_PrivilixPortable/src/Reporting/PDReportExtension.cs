@@ -22,6 +22,7 @@ using System.Windows.Controls;
 using System.Text;
 using OxyPlot;
 using OxyPlot.Axes;
+using FontWeights = System.Windows.FontWeights;
 using System.Threading.Tasks;
 using Privilix.Portable.Classes;
 
