@@ -74,6 +74,14 @@ namespace JalvaRel.PdExpert
         /// Diagnoses one domain: one result with an item per defect (and the unclassified item), then
         /// the classifier's results for the usage.
         /// </summary>
+        /// <summary>
+        /// Diagnoses one domain for every use of the classifier (ExpertUsage.All).
+        /// </summary>
+        public List<DefectDiagnosticResult> Analize(PDDomain domain, PdExpertSettings settings, bool tripleShift)
+        {
+            return Analize(domain, settings, tripleShift, ExpertUsage.All);
+        }
+
         public List<DefectDiagnosticResult> Analize(PDDomain domain, PdExpertSettings settings, bool tripleShift, ExpertUsage usage)
         {
             var result = new List<DefectDiagnosticResult>();
