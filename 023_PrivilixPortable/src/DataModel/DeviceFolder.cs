@@ -10,7 +10,6 @@ using Privilix.Portable.CustomReaders;
 using Privilix.Portable.Export;
 using netExtensionLib.Collections;
 using netExtensionLib.Xml;
-using Classification.Standard;
 using Modbus;
 using Modbus.Device;
 using Modbus.Message;

@@ -21,7 +21,6 @@ using Privilix.Portable.DataModel;
 
 
 using JalvaRel.Plugins.Vmd;
-using Jalvarel.Expert.Kernel.Tools.Standard;
 using DRUsbNet.Standard;
 using System.Threading.Tasks;
 
