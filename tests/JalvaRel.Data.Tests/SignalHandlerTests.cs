@@ -55,14 +55,14 @@ namespace JalvaRel.Data.Tests
                     var expected = pulses.Where(p => p.Item1 == channel.Number).ToList();
                     Assert.True(channel.IsEnabled);
                     Assert.Equal(1.0, channel.MeasureLength);
-                    Assert.Equal(expected.Select(p => p.Item3), channel.Select(p => (float)p.Amplitude));
+                    Assert.Equal(expected.Select(p => p.Item3), channel.Select(p => (float)p.ActualAmplitude));
                     Assert.All(expected.Zip(channel, (e, p) => Math.Abs(e.Item2 - p.TimeOfArrival)), d => Assert.True(d < toaPrecision));
                     Assert.All(expected.Zip(channel, (e, p) => Math.Abs(e.Item2 % 20 / 20 * 360 - p.Phase)), d => Assert.True(d < 0.01));
                     Assert.Equal(expected.Count, ((DevicePdMatrix)signals.Matrix.Single(m => ((DevicePdMatrix)m).Channel == channel.Number)).Items.Sum(i => i.Count));
                 }
                 // Each pulse's form, kept with the pulse (GIS-DM) or in the source block (CDM), starts at its amplitude.
                 ((PdChannelCollection<IComplexPulse>)signals).Waveform?.Init();
-                Assert.All(signals.SelectMany(c => c), p => Assert.Equal((float)p.Amplitude, ((IPulseSource)p).Points[0].Y));
+                Assert.All(signals.SelectMany(c => c), p => Assert.Equal((float)p.ActualAmplitude, ((IPulseSource)p).Points[0].Y));
                 Assert.Equal(Start, SignalHandlers.Items.GetHandlerByType(deviceType).GetHeaderData(blocks[0].GetData()).StartTime);
             }
         }

@@ -89,7 +89,7 @@ namespace JalvaRel.Server.Tests
                 Assert.All(blocks.Where(b => b.Type == 1), b => Assert.Equal(JalvaRel.Data.IXVANOR.GisDmPulseBlock.ColumnFormat, b.GetData()[0]));
                 var signals = DefaultHandlers.Items.GetSignals("GIS-DM", blocks.First(b => b.Type == 0).GetData(), blocks.Where(b => b.Type == 1).Select(b => b.GetData()).ToList(),
                     null, null, blocks.First(b => b.Type == 4).GetData(), null);
-                Assert.Equal(pulses.Select(p => p.Item3), signals.SelectMany(c => c).OrderBy(p => p.TimeOfArrival).Select(p => (float)p.Amplitude));
+                Assert.Equal(pulses.Select(p => p.Item3), signals.SelectMany(c => c).OrderBy(p => p.TimeOfArrival).Select(p => (float)p.ActualAmplitude));
                 Assert.Equal(time, Convert.ToDateTime(db.Scalar("select starttime from dat_signals where type = 3")));
             }
         }
