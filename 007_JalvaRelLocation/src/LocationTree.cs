@@ -18,9 +18,9 @@ namespace JalvaRel.Location
         /// <summary>
         /// A plain line of the given length: Start with the first sensor, End with the second.
         /// </summary>
-        public static LocationTree Default(IEnumerable<SensorDefinition> sensors, double length)
+        public static LocationTree Default(IEnumerable<SensorDefinition> definitions, double length)
         {
-            var list = sensors?.ToList() ?? new List<SensorDefinition>();
+            var list = definitions?.ToList() ?? new List<SensorDefinition>();
             var start = new LocationTreeItem { Type = LocationTreeItemType.Start };
             var end = new LocationTreeItem { Type = LocationTreeItemType.End, Distance = length };
             start.Settings.Sensors.AddRange(list.Take(1));

@@ -7,6 +7,8 @@ namespace JalvaRel.Data
         /// <summary>
         /// Angle of a mains phase (A 0, B 120, C 240) or line voltage (AB 60, BC 180, CA 300), degrees.
         /// </summary>
+        public static double ToShift(ChannelPhase phase) => PhaseAngle(phase);
+
         private static double PhaseAngle(ChannelPhase phase)
         {
             switch (phase)

@@ -23,5 +23,11 @@ namespace JalvaRel.Data
         /// Seconds the matrices were accumulated over in all (NaN when the device does not say).
         /// </summary>
         public double TotalMeasurementLength { get; set; } = double.NaN;
+
+        /// <summary>
+        /// The phase shift (degrees) a recording keeps its matrices with; a device made from the recording takes it as
+        /// its own.
+        /// </summary>
+        public double ShiftAdditional { get; set; }
     }
 }

@@ -104,6 +104,8 @@ namespace Privilix.Portable.Control3D
             {
                 if (_progress != null) _progress.Close();
                 _progress = new ProgressWindow { Owner = this };
+                _isAborted.Value = false;
+                _progress.Abort += (sender, e) => _isAborted.Value = true;
                 // The load runs on a pool thread while ShowDialog blocks here. The window stays
                 // disabled until ResetAsync's finally block re-enables it and closes the progress
                 // window.

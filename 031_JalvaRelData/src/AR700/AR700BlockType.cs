@@ -5,7 +5,7 @@ namespace JalvaRel.Data.AR700
     /// calibration (the source block of the signal handler), the location project (the 3-D sensor places, three
     /// shorts in cm each) and the acoustic channels' samples from StartA on, one block each (A to D).
     /// </summary>
-    public enum AR700BlockType : ushort
+    public enum AR700BlockType
     {
         Config = 0,
         Signal = 1,
