@@ -2,7 +2,8 @@
 // values: hr:<address>=<v>[,<v>...] (holding registers), ir: (input registers), co: (coils, 0/1), di: (discrete inputs),
 // text:<NAME>=<reply> (answer to "NAME ?;"), clock:<minutes> (device clock ahead of the host clock, negative: behind),
 // pd:<channel>=<ms>/<amplitude>,... (pulses of one PD dataset, in the device type's layout (PdDatasets), measured at the
-// start of the minute the device starts in, device clock, as a monitor measuring on its timer).
+// start of the minute the device starts in, device clock, as a monitor measuring on its timer),
+// live:<channels> (streams live PD frames of that many channels, see LiveFrames).
 // It serves until the process is stopped.
 using System;
 using System.Collections.Generic;
@@ -18,7 +19,7 @@ namespace ModbusDevice
         {
             if (args.Length == 0)
             {
-                Console.Error.WriteLine("usage: ModbusDevice <port> [tcp|rtu] [unit id] [device type] [hr:|ir:|co:|di:<address>=<v>,... | text:<NAME>=<reply> | clock:<minutes>]...");
+                Console.Error.WriteLine("usage: ModbusDevice <port> [tcp|rtu] [unit id] [device type] [hr:|ir:|co:|di:<address>=<v>,... | text:<NAME>=<reply> | clock:<minutes> | live:<channels>]...");
                 return 1;
             }
             var rtu = args.Length > 1 && args[1].Equals("rtu", StringComparison.OrdinalIgnoreCase);
@@ -26,6 +27,7 @@ namespace ModbusDevice
             var type = args.Length > 3 ? args[3] : "GISDM";
             var device = new StandInDevice(int.Parse(args[0]), rtu, unit, type);
             var pulses = new List<Tuple<int, double, float>>();
+            LiveFrames live = null;
             foreach (var value in args.Skip(4))
             {
                 var kind = value.Substring(0, value.IndexOf(':'));
@@ -33,6 +35,11 @@ namespace ModbusDevice
                 if (kind == "clock")
                 {
                     device.ClockOffset = TimeSpan.FromMinutes(double.Parse(value.Substring(kind.Length + 1), System.Globalization.CultureInfo.InvariantCulture));
+                    continue;
+                }
+                if (kind == "live")
+                {
+                    live = new LiveFrames(device, int.Parse(value.Substring(kind.Length + 1)));
                     continue;
                 }
                 if (kind == "text")
@@ -67,6 +74,7 @@ namespace ModbusDevice
             }
             Console.WriteLine($"Modbus device {type} (unit {unit}, {(rtu ? "RTU over TCP" : "Modbus TCP")}) on 127.0.0.1:{device.Port}");
             Thread.Sleep(Timeout.Infinite);
+            GC.KeepAlive(live);
             return 0;
         }
     }
