@@ -38,7 +38,7 @@ namespace JalvaRel.Data
         /// <summary>
         /// The device the channel belongs to (set when it is added to one).
         /// </summary>
-        public AcousticDevice Owner { get; internal set; }
+        public AcousticDevice Owner { get; set; }
 
         public bool IsEnabled { get; set; } = true;
 
@@ -51,6 +51,13 @@ namespace JalvaRel.Data
         /// Phase of the mains at the start of the record, degrees.
         /// </summary>
         public double Offset { get; set; }
+
+        /// <summary>
+        /// The record's amplitude and its excess over the background as the device's header gives them (DIMLOC).
+        /// </summary>
+        public float Amplitude { get; set; }
+
+        public float Excess { get; set; }
 
         /// <summary>
         /// Where bursts start: the record is looked at in windows of window samples, step samples apart; in each, the

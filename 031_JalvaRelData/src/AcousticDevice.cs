@@ -33,9 +33,9 @@ namespace JalvaRel.Data
         public IPdDevice<IComplexPulse> ElecticPD { get; set; }
 
         /// <summary>
-        /// The sensor positions and the space for locating the source; null when the dataset gives none.
+        /// The sensor positions and the space for locating the source; without sensors when the dataset gives none.
         /// </summary>
-        public LocationData LocationInfo { get; set; }
+        public LocationData LocationInfo { get; set; } = new LocationData();
 
         public bool HasLocationInfo => LocationInfo != null && LocationInfo.Sensors.Count > 0;
 

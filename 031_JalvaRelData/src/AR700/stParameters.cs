@@ -7,7 +7,7 @@ namespace JalvaRel.Data.AR700
     /// Type (1: a location project, else a measurement), MeasureType, Sec (seconds measured; the application adds 100
     /// once it has put the acoustic amplitudes and the HF PDI/Q02 in), the enabled channels (acoustic A-D, then HF),
     /// the mains frequency (Hz), the sampling step Dx (s), the samples per acoustic channel (Count) and those before
-    /// the trigger (PreTrigger), the volts per ADC step of each acoustic channel (ScaleDat), the acoustic amplitudes
+    /// the trigger (PreTrigger) and the mains phase at the trigger (degrees), the volts per ADC step of each acoustic channel (ScaleDat), the acoustic amplitudes
     /// (V; NaN for a channel that is off), the HF PDI (mW), Q02 (V) and sensitivity (nC per V), the speed of sound
     /// (cm/s), the four sensors' places and the tank's size (cm).
     /// </summary>
@@ -27,6 +27,7 @@ namespace JalvaRel.Data.AR700
         public float Dx;
         public int Count;
         public int PreTrigger;
+        public float TriggerPhase;
 
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = AcousticChannels)]
         public float[] ScaleDat;
@@ -61,11 +62,12 @@ namespace JalvaRel.Data.AR700
         }
 
         /// <summary>
-        /// The time of the first acoustic sample from the trigger (s).
+        /// The mains phase at the first acoustic sample (degrees, 0..360): the trigger's, less the samples before it.
         /// </summary>
         public double CalculateOffset()
         {
-            return -PreTrigger * (double)Dx;
+            var phase = (TriggerPhase - PreTrigger * (double)Dx * Freq * 360) % 360;
+            return phase < 0 ? phase + 360 : phase;
         }
     }
 }
