@@ -107,6 +107,13 @@ namespace JalvaRel.Data
 
         public bool TryGetValue(int number, out PdChannel<T> channel) => _channels.TryGetValue(number, out channel);
 
+        public bool ContainsKey(int number) => _channels.ContainsKey(number);
+
+        /// <summary>
+        /// The channel of the number (KeyNotFoundException when there is none).
+        /// </summary>
+        public PdChannel<T> this[int number] => _channels[number];
+
         /// <summary>
         /// Takes in the data of another dataset of the device: its channels that are missing here are added, the
         /// pulses of the others are added to the channels here (or replace them with replaceChannels); with

@@ -34,6 +34,14 @@ namespace JalvaRel.PdExpert
             Matrix = Count(Pulses);
         }
 
+        /// <summary>
+        /// The pattern is counted from the given pulses of a channel known by its interface (the pulses' Owner).
+        /// </summary>
+        public PDDomain(int channel, IPdChannel<IComplexPulse> owner, IEnumerable<IComplexPulse> pulses)
+            : this(channel, owner as PdChannel<IComplexPulse>, pulses)
+        {
+        }
+
         public int Channel { get; }
         public PdChannel<IComplexPulse> Owner { get; }
         public IComplexPulse[] Pulses { get; private set; }
