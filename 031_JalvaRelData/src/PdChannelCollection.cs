@@ -140,6 +140,22 @@ namespace JalvaRel.Data
             }
         }
 
+        /// <summary>
+        /// Join of the other device's channels whose numbers are not in ignore.
+        /// </summary>
+        public void Join(IPdDevice<T> other, bool replaceChannels, bool joinMatrix, params int[] ignore)
+        {
+            var kept = new PdChannelCollection<T>();
+            foreach (var channel in other.Where(c => ignore == null || !ignore.Contains(c.Number)))
+                kept._channels[channel.Number] = channel;
+            if (other.Matrix != null)
+            {
+                kept.Matrix = new MatrixCollection(kept);
+                kept.Matrix.AddRange(other.Matrix.Where(m => ignore == null || !ignore.Contains(m.Channel)));
+            }
+            Join(kept, replaceChannels, joinMatrix);
+        }
+
         public IEnumerator<PdChannel<T>> GetEnumerator() => _channels.Values.GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

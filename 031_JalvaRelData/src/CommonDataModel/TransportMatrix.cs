@@ -27,6 +27,17 @@ namespace JalvaRel.Data.CommonDataModel
         }
 
         /// <summary>
+        /// The matrix of a block that holds one channel (the first of ParseMultichannel); InvalidDataException when the
+        /// block holds none.
+        /// </summary>
+        public static TransportMatrix Parse(byte[] data)
+        {
+            foreach (var matrix in ParseMultichannel(data))
+                return matrix;
+            throw new InvalidDataException("The block holds no matrix.");
+        }
+
+        /// <summary>
         /// The channels of a DALNORIO dataset, one after another: header (TransportMatrixHeader), P × M float
         /// amplitudes (period by period), then a flag byte; flag 1 is followed by the pulse count appendix (pulse
         /// count, periods: 32 bits each). Little-endian.

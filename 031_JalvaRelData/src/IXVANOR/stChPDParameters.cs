@@ -20,5 +20,21 @@ namespace JalvaRel.Data.IXVANOR
         public short Q02_t;
         public short PDI_j;
         public short Q02_j;
+
+        // Then the device's own figures that the export hands on: Q02 of the positive and negative pulses (mV), the
+        // voltage points of its PD rules (kV: PDI- and PDI+ points 1 and 2, Q02 sign limit 4, PDL limit 5), PDI of the
+        // positive and negative pulses, the sum of the positive pulses, whether the channel runs (1 stopped, 2 running)
+        // and the energy factor.
+        public float Q02Plus;
+        public float Q02Minus;
+
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 6)]
+        public float[] P;
+
+        public float PDIPlus;
+        public float PDIMinus;
+        public uint SumPDPlus;
+        public byte State;
+        public float Coeff;
     }
 }

@@ -19,7 +19,12 @@ namespace JalvaRel.Data.IXVANOR
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = ChannelCount)]
         public stChPDParameters[] Param;
 
-        // The phase shift of the measurement (degrees) that the application sets when it compresses a folder.
+        // The phase shift of the measurement (degrees) that the application sets when it compresses a folder; whether
+        // the PD measurement runs (1 stopped, 2 running) and the voltage rise rate thresholds (hundredths of V/s).
         public short PhaseShift;
+        public byte State;
+
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 2)]
+        public ushort[] PSpeed;
     }
 }

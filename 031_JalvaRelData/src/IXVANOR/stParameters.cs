@@ -6,7 +6,8 @@ namespace JalvaRel.Data.IXVANOR
     /// Main header block (type 0) of an IXVANOR-class dataset (GIS-DM, CDR, MDR, PDAnalyzer, PDAnalyzer3, PD61, PD71T,
     /// PD72, TDMM3F): the device id, when the measurement started (StartTime, Unix seconds of the device clock), how it
     /// was started (MeasurementTriggerType) and synchronised (SyncType, at Frequency Hz), the PD parameters of its
-    /// channels, and the temperatures (°C + 70) and humidities (%) of its sensors; then a TDMM3F's bushing readings.
+    /// channels, and the temperatures (°C + 70) and humidities (%) of its sensors; then a TDMM3F's bushing readings,
+    /// the alarms that are on and the kind of file.
     /// Little-endian, packed.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
@@ -34,5 +35,11 @@ namespace JalvaRel.Data.IXVANOR
 
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 2)]
         public stSideToSideData[] SideToSideData;
+
+        // The alarms that are on (the export hands the mask on as it is) and the kind of file (128 for a dataset the
+        // application makes from a recording).
+        public ushort AlarmEnable;
+        public byte FileType;
+        public byte Tempfile;
     }
 }

@@ -4,12 +4,11 @@ using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using JalvaRel.Data;
 using JalvaRel.Server.Diagnostic.Tools;
-using Privilix.Portable;
-using Privilix.Portable.DataModel;
 using Resources = Privilix.Portable.Properties.Resources;
 
-namespace JalvaRel.Data
+namespace Privilix.Portable.DataModel
 {
     /// <summary>
     /// Base of the PD device browsers (GIS-DM and its family, CDM, IDR-10, R2200, VMD-10, DIMLOC, AR700): a dataset

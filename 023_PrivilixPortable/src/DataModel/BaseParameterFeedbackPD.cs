@@ -1,15 +1,13 @@
 using System.Globalization;
 using System.Linq;
-using Privilix.Portable;
-using Privilix.Portable.DataModel;
+using JalvaRel.Data;
 
-namespace JalvaRel.Data
+namespace Privilix.Portable.DataModel
 {
     /// <summary>
     /// What the PD browsers share with the report converters: the values the user set in the PD view for a
     /// measurement, kept in its user PD info block (DeviceMeasurement.USER_PD_INFO_BLOCK, FeedbackParameters), put
-    /// back onto its decoded PD data. It sits in the application (not in JalvaRel.Data's own library) because it reads
-    /// the application's measurements.
+    /// back onto its decoded PD data.
     /// </summary>
     public abstract class BaseParameterFeedbackPD
     {
