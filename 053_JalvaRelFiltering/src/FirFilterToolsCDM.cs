@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading.Tasks;
+using JalvaRel.Configuration.Plugins;
 using JalvaRel.Data;
 using JalvaRel.Devices.TDMM4V3;
 
@@ -32,6 +34,60 @@ namespace JalvaRel.Filtering
             {
                 return null;
             }
+        }
+
+        private static readonly object bufferLock = new object();
+        private static IntPtr buffer;
+
+        /// <summary>
+        /// The setup library's tap callback (SerupIhm.RegisterFirCallbacks): filter type (FirFilterType) and cutoffs
+        /// f1, f2 in MHz give the 13 taps and DCGain = exponent - 15, flagged (CalculationError 1) above 3. Type 0,
+        /// or no filter from the settings, gives the single centre tap 32767 with DCGain 0, flagged unless type 0.
+        /// The result lies in one unmanaged buffer kept for the process, since the native side reads it after the
+        /// call returns; each call overwrites it.
+        /// </summary>
+        public static IntPtr Callback(int filterType, double f1, double f2)
+        {
+            var filt = CalculateFilterTaps(filterType, f1, f2);
+            lock (bufferLock)
+            {
+                if (buffer == IntPtr.Zero)
+                    buffer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(stFilterParameters)));
+                Marshal.StructureToPtr(filt, buffer, false);
+                return buffer;
+            }
+        }
+
+        private static stFilterParameters CalculateFilterTaps(int filterType, double f1, double f2)
+        {
+            var filt = new stFilterParameters { Taps = new short[13] };
+            Tuple<short[], int> coefs = null;
+            if (filterType != 0)
+            {
+                try
+                {
+                    coefs = ComputeInteger(new FirFilterSettings { Type = (FirFilterType)filterType, CutoffLowMhz = f1, CutoffHighMhz = f2 });
+                }
+                catch
+                {
+                    coefs = null;
+                }
+                if (coefs == null || coefs.Item1.Length != filt.Taps.Length)
+                {
+                    coefs = null;
+                    filt.CalculationError = 1;
+                }
+            }
+            if (coefs == null)
+            {
+                filt.Taps[filt.Taps.Length / 2] = short.MaxValue;
+                return filt;
+            }
+            filt.Taps = coefs.Item1;
+            filt.DCGain = unchecked((ushort)(coefs.Item2 - 15));
+            if (filt.DCGain > 3)
+                filt.CalculationError = 1;
+            return filt;
         }
 
         private static double[] Compute(FirFilterSettings settings)

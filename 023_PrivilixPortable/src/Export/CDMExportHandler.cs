@@ -27,7 +27,7 @@ namespace Privilix.Portable.Export
                 for (int c = 0; c < 45; c++)
                 {
                     bool enabled = par.PDParameters.PDTableParam[c].On > 0;
-                    stChannelPDParam cp = par.PDParameters.PDTableParam[c];
+                    stPDTableParam cp = par.PDParameters.PDTableParam[c];
                     //Частичный разряд по каналу, вкл./откл.
                     res.Add(5201 + c * 50, enabled ? 1 : 0);
                     if (enabled)

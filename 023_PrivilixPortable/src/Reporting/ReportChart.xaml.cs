@@ -13,6 +13,8 @@ using System.Windows.Media;
 using SColor = System.Drawing.Color;
 using WColor = System.Windows.Media.Color;
 using WPFRect = System.Windows.Rect;
+using VerticalAlignment = System.Windows.VerticalAlignment;
+using HorizontalAlignment = System.Windows.HorizontalAlignment;
 
 namespace Privilix.Portable.Reporting
 {
