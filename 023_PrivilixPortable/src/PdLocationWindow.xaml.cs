@@ -375,7 +375,7 @@ namespace Privilix.Portable
 
                     // The first device must not be the one that sends sync, and both devices must
                     // report the same sync mode, or their arrival times are not comparable.
-                    if (d0.SyncType == InterdeviceSync.E_Send || d0.SyncType != d1.SyncType)
+                    if ((InterdeviceSync)d0.SyncType == InterdeviceSync.E_Send || d0.SyncType != d1.SyncType)
                     {
                         MessageBox.Show(Privilix.Portable.Properties.Resources.PDL_WrongSync, Title, MessageBoxButton.OK, MessageBoxImage.Warning);
                         return;
@@ -389,7 +389,7 @@ namespace Privilix.Portable
                     var e1 = d1.FirstOrDefault(c => c.IsEnabled && c.Number == _channel1);
                     set0.Add(e0, _measure.Time);
                     set1.Add(e1, m1.Time);
-                    var window = new GISLocationWindow(set0, set1, _settings, d0.SyncType, GetName(_measure, _channel0), GetName(m1, _channel1), ScaleFactorManager.FactorList);
+                    var window = new GISLocationWindow(set0, set1, _settings, (InterdeviceSync)d0.SyncType, GetName(_measure, _channel0), GetName(m1, _channel1), ScaleFactorManager.FactorList);
                     // Owned by this window's owner, since this dialog closes as soon as the view
                     // returns.
                     window.Owner = Owner;

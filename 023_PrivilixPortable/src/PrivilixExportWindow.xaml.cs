@@ -252,7 +252,7 @@ namespace Privilix.Portable
                             // Diagnostic failures are ignored, so the measurement still counts as
                             // exported.
                             ExpertKernelWrapper.Factory.ProcessFlow(
-                                deviceInfo.Registers.OfType<ISignalValueAddress>().ToList(),
+                                deviceInfo.Registers.OfType<JalvaRel.Data.ISignalValueAddress>().ToList(),
                                 deviceInfo, item.Time, true, true, itemProcessorDefault);
                         }
                         catch (Exception) { }

@@ -61,5 +61,9 @@ namespace JalvaRel.Data
         KgsSin,
         Goose,
         Power,
+
+        // A live channel whose frame gives its pulses' signed peak amplitudes (the online PRPS of a non-UHF channel
+        // of this type counts them bipolar).
+        topLevel,
     }
 }

@@ -385,7 +385,7 @@ namespace Privilix.Portable.Plugins
 				{
 					try
 					{
-						this.ConfigWindow.SetupExternalWindow(wnd, hwnd, null, info.Parent, windows);
+						ConfigWindow.SetupExternalWindow(wnd, hwnd, null, info.Parent, windows);
 					}
 					catch
 					{

@@ -27,7 +27,11 @@ namespace JalvaRel.Server.Diagnostic.Tools.C3D
         public enum FilterType
         {
             Area,
-            Time
+            Time,
+            // A band on the Y (frequency) axis, Value its centre from the top and Width its share of the axis: the
+            // frequency window then plots the band's power over the selected time. Plot3DControl raises only Area
+            // and Time.
+            YFilter
         }
     }
 }

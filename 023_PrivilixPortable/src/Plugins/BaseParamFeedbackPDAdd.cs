@@ -6,9 +6,10 @@ using System.Windows;
 using System.Windows.Controls;
 using JalvaRel.Data;
 using JalvaRel.Server.Diagnostic.Tools;
+using Privilix.Portable.DataModel;
 using Resources = Privilix.Portable.Properties.Resources;
 
-namespace Privilix.Portable.DataModel
+namespace Privilix.Portable.Plugins
 {
     /// <summary>
     /// Base of the PD device browsers (GIS-DM and its family, CDM, IDR-10, R2200, VMD-10, DIMLOC, AR700): a dataset
