@@ -8,6 +8,8 @@ namespace JalvaRel.Data
     {
         Disable = 0,
         Enable = 1,
-        Timer = 2
+        // Pulse on demand: the channel records bursts it is triggered for (the PRPD shows them as a burst).
+        POD = 2,
+        Timer = 3
     }
 }

@@ -27,7 +27,8 @@ using OxyPlot;
 using OxyPlot.Annotations;
 using OxyPlot.Axes;
 using OxyPlot.Series;
-using AreaSeriesSelect = JalvaRel.Server.Diagnostic.Tools.Charts.AreaSeriesSelect;
+using AreaSeriesSelect = JalvaRel.Server.Diagnostic.Charts.AreaSeriesSelect;
+using MatrixTools = JalvaRel.Server.Diagnostic.Tools.C3D.MatrixTools;
 
 namespace JalvaRel.Server.Diagnostic.Charts
 {
