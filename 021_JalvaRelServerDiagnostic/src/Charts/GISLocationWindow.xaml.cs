@@ -70,6 +70,15 @@ namespace JalvaRel.Server.Diagnostic.Charts
         private void Locate()
         {
             var line = GISPulseProcessor.GetPulseLine(GetDistances(_source, _target, _settings, (int)_syncType), 0);
+            resultText.Text = ShowLine(plot, line, $"{_sourceName} – {_targetName}");
+        }
+
+        /// <summary>
+        /// The pulse counts of the line as bars over metres; returns the fullest bin as "pair: metres" (NoPDData
+        /// when the line is empty).
+        /// </summary>
+        internal static string ShowLine(OxyPlot.Wpf.PlotView plot, List<PulseLineItem> line, string pairName)
+        {
             var model = new PlotModel();
             model.Axes.Add(new LinearAxis { Position = AxisPosition.Bottom, Title = Tools.Properties.Resources.Meter });
             model.Axes.Add(new LinearAxis { Position = AxisPosition.Left, Title = Tools.Properties.Resources.PulseCount, Minimum = 0 });
@@ -79,18 +88,26 @@ namespace JalvaRel.Server.Diagnostic.Charts
             model.Series.Add(series);
             plot.Model = model;
             var peak = line.OrderByDescending(l => l.Count).FirstOrDefault();
-            resultText.Text = peak == null ? Tools.Properties.Resources.NoPDData
-                : $"{_sourceName} – {_targetName}: {peak.Meters.ToString("0.#", CultureInfo.CurrentCulture)} {Tools.Properties.Resources.Meter}";
+            return peak == null ? Tools.Properties.Resources.NoPDData
+                : $"{pairName}: {peak.Meters.ToString("0.#", CultureInfo.CurrentCulture)} {Tools.Properties.Resources.Meter}";
+        }
+
+        /// <summary>
+        /// The mode, section length (current culture) and propagation factor the user set, into the settings.
+        /// </summary>
+        internal static void ReadSettings(GISPulseProcessorSettings settings, bool isRelative, string distance, object factor)
+        {
+            settings.IsRelative = isRelative;
+            settings.Distance = double.Parse(distance, CultureInfo.CurrentCulture);
+            if (factor is ScaleFactor scaleFactor)
+                settings.ShortFactor = scaleFactor;
         }
 
         private void refresh_Click(object sender, RoutedEventArgs e)
         {
             try
             {
-                _settings.IsRelative = relative.IsChecked == true;
-                _settings.Distance = double.Parse(distanceBox.Text, CultureInfo.CurrentCulture);
-                if (factorBox.SelectedItem is ScaleFactor factor)
-                    _settings.ShortFactor = factor;
+                ReadSettings(_settings, relative.IsChecked == true, distanceBox.Text, factorBox.SelectedItem);
                 Locate();
             }
             catch (Exception exc)

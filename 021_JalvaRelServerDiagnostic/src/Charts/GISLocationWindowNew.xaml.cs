@@ -7,9 +7,6 @@ using System.Windows.Controls;
 using JalvaRel.Data;
 using JalvaRel.Data.Processing;
 using JalvaRel.Location;
-using OxyPlot;
-using OxyPlot.Axes;
-using OxyPlot.Series;
 
 namespace JalvaRel.Server.Diagnostic.Charts
 {
@@ -73,20 +70,10 @@ namespace JalvaRel.Server.Diagnostic.Charts
         {
             var source = GetGroup(Source);
             var target = GetGroup(Target);
-            var model = new PlotModel();
-            model.Axes.Add(new LinearAxis { Position = AxisPosition.Bottom, Title = Tools.Properties.Resources.Meter });
-            model.Axes.Add(new LinearAxis { Position = AxisPosition.Left, Title = Tools.Properties.Resources.PulseCount, Minimum = 0 });
             var line = source == null || target == null || source == target
                 ? new List<PulseLineItem>()
                 : GISPulseProcessor.GetPulseLine(GISLocationWindow.GetDistances(source, target, _settings, (int)_syncType), 0);
-            var series = new LinearBarSeries { BarWidth = 4 };
-            foreach (var item in line)
-                series.Points.Add(new DataPoint(item.Meters, item.Count));
-            model.Series.Add(series);
-            plot.Model = model;
-            var peak = line.OrderByDescending(l => l.Count).FirstOrDefault();
-            resultText.Text = peak == null ? Tools.Properties.Resources.NoPDData
-                : $"{Source.Name} – {Target.Name}: {peak.Meters.ToString("0.#", CultureInfo.CurrentCulture)} {Tools.Properties.Resources.Meter}";
+            resultText.Text = GISLocationWindow.ShowLine(plot, line, $"{Source?.Name} – {Target?.Name}");
         }
 
         private void sensor_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -99,10 +86,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
         {
             try
             {
-                _settings.IsRelative = relative.IsChecked == true;
-                _settings.Distance = double.Parse(distanceBox.Text, CultureInfo.CurrentCulture);
-                if (factorBox.SelectedItem is ScaleFactor factor)
-                    _settings.ShortFactor = factor;
+                GISLocationWindow.ReadSettings(_settings, relative.IsChecked == true, distanceBox.Text, factorBox.SelectedItem);
                 Locate();
             }
             catch (Exception exc)
