@@ -107,6 +107,13 @@ namespace JalvaRel.Data
 
         public bool TryGetValue(int number, out PdChannel<T> channel) => _channels.TryGetValue(number, out channel);
 
+        public bool ContainsKey(int number) => _channels.ContainsKey(number);
+
+        /// <summary>
+        /// The channel of the number (KeyNotFoundException when there is none).
+        /// </summary>
+        public PdChannel<T> this[int number] => _channels[number];
+
         /// <summary>
         /// Takes in the data of another dataset of the device: its channels that are missing here are added, the
         /// pulses of the others are added to the channels here (or replace them with replaceChannels); with
@@ -131,6 +138,22 @@ namespace JalvaRel.Data
                     Matrix = new MatrixCollection(this);
                 Matrix.AddRange(other.Matrix);
             }
+        }
+
+        /// <summary>
+        /// Join of the other device's channels whose numbers are not in ignore.
+        /// </summary>
+        public void Join(IPdDevice<T> other, bool replaceChannels, bool joinMatrix, params int[] ignore)
+        {
+            var kept = new PdChannelCollection<T>();
+            foreach (var channel in other.Where(c => ignore == null || !ignore.Contains(c.Number)))
+                kept._channels[channel.Number] = channel;
+            if (other.Matrix != null)
+            {
+                kept.Matrix = new MatrixCollection(kept);
+                kept.Matrix.AddRange(other.Matrix.Where(m => ignore == null || !ignore.Contains(m.Channel)));
+            }
+            Join(kept, replaceChannels, joinMatrix);
         }
 
         public IEnumerator<PdChannel<T>> GetEnumerator() => _channels.Values.GetEnumerator();

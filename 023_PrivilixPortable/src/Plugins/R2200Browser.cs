@@ -5,17 +5,11 @@ using JalvaRel.Data;
 using JalvaRel.Data.R2200;
 using JalvaRel.Location;
 using JalvaRel.Server.Diagnostic.Charts;
-using JalvaRel.Server.Diagnostic.Plugins;
 using JalvaRel.Server.Diagnostic.Tools;
-using JalvaRel.Server.Standard;
-using JalvaRel.Server.Standard.Analysers;
-using JalvaRel.Server.Standard.UserControls.DeviceFolder;
-using JalvaRel.Server.Standard.UserControls.TimeLine;
-using JalvaRel.Server.Standard.Windows;
-using JalvaRel.Server.Standard.Windows.Data;
 using Privilix.Portable.DataModel;
 using Privilix.Portable.Properties;
 using netExtensionLib.Window;
+using RENVITOR.Data.Utils;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -391,7 +385,7 @@ namespace Privilix.Portable.Plugins
 				{
 					try
 					{
-						this.ConfigWindow.SetupExternalWindow(wnd, hwnd, null, info.Parent, windows);
+						ConfigWindow.SetupExternalWindow(wnd, hwnd, null, info.Parent, windows);
 					}
 					catch
 					{

@@ -21,5 +21,12 @@ namespace JalvaRel.Data.CDMv2
         public stPDTableParam[] PDTableParam;
 
         public float Frequency;
+
+        // The PDI trend thresholds (hundredths a year) and jump thresholds (%), warning then alarm.
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 2)]
+        public ushort[] PSpeed;
+
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 2)]
+        public ushort[] PJump;
     }
 }
