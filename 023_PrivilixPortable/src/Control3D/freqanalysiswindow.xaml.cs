@@ -1,24 +1,12 @@
 using JalvaRel.CommonControlos;
 using JalvaRel.CommonObjects;
-using JalvaRel.CommonObjects.Wpf;
-using JalvaRel.Core;
-using JalvaRel.Core.Data;
-using JalvaRel.Core.Data.Collections;
 using JalvaRel.Data;
-using JalvaRel.Data.PD;
-using JalvaRel.InitialDataViewer.Plugins;
 using JalvaRel.IO;
 using JalvaRel.PdExpert;
-using JalvaRel.PdManager.Version4;
-using JalvaRel.PdManager.Version4.Dialogs;
 using JalvaRel.Plugins.Vmd;
-using JalvaRel.Plugins.Vmd.Common;
 using JalvaRel.Server.Diagnostic.Charts;
-using JalvaRel.Server.Diagnostic.ImageProcess;
-using JalvaRel.Server.Diagnostic.Plot;
 using JalvaRel.Server.Diagnostic.Tools;
 using JalvaRel.Server.Diagnostic.Tools.C3D;
-using JalvaRel.Virtual;
 using Privilix.Portable.DataModel;
 using Privilix.Portable.Properties;
 using Privilix.Portable.Reporting;
@@ -115,6 +103,8 @@ namespace Privilix.Portable.Control3D
             {
                 if (_progress != null) _progress.Close();
                 _progress = new ProgressWindow { Owner = this };
+                _isAborted.Value = false;
+                _progress.Abort += (sender, e) => _isAborted.Value = true;
                 // The load runs on a pool thread while ShowDialog blocks here. The window stays
                 // disabled until ResetAsync's finally block re-enables it and closes the progress
                 // window.
