@@ -22,14 +22,14 @@ namespace JalvaRel.IO.F73
     /// DC gain exponent (16), 7 taps (16 each); (44, 0, 0) TDR trigger areas, positive then negative: minimum and
     /// maximum amplitude V, minimum and maximum phase (floats), flags (16: 1 any phase); (45, channel, 0)
     /// calibration factor (float, none: 1); (46, 0, 0) cables: count (16), per cable channel (16), VOP and length m
-    /// (floats). Numbers high byte first.</para>
+    /// (floats). Numbers high byte first. (1, 0, 0) is the device setup, CDMv2.stSetup as laid out there (read at Start).</para>
     /// </summary>
     public class Cdm6153045OnlineReader : DefaultMonitoringDataReader, IMonitoringDataReaderCalibration, IMonitoringDataReaderDigitalFilter, IMonitoringDataReaderGroup
     {
         public const ushort TdrCounterRegister = 7001, ChannelRegister = 7002, TdrOnRegister = 7003,
             GroupRegister = 7004, TdrSizeRegister = 7005, TdrDtRegister = 7010, VlfVoltageRegister = 9960;
         public const ushort TdrResource = 41, GroupResource = 42, FirResource = 43, AreaResource = 44,
-            CalibrationResource = 45, CableResource = 46;
+            CalibrationResource = 45, CableResource = 46, SetupResource = 1;
 
         private int? _channelSent;
         private bool? _tdrSent;
@@ -58,12 +58,21 @@ namespace JalvaRel.IO.F73
 
         protected override IEnumerable<ushort> MapRegisters => IsVLF ? new[] { VlfVoltageRegister } : base.MapRegisters;
 
+        /// <summary>
+        /// The device setup read at Start; null when the device gives none of that size.
+        /// </summary>
+        public JalvaRel.Data.CDMv2.stSetup? Setup { get; private set; }
+
         protected override void OnStart()
         {
             _channelSent = null;
             _tdrSent = null;
             _sizeSent = null;
             _tdrs = null;
+            var setup = ReadResource(SetupResource, 0);
+            Setup = setup != null && setup.Length >= System.Runtime.InteropServices.Marshal.SizeOf(typeof(JalvaRel.Data.CDMv2.stSetup))
+                ? setup.Deserialize<JalvaRel.Data.CDMv2.stSetup>()
+                : (JalvaRel.Data.CDMv2.stSetup?)null;
             ReadSettings();
         }
 

@@ -37,13 +37,6 @@ namespace Novacode
             set { Set(First(Xml, "tcPr"), Val("vAlign", value.ToString().ToLowerInvariant())); }
         }
 
-        /// <summary>Empties the cell: its paragraphs go, one empty paragraph stays (a cell must hold one).</summary>
-        public void Clear()
-        {
-            Xml.Elements(W + "p").Remove();
-            Xml.Add(Paragraph.Create(null));
-        }
-
         internal int Span
         {
             get { return (int?)Xml.Element(W + "tcPr")?.Element(W + "gridSpan")?.Attribute(W + "val") ?? 1; }

@@ -61,16 +61,6 @@ namespace Novacode
             return Font(new Font(fontName));
         }
 
-        /// <summary>Keeps the paragraph on the page of the one that follows it.</summary>
-        public Paragraph KeepNext(bool keepNext = true)
-        {
-            var pPr = First(Xml, "pPr");
-            pPr.Elements(W + "keepNext").Remove();
-            if (keepNext)
-                Set(pPr, new XElement(W + "keepNext"));
-            return this;
-        }
-
         public Paragraph Color(System.Drawing.Color color)
         {
             return Format(Val("color", $"{color.R:X2}{color.G:X2}{color.B:X2}"));

@@ -1,4 +1,4 @@
-// Stand-in for Novacode.Table (DocX 1.0): a w:tbl element; its rows, width rule, borders, alignment, vertical merges and header row.
+// Stand-in for Novacode.Table (DocX 1.0): a w:tbl element; its rows, width rule, borders and alignment.
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
@@ -29,25 +29,6 @@ namespace Novacode
         public List<Row> Rows
         {
             get { return Xml.Elements(W + "tr").Select(r => new Row(r)).ToList(); }
-        }
-
-        /// <summary>Joins the cells of a column from the first row down to endRow into one (vertical merge).</summary>
-        public void MergeCellsInColumn(int columnIndex, int endRow)
-        {
-            var rows = Rows;
-            for (var i = 0; i <= endRow && i < rows.Count; i++)
-            {
-                var cell = rows[i].Cells[columnIndex];
-                Set(First(cell.Xml, "tcPr"), i == 0 ? Val("vMerge", "restart") : new XElement(W + "vMerge"));
-            }
-        }
-
-        /// <summary>The first row is repeated at the top of each page the table runs onto.</summary>
-        public void SetRepeatingHeaderRow()
-        {
-            var first = Xml.Element(W + "tr");
-            if (first != null)
-                Set(First(first, "trPr"), new XElement(W + "tblHeader"));
         }
 
         /// <summary>Contents: the table is as wide as its cells; Window: it spans the text width.</summary>
