@@ -5,10 +5,8 @@ using JalvaRel.Reporting;
 using JalvaRel.Server;
 using JalvaRel.Server.Routes;
 using Privilix.Portable.DataModel;
-using Privilix.Portable.IO;
 using Privilix.Portable.Properties;
 using Privilix.Portable.Reporting;
-using Privilix.Portable.ViewModel;
 using Microsoft.Win32;
 using netExtensionLib.Collections;
 using netExtensionLib.Localization;
@@ -29,7 +27,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Documents;
 using System.Windows.Input;
-using Privilix.Portable.Balancing;
 using Parms = Privilix.Portable.Properties.Resources;
 using JalvaRel.Configuration;
 

@@ -37,12 +37,10 @@ using JalvaRel.Server.Diagnostic.Tools;
 using DRUsbNet.Standard;
 using Privilix.Portable.Battery;
 using Privilix.Portable.DataModel;
-using ImageExporter = Privilix.Portable.DataModel.ImageExporter;
 using IniFile = JalvaRel.Configuration.IniFile;
 
 using Privilix.Portable.ParamTrend;
 using Privilix.Portable.Properties;
-using Privilix.Portable.Voltage;
 using ModbusExtensions.Exceptions;
 using Modbus.Device;
 using netExtensionLib.Xml;
@@ -52,7 +50,6 @@ using OxyPlot;
 using TORROZO.Conversion.Zaltadex;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using Privilix.Portable.ModBus;
 
 namespace Privilix.Portable
 {

@@ -5,7 +5,6 @@ using JalvaRel.IO.F73;
 using JalvaRel.Server.Diagnostic.Tools;
 using JalvaRel.Server.Routes;
 using DSOFile;
-using Privilix.Portable.Connections.Registry;
 using Privilix.Portable.CustomReaders;
 using Privilix.Portable.Export;
 using netExtensionLib.Collections;
@@ -131,7 +130,7 @@ namespace Privilix.Portable.DataModel
         {
             try
             {
-                JalvaRel.Server.Diagnostic.Tools.ErrorSync.Factory.OnDataReadError(e.Exception);
+                ErrorSync.Factory.OnDataReadError(e.Exception);
             } catch { }
         }
 
@@ -159,6 +158,14 @@ namespace Privilix.Portable.DataModel
             ParentDevice = device;
             ParentFolder = folder;
             _allChildren = new AllChildren(this);
+        }
+
+        /// <summary>
+        /// A top-level folder of the device.
+        /// </summary>
+        public DeviceFolder(PortableDevice device)
+            : this(device, null)
+        {
         }
 
         public DeviceFolder GetTopFolder()

@@ -5,7 +5,6 @@ using JalvaRel.Server.Diagnostic.Charts;
 using JalvaRel.Server.Diagnostic.Tools;
 using Privilix.Portable.DataModel;
 using DeviceMeasurement = Privilix.Portable.DataModel.DeviceMeasurement;
-using Privilix.Portable.Devices.DrWorks;
 using Privilix.Portable.Properties;
 using System;
 using System.Linq;

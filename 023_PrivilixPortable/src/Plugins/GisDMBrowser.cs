@@ -12,7 +12,6 @@ using JalvaRel.Data;
 using System.Windows.Media;
 using Privilix.Portable.Properties;
 using JalvaRel.CommonControlos;
-using Privilix.Portable.Importing;
 using CircularGauge.Core;
 using CircularGauge.Core.TickMarkCaptions;
 using System.Windows.Media.Effects;

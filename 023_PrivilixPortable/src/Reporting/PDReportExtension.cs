@@ -24,7 +24,6 @@ using OxyPlot;
 using OxyPlot.Axes;
 using FontWeights = System.Windows.FontWeights;
 using System.Threading.Tasks;
-using Privilix.Portable.Classes;
 
 namespace Privilix.Portable.Reporting
 {
