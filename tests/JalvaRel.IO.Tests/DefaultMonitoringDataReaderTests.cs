@@ -47,7 +47,7 @@ namespace JalvaRel.IO.Tests
                 reader.NewDataObtained += (sender, e) => frames.Add(e);
                 reader.DeviceError += (sender, e) => errors.Add(e);
                 reader.Callback = settings.CreateModbusMaster;
-                reader.ErrorRegister = 100;
+                reader.ErrorRegister = 101;
                 reader.BatteryCallback = master =>
                 {
                     batteryReads++;

@@ -66,7 +66,8 @@ namespace JalvaRel.IO.F73
         public Func<ModbusMaster, object> BatteryCallback { get; set; }
 
         /// <summary>
-        /// The holding register with the device's error bits; null: none is read.
+        /// The holding register with the device's error bits, numbered from 1 as deviceerrormessages.xml gives it (read at
+        /// ErrorRegister - 1, as the program's DeviceErrorManager reads it); null: none is read.
         /// </summary>
         public ushort? ErrorRegister { get; set; }
 
@@ -213,7 +214,7 @@ namespace JalvaRel.IO.F73
                             }
                         }
                         if (ErrorRegister.HasValue)
-                            errors = Master.ReadHoldingRegisters(SlaveAddress, ErrorRegister.Value, 1)[0];
+                            errors = Master.ReadHoldingRegisters(SlaveAddress, (ushort)(ErrorRegister.Value - 1), 1)[0];
                     }
                     if (errors.HasValue && errors != _errors)
                     {

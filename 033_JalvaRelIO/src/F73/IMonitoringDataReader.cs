@@ -58,7 +58,7 @@ namespace JalvaRel.IO.F73
         Func<ModbusMaster, object> BatteryCallback { get; set; }
 
         /// <summary>
-        /// The holding register with the device's error bits (DeviceError tells its value); null: none.
+        /// The holding register with the device's error bits, numbered from 1 (DeviceError tells its value); null: none.
         /// </summary>
         ushort? ErrorRegister { get; set; }
 
