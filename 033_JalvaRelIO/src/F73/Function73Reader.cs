@@ -140,9 +140,7 @@ namespace JalvaRel.IO.F73
                 case DatasetCommand:
                     var index = ReadIndex(transfer).OrderBy(e => e.Item1).ToList();
                     state.GotResult = index.Count > 0;
-                    IEnumerable<Tuple<DateTime, ushort, ushort>> selected = context.ReadSignalCase == ReadSignalCase.AllLost
-                        ? index
-                        : index.Where(e => e.Item1 > context.From);
+                    IEnumerable<Tuple<DateTime, ushort, ushort>> selected = index.Where(e => e.Item1 > context.From);
                     if (context.ReadSignalCase == ReadSignalCase.LastMeasure)
                     {
                         selected = selected.Skip(Math.Max(0, selected.Count() - 1));

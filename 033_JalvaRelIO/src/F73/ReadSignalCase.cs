@@ -11,7 +11,7 @@ namespace JalvaRel.IO.F73
         ArchiveOnly,
         /// <summary>As Conventional.</summary>
         From,
-        /// <summary>Every dataset the device holds.</summary>
+        /// <summary>Every dataset newer than From that the reader has not got yet (From: the newest it holds).</summary>
         AllLost,
         /// <summary>Only the newest dataset, if newer than From.</summary>
         LastMeasure,
