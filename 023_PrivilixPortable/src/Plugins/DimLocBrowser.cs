@@ -469,6 +469,7 @@ namespace Privilix.Portable.Plugins
         {
             switch(function)
             {
+                case DeviceManagerFunction.SyncFolders:
                 case DeviceManagerFunction.GetFolder:
                 case DeviceManagerFunction.PostProcessMeasurementBlocks:
                     return true;
