@@ -61,7 +61,7 @@ namespace netExtensionLib.Equations
         /// <summary>
         /// Gaussian elimination with partial pivoting; null for a singular matrix.
         /// </summary>
-        private static double[] SolveLinear(double[,] a, double[] b)
+        public static double[] SolveLinear(double[,] a, double[] b)
         {
             int n = b.Length;
             var m = (double[,])a.Clone();

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using netExtensionLib.Equations;
 
 namespace JalvaRel.Data.Processing
 {
@@ -113,7 +114,7 @@ namespace JalvaRel.Data.Processing
                 }
                 for (int a = 0; a < 4; a++)
                     jtj[a, a] += 1e-12;
-                var step = SolveLinear(jtj, jtr.Select(v => -v).ToArray());
+                var step = NewtonMethod.SolveLinear(jtj, jtr.Select(v => -v).ToArray());
                 if (step == null)
                     return null;
                 for (int a = 0; a < 4; a++)
@@ -127,46 +128,6 @@ namespace JalvaRel.Data.Processing
         private static double Distance(SensorPoint s, double[] x)
         {
             return Math.Sqrt((x[0] - s.X) * (x[0] - s.X) + (x[1] - s.Y) * (x[1] - s.Y) + (x[2] - s.Z) * (x[2] - s.Z));
-        }
-
-        /// <summary>
-        /// Gaussian elimination with partial pivoting; null for a singular system.
-        /// </summary>
-        private static double[] SolveLinear(double[,] a, double[] b)
-        {
-            var n = b.Length;
-            var m = (double[,])a.Clone();
-            var v = (double[])b.Clone();
-            for (int col = 0; col < n; col++)
-            {
-                var pivot = col;
-                for (int row = col + 1; row < n; row++)
-                    if (Math.Abs(m[row, col]) > Math.Abs(m[pivot, col]))
-                        pivot = row;
-                if (Math.Abs(m[pivot, col]) < 1e-15)
-                    return null;
-                for (int k = 0; k < n; k++)
-                {
-                    var t = m[col, k]; m[col, k] = m[pivot, k]; m[pivot, k] = t;
-                }
-                var tv = v[col]; v[col] = v[pivot]; v[pivot] = tv;
-                for (int row = col + 1; row < n; row++)
-                {
-                    var f = m[row, col] / m[col, col];
-                    for (int k = col; k < n; k++)
-                        m[row, k] -= f * m[col, k];
-                    v[row] -= f * v[col];
-                }
-            }
-            var result = new double[n];
-            for (int row = n - 1; row >= 0; row--)
-            {
-                var sum = v[row];
-                for (int k = row + 1; k < n; k++)
-                    sum -= m[row, k] * result[k];
-                result[row] = sum / m[row, row];
-            }
-            return result;
         }
 
         /// <summary>
