@@ -7,6 +7,8 @@ namespace Privilix.Portable.DataModel {
     /// A measurement of a Privilix Portable folder: the content JalvaRel.Data.CommonDataModel.DeviceMeasurement
     /// holds, with the parent device and folder (not serialized, set when loading).
     /// </summary>
+    // Its own XML type name (the base holds "DeviceMeasurement"); the file's root element stays DeviceMeasurement.
+    [XmlType("PortableDeviceMeasurement"), XmlRoot("DeviceMeasurement")]
     public sealed class DeviceMeasurement : JalvaRel.Data.CommonDataModel.DeviceMeasurement {
         private PortableDevice _parentDevice;
 
