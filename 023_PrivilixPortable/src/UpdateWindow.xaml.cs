@@ -16,10 +16,11 @@ namespace Privilix.Portable
     {
         public const string UPDATE_KEY = "JALVAREL";
         public const string UPDATE_ID = "51c66a10-9c1c-4a36-b7ee-25c71c05b36d";
-        public static readonly string[] UPDATE_URI = new string[]
+        // The UpdateUri setting, when set, names the update list (e.g. one on this machine); else the maker's address.
+        public static readonly string[] UPDATE_URI = string.IsNullOrEmpty(Properties.Settings.Default.UpdateUri) ? new string[]
         {
             "http://updates.example/privilix/productinfo.xml"            
-        };
+        } : new[] { Properties.Settings.Default.UpdateUri };
         private readonly String _defaultMessage = Properties.Resources.UpdateDownloadFaulted;
         private readonly Updater _updater;
 

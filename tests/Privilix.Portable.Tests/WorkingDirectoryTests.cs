@@ -17,7 +17,7 @@ namespace Privilix.Portable.Tests
         /// <summary>
         /// The program's settings (its internal Properties.Settings, reached as the settings base class).
         /// </summary>
-        private static readonly ApplicationSettingsBase Settings = (ApplicationSettingsBase)typeof(DeviceEnabledManager).Assembly
+        internal static readonly ApplicationSettingsBase Settings = (ApplicationSettingsBase)typeof(DeviceEnabledManager).Assembly
             .GetType("Privilix.Portable.Properties.Settings").GetProperty("Default").GetValue(null);
 
         private readonly string _directory = Path.Combine(Path.GetTempPath(), "privilix-" + Guid.NewGuid().ToString("N"));

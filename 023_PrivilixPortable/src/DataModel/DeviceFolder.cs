@@ -511,7 +511,7 @@ namespace Privilix.Portable.DataModel
             // enumerates.
             foreach (MeasureInfo info in GetAllFolders().SelectMany((Func<DeviceFolder, IEnumerable<MeasureInfo>>)((DeviceFolder f) => f.Measures)).ToArray())
             {
-                string newPath = Path.Combine(path, info.GetShortFileName("ms"));
+                string newPath = Path.Combine(path, Path.GetFileName(info.FileName));
                 if (!File.Exists(newPath))
                 {
                     File.Move(info.FileName, newPath);
@@ -521,9 +521,9 @@ namespace Privilix.Portable.DataModel
                 }
             }
 
-            // This folder itself is excluded, and the list is materialized before deleting,
-            // because Delete removes folders from Children.
-            foreach (DeviceFolder d in GetAllFolders().Where((Func<DeviceFolder, bool>)((DeviceFolder f) => f != this)).ToArray())
+            // The direct children are deleted, each with its subtree, and the list is materialized
+            // before deleting, because Delete removes folders from Children.
+            foreach (DeviceFolder d in Children.ToArray())
             {
                 d.Delete();
             }

@@ -57,6 +57,21 @@ namespace Privilix.Portable.Properties {
             }
         }
         
+        /// <summary>
+        /// The address of the update list that UpdateWindow reads; empty: the maker's address.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public global::System.String UpdateUri {
+            get {
+                return ((global::System.String)(this["UpdateUri"]));
+            }
+            set {
+                this["UpdateUri"] = value;
+            }
+        }
+        
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("0")]
