@@ -91,6 +91,16 @@ namespace Privilix.Portable.Tests
                 Assert.False(DeviceInfoManager.GetBatteryInfo(new DeviceJobTests.Device("FILTERPD", stand.Port)).IsSupportingBaterry);
             }
 
+            // AR700: charge state at 0 (1 = normal charging), battery value at 1.
+            using (var stand = new StandInDevice(0, false, 1, "AR700"))
+            {
+                stand.DataStore.HoldingRegisters[1] = 1;
+                stand.DataStore.HoldingRegisters[2] = 3900;
+                var info = DeviceInfoManager.GetBatteryInfo(new DeviceJobTests.Device("AR700", stand.Port));
+                Assert.Equal(3900, info.Value);
+                Assert.True(info.IsCharging);
+            }
+
             // GIS-DM: GPS flags and the satellites (slot: id, elevation, azimuth, signal with the active flag in the high byte).
             using (var stand = new StandInDevice(0, false, 1, "GIS-DM"))
             {

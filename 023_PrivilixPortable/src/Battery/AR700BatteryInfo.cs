@@ -73,7 +73,7 @@ namespace Privilix.Portable.Battery
                     value.IsCharging = false;
                     break;
                 case (ushort)TChargeStates.NormalCharging_ChargeState:
-                    value.IsCharging = false;
+                    value.IsCharging = true;
                     break;
 
             }
