@@ -7,9 +7,7 @@ namespace JalvaRel.Data
         /// <summary>
         /// Angle of a mains phase (A 0, B 120, C 240) or line voltage (AB 60, BC 180, CA 300), degrees.
         /// </summary>
-        public static double ToShift(ChannelPhase phase) => PhaseAngle(phase);
-
-        private static double PhaseAngle(ChannelPhase phase)
+        public static double ToShift(ChannelPhase phase)
         {
             switch (phase)
             {
@@ -119,11 +117,9 @@ namespace JalvaRel.Data
         /// </summary>
         public static double ShiftPhase(this double phase, ChannelPhase from, ChannelPhase to)
         {
-            if (from != ChannelPhase.NotDefine && to != ChannelPhase.NotDefine && (from > ChannelPhase.C || to > ChannelPhase.C))
-                return ShiftPhase(phase, PhaseAngle(from) - PhaseAngle(to));
             if (from == ChannelPhase.NotDefine || to == ChannelPhase.NotDefine)
                 return phase;
-            return ShiftPhase(phase, 120.0 * ((int)from - (int)to));
+            return ShiftPhase(phase, ToShift(from) - ToShift(to));
         }
 }
 }
