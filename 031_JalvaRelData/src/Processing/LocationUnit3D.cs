@@ -153,12 +153,7 @@ namespace JalvaRel.Data.Processing
                 return null;
             foreach (var pulse in Usable(second, filter, ampThreshold))
             {
-                var i = Array.BinarySearch(times, pulse.TimeOfArrival);
-                if (i < 0) i = ~i;
-                // The nearest is either the first later pulse or the one before it.
-                if (i == times.Length || i > 0 && pulse.TimeOfArrival - times[i - 1] < times[i] - pulse.TimeOfArrival)
-                    i--;
-                var dt = times[i] - pulse.TimeOfArrival;
+                var dt = Nearest(times, pulse.TimeOfArrival) - pulse.TimeOfArrival;
                 if (Math.Abs(dt) > EventWindow)
                     continue;
                 result.Items.Add(new GisResultPair { Difference = dt * NsPerMs * factor });
