@@ -48,18 +48,7 @@ namespace JalvaRel.Data
         public double[] Back()
         {
             lock (_latest)
-            {
-                if (_latest.Count == 0)
-                    return null;
-                var length = int.MaxValue;
-                foreach (var p in _latest)
-                    length = Math.Min(length, p.Length);
-                var result = new double[length];
-                foreach (var p in _latest)
-                    for (int i = 0; i < length; i++)
-                        result[i] += p[i] / _latest.Count;
-                return result;
-            }
+                return _latest.Count == 0 ? null : FixedPulseGroupDivider.Mean(_latest);
         }
     }
 }

@@ -78,5 +78,18 @@ namespace JalvaRel.Data
             if (saa <= 0 || sbb <= 0) return 0;
             return sab / Math.Sqrt(saa * sbb);
         }
+
+        /// <summary>
+        /// The point-wise mean of the pulses over their common length (at least one pulse).
+        /// </summary>
+        internal static double[] Mean(IReadOnlyCollection<double[]> pulses)
+        {
+            var length = pulses.Min(p => p.Length);
+            var result = new double[length];
+            foreach (var p in pulses)
+                for (int i = 0; i < length; i++)
+                    result[i] += p[i] / pulses.Count;
+            return result;
+        }
     }
 }

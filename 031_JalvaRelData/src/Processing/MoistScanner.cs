@@ -35,14 +35,7 @@ namespace JalvaRel.Data.Processing
 
             public double[] Back()
             {
-                if (_traces.Count == 0)
-                    return new double[0];
-                var length = _traces.Min(t => t.Length);
-                var result = new double[length];
-                foreach (var trace in _traces)
-                    for (int i = 0; i < length; i++)
-                        result[i] += trace[i] / _traces.Count;
-                return result;
+                return _traces.Count == 0 ? new double[0] : FixedPulseGroupDivider.Mean(_traces);
             }
         }
 
