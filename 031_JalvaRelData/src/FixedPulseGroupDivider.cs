@@ -35,25 +35,35 @@ namespace JalvaRel.Data
             lock (_lock)
             {
                 Dt = dt;
-                FixedPulseGroup best = null;
-                var bestR = double.MinValue;
-                foreach (var g in _groups)
-                {
-                    var r = groupPulses ? Correlation(g.Back(), pulse) : 1.0;
-                    if (r > bestR)
-                    {
-                        bestR = r;
-                        best = g;
-                    }
-                }
-
-                if (best == null || (bestR < threshold && _groups.Count < maxGroups))
-                {
-                    best = new FixedPulseGroup(this, _nextId++);
-                    _groups.Add(best);
-                }
-                best.Add(pulse);
+                Join(_groups, g => groupPulses ? Correlation(g.Back(), pulse) : 1.0, threshold, maxGroups, () => new FixedPulseGroup(this, _nextId++)).Add(pulse);
             }
+        }
+
+        /// <summary>
+        /// The group a pulse joins: the first of those it correlates best with (correlation of each group), or a new
+        /// one (create, added to groups) when there is none or the best is below threshold and fewer than maxGroups
+        /// exist.
+        /// </summary>
+        internal static TGroup Join<TGroup>(List<TGroup> groups, Func<TGroup, double> correlation, double threshold, int maxGroups, Func<TGroup> create)
+            where TGroup : class
+        {
+            TGroup best = null;
+            var bestR = double.MinValue;
+            foreach (var g in groups)
+            {
+                var r = correlation(g);
+                if (r > bestR)
+                {
+                    bestR = r;
+                    best = g;
+                }
+            }
+            if (best == null || (bestR < threshold && groups.Count < maxGroups))
+            {
+                best = create();
+                groups.Add(best);
+            }
+            return best;
         }
 
         /// <summary>

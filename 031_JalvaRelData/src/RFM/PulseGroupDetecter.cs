@@ -46,25 +46,11 @@ namespace JalvaRel.Data.RFM
             var reported = 0;
             for (int i = 0; i < pulses.Count; i++)
             {
-                PulseGroup<T> best = null;
-                var bestR = double.MinValue;
+                PulseGroup<T> best;
                 if (CanAccumulate)
-                {
-                    foreach (var group in groups)
-                    {
-                        var r = FixedPulseGroupDivider.Correlation(group.Average, pulses[i].Form);
-                        if (r > bestR)
-                        {
-                            bestR = r;
-                            best = group;
-                        }
-                    }
-                }
-                if (best == null || (bestR < threshold && groups.Count < maxGroups))
-                {
-                    best = new PulseGroup<T>(_dt);
-                    groups.Add(best);
-                }
+                    best = FixedPulseGroupDivider.Join(groups, g => FixedPulseGroupDivider.Correlation(g.Average, pulses[i].Form), threshold, maxGroups, () => new PulseGroup<T>(_dt));
+                else
+                    groups.Add(best = new PulseGroup<T>(_dt));
                 best.Accumulate(new GroupPulse<T>(pulses[i].Pulse, pulses[i].Form));
                 // Reported at each whole percent, not for every pulse.
                 var percent = (i + 1) * 100 / pulses.Count;
