@@ -22,7 +22,6 @@ namespace JalvaRel.IO.F73
     {
         public const ushort FrameCounterRegister = 7000, FilterRegister = 7006;
         public const ushort FrameResource = 40;
-        private const int BlockSize = 230;
 
         public static TimeSpan PollInterval { get; set; } = TimeSpan.FromMilliseconds(200);
 
@@ -243,11 +242,7 @@ namespace JalvaRel.IO.F73
 
         protected void WriteResource(ushort command, ushort param1, byte[] data)
         {
-            for (int done = 0; done < data.Length; done += BlockSize)
-            {
-                var part = data.Skip(done).Take(BlockSize).ToArray();
-                Master.F73FunctionCode(SlaveAddress, new F73Data(command, param1, 0, (uint)done, part));
-            }
+            Function73Reader.WriteResource(SlaveAddress, Master, command, param1, 0, data);
         }
 
         private protected static byte[] Bytes(Action<MonitorFrameCodec.Writer> write)

@@ -318,15 +318,15 @@ namespace JalvaRel.IO.F73
         }
 
         /// <summary>
-        /// Writes data to a resource block by block; returns the resource's size after the last write.
+        /// Writes data to resource (command, param1, 0) block by block; returns the resource's size after the last write.
         /// </summary>
-        private static uint WriteResource(byte slaveAddress, ModbusMaster master, ushort command, uint offset, byte[] data)
+        internal static uint WriteResource(byte slaveAddress, ModbusMaster master, ushort command, ushort param1, uint offset, byte[] data)
         {
             uint resourceSize = 0;
             for (int done = 0; done < data.Length || done == 0; )
             {
                 var part = data.Skip(done).Take(BlockSize).ToArray();
-                resourceSize = master.F73FunctionCode(slaveAddress, new F73Data(command, 0, 0, offset + (uint)done, part)).Size;
+                resourceSize = master.F73FunctionCode(slaveAddress, new F73Data(command, param1, 0, offset + (uint)done, part)).Size;
                 done += part.Length;
                 if (part.Length == 0)
                 {
@@ -355,7 +355,7 @@ namespace JalvaRel.IO.F73
         /// </summary>
         public static void WriteComplexConfig(byte slaveAddress, ModbusMaster master, byte[] data, out uint size, bool checkSize, uint command)
         {
-            var resourceSize = WriteResource(slaveAddress, master, (ushort)command, 0, data);
+            var resourceSize = WriteResource(slaveAddress, master, (ushort)command, 0, 0, data);
             size = (uint)data.Length;
             if (checkSize && resourceSize < size)
             {
@@ -370,7 +370,7 @@ namespace JalvaRel.IO.F73
         public static void ApplyComplexConfig(byte slaveAddress, ModbusMaster master, uint size, uint offset, bool checkSize, uint command)
         {
             var bytes = new[] { (byte)(size >> 24), (byte)(size >> 16), (byte)(size >> 8), (byte)size };
-            var resourceSize = WriteResource(slaveAddress, master, (ushort)command, offset, bytes);
+            var resourceSize = WriteResource(slaveAddress, master, (ushort)command, 0, offset, bytes);
             if (checkSize && resourceSize < offset + 4)
             {
                 throw new IOException("Device did not take the apply command.");
