@@ -67,7 +67,7 @@ namespace JalvaRel.IO
             var tail = Tail();
             if (tail == null)
                 return Scan().Select(f => Tuple.Create(f.Item3.Time, f.Item1)).ToList();
-            var index = new MonitorFrameCodec.Reader(ReadAt(tail.Item1 - tail.Item2 - 16L * tail.Item3, 16 * tail.Item3));
+            var index = new MonitorFrameCodec.Reader(ReadAt(IndexStart(tail), 16 * tail.Item3));
             return Enumerable.Range(0, tail.Item3)
                 .Select(i => Tuple.Create(new DateTime(((long)index.UInt32() << 32) | index.UInt32()), ((long)index.UInt32() << 32) | index.UInt32()))
                 .ToList();
@@ -84,7 +84,8 @@ namespace JalvaRel.IO
         /// </summary>
         internal IEnumerable<Tuple<long, long, MonitorDataDescriptor>> Scan()
         {
-            var end = Tail() == null ? _stream.Length : (long)ReadIndexStart();
+            var tail = Tail();
+            var end = tail == null ? _stream.Length : IndexStart(tail);
             long offset = HeaderSize;
             while (offset + 4 <= end)
             {
@@ -122,11 +123,10 @@ namespace JalvaRel.IO
         }
 
         /// <summary>
-        /// Where the index of a converted recording starts.
+        /// Where the index of a converted recording starts, by its Tail.
         /// </summary>
-        private long ReadIndexStart()
+        private static long IndexStart(Tuple<long, int, int> tail)
         {
-            var tail = Tail();
             return tail.Item1 - tail.Item2 - 16L * tail.Item3;
         }
 
