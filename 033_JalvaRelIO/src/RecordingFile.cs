@@ -32,8 +32,7 @@ namespace JalvaRel.IO
             var w = new MonitorFrameCodec.Writer(stream);
             stream.Write(Magic, 0, Magic.Length);
             w.UInt16(1);
-            w.UInt32((uint)(start.Ticks >> 32));
-            w.UInt32((uint)start.Ticks);
+            w.Int64(start.Ticks);
         }
 
         /// <summary>
@@ -45,7 +44,7 @@ namespace JalvaRel.IO
             if (Encoding.ASCII.GetString(header, 0, 4) != "MSRT")
                 throw new InvalidDataException($"{_stream.Name} is no live data recording.");
             var r = new MonitorFrameCodec.Reader(header.Skip(6).ToArray());
-            return new DateTime(((long)r.UInt32() << 32) | r.UInt32());
+            return new DateTime(r.Int64());
         }
 
         public bool IsConverted => Tail() != null;
@@ -69,7 +68,7 @@ namespace JalvaRel.IO
                 return Scan().Select(f => Tuple.Create(f.Item3.Time, f.Item1)).ToList();
             var index = new MonitorFrameCodec.Reader(ReadAt(IndexStart(tail), 16 * tail.Item3));
             return Enumerable.Range(0, tail.Item3)
-                .Select(i => Tuple.Create(new DateTime(((long)index.UInt32() << 32) | index.UInt32()), ((long)index.UInt32() << 32) | index.UInt32()))
+                .Select(i => Tuple.Create(new DateTime(index.Int64()), index.Int64()))
                 .ToList();
         }
 
@@ -109,10 +108,8 @@ namespace JalvaRel.IO
                 var w = new MonitorFrameCodec.Writer(_stream);
                 foreach (var entry in index)
                 {
-                    w.UInt32((uint)(entry.Item1.Ticks >> 32));
-                    w.UInt32((uint)entry.Item1.Ticks);
-                    w.UInt32((uint)(entry.Item2 >> 32));
-                    w.UInt32((uint)entry.Item2);
+                    w.Int64(entry.Item1.Ticks);
+                    w.Int64(entry.Item2);
                 }
                 _stream.Write(footer, 0, footer.Length);
                 w.UInt32((uint)footer.Length);

@@ -154,6 +154,11 @@ namespace JalvaRel.IO.F73
                 return ((uint)UInt16() << 16) | (uint)UInt16();
             }
 
+            public long Int64()
+            {
+                return ((long)UInt32() << 32) | UInt32();
+            }
+
             public float Float()
             {
                 var bits = BitConverter.GetBytes(UInt32());
@@ -186,6 +191,12 @@ namespace JalvaRel.IO.F73
             {
                 UInt16((int)(value >> 16));
                 UInt16((int)(value & 0xFFFF));
+            }
+
+            public void Int64(long value)
+            {
+                UInt32((uint)(value >> 32));
+                UInt32((uint)value);
             }
 
             public void Float(double value)
