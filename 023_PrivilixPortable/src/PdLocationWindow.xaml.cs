@@ -160,11 +160,8 @@ namespace Privilix.Portable
         {
             try
             {
-                string joinFolderName = _measure.Parent.GetAttributeUp("FOLDERJOIN");
                 // No join tag means two-device mode has nothing to list; emptyLabel stays visible.
-                if (string.IsNullOrEmpty(joinFolderName))
-                    return;
-                var folderjoin = _measure.Parent.ParentDevice.GetAllFolders().Where(f => f != _measure.Parent && !f.GetAllFolders().Contains(_measure.Parent)).FirstOrDefault(f => f.GetAttribute("FOLDERJOIN") == joinFolderName);
+                var folderjoin = _measure.Parent.GetJoinedFolder();
                 if (folderjoin == null)
                     return;
                 // Only measurements with identical timestamps count as recorded together; Distinct

@@ -158,19 +158,7 @@ namespace Privilix.Portable
         /// </summary>
         private MeasureInfo FindJoined()
         {
-            var folder = Last?.Parent;
-            if (folder == null || folder.ParentDevice == null)
-            {
-                return null;
-            }
-            var joinName = folder.GetAttributeUp(FolderAttribute.JOIN);
-            if (string.IsNullOrEmpty(joinName))
-            {
-                return null;
-            }
-            var joined = folder.ParentDevice.GetAllFolders()
-                .Where(f => f != folder && !f.GetAllFolders().Contains(folder))
-                .FirstOrDefault(f => f.GetAttribute(FolderAttribute.JOIN) == joinName);
+            var joined = Last?.Parent?.GetJoinedFolder();
             if (joined == null)
             {
                 return null;

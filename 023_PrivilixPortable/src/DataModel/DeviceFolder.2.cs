@@ -1,3 +1,4 @@
+using System.Linq;
 using DSOFile;
 
 namespace Privilix.Portable.DataModel
@@ -7,6 +8,22 @@ namespace Privilix.Portable.DataModel
     /// </summary>
     public sealed partial class DeviceFolder
     {
+        /// <summary>
+        /// The folder joined to this one: the other folder of the same device (not this one nor one holding it) that
+        /// carries the FOLDERJOIN name of this folder or of a folder above it; null without a name or such a folder.
+        /// </summary>
+        public DeviceFolder GetJoinedFolder()
+        {
+            var joinName = GetAttributeUp(FolderAttribute.JOIN);
+            if (string.IsNullOrEmpty(joinName) || ParentDevice == null)
+            {
+                return null;
+            }
+            return ParentDevice.GetAllFolders()
+                .Where(f => f != this && !f.GetAllFolders().Contains(this))
+                .FirstOrDefault(f => f.GetAttribute(FolderAttribute.JOIN) == joinName);
+        }
+
         /// <summary>
         /// Writes an OLE custom property attached to the folder path (a null value removes it), the
         /// counterpart of GetNtfsAttribute; the name matches case-insensitively. Errors reach the caller.
