@@ -385,19 +385,8 @@ namespace Privilix.Portable
         /// After a single measurement in an online window: reads the newest measurement from the time
         /// on from the device into the folder (it then appears in the tree).
         /// </summary>
-        public Task ReadOne(DateTime time, DeviceFolder folder)
+        public async Task ReadOne(DateTime time, DeviceFolder folder)
         {
-            return ReadOne(new object[] { time, folder });
-        }
-
-        /// <summary>
-        /// The same with the time and the folder in one array (state of a worker task).
-        /// </summary>
-        public async Task ReadOne(object state)
-        {
-            var args = (object[])state;
-            var time = (DateTime)args[0];
-            var folder = (DeviceFolder)args[1];
             simpleIndicator.IsBusy = true;
             try
             {
@@ -411,6 +400,15 @@ namespace Privilix.Portable
             {
                 simpleIndicator.IsBusy = false;
             }
+        }
+
+        /// <summary>
+        /// The same with the time and the folder in one array (state of a worker task).
+        /// </summary>
+        public Task ReadOne(object state)
+        {
+            var args = (object[])state;
+            return ReadOne((DateTime)args[0], (DeviceFolder)args[1]);
         }
 
         /// <summary>
@@ -429,17 +427,16 @@ namespace Privilix.Portable
                 _synchronizeFlag = false;
                 return;
             }
-            Task.Factory.StartNew(LoadRangeAsync, new Tuple<DeviceFolder[], bool>(folders, synchronize));
+            Task.Run(() => LoadRangeAsync(folders, synchronize));
         }
 
-        private void LoadRangeAsync(object state)
+        private void LoadRangeAsync(DeviceFolder[] folders, bool synchronize)
         {
-            var args = (Tuple<DeviceFolder[], bool>)state;
             try
             {
-                foreach (var folder in args.Item1)
+                foreach (var folder in folders)
                 {
-                    var from = args.Item2 ? folder.GetMaxSaveTime() : new DateTime(2000, 1, 1);
+                    var from = synchronize ? folder.GetMaxSaveTime() : new DateTime(2000, 1, 1);
                     folder.ReadRange(from, DateTime.Now.AddDays(1));
                 }
             }
