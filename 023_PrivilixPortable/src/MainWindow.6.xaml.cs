@@ -345,7 +345,7 @@ namespace Privilix.Portable
                 simpleIndicator.IsBusy = true;
                 if (move)
                 {
-                    FileCacheManager.Factory.Delete(source.GetAllFolders().SelectMany(f => f.Measures).ToArray());
+                    FileCacheManager.Factory.Delete(source.GetMeasures().ToArray());
                     await Task.Run(() => MoveDirectory(from, to));
                     if (source.ParentFolder == null)
                     {

@@ -164,7 +164,7 @@ namespace Privilix.Portable
                 return null;
             }
             var time = Last.Time;
-            return joined.GetAllFolders().SelectMany(f => f.Measures)
+            return joined.GetMeasures()
                 .OrderBy(m => Math.Abs((m.Time - time).Ticks)).FirstOrDefault();
         }
 

@@ -72,7 +72,7 @@ namespace Privilix.Portable.ParamTrend
                 type = measure.HeaderParameters?.MeasureType;
             }
             var parameters = new List<NamedParameter>();
-            foreach (var m in folder.GetAllFolders().SelectMany(f => f.Measures).ToArray())
+            foreach (var m in folder.GetMeasures().ToArray())
             {
                 if (m.HeaderParameters == null)
                 {

@@ -34,7 +34,7 @@ namespace Privilix.Portable.ViewModels
             return Task.Run(() =>
             {
                 var groups = new Dictionary<string, PolarGroup>();
-                foreach (var measure in _folder.GetAllFolders().SelectMany(f => f.Measures).OrderBy(m => m.Time).ToArray())
+                foreach (var measure in _folder.GetMeasures().OrderBy(m => m.Time).ToArray())
                 {
                     if (measure.HeaderParameters == null)
                     {
