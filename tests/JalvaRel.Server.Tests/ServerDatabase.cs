@@ -44,28 +44,27 @@ namespace JalvaRel.Server.Tests
         /// <summary>Waits (at most timeout) until the query gives a value that done accepts; null when it never does.</summary>
         public object WaitFor(string sql, TimeSpan timeout, Func<object, bool> done = null)
         {
-            var watch = System.Diagnostics.Stopwatch.StartNew();
-            while (watch.Elapsed < timeout)
-            {
-                var value = Scalar(sql);
-                if (value != null && value != DBNull.Value && (done == null || done(value)))
-                    return value;
-                System.Threading.Thread.Sleep(250);
-            }
-            return null;
+            object value = null;
+            return WaitUntil(() => (value = Scalar(sql)) != null && value != DBNull.Value && (done == null || done(value)), timeout) ? value : null;
         }
 
         /// <summary>Waits at most 40 s until the condition holds; false when it never does.</summary>
         public static bool WaitUntil(Func<bool> condition)
         {
+            return WaitUntil(condition, TimeSpan.FromSeconds(40));
+        }
+
+        /// <summary>Tries the condition every 250 ms while the timeout lasts; false when it never holds.</summary>
+        public static bool WaitUntil(Func<bool> condition, TimeSpan timeout)
+        {
             var watch = System.Diagnostics.Stopwatch.StartNew();
-            while (!condition())
+            while (watch.Elapsed < timeout)
             {
-                if (watch.Elapsed > TimeSpan.FromSeconds(40))
-                    return false;
+                if (condition())
+                    return true;
                 System.Threading.Thread.Sleep(250);
             }
-            return true;
+            return false;
         }
 
         static void Run(string connectionString, string sql)
