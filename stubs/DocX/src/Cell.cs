@@ -24,7 +24,7 @@ namespace Novacode
             set
             {
                 var twips = (int)Math.Round(value * WordML.Twips);
-                Set(First(Xml, "tcPr"), new XElement(W + "tcW", new XAttribute(W + "w", twips), new XAttribute(W + "type", "dxa")));
+                Set(First(Xml, "tcPr"), WordML.Width("tcW", twips, "dxa"));
                 var column = Xml.ElementsBeforeSelf(W + "tc").Sum(c => new Cell(c).Span);
                 var gridColumn = Xml.Parent?.Parent?.Element(W + "tblGrid")?.Elements(W + "gridCol").ElementAtOrDefault(column);
                 if (Span == 1 && gridColumn != null)

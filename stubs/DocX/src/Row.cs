@@ -35,7 +35,7 @@ namespace Novacode
                 cells[i].Remove();
             }
             var tcPr = First(first.Xml, "tcPr");
-            Set(tcPr, new XElement(W + "tcW", new XAttribute(W + "w", width), new XAttribute(W + "type", "dxa")));
+            Set(tcPr, Width("tcW", width, "dxa"));
             Set(tcPr, Val("gridSpan", span));
         }
     }

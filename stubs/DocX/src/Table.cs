@@ -17,10 +17,10 @@ namespace Novacode
         {
             var column = width / columnCount;
             var table = new Table(new XElement(W + "tbl",
-                new XElement(W + "tblPr", new XElement(W + "tblW", new XAttribute(W + "w", 0), new XAttribute(W + "type", "auto"))),
+                new XElement(W + "tblPr", Width("tblW", 0, "auto")),
                 new XElement(W + "tblGrid", Enumerable.Range(0, columnCount).Select(c => new XElement(W + "gridCol", new XAttribute(W + "w", column)))),
                 Enumerable.Range(0, rowCount).Select(r => new XElement(W + "tr", Enumerable.Range(0, columnCount).Select(c => new XElement(W + "tc",
-                    new XElement(W + "tcPr", new XElement(W + "tcW", new XAttribute(W + "w", column), new XAttribute(W + "type", "dxa"))),
+                    new XElement(W + "tcPr", Width("tcW", column, "dxa")),
                     Paragraph.Create(null)))))));
             table.Design = TableDesign.TableGrid;
             return table;
@@ -37,9 +37,7 @@ namespace Novacode
             set
             {
                 var tblPr = First(Xml, "tblPr");
-                Set(tblPr, value == AutoFit.Window
-                    ? new XElement(W + "tblW", new XAttribute(W + "w", 5000), new XAttribute(W + "type", "pct"))
-                    : new XElement(W + "tblW", new XAttribute(W + "w", 0), new XAttribute(W + "type", "auto")));
+                Set(tblPr, value == AutoFit.Window ? Width("tblW", 5000, "pct") : Width("tblW", 0, "auto"));
                 Set(tblPr, new XElement(W + "tblLayout", new XAttribute(W + "type", "autofit")));
             }
         }

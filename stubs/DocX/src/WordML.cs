@@ -57,6 +57,12 @@ namespace Novacode
             return new XElement(W + name, new XAttribute(W + "val", value));
         }
 
+        /// <summary>A width element (tcW, tblW) of w in the unit type names: dxa (twips), pct (fiftieths of a percent) or auto.</summary>
+        public static XElement Width(string name, int w, string type)
+        {
+            return new XElement(W + name, new XAttribute(W + "w", w), new XAttribute(W + "type", type));
+        }
+
         private static XElement Insert(XElement parent, XElement child)
         {
             string[] order;
