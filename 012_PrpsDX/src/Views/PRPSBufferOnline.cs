@@ -12,7 +12,7 @@ namespace PrpsDX.Views
     public class PRPSBufferOnline
     {
         private readonly object _sync = new object();
-        private readonly LinkedList<(int Frame, int Cycle, float[] Bins)> _cycles = new LinkedList<(int, int, float[])>();
+        private readonly LinkedList<float[]> _cycles = new LinkedList<float[]>();
 
         public PRPSBufferOnline(int capacity, int points)
         {
@@ -32,7 +32,8 @@ namespace PrpsDX.Views
         public float Frequency { get; private set; }
 
         /// <summary>
-        /// Takes the pulses of a device frame (phase in degrees); without bipolar their amplitudes count unsigned.
+        /// Takes the pulses of a device frame (phase in degrees), a cycle per sine count in its order; without bipolar their
+        /// amplitudes count unsigned. The frame id is not kept.
         /// </summary>
         public void Append<T>(float cycleFrequency, float frequency, int frameId, IEnumerable<T> pulses, Func<T, float> amplitude, Func<T, float> phase, Func<T, int> sinCount, bool bipolar)
         {
@@ -53,7 +54,7 @@ namespace PrpsDX.Views
                             bins[bin] = value;
                         }
                     }
-                    _cycles.AddLast((frameId, cycle.Key, bins));
+                    _cycles.AddLast(bins);
                     if (_cycles.Count > Capacity)
                     {
                         _cycles.RemoveFirst();
@@ -84,9 +85,9 @@ namespace PrpsDX.Views
                     {
                         for (int i = 0; i < Points; i++)
                         {
-                            if (cycle.Bins[i] != 0)
+                            if (cycle[i] != 0)
                             {
-                                prpd.Add((i + 0.5) * 360 / Points, cycle.Bins[i]);
+                                prpd.Add((i + 0.5) * 360 / Points, cycle[i]);
                             }
                         }
                     }
