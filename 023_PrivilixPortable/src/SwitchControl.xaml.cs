@@ -158,25 +158,13 @@ namespace Privilix.Portable
         /// </summary>
         private MeasureInfo FindJoined()
         {
-            var folder = Last?.Parent;
-            if (folder == null || folder.ParentDevice == null)
-            {
-                return null;
-            }
-            var joinName = folder.GetAttributeUp(FolderAttribute.JOIN);
-            if (string.IsNullOrEmpty(joinName))
-            {
-                return null;
-            }
-            var joined = folder.ParentDevice.GetAllFolders()
-                .Where(f => f != folder && !f.GetAllFolders().Contains(folder))
-                .FirstOrDefault(f => f.GetAttribute(FolderAttribute.JOIN) == joinName);
+            var joined = Last?.Parent?.GetJoinedFolder();
             if (joined == null)
             {
                 return null;
             }
             var time = Last.Time;
-            return joined.GetAllFolders().SelectMany(f => f.Measures)
+            return joined.GetMeasures()
                 .OrderBy(m => Math.Abs((m.Time - time).Ticks)).FirstOrDefault();
         }
 
