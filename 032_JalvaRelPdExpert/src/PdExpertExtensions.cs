@@ -34,12 +34,8 @@ namespace JalvaRel.PdExpert
         /// </summary>
         public static double GetQ02(this IEnumerable<IComplexPulse> pulses)
         {
-            var sorted = pulses.Select(p => p.ActualAmplitude).OrderByDescending(a => a).ToList();
-            if (sorted.Count == 0)
-                return double.NaN;
-            var duration = pulses.First().Owner?.MeasureLength ?? 0;
-            var needed = (int)Math.Ceiling(Math.Max(1, 0.2 * duration));
-            return sorted[Math.Min(needed, sorted.Count) - 1];
+            var list = pulses.ToList();
+            return list.Count == 0 ? double.NaN : list.GetQ02Signed();
         }
 
         /// <summary>
