@@ -61,16 +61,7 @@ namespace JalvaRel.CommonObjects
         /// <summary>
         /// The names of the site objects from the root down and the device's, joined by "/".
         /// </summary>
-        public string FullName
-        {
-            get
-            {
-                var names = new List<string> { Name };
-                for (var o = Owner; o != null; o = o.Owner)
-                    names.Insert(0, o.Name);
-                return string.Join("/", names);
-            }
-        }
+        public string FullName => Owner == null ? Name ?? string.Empty : $"{Owner.GetPath()}/{Name}";
 
         public bool HasTrendGroups => Children.SelectMany(g => g.GetAllSignals()).Any(s => s.HasTrendGroups);
 
