@@ -1,5 +1,5 @@
 using JalvaRel.Data;
-using netExtensionLib.CustomMath;
+using FFT;
 using OxyPlot;
 using OxyPlot.Annotations;
 using OxyPlot.Axes;

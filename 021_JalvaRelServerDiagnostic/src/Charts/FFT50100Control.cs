@@ -5,7 +5,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using netExtensionLib;
-using netExtensionLib.CustomMath;
+using FFT;
 using Color = System.Windows.Media.Color;
 using Path = System.IO.Path;
 
