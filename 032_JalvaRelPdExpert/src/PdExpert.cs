@@ -51,12 +51,8 @@ namespace JalvaRel.PdExpert
                     if (EnabledChannels != null && EnabledChannels.Length > 0 && !EnabledChannels.Contains((uint)channel.Number))
                         continue;
                     var domain = CreateDomain(device, channel);
-                    if (domain == null)
-                        continue;
-                    var description = new DefectDiagnosticResult(domain);
-                    description.Items.AddRange(AnalizeRules(domain, settings, settings.TripeShiftChannels.Contains((uint)channel.Number)));
-                    domain.DefectDescription.Add(description);
-                    result.AddDomain(channel.Number, domain);
+                    if (domain != null)
+                        AddAnalized(result, domain, settings);
                 }
             }
             var classifier = GetClassifier(settings);
@@ -71,10 +67,6 @@ namespace JalvaRel.PdExpert
         }
 
         /// <summary>
-        /// Diagnoses one domain: one result with an item per defect (and the unclassified item), then
-        /// the classifier's results for the usage.
-        /// </summary>
-        /// <summary>
         /// Diagnoses one domain for every use of the classifier (ExpertUsage.All).
         /// </summary>
         public List<DefectDiagnosticResult> Analize(PDDomain domain, PdExpertSettings settings, bool tripleShift)
@@ -82,17 +74,17 @@ namespace JalvaRel.PdExpert
             return Analize(domain, settings, tripleShift, ExpertUsage.All);
         }
 
+        /// <summary>
+        /// Diagnoses one domain: one result with an item per defect (and the unclassified item), then
+        /// the classifier's results for the usage.
+        /// </summary>
         public List<DefectDiagnosticResult> Analize(PDDomain domain, PdExpertSettings settings, bool tripleShift, ExpertUsage usage)
         {
             var result = new List<DefectDiagnosticResult>();
             if (domain == null || settings == null)
                 return result;
             if (settings.Defects.Count > 0)
-            {
-                var description = new DefectDiagnosticResult(domain);
-                description.Items.AddRange(AnalizeRules(domain, settings, tripleShift));
-                result.Add(description);
-            }
+                result.Add(AnalizeRules(domain, settings, tripleShift));
             var classifier = GetClassifier(settings);
             if (classifier != null)
             {
@@ -144,15 +136,26 @@ namespace JalvaRel.PdExpert
         }
 
         /// <summary>
-        /// One item per defect of the settings; an inherited defect uses the zones and rules of its base
-        /// among the settings' defects. Items of a domain without power: none.
+        /// Diagnoses the domain by the rules, with triple shift where the settings ask it for the domain's
+        /// channel, and adds it to the result under that channel.
         /// </summary>
-        internal static List<DefectDiagnosticResult.RuleDefectResult> AnalizeRules(PDDomain domain, PdExpertSettings settings, bool tripleShift)
+        internal static void AddAnalized(PdExpertResult result, PDDomain domain, PdExpertSettings settings)
         {
-            var items = new List<DefectDiagnosticResult.RuleDefectResult>();
+            domain.DefectDescription.Add(AnalizeRules(domain, settings, settings.TripeShiftChannels.Contains((uint)domain.Channel)));
+            result.AddDomain(domain.Channel, domain);
+        }
+
+        /// <summary>
+        /// The rule diagnosis of a domain: one item per defect of the settings; an inherited defect uses
+        /// the zones and rules of its base among the settings' defects. Items of a domain without power: none.
+        /// </summary>
+        internal static DefectDiagnosticResult AnalizeRules(PDDomain domain, PdExpertSettings settings, bool tripleShift)
+        {
+            var description = new DefectDiagnosticResult(domain);
+            var items = description.Items;
             var points = domain.GetPoints();
             if (points.Sum(p => p.energy) <= 0)
-                return items;
+                return description;
             var shifts = tripleShift ? new[] { 0.0, 120.0, 240.0 } : new[] { 0.0 };
             foreach (var defect in settings.Defects)
             {
@@ -174,7 +177,7 @@ namespace JalvaRel.PdExpert
                     DefectPower = 100,
                 });
             }
-            return items;
+            return description;
         }
 
         private static DefectDiagnosticResult.RuleDefectResult Check(PdDefect defect, PdDefect source, List<(double phase, double amp, double count, double energy)> points, PDDomain domain, double zoneShift, double tripleShift)

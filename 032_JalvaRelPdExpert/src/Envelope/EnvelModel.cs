@@ -97,11 +97,7 @@ namespace JalvaRel.PdExpert
                     var pulses = channel.Where(p => p.CanUsePulse() && bins.Contains(Math.Min(Envel.Bins - 1, (int)(((p.Phase % 360) + 360) % 360 / Envel.BinDegrees)))).ToArray();
                     if (pulses.Length == 0)
                         continue;
-                    var domain = new PDDomain(channel.Number, channel, pulses) { Tag = comb };
-                    var description = new DefectDiagnosticResult(domain);
-                    description.Items.AddRange(PdExpert.AnalizeRules(domain, settings, settings.TripeShiftChannels.Contains((uint)channel.Number)));
-                    domain.DefectDescription.Add(description);
-                    expertResult.AddDomain(channel.Number, domain);
+                    PdExpert.AddAnalized(expertResult, new PDDomain(channel.Number, channel, pulses) { Tag = comb }, settings);
                 }
             }
             return expertResult.Groups.Count > 0;
