@@ -23,15 +23,14 @@ namespace JalvaRel.PdExpert
             return Factor == 1 ? name : $"{Factor.ToString(CultureInfo.CurrentCulture)}×{name}";
         }
 
-        internal static string ZoneName(int zone)
-        {
-            switch (zone)
-            {
-                case 1: return Properties.Resources.Z11;
-                case 2: return Properties.Resources.Z2;
-                case 3: return Properties.Resources.Z21;
-                default: return Properties.Resources.Z1;
-            }
-        }
+        /// <summary>
+        /// The names of zones 0-3 (ЗД1, ЗВД1, ЗД2, ЗВД2) in the UI culture, by zone.
+        /// </summary>
+        public static string[] ZoneNames => new[] { Properties.Resources.Z1, Properties.Resources.Z11, Properties.Resources.Z2, Properties.Resources.Z21 };
+
+        /// <summary>
+        /// The name of the zone; a zone outside 0-3 is named as zone 0.
+        /// </summary>
+        internal static string ZoneName(int zone) => ZoneNames[zone >= 1 && zone <= 3 ? zone : 0];
     }
 }

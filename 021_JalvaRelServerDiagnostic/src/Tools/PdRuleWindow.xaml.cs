@@ -27,7 +27,7 @@ namespace JalvaRel.Server.Diagnostic.Tools
 
         public Array Relations => Enum.GetValues(typeof(Rule.VariableRelation));
 
-        public string[] Zones => new[] { PdExpert.Properties.Resources.Z1, PdExpert.Properties.Resources.Z11, PdExpert.Properties.Resources.Z2, PdExpert.Properties.Resources.Z21 };
+        public string[] Zones => RuleVariable.ZoneNames;
 
         public RuleVariable V0 { get; }
         public RuleVariable V1 { get; }

@@ -17,8 +17,7 @@ namespace JalvaRel.Server.Diagnostic.Tools
         {
             InitializeComponent();
             _formula = formula;
-            var names = new[] { PdExpert.Properties.Resources.Z1, PdExpert.Properties.Resources.Z11, PdExpert.Properties.Resources.Z2, PdExpert.Properties.Resources.Z21 };
-            _factors = names.Select((n, i) => new ZoneFactor { Name = n, Factor = i < formula.Factors.Length ? formula.Factors[i] : 0 }).ToArray();
+            _factors = RuleVariable.ZoneNames.Select((n, i) => new ZoneFactor { Name = n, Factor = i < formula.Factors.Length ? formula.Factors[i] : 0 }).ToArray();
             factorList.ItemsSource = _factors;
         }
 
