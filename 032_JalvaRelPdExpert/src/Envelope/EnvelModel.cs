@@ -94,7 +94,7 @@ namespace JalvaRel.PdExpert
                 foreach (var comb in envel.ActualCombs.Where(c => !c.IsMarkedAsNoise))
                 {
                     var bins = new HashSet<int>(comb.Bins());
-                    var pulses = channel.Where(p => p.CanUsePulse() && bins.Contains(Math.Min(Envel.Bins - 1, (int)(((p.Phase % 360) + 360) % 360 / Envel.BinDegrees)))).ToArray();
+                    var pulses = channel.Where(p => p.CanUsePulse() && bins.Contains(EnvelTools.Bin(p.Phase))).ToArray();
                     if (pulses.Length == 0)
                         continue;
                     PdExpert.AddAnalized(expertResult, new PDDomain(channel.Number, channel, pulses) { Tag = comb }, settings);

@@ -44,7 +44,10 @@ namespace JalvaRel.PdExpert
             return new Envel(matrix.Channel, data);
         }
 
-        private static int Bin(double phase)
+        /// <summary>
+        /// The envelope bin of a phase (degrees, any turn).
+        /// </summary>
+        internal static int Bin(double phase)
         {
             var p = (phase % 360 + 360) % 360;
             return Math.Min(Envel.Bins - 1, (int)(p / Envel.BinDegrees));
