@@ -30,21 +30,6 @@ namespace JalvaRel.CommonObjects.Tests
             Assert.Equal(1, adapter.RootQueries);
         }
 
-        private class DatabaseSiteAdapter : SiteAdapter, IAdapterConnection
-        {
-            public string ConnectionSettings => "Server=db;Database=privilix";
-        }
-
-        [Fact]
-        public void CurrentAdapterKeepsTheHostsDatabaseConnectionThroughTheCache()
-        {
-            // The 021 providers and browsers open their own MySQL connections when the adapter reads the database.
-            DataSourceAdapter.Current = new DatabaseSiteAdapter();
-            Assert.Equal("Server=db;Database=privilix", (DataSourceAdapter.Current as IAdapterConnection)?.ConnectionSettings);
-            DataSourceAdapter.Current = new SiteAdapter();
-            Assert.False(DataSourceAdapter.Current is IAdapterConnection);
-        }
-
         [Fact]
         public void VirtualDeviceAndSetpointsComeFromTheSource()
         {

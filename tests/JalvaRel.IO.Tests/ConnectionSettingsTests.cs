@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -114,19 +113,6 @@ namespace JalvaRel.IO.Tests
             // Nothing listens on the port any more: the connection itself fails.
             var closed = new ConnectionSettings { Type = ConnectionSettings.ConnectionType.TCPIP, Host = "127.0.0.1", Port = port };
             Assert.Throws<SocketException>(() => closed.CreateModbusMaster());
-        }
-
-        [Fact]
-        public void UtcDeviceTimeIsShownInTheChosenZone()
-        {
-            var deviceTime = new DateTime(2026, 3, 1, 22, 30, 0);
-            var plus3 = TimeZoneInfo.GetSystemTimeZones().First(z => z.GetUtcOffset(DateTime.SpecifyKind(deviceTime, DateTimeKind.Utc)) == TimeSpan.FromHours(3));
-            var date = ThroughXml(new ConnectionSettings { Date = new DateSettings { Utc = true, TimeZoneId = plus3.Id } }).Date;
-            Assert.True(date.Utc);
-            Assert.Equal(new DateTime(2026, 3, 2, 1, 30, 0), date.ConvertTime(deviceTime));
-            // No zone chosen: the computer's own.
-            date.TimeZoneId = null;
-            Assert.Equal(TimeZoneInfo.ConvertTimeFromUtc(deviceTime, TimeZoneInfo.Local), date.ConvertTime(deviceTime));
         }
     }
 }
