@@ -93,5 +93,51 @@ namespace JalvaRel.Server.Tests
                 Assert.Equal(time, Convert.ToDateTime(db.Scalar("select starttime from dat_signals where type = 3")));
             }
         }
+
+        /// <summary>
+        /// A TDMM4PD dataset (pulses in type 4 blocks, no matrix) and a CDM-15's (header of its own, pulses in type 3
+        /// blocks), stored by the server, give the pulses given through both of its read paths: GetPdData (the expert
+        /// kernel's ranges) and the block cache the complex signals read (ConvertDataBlocks, then GetSignalsNoError).
+        /// </summary>
+        [Theory]
+        [InlineData("TDMM4PD")]
+        [InlineData("CDM-15")]
+        public void CdmDatasetDecodesToThePulsesGivenThroughBothReadPaths(string deviceType)
+        {
+            using (var db = new ServerDatabase())
+            using (var device = new StandInDevice(0, false, 1, deviceType))
+            {
+                var time = new DateTime(2026, 1, 2, 3, 4, 5);
+                var pulses = new[] { Tuple.Create(0, 2.5, -60f), Tuple.Create(1, 7.25, 35f), Tuple.Create(0, 11.0, 42f) };
+                var blocks = PdDatasets.Blocks(deviceType, 77, time, pulses);
+                PdDatasets.Add(device, time, blocks);
+                db.Execute($"insert into dat_device (id_device, s_type, s_name, addr, rate, unique_number, online) values (1, '{deviceType}', 'cable', 1, 1, 2001, 1)");
+                db.Execute($"insert into dat_device_attribute (id_device, id_attribute, s_value) values (1, 2, '127.0.0.1'), (1, 3, '{device.Port}'), (1, 19, 'MODBUS TCP')");
+
+                using (var server = new MainMonitoringServer(db.ConnectionString))
+                {
+                    server.Start();
+                    db.WaitFor("select count(*) from dat_signals", TimeSpan.FromSeconds(40), n => Convert.ToInt32(n) == blocks.Count);
+                }
+
+                var ranges = SqlCommands.GetRangeDataBlocks(2001, time, DefaultHandlers.Items.SetupNeeded(deviceType), TimeSpan.FromHours(1), 0, 1, 3, 4);
+                var cache = DataBlockRangeCollection.ConvertDataBlocks(ranges.Items.Single(), deviceType);
+                foreach (var signals in new IPdDevice<IComplexPulse>[] { ranges.GetJoinnedPdData(deviceType, true), DefaultHandlers.Items.GetSignalsNoError(deviceType, cache) })
+                    Assert.Equal(pulses.Select(p => p.Item3), signals.SelectMany(c => c).OrderBy(p => p.TimeOfArrival).Select(p => (float)p.ActualAmplitude));
+            }
+        }
+
+        /// <summary>A CDM header whose PRPD table lies past the matrix block gives no data, as other corrupt blocks do.</summary>
+        [Fact]
+        public void CorruptCdmHeaderGivesNoData()
+        {
+            var blocks = PdDatasets.Blocks("CDM-6/15/30/45", 1, DateTime.Now, new[] { Tuple.Create(0, 1.0, -50f) });
+            var header = blocks[0].Item2.Deserialize<JalvaRel.Data.CDMv2.stParameters>();
+            header.PDParameters.PDTableParam[0].PackedTableSize = uint.MaxValue;
+            var range = new DataBlockRange();
+            range.Blocks.Add(new F73Block(header.Serialize(), 0));
+            range.Blocks.AddRange(blocks.Skip(1).Select(b => new F73Block(b.Item2, b.Item1)));
+            Assert.Null(DataBlockRangeCollection.GetPdData(range, "CDM-6/15/30/45", true, new[] { range }));
+        }
     }
 }

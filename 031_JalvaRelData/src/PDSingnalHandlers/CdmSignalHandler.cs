@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using JalvaRel.Data.CDMv2;
 
@@ -9,8 +10,9 @@ namespace JalvaRel.Data.PDSingnalHandlers
     /// The signal handler of the CDM-family devices: header stParameters (CDMv2), pulse blocks CdmPulseBlock, source block
     /// (type 2) the pulse forms (PdWaveform), matrix block (type 4) the channels' PRPD tables, each a zlib-packed
     /// ushort[phase bin, amplitude bin] at PackedTableShift (PackedTableSize bytes) over ±MaxVoltage. The TDMM4PD keeps
-    /// its pulses in type 4 blocks (and has no matrix); it and the TDMM4PDv2 need their setup block (the TDMM4PDv3
-    /// stSetup: channels on, sensitivity, rated voltage). The CDM-15/30/45 keep headers of their own, which are not read.
+    /// its pulses in type 4 blocks and has no matrix (what the callers hand as its matrix is a pulse block); it and the
+    /// TDMM4PDv2 need their setup block (the TDMM4PDv3 stSetup: channels on, sensitivity, rated voltage). The
+    /// CDM-15/30/45 keep headers of their own (CDM30/CDM45), which are not read, and their pulses in type 3 blocks.
     /// </summary>
     public class CdmSignalHandler : BasePdSignalHandler, IDeviceSignalHandlerDataBlock<IComplexPulse>
     {
@@ -28,8 +30,8 @@ namespace JalvaRel.Data.PDSingnalHandlers
         protected override uint GetStartTime(byte[] header) => header.Deserialize<stParameters>().StartTime;
 
         /// <summary>
-        /// Header type 0, pulses types 1 and the type's older pulse block, source 2, matrix 4 (when it holds no
-        /// pulses), setup the first block above 65535.
+        /// Header type 0, pulses types 1 and the type's older pulse block, source 2, matrix 4, setup the first block above
+        /// 65535.
         /// </summary>
         public IPdDevice<IComplexPulse> FromDataBlocks(IEnumerable<IDataBlock> dataBlocks)
         {
@@ -37,11 +39,15 @@ namespace JalvaRel.Data.PDSingnalHandlers
             var header = blocks.FirstOrDefault(b => b.Type == 0);
             if (header == null)
                 return null;
-            return GetSignals(header.GetData(),
-                blocks.Where(b => b.Type == 1 || b.Type == _pulseBlockType).Select(b => b.GetData()).ToList(),
+            var pulses = blocks.Where(b => b.Type == 1 || b.Type == _pulseBlockType).Select(b => b.GetData()).ToList();
+            // The server's block cache (DataBlockRangeCollection.ConvertDataBlocks) holds a TDMM4PD's first type 4 block
+            // twice: once as pulses, once as its matrix.
+            if (_pulseBlockType == 4)
+                pulses = pulses.Where((p, i) => !pulses.Take(i).Any(q => q.SequenceEqual(p))).ToList();
+            return GetSignals(header.GetData(), pulses,
                 blocks.FirstOrDefault(b => b.Type > ushort.MaxValue)?.GetData(),
                 blocks.FirstOrDefault(b => b.Type == 2)?.GetData(),
-                _pulseBlockType == 4 ? null : blocks.FirstOrDefault(b => b.Type == 4)?.GetData(), null);
+                blocks.FirstOrDefault(b => b.Type == 4)?.GetData(), null);
         }
 
         protected override PdChannelCollection<IComplexPulse> Decode(byte[] header, List<byte[]> pulseBlocks, byte[] setup, byte[] sourceData, byte[] matrix)
@@ -96,7 +102,7 @@ namespace JalvaRel.Data.PDSingnalHandlers
                 device.MaxChannels = device.Values.Select(c => c.Number + 1).DefaultIfEmpty().Max();
             if (sourceData != null && sourceData.Length > 0 && forms.Count > 0)
                 device.Waveform = new PdWaveform(forms) { Source = sourceData, PulseFormCount = forms.Count };
-            if (ReadsHeader && matrix != null && matrix.Length > 0)
+            if (ReadsHeader && _pulseBlockType != 4 && matrix != null && matrix.Length > 0)
                 device.Matrix = ReadMatrix(parameters.PDParameters, matrix, device, 1 / device.Period);
             return device;
         }
@@ -117,6 +123,8 @@ namespace JalvaRel.Data.PDSingnalHandlers
                 var table = parameters.PDTableParam[i];
                 if (table.On == 0 || table.PackedTableSize == 0)
                     continue;
+                if (table.PackedTableShift + (long)table.PackedTableSize > data.Length)
+                    throw new InvalidDataException("PRPD table past the end of the matrix block.");
                 var packed = new byte[table.PackedTableSize];
                 Buffer.BlockCopy(data, (int)table.PackedTableShift, packed, 0, packed.Length);
                 var counts = Ionic.Zlib.ZlibStream.UncompressBuffer(packed);

@@ -3,7 +3,9 @@
 //  - the IXVANOR class (GIS-DM family): header IXVANOR.stParameters, one GisDmPulseBlock a channel as the device writes it
 //    (UHF channels, amplitudes in dBm, a form of FormLength samples a pulse), the averaged PRPD tables (stAvgPDTables);
 //  - the CDM family (CDMv2MergePlugin's types and the TDMMs): header CDMv2.stParameters, one CdmPulseBlock a channel (HF,
-//    mV), the pulse forms in the source block (type 2), the zlib-packed PRPD tables in the matrix block (type 4).
+//    mV), the pulse forms in the source block (type 2), the zlib-packed PRPD tables in the matrix block (type 4); the
+//    TDMM4PD its pulse blocks as type 4 and no tables (021 TDMM4PDOLDSignalBrowser); the CDM-15/30/45 a header of their
+//    own (CDM30.stParameters, CDM-45 CDM45.stParameters), pulse blocks as type 3 and no forms or tables (023 CDM45Browser).
 // A pulse is given by its channel, arrival time (ms from the start of the measurement) and amplitude; the device measures
 // MeasureTime ms at Frequency Hz.
 using System;
@@ -31,7 +33,7 @@ namespace ModbusDevice
         {
             var channels = pulses.GroupBy(p => p.Item1).OrderBy(g => g.Key).ToList();
             var startTime = (uint)new DateTimeOffset(DateTime.SpecifyKind(start, DateTimeKind.Unspecified), TimeSpan.Zero).ToUnixTimeSeconds();
-            return IsCdmFamily(deviceType) ? CdmBlocks(deviceId, startTime, channels) : GisDmBlocks(deviceId, startTime, channels);
+            return IsCdmFamily(deviceType) ? CdmBlocks(deviceType, deviceId, startTime, channels) : GisDmBlocks(deviceId, startTime, channels);
         }
 
         /// <summary>
@@ -104,8 +106,10 @@ namespace ModbusDevice
             return result;
         }
 
-        private static List<Tuple<int, byte[]>> CdmBlocks(uint deviceId, uint startTime, List<IGrouping<int, Tuple<int, double, float>>> channels)
+        private static List<Tuple<int, byte[]>> CdmBlocks(string deviceType, uint deviceId, uint startTime, List<IGrouping<int, Tuple<int, double, float>>> channels)
         {
+            var ownHeader = deviceType == "CDM-15" || deviceType == "CDM-30" || deviceType == "CDM-45";
+            var pulseType = deviceType == "TDMM4PD" ? 4 : ownHeader ? 3 : 1;
             var header = new JalvaRel.Data.CDMv2.stParameters
             {
                 DeviceID = deviceId, StartTime = startTime, SyncType = 1, Frequency = Frequency,
@@ -146,12 +150,32 @@ namespace ModbusDevice
                         forms.Write(BitConverter.GetBytes(sample), 0, 4);
                 }
                 writer.Flush();
-                result.Add(Tuple.Create(1, block.ToArray()));
+                result.Add(Tuple.Create(pulseType, block.ToArray()));
             }
-            result.Insert(0, Tuple.Create(0, header.Serialize()));
-            result.Add(Tuple.Create(2, forms.ToArray()));
-            result.Add(Tuple.Create(4, tables.ToArray()));
+            result.Insert(0, Tuple.Create(0, ownHeader ? OwnHeader(deviceType == "CDM-45", channels) : header.Serialize()));
+            if (!ownHeader)
+                result.Add(Tuple.Create(2, forms.ToArray()));
+            if (pulseType == 1)
+                result.Add(Tuple.Create(4, tables.ToArray()));
             return result;
+        }
+
+        /// <summary>
+        /// The CDM-15/30 header (CDM30.stParameters), or the CDM-45's (CDM45.stParameters): the channels on, their
+        /// sensitivity, Q02 and pulse counts.
+        /// </summary>
+        private static byte[] OwnHeader(bool cdm45, List<IGrouping<int, Tuple<int, double, float>>> channels)
+        {
+            var param = new JalvaRel.Data.CDM45.stChPDParameters[cdm45 ? JalvaRel.Data.CDM45.stPDParameters.ChannelCount : JalvaRel.Data.CDM30.stPDParameters.ChannelCount];
+            ulong on = 0;
+            foreach (var channel in channels)
+            {
+                on |= 1UL << channel.Key;
+                param[channel.Key] = new JalvaRel.Data.CDM45.stChPDParameters { ChannelSensitivity = 1, Q02mV = channel.Max(p => Math.Abs(p.Item3)),
+                                                                              SumPDPlus = (uint)channel.Count(p => p.Item3 >= 0), SumPDMinus = (uint)channel.Count(p => p.Item3 < 0) };
+            }
+            return cdm45 ? new JalvaRel.Data.CDM45.stParameters { PDParameters = { Channels = on, Param = param } }.Serialize()
+                         : new JalvaRel.Data.CDM30.stParameters { PDParameters = { Channels = on, Param = param } }.Serialize();
         }
 
         /// <summary>
