@@ -67,6 +67,22 @@ namespace JalvaRel.Data.Tests
             }
         }
 
+        /// <summary>
+        /// A CDM reflectogram block (type 8, as 021's OnlineTDRWindowViewModel saves one) gives its channel's
+        /// Reflectogram, which the server's F73PostProcessor reads from GetSignalsNoError for dat_signals_info.
+        /// </summary>
+        [Fact]
+        public void CdmReflectogramBlockGivesItsChannelsReflectogram()
+        {
+            var tdr = new CDMv2.stTDRParam { NumChan = 3, SizeRFM = 2, CountRFM = 2, dt = 4e-9f, Coeff = 0.5f };
+            var blocks = PdDatasets.Blocks("CDM-6/15/30/45", 1, Start, new[] { Tuple.Create(0, 1.0, -50f) }).Select(b => new F73Block(b.Item2, b.Item1)).ToList();
+            blocks.Add(new F73Block(tdr.Serialize().Concat(new short[] { 1000, -2000, 0, 4 }.SelectMany(BitConverter.GetBytes)).ToArray(), 8));
+
+            var reflectogram = DefaultHandlers.Items.GetSignalsNoError("CDM-6/15/30/45", blocks).Single(c => c.Number == 2).Reflectogram;
+            Assert.Equal(4, reflectogram.Dt, 3);
+            Assert.Equal(new[] { new[] { 0.5, -1 }, new[] { 0, 0.002 } }, reflectogram.Items.Select(i => i.Signal));
+        }
+
         [Fact]
         public void UnreadableDataGivesNull()
         {

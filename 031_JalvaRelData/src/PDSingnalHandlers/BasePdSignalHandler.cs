@@ -30,7 +30,10 @@ namespace JalvaRel.Data.PDSingnalHandlers
         {
             try
             {
-                return Decode(header, pdPulseBlockData ?? new List<byte[]>(), setup, sourceData, matrix);
+                var device = Decode(header, pdPulseBlockData ?? new List<byte[]>(), setup, sourceData, matrix);
+                if (device != null && otherBlocks != null)
+                    ReadOtherBlocks(device, otherBlocks);
+                return device;
             }
             catch (Exception e) when (e is IOException || e is InvalidDataException || e is ArgumentException || e is IndexOutOfRangeException || e is Ionic.Zlib.ZlibException)
             {
@@ -39,6 +42,14 @@ namespace JalvaRel.Data.PDSingnalHandlers
         }
 
         protected abstract PdChannelCollection<IComplexPulse> Decode(byte[] header, List<byte[]> pulseBlocks, byte[] setup, byte[] sourceData, byte[] matrix);
+
+        /// <summary>
+        /// Reads the dataset's other blocks (neither header, pulses, setup, source nor matrix) into the decoded device;
+        /// a type whose other blocks have no known layout leaves them.
+        /// </summary>
+        protected virtual void ReadOtherBlocks(PdChannelCollection<IComplexPulse> device, List<SignalHandlerDataBlock> blocks)
+        {
+        }
 
         /// <summary>
         /// The start of the measurement (device clock) that the header tells; null when it tells none or cannot be read.

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using JalvaRel.Data.CDMv2;
 
 namespace JalvaRel.Data.PDSingnalHandlers
@@ -9,10 +10,11 @@ namespace JalvaRel.Data.PDSingnalHandlers
     /// <summary>
     /// The signal handler of the CDM-family devices: header stParameters (CDMv2), pulse blocks CdmPulseBlock, source block
     /// (type 2) the pulse forms (PdWaveform), matrix block (type 4) the channels' PRPD tables, each a zlib-packed
-    /// ushort[phase bin, amplitude bin] at PackedTableShift (PackedTableSize bytes) over ±MaxVoltage. The TDMM4PD keeps
-    /// its pulses in type 4 blocks and has no matrix (what the callers hand as its matrix is a pulse block); it and the
-    /// TDMM4PDv2 need their setup block (the TDMM4PDv3 stSetup: channels on, sensitivity, rated voltage). The
-    /// CDM-15/30/45 keep headers of their own (CDM30/CDM45), which are not read, and their pulses in type 3 blocks.
+    /// ushort[phase bin, amplitude bin] at PackedTableShift (PackedTableSize bytes) over ±MaxVoltage, reflectogram blocks
+    /// (type 8, stTDRParam) the channels' Reflectogram. The TDMM4PD keeps its pulses in type 4 blocks and has no matrix
+    /// (what the callers hand as its matrix is a pulse block); it and the TDMM4PDv2 need their setup block (the TDMM4PDv3
+    /// stSetup: channels on, sensitivity, rated voltage). The CDM-15/30/45 keep headers of their own (CDM30/CDM45), which
+    /// are not read, and their pulses in type 3 blocks.
     /// </summary>
     public class CdmSignalHandler : BasePdSignalHandler, IDeviceSignalHandlerDataBlock<IComplexPulse>
     {
@@ -31,7 +33,7 @@ namespace JalvaRel.Data.PDSingnalHandlers
 
         /// <summary>
         /// Header type 0, pulses types 1 and the type's older pulse block, source 2, matrix 4, setup the first block above
-        /// 65535.
+        /// 65535, the others (types 5 to 65535) as they are.
         /// </summary>
         public IPdDevice<IComplexPulse> FromDataBlocks(IEnumerable<IDataBlock> dataBlocks)
         {
@@ -47,7 +49,8 @@ namespace JalvaRel.Data.PDSingnalHandlers
             return GetSignals(header.GetData(), pulses,
                 blocks.FirstOrDefault(b => b.Type > ushort.MaxValue)?.GetData(),
                 blocks.FirstOrDefault(b => b.Type == 2)?.GetData(),
-                blocks.FirstOrDefault(b => b.Type == 4)?.GetData(), null);
+                blocks.FirstOrDefault(b => b.Type == 4)?.GetData(),
+                blocks.Where(b => b.Type > 4 && b.Type <= ushort.MaxValue).Select(b => new SignalHandlerDataBlock(b.GetData(), b.Type)).ToList());
         }
 
         protected override PdChannelCollection<IComplexPulse> Decode(byte[] header, List<byte[]> pulseBlocks, byte[] setup, byte[] sourceData, byte[] matrix)
@@ -105,6 +108,38 @@ namespace JalvaRel.Data.PDSingnalHandlers
             if (ReadsHeader && _pulseBlockType != 4 && matrix != null && matrix.Length > 0)
                 device.Matrix = ReadMatrix(parameters.PDParameters, matrix, device, 1 / device.Period);
             return device;
+        }
+
+        /// <summary>
+        /// The reflectograms of the family whose header is read (type 8 blocks); the other blocks have no layout here.
+        /// </summary>
+        protected override void ReadOtherBlocks(PdChannelCollection<IComplexPulse> device, List<SignalHandlerDataBlock> blocks)
+        {
+            if (!ReadsHeader)
+                return;
+            foreach (var block in blocks.Where(b => b.Type == 8))
+                ReadReflectogram(device, block.Data);
+        }
+
+        /// <summary>
+        /// A type 8 block as 021's OnlineTDRWindowViewModel writes it: stTDRParam (channel one-based, dt in s, Coeff mV a
+        /// count), then CountRFM signals of SizeRFM 16-bit counts. The channel's Reflectogram gets them in V, Dt in ns.
+        /// </summary>
+        private static void ReadReflectogram(PdChannelCollection<IComplexPulse> device, byte[] data)
+        {
+            var size = Marshal.SizeOf(typeof(stTDRParam));
+            var parameters = data.Deserialize<stTDRParam>();
+            if (parameters.NumChan == 0 || size + parameters.CountRFM * (long)parameters.SizeRFM * 2 > data.Length)
+                throw new InvalidDataException("Not a reflectogram block.");
+            var reflectogram = new Reflectogram { Dt = parameters.dt * 1e9 };
+            for (int i = 0; i < parameters.CountRFM; i++)
+            {
+                var signal = new double[parameters.SizeRFM];
+                for (int k = 0; k < signal.Length; k++)
+                    signal[k] = BitConverter.ToInt16(data, size + (i * signal.Length + k) * 2) * parameters.Coeff / 1000.0;
+                reflectogram.Items.Add(new RfmDataItem(reflectogram) { Signal = signal });
+            }
+            GetChannel(device, parameters.NumChan - 1).Reflectogram = reflectogram;
         }
 
         private static void SetHf(PdChannel<IComplexPulse> channel, float sensitivity)
