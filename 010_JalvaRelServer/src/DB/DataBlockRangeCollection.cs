@@ -200,8 +200,7 @@ namespace JalvaRel.Server.DB
                 var matrixBlockType = 4;
                 if (deviceType=="TDMM4PD")
                 {
-                    // With matrixNeeded, type 4 blocks are then read both as pulses and as the
-                    // matrix.
+                    // Its type 4 blocks are pulses, so it has no matrix.
                     pulseBlockType = 4;
                 }
                 else if (deviceType == "DALNORIO")
@@ -215,7 +214,7 @@ namespace JalvaRel.Server.DB
                                                     OrderBy(b => b.Id).ToArray();
                 settingsblock = allBlocks.SelectMany(i => i.Blocks).Where(b => b.Type > ushort.MaxValue).ToArray();
 
-                if (matrixNeeded)
+                if (matrixNeeded && matrixBlockType != pulseBlockType)
                 {
                     matrix = range.Blocks.Where(b => b.Type == matrixBlockType).Select(b => b.GetData()).FirstOrDefault();
                 }

@@ -41,12 +41,8 @@ namespace JalvaRel.Data.PDSingnalHandlers
             var header = blocks.FirstOrDefault(b => b.Type == 0);
             if (header == null)
                 return null;
-            var pulses = blocks.Where(b => b.Type == 1 || b.Type == _pulseBlockType).Select(b => b.GetData()).ToList();
-            // The server's block cache (DataBlockRangeCollection.ConvertDataBlocks) holds a TDMM4PD's first type 4 block
-            // twice: once as pulses, once as its matrix.
-            if (_pulseBlockType == 4)
-                pulses = pulses.Where((p, i) => !pulses.Take(i).Any(q => q.SequenceEqual(p))).ToList();
-            return GetSignals(header.GetData(), pulses,
+            return GetSignals(header.GetData(),
+                blocks.Where(b => b.Type == 1 || b.Type == _pulseBlockType).Select(b => b.GetData()).ToList(),
                 blocks.FirstOrDefault(b => b.Type > ushort.MaxValue)?.GetData(),
                 blocks.FirstOrDefault(b => b.Type == 2)?.GetData(),
                 blocks.FirstOrDefault(b => b.Type == 4)?.GetData(),
