@@ -8,6 +8,10 @@ namespace JalvaRel.Server
     {
         Ip = 2,
         Port = 3,
-        ConnectionDeviceId = 21
+        ConnectionDeviceId = 21,
+        /// <summary>
+        /// The application key on an MQTT broker (RENVITOR-DATMQTT); no file gives its id, it takes 18.
+        /// </summary>
+        AppKey = 18
     }
 }

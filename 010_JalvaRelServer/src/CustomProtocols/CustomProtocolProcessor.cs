@@ -21,6 +21,7 @@ namespace JalvaRel.Server.CustomProtocols {
       typeof(DALNORIODeviceReader),
       typeof(GLBMQTTReaderVM100),
       typeof(GLBMQTTReaderCB100),
+      typeof(AppLevel.DATMQTTHandler),
       typeof(CustomHandler61850)
     };
     private Type AttributeType { get; } = typeof(HandlerDeviceTypeAttribute);
