@@ -5,16 +5,23 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using JalvaRel.Data;
+using JalvaRel.IO.F73;
 using JalvaRel.Server.DB;
 using MQTTnet;
+using MQTTnet.Server;
 using RENVITOR.Data.Dataset;
 using RENVITOR.DataReader;
 using RENVITOR.DataReader.MQTT;
+using TORROZO.Conversion;
 using Xunit;
 
 namespace JalvaRel.Server.Tests
 {
-    /// <summary>RENVITOR-VM100/CB100 read over MQTT from the RENVITOR data reader's broker (022, on loopback) from the server's start.</summary>
+    /// <summary>
+    /// RENVITOR-VM100/CB100 read over MQTT from the RENVITOR data reader's broker (022, on loopback), and RENVITOR-DATMQTT
+    /// sensors' DAT files from an MQTT broker (the stand-in's), from the server's start.
+    /// </summary>
     public class RenvitorMqttTests : IDisposable
     {
         readonly string dir = Path.Combine(Path.GetTempPath(), "srv-rdr-" + Guid.NewGuid().ToString("N"));
@@ -136,6 +143,89 @@ namespace JalvaRel.Server.Tests
                     Assert.Equal(3 * 4, reference.Channels[0].Parameters["cb-oc-crw"].Data.Length);
                 }
             }
+        }
+
+        const string DatTopic = "$app/K1/2/data";
+
+        /// <summary>A DAT file of one channel with pulses, one per 9 degrees, at the time.</summary>
+        static byte[] Dat(DateTime time, int pulses)
+        {
+            var device = new PdChannelCollection<IComplexPulse> { Period = 0.02 };
+            var channel = new PdChannel<IComplexPulse>(0, device) { IsEnabled = true, MeasureLength = 1 };
+            for (int i = 0; i < pulses; i++)
+                channel.Add(new ComplexPulse(channel, i * 9 % 360, -70 + i, i * 25) { FilterState = FilterState.IS_VALID });
+            device.Add(0, channel);
+            device.Matrix = new MatrixCollection(device);
+            return DatFileConverter.ConvertPRPD(device, channel, new UserCodeICU(), new LogicalNode(), time, null);
+        }
+
+        /// <summary>A data frame of the sensor: its id (hex, most significant first) sent least significant first, then the files.</summary>
+        static byte[] Frame(string sensor, params byte[][] files)
+        {
+            var id = Enumerable.Range(0, 8).Select(i => Convert.ToByte(sensor.Substring(14 - 2 * i, 2), 16));
+            return id.Concat(files.SelectMany(f => f)).ToArray();
+        }
+
+        /// <summary>The server on a RENVITOR-DATMQTT device (id 1) for sensor 0011223344556677 of application K1 on a stand-in broker.</summary>
+        static void WithDatMqttDevice(Action<ServerDatabase, Action<byte[]>> run)
+        {
+            var port = FreePort();
+            using (var db = new ServerDatabase())
+            using (var broker = new MqttFactory().CreateMqttServer())
+            {
+                broker.StartAsync(new MqttServerOptionsBuilder().WithDefaultEndpointBoundIPAddress(IPAddress.Loopback).WithDefaultEndpointPort(port).Build()).Wait();
+                db.Execute("insert into dat_device (id_device, s_type, s_name, addr, rate, unique_number, online) values (1, 'RENVITOR-DATMQTT', 'dat', 1, 1, 4001, 1)");
+                db.Execute($"insert into dat_device_attribute (id_device, id_attribute, s_value) values (1, 2, '127.0.0.1'), (1, 3, '{port}'), (1, 18, 'K1'), (1, 21, '0011223344556677')");
+                using (var server = new MainMonitoringServer(db.ConnectionString))
+                {
+                    server.Start();
+                    run(db, frame => broker.PublishAsync(new MqttApplicationMessage { Topic = DatTopic, Payload = frame }).Wait());
+                }
+            }
+        }
+
+        static long Datasets(ServerDatabase db) => Convert.ToInt64(db.Scalar("select count(*) from dat_signals where id_device = 1"));
+
+        [Fact]
+        public void DatMqttFilesOfTheRegisteredSensorBecomeDatasetsThatDecode()
+        {
+            var t1 = new DateTime(2026, 1, 2, 3, 4, 5);
+            var t2 = t1.AddMinutes(5);
+            var first = Dat(t1, 40);
+            var second = Dat(t2, 25);
+            WithDatMqttDevice((db, publish) =>
+            {
+                // Published until the sensor is registered, at the device's first read.
+                Assert.True(ServerDatabase.WaitUntil(() => { publish(Frame("0011223344556677", first)); return Datasets(db) > 0; }));
+                // Another sensor's file on the same topic is left alone.
+                publish(Frame("0011223344556688", Dat(t1.AddMinutes(1), 10)));
+                publish(Frame("0011223344556677", second));
+                Assert.NotNull(db.WaitFor("select count(*) from dat_signals where id_device = 1", TimeSpan.FromSeconds(40), v => Convert.ToInt64(v) > 1));
+                Thread.Sleep(1500);
+
+                Assert.Equal(2, Datasets(db));
+                var where = new[] { t1, t2 }.Select(t => $" from dat_signals where id_device = 1 and type = 0 and savetime = '{t:yyyy-MM-dd HH:mm:ss}'");
+                var blocks = where.Select(w => new F73Block((byte[])db.Scalar("select value" + w), 0, Convert.ToInt32(db.Scalar("select archived" + w)) > 0)).ToList();
+                Assert.Equal(first, blocks[0].GetData());
+                Assert.Equal(second, blocks[1].GetData());
+                // Decoded as the signal browser does, through the RENVITOR-DATMQTT handler: the files' pulses.
+                Assert.Equal(new[] { 40, 25 }, blocks.Select(b => DefaultHandlers.Items.GetSignalsNoError("RENVITOR-DATMQTT", new IDataBlock[] { b }).Matrix.Sum(m => m.Items.Sum(i => i.Count))));
+            });
+        }
+
+        [Fact]
+        public void DatMqttUnreadableFileIsNotStoredAndTheNextIs()
+        {
+            var time = new DateTime(2026, 1, 2, 3, 4, 5);
+            var good = Dat(time, 40);
+            var cut = Dat(time.AddMinutes(-1), 40).Take(20000).ToArray();
+            WithDatMqttDevice((db, publish) =>
+            {
+                Assert.True(ServerDatabase.WaitUntil(() => { publish(Frame("0011223344556677", cut)); publish(Frame("0011223344556677", good)); return Datasets(db) > 0; }));
+                Thread.Sleep(1500);
+                Assert.Equal(1, Datasets(db));
+                Assert.Equal(time, Convert.ToDateTime(db.Scalar("select savetime from dat_signals where id_device = 1")));
+            });
         }
     }
 }
