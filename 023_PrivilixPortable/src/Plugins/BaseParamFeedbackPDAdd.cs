@@ -38,7 +38,8 @@ namespace Privilix.Portable.Plugins
 
         /// <summary>
         /// The PD actions; the device-specific ones (RFM base level, channel switch, folder join, logs, 3-D and
-        /// transformer location, online and VLF tests) are switched on by the browsers that have them.
+        /// transformer location, online and VLF tests, a folder shown as a group) are switched on by the browsers that
+        /// have them.
         /// </summary>
         public virtual bool SupportsAction(DeviceAction action)
         {
@@ -50,7 +51,6 @@ namespace Privilix.Portable.Plugins
                 case DeviceAction.CPDLocation:
                 case DeviceAction.APDExport:
                 case DeviceAction.Trend6ChannelPD:
-                case DeviceAction.MeasureGroupDisplay:
                 case DeviceAction.MeasureSplitDisplay:
                     return true;
                 default:
@@ -383,7 +383,10 @@ namespace Privilix.Portable.Plugins
             };
         }
 
-        private static void DisposeContent(ContentControl parent)
+        /// <summary>
+        /// Empties the view and disposes what it showed (a PdWrapper stops its timer and 3-D views).
+        /// </summary>
+        public static void DisposeContent(ContentControl parent)
         {
             var disposable = parent.Content as IDisposable;
             parent.Content = null;
