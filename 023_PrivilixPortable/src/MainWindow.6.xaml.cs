@@ -216,7 +216,7 @@ namespace Privilix.Portable
                     var last = switchControl.Last;
                     if (host.Content != null && !browser.CanBeReplaced(last, measure, last?.Parent, folder, host.Content))
                     {
-                        host.Content = null;
+                        Plugins.BaseParamFeedbackPDAdd.DisposeContent(host);
                     }
                     var runtime = browser as IRuntimeBrowser;
                     if (measure.Attribute == MeasureAttribute.Runtime && runtime != null)
@@ -236,7 +236,7 @@ namespace Privilix.Portable
                         });
                         if (data == null || !browser.Show(host, data, folder))
                         {
-                            host.Content = null;
+                            Plugins.BaseParamFeedbackPDAdd.DisposeContent(host);
                         }
                     }
                     switchControl.SetShown(measure, false);

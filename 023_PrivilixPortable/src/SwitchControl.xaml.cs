@@ -103,11 +103,11 @@ namespace Privilix.Portable
         }
 
         /// <summary>
-        /// Empties the host and forgets the shown measurements.
+        /// Empties the host (disposing its view) and forgets the shown measurements.
         /// </summary>
         public void Clear()
         {
-            host.Content = null;
+            Plugins.BaseParamFeedbackPDAdd.DisposeContent(host);
             SetShown(null, false);
         }
 
