@@ -218,6 +218,11 @@ namespace Privilix.Portable
                     {
                         Plugins.BaseParamFeedbackPDAdd.DisposeContent(host);
                     }
+                    if (browser is IChannelSwitchBrowser switcher)
+                    {
+                        // The channels to show of this measurement: those shown before when it has them all.
+                        await switcher.SwitchInfo.SetEnabledChannels(measure, browser);
+                    }
                     var runtime = browser as IRuntimeBrowser;
                     if (measure.Attribute == MeasureAttribute.Runtime && runtime != null)
                     {

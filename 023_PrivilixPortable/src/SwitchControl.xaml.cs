@@ -112,22 +112,18 @@ namespace Privilix.Portable
         }
 
         /// <summary>
-        /// Lets the browser of Last draw the given channels, then reports them. Returns false when the
-        /// browser cannot switch channels or the selection did not change.
+        /// Lets the browser of Last switch the channels it shows by the mode (or to the selection), then
+        /// reports the channels it shows now (not the selection: it keeps only those the measurement has).
+        /// Returns false when the browser cannot switch channels or they did not change.
         /// </summary>
         public bool SelectChannels(ChannelSelectionMode mode, uint[] selection)
         {
             var browser = GetBrowser() as IChannelSwitchBrowser;
-            if (browser == null || !browser.SwitchInfo.Switch(mode, selection))
+            if (browser == null || !browser.SwitchChannel(host, mode, selection))
             {
                 return false;
             }
-            var enabled = browser.SwitchInfo.GetEnabledChannels();
-            if (!browser.SwitchChannel(host, mode, enabled))
-            {
-                return false;
-            }
-            ChannelsSelected?.Invoke(this, new ChannelSelectionEventArgs(enabled));
+            ChannelsSelected?.Invoke(this, new ChannelSelectionEventArgs(browser.SwitchInfo.GetEnabledChannels()));
             return true;
         }
 

@@ -16,12 +16,15 @@ namespace Privilix.Portable.Plugins
     /// of header block 0, pulse blocks (PulseBlockType), a source block (SourceBlockType) and a matrix block
     /// (MatrixBlockType) is decoded by the signal handler of its device type (DefaultHandlers) and shown in a
     /// PdWrapper; the values the user changes there (phase shift) are saved with the measurement's folder
-    /// (IParameterFeedback), and further measurements can be joined into the view (IMeasurementAdd).
+    /// (IParameterFeedback), and further measurements can be joined into the view (IMeasurementAdd). The browsers that
+    /// switch the channels shown (IChannelSwitchBrowser: CDM-6/15/30/45 and CDM-15/30/45 with theirs) take SwitchInfo and
+    /// SwitchChannel from here.
     /// </summary>
     public abstract class BaseParamFeedbackPDAdd : BaseParameterFeedbackPD, IDeviceMeasureBrowser, IParameterFeedback, IMeasurementAdd
     {
         private IPdDevice<IComplexPulse> _shown;
         private MeasureInfo _shownMeasure;
+        private readonly ChannelSwitchInfo _switchInfo = new ChannelSwitchInfo();
 
         /// <summary>
         /// Switched by Ctrl+F+D in the main window, which shows its state as "Locked".
@@ -88,9 +91,44 @@ namespace Privilix.Portable.Plugins
                 wrapper = new PdWrapper { CanSaveShift = true };
                 parent.Content = wrapper;
             }
+            ShowChannels(wrapper);
             wrapper.AppendPulses(device, measurement.Time, DeviceType, null, GetChannelNames(measurement.ParentFolder ?? callerFolder), false);
             _shown = device;
             return true;
+        }
+
+        /// <summary>
+        /// The channels shown (at most six of those the measurement has), for a browser that switches them; the main
+        /// window sets them for each measurement it shows.
+        /// </summary>
+        public ChannelSwitchInfo SwitchInfo
+        {
+            get { return _switchInfo; }
+        }
+
+        /// <summary>
+        /// Moves the channels shown by the mode (or to the selection, see ChannelSwitchInfo.Switch) and redraws the PD
+        /// view with them. False when the view holds no PD data, the measurement gave no channels or the channels shown
+        /// did not change.
+        /// </summary>
+        public bool SwitchChannel(ContentControl parent, ChannelSelectionMode mode, uint[] selection)
+        {
+            var wrapper = parent.Content as PdWrapper;
+            if (wrapper?.Pulses == null || SwitchInfo.AllowedChannels == null || !SwitchInfo.Switch(mode, selection))
+                return false;
+            ShowChannels(wrapper);
+            wrapper.AppendPulses(wrapper.Pulses, wrapper.Savetime, DeviceType, null, wrapper.ChannelNames, wrapper.IsCombined, false, null, wrapper.WasMatrix);
+            return true;
+        }
+
+        /// <summary>
+        /// The PD view of a browser that switches channels shows SwitchInfo's enabled ones; of any other, every channel.
+        /// </summary>
+        protected void ShowChannels(PdWrapper wrapper)
+        {
+            var enabled = this is IChannelSwitchBrowser ? SwitchInfo.GetEnabledChannels() : null;
+            wrapper.ForceUseEnabledChannels = enabled != null;
+            wrapper.EnabledChannels = enabled;
         }
 
         /// <summary>

@@ -10,7 +10,7 @@ using Resources = Privilix.Portable.Properties.Resources;
 
 namespace Privilix.Portable.Plugins
 {
-    public class CDM45Browser : BaseParamFeedbackPDAdd, IConfigParser, IDeviceMeasureBrowser
+    public class CDM45Browser : BaseParamFeedbackPDAdd, IConfigParser, IDeviceMeasureBrowser, IChannelSwitchBrowser
     {
         public override string DeviceType { get { return "CDM-45"; } }
 

@@ -21,7 +21,7 @@ namespace Privilix.Portable.Plugins
     /// block, channel names and cable locating settings from the setup block, and the device event
     /// log read over Modbus.
     /// </summary>
-    public class CDM6153045Plugin : GisDMBrowser, IConfigParser, IDeviceMeasureBrowser
+    public class CDM6153045Plugin : GisDMBrowser, IConfigParser, IDeviceMeasureBrowser, IChannelSwitchBrowser
     {
         public override string DeviceType => "CDM-6/15/30/45";
 

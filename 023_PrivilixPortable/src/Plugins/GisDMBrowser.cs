@@ -337,6 +337,7 @@ namespace Privilix.Portable.Plugins
                                 return;
 
                             p.IsBusy = false;
+                            ShowChannels(p);
                             p.AppendPulses(d, i.Time, DeviceType, null, GetChannelNams(i), false, true, null, true);
                         }),
                         parent, result, info);
