@@ -1,8 +1,15 @@
+using JalvaRel.Data;
+using JalvaRel.Data.CDMv2;
 using JalvaRel.IO;
 using JalvaRel.IO.F73;
+using netExtensionLib.Xml;
+using Privilix.Portable.DataModel;
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
+using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 
 namespace Privilix.Portable.ViewModels
@@ -12,7 +19,8 @@ namespace Privilix.Portable.ViewModels
     /// end, the device's TDR traces of the selected channel hold the pulse and its reflection from the
     /// far end. From each trace: the velocity Vop = 2 * line length / delay of the reflection (the unit
     /// of the location's velocity factor) and the attenuation Att = reflected / injected amplitude in
-    /// percent; both are averaged over the traces. The VLF window stores them when Save* is checked.
+    /// percent; both are averaged over the traces. The VLF window stores them when Save* is checked. Done keeps the
+    /// traces analysed as a measurement of the device in the root directory, which the VLF window lists.
     /// </summary>
     public class VLFCalibrationWindowViewModel : INotifyPropertyChanged, IDisposable
     {
@@ -21,7 +29,10 @@ namespace Privilix.Portable.ViewModels
         private readonly int _selectedChannel;
         private readonly Action _sync;
         private readonly double _lineLength;
+        private readonly string _rootDirectory;
         private readonly object _lock = new object();
+        private readonly List<double[]> _traces = new List<double[]>();
+        private double _dt;
         private double _vopSum;
         private double _attSum;
         private IMonitoringDataReader _reader;
@@ -32,6 +43,7 @@ namespace Privilix.Portable.ViewModels
             _selectedChannel = selectedChannel;
             _sync = sync;
             _lineLength = lineLength;
+            _rootDirectory = rootDirectory;
             Att = options?.AttenuationFactorPercent ?? double.NaN;
         }
 
@@ -51,7 +63,7 @@ namespace Privilix.Portable.ViewModels
         public int Count { get; private set; }
 
         /// <summary>
-        /// The calibration keeps no measurement file of its own: null (the VLF window then lists none).
+        /// The measurement Done saved (at SavedFileTime); null when none was saved.
         /// </summary>
         public string SavedFilePath { get; private set; }
 
@@ -127,6 +139,8 @@ namespace Privilix.Portable.ViewModels
                 Count++;
                 Vop = _vopSum / Count;
                 Att = _attSum / Count;
+                _traces.Add(trace);
+                _dt = dt;
             }
         }
 
@@ -142,7 +156,7 @@ namespace Privilix.Portable.ViewModels
 
         /// <summary>
         /// Ends the calibration: the reader stops; with revert the measured values are dropped, so the
-        /// VLF window keeps its own.
+        /// VLF window keeps its own, else the traces analysed are saved (SavedFilePath).
         /// </summary>
         public async Task Apply(bool revert)
         {
@@ -159,6 +173,61 @@ namespace Privilix.Portable.ViewModels
                 SaveAtt = false;
             }
             SavedFileTime = DateTime.Now;
+            if (!revert)
+            {
+                SavedFilePath = await Task.Run(() => Save(SavedFileTime));
+            }
+        }
+
+        /// <summary>
+        /// Saves the traces analysed as a measurement of the device, &lt;ticks&gt;.ms in the root directory, in the form
+        /// of the online TDR window's snapshot: header block 0 (CDMv2 stParameters: the channel on, with TDR blocks) and
+        /// block 8 (stTDRParam, then each trace as SizeRFM 16-bit counts of Coeff mV), both packed. Returns its path;
+        /// null when no trace was analysed or there is no root directory.
+        /// </summary>
+        private string Save(DateTime time)
+        {
+            double[][] traces;
+            double dt;
+            lock (_lock)
+            {
+                traces = _traces.ToArray();
+                dt = _dt;
+            }
+            if (traces.Length == 0 || string.IsNullOrEmpty(_rootDirectory))
+            {
+                return null;
+            }
+            var parameters = new byte[Marshal.SizeOf(typeof(stParameters))].Deserialize<stParameters>();
+            parameters.PDParameters.PDTableParam[_selectedChannel].On = 1;
+            parameters.PDParameters.PDTableParam[_selectedChannel].TDRBlocks = 1;
+            var tdr = new stTDRParam
+            {
+                NumChan = (ushort)(_selectedChannel + 1),
+                SizeRFM = (ushort)traces.Max(t => t.Length),
+                CountRFM = (ushort)traces.Length,
+                dt = (float)(dt / 1e9),
+                // The largest sample, in mV, is short.MaxValue counts.
+                Coeff = (float)(traces.Max(t => t.Max(v => Math.Abs(v))) * 1000 / short.MaxValue)
+            };
+            var measurement = new DeviceMeasurement { Time = time, DeviceType = _connection.DeviceType };
+            measurement.Blocks.Add(new DeviceMeasurement.Block { Type = 0, IsArchived = true, Data = DeviceMeasurement.Block.Compress(parameters.Serialize()) });
+            using (var stream = new MemoryStream())
+            {
+                var header = tdr.Serialize();
+                stream.Write(header, 0, header.Length);
+                foreach (var trace in traces)
+                {
+                    var counts = trace.Select(v => (short)(v * 1000 / tdr.Coeff)).Concat(new short[tdr.SizeRFM - trace.Length]).ToArray();
+                    var bytes = new byte[counts.Length * 2];
+                    Buffer.BlockCopy(counts, 0, bytes, 0, bytes.Length);
+                    stream.Write(bytes, 0, bytes.Length);
+                }
+                measurement.Blocks.Add(new DeviceMeasurement.Block { Type = 8, IsArchived = true, Data = DeviceMeasurement.Block.Compress(stream.ToArray()) });
+            }
+            var path = Path.Combine(_rootDirectory, measurement.GetFileName());
+            measurement.FileSerializeAs(path);
+            return path;
         }
 
         public void Dispose()
