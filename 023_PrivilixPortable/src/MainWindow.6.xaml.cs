@@ -216,7 +216,12 @@ namespace Privilix.Portable
                     var last = switchControl.Last;
                     if (host.Content != null && !browser.CanBeReplaced(last, measure, last?.Parent, folder, host.Content))
                     {
-                        host.Content = null;
+                        Plugins.BaseParamFeedbackPDAdd.DisposeContent(host);
+                    }
+                    if (browser is IChannelSwitchBrowser switcher)
+                    {
+                        // The channels to show of this measurement: those shown before when it has them all.
+                        await switcher.SwitchInfo.SetEnabledChannels(measure, browser);
                     }
                     var runtime = browser as IRuntimeBrowser;
                     if (measure.Attribute == MeasureAttribute.Runtime && runtime != null)
@@ -236,7 +241,7 @@ namespace Privilix.Portable
                         });
                         if (data == null || !browser.Show(host, data, folder))
                         {
-                            host.Content = null;
+                            Plugins.BaseParamFeedbackPDAdd.DisposeContent(host);
                         }
                     }
                     switchControl.SetShown(measure, false);
