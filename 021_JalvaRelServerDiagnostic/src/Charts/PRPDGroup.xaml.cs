@@ -18,6 +18,8 @@ namespace JalvaRel.Server.Diagnostic.Charts
         private readonly List<FrameworkElement> _controls = new List<FrameworkElement>();
         private IPdDevice<IComplexPulse> _itemsSource;
         private bool _isFiltered;
+        private bool _isAmplitudeInNc;
+        private bool _isCommonScale;
         private bool _isSelectable;
         private double _pointSize = 2;
         private bool _preferLogarithmicScale;
@@ -44,9 +46,31 @@ namespace JalvaRel.Server.Diagnostic.Charts
 
         public Dictionary<int, string> ChannelNames { get; set; }
 
-        public bool IsAmplitudeInNc { get; set; }
+        public bool IsAmplitudeInNc
+        {
+            get { return _isAmplitudeInNc; }
+            set
+            {
+                if (_isAmplitudeInNc == value)
+                    return;
+                _isAmplitudeInNc = value;
+                if (_itemsSource != null)
+                    Rebuild();
+            }
+        }
 
-        public bool IsCommonScale { get; set; }
+        public bool IsCommonScale
+        {
+            get { return _isCommonScale; }
+            set
+            {
+                if (_isCommonScale == value)
+                    return;
+                _isCommonScale = value;
+                if (_itemsSource != null)
+                    Rebuild();
+            }
+        }
 
         public bool IsFiltered
         {
