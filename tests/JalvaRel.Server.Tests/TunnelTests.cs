@@ -1,5 +1,8 @@
+using System.Net.Sockets;
 using System.Text;
 using JalvaRel.Server.Tunnel;
+using Modbus.Device;
+using ModbusDevice;
 using Xunit;
 
 namespace JalvaRel.Server.Tests
@@ -20,8 +23,24 @@ namespace JalvaRel.Server.Tests
             Assert.Equal("tunnel.local", settings.ActualHost);
             Assert.False(settings.TunnelNeededOnMySqlConnection("Server=127.0.0.1;Database=privilix"));
             Assert.True(settings.TunnelNeededOnMySqlConnection("Server=10.1.2.3;Database=privilix"));
-            Assert.True(TunnelSettings.Default().TunnelNeeded("db.example"));
             Assert.Null(TunnelSettings.LoadBinary(Encoding.UTF8.GetBytes("not xml"), true));
+        }
+
+        [Fact]
+        public void WithoutStoredSettingsTheLiveConnectionReachesTheDeviceDirectly()
+        {
+            // OnlineDataWindow.GetTunnelSettings gives the defaults when data_store holds no TULNNELSETTINGS;
+            // GetMaster then connects to the device's IP and port unless the database connection needs the tunnel.
+            var settings = TunnelSettings.Default();
+            Assert.False(settings.TunnelNeededOnMySqlConnection("Server=localhost;Database=privilix"));
+            Assert.False(settings.TunnelNeededOnMySqlConnection("Server=/run/mysqld/mysqld.sock;Protocol=unix;User Id=root;Database=privilix"));
+            using (var device = new StandInDevice(0, false))
+            using (var client = new TcpClient("127.0.0.1", device.Port))
+            using (var master = ModbusIpMaster.CreateIp(client))
+            {
+                device.DataStore.HoldingRegisters[1] = 42;
+                Assert.Equal(42, master.ReadHoldingRegisters(1, 0, 1)[0]);
+            }
         }
     }
 }

@@ -51,14 +51,12 @@ namespace JalvaRel.Server.Tunnel
         }
 
         /// <summary>
-        /// Tunnel on the local host; used whenever the database server is not the local host. No file
-        /// gives the tunnel's default port; 8502 is taken.
+        /// No file gives a tunnel default: without stored settings no condition holds, so devices
+        /// are reached directly.
         /// </summary>
         public static TunnelSettings Default()
         {
-            var settings = new TunnelSettings { Host = "127.0.0.1", Port = 8502, Encryption = TunnelEncryption.None, Password = string.Empty };
-            settings.Conditions.Add(new TunnelSettingsCondition());
-            return settings;
+            return new TunnelSettings { Encryption = TunnelEncryption.None, Password = string.Empty };
         }
 
         /// <summary>
