@@ -142,13 +142,20 @@ namespace JalvaRel.Server.Diagnostic.Tools.Tests
                 var message = new Message { OwnerId = 6101 };
                 message.AddState(new MessageState(message) { State = 2 });
                 site.Messages.Add(message);
+                // A disconnect alarm: a state for which its signal has no setpoint, so the Word export's threshold cell stays
+                // empty (DocXExportDocumentcs.AddDataTable itself takes WPF types and does not load under Mono).
+                var disconnect = new Message { OwnerId = 6102 };
+                disconnect.AddState(new MessageState(disconnect) { State = 1 });
+                site.Messages.Add(disconnect);
                 site.Values.Add(new ExtendedValue { DeviceId = 61, SignalId = 6101, Address = 1, Value = 45, State = 2 });
 
                 var report = (AlarmReport)new AlarmReportProvider().LoadReport(new ReportDescriprion());
 
                 Assert.True(report.HasContent);
-                var pair = report.Pairs.Single();
+                var pair = report.Pairs.Single(p => p.Signal.Id == 6101);
                 Assert.Equal(new object[] { 6101L, 1L, 45.0 }, new object[] { pair.Signal.Id, pair.ObjectId, pair.Message.LastState.Value });
+                var unset = report.Pairs.Single(p => p.Signal.Id == 6102);
+                Assert.DoesNotContain(unset.Signal.Setpoints, s => s.CanUse && s.Type == unset.Message.CurrentState);
                 Assert.Equal(1, report.ChannelInfo.Single().ObjectId);
             }
         }

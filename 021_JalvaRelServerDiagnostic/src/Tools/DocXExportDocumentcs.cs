@@ -332,9 +332,9 @@ namespace JalvaRel.Server.Diagnostic.Tools
                     {
                         var fontWeight = System.Windows.FontWeights.Normal;
                         IReportElement element;
-                        // A cell that holds no string gives a null key here, and a Dictionary
-                        // lookup with a null key throws.
-                        var element_type_cell = sourceTable.Rows[j][i] as string;
+                        // Looked up by the cell's text, as the on-screen report does: an empty cell
+                        // (DBNull) gives an empty key.
+                        var element_type_cell = sourceTable.Rows[j][i].ToString();
                         if (col.ElementTypes.TryGetValue(element_type_cell, out element))
                         {
                             if (element.Type == ReportElementType.TableHeader)
