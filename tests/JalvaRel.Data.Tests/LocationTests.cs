@@ -61,14 +61,15 @@ namespace JalvaRel.Data.Tests
         public void AbsoluteGisDistanceIsFinalWhereRelativeIsDoubled()
         {
             // Callers halve the relative distance and take the absolute one as it is (GisPulseProcessorResultPack,
-            // AutoLocationModule), so both must place one arrival difference at the same point of a 100 m section.
+            // AutoLocationModule), so both must place one arrival difference at the same point of a 100 m section:
+            // sensor 1 hearing the pulse 60 m of travel later puts it 20 m from sensor 0.
             var settings = new GISPulseProcessorSettings { IsAbsolute = true, Distance = 100, ShortFactor = new ScaleFactor("air", 0.299792458 / 0.3) };
             settings.GetActualDistanceDistance(60 / 0.3, 100, out var absolute, out var sensorDistance);
             settings.IsRelative = true;
             settings.GetDistance(60 / 0.3, 100, out var relative, out _);
 
             Assert.Equal(60, sensorDistance, 6);
-            Assert.Equal(80, absolute, 6);
+            Assert.Equal(20, absolute, 6);
             Assert.Equal(absolute, relative / 2, 6);
         }
     }

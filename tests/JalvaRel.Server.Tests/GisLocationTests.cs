@@ -32,10 +32,11 @@ namespace JalvaRel.Server.Tests
                 db.Execute($"insert into dat_device_attribute (id_device, id_attribute, s_value) values (1, 2, '127.0.0.1'), (1, 3, '{device.Port}')");
                 db.Execute("insert into dic_group (id_group, id_parent, s_name, type) values (1, null, 'polled', 'Monitoring'), (2, null, 'functions', 'Function')");
                 db.Execute("insert into dat_device_group (id_device, id_group) values (1, 1), (2, 2)");
-                db.Execute("insert into dat_item (id_item, id_group, addr, s_datatype) values (1, 1, 1, 'u_i16'), (10, 2, 100, 'f'), (11, 2, 101, 'f')");
-                // Distance between the two bays' sensors; a sensor not on the schematic gives 65535.
-                db.Execute("insert into complex_signal (id_complex_signal, function) values (1, 'return a.PDLocation(1001, 0, 1002, 0);'), (2, 'return a.PDLocation(1001, 0, 1003, 0);')");
-                db.Execute("insert into complex_signal_item (id_complex_signal, id_item, related_item_device_key, related_item_address, variable) values (1, 10, 1000, 1, 'a'), (2, 11, 1000, 1, 'a')");
+                db.Execute("insert into dat_item (id_item, id_group, addr, s_datatype) values (1, 1, 1, 'u_i16'), (10, 2, 100, 'f'), (11, 2, 101, 'f'), (12, 2, 102, 'f')");
+                // Distance from the first sensor named to the source, both ways round; a sensor not on the schematic gives 65535.
+                db.Execute("insert into complex_signal (id_complex_signal, function) values (1, 'return a.PDLocation(1001, 0, 1002, 0);'), " +
+                           "(2, 'return a.PDLocation(1001, 0, 1003, 0);'), (3, 'return a.PDLocation(1002, 0, 1001, 0);')");
+                db.Execute("insert into complex_signal_item (id_complex_signal, id_item, related_item_device_key, related_item_address, variable) values (1, 10, 1000, 1, 'a'), (2, 11, 1000, 1, 'a'), (3, 12, 1000, 1, 'a')");
 
                 var schematic = new SavePackage();
                 schematic.Attachments.Add(new Attachment { Name = "bay 1", Devices = { new DevId { D = 1001, C = 0 } } });
@@ -66,8 +67,10 @@ namespace JalvaRel.Server.Tests
                 {
                     server.Start();
                     // 30 ns at the SF6 speed (0.2997 m/ns) is 8.99 m of path difference (relative mode: the section is
-                    // as long as the delays show); 9 m as the pulse line (0.5 m bins) gives it.
-                    Assert.Equal(9.0, Convert.ToDouble(db.WaitFor("select value from dat_measures_online where id_item = 10", TimeSpan.FromSeconds(40))), 3);
+                    // as long as the delays show): the source is at bay 1's sensor, 0 m from it and 9 m from bay 2's
+                    // as the pulse line (0.5 m bins) gives it.
+                    Assert.Equal(0.0, Convert.ToDouble(db.WaitFor("select value from dat_measures_online where id_item = 10", TimeSpan.FromSeconds(40))), 3);
+                    Assert.Equal(9.0, Convert.ToDouble(db.WaitFor("select value from dat_measures_online where id_item = 12", TimeSpan.FromSeconds(20))), 3);
                     Assert.Equal(65535.0, Convert.ToDouble(db.WaitFor("select value from dat_measures_online where id_item = 11", TimeSpan.FromSeconds(20))), 3);
                 }
             }

@@ -7,7 +7,7 @@ namespace JalvaRel.Data.Processing
 {
     /// <summary>
     /// Settings of the time-of-arrival location between two sensors. A pulse reaching sensor 1 Δt ns after sensor 0
-    /// lies at (L + v·Δt)/2 from sensor 0 along a section of length L, v being the speed in the medium (ShortFactor);
+    /// lies nearer sensor 0, at (L − v·Δt)/2 from it along a section of length L, v being the speed in the medium (ShortFactor);
     /// the sensor cables (Offset0/1Meters long, OffsetInM) delay each sensor by its length at the cable speed
     /// (ShortFactorSensor). In relative mode L is taken from the largest delay seen, up to MaxDistance. Pulses are
     /// paired only within Distance of travel.
@@ -82,14 +82,14 @@ namespace JalvaRel.Data.Processing
         }
 
         /// <summary>
-        /// sensorDistance: v·Δt, the difference of the paths to the two sensors. distance: in relative mode
-        /// maxDistance + v·Δt, twice the distance from sensor 0 (the callers halve it); in absolute mode the distance
-        /// from sensor 0 itself, (Distance + v·Δt) / 2 over the known section length Distance.
+        /// sensorDistance: v·Δt, the difference of the paths to the two sensors (sensor 1's less sensor 0's). distance:
+        /// in relative mode maxDistance − v·Δt, twice the distance from sensor 0 (the callers halve it); in absolute
+        /// mode the distance from sensor 0 itself, (Distance − v·Δt) / 2 over the known section length Distance.
         /// </summary>
         public void GetDistance(double difference, double maxDistance, out double distance, out double sensorDistance)
         {
             sensorDistance = CorrectedDifference(difference) * ShortFactor.Speed;
-            distance = IsRelative ? maxDistance + sensorDistance : (Distance + sensorDistance) / 2;
+            distance = IsRelative ? maxDistance - sensorDistance : (Distance - sensorDistance) / 2;
         }
 
         /// <summary>
