@@ -4,6 +4,7 @@ using System.Linq;
 using JalvaRel.CommonInterfaces;
 using JalvaRel.CommonObjects.Selectors;
 using JalvaRel.Data;
+using JalvaRel.Data.IXVANOR;
 using JalvaRel.Invadb;
 using JalvaRel.Server.Tests;
 using ModbusDevice;
@@ -37,6 +38,40 @@ namespace JalvaRel.Server.Diagnostic.Tools.Tests
 
             Assert.Equal(new[] { 0, 2 }, device.Select(c => c.Number));
             Assert.Equal(new[] { -41f, -38f, -52f }, device.First(c => c.Number == 0).Select(p => (float)p.ActualAmplitude));
+        }
+
+        /// <summary>
+        /// The stand-in's GIS-DM measurement with its header's phase shift set as Privilix Portable's folder compression
+        /// sets it (MainWindow.CompressFolder), its forms taken 2.5 ns a sample, from HF sensors.
+        /// </summary>
+        static IPdDevice<IComplexPulse> StoredHfDevice()
+        {
+            var blocks = PdDatasets.Blocks("GIS-DM", 77, Saved, Pulses);
+            var header = blocks[0].Item2.Deserialize<stParameters>();
+            header.PDParameters.PhaseShift = 30;
+            blocks[0] = Tuple.Create(0, header.Serialize());
+            for (int i = 1; i < blocks.Count; i++)
+            {
+                if (blocks[i].Item1 != 1)
+                    continue;
+                var pulses = GisDmPulseBlock.Read(blocks[i].Item2);
+                pulses.SampleStep = 2.5f;
+                pulses.Source = 0;
+                blocks[i] = Tuple.Create(1, pulses.ToColumns());
+            }
+            new TestSite().RawItems.AddRange(Items(blocks, 5));
+            return new GISDMSignalBrowser().GetPdDevice(new SignalBrowserContext { DeviceId = 5, Time = Saved });
+        }
+
+        [Fact]
+        public void GisDmPluginHandsOnTheSampleStepFormsAndPhaseShiftOfTheDataset()
+        {
+            var device = StoredHfDevice();
+
+            // What the form plot's time axis, the cable tab and the PD-expert zones (PdWrapper) read.
+            Assert.Equal(2.5, device.WaveformSamplingPeriod);
+            Assert.True(device.WaveformsLoaded);
+            Assert.Equal(30, device.PhaseShift);
         }
 
         [Fact]

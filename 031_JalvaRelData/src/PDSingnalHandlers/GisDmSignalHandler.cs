@@ -30,6 +30,7 @@ namespace JalvaRel.Data.PDSingnalHandlers
                 var parameters = header.Deserialize<stParameters>();
                 device.Attributes.DeviceId = parameters.DeviceID;
                 device.SyncType = parameters.SyncType;
+                device.PhaseShift = parameters.PDParameters.PhaseShift;
                 device.MaxChannels = stPDParameters.ChannelCount;
                 frequency = parameters.Frequency;
                 for (int i = 0; i < stPDParameters.ChannelCount; i++)
@@ -49,6 +50,9 @@ namespace JalvaRel.Data.PDSingnalHandlers
                 channel.MeasureLength = block.MeasureTime / 1000.0;
                 if (frequency <= 0)
                     frequency = block.Frequency;
+                if (block.SampleStep > 0)
+                    device.WaveformSamplingPeriod = block.SampleStep;
+                device.WaveformsLoaded |= block.FormLength > 0 && block.Periods.Length > 0;
                 var period = GetPeriod(block.Frequency);
                 for (int i = 0; i < block.Periods.Length; i++)
                 {
