@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace JalvaRel.Data
 {
@@ -37,10 +39,29 @@ namespace JalvaRel.Data
         IPdChannel<IComplexPulse> IComplexPulse.Owner => Owner;
 
         /// <summary>
-        /// The datasets give no form timing of their own.
+        /// The pulse in its form: from the first to the last sample at StartThreshold of the form's peak level or more
+        /// (levels in volts, a UHF form's dBm converted), the samples the device's WaveformSamplingPeriod ns apart (10
+        /// without a device). TimeDelay is its start in tens of ns, Duration its length in ns, as the form viewer marks
+        /// them on its ns axis (TimeDelay × 10 and TimeDelay × 10 + Duration); both 0 without a form.
         /// </summary>
-        public float TimeDelay => 0;
-        public float Duration => 0;
+        public float TimeDelay => (float)(Extent().Start / 10);
+        public float Duration => (float)Extent().Length;
         public List<ADCPoint> Points { get; set; } = new List<ADCPoint>();
+
+        /// <summary>
+        /// Share of the peak level where a pulse starts in its form (TR60Model's start of the time of arrival).
+        /// </summary>
+        private const double StartThreshold = 0.3;
+
+        private (double Start, double Length) Extent()
+        {
+            if (Points == null || Points.Count == 0)
+                return (0, 0);
+            var dt = Owner?.Owner?.WaveformSamplingPeriod ?? 10;
+            var levels = Points.Select(p => Owner?.IsHF == false ? Math.Pow(10, p.Y / 20) : Math.Abs(p.Y)).ToList();
+            var threshold = levels.Max() * StartThreshold;
+            var first = levels.FindIndex(l => l >= threshold);
+            return (first * dt, (levels.FindLastIndex(l => l >= threshold) - first + 1) * dt);
+        }
     }
 }

@@ -21,7 +21,8 @@ namespace JalvaRel.Data
         double AdditionalShift { get; set; }
 
         /// <summary>
-        /// Start of the pulse in its stored form (tenths of the form's samples) and its length in samples.
+        /// Start of the pulse in its stored form (tens of ns: the form viewer marks it at TimeDelay × 10 ns) and its
+        /// length in ns.
         /// </summary>
         float TimeDelay { get; }
         float Duration { get; }

@@ -32,6 +32,7 @@ namespace JalvaRel.PdExpert
             Owner = owner;
             Pulses = pulses.ToArray();
             Matrix = Count(Pulses);
+            FreqAvg = MeanFrequency(Pulses);
         }
 
         /// <summary>
@@ -55,9 +56,17 @@ namespace JalvaRel.PdExpert
         public object Tag { get; set; }
 
         /// <summary>
-        /// Mean pulse frequency, MHz (0: not known).
+        /// Mean pulse frequency, MHz (0: not known): of the domain's pulses on HF channels that keep a form, each form's
+        /// frequency as the form viewer gives it (PulseFrequencyCalculator at the device's sampling period). Counted
+        /// when the domain is made from pulses or joined.
         /// </summary>
         public double FreqAvg { get; set; }
+
+        private static double MeanFrequency(IEnumerable<IComplexPulse> pulses) => pulses
+            .Where(p => p.Owner?.IsHF == true && (p as IPulseSource)?.Points?.Count > 0)
+            .Select(p => PulseFrequencyCalculator.GetFrequencyMhz(((IPulseSource)p).Points.Select(i => (double)i.Y).ToArray(),
+                p.Owner.Owner?.WaveformSamplingPeriod ?? 10, true))
+            .Where(f => !double.IsNaN(f)).DefaultIfEmpty().Average();
 
         /// <summary>
         /// Whether a defect (not the unclassified entry) was found for the domain.
@@ -79,6 +88,7 @@ namespace JalvaRel.PdExpert
                 joined.Source = Matrix?.Source;
                 joined.TotalPower = (Matrix?.TotalPower ?? 0) + (other.Matrix?.TotalPower ?? 0);
                 Matrix = joined;
+                FreqAvg = MeanFrequency(Pulses);
             }
             else if (Matrix != null && other.Matrix != null && Matrix.Mx == other.Matrix.Mx && Matrix.My == other.Matrix.My)
             {

@@ -1,13 +1,17 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using JalvaRel.CommonInterfaces;
 using JalvaRel.CommonObjects.Selectors;
 using JalvaRel.Data;
 using JalvaRel.Data.IXVANOR;
 using JalvaRel.Invadb;
+using JalvaRel.PdExpert;
+using JalvaRel.Server.Diagnostic.Tools.C3D;
 using JalvaRel.Server.Tests;
 using ModbusDevice;
+using netExtensionLib.Xml;
 using Xunit;
 
 namespace JalvaRel.Server.Diagnostic.Tools.Tests
@@ -72,6 +76,32 @@ namespace JalvaRel.Server.Diagnostic.Tools.Tests
             Assert.Equal(2.5, device.WaveformSamplingPeriod);
             Assert.True(device.WaveformsLoaded);
             Assert.Equal(30, device.PhaseShift);
+        }
+
+        [Fact]
+        public void PulsesOfAStoredMeasurementLastAndRingAsTheirForms()
+        {
+            // Each form rings at a period of 4 samples (10 ns, 100 MHz): -41, 0, 20.5, 0, -10.25 ... for -41, so the pulse
+            // stands at 0.3 of its peak or more for samples 0 to 2, 7.5 ns.
+            var device = StoredHfDevice();
+            var analysis = new FreqAnalysis(FreqAnalysisType.Duration, FreqAnalysisSource.Count);
+            analysis.Append(device, Saved);
+            // The PD-expert domain of channel 0 as the defect panel shows it (a defect without rules: the unclassified entry).
+            PdExpertFileResultProvider.Filepath = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".pdes");
+            new PdExpertSettings { Defects = { new PdDefect { Id = 1, Name = "Corona" } } }.FileSerializeAs(PdExpertFileResultProvider.Filepath);
+            try
+            {
+                var domain = new PdExpertFileResultProvider().GetResultDescription(device, device.First(), 5, 0, false, out _, false).Single().Domain;
+
+                Assert.All(device.SelectMany(c => c), p => Assert.Equal(7.5, p.Duration, 3));
+                Assert.Equal(3, analysis.Result[0].Items.Single().Values[(int)analysis.Convert(7.5)]);
+                Assert.InRange(domain.FreqAvg, 80, 120);
+            }
+            finally
+            {
+                File.Delete(PdExpertFileResultProvider.Filepath);
+                PdExpertFileResultProvider.Filepath = null;
+            }
         }
 
         [Fact]

@@ -7,8 +7,8 @@ namespace JalvaRel.Server.Diagnostic.Tools.C3D
 {
     /// <summary>
     /// The pulses of a set of measurements spread, channel by channel and measurement by measurement, over
-    /// logarithmic bins of their frequency (0.1 to 1000 MHz) or duration (1 ns to 10 µs), from their stored forms'
-    /// length and the sampling period. Append may be called from several threads.
+    /// logarithmic bins of their frequency (0.1 to 1000 MHz) or duration (1 ns to 10 µs), the duration of each in its
+    /// stored form (IComplexPulse.Duration). Append may be called from several threads.
     /// </summary>
     public class FreqAnalysis
     {
@@ -26,13 +26,13 @@ namespace JalvaRel.Server.Diagnostic.Tools.C3D
             {
                 _logMin = -1;
                 _logMax = 3;
-                TimeSelector = p => { var ns = DurationNs(p); return ns > 0 ? 1000 / ns : 0; };
+                TimeSelector = p => p.Duration > 0 ? 1000.0 / p.Duration : 0;
             }
             else
             {
                 _logMin = 0;
                 _logMax = 4;
-                TimeSelector = DurationNs;
+                TimeSelector = p => p.Duration;
             }
         }
 
@@ -100,11 +100,6 @@ namespace JalvaRel.Server.Diagnostic.Tools.C3D
                     collection.Items.Add(new FreqAnalysisResult { Time = time, Values = values });
                 }
             }
-        }
-
-        private static double DurationNs(IComplexPulse pulse)
-        {
-            return pulse.Duration * (pulse.Owner?.Owner?.WaveformSamplingPeriod ?? 10);
         }
     }
 }
