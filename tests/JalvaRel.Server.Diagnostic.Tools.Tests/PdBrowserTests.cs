@@ -1,12 +1,17 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using JalvaRel.CommonInterfaces;
 using JalvaRel.CommonObjects.Selectors;
 using JalvaRel.Data;
+using JalvaRel.Data.IXVANOR;
 using JalvaRel.Invadb;
+using JalvaRel.PdExpert;
+using JalvaRel.Server.Diagnostic.Tools.C3D;
 using JalvaRel.Server.Tests;
 using ModbusDevice;
+using netExtensionLib.Xml;
 using Xunit;
 
 namespace JalvaRel.Server.Diagnostic.Tools.Tests
@@ -37,6 +42,66 @@ namespace JalvaRel.Server.Diagnostic.Tools.Tests
 
             Assert.Equal(new[] { 0, 2 }, device.Select(c => c.Number));
             Assert.Equal(new[] { -41f, -38f, -52f }, device.First(c => c.Number == 0).Select(p => (float)p.ActualAmplitude));
+        }
+
+        /// <summary>
+        /// The stand-in's GIS-DM measurement with its header's phase shift set as Privilix Portable's folder compression
+        /// sets it (MainWindow.CompressFolder), its forms taken 2.5 ns a sample, from HF sensors.
+        /// </summary>
+        static IPdDevice<IComplexPulse> StoredHfDevice()
+        {
+            var blocks = PdDatasets.Blocks("GIS-DM", 77, Saved, Pulses);
+            var header = blocks[0].Item2.Deserialize<stParameters>();
+            header.PDParameters.PhaseShift = 30;
+            blocks[0] = Tuple.Create(0, header.Serialize());
+            for (int i = 1; i < blocks.Count; i++)
+            {
+                if (blocks[i].Item1 != 1)
+                    continue;
+                var pulses = GisDmPulseBlock.Read(blocks[i].Item2);
+                pulses.SampleStep = 2.5f;
+                pulses.Source = 0;
+                blocks[i] = Tuple.Create(1, pulses.ToColumns());
+            }
+            new TestSite().RawItems.AddRange(Items(blocks, 5));
+            return new GISDMSignalBrowser().GetPdDevice(new SignalBrowserContext { DeviceId = 5, Time = Saved });
+        }
+
+        [Fact]
+        public void GisDmPluginHandsOnTheSampleStepFormsAndPhaseShiftOfTheDataset()
+        {
+            var device = StoredHfDevice();
+
+            // What the form plot's time axis, the cable tab and the PD-expert zones (PdWrapper) read.
+            Assert.Equal(2.5, device.WaveformSamplingPeriod);
+            Assert.True(device.WaveformsLoaded);
+            Assert.Equal(30, device.PhaseShift);
+        }
+
+        [Fact]
+        public void PulsesOfAStoredMeasurementLastAndRingAsTheirForms()
+        {
+            // Each form rings at a period of 4 samples (10 ns, 100 MHz): -41, 0, 20.5, 0, -10.25 ... for -41, so the pulse
+            // stands at 0.3 of its peak or more for samples 0 to 2, 7.5 ns.
+            var device = StoredHfDevice();
+            var analysis = new FreqAnalysis(FreqAnalysisType.Duration, FreqAnalysisSource.Count);
+            analysis.Append(device, Saved);
+            // The PD-expert domain of channel 0 as the defect panel shows it (a defect without rules: the unclassified entry).
+            PdExpertFileResultProvider.Filepath = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".pdes");
+            new PdExpertSettings { Defects = { new PdDefect { Id = 1, Name = "Corona" } } }.FileSerializeAs(PdExpertFileResultProvider.Filepath);
+            try
+            {
+                var domain = new PdExpertFileResultProvider().GetResultDescription(device, device.First(), 5, 0, false, out _, false).Single().Domain;
+
+                Assert.All(device.SelectMany(c => c), p => Assert.Equal(7.5, p.Duration, 3));
+                Assert.Equal(3, analysis.Result[0].Items.Single().Values[(int)analysis.Convert(7.5)]);
+                Assert.InRange(domain.FreqAvg, 80, 120);
+            }
+            finally
+            {
+                File.Delete(PdExpertFileResultProvider.Filepath);
+                PdExpertFileResultProvider.Filepath = null;
+            }
         }
 
         [Fact]
