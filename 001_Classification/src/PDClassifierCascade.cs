@@ -346,7 +346,7 @@ namespace Classification
                 abort = false;
                 // The next stage receives all samples and filters them itself by its own class
                 // list.
-                Cascade(settings.Cascade, allClassInfo, ref abort, errorInvoker, eps, mappings, samplesCount);
+                Cascade(settings.Cascade, allClassInfo, ref abort, errorInvoker, eps, mappings, allClassInfo.Count());
             }
         }
 
