@@ -24,6 +24,10 @@ namespace JalvaRel.Circuit
         /// Working copies that the dialog edits. They are merged back into _groups only on OK.
         /// </summary>
         private readonly ObservableCollection<ItemGroup> _clones = new();
+        /// <summary>
+        /// Files replaced or removed in the dialog. They are removed from AttachedFileService only on OK.
+        /// </summary>
+        private readonly List<AttachedFile> _removedFiles = new();
 
         public EditGroupWindow(ObservableCollection<ItemGroup> groups, CircuitDesigner designer, ICItem? selectedItem = null)
         {
@@ -124,6 +128,12 @@ namespace JalvaRel.Circuit
                         _designer.Files.Add(item);
                     }
                 }
+
+                foreach (var removed in _removedFiles)
+                {
+                    _ = AttachedFileService.Remove(removed.Id);
+                }
+                _removedFiles.Clear();
 
                 DialogResult = true;
             }
@@ -255,11 +265,11 @@ namespace JalvaRel.Circuit
                 };
                 if (dlg.ShowDialog() == true)
                 {
-                    // The previous file is removed from AttachedFileService right away, not when
-                    // OK is pressed.
+                    // The previous file is removed from AttachedFileService when OK is pressed,
+                    // not right away.
                     if (target.Tag is AttachedFile file)
                     {
-                        _ = AttachedFileService.Remove(file.Id);
+                        _removedFiles.Add(file);
                     }
                     var item = AttachedFile.FromFile(dlg.FileName);
                     item.BindingId = target.Id;
@@ -289,7 +299,7 @@ namespace JalvaRel.Circuit
 
                 if (target.Tag is AttachedFile file)
                 {
-                    _ = AttachedFileService.Remove(file.Id);
+                    _removedFiles.Add(file);
                 }
 
                 // Clearing Tag makes ok_Click leave this group without a bound file.
