@@ -325,6 +325,9 @@ namespace JalvaRel.Circuit
         }
 
         private static void GetFirstWithAttachment(CircuitDesigner designer, CircuitPoint startPoint, List<Attachment> sensors)
+            => GetFirstWithAttachment(designer, startPoint, sensors, new HashSet<ICItem>());
+
+        private static void GetFirstWithAttachment(CircuitDesigner designer, CircuitPoint startPoint, List<Attachment> sensors, HashSet<ICItem> visited)
         {
             // Items that have any point connected to startPoint.
             var items = designer.Items.Where(p => p.AllPoints().Any(i => i.Connections.Any(t => t == startPoint.Id)));
@@ -346,8 +349,8 @@ namespace JalvaRel.Circuit
                 foreach (var item in items)
                 {
                     var point = item.AllPoints().FirstOrDefault(p => !p.Connections.Any(t => t == startPoint.Id));
-                    if (point.Connections.Any())
-                        GetFirstWithAttachment(designer, point, sensors);
+                    if (point.Connections.Any() && visited.Add(item))
+                        GetFirstWithAttachment(designer, point, sensors, visited);
                 }
             }
         }
