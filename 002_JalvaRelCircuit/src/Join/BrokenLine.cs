@@ -209,8 +209,8 @@ namespace JalvaRel.Circuit.Join
                     int n1 = first.BottomPoints.Count;
                     int n1Counter = first.BottomPoints.FindIndex(p => p.Id == _firstId);
 
-                    int n2 = second.TopPoints.Count;
-                    int n2Counter = second.TopPoints.FindIndex(p => p.Id == _secondId);
+                    int n2 = second.BottomPoints.Count;
+                    int n2Counter = second.BottomPoints.FindIndex(p => p.Id == _secondId);
                 
                 
                     l2 = (l1 / n1)*(n1 - n1Counter);
@@ -230,8 +230,8 @@ namespace JalvaRel.Circuit.Join
                     int n1 = first.BottomPoints.Count;
                     int n1Counter = first.BottomPoints.FindIndex(p => p.Id == _firstId);
 
-                    int n2 = second.TopPoints.Count;
-                    int n2Counter = second.TopPoints.FindIndex(p => p.Id == _secondId);
+                    int n2 = second.BottomPoints.Count;
+                    int n2Counter = second.BottomPoints.FindIndex(p => p.Id == _secondId);
                 
                 
                     l2 = (l1 / n1)*(n1 - n1Counter);
