@@ -320,19 +320,18 @@ namespace JalvaRel.Circuit.Join
                 {
                     ji.Settings.Reset(pack.Settings);
                 }
-                // Indexes Settings even when the null check above failed, so pack.Settings must
-                // not be null here.
-                if(pack.Settings["Title"] != null)
+                // A null pack.Settings reads as having no values here.
+                if(pack.Settings?["Title"] != null)
                 {
                     title = pack.Settings["Title"];
                 }
-                if(pack.Settings["Circuit type"] == "AT")
+                if(pack.Settings?["Circuit type"] == "AT")
                 {
                     // Position 2 marks an autotransformer row; DrawItems later moves it relative
                     // to the highest Position.
                     ji.Position = 2;
                 }
-                else if(pack.Settings["Voltage class"] != null)
+                else if(pack.Settings?["Voltage class"] != null)
                 {
                     // Voltage class must be an integer string, or Convert.ToInt32 throws.
                     ji.Position = Convert.ToInt32(pack.Settings["Voltage class"]);
@@ -341,15 +340,15 @@ namespace JalvaRel.Circuit.Join
                 {
                     ji.Position = 3;
                 }
-                if(pack.Settings["Circuit type"] == "AT")
+                if(pack.Settings?["Circuit type"] == "AT")
                 {
                     ji.Content = new AutotransformerForSub();
                 }
-                else if(pack.Settings["Circuit type"] == "GIS")
+                else if(pack.Settings?["Circuit type"] == "GIS")
                 {
                     ji.Content = new GIS();
                 }
-                else if(pack.Settings["Circuit type"] == "Cable line")
+                else if(pack.Settings?["Circuit type"] == "Cable line")
                 {
                     ji.Content = new CableLineForSub();
                 }
