@@ -39,10 +39,10 @@ namespace JalvaRel.CommonObjects {
               if (joint.Distance >= min && joint.Distance <= max) {
                 if (joint.Type == JointType.CableToAir) {
                   cableLen = Math.Abs(joint.Distance - segment.From);
-                  airLen = Math.Abs(segment.To - segment.From);
+                  airLen = Math.Abs(segment.To - joint.Distance);
                 } else {
                   airLen = Math.Abs(joint.Distance - segment.From);
-                  cableLen = Math.Abs(segment.To - segment.From);
+                  cableLen = Math.Abs(segment.To - joint.Distance);
                 }
                 // Weights the segment's own speed by cable length and a fixed 1.05 by air length;
                 // e.g. speed 0.6 over 100 cable and 1.05 over 50 air gives (60+52.5)/150 = 0.75.

@@ -26,9 +26,9 @@ namespace JalvaRel.CommonObjects.Tests
         {
             var line = Line();
             Assert.Equal(150, line.GetDistance(1, 1, 3, 1));
-            // Segments 1 and 3 keep speed 0.6; segment 2 is weighted (0.6 * 20 + 1.05 * 50) / 70.
+            // Segments 1 and 3 keep speed 0.6; segment 2 is weighted (0.6 * 20 + 1.05 * 30) / 50.
             var vop = line.GetVop(1, 1, 3, 1, s => 0.6);
-            Assert.Equal((0.6 + (0.6 * 20 + 1.05 * 50) / 70 + 0.6) / 3, vop, 9);
+            Assert.Equal((0.6 + (0.6 * 20 + 1.05 * 30) / 50 + 0.6) / 3, vop, 9);
             // The cable part of segment 2 ends at the joint.
             Assert.Equal(20, line.GetDistanceForCable(2, 1, out var from, out var to));
             Assert.Equal((100.0, 120.0), (from, to));
