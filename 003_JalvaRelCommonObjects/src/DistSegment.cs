@@ -121,13 +121,15 @@ namespace JalvaRel.CommonObjects {
     public Boolean HasEndJoints => _joints.Any(j => j.IsEndRelated);
 
     public Tuple<Double, Double> GetMax() {
-      // Readings at or below NULL_TEMPERATURE are treated as absent; null means no valid reading.
-      var list = Values.Where(v => v.Value > NULL_TEMPERATURE);
-      var val = list.OrderByDescending(i => i.Value).FirstOrDefault();
-      if (val == null) {
-        return null;
+      lock (_lock) {
+        // Readings at or below NULL_TEMPERATURE are treated as absent; null means no valid reading.
+        var list = Values.Where(v => v.Value > NULL_TEMPERATURE);
+        var val = list.OrderByDescending(i => i.Value).FirstOrDefault();
+        if (val == null) {
+          return null;
+        }
+        return new Tuple<double, double>(val.Distance, val.Value);
       }
-      return new Tuple<double, double>(val.Distance, val.Value);
     }
 
     public override string ToString() {
