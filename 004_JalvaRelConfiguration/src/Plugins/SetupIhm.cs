@@ -215,6 +215,9 @@ namespace JalvaRel.Configuration.Plugins
         [DllImport("SetupZh.dll", EntryPoint = "ShowDiLin", CallingConvention = CallingConvention.StdCall)]
         public static extern int ShowDiLin(byte[] THandle);
 
+        [DllImport("SetupZh.dll", EntryPoint = "ShowM9", CallingConvention = CallingConvention.StdCall)]
+        public static extern int ShowM9(byte[] THandle);
+
         [DllImport("SetupZh.dll", EntryPoint = "ShowMDR", CallingConvention = CallingConvention.StdCall)]
         public static extern int ShowMDR(byte[] THandle);
 
