@@ -88,9 +88,9 @@ namespace JalvaRel.Devices.BdmMain.Models
         {
             return new TextElement()
             {
-                TextUp = this.TextUp,
-                TextMiddle = this.TextMiddle,
-                TextDown = this.TextDown,
+                _textUp = this._textUp,
+                _textMiddle = this._textMiddle,
+                _textDown = this._textDown,
                 Coordinates = new Coordinates(Coordinates.X, Coordinates.Y, Coordinates.Z)
             };
         }
