@@ -326,7 +326,7 @@ namespace JalvaRel.Devices.TDMM4V3
         }
 
         /// <summary>
-        /// Picks the largest 2^i, with i from 1, for which 2^i * max stays within 32768; gain is
+        /// Picks the largest 2^i, with i from 1, for which 2^i * max rounds to at most 32767; gain is
         /// that i. A max of 0.3 gives 65536 (19660.8), because 131072 would give 39321.6. If even
         /// 2^1 exceeds it, the result stays 32768 with gain 1.
         /// </summary>
@@ -338,7 +338,7 @@ namespace JalvaRel.Devices.TDMM4V3
             for (int i = 1; i < 32; i++)
             {
                 int candidate = (int)Math.Pow(2, i);
-                if (candidate * max > 32768)
+                if (Math.Round(candidate * max) > MAX)
                 {
                     break;
                 }
