@@ -144,7 +144,7 @@ namespace Jalvarel.Expert.Kernel.AlarmFactor
             }
             catch 
             {
-                return true;
+                return false;
             }
         }
     }
