@@ -88,7 +88,7 @@ namespace Jalvarel.Expert.Kernel
                 {
                     ResetValues();
                 }
-                return _values;
+                return _values ?? (_values = new Dictionary<string, string>());
             }
         }
 
