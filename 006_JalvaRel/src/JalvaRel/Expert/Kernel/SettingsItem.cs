@@ -115,10 +115,10 @@ namespace Jalvarel.Expert.Kernel
                 try
                 {
                     var o = value;
-                    // Commas become dots before parsing. Otherwise, under the en culture, "1,5"
-                    // would be read with the comma as a group separator and give 15 instead of
-                    // 1.5.
-                    if (o is string s && s.Contains(","))
+                    // Commas become dots before parsing unless Type is String. Otherwise, under the
+                    // en culture, "1,5" would be read with the comma as a group separator and give
+                    // 15 instead of 1.5.
+                    if (_type != TypeCode.String && o is string s && s.Contains(","))
                     {
                         o = s.Replace(',', '.');
                     }
