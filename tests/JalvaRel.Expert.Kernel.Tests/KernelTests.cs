@@ -118,6 +118,17 @@ namespace JalvaRel.Expert.Kernel.Tests
         }
 
         [Fact]
+        public void ReportGroupNamesDifferingInCaseAreGatheredOnce()
+        {
+            using (var collection = Load(new Adapter(), Sub("D", 20, 5, "output.ReportString(\"Pump\", \"Pump\", ElementType.TEXT);"),
+                Sub("E", 21, 6, "output.ReportString(\"pump\", \"pump\", ElementType.TEXT);")))
+            {
+                var output = collection.Execute(Caller(7));
+                Assert.Single(output.OrderedReport, e => e.Text.Equals("pump", StringComparison.OrdinalIgnoreCase));
+            }
+        }
+
+        [Fact]
         public void StateLocksRaiseTheStateAndAReleaseIsReported()
         {
             var adapter = new Adapter();

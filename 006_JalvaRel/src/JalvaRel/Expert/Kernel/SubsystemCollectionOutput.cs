@@ -114,7 +114,7 @@ namespace Jalvarel.Expert.Kernel
             foreach (var groupResults in ReorderInGroups())
             {
                 List<ReportElement> orderedReports = groupResults.Value;
-                Dictionary<string, string> removedDuplicates = new Dictionary<string, string>();
+                Dictionary<string, string> removedDuplicates = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase);
                 int order = 0;
                 List<ReportElement> resOrderedReports = new List<ReportElement>();
                 foreach (var byOrder in orderedReports.GroupBy(e => e.Order))
