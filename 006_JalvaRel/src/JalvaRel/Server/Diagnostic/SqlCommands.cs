@@ -209,8 +209,9 @@ WHERE        (dat_device.unique_number = @uniqueKey)";
 
         /// <summary>
         /// Loads every setting together with its parent binding's device, object and external rule
-        /// id. The inner join drops settings whose binding no longer exists. A null in
-        /// id_rule_external or in any read column throws, because nothing is caught here.
+        /// id. The inner join drops settings whose binding no longer exists. A null
+        /// id_rule_external is read as 0. A null in any other read column throws, because nothing
+        /// is caught here.
         /// </summary>
         public static List<StandAloneSetting> GetStandAloneSettings()
         {
@@ -229,7 +230,7 @@ WHERE        (dat_device.unique_number = @uniqueKey)";
                             {
                                 DeviceKey     = reader.GetUInt32("device_unique_key"),
                                 ObjectId      = reader.GetUInt32("id_object"),
-                                IdExternal    = reader.GetUInt32("id_rule_external"),
+                                IdExternal    = reader.IsNull("id_rule_external") ? 0u : reader.GetUInt32("id_rule_external"),
                                 IdStandAlone  = reader.GetUInt32("id_standalone"),
                                 Key           = reader.GetString("s_key"),
                                 DataType      = reader.GetInt32("data_type"),
