@@ -214,6 +214,7 @@ namespace netExtensionLib.Charting
                 }
                 // X values are DateTime ticks. Spans longer than a week are widened by a day on
                 // each side and cut to midnight, so the labels fall on whole dates.
+                if (ax == 0) { minX = 0; maxX = 0; }
                 DateTime dt1 = new DateTime((long)minX), dt2 = new DateTime((long)maxX);
                 if ((dt2 - dt1).TotalDays > 7)
                 {
