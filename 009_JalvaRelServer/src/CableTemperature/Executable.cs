@@ -580,10 +580,10 @@ namespace CableTemperature
             double prmB = Math.Pow(inputData.IeB, 2) * _reB * (1 + Conditions.AlfaCu * (inputData.TeB - 20));
             double prmC = Math.Pow(inputData.IeC, 2) * _reC * (1 + Conditions.AlfaCu * (inputData.TeC - 20));
             // Soil resistance implied by the measurement: the sheath temperature rise over the
-            // total loss, less the outer insulation. Zero total loss divides by zero.
-            double rtgrA = (inputData.TeA - Conditions.T0) / (pgmA + prmA) - _rto;
-            double rtgrB = (inputData.TeB - Conditions.T0) / (pgmB + prmB) - _rto;
-            double rtgrC = (inputData.TeC - Conditions.T0) / (pgmC + prmC) - _rto;
+            // total loss, less the outer insulation. Zero total loss keeps the previous estimate.
+            double rtgrA = pgmA + prmA != 0 ? (inputData.TeA - Conditions.T0) / (pgmA + prmA) - _rto : _rtgrA;
+            double rtgrB = pgmB + prmB != 0 ? (inputData.TeB - Conditions.T0) / (pgmB + prmB) - _rto : _rtgrB;
+            double rtgrC = pgmC + prmC != 0 ? (inputData.TeC - Conditions.T0) / (pgmC + prmC) - _rto : _rtgrC;
             // Each sample gets weight 1/11, so noise is smoothed out. For example, old 1.0 and new
             // 2.0 give (1.0 + 0.2)/1.1 = 1.091.
             _rtgrA = (_rtgrA + 0.1 * rtgrA) / 1.1;
