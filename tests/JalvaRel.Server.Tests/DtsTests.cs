@@ -125,6 +125,24 @@ namespace JalvaRel.Server.Tests
         }
 
         [Fact]
+        public void CoreTemperatureSettlesAboveTheSurfaceByTheInsulationResistanceTimesTheLoss()
+        {
+            var model = new TemperatureCalculator(1, new InputParameters(new TotalInitialParameters
+            {
+                AlfaCu = 0.00393, Ccu = 385, Cpe = 2300, F = 50, H = 60, K_sg = 1, Lymda_pe = 0.285, Plcu = 8900, Plpe = 920,
+                R1 = 0.0175, R3 = 0.045, Rg_k = 0.0283, Sg_Cu = 0.0008
+            }));
+            double[] core = null;
+            for (int i = 0; i < 1000; i++)
+                core = model.Calculate(new[] { 30.0 }, 1000);
+            // Steady state at 1000 A: core = 30 + ln(R3 / R1) / (2 pi lambda) * I^2 R (1 + alpha (core - 20)),
+            // R the AC resistance per metre with the skin effect x^4 / (192 + 0.8 x^4), x^4 = (8 pi f 1e-7 / R20)^2.
+            var x4 = Math.Pow(8 * Math.PI * 50 * 1e-7 / 0.0283e-3, 2);
+            var k = Math.Log(0.045 / 0.0175) / (2 * Math.PI * 0.285) * 0.0283e-3 * (1 + x4 / (192 + 0.8 * x4)) * 1000 * 1000;
+            Assert.Equal((30 + k * (1 - 20 * 0.00393)) / (1 - k * 0.00393), core[0], 3);
+        }
+
+        [Fact]
         public void AstroV2IsReadOnlyWhenItsStateIsReadyAndKeepsTheReflectogramAsABlock()
         {
             using (var db = new ServerDatabase())

@@ -32,14 +32,14 @@ namespace CableTemperature
             // Splits the insulation at the geometric-mean radius into two layers, each with its
             // own heat capacity.
             r2 = Math.Sqrt(p.R1 * p.R3);
-            Ri = Math.Log10(r2 / p.R1) / (2 * Math.PI * p.Lymda_pe);
+            Ri = Math.Log(r2 / p.R1) / (2 * Math.PI * p.Lymda_pe);
             // Heat capacities per metre, each the product of specific heat, density and area.
             Cg = p.Ccu * p.Plcu * p.Sg_k;
             Ci1 = p.Cpe * p.Plpe * Math.PI * (Math.Pow(r2, 2) - Math.Pow(p.R1, 2));
             Ci2 = p.Cpe * p.Plpe * Math.PI * (Math.Pow(p.R3, 2) - Math.Pow(r2, 2));
             // Fraction of the inner layer's capacity assigned to the core node. The remainder goes
             // to the second node.
-            pwi = 1 / (2 * Math.Log10(r2 / p.R1)) - 1 / (Math.Pow(r2 / p.R1, 2) - 1);
+            pwi = 1 / (2 * Math.Log(r2 / p.R1)) - 1 / (Math.Pow(r2 / p.R1, 2) - 1);
             C1 = Cg + pwi * Ci1;
             C2 = (1 - pwi) * Ci1 + pwi * Ci2;
             // Divides the resistance input by 1000 before use.
