@@ -125,6 +125,26 @@ namespace JalvaRel.Server.Tests
         }
 
         [Fact]
+        public void AstroReadsASegmentWithEmptyCableSettings()
+        {
+            using (var db = new ServerDatabase())
+            using (var dts = new StandInDts(0, 1))
+            {
+                dts.Temperatures[0] = Trace(0);
+                Setup(db, "ASTRO", dts.Port, 1, new ServerVariables { DouleCheck = false });
+                db.Execute("update distributed_segment set settings = ''");
+                // Attribute 19 gives the unit a handler of its own: the server keeps one per type and protocol for the process.
+                db.Execute("insert into dat_device_attribute (id_device, id_attribute, s_value) values (1, 19, 'MODBUS TCP')");
+                using (var server = new MainMonitoringServer(db.ConnectionString))
+                {
+                    server.Start();
+                    Assert.Equal(21L, Convert.ToInt64(db.WaitFor("select count(*) from distributed_monitoring where id_segment = 1", TimeSpan.FromSeconds(40), v => Convert.ToInt64(v) == 21)));
+                    Assert.Equal(40.0, Convert.ToDouble(db.WaitFor("select value from dat_measures_online where id_item = 1", TimeSpan.FromSeconds(20))), 1);
+                }
+            }
+        }
+
+        [Fact]
         public void CoreTemperatureSettlesAboveTheSurfaceByTheInsulationResistanceTimesTheLoss()
         {
             var model = new TemperatureCalculator(1, new InputParameters(new TotalInitialParameters

@@ -284,8 +284,11 @@ namespace JalvaRel.Server.CustomProtocols
                             var valuesRfm = ReadRange(master, device, group.Key, segment, offset, out rfmCut, true);
                             master.WriteSingleRegister(device.Info.Address, 0, (ushort)(group.Key + 1));
 
-                            SqlCommands.InsertDistValuesExtra(valuesRfm, segment.Id, DateTime.Now, 2);
-                            rfmValues.AddRange(valuesRfm);
+                            if (valuesRfm != null)
+                            {
+                                SqlCommands.InsertDistValuesExtra(valuesRfm, segment.Id, DateTime.Now, 2);
+                                rfmValues.AddRange(valuesRfm);
+                            }
                         }
                         if (values != null)
                         {
@@ -590,7 +593,7 @@ namespace JalvaRel.Server.CustomProtocols
         protected List<DistValue> ReadRange(ModbusMaster master, AstroDevice device, uint channel, DistSegment segment, double offset, out double? cut, bool readRfm = false)
         {
             double distRange = ServerVariables.Factory.DistanceResolution;
-            if (segment.Settings.OverrideDistanceResolution > 0)
+            if (segment.Settings != null && segment.Settings.OverrideDistanceResolution > 0)
                 distRange = segment.Settings.OverrideDistanceResolution;
             cut = null;
             try
@@ -628,7 +631,7 @@ namespace JalvaRel.Server.CustomProtocols
                         // The fibre-break register holds a step index. It counts as a cut only
                         // when it falls strictly inside this segment's step range.
                         var fdist = data[0] * distRange - offset;
-                        if (fdist > min && fdist < max)
+                        if (fdist > min * distRange && fdist < max * distRange)
                             cut = fdist;
                     }
                 }
@@ -674,7 +677,7 @@ namespace JalvaRel.Server.CustomProtocols
 
                                 cut = distance;
                             }
-                            else if (segment.Settings.ForceCut > 0 && distance > segment.Settings.ForceCut)
+                            else if (segment.Settings != null && segment.Settings.ForceCut > 0 && distance > segment.Settings.ForceCut)
                             {
                                 cut = distance;
                             }
