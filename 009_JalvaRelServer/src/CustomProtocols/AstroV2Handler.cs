@@ -57,7 +57,7 @@ namespace JalvaRel.Server.CustomProtocols
                     // register 0 holds the point count.
                     for (double i = 1; i < 1 + length; i += 100)
                     {
-                        result = master.ReadInputRegisters(device.Info.Address, (ushort)i, 100);
+                        result = master.ReadInputRegisters(device.Info.Address, (ushort)i, (ushort)Math.Min(100, 1 + length - i));
                         var results = new short[result.Length];
                         // The registers are reinterpreted as signed, so negative hundredths are
                         // kept; for example, 65436 becomes -1.00.
