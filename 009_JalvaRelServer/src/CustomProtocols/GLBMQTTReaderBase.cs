@@ -199,6 +199,7 @@ namespace JalvaRel.Server.CustomProtocols
 			lock (Lock)
 			{
 				List<KeyValuePair<DateTime, DeviceData>> result = null;
+				LastPoll = DateTime.Now;
 
 				if (Datasets.TryGetValue(id, out var datasets))
 					result = datasets.Where(s => s.Value.TimeLocal > lastDatasetTime).ToList();
@@ -278,7 +279,7 @@ namespace JalvaRel.Server.CustomProtocols
 		}
 
 		/// <summary>
-		/// Based on LastPoll, which is updated only when a request is actually published.
+		/// Based on LastPoll, which is updated on every poll.
 		/// </summary>
 		public bool IsInactive => (DateTime.Now - LastPoll).TotalHours > 1d;
 
