@@ -199,15 +199,14 @@ namespace JalvaRel.Server.CustomProtocols
 
                         Debug.Assert(single.Temperature.Length == 8);
                         // Addresses 101 to 105 take temperatures 0 to 4, and 201 to 203 take
-                        // temperatures 0 to 2 again, so both groups share the same first three
-                        // readings.
+                        // temperatures 5 to 7.
                         for (int i = 0; i < 5; i++)
                         {
                             custom.Values.Add((uint)(i + 101), single.Temperature[i]);
                         }
                         for (int i = 0; i < 3; i++)
                         {
-                            custom.Values.Add((uint)(i + 201), single.Temperature[i]);
+                            custom.Values.Add((uint)(i + 201), single.Temperature[i + 5]);
                         }
 
                         list.Measures.Add(custom);
