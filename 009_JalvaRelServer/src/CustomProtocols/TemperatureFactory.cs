@@ -147,9 +147,8 @@ namespace JalvaRel.Server.CustomProtocols
                     if (Ig == null)
                         return null;
 
-                    // Every phase reads the shield current from the first phase's settings, so all
-                    // three phases get the same value.
-                    double? Ie_ = GetAverage(settings[0].DeviceKeyShield, settings[0].CurrenrAddressShield);
+                    // Each phase reads the shield current from its own settings.
+                    double? Ie_ = GetAverage(settings[i].DeviceKeyShield, settings[i].CurrenrAddressShield);
                     if (Ie_ == null)
                         return null;
 

@@ -130,9 +130,8 @@ namespace JalvaRel.Server.CustomProtocols
                     double? ratedCurrent = settings[i].RatedCurrent;
                     // If any phase has no rated current, the whole calculation is dropped.
                     if (ratedCurrent == null) return null;
-                    // The shield current always comes from phase A's source, so all three phases
-                    // get the same Ie.
-                    var shieldCurrent = GetAverage(settings[0].DeviceKeyShield, settings[0].CurrenrAddressShield);
+                    // Each phase reads the shield current from its own settings.
+                    var shieldCurrent = GetAverage(settings[i].DeviceKeyShield, settings[i].CurrenrAddressShield);
                     if (shieldCurrent == null) return null;
                     switch (i)
                     {
