@@ -25,6 +25,11 @@ namespace DALNORIO.AppLevel.Sever
         private System.Object FileLock { get; } = new object();
 
         /// <summary>
+        /// Работа завершена вызовом Stop.
+        /// </summary>
+        private volatile Boolean stopped;
+
+        /// <summary>
         /// Опрашиваемые устройства.
         /// </summary>
         public ConcurrentDictionary<string, DateTime> PollInformation { get; } = new ConcurrentDictionary<string, DateTime>();
@@ -133,6 +138,7 @@ namespace DALNORIO.AppLevel.Sever
                             .Build();
 
             var factory = new MQTTnet.MqttFactory();
+            this.stopped = false;
             this.Client = factory.CreateMqttClient() as MQTTnet.Client.MqttClient;
 
 
@@ -142,6 +148,8 @@ namespace DALNORIO.AppLevel.Sever
             {
                 JalvaRel.Server.ServerLog.Instance.Write("RENVITOR-DATMQTT: " + e.ToString(), JalvaRel.Server.ServerLogType.DataRead, JalvaRel.Server.ServerLogGroup.Error);
                 await Task.Delay(TimeSpan.FromSeconds(5));
+                if (stopped)
+                    return;
                 await TryConnect(Options);
             });
             // TryConnect swallows every exception, so Start completes even when the broker cannot
@@ -284,7 +292,8 @@ namespace DALNORIO.AppLevel.Sever
         /// </summary>
         public async System.Threading.Tasks.Task Stop()
         {
-            // The disconnect triggers the disconnected handler, which reconnects after 5 seconds.
+            // The disconnect triggers the disconnected handler, which does not reconnect once stopped.
+            stopped = true;
             if (Client != null)
                 await Client.DisconnectAsync();            
         }
