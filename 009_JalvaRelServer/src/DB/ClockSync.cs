@@ -124,7 +124,7 @@ namespace JalvaRel.Server.DB
                 {
                     _syncTime.TryAdd(deviceId, DateTime.Now);
                 }
-                DateTime now = DateTime.Now;
+                DateTime now = DateTime.Now.ToDeviceTime(deviceoffset);
                 var time = GetDateTime(address, deviceType, master);
                 if (time.HasValue)
                 {
@@ -139,7 +139,7 @@ namespace JalvaRel.Server.DB
 
                         // After a clock change, data stamped in the future may exist on the
                         // device, so it is asked to clear it.
-                        if(ServerVariables.Factory.CheckIncorrectDates) CheckIncorrectDates(master, address);
+                        if(ServerVariables.Factory.CheckIncorrectDates) CheckIncorrectDates(master, address, deviceoffset);
                     }
                 }
                 // The timestamp is refreshed only when no exception occurred, so a failed sync is
@@ -223,14 +223,14 @@ namespace JalvaRel.Server.DB
 			return "CLEARFILESONDATE " + time.ToString("yyyyMMdd HHmmss") + ";";
 		}
 
-        public void CheckIncorrectDates(ModbusMaster master, byte DeviceAddr)
+        public void CheckIncorrectDates(ModbusMaster master, byte DeviceAddr, double deviceoffset = 0)
         {
             try
             {
                 ServerLog.Instance.Write("Removing incorrect ('future') datasets", ServerLogType.Time, ServerLogGroup.Message);
-                // Datasets later than five minutes after now are cleared, leaving room for small
-                // clock skew.
-                string command = ClearDatasetsAfterCommand(DateTime.Now.Add(TimeSpan.FromMinutes(5)));
+                // Datasets later than five minutes after the device's now are cleared, leaving room
+                // for small clock skew.
+                string command = ClearDatasetsAfterCommand(DateTime.Now.ToDeviceTime(deviceoffset).Add(TimeSpan.FromMinutes(5)));
                 // Up to six tries 30 seconds apart, so this can block the caller for about three
                 // minutes.
                 for (int i = 0; i < 6; i++)
