@@ -16,8 +16,8 @@ namespace JalvaRel.Server.DB
     {
         /// <summary>
         /// Replaces the stored results of one forecast with diagnostic states read for its device,
-        /// time and channel; any failure is swallowed, so old rows may already be deleted when an
-        /// insert fails.
+        /// time and channel; any failure is swallowed and the delete is rolled back, so old rows
+        /// stay when an insert fails.
         /// </summary>
         public static void MoveForecastResult(ForecastInfo forecast, LinkDevice link)
         {
@@ -26,9 +26,10 @@ namespace JalvaRel.Server.DB
                 using (var connection = new MySqlConnection(SqlCommands.ConnectionString))
                 {
                     connection.Open();
+                    var transaction = connection.BeginTransaction();
                     // Old results are deleted first, so running this again for the same forecast
                     // does not leave duplicate rows.
-                    using (var command = new MySqlCommand("delete from forecast_result where id_forecast=@id_forecast", connection))
+                    using (var command = new MySqlCommand("delete from forecast_result where id_forecast=@id_forecast", connection, transaction))
                     {
                         command.Parameters.AddWithValue("@id_forecast", forecast.ID);
                         command.ExecuteNonQuery();
@@ -91,11 +92,12 @@ namespace JalvaRel.Server.DB
                         // is formatted from the forecast id, an int state and either an int or the
                         // literal NULL.
                         var joined = string.Join(", ", result.Select(r => string.Format("({0}, {1}, {2})", forecast.ID, r.State, r.TypeString)));
-                        using (var command = new MySqlCommand("insert into forecast_result (id_forecast,state,id_type) values " + joined, connection))
+                        using (var command = new MySqlCommand("insert into forecast_result (id_forecast,state,id_type) values " + joined, connection, transaction))
                         {
                             command.ExecuteNonQuery();
                         }
                     }
+                    transaction.Commit();
                 }
             }
             catch { }
