@@ -281,7 +281,7 @@ namespace JalvaRel.Server.DB
 
                         var dates = new List<DateTime>();
                         using (var com2 =
-                            new MySqlCommand("select distinct(savetime) from dat_signals where id_device=@id_device and savetime>@savetime limit 100", connection))
+                            new MySqlCommand("select distinct(savetime) from dat_signals where id_device=@id_device and savetime>@savetime order by savetime limit 100", connection))
                         {
                             com2.CommandTimeout = 180;
                             com2.Parameters.AddWithValue("@id_device", RemoteDeviceId);

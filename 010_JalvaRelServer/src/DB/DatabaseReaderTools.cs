@@ -315,7 +315,7 @@ namespace JalvaRel.Server.DB
                     {
 
                         var times = new List<DateTime>();
-                        using (var comm = new MySqlCommand(@"select distinct(savetime) from dat_signals where id_device=@id_device and savetime>@savetime limit 100", connection))
+                        using (var comm = new MySqlCommand(@"select distinct(savetime) from dat_signals where id_device=@id_device and savetime>@savetime order by savetime limit 100", connection))
                         {
                             comm.CommandTimeout = 180;
                             comm.Parameters.AddWithValue("@id_device", RemoteDeviceId);
