@@ -78,7 +78,7 @@ namespace JalvaRel.Server.DB
 
                     switch (messageType)
                     {
-                        case DeviceErrorServiceMessageType.GotOK:
+                        case DeviceErrorServiceMessageType.Ok:
                             // An OK reply is recorded with state equal to the enum value, and all
                             // of the device's entries are cleared.
                             AlarmMessage message = AlarmList.Device.Add(deviceId, 0, (int)messageType, time, AlarmObject.DEVICE);
@@ -89,7 +89,7 @@ namespace JalvaRel.Server.DB
                             }
                             return message;
                         case DeviceErrorServiceMessageType.GotErrors:
-                        case DeviceErrorServiceMessageType.GotNoResponseAfterRetry:
+                        case DeviceErrorServiceMessageType.Disconnected:
                             ErrorServiceEntry serv = errors.FirstOrDefault(e => e.DeviceId == deviceId);
                             if (serv == null)
                             {
