@@ -54,12 +54,12 @@ namespace JalvaRel.Server.DB
                                             // E.g. vop 0.6, a = 30, b = 70 gives (18 + 73.5) / 100
                                             // = 0.915. If a + b is zero this is NaN.
                                             a = Math.Abs(jt.Distance - seg.From);
-                                            b = Math.Abs(seg.To - seg.From);
+                                            b = Math.Abs(seg.To - jt.Distance);
                                         }
                                         else
                                         {
                                             b = Math.Abs(jt.Distance - seg.From);
-                                            a = Math.Abs(seg.To - seg.From);
+                                            a = Math.Abs(seg.To - jt.Distance);
                                         }
                                     }
                                     var kaer = (vop * a + 1.05 * b) / (a + b);
