@@ -209,20 +209,24 @@ namespace JalvaRel.Server.DB
             };
 
             var result = reader.Read(DeviceAddr, builder, master);
-            ProcessRegisterMap(items, result);
+            ProcessRegisterMap(items, result, shifter);
             return items;
         }
 
         public static void ProcessRegisterMap(List<ItemData> items, RegisterMap map)
         {
-            // Results are matched back to items on the 0-based map address + 1, which assumes the
-            // shifter was 0. Items read with a nonzero offset find no match here and keep their
-            // old Value.
+            ProcessRegisterMap(items, map, 0);
+        }
+
+        private static void ProcessRegisterMap(List<ItemData> items, RegisterMap map, uint shifter)
+        {
+            // Results are matched back to items on the 0-based map address + 1, against each
+            // item address moved by the same shifter used when the map was built.
             var q = map.Where(a => a.Value.HasValue)
                        .Join(
                             items,
                             a => a.Address + 1,
-                            b => b.Address,
+                            b => (uint)(ushort)(b.Address + shifter),
                             (a, b) => new
                             {
                                 item = b,

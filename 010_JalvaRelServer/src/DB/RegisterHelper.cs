@@ -324,19 +324,19 @@ namespace JalvaRel.Server.DB
             }
             // Terminate needs both the factory setting and the caller's consent.
             map = new RegisterReader() { ForceFunctionControl = forceFunctionControl, Terminate = ServerVariables.Factory.TerminateRegisterRequest && canTerminate }.Read(DeviceAddr, map, master);
-            ProcessRegisterMap(items, map);
+            ProcessRegisterMap(items, map, dstStartAdress);
             return items;
         }
 
         /// <summary>
-        /// Matches map entries to items by zero-based address + 1. Items whose register has no
-        /// value stay untouched, HasChanges included.
+        /// Matches map entries to items by zero-based address + 1, each item moved by the shift the
+        /// map was built with. Items whose register has no value stay untouched, HasChanges included.
         /// </summary>
-        public static void ProcessRegisterMap(List<ItemData> items, RegisterMap map)
+        public static void ProcessRegisterMap(List<ItemData> items, RegisterMap map, uint shift = 0)
         {
             foreach (var entry in map
                 .Where(r => r.Value.HasValue)
-                .Join(items, a => a.Address + 1, b => b.Address, (a, b) => new
+                .Join(items, a => a.Address + 1, b => (uint)(ushort)(b.Address + shift), (a, b) => new
                 {
                     current = a,
                     next = a == null ? null : map.Next(a.Address),
