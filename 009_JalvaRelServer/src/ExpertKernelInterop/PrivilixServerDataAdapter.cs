@@ -87,10 +87,10 @@ namespace JalvaRel.Server.ExpertKernelInterop
             string cachekey = string.Format("PD_EXPERT_SETTINGS_{0}_{1}", info.DeviceUniqueKey, equipmentType);
             if (ForcedPdExpertSettings != null)
             {
-                // This uses the same key as the load below. The string serialize/deserialize round
+                // This uses its own key, apart from the load below. The string serialize/deserialize round
                 // trip makes a separate copy, so PreparePdExpertSettings never changes
                 // ForcedPdExpertSettings itself.
-                _cacheManager.GetOrAddGet(cachekey, TimeSpan.FromMinutes(10), true, () =>
+                return _cacheManager.GetOrAddGet("FORCED_" + cachekey, TimeSpan.FromMinutes(10), true, () =>
                 {
                     var clone = ForcedPdExpertSettings.StringSerializeAs().StringDeserializeAs<PdExpertSettings>();
                     return PreparePdExpertSettings(info, clone, equipmentType);

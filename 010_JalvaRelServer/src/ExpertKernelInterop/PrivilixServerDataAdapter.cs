@@ -120,16 +120,14 @@ namespace JalvaRel.Server.ExpertKernelInterop
         public JalvaRel.PdExpert.PdExpertSettings GetPdExpertSettings(Jalvarel.Expert.Kernel.CallerInfo info)
         {
             var equipmentType = GetEquipmentType(info);
-            // Forced and stored settings share this key. It includes the equipment type, so each
-            // device and type pair keeps its own prepared copy for 10 minutes.
+            // The key includes the equipment type, so each device and type pair keeps its own
+            // prepared copy for 10 minutes.
             var cacheKey = string.Format("PD_EXPERT_SETTINGS_{0}_{1}", info.DeviceUniqueKey, equipmentType);
 
             if (this.ForcedPdExpertSettings != null)
             {
-                // The value returned here is discarded. The call only fills the cache under the
-                // same key, so the lookup below finds the forced copy instead of loading stored
-                // settings, unless an entry for the key is already cached.
-                _cacheManager.GetOrAddGet(cacheKey, TimeSpan.FromMinutes(10), true, () => 
+                // Forced settings are kept under their own key, apart from the stored ones.
+                return _cacheManager.GetOrAddGet("FORCED_" + cacheKey, TimeSpan.FromMinutes(10), true, () => 
                 {
                     // The round-trip through string serialization makes a separate copy, because
                     // PreparePdExpertSettings sets fields and appends channels. Working on
