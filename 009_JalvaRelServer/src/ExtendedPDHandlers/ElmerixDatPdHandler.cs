@@ -40,6 +40,8 @@ namespace JalvaRel.Server.ExtendedPDHandlers
 				var device = GetSignals(header, null, null, null, null, null);
 				// Матрицы
 				var matrix = device?.Matrix?.FirstOrDefault();
+				if (matrix == null)
+					return null;
 				// Инициализируем
 				var info = new PdSetupInfo(new bool[4], new double[4], 20.0, new ushort[4], new double[4], new double[4])
 				{
@@ -51,8 +53,7 @@ namespace JalvaRel.Server.ExtendedPDHandlers
 				double scale = 1.0;
 
 				int index = 0;
-				// If the header parses to no device or matrix, matrix is null and this line
-				// throws.
+				// A header that parses to no device or matrix has already returned null above.
 				var source = matrix.Amplitude;
 				info.IsEnabled[index] = true;
 				info.PdiTrend[index] = 0.0;
