@@ -355,7 +355,7 @@ namespace JalvaRel.Server.FiberSync
 		/// </summary>
 		public async Task<List<DeviceInfo>> SingleCheckAsync()
 		{
-			return await Task.Run(() => SingleCheck().ToList());
+			return await Task.Run(() => (SingleCheck() ?? Enumerable.Empty<DeviceInfo>()).ToList());
 		}
 
 		/// <summary>
