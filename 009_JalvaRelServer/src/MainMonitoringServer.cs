@@ -144,9 +144,9 @@ namespace JalvaRel.Server
         }
 
         /// <summary>
-        /// On a refresh the cached list itself is returned unfiltered, ignoring deviceSelector.
+        /// On a refresh the cache is reloaded, then matching devices are returned as clones.
         /// Otherwise matching devices are returned as clones. On error the database is read
-        /// directly, also unfiltered.
+        /// directly, unfiltered.
         /// </summary>
         public List<DeviceInfo> GetDevices(Func<DeviceInfo,bool> deviceSelector)
         {
@@ -156,7 +156,7 @@ namespace JalvaRel.Server
 						ServerLog.Instance.Write("Reading device data from database", ServerLogType.DataRead, ServerLogGroup.Message);
 						_lastDeviceQueryTime = DateTime.Now;
 						_activeDevices = SqlCommands.GetDeviceInfo(DeviceQueryMode.RegularJalvarelAndModbus);
-						return _activeDevices;
+						return _activeDevices.Where(deviceSelector).Select(d => d.Clone()).ToList();
 					}
 
 					var result = new List<DeviceInfo>();
