@@ -107,8 +107,9 @@ namespace JalvaRel.Server.PostProcessors
 		}
 
 		/// <summary>
-		/// The main register comes first, then extra registers in their listed order; registers
-		/// without a change are skipped, so the list may be shorter or empty.
+		/// The main register comes first, with its current value when only extras changed, then extra
+		/// registers in their listed order; extras without a change are skipped, so the list may be
+		/// shorter or empty.
 		/// </summary>
 		private List<ushort> GetValues(DeviceInfo device, DeviceErrorMessageCollection message)
 		{
@@ -117,6 +118,16 @@ namespace JalvaRel.Server.PostProcessors
 			if (this.GetValue(device.Registers, message.Register, out value))
 			{
 				result.Add(value);
+			}
+			else if (message.Extra != null && message.Extra.Any((ExtraRegister b) => this.GetValue(device.Registers, b.Address, out ushort extra)))
+			{
+				// Only extras changed: the main register keeps its place with its current value.
+				ItemData main = device.Registers.FirstOrDefault((ItemData r) => (long)((ulong)r.Address) == (long)message.Register);
+				if (main == null)
+				{
+					return result;
+				}
+				result.Add(Convert.ToUInt16(main.Value));
 			}
 			if (message.Extra != null)
 			{
