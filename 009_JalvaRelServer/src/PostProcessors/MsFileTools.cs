@@ -79,9 +79,9 @@ namespace JalvaRel.Server.PostProcessors
         }
 
         /// <summary>
-        /// A month folder is measured from the first day of its month. With a 60-day lifespan, a
-        /// folder goes once 60 days have passed since the 1st, so files written late in that month
-        /// are kept only about 30 days.
+        /// A month folder is measured from the first day of the following month. With a 60-day
+        /// lifespan, a folder goes once 60 days have passed since the end of its month, so every
+        /// file in it is kept at least 60 days.
         /// </summary>
         static void Cleanup()
         {
@@ -95,7 +95,7 @@ namespace JalvaRel.Server.PostProcessors
                     // A folder whose name is not yyyy-MM throws here, the empty catch skips it,
                     // and so it is never deleted.
                     DateTime date = DateTime.ParseExact(new DirectoryInfo(dir).Name, "yyyy-MM", CultureInfo.InvariantCulture);
-                    if (DateTime.Now - date > life)
+                    if (DateTime.Now - date.AddMonths(1) > life)
                     {
                         Directory.Delete(dir, true);
                     }
