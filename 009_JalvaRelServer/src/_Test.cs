@@ -233,12 +233,10 @@ namespace JalvaRel.Server
 
 
                                 // Нормализация значения.
-                                int xIndex = (int)Scale(phase, 0, 360, 0, p.Header.Mx);
-                                if (xIndex > p.Header.Mx - 1)
-                                    phase -= 0.001;
+                                int xIndex = (int)Math.Round(Scale(phase, 0, 360, 0, p.Header.Mx)) % p.Header.Mx;
 
 
-                                p.PRPD[pulse.X, pulse.Y] = (UInt32)pulse.Count;
+                                p.PRPD[xIndex, pulse.Y] += (UInt32)pulse.Count;
                             }
                         }
                         else
