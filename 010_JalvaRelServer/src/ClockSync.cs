@@ -131,7 +131,7 @@ namespace JalvaRel.Server.DB
                     _syncTime.TryAdd(deviceId, DateTime.Now);
                 }
 
-                var dt = DateTime.Now;
+                var dt = Extension.ToDeviceTime(DateTime.Now, deviceoffset);
 
                 var dtnow = GetDateTime(address, deviceType, master);
                 if (dtnow != null)
@@ -154,7 +154,7 @@ namespace JalvaRel.Server.DB
 
                         if (ServerVariables.Factory.CheckIncorrectDates)
                         {
-                            CheckIncorrectDates(master, address);
+                            CheckIncorrectDates(master, address, Extension.ToDeviceTime(DateTime.Now, deviceoffset));
                         }
                     }
                 }
@@ -265,12 +265,17 @@ namespace JalvaRel.Server.DB
 
         public void CheckIncorrectDates(ModbusMaster master, Byte DeviceAddr)
         {
+            CheckIncorrectDates(master, DeviceAddr, DateTime.Now);
+        }
+
+        private void CheckIncorrectDates(ModbusMaster master, Byte DeviceAddr, DateTime now)
+        {
             try
             {
                 ServerLog.Instance.Write("Removing incorrect ('future') datasets", ServerLogType.Time, ServerLogGroup.Message);
                 // Datasets dated more than five minutes after now are treated as future ones
                 // written under the old clock.
-                var cmd = ClearDatasetsAfterCommand(DateTime.Now.Add(TimeSpan.FromMinutes(5)));
+                var cmd = ClearDatasetsAfterCommand(now.Add(TimeSpan.FromMinutes(5)));
 
                 // Up to six tries, 30 seconds apart, so this can block the caller for about three
                 // minutes.

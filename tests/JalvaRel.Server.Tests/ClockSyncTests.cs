@@ -36,11 +36,21 @@ namespace JalvaRel.Server.Tests
             using (var disabled = AddDevice(db, 43, TimeSpan.FromHours(1), ", (43, 16, '1')"))
             // Attribute 17: the device is the clock source; the host clock is set through kernel32, absent on Mono.
             using (var source = AddDevice(db, 44, TimeSpan.FromHours(2), ", (44, 16, '1'), (44, 17, '1')"))
+            // dat_device.time_offset 2 (h): the device keeps its own time zone; 45 is right, 46 is three hours ahead of it.
+            using (var zoned = AddDevice(db, 45, TimeSpan.FromHours(2) - TimeZoneInfo.Local.GetUtcOffset(DateTime.Now)))
+            using (var zonedAhead = AddDevice(db, 46, TimeSpan.FromHours(5) - TimeZoneInfo.Local.GetUtcOffset(DateTime.Now)))
             using (var server = new MainMonitoringServer(db.ConnectionString))
             {
+                db.Execute("update dat_device set time_offset = 2 where id_device in (45, 46)");
                 server.Start();
                 Assert.True(ServerDatabase.WaitUntil(() => Skew(behind) < 3));
-                Assert.True(ServerDatabase.WaitUntil(() => db.Scalar("select count(*) from dat_measures_online where id_item in (42, 43, 44)").Equals(3L)));
+                Assert.True(ServerDatabase.WaitUntil(() => db.Scalar("select count(*) from dat_measures_online where id_item in (42, 43, 44, 45, 46)").Equals(5L)));
+                // The device in its own time zone is left alone (no clock set, no datasets cleared); the one ahead is set
+                // and clears only the datasets after its own new time.
+                Assert.False(zoned.Texts.ContainsKey("CLEARFILESONDATE"));
+                Assert.InRange(Skew(zonedAhead), Skew(zoned) - 3, Skew(zoned) + 3);
+                var cleared = DateTime.ParseExact(zonedAhead.Texts["CLEARFILESONDATE"].Substring(17, 15), "yyyyMMdd HHmmss", null);
+                Assert.InRange((cleared - zonedAhead.Clock).TotalMinutes, 4.9, 5.1);
                 // Within the 10 s tolerance, and with sync disabled (attribute 16), the clock is left alone.
                 Assert.InRange(Skew(close), 4, 6);
                 Assert.InRange(Skew(disabled), 3590, 3610);
