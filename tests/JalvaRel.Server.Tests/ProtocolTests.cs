@@ -141,8 +141,9 @@ namespace JalvaRel.Server.Tests
                 ied.Set(FunctionalConstraint.MX, "LD0/MMXU1.Hz.mag.f", MmsType.FLOAT, "50");
                 ied.Set(FunctionalConstraint.MX, "LD0/MMXU1.Hz.t", MmsType.UTC_TIME, time.ToUnixTimeMilliseconds().ToString());
                 ied.Set(FunctionalConstraint.MX, "LD0/MMXU1.Hz.q", MmsType.BIT_STRING, "QUESTIONABLE");
-                AddDevice(db, 41, "IED", $"(1, 2, '127.0.0.1'), (1, 3, '{ied.Port}'), (1, 19, 'IEC 61850 MMS Client')", "Monitoring", 1, 2, 3);
-                db.Execute("update dat_item set sclpath = elt(addr, 'LD0$MMXU1$TotW', 'LD0/XCBR1.Pos', 'LD0/MMXU1.Hz')");
+                AddDevice(db, 41, "IED", $"(1, 2, '127.0.0.1'), (1, 3, '{ied.Port}'), (1, 19, 'IEC 61850 MMS Client')", "Monitoring", 1, 2, 3, 4, 5);
+                // 4: the dollar form with its functional constraint; 5: a path whose time stamp sits beside its parent.
+                db.Execute("update dat_item set sclpath = elt(addr, 'LD0$MMXU1$TotW', 'LD0/XCBR1.Pos', 'LD0/MMXU1.Hz', 'LD0$MMXU1$MX$TotW', 'LD0/MMXU1.TotW.mag')");
                 using (var server = new MainMonitoringServer(db.ConnectionString))
                 {
                     server.Start();
@@ -152,6 +153,8 @@ namespace JalvaRel.Server.Tests
                 Assert.Equal(12.5, Convert.ToDouble(db.Scalar("select value from dat_measures_online where id_item = 1")), 3);
                 Assert.Equal(2.0, Convert.ToDouble(db.Scalar("select value from dat_measures_online where id_item = 2")), 3);
                 Assert.Null(db.Scalar("select value from dat_measures_online where id_item = 3"));
+                Assert.Equal(12.5, Convert.ToDouble(db.Scalar("select value from dat_measures_online where id_item = 4")), 3);
+                Assert.Equal(12.5, Convert.ToDouble(db.Scalar("select value from dat_measures_online where id_item = 5")), 3);
                 Assert.Equal(time.LocalDateTime.ToString("yyyy-MM-dd HH:mm:ss"),
                     Convert.ToDateTime(db.Scalar("select savetime from dat_measures where id_item = 1")).ToString("yyyy-MM-dd HH:mm:ss"));
                 Assert.False(DeviceErrorService.IsFaulted(41));

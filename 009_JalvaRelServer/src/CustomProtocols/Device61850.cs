@@ -30,10 +30,11 @@ namespace JalvaRel.Server.CustomProtocols
 					string path = p.Value;
 
 					// Example: "LD0$MMXU1$TotW" becomes "LD0/MMXU1.TotW"; the first part is
-					// followed by '/', the rest are joined by '.'.
+					// followed by '/', the rest are joined by '.'. A functional constraint after the
+					// LN is dropped, so "LD0$MMXU1$MX$TotW" gives the same.
 					if (path.Contains('$'))
 					{
-						string[] lnDoda = path.Split(new[] { '$' });
+						string[] lnDoda = path.Split(new[] { '$' }).Where((s, i) => i != 2 || !System.Enum.IsDefined(typeof(IEC61850.Common.FunctionalConstraint), s)).ToArray();
 
 						var lnPath = new System.Text.StringBuilder();
 						for (int i = 0; i < lnDoda.Length; i++)

@@ -188,9 +188,8 @@ namespace JalvaRel.Server.CustomProtocols {
           if (similarSpec != null) {
             children.Clear();
             GetAllChildren(similarSpec, ppath, ppath, children);
-            // The filter still uses the original basePath, so only parent leaves whose path holds
-            // basePath count.
-            GetTimeAndQuality(ref timePath, ref qualityPath, children, basePath);
+            // The filter uses the parent path, so leaves under that parent count.
+            GetTimeAndQuality(ref timePath, ref qualityPath, children, ppath);
           }
         }
       }
@@ -454,9 +453,10 @@ namespace JalvaRel.Server.CustomProtocols {
         if (!Paths.ContainsKey(sclPath.Key)) {
           var path = sclPath.Value;
           // Turns an "LD$LN$DO..." path into "LD/LN.DO...": the first segment is followed by "/",
-          // the others are joined by ".". For example "LD0$MMXU1$TotW" becomes "LD0/MMXU1.TotW".
+          // the others are joined by ".". For example "LD0$MMXU1$TotW" becomes "LD0/MMXU1.TotW";
+          // a functional constraint after the LN is dropped, so "LD0$MMXU1$MX$TotW" gives the same.
           if (path.Contains("$")) {
-            var pathSplit = path.Split('$');
+            var pathSplit = path.Split('$').Where((s, i) => i != 2 || !Enum.IsDefined(typeof(FunctionalConstraint), s)).ToArray();
             var sBuilder = new StringBuilder();
             for (int n = 0; n < pathSplit.Length; n++) {
               sBuilder.Append(pathSplit[n]);
