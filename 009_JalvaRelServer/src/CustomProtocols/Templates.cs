@@ -263,7 +263,7 @@ namespace JalvaRel.Server.CustomProtocols
             }
             catch
             {
-                return null;
+                throw;
             }
         }
 

@@ -76,7 +76,7 @@ namespace JalvaRel.Server.CustomProtocols {
         return null;
       }
       catch {
-        return null;
+        throw;
       }
     }
     public ICustomProtocolHandler GetHandler(DB.DeviceInfo device) {
