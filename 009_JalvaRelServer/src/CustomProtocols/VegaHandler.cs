@@ -105,7 +105,7 @@ namespace JalvaRel.Server.CustomProtocols
                             client.Close();
 
                             var json = dataJson.Datasets
-                                    .Where(s => s.Time > readFrom.AddSeconds(1))
+                                    .Where(s => s.Time.ToLocalTime() > readFrom.AddSeconds(1))
                                     .OrderBy(d => d.Time)
                                     .FirstOrDefault();
                             

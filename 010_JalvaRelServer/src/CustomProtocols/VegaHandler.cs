@@ -120,7 +120,7 @@ namespace JalvaRel.Server.CustomProtocols {
           // The one-second margin skips the packet already read at readFrom, whose stored time may
           // have lost sub-second precision.
           var firstDataset = response.Datasets
-            .Where(s => s.Time > readFrom.AddSeconds(1))
+            .Where(s => s.Time.ToLocalTime() > readFrom.AddSeconds(1))
             .OrderBy(d => d.Time)
             .FirstOrDefault();
 
