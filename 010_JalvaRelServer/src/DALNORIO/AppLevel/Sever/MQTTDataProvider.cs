@@ -55,6 +55,8 @@ namespace DALNORIO.AppLevel.Sever
 
         private object FileLock { get; } = new object();
 
+        private volatile bool stopped;
+
         public string Address { get; }
         public int Port { get; }
 
@@ -97,6 +99,7 @@ namespace DALNORIO.AppLevel.Sever
 
         public async Task Start()
         {
+            stopped = false;
             // Packets up to 50*1024*1024 = 52,428,800 bytes are accepted.
             Options = new MqttClientOptionsBuilder().WithTcpServer(Address, Port)                
                                                 .WithCommunicationTimeout(TimeSpan.FromSeconds(60))
@@ -107,14 +110,14 @@ namespace DALNORIO.AppLevel.Sever
             var factory = new MqttFactory();
             Client = factory.CreateMqttClient() as MqttClient;
 
-            // After a disconnect it waits 5 seconds and reconnects. TryConnect also subscribes
-            // again.
+            // After a disconnect it waits 5 seconds and reconnects, unless Stop was called.
+            // TryConnect also subscribes again.
             Client.UseDisconnectedHandler(
                 async (e) =>
                 {
                     ServerLog.Instance.Write($"RENVITOR-DATMQTT: {e}", ServerLogType.DataRead, ServerLogGroup.Error);
                     await Task.Delay(TimeSpan.FromSeconds(5));
-                    await TryConnect(Options);
+                    if (!stopped) await TryConnect(Options);
                 });
 
             await TryConnect(Options);
@@ -223,6 +226,7 @@ namespace DALNORIO.AppLevel.Sever
 
         public async Task Stop()
         {
+            stopped = true;
             if (Client != null) await Client.DisconnectAsync();
         }
 
