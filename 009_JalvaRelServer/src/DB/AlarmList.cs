@@ -247,8 +247,13 @@ namespace JalvaRel.Server.DB
             var lastState = States.OrderBy(s => s.Time).LastOrDefault();
             if (lastState == null)
             {
-                // The first state is kept regardless of its value.
-                if (newState.TryInsert())
+                // A first zero state closes the message as any later one does.
+                if (newState.State == 0)
+                {
+                    if (newState.TryInsert())
+                        result = TryClose(time) == false;
+                }
+                else if (newState.TryInsert())
                 {
                     States.Add(newState);
                 }

@@ -48,7 +48,12 @@ namespace JalvaRel.Server.DB
             var lastState = States.OrderBy(s => s.Time).LastOrDefault();
             if (lastState == null)
             {
-                if (newState.TryInsert())
+                if (newState.State == 0)
+                {
+                    if (newState.TryInsert())
+                        ret = !TryClose(time);
+                }
+                else if (newState.TryInsert())
                     States.Add(newState);
             }
             else if (newState.State == 0 && newState.TryInsert())
