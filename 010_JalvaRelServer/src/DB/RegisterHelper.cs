@@ -79,8 +79,12 @@ namespace JalvaRel.Server.DB
                 dataStore = slave.DataStore.InputRegisters;
             switch (type)
             {
-                // Both bit types land in CoilDiscretes; any positive value is true.
+                // Each bit type lands in the table GetFunction reads; any positive value is true.
                 case DataTypeModbus.d_i: //discrete inputs
+                    {
+                        slave.DataStore.InputDiscretes[start] = input > 0;
+                    }
+                    break;
                 case DataTypeModbus.d_i1: //coils
                     {
                         slave.DataStore.CoilDiscretes[start] = input > 0;
