@@ -216,7 +216,7 @@ WHERE        (dat_device.unique_number = @uniqueKey)", conn))
                             {
                                 DeviceKey = dr.GetUInt32("device_unique_key"),
                                 ObjectId = dr.GetUInt32("id_object"),
-                                IdExternal = dr.GetUInt32("id_rule_external"),
+                                IdExternal = dr.IsNull("id_rule_external") ? 0u : dr.GetUInt32("id_rule_external"),
                                 IdStandAlone = dr.GetUInt32("id_standalone"),
                                 Key = dr.GetString("s_key"),
                                 DataType = dr.GetInt32("data_type"),
