@@ -60,10 +60,9 @@ namespace JalvaRel.Server.Diagnostic
                 var trends = GetByHourHistory(history);
                 if (trends.Count > 1)
                 {
-                    // First and last come from the input order, not the sorted series, so the
-                    // 15-day span check assumes history arrives ordered by time.
-                    var last = history.LastOrDefault();
-                    var first = history.FirstOrDefault();
+                    // First and last by time, whatever order the history arrives in.
+                    var last = history.OrderBy(h => h.Time).LastOrDefault();
+                    var first = history.OrderBy(h => h.Time).FirstOrDefault();
                     if (first != null && last != null)
                     {
                         if ((last.Time - first.Time).TotalDays > 15)

@@ -69,10 +69,9 @@ namespace JalvaRel.Server.Diagnostic
                 // Fewer than two hourly points give no fit, so the result is 0.
                 if (hours.Count > 1)
                 {
-                    // Uses the raw history, not the hourly one, so its order is whatever the
-                    // caller supplied.
-                    HistoryItem last = history.LastOrDefault();
-                    HistoryItem first = history.FirstOrDefault();
+                    // Uses the raw history, not the hourly one, ordered by time.
+                    HistoryItem last = history.OrderBy(h => h.Time).LastOrDefault();
+                    HistoryItem first = history.OrderBy(h => h.Time).FirstOrDefault();
                     if (first != null && last != null)
                     {
                         // Spans of 15 days or less return 0.
