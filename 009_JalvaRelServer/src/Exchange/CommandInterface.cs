@@ -80,10 +80,10 @@ namespace JalvaRel.Server.Exchange
                         _isProcessing = true;
                         // Due groups are chosen again because time has passed since Process
                         // checked them.
-                        var items = _commandGroups.Where(c => c.GotToExecute).ToArray();
-                        if (items.Length == 0) return;
                         try
                         {
+                            // Inside the try, so the locks are released when this throws or finds nothing.
+                            var items = _commandGroups.Where(c => c.GotToExecute).ToArray();
                             foreach (var item in items)
                             {
                                 ExecuteOne(data.Item1, item);

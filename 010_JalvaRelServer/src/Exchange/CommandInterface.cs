@@ -104,7 +104,17 @@ namespace JalvaRel.Server.Exchange
 
                         // Due groups are evaluated again, since time has passed since Process
                         // checked.
-                        var toExec = CommandGroups.Where(c => c.GotToExecute).ToArray();
+                        CommandPool[] toExec;
+                        try
+                        {
+                            toExec = CommandGroups.Where(c => c.GotToExecute).ToArray();
+                        }
+                        catch
+                        {
+                            // The locks taken in Process must be released if evaluation fails.
+                            DeviceReadLock.Factory.Release(arg.Item2);
+                            throw;
+                        }
 
                         if (toExec.Length == 0)
                         {
