@@ -212,14 +212,14 @@ namespace JalvaRel.Server.ExpertKernelInterop
             {
                 return _cacheManager.GetOrAddGet(string.Format("THRESHOLDS{0}_{1}", deviceKey, address), TimeSpan.FromMinutes(5), false, () =>
                 {
-                    // A failing query gives an empty list, so callers can enumerate the result
-                    // without a null check on this path.
+                    // A failing query gives null, which is not cached; callers still get an
+                    // empty list below.
                     try
                     {
                         return SqlCommands.GetSetpoints(deviceKey, address);
                     }
-                    catch { return new List<Tuple<int, double>>(); }
-                });
+                    catch { return null; }
+                }) ?? new List<Tuple<int, double>>();
 
             }
             catch

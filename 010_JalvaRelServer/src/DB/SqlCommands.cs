@@ -2952,7 +2952,8 @@ namespace JalvaRel.Server.DB
             }
             catch
             {
-                return new List<Tuple<int, double>>();
+                // Null, not an empty list, so a failed query is not cached as "no setpoints".
+                return null;
             }
         }
 

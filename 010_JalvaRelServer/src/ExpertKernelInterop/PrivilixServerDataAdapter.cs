@@ -320,7 +320,7 @@ namespace JalvaRel.Server.ExpertKernelInterop
             try
             {
                 // Cached 5 minutes. On a database failure an empty list comes back, the same as
-                // for a signal without thresholds.
+                // for a signal without thresholds, but is not cached.
                 return _cacheManager.GetOrAddGet(string.Format("THRESHOLDS{0}_{1}", deviceKey, address), TimeSpan.FromMinutes(5), false, () =>
                 {
                     try
@@ -329,9 +329,9 @@ namespace JalvaRel.Server.ExpertKernelInterop
                     }
                     catch
                     {
-                        return new List<Tuple<int, double>>();
+                        return null;
                     }
-                });
+                }) ?? new List<Tuple<int, double>>();
             }
             catch { return new List<Tuple<int, double>>(); }
         }
