@@ -170,7 +170,7 @@ namespace JalvaRel.Server.Location
                 var schematic = GetShematic(deviceUniqueKey);
                 if (schematic == null)
                     return null;
-                var channels = GetChannels(deviceUniqueKey, schematic);
+                var channels = needCoordinates ? GetChannels(deviceUniqueKey, schematic) : schematic.Attachments.SelectMany(a => a.Devices).Where(d => d.D == deviceUniqueKey).ToList();
                 if (channels.Count == 0)
                     return null;
 

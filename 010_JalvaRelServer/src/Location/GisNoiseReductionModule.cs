@@ -179,7 +179,7 @@ namespace JalvaRel.Server.Location
                 if (schematic == null) return null;
 
 
-                var channels = GetChannels(deviceUniqueKey, schematic);
+                var channels = needCoordinates ? GetChannels(deviceUniqueKey, schematic) : schematic.Attachments.SelectMany(a => a.Devices).Where(d => d.D == deviceUniqueKey).ToList();
                 if (channels.Count == 0) return null;
 
                 // groupRadius is the largest distance that still fell under the threshold, or 0
