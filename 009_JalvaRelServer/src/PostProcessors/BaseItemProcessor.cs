@@ -340,8 +340,8 @@ namespace JalvaRel.Server.PostProcessors
                             }
                             ValueCache.Instance.Set(item.UniqueDeviceId, item.DeviceId, deviceType,  item.Id, item.Address, item.Value, state, currTime);
                         }
-                        // This is stored even when the time was rejected. Later runs then fall
-                        // back to it instead of time unless something else resets it.
+                        // This is stored even when the time was rejected, for the computed
+                        // signals below; it is cleared after them, so it applies to this run only.
                         item.CustomTimestamp = currTime;
                     }
                 }
@@ -367,6 +367,9 @@ namespace JalvaRel.Server.PostProcessors
             }
 
             #endregion
+
+            foreach (var item in changes)
+                item.CustomTimestamp = null;
         }
 
         /// <summary>

@@ -424,7 +424,7 @@ namespace JalvaRel.Server.PostProcessors
                         if (item.CustomTimestamp != null)
                         {
                             // A per-item timestamp overrides the batch time; it is then
-                            // overwritten below, so it persists to the next call.
+                            // cleared after the complex signals, so it applies to this read only.
                             currentMeasureTime = item.CustomTimestamp ?? time;
                         }
                         else
@@ -516,6 +516,9 @@ namespace JalvaRel.Server.PostProcessors
                   // passed on.
                   ComplexSignalProcessor.Check(items_.Where(i => i.Invalid == false), depth, time, this, device, monitoringTime);
             }
+
+            foreach (ItemData item in items_)
+                item.CustomTimestamp = null;
         }
 
         /// <summary>
