@@ -88,17 +88,27 @@ namespace JalvaRel.Server.PostProcessors
         }
 
         /// <summary>
-        /// The main register comes first, then extras in order; a missing one is skipped, which
-        /// shifts the positions of the rest.
+        /// The main register comes first, with its current value when only extras changed, then
+        /// extras in order; a missing extra is skipped, which shifts the positions of the rest.
         /// </summary>
         private List<UInt16> GetValues(DeviceInfo device, DeviceErrorMessageCollection message)
         {
             List<ushort> collection = new List<ushort>();
 
             UInt16 val;
+            UInt16 extraVal;
             if (GetValue(device.Registers, message.Register, out val))
             {
                 collection.Add(val);
+            }
+            else if (message.Extra != null && message.Extra.Cast<ExtraRegister>().Any(er => GetValue(device.Registers, er.Address, out extraVal)))
+            {
+                var main = device.Registers.FirstOrDefault(r => r.Address == message.Register);
+                if (main == null)
+                {
+                    return collection;
+                }
+                collection.Add(Convert.ToUInt16(main.Value));
             }
             if (message.Extra != null)
             {
