@@ -106,8 +106,8 @@ namespace JalvaRel.Server.PostProcessors
         /// </summary>
         private static void Cleanup()
         {
-            // Ages are measured from the first day of each month folder, so a month is removed
-            // only after the lifespan has passed since its start.
+            // Ages are measured from the end of each month folder, so a month is removed
+            // only after the lifespan has passed since its last day.
             var lifespan = TimeSpan.FromDays(ServerVariables.Factory.MsFileStorageLiftespanDays);
 
             var folders = Directory.EnumerateDirectories(ServerVariables.Factory.MsFileStorage);
@@ -119,7 +119,7 @@ namespace JalvaRel.Server.PostProcessors
                     // Folders whose names are not yyyy-MM fail to parse and are left alone;
                     // per-folder errors are ignored.
                     var month = DateTime.ParseExact(name, "yyyy-MM", CultureInfo.InvariantCulture);
-                    if (DateTime.Now - month > lifespan)
+                    if (DateTime.Now - month.AddMonths(1) > lifespan)
                         Directory.Delete(folder, true);
                 }
                 catch { }
