@@ -14,27 +14,29 @@ namespace JalvaRel.Server.Routes
             {new RouteProcessorV1(), new RouteProcessorV2()};
 
         static int currentHsh = 0;
+        static byte currentAddress = 0;
         static IRouteProcessor currentProcessor = null;
         static readonly object locker = new object();
 
         public const string POINTSEPARATOR = "/";
 
         /// <summary>
-        /// Caches one processor for the last master seen, compared by hash code. Alternating
-        /// between masters reads the version again on each switch.
+        /// Caches one processor for the last master and address seen, the master compared by hash code.
+        /// Alternating between masters or addresses reads the version again on each switch.
         /// </summary>
         private static IRouteProcessor Get(ModbusMaster master, byte address)
         {
             lock (locker)
             {
                 var hsh = master.GetHashCode();
-                if (currentHsh == hsh && currentProcessor != null)
+                if (currentHsh == hsh && currentAddress == address && currentProcessor != null)
                 {
                     return currentProcessor;
                 }
 
                 var ver = GetVersion(master, address);
                 currentHsh = hsh;
+                currentAddress = address;
                 // Null when no processor has this version. The caller then throws, and the next
                 // call reads the version again.
                 currentProcessor = processors.FirstOrDefault(p => p.Version == ver);
