@@ -147,11 +147,12 @@ namespace JalvaRel.Server
                                 x = x.ShiftPhase(matrix.ChannelPhase, matrix.ChannelPhaseUser);
                             }
 
-                            int i = (int) Scale(x, 0, 360, 0, table.Header.Mx);
+                            // Rounded, so an unshifted point keeps its column; 360 wraps to column 0.
+                            int i = (int) Math.Round(Scale(x, 0, 360, 0, table.Header.Mx)) % table.Header.Mx;
 
-                            // Counts are stored at the point's own X and Y cells.
-                            table.PRPD[point.X,
-                                point.Y] = (uint) point.Count;
+                            // Counts are stored at the shifted phase column and the point's own Y cell.
+                            table.PRPD[i,
+                                point.Y] += (uint) point.Count;
                                 
                         }
 

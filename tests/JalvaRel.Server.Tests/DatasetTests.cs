@@ -24,6 +24,21 @@ namespace JalvaRel.Server.Tests
         }
 
         [Fact]
+        public void PrpdTableTakesTheChannelShiftOfTheMatrix()
+        {
+            // As F73PostProcessor makes the stored PRPD table of a decoded dataset: a 90° channel shift moves
+            // phase column 3 of 100 to column 28.
+            var device = new PdChannelCollection<IComplexPulse> { Matrix = new MatrixCollection(null) };
+            device.Add(0, new PdChannel<IComplexPulse>(0, device) { IsEnabled = true });
+            var matrix = new DevicePdMatrix(device.Matrix) { Channel = 0, Mx = 100, My = 10, ChannelShift = 90 };
+            matrix.Items.Add(new DevicePdMatrixItem { X = 3, Y = 5, Count = 7 });
+            device.Matrix.Add(matrix);
+            var table = TablePRPD.Create(device).Single();
+            Assert.Equal(7u, table.PRPD[28, 5]);
+            Assert.Equal(0u, table.PRPD[3, 5]);
+        }
+
+        [Fact]
         public void Function73ConfigAndNewDatasetsLandInDatSignals()
         {
             using (var db = new ServerDatabase())
