@@ -34,10 +34,9 @@ namespace UpdateInstaller
         static Updater()
         {
             // Все HttpWebRequests в приложении будут поддерживать
-            // SSL 3.0, TLS 1.0, TLS 1.1 и TLS 1.2;
+            // TLS 1.0, TLS 1.1 и TLS 1.2;
             System.Net.ServicePointManager.SecurityProtocol = 
-                SecurityProtocolType.Ssl3
-                | SecurityProtocolType.Tls
+                SecurityProtocolType.Tls
                 | SecurityProtocolType.Tls11
                 | SecurityProtocolType.Tls12;
         }
