@@ -112,6 +112,7 @@ namespace PrpsDX
                     // from the returned MX and MY.
                     var data = prpdBuffer.Get(128, 96, ForceZeroCenter);
 
+                    lock (this.Model.SyncRoot)
                     if (data != null)
                     {
                         this.Heatmap.Data = new double[data.MX, data.MY];
@@ -185,6 +186,7 @@ namespace PrpsDX
                     if(Model == null)
                         CreatePlotModel();
 
+                    lock (this.Model.SyncRoot)
                     if (data != null)
                     {
                         // The grid is reallocated only when its size changes; otherwise its cells
