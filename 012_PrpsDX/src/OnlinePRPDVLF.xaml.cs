@@ -75,13 +75,11 @@ namespace PrpsDX
         {
             try
             {
-                // Until the first Refresh with data sets CurrentMax, a new percentage is not
-                // applied. CurrentTrigger keeps its old value and the lines keep their positions
-                // until then.
+                // Until the first Refresh with data sets CurrentMax, the new percentage is only
+                // stored in CurrentTrigger and the lines keep their positions until then.
+                CurrentTrigger = TriggerTdrPercent;
                 if (Double.IsNaN(CurrentMax))
                     return;
-
-                CurrentTrigger = TriggerTdrPercent;
 
                 // Same formula as in Refresh; the two places must stay in step.
                 TriggerTdr = CurrentMax * (CurrentTrigger / 100.0);
@@ -112,6 +110,7 @@ namespace PrpsDX
                     return;
 
                 lock (DrawLock)
+                lock (Model?.SyncRoot ?? DrawLock)
                 {
                     var rows = data?.GetLength(0) ?? 0;
                     var cols = data?.GetLength(1) ?? 0;
@@ -258,6 +257,7 @@ namespace PrpsDX
             try
             {
                 lock (DrawLock)
+                lock (ModelCycle?.SyncRoot ?? DrawLock)
                 {
                     if (ModelCycle == null)
                         CreatePlotModelCycle();
