@@ -58,11 +58,11 @@ namespace JalvaRel.Reporting
             if (i < groups.Length - 1) nextOrder = groups[i + 1].Key; else nextOrder = int.MaxValue;
             var current = groups[i];
 
-            // Common elements with an Order strictly between the previous table and this one are
-            // written before it. An element whose Order equals a table's Order is never written in
-            // the table branch.
+            // Common elements with an Order above the previous table's and up to this one's are
+            // written before it. An element whose Order equals a table's Order is written just
+            // before that table.
             foreach (var elinedSpaceElement in commonEleemnts
-              .Where(c => c.Order > previousOrder && c.Order < currentOrder)
+              .Where(c => c.Order > previousOrder && c.Order <= currentOrder)
               .ToArray())
             {
               this.AddCommonElement(Doc, elinedSpaceElement);

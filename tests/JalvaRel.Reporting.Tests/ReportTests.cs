@@ -95,6 +95,19 @@ namespace JalvaRel.Reporting.Tests
         }
 
         [Fact]
+        public void AParagraphSharingItsOrderWithATableIsWrittenBeforeIt()
+        {
+            var doc = new Document();
+            new ReportElementWriter(new Converter(), doc).AddRange(new IReportElement[]
+            {
+                new ReportElement("title", ReportElementType.BOLD_TEXT) { Order = 0 },
+                Cell("A", ReportElementType.HEADER, 0, 0, 0),
+                Cell("1", ReportElementType.TEXT, 0, 1, 0),
+            });
+            Assert.Equal(new[] { "P|\ttitle|0|Bold|Justify", "T|A|1" }, doc.Lines);
+        }
+
+        [Fact]
         public void ConditionTextFillsKnownVariablesWithTheirFormat()
         {
             CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
