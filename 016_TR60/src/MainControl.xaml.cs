@@ -252,8 +252,6 @@ namespace TR60
         {
             glFilteredResultList.Clear();
 
-            glResultController = new ResultController(0, 0, 0, Model.Tank.lenx, Model.Tank.leny, Model.Tank.lenz,
-                                                    glResultProperty.MinPeak, glResultProperty.MaxPeak, glResultProperty.Count, 0, 360);
             glResultList.Clear();
 
             // results is enumerated several times below (copy, Any, Min, Max), so it must yield
@@ -282,6 +280,9 @@ namespace TR60
                 for (int i = 2; i < 5; ++i) glLocMethodFilter[i] = false;
                 glLocMethodFilter[5] = true;
             }
+
+            glResultController = new ResultController(0, 0, 0, Model.Tank.lenx, Model.Tank.leny, Model.Tank.lenz,
+                                                    glResultProperty.MinPeak, glResultProperty.MaxPeak, glResultProperty.Count, 0, 360);
 
             FillResult3DContainer();
             RenderView3D();
@@ -464,7 +465,7 @@ namespace TR60
             }
             // The tank goes in last so its translucent shell is drawn after every interior part,
             // the range box and the hull, letting them show through.
-            View3D.Children.Add(gl3DTank);
+            if (gl3DTank != null) View3D.Children.Add(gl3DTank);
         }
 
 
