@@ -69,7 +69,7 @@ namespace TR60
                 // The timer stops while ResetAsync is awaited, so ticks never overlap. It restarts
                 // only if the control was not disposed in the meantime.
                 _checkTimer.Stop();
-                await ResetAsync();
+                await Dispatcher.Invoke(() => ResetAsync());
                 if (IsDisposed)
                     return;
                 _checkTimer.Start();
