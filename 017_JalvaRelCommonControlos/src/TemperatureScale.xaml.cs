@@ -111,6 +111,7 @@ namespace JalvaRel.CommonControlos
             set
             {
                 _voids = value;
+                jointRoot.Children.Clear();
             }
         }
 
@@ -332,8 +333,8 @@ namespace JalvaRel.CommonControlos
             {
                 _maxValue = null;
 
-                // Joints are rebuilt only when the count changes. A new Voids list with the same
-                // count keeps the old images.
+                // Joints are rebuilt only when the count changes. The Voids setter clears the old
+                // images, so a new list is always rebuilt here.
                 if (_voids != null && jointRoot.Children.Count != _voids.Count)
                 {
                     AddJoints();
@@ -417,7 +418,7 @@ namespace JalvaRel.CommonControlos
                             minScale = Values.Min(v => v.Distance);
                         }
 
-                        count = Math.Min((int)Math.Abs(maxScale - minScale), count);
+                        count = Math.Max(1, Math.Min((int)Math.Abs(maxScale - minScale), count));
 
                         var heights = new double[count];
 
@@ -484,7 +485,7 @@ namespace JalvaRel.CommonControlos
                         if (count < n)
                         {
                             heights = Interpolate(heights, 512);
-                            count = 512;
+                            count = heights.Length;
                         }
 
                         var w = width / count;
@@ -571,7 +572,7 @@ namespace JalvaRel.CommonControlos
                             }
                             t = Scale(heights[i], minAct, maxAct, 0, height);
                             var x = Scale(i, 0, count, 0, width);
-                            dc.DrawRectangle(currentBrush, new Pen(currentBrush, 1), new Rect(x, height - t, w, t - minScaleY));
+                            dc.DrawRectangle(currentBrush, new Pen(currentBrush, 1), new Rect(x, height - Math.Max(t, minScaleY), w, Math.Abs(t - minScaleY)));
                         }
 
                         var warnY = height - Scale(_warning, minAct, maxAct, 0, height);
