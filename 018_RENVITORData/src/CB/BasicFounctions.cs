@@ -55,7 +55,7 @@ namespace RENVITOR.Data.CB
             IntPtr buffer = Marshal.AllocHGlobal(rawsize);
             try
             {
-                Marshal.StructureToPtr<T>(str, buffer, true);
+                Marshal.StructureToPtr<T>(str, buffer, false);
                 Marshal.Copy(buffer, rawdatas, 0, rawsize);
             }
             finally
