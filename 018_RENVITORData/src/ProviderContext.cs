@@ -121,7 +121,10 @@ namespace RENVITOR.Data
         public bool TryGetValue(string key, out string value)
         {
             value = null;
-            return Settings?.TryGetValue(key, out value) == true && !string.IsNullOrEmpty(value);
+            if (Settings?.TryGetValue(key, out value) == true && !string.IsNullOrEmpty(value))
+                return true;
+            value = null;
+            return false;
         }
 
         #endregion

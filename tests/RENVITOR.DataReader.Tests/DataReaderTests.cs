@@ -83,6 +83,18 @@ namespace RENVITOR.DataReader.Tests
 		}
 
 		[Fact]
+		public void ADeviceWithASettingLeftEmptyIsStillCaptured()
+		{
+			var settings = Settings(0);
+			settings.Devices[0].Settings.Add(new KVPair { Key = "TransParameter", Value = "" });
+			using (var reader = new DeviceDataReader())
+			{
+				reader.Start(settings, dir);
+				Capture(reader);
+			}
+		}
+
+		[Fact]
 		public void VariablesSurviveARestartAndFallBackToTheBackup()
 		{
 			new VariableStorage(dir, null).SetInt(Id, "k", 1);
