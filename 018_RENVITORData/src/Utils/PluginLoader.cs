@@ -140,10 +140,11 @@ namespace RENVITOR.Data.Utils
                     reader.ReadUInt32();
                     reader.ReadUInt16();
                     reader.ReadUInt16();
-                    // Skips the signature and file header, then 0x60 bytes of optional header, to
-                    // reach the data directories. Positions above 65535 overflow Convert.ToUInt16
-                    // and fall into the catch.
-                    peFormat = Convert.ToUInt16(Convert.ToUInt16(fs.Position) + (0x60));
+                    // Skips the signature and file header, then 0x60 bytes of optional header
+                    // (0x70 for PE32+), to reach the data directories. Positions above 65535
+                    // overflow Convert.ToUInt16 and fall into the catch.
+                    ushort optMagic = reader.ReadUInt16();
+                    peFormat = Convert.ToUInt16(Convert.ToUInt16(fs.Position - 2) + (optMagic == 0x20b ? 0x70 : 0x60));
 
                     //Moving to IMAGE_DIRECTORY_ENTRY_COMHEADER.      
                     fs.Position = peFormat;
