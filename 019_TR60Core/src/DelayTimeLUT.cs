@@ -160,8 +160,8 @@ namespace TR60.Core
                             for (int iz = 0; iz < MaxZ; iz++)
                             {
                                 // Using >= lets later cells with equal votes still compete; among
-                                // cells tying or raising the vote count, the one with lower
-                                // calcError is kept. The stored location's error is recomputed
+                                // cells tying the vote count, the one with lower calcError is
+                                // kept; a cell raising it is always kept. The stored location's error is recomputed
                                 // each time, starting from (0,0,0).
                                 if (Location3D[ix, iy, iz] >= max_value)
                                 {
@@ -170,9 +170,9 @@ namespace TR60.Core
                                     int exactError = calcError(DelayVals, exactLocationDecoded, CH56, CH56Location);
 
                                     currentError = calcError(DelayVals, currentLocationDecoded, CH56, CH56Location);
-                                    max_value = Location3D[ix, iy, iz];
-                                    if (currentError < exactError)
+                                    if (Location3D[ix, iy, iz] > max_value || currentError < exactError)
                                     {
+                                        max_value = Location3D[ix, iy, iz];
                                         exactLocationDecoded[0] = ix;
                                         exactLocationDecoded[1] = iy;
                                         exactLocationDecoded[2] = iz;
