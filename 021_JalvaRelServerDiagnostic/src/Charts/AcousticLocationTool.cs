@@ -21,9 +21,9 @@ using System.Threading.Tasks;
             var fp = AcousticChannel.FindPeaks(points, range);
 
             // Keeps only peaks above a quarter of the largest absolute amplitude, so with a
-            // largest peak of 8 only peaks above 2 remain. If no peaks are found, Max throws
-            // InvalidOperationException.
-            var peakRange = fp.Max(i => Math.Abs(i.Amplitude)) * 0.25;
+            // largest peak of 8 only peaks above 2 remain. If no peaks are found, the result is
+            // empty.
+            var peakRange = fp.Select(i => Math.Abs(i.Amplitude)).DefaultIfEmpty().Max() * 0.25;
             foreach (var item in fp)
             {
                 if (Math.Abs(item.Amplitude) > peakRange)
@@ -123,7 +123,7 @@ using System.Threading.Tasks;
                             var Ti = times.ToArray();
                             Ti[i] -= incr * j;
 
-                            min = times.Min();
+                            min = Ti.Min();
 
                             for (int k = 0; k < 4; k++)
                             {
