@@ -85,6 +85,7 @@ public partial class AcousticPdChannel : System.ComponentModel.INotifyPropertyCh
     /// </summary>
     private readonly object _lock = new();
     private readonly System.Globalization.CultureInfo _culture;
+    private int _build;
 
     public AcousticPdChannel()
     {
@@ -107,9 +108,11 @@ public partial class AcousticPdChannel : System.ComponentModel.INotifyPropertyCh
     internal void ItemsSourceChanged()
     {
         indicator.IsBusy = true;
+        var build = ++_build;
         if (ItemsSource is null)
         {
             plotSrc.Model = null;
+            indicator.IsBusy = false;
             return;
         }
 
@@ -118,12 +121,12 @@ public partial class AcousticPdChannel : System.ComponentModel.INotifyPropertyCh
         // ItemsSource and Channel are read here on the UI thread and passed as state, because
         // dependency properties cannot be read from the pool thread that builds the model.
         Task.Factory.StartNew(s => GetModelAsync(s),
-            new Tuple<IEnumerable<IAcousticPoint>, AcousticChannel>(ItemsSource, Channel));
+            new Tuple<IEnumerable<IAcousticPoint>, AcousticChannel, int>(ItemsSource, Channel, build));
     }
 
     private void GetModelAsync(object state)
     {
-        if (state is Tuple<IEnumerable<IAcousticPoint>, AcousticChannel> tuple)
+        if (state is Tuple<IEnumerable<IAcousticPoint>, AcousticChannel, int> tuple)
         {
             try
             {
@@ -141,6 +144,11 @@ public partial class AcousticPdChannel : System.ComponentModel.INotifyPropertyCh
 
                 _ = Dispatcher.BeginInvoke(new Action<PlotModel>(m =>
                  {
+                     if (tuple.Item3 != _build)
+                     {
+                         return;
+                     }
+
                      try
                      {
                          plotSrc.Model = m;
@@ -155,7 +163,14 @@ public partial class AcousticPdChannel : System.ComponentModel.INotifyPropertyCh
             }
             catch
             {
-                //ignored
+                _ = Dispatcher.BeginInvoke(new Action(() =>
+                  {
+                      if (tuple.Item3 == _build)
+                      {
+                          plotSrc.Model = null;
+                      }
+                  }),
+                    System.Windows.Threading.DispatcherPriority.Background);
             }
             finally
             {
@@ -165,6 +180,11 @@ public partial class AcousticPdChannel : System.ComponentModel.INotifyPropertyCh
 
                 _ = Dispatcher.BeginInvoke(new Action(() =>
                   {
+                      if (tuple.Item3 != _build)
+                      {
+                          return;
+                      }
+
                       // The cursor panel is shown only for the raw-signal view with at least one
                       // point. The summary heat map has no time cursors.
                       if (!Summary && ItemsSource is not null && ItemsSource.Any())
