@@ -773,9 +773,9 @@ namespace JalvaRel.Server.Diagnostic.Charts
 						return;
 					_player.Progress -= _player_Progress;
 					_player.Dispose();
-					// Invoke blocks until the marker is hidden, and can be called from worker
-					// threads.
-					Dispatcher.Invoke(new Action(() =>
+					// BeginInvoke queues hiding the marker without blocking, and can be called from
+					// worker threads.
+					Dispatcher.BeginInvoke(new Action(() =>
 					{
 						progressRect.Visibility = Visibility.Collapsed;
 					}));
@@ -1085,7 +1085,10 @@ namespace JalvaRel.Server.Diagnostic.Charts
 					}), model);
 				}
 			}
-			catch { }
+			catch
+			{
+				Dispatcher.BeginInvoke(new Action(() => { indicator.IsBusy = false; }));
+			}
 		}
 
 		private void spectrumSelected_Click(object sender, RoutedEventArgs e)
