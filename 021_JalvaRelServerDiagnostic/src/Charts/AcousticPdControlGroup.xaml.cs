@@ -162,7 +162,8 @@ namespace JalvaRel.Server.Diagnostic.Charts
                 {
                     JalvaRel.Data.IPdDevice<JalvaRel.Data.IComplexPulse> pdDevice = acDevice.ToPdDevice();
                     this.Dispatcher.BeginInvoke(new Action<JalvaRel.Data.IPdDevice<JalvaRel.Data.IComplexPulse>, JalvaRel.Data.AcousticDevice>((pddevice, acddevce) => {
-                        AddPRPDACControl(pddevice, acddevce);
+                        if (acddevce == ItemsSource)
+                            AddPRPDACControl(pddevice, acddevce);
                     }), System.Windows.Threading.DispatcherPriority.Background, pdDevice, acDevice);
                 }
             }
@@ -180,7 +181,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
                 if (!flag)
                     this.Dispatcher.BeginInvoke(new Action(() =>
                     {
-                        if (_acPrpdWrapper != null)
+                        if (_acPrpdWrapper != null && state == ItemsSource)
                             _acPrpdWrapper.IsBusy = false;
                     }));
             }
@@ -229,9 +230,14 @@ namespace JalvaRel.Server.Diagnostic.Charts
         {
             try
             {
-                // Calls queued before the device changed belong to an old session and are ignored.
+                // Calls queued before the device changed belong to an old session and are ignored;
+                // a new tab they would have filled is removed.
                 if (session != _session)
+                {
+                    if (tab != null)
+                        root.Items.Remove(tab);
                     return;
+                }
                 if (ItemsSource == null || ItemsSource.ElecticPD == null) return;
                 if (wrapper == null)
                 {
