@@ -150,11 +150,11 @@ namespace JalvaRel.Server.Diagnostic.Charts
                         break;
                     }
                 }
-                _input = new Complex[len];
+                Complex[] input = new Complex[len];
                 int c = Math.Min(len, points.Count);
                 for (int i = 0; i < c; i++)
                 {
-                    _input[i] = new Complex(points[i].Amplitude, 0);
+                    input[i] = new Complex(points[i].Amplitude, 0);
                 }
 
                 // A newer ItemsSource has replaced this one, so the work stops before the costly
@@ -164,7 +164,15 @@ namespace JalvaRel.Server.Diagnostic.Charts
                 {
                     return;
                 }
-                FourierTransform.FFT(_input, FourierTransform.Direction.Forward);
+                FourierTransform.FFT(input, FourierTransform.Direction.Forward);
+                lock (fftLock)
+                {
+                    if (t.Item2 != _session)
+                    {
+                        return;
+                    }
+                    _input = input;
+                }
 
                 var model = new PlotModel
                 {
@@ -501,7 +509,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
                 {
                     arr[j] = arr[j] / fk;
                 }
-                FilteredPoints = new Complex[_input.Length];
+                Complex[] filtered = new Complex[_input.Length];
                 int m0 = (int)Math.Min(arr[0], arr[1]);
                 int m1 = (int)Math.Max(arr[0], arr[1]);
                 // Mirrors the band onto the upper half of the spectrum so the kept bins stay
@@ -516,11 +524,12 @@ namespace JalvaRel.Server.Diagnostic.Charts
                 {
                     if ((i >= m0 && i <= m1) || (i >= m2 && i <= m3))
                     {
-                        FilteredPoints[i] = _input[i];
+                        filtered[i] = _input[i];
                     }
                 }
 
-                FourierTransform.FFT(FilteredPoints, FourierTransform.Direction.Backward);
+                FourierTransform.FFT(filtered, FourierTransform.Direction.Backward);
+                FilteredPoints = filtered;
 
                 // Raised from the worker thread. Handlers that touch the UI have to marshal back
                 // to the dispatcher.
