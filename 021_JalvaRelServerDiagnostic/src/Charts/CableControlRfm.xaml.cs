@@ -43,7 +43,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
         /// -1 means no channel has been chosen yet; SaveDatabase skips saving while it is negative.
         /// </summary>
         private int _lastSelectedChannel = -1;
-        private readonly List<CalculatedPulseDelay> _delays = new List<CalculatedPulseDelay>();
+        private List<CalculatedPulseDelay> _delays = new List<CalculatedPulseDelay>();
         /// <summary>
         /// False while this control rescales or edits the tree itself, so
         /// designer_DataRefreshNeeded does not recompute the length, restart the calculation or
@@ -302,7 +302,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
                 return;
             }
             this._isRedrawed = true;
-            this._delays.Clear();
+            this._delays = new List<CalculatedPulseDelay>();
             List<NameAndIndex> combo = new List<NameAndIndex>();
             // Only enabled HF channels that have a reflectogram are listed. With none, the
             // previous combo contents stay.
@@ -694,7 +694,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
                 // time is kept in Offset. For example, pulses at 2 µs and 5 µs with the main
                 // cluster at 2 µs give delays 0 and 3 µs, each with offset 2 µs. If several pulses
                 // are main cluster, the last one wins; if none is, the offset stays 0.
-                this._delays.Clear();
+                var delays = new List<CalculatedPulseDelay>();
 
                 double offset = 0;
 
@@ -705,22 +705,23 @@ namespace JalvaRel.Server.Diagnostic.Charts
                         Amp = pulse1.Magnitude,
                         Delay = pulse1.ActualTime * this._selectedChannel.Reflectogram.Dt,
                     };
-                    this._delays.Add(d);
+                    delays.Add(d);
                     if (pulse1.IsMainCluster)
                     {
                         offset = d.Delay;
                     }
                 }
                 
-                foreach (var item1 in this._delays)
+                foreach (var item1 in delays)
                 {
                     item1.Delay -= offset;
                     item1.Offset = offset;
                 }
+                this._delays = delays;
 
                 var proc2iter = proc.Forward();
 
-                var plot = GetSumPlotModel(pulse.Signal, proc2iter.FreqTimeMatrix, this._delays,
+                var plot = GetSumPlotModel(pulse.Signal, proc2iter.FreqTimeMatrix, delays,
                     this._selectedChannel.Reflectogram.Dt, proc.CutOffMatrix, pulses, filtered);
 
                 this.Dispatcher.BeginInvoke(new Action<PlotModel, double[]>((m, p) =>
