@@ -55,7 +55,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
         private List<DistObject> _lineSettings;
         private double _sensorPosition;
         private int _lastSelectedChannel = -1;
-        private readonly List<CalculatedPulseDelay> _delays = new List<CalculatedPulseDelay>();
+        private List<CalculatedPulseDelay> _delays = new List<CalculatedPulseDelay>();
         private double DT = 10; // ns
 
         /// <summary>
@@ -250,7 +250,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
             LocationTreeItem item;
             var sameDeviceId = false;
             var pos = _lineSettings.FirstOrDefault(l =>
-                l.Segments.Any(s => (long)s.DeviceId == DeviceId.Value && s.Channel == channel));
+                l.Segments.Any(s => DeviceId != null && (long)s.DeviceId == DeviceId.Value && s.Channel == channel));
             if (pos == null)
             {
                 // With no line settings for this device and channel, the requested distance is
@@ -379,7 +379,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
             }
 
             this._isRedrawed = true;
-            this._delays.Clear();
+            this._delays = new List<CalculatedPulseDelay>();
             await this.HandleDataChangedAsync();
         }
 
@@ -991,6 +991,13 @@ namespace JalvaRel.Server.Diagnostic.Charts
                 {
                     this.resultBox.Visibility = Visibility.Collapsed;
                     this.SetBusy(true);
+                    // DT is taken from the owning record before the calculation starts, so it
+                    // uses that record's sampling period.
+                    if (tag.Item1 is PulseGroup<RfmDataItem> rg && rg.Items.Count > 0 &&
+                        rg.Items[0] is GroupPulse<RfmDataItem> rp && rp.Source is RfmDataItem rs)
+                    {
+                        DT = rs.Owner.Dt;
+                    }
                     Task.Factory.StartNew(CalculateAsync, tag);
                     if (this._selectedChannel == null)
                     {
@@ -1022,9 +1029,6 @@ namespace JalvaRel.Server.Diagnostic.Charts
                         {
                             if (g.Items[0] is GroupPulse<RfmDataItem> p && p.Source is RfmDataItem source)
                             {
-                                // DT is taken from the owning record here, so later calculations
-                                // use its sampling period.
-                                DT = source.Owner.Dt;
                                 prpd.Areas.Clear();
                                 if (source.Owner.Parameters.HasNegativeRange)
                                 {
@@ -1135,8 +1139,11 @@ namespace JalvaRel.Server.Diagnostic.Charts
                         pulses?.Clear();
                     }
 
-                    this.SetBusy(true);
-                    this._delays.Clear();
+                    Dispatcher.BeginInvoke(new Action(() =>
+                    {
+                        SetBusy(true);
+                    }));
+                    var delays = new List<CalculatedPulseDelay>();
                     double startOffset = 0;
                     foreach (var subdvisionResult in pulses)
                     {
@@ -1145,7 +1152,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
                             Amp = subdvisionResult.Magnitude,
                             Delay = subdvisionResult.ActualTime*DT
                         };
-                        this._delays.Add(d);
+                        delays.Add(d);
                         // If more than one result is marked as main cluster, the last one sets the
                         // offset. If none is, the offset stays 0.
                         if (subdvisionResult.IsMainCluster)
@@ -1157,15 +1164,16 @@ namespace JalvaRel.Server.Diagnostic.Charts
                     // in Offset. For example, pulses at samples 40 and 90 with DT 10 give 400 and
                     // 900 ns. With the main cluster at 400, the delays become 0 and 500 with
                     // Offset 400.
-                    foreach (var delay in _delays)
+                    foreach (var delay in delays)
                     {
                         delay.Delay -= startOffset;
                         delay.Offset = startOffset;
                     }
+                    this._delays = delays;
 
                     var res = proc.Forward();
                     var matrix = res.FreqTimeMatrix;
-                    var model = GetSumPlotModel(poly.Average, matrix, this._delays, this.DT, proc.CutOffMatrix, pulses, filtered);
+                    var model = GetSumPlotModel(poly.Average, matrix, delays, this.DT, proc.CutOffMatrix, pulses, filtered);
                     Dispatcher.BeginInvoke(new Action<PlotModel, double[]>((m, p) =>
                         {
                             var minValid = CWTReflectometer.GetDoubleFlight(this._lineLenght, this._shortFactor);
