@@ -1105,7 +1105,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
             SetupAmpScale(data);
             Enable();
             Draw(data, periodCount);
-            if (data.Length > 0)
+            if (data.Length > 0 && !_redrawPrpdOnRescale)
             {
                 Task.Factory.StartNew(DrawPrpdAsync,
                                       data);
@@ -1390,11 +1390,8 @@ namespace JalvaRel.Server.Diagnostic.Charts
                                 predefScale = 0;
 
                                 // When not in nC, HF amplitudes have not been multiplied by Sens,
-                                // so the preset is divided by it.
-                                if (_isAmplitudeInNc)
-                                    predefScaleMax = ScaleSettings.ScaleHf.Value;
-                                else
-                                    predefScaleMax = ScaleSettings.ScaleHf.Value / _hfSens;
+                                // so the preset is divided by it where MaxAmp is set.
+                                predefScaleMax = ScaleSettings.ScaleHf.Value;
                             }
 
                             break;
@@ -1714,6 +1711,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
         /// </summary>
         private void DrawPrpd(IEnumerable<Input3D> data)
         {
+            Bitmap bmp = null;
             lock (_prpdLock)
                 try
                 {
@@ -1795,7 +1793,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
 
                     var n = 256;
 
-                    var bmp = new Bitmap(n, n);
+                    bmp = new Bitmap(n, n);
                     {
                         _maxHits = 0;
 
@@ -2001,6 +1999,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
                 catch
                 {
                     // ignored
+                    bmp?.Dispose();
                 }
         }
 
@@ -2103,6 +2102,10 @@ namespace JalvaRel.Server.Diagnostic.Charts
             }
             catch
             {
+            }
+            finally
+            {
+                bmp?.Dispose();
             }
         }
 
@@ -2285,7 +2288,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
             get => _isAmplitudeInNc;
             set
             {
-                if ((_isAmplitudeInNc = value))
+                if (_isAmplitudeInNc == value)
                     return;
 
                 _isAmplitudeInNc = value;
