@@ -42,6 +42,8 @@ namespace JalvaRel.Server.Diagnostic.Charts
                     {
                         item.ConvertionMode = voltageCombo.SelectedIndex;
                     }
+                    _timer.Stop();
+                    _timer.Start();
                 }
             }
             catch
@@ -199,10 +201,10 @@ namespace JalvaRel.Server.Diagnostic.Charts
                     num++;
                 }
 
-                var color = OxyColors.Gray;
-                double thickness = 1d;
                 foreach (var item in _values.Children.Where(c => c.IsChecked))
                 {
+                    var color = OxyColors.Gray;
+                    double thickness = 1d;
                     // ConvertionMode 0 is the first combo entry, the line voltage, so the series
                     // then comes from GetConvertedVoltage instead of the raw points.
                     var toConvert = item.GotToConvert && item.ConvertionMode == 0;
