@@ -136,8 +136,8 @@ namespace JalvaRel.Server.Diagnostic.Charts
 
             var m = Math.Max(mx, my);
 
-            var statorX = (float)Scale(result.Pack.Sensors.Where(s => s.IsChecked).Average(s => s.X), 0, mx, 0, minScale);
-            var statorY = (float)Scale(result.Pack.Sensors.Where(s => s.IsChecked).Average(s => s.Y), 0, my, 0, minScale);
+            var statorX = (float)Scale(result.Pack.Sensors.Where(s => s.IsChecked).Average(s => s.X), 0, m, 0, minScale);
+            var statorY = (float)(h - Scale(result.Pack.Sensors.Where(s => s.IsChecked).Average(s => s.Y), 0, m, 0, minScale));
             var statorOuter = (float)Scale(result.Pack.DO, 0, m, 0, minScale);
             // The yellow band covers the middle 60% of the radial span between DO and DI, with 20%
             // gray on each side.
@@ -202,7 +202,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
 
                                 gx = (float)Scale(i, 0, result.MX - 1, 0, minScale);
                                 // Y is flipped so grid row 0 is at the bottom of the picture.
-                                gy = (float)(h - Scale(j, 0, result.MY - 1, 0, minScale));
+                                gy = (float)(h - Scale(j + 1, 0, result.MY, 0, minScale));
                                 graphics.FillRectangle(sliceBrush, gx, gy, size, size);
                             }
                         }
@@ -237,7 +237,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
             var ml = Math.Max(my, result.Pack.LY);
 
             var statorX = (float)Scale(result.Pack.Sensors.Where(s => s.IsChecked).Average(s => s.Z), 0, m, 0, w);
-            var statorY = (float)Scale(result.Pack.Sensors.Where(s => s.IsChecked).Average(s => s.Y), 0, ml, 0, h);
+            var statorY = (float)(h - Scale(result.Pack.Sensors.Where(s => s.IsChecked).Average(s => s.Y), 0, ml, 0, h));
 
             var statorW = (float)Scale(result.Pack.SW, 0, m, 0, w);
             var statorH = (float)Scale(result.Pack.DO, 0, ml, 0, h);
@@ -289,7 +289,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
                                     }
 
                                     gx = (float)Scale(i, 0, result.MZ - 1, 0, w);
-                                    gy = (float)(h - Scale(j, 0, result.MY - 1, 0, h));
+                                    gy = (float)(h - Scale(j + 1, 0, result.MY, 0, h));
                                     graphics.FillRectangle(sliceBrush, gx, gy, width, height);
                                 }
                             }
