@@ -817,7 +817,8 @@ namespace JalvaRel.Server.Diagnostic.Charts
                 };
                 if (dialog.ShowDialog().GetValueOrDefault())
                 {
-                    File.Move(_player.Filename, dialog.FileName);
+                    File.Copy(_player.Filename, dialog.FileName, true);
+                    File.Delete(_player.Filename);
                     // Conversion runs in the background on the saved file; any failure there is
                     // ignored.
                     _ = Task.Factory.StartNew(TryConvert, dialog.FileName);
