@@ -611,8 +611,9 @@ namespace JalvaRel.Server.Diagnostic.Charts
                 // copy the half-updated tree length back into _lineLenght.
                 this._canHandleDistanceChange = false;
                 var oldLenght = this._tree.MaxDistance();
-                // A tree of zero length cannot be rescaled by ratio, so it is left untouched.
-                if (oldLenght == 0)
+                // A tree of zero length cannot be rescaled by ratio, nor a tree to a zero length
+                // (an infinite relation), so it is left untouched.
+                if (oldLenght == 0 || this._lineLenght == 0)
                 {
                     return;
                 }

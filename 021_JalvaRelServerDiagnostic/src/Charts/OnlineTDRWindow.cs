@@ -121,9 +121,9 @@ namespace JalvaRel.Server.Diagnostic.Charts
                 _canHandleDistanceChange = false;
 
                 var depth = viewModel.Tree.MaxDistance();
-                // An empty route has zero depth and would give a zero factor, so nothing is
-                // rescaled.
-                if (depth == 0) return;
+                // An empty route has zero depth and would give a zero factor, and a zero length
+                // would give an infinite one, so nothing is rescaled in either case.
+                if (depth == 0 || viewModel.LineLenght == 0) return;
 
                 // Dividing each distance by depth/length stretches the route to the new length,
                 // e.g. depth 500 m, length 1000 m gives factor 0.5 and 200 m becomes 400 m.
