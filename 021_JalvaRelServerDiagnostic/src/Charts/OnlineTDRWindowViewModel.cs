@@ -58,7 +58,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
             Reader.NewTdr += Reader_NewDataObtained;
             PrpdBuffer = buffer;
             _prpdTimer.Elapsed += PrpdTimerHandler;
-            Tree = LoadLocationTree((uint)reader.SelectedChannel, false);
+            Tree = LoadLocationTree((uint)reader.SelectedChannel, allowUseDefaultConfig);
             // The reader's upsample factor is set to match the stored setting, 4 when on and 1
             // when off.
             if (Upsample)
@@ -821,10 +821,10 @@ namespace JalvaRel.Server.Diagnostic.Charts
             SetMinMax(minAmp, maxAmp);
 
             // Data is filled on the timer thread. Only the redraw is marshalled to the UI thread.
-            Dispatcher.Invoke(() =>
+            Dispatcher.BeginInvoke(new Action(() =>
             {
                 Model.InvalidatePlot(true);
-            });
+            }));
 
         }
 
@@ -1174,7 +1174,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
                         };
                         PulseGroups.Add(wrapper);
                     }
-                    double val = Math.Round(Math.Min(100, (double)(g.SourceGroup.Count / g.SourceGroup.Parent.Groups.Sum(j => j.Count))) * 100, 1);
+                    double val = Math.Round(Math.Min(100, (double)g.SourceGroup.Count / g.SourceGroup.Parent.Groups.Sum(j => j.Count)) * 100, 1);
                     wrapper.Result = g;
                     wrapper.Value = $"{Resources.Group} {g.Source.Id + 1}.{g.SourceGroup.Id + 1} ({val}%)";
                 }
