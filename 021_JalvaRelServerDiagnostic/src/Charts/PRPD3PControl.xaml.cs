@@ -619,6 +619,9 @@ namespace JalvaRel.Server.Diagnostic.Charts
                         // The value range is symmetric about the centre, so _maxValue is the
                         // radius at the plot edge.
                         double minv = -_maxValue, maxv = _maxValue;
+                        if (Areas != null)
+                            foreach (var areaItem in Areas)
+                                areaItem.Count = 0;
                         foreach (var item in GetPoints())
                         {
                             px = (int)Scale(item.X, minv, maxv, 0, pw - 1);
