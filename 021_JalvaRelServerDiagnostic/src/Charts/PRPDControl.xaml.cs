@@ -2893,7 +2893,8 @@ namespace JalvaRel.Server.Diagnostic.Charts
 
         /// <summary>
         /// The display amplitude is converted back to raw units (Sens for HF in nC, then the amp
-        /// factor). The nearest pulse is chosen by amplitude first and phase second.
+        /// factor). The nearest pulse is chosen by amplitude and phase distance together, each
+        /// taken relative to its span.
         /// </summary>
         public IComplexPulse FindPulse(double phase, double amp)
         {
@@ -2915,10 +2916,15 @@ namespace JalvaRel.Server.Diagnostic.Charts
 
             amp /= this.GetAmpFactor();
 
+            var ampSpan = pulses.Max(p => p.ActualAmplitude) - pulses.Min(p => p.ActualAmplitude);
+            if (!(ampSpan > 0))
+            {
+                ampSpan = 1d;
+            }
+
             var item = pulses
-                .Select(p => new { P = p, AD = Math.Abs(p.ActualAmplitude - amp), PD = Math.Abs(GetPhase(p.Phase) - phase) })
-                .OrderBy(p => p.AD)
-                .ThenBy(p => p.PD)
+                .Select(p => new { P = p, AD = Math.Abs(p.ActualAmplitude - amp) / ampSpan, PD = Math.Abs(GetPhase(p.Phase) - phase) / 360d })
+                .OrderBy(p => p.AD + p.PD)
                 .Select(i => i.P)
                 .FirstOrDefault();
 
