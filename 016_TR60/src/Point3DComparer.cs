@@ -1,5 +1,3 @@
-using HelixToolkit.Wpf;
-
 // Moved from TR60DesignerControl.xaml.cs, which stays out of the build; MainControl uses it.
 namespace TR60
 {
@@ -10,9 +8,9 @@ namespace TR60
         /// </summary>
         bool System.Collections.Generic.IEqualityComparer<System.Windows.Media.Media3D.Point3D>.Equals(System.Windows.Media.Media3D.Point3D x, System.Windows.Media.Media3D.Point3D y) => (x - y).Length < 1.0E-09;
         /// <summary>
-        /// The hash depends only on the distance from the origin, so points on the same sphere
-        /// share a bucket and Equals separates them.
+        /// All points share one bucket, as no finer hash stays consistent with the tolerance used
+        /// by Equals.
         /// </summary>
-        int System.Collections.Generic.IEqualityComparer<System.Windows.Media.Media3D.Point3D>.GetHashCode(System.Windows.Media.Media3D.Point3D obj) => obj.ToVector3D().LengthSquared.GetHashCode();
+        int System.Collections.Generic.IEqualityComparer<System.Windows.Media.Media3D.Point3D>.GetHashCode(System.Windows.Media.Media3D.Point3D obj) => 0;
     }
 }

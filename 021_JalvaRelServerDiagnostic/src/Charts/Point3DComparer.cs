@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Windows.Media.Media3D;
-using HelixToolkit.Wpf;
 using MIConvexHull;
 
 namespace JalvaRel.Server.Diagnostic.Charts
@@ -28,9 +27,9 @@ namespace JalvaRel.Server.Diagnostic.Charts
 
         int IEqualityComparer<Point3D>.GetHashCode(Point3D obj)
         {
-            // The hash uses only the distance from the origin, so all points on one sphere share a
-            // bucket.
-            return obj.ToVector3D().LengthSquared.GetHashCode();
+            // All points share one bucket, as no finer hash stays consistent with the tolerance
+            // used by Equals.
+            return 0;
         }
     }
 }
