@@ -212,13 +212,14 @@ namespace JalvaRel.Server.Diagnostic.Charts
         /// </summary>
         async Task CalculateCWT()
         {
-            var result = await PulseSpecrumTools.Current.GetCWTAsync(Model);
-            FreqAxis.Dt = Model.Dt;
+            var model = Model;
+            var result = await PulseSpecrumTools.Current.GetCWTAsync(model);
+            FreqAxis.Dt = model.Dt;
             FreqAxis.FMin = result.FMin;
             FreqAxis.FMax = result.FMax;
             FreqAxis.MaxIndex = result.Matrix.GetLength(1);
 
-            Converter.Dt = Model.Dt;
+            Converter.Dt = model.Dt;
             Converter.FMin = result.FMin;
             Converter.FMax = result.FMax;
             Converter.MaxIndex = result.Matrix.GetLength(1);
@@ -231,7 +232,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
             hm.X0 = 0;
             // Matrix dimension 0 is the time sample, and dimension 1 is the frequency row that
             // gives MaxIndex. For example, 400 samples at Dt 25 span 0..10000 on the time axis.
-            hm.X1 = matrix.GetLength(0) * Model.Dt;
+            hm.X1 = matrix.GetLength(0) * model.Dt;
             hm.Y0 = result.FMin;
             hm.Y1 = result.FMax;
             // ToList copies the series first so the collection is not changed during enumeration.
@@ -246,16 +247,17 @@ namespace JalvaRel.Server.Diagnostic.Charts
 
         public async void Calculate()
         {
-            // A Model set while a calculation is running is dropped, not queued.
+            // A Model set while a calculation is running is calculated after the running one ends.
             if (IsCalculating)
                 return;
+            var model = Model;
             try
             {
-                if (Model != null)
+                if (model != null)
                 {
-                    YAxis.Title = Model.YAxisUnits;
+                    YAxis.Title = model.YAxisUnits;
                     IsCalculating = true;
-                    var result = await PulseSpecrumTools.Current.GetSpectrumAsync(Model);
+                    var result = await PulseSpecrumTools.Current.GetSpectrumAsync(model);
                     MaxFFT = $"{Properties.Resources.FFT}, {Properties.Resources.MaxComponent}: {Math.Round(result.MaxMHZ, 1)} {Properties.Resources.MHZ}";
                     Line.Points.Clear();
                     // Only the first half of the FFT result is plotted. X is Step divided by 1e6,
@@ -273,6 +275,8 @@ namespace JalvaRel.Server.Diagnostic.Charts
             finally
             {
                 IsCalculating = false;
+                if (Model != model)
+                    Calculate();
             }
         }
 
