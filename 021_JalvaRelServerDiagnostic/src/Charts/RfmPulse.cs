@@ -227,7 +227,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
 
 		public FilterState FilterState
 		{
-			get { return FilterState.IS_VALID; }
+			get { return _filterState; }
 			set
 			{
 				_filterState = value;
