@@ -1014,7 +1014,9 @@ namespace JalvaRel.Server.Diagnostic.Charts {
                 small.SelectedChannel = (uint)channel;
                 _lastAnimateTime = now;
                 int sin = 0;
-                if (IsPaused && !_isPaused) {
+                // A paused live display drops new frames. A paused playback sends no frames but the
+                // one its host sends again on a channel change, which is still drawn.
+                if (IsPaused && !_isPlayback) {
                     return;
                 }
                 foreach (var item in data.Data.Where(i => i.IsEnabled)) {
