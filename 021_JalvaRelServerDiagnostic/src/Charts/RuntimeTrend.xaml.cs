@@ -72,9 +72,8 @@ namespace JalvaRel.Server.Diagnostic.Charts
             {
                 try
                 {
-                    // The trim age is fixed at five minutes here, so MaxKeepSeconds and the
-                    // KeepTrend setting do not change it.
-                    this.ClearSource(TimeSpan.FromMinutes(5).TotalSeconds);
+                    // The trim age follows MaxKeepSeconds, which starts from the KeepTrend setting.
+                    this.ClearSource(this._maxKeepSeconds);
                     // A change to Count alone also adds a sample, repeating the current Value with
                     // a new timestamp.
                     this._dataSource.Add(new KeyValuePair<DateTime, double>(DateTime.Now, this.Value));
