@@ -201,7 +201,10 @@ namespace JalvaRel.Server.Diagnostic.Charts
                 line.StrokeThickness = 2;
             }
             // Channel numbers are shown one-based.
-            line.Title = $"{Properties.Resources.Channel} {(c.Owner.Number + 1)}";
+            if (c?.Owner != null)
+            {
+                line.Title = $"{Properties.Resources.Channel} {(c.Owner.Number + 1)}";
+            }
             var index = 0d;
             line.TrackerFormatString = "{1}: {2:0}\n{3}: {4:0.000}";
             var sens = 1d;
@@ -215,8 +218,11 @@ namespace JalvaRel.Server.Diagnostic.Charts
             }
             // Every pulse adds its own start and end markers in its own color, so the main pulse's
             // markers appear twice.
-            model.Annotations.Add(ShapeWindowPlot.GetAnnotation(c.TimeDelay * 10, color, 1.1));
-            model.Annotations.Add(ShapeWindowPlot.GetAnnotation((c.TimeDelay * 10) + c.Duration, color, 1.1));
+            if (c != null)
+            {
+                model.Annotations.Add(ShapeWindowPlot.GetAnnotation(c.TimeDelay * 10, color, 1.1));
+                model.Annotations.Add(ShapeWindowPlot.GetAnnotation((c.TimeDelay * 10) + c.Duration, color, 1.1));
+            }
 
             if (c?.Owner?.IsHF == true)
             {
