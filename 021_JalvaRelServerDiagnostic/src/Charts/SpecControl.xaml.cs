@@ -26,6 +26,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
             DependencyProperty.Register(nameof(ItemsSource), typeof(stFreqScan), typeof(SpecControl),
                 new FrameworkPropertyMetadata(default(stFreqScan), ItemsSourceChanged));
         private JalvaRel.Server.Diagnostic.Tools.PdWrapper _wrapper = null;
+        private readonly List<JalvaRel.Server.Diagnostic.Tools.PdWrapper> _olderWrappers = new List<JalvaRel.Server.Diagnostic.Tools.PdWrapper>();
         public SpecControl()
         {
             InitializeComponent();
@@ -54,10 +55,10 @@ namespace JalvaRel.Server.Diagnostic.Charts
         {
             try
             {
-                // Only the newest wrapper is kept in _wrapper and disposed by Dispose.
+                // Only the newest wrapper is kept in _wrapper; older ones stay in their tabs until Dispose.
                 if(_wrapper != null)
                 {
-                    _wrapper.Dispose();
+                    _olderWrappers.Add(_wrapper);
                 }
                 _wrapper = new JalvaRel.Server.Diagnostic.Tools.PdWrapper();
                 _wrapper.AppendPulses(pulses, savetime, deviceType, null, new Dictionary<int, string>(), false, false, null, false);
@@ -135,7 +136,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
         {
             lock (_lock)
             {
-                var model = CreateModel(JalvaRel.Server.Diagnostic.Tools.Properties.Resources.MHZFreq, JalvaRel.Server.Diagnostic.Tools.Properties.Resources.NWTPerSec);
+                var model = CreateModel(JalvaRel.Server.Diagnostic.Tools.Properties.Resources.NWTPerSec, JalvaRel.Server.Diagnostic.Tools.Properties.Resources.MHZFreq);
                 var s = new AreaSeries { Color = OxyColors.DodgerBlue, Fill = OxyColor.FromAColor(64, OxyColors.DodgerBlue) };
                 int cnt = data.Pulses.Length;
                 double x0 = 45;
@@ -160,7 +161,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
         {
             lock (_lock)
             {
-                var model = CreateModel(JalvaRel.Server.Diagnostic.Tools.Properties.Resources.MHZFreq, JalvaRel.Server.Diagnostic.Tools.Properties.Resources.DBMs);
+                var model = CreateModel(JalvaRel.Server.Diagnostic.Tools.Properties.Resources.DBMs, JalvaRel.Server.Diagnostic.Tools.Properties.Resources.MHZFreq);
                 var s = new AreaSeries { Color = OxyColors.DodgerBlue, Fill = OxyColor.FromAColor(64, OxyColors.DodgerBlue) };
                 // The count comes from Pulses but Power is indexed, so Power needs at least as
                 // many entries as Pulses.
@@ -191,6 +192,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
                 MajorGridlineStyle = LineStyle.None,
                 MinorGridlineStyle = LineStyle.None,
                 MinorGridlineColor = OxyColor.FromArgb(128, 211, 211, 211),
+                Position = AxisPosition.Bottom,
                 TextColor = OxyColors.Red,
                 Title = xAxisTitle,
                 TickStyle = TickStyle.Outside
@@ -215,6 +217,8 @@ namespace JalvaRel.Server.Diagnostic.Charts
         {
             try
             {
+                foreach (var older in _olderWrappers)
+                    older.Dispose();
                 if(_wrapper != null)
                     _wrapper.Dispose();
             }catch
