@@ -192,7 +192,14 @@ namespace JalvaRel.Server.Diagnostic.Charts
         private async void start_Click(object sender, RoutedEventArgs e)
         {
             this.ViewModel.CanStart = false;
-            await ViewModel.Loop(cube);
+            try
+            {
+                await ViewModel.Loop(cube);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Hand);
+            }
         }
 
         private void stop_Click(object sender, RoutedEventArgs e)
