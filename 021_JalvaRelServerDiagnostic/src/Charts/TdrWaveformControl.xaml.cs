@@ -500,6 +500,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
         private void UpdateSumPlotModel(PlotModel model, TdrWaveformContext context)
         {
             lock (_lock)
+            lock (model.SyncRoot)
             {
                 // Thread-pool threads do not inherit the UI culture. The culture is captured in
                 // the constructor on the creating thread and applied here, so resource strings and
@@ -543,9 +544,20 @@ namespace JalvaRel.Server.Diagnostic.Charts
                         });
                     }
 
-                    // The update reuses the first line series created in GetSumPlotModel, so the
-                    // series object is never replaced.
+                    // The update reuses the first line series, created in GetSumPlotModel or
+                    // here when the first waveform was empty, so the series object is never replaced.
                     var s = model.Series.OfType<LineSeries>().FirstOrDefault();
+                    if (s == null)
+                    {
+                        s = new FilteredLine
+                        {
+                            StrokeThickness = 2,
+                            Color = OxyColors.Blue,
+                            Decimator = Decimator.Decimate,
+                            Title = Tools.Properties.Resources.AveragedPulses
+                        };
+                        model.Series.Add(s);
+                    }
                     s.Points.Clear();
                     for (int i = 0; i < context.Avg.Length; i++)
                     {
@@ -666,7 +678,9 @@ namespace JalvaRel.Server.Diagnostic.Charts
                     }
                     avgStart += context.StartOffset;
 
-                    if (model != null)
+                    // A redraw runs this on a worker thread, so the model is changed under its
+                    // SyncRoot, which the view holds while it renders.
+                    lock (model.SyncRoot)
                     {
                         // Remove the markers from the previous slider position first, so each
                         // position shows only its own set. ToArray avoids changing the collection
