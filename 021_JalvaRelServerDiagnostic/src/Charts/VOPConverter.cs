@@ -54,7 +54,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
                 return value.ToString();
             }
 
-            return ToVOP((double)value).ToString();
+            return ToVOP((double)value).ToString(Culture);
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
@@ -73,9 +73,8 @@ namespace JalvaRel.Server.Diagnostic.Charts
                     return double.Parse(text, Culture);
                 }
 
-                // Parses with the binding culture, while the Russian branch parses with the
-                // Culture property.
-                return FromVOP(double.Parse(text, culture));
+                // Parses with the Culture property, as the Russian branch does.
+                return FromVOP(double.Parse(text, Culture));
             }
             catch
             {
