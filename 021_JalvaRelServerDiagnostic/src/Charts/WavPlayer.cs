@@ -50,6 +50,10 @@ namespace JalvaRel.Server.Diagnostic.Charts
                 soundPlayer.Stream.Seek(0, SeekOrigin.Begin);
                 soundPlayer.Stream.Write(
                     buffer, 0, buffer.Length);
+                soundPlayer.Stream.Seek(0, SeekOrigin.Begin);
+                var stream = soundPlayer.Stream;
+                soundPlayer.Stream = null;
+                soundPlayer.Stream = stream;
                 soundPlayer.PlaySync();
             });
         #endregion
