@@ -44,7 +44,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
 			}
 			catch (Exception ex)
 			{
-				MessageBox.Show(ex.Message, Window.GetWindow(this).Title, MessageBoxButton.OK, MessageBoxImage.Error);
+				MessageBox.Show(ex.Message, Window.GetWindow(this)?.Title ?? string.Empty, MessageBoxButton.OK, MessageBoxImage.Error);
             }
 		}
 	}
