@@ -146,7 +146,7 @@ namespace JalvaRel.Server.Diagnostic.Tools
 
                         // Groups made only of virtual devices are skipped unless at least one of
                         // their signals has a setpoint.
-                        if (devs.All(d => d.IsTypeVirtual) && !devs.SelectMany(d => d.GetSignals()).SelectMany(s => s.Setpoints).Any()) continue;
+                        if (devs.All(d => d.IsTypeVirtual) && !devs.SelectMany(d => d.GetSignals()).Where(s => s.Setpoints != null).SelectMany(s => s.Setpoints).Any()) continue;
 
                         doc.AddBreakingParagraph(string.Empty, 14, Brushes.Black, FontWeights.Normal, TextAlignment.Justify);
 

@@ -99,7 +99,7 @@ namespace JalvaRel.Server.Diagnostic.Tools
                 // setpoint. An object with no devices at all also lands here and is skipped.
                 if (devices.All(d => d.IsTypeVirtual)) 
                 {
-                    if(!devices.SelectMany(d => d.GetSignals()).SelectMany(s => s.Setpoints).Any()) continue;
+                    if(!devices.SelectMany(d => d.GetSignals()).Where(s => s.Setpoints != null).SelectMany(s => s.Setpoints).Any()) continue;
                 }
                 doc.AddBreakingParagraph(@"", 14, Brushes.Black, System.Windows.FontWeights.Normal, TextAlignment.Justify);
                 doc.AddBreakingParagraph(groupObject.GetObjectName(obj), 14, GetMainBrush(), System.Windows.FontWeights.Bold, TextAlignment.Center);

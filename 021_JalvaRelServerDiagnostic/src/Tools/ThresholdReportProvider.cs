@@ -119,7 +119,7 @@ namespace JalvaRel.Server.Diagnostic.Tools
                 // no-data line.
                 if (dvcs.All(d => d.IsTypeVirtual))
                 {
-                    var countSgn = dvcs.SelectMany(d => d.GetSignals()).SelectMany(s => s.Setpoints);
+                    var countSgn = dvcs.SelectMany(d => d.GetSignals()).Where(s => s.Setpoints != null).SelectMany(s => s.Setpoints);
                     if (!countSgn.Any())
                     {
                         continue;
