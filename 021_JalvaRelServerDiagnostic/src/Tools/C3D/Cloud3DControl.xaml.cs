@@ -126,7 +126,7 @@ namespace JalvaRel.Server.Diagnostic.Tools.C3D
                                 // The amplitude axis is drawn inverted: higher amplitude gives a
                                 // smaller Z. RangeSelect, CrossSelect and ResetArrowOffset use the
                                 // same 1 - value mapping and must stay consistent with it.
-                                var pz = 1.0-Scale(z, 0, mz - 1, 0, 1.0)-blackSizeZ;
+                                var pz = 1.0-Scale(z, 0, mz - 1, 0, 1.0);
                                 mb.AddBox(new Point3D(px, py, pz), blackSizeX, blackSizeY, blackSizeZ);
                             }
                         }
@@ -465,9 +465,9 @@ namespace JalvaRel.Server.Diagnostic.Tools.C3D
         protected override void OnPreviewTouchMove(TouchEventArgs e)
         {
             var p = e.GetTouchPoint(viewport);
-            // MoveFilter returns true when the touch is not on the box, and that is when the move
-            // is marked handled.
-            if (p != null && MoveFilter(p.Position))
+            // MoveFilter returns false after moving the box, and that is when the move is marked
+            // handled. Moves only count while a drag started on the box is in progress.
+            if (p != null && _moveVisual != null && !MoveFilter(p.Position))
                 e.Handled = true;
             base.OnPreviewTouchMove(e);
         }
