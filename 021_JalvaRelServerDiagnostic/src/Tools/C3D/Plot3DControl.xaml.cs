@@ -45,6 +45,7 @@ namespace JalvaRel.Server.Diagnostic.Tools.C3D
         private Visual3D _visualMove;
         private Point3D? _position;
         private FilterChangedEventArgs _filterArgs;
+        private int _drawVersion;
 
         public Plot3DControl()
         {
@@ -126,12 +127,13 @@ namespace JalvaRel.Server.Diagnostic.Tools.C3D
         /// </summary>
         public Point3D[,] CreateDataArray(IEnumerable<Plot3DInput> input)
         {
-            SC = (int) (MaxY - MinY);
-            float[,] data = new float[SR, SC];
+            int sc = Math.Max(2, (int) (MaxY - MinY));
+            SC = sc;
+            float[,] data = new float[SR, sc];
 
             for (int i = 0; i < SR; i++)
             {
-                for (int j = 0; j < SC; j++)
+                for (int j = 0; j < sc; j++)
                 {
                     data[i, j] = float.MinValue;
                 }
@@ -142,12 +144,12 @@ namespace JalvaRel.Server.Diagnostic.Tools.C3D
                 if (point.Amp != 0d)
                 {
                     var x = (int) Scale(point.Period, MinX, MaxX, 0, 127);
-                    var y = (int) Scale(point.Phase, MinY, MaxY, 0, SC - 1);
+                    var y = (int) Scale(point.Phase, MinY, MaxY, 0, sc - 1);
                     var m = (float) Scale(point.Amp, MinZ, MaxZ, 0, 1);
 
                     // A row hit by any pulse is zeroed across all columns, so only untouched rows
                     // keep the MinValue marker.
-                    for (int i = 0; i < SC; i++)
+                    for (int i = 0; i < sc; i++)
                     {
                         if (data[x, i] == float.MinValue)
                         {
@@ -165,7 +167,7 @@ namespace JalvaRel.Server.Diagnostic.Tools.C3D
             float f = 0f;
             // Untouched rows take the last real value above them in the same column. Rows before
             // the first hit row become 0.
-            for (int j = 0; j < SC; j++)
+            for (int j = 0; j < sc; j++)
             {
                 f = 0f;
                 for (int i = 0; i < SR; i++)
@@ -181,7 +183,7 @@ namespace JalvaRel.Server.Diagnostic.Tools.C3D
                 }
             }
                     
-            var array = new Point3D[SR, SC];
+            var array = new Point3D[SR, sc];
 
             if (Interpolation > 0)
             {
@@ -191,12 +193,12 @@ namespace JalvaRel.Server.Diagnostic.Tools.C3D
            
             for (int j = 0; j < SR; j++)
             {
-                for (int i = 0; i < SC; i++)
+                for (int i = 0; i < sc; i++)
                 {
                     // X runs 0..1 with period. Z is 1 minus the column fraction, so phase runs
                     // backwards along Z. With SR 128, row 64 lands at X 0.5.
                     double fx = Scale(j, 0, SR, 0, 1);
-                    double fy = Scale(i, 0, SC, 0, 1);
+                    double fy = Scale(i, 0, sc, 0, 1);
 
                     double z = data[j, i];
 
@@ -334,12 +336,16 @@ namespace JalvaRel.Server.Diagnostic.Tools.C3D
             try
             {
                 ResetScaleText();
+                int version = ++_drawVersion;
                 if (pulses.Any())
                 {
                     // The grid is built on the thread pool. The surface is assigned after the
                     // await, on the calling thread.
                     Point3D[,] array = await Task.Run(() => CreateDataArray(pulses));
-                    surface.Points = array;
+                    if (version == _drawVersion)
+                    {
+                        surface.Points = array;
+                    }
                 }
             }
             catch (Exception exc)
