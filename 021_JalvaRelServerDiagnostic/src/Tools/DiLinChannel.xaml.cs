@@ -152,6 +152,8 @@ namespace JalvaRel.Server.Diagnostic.Tools
 
 		private void CreatePlotModel(DLinWaveformChannel channel)
 		{
+			lock (Model.SyncRoot)
+			{
 			Model.Series.Clear();
 			Model.Annotations.Clear();
 
@@ -191,6 +193,7 @@ namespace JalvaRel.Server.Diagnostic.Tools
 						Model.Annotations.Add(rect);
 					}
 				}
+			}
 			}
 		}
 
