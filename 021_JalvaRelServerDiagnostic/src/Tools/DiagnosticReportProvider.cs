@@ -340,6 +340,8 @@ namespace JalvaRel.Server.Diagnostic.Tools
         {
             if (!(state is Report report)) return;
 
+            _previousElement = ReportElementType.Informal;
+
             if (obj != null)
             {
                 // The header date is the latest expert state time, or the current time when there
@@ -638,8 +640,8 @@ namespace JalvaRel.Server.Diagnostic.Tools
             }
 
             // A trailing Break would leave an empty spacer paragraph at the end of the document,
-            // so the last paragraph is dropped. _previousElement is not reset between calls, so a
-            // previous Write can still decide this.
+            // so the last paragraph is dropped. _previousElement is reset at the start of each
+            // call, so only elements written by this Write decide this.
             if (_previousElement == ReportElementType.Break)
             {
                 doc.RemoveLastParagraph();
