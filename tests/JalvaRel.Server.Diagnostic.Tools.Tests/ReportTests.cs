@@ -81,6 +81,20 @@ namespace JalvaRel.Server.Diagnostic.Tools.Tests
         }
 
         [Fact]
+        public void AlarmsOnlyTakeNoCurrentAlarmFromTheOnlineTable()
+        {
+            using (var db = Device(out var site, out var device))
+            {
+                // Register 11 is in alarm now, with nothing in the 30 days before the report time.
+                db.Execute("update dat_measures_online set state = 2 where id_item = 3111");
+
+                var data = DiagnosticReportProviderCulture.PrepareDataFlow(device, At, site, true);
+
+                Assert.False(data.ContainsKey(11));
+            }
+        }
+
+        [Fact]
         public void DiagnosticReportHasAPartPerDeviceAndRuleOfTheChosenObjectsAndTheAlarmsOverSetpoints()
         {
             using (var db = Site(51, out var site))

@@ -189,10 +189,10 @@ namespace JalvaRel.Server.Diagnostic.Tools
                         }
                     }
                 }
-                // The online table is consulted only when the dated query found some but not all
-                // signals; a device with no rows at all in the last 30 days stays empty and is
-                // skipped by PrepareReport.
-                if (data.Count > 0 && data.Count < signals.Length)
+                // The online table is consulted only when all states were read and the dated query
+                // found some but not all signals; a device with no rows at all in the last 30 days
+                // stays empty and is skipped by PrepareReport.
+                if (!onlyAlarms && data.Count > 0 && data.Count < signals.Length)
                 {
                     // Добавление отсутствующих данных из другой таблицы
                     var correctAddresses = data.Select(d => d.Value.Address).Distinct().ToArray();
