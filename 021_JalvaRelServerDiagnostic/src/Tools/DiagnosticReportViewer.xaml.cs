@@ -174,13 +174,19 @@ namespace JalvaRel.Server.Diagnostic.Tools
             try
             {
                 // The wait window is closed in AddAsFlowAsync's finally block after the document
-                // is built.
-                ShowWaitWindow();
+                // is built, and again here for paths that never reach it. Without a provider
+                // nothing loads, so none is shown.
+                if (Provider != null)
+                    ShowWaitWindow();
                 await RefreshAsync();
             }
             catch (Exception exc)
             {
                 MessageBox.Show(exc.Message, Window.GetWindow(this).Title, MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                WaitWindow.Close();
             }
         }
         #endregion
@@ -292,7 +298,10 @@ namespace JalvaRel.Server.Diagnostic.Tools
                     xpsDocumentViewer.Document = _currentDocument.GetFixedDocumentSequence();
                 }
             }
-            catch { }
+            catch (Exception exc)
+            {
+                MessageBox.Show(exc.Message, Properties.Resources.Error, MessageBoxButton.OK);
+            }
             finally
             {
                 // Reset and close run even when nothing is built, for example with a null report
