@@ -543,8 +543,8 @@ namespace JalvaRel.Server.Diagnostic.Tools {
             if (from != null) {
                 TextRange tr = new TextRange(from.ContentStart, from.ContentEnd);
                 using (MemoryStream ms = new MemoryStream()) {
-                    System.Windows.Markup.XamlWriter.Save(tr, ms);
                     tr.Save(ms, DataFormats.Xaml);
+                    ms.Position = 0;
                     TextRange dest = new TextRange(to.ContentEnd, to.ContentEnd);
                     dest.Load(ms, DataFormats.Xaml);
                 }
@@ -559,7 +559,7 @@ namespace JalvaRel.Server.Diagnostic.Tools {
             TextRange range = new TextRange(document.ContentStart, document.ContentEnd);
             if (range.CanSave(DataFormats.Text)) {
                 using
-                    (FileStream fstream = new FileStream(path, FileMode.OpenOrCreate)) {
+                    (FileStream fstream = new FileStream(path, FileMode.Create)) {
                     range.Save(fstream, DataFormats.Rtf);
                 }
             }
