@@ -82,7 +82,7 @@ namespace JalvaRel.Server.Diagnostic.Tools
 
         /// <summary>
         /// State is the caller, the browser context and the loading window, in that order.
-        /// Exceptions are ignored.
+        /// Exceptions only close the loading window.
         /// </summary>
         private void StartLoadData(object state)
         {
@@ -112,7 +112,8 @@ namespace JalvaRel.Server.Diagnostic.Tools
             }
             catch
             {
-
+                if (state is Tuple<DependencyObject, SignalBrowserContext, Window> a)
+                    a.Item1.Dispatcher.BeginInvoke(new Action(() => { if (a.Item3.IsVisible) a.Item3.Close(); }));
             }
         }
 
