@@ -268,7 +268,7 @@ namespace JalvaRel.Server.Diagnostic.Tools
 
                     // The default is set only while noise is unset: 0 for HF, otherwise -75. Load
                     // and a channel change unset it.
-                    if (_noise == null)
+                    if (m != null && _noise == null)
                     {
                         if (m.IsHf)
                         {
