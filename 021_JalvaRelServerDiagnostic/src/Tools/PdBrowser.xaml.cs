@@ -55,7 +55,7 @@ namespace JalvaRel.Server.Diagnostic.Tools
                 {
                     // Extensions are read on a worker thread, and the menu is built on the
                     // dispatcher. Errors are ignored, so the menu simply stays hidden.
-                    this.Dispatcher.BeginInvoke(new System.Action<ICustmPdExtension[]>(this.SyncCustomExtensions), items);
+                    this.Dispatcher.BeginInvoke(new System.Action<ICustmPdExtension[]>(this.SyncCustomExtensions), new object[] { items });
                 }
             }
             catch
