@@ -185,6 +185,8 @@ namespace JalvaRel.Server.Diagnostic.Tools
                     // argument is false when there is no pulse.
                     Dispatcher.Invoke(new Action<double, bool, bool>((amp, ishf, dbae) =>
                     {
+                        if (!ReferenceEquals(Defect, res))
+                            return;
                         // PowerVisible is Collapsed only for DBAE measurements and Visible
                         // otherwise, including when there is no pulse.
                         if (dbae)
