@@ -655,7 +655,8 @@ namespace JalvaRel.Server.Diagnostic.Tools
                         };
                         // Channel numbers are zero-based, so the fallback name adds one: channel 0
                         // is titled as channel 1.
-                        if (!channelNames.TryGetValue(matrix.Channel, out string chanelName))
+                        string chanelName = null;
+                        if (channelNames == null || !channelNames.TryGetValue(matrix.Channel, out chanelName))
                             chanelName = string.Format("{0} {1}", Properties.Resources.Channel, matrix.Channel + 1);
                         groupModel.Title = chanelName;
                         pulsesFromMatrix.Add(groupModel);
