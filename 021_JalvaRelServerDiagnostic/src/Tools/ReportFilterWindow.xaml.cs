@@ -57,10 +57,9 @@ namespace JalvaRel.Server.Diagnostic.Tools
                     o.IsChecked = true;
                 else
                 {
-                    // A node is checked when any filter entry exists for its Id. The entry's
-                    // IsEnabled flag is not consulted here.
+                    // A node is checked when an enabled filter entry exists for its Id.
                     o.IsChecked =
-                        description.ObjectFilter.Any(f => f.IdParent == g.Id);
+                        description.ObjectFilter.Any(f => f.IdParent == g.Id && f.IsEnabled);
                 }
 
 
