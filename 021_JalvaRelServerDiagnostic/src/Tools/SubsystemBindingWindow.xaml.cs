@@ -627,7 +627,7 @@ namespace JalvaRel.Server.Diagnostic.Tools
 
 		internal async void Save_Executed(object sender, ExecutedRoutedEventArgs e)
 		{
-			await SaveStandAlones(false);
+			if (await SaveStandAlones(false)) HandleSelection();
 		}
 
 		/// <summary>
@@ -1152,6 +1152,8 @@ namespace JalvaRel.Server.Diagnostic.Tools
 								await Task.Run(() => SqlCommands.SetStandAloneSettings(insert));
 							}
 						}
+						_subsystemCollection = configuration.SubsystemCollection;
+						Init();
 						System.Windows.MessageBox.Show(Properties.Resources.Done, Title, MessageBoxButton.OK, MessageBoxImage.Information);
 					}
 				}
@@ -1213,7 +1215,7 @@ namespace JalvaRel.Server.Diagnostic.Tools
 
 		private async void save_Click(object sender, RoutedEventArgs e)
 		{
-			await SaveStandAlones();
+			if (await SaveStandAlones()) HandleSelection();
 		}
 
 		private void allSubsystemSettings_Click(object sender, RoutedEventArgs e)
