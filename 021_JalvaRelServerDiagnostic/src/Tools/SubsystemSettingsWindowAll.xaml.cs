@@ -208,7 +208,7 @@ namespace JalvaRel.Server.Diagnostic.Tools
                     // Assigning Value marks each cell changed, so OK afterwards deletes overrides
                     // that now equal the default. Cells without a default, such as name cells, are
                     // left as they are.
-                    foreach (var cell in _groups.SelectMany(g => g.Rows).SelectMany(r => r.Cells))
+                    foreach (var cell in _groups.Where(g => g.Rows != null).SelectMany(g => g.Rows).SelectMany(r => r.Cells))
                     {
                         if (cell.Default != null)
                         {
