@@ -157,11 +157,13 @@ namespace JalvaRel.Server.Diagnostic.Tools
                         {
                             var warningStates = grSgn.Where(s => s.Setpoint.Type == (int)SetpointType.Warning);
                             var alarningStates = grSgn.Where(s => s.Setpoint.Type == (int)SetpointType.Alarming);
-                            // If either warning or alarm values agree across all same-named
+                            // If neither warning nor alarm values differ across the same-named
                             // signals of this device, one merged row is written using the first
                             // match; otherwise one row per signal id. An empty side yields zero
                             // groups, so it never triggers merging by itself.
-                            if (warningStates.GroupBy(w => w.Setpoint.Value).Count() == 1 || alarningStates.GroupBy(w => w.Setpoint.Value).Count() == 1)
+                            var warningGroups = warningStates.GroupBy(w => w.Setpoint.Value).Count();
+                            var alarmingGroups = alarningStates.GroupBy(w => w.Setpoint.Value).Count();
+                            if (warningGroups <= 1 && alarmingGroups <= 1 && (warningGroups == 1 || alarmingGroups == 1))
                             {
                                 var any = grSgn.FirstOrDefault();
                                 var w = warningStates.FirstOrDefault();
