@@ -113,9 +113,9 @@ namespace JalvaRel.Server.Diagnostic.Tools.nsIRTWindowViewModel
                             {
                                 // Each ROW[y] packs 2 bits per column, giving zone 0..3 for that
                                 // pixel. Column x uses bits 2x and 2x+1, so x = 3 reads (ROW[y] >>
-                                // 6) & 3. Only the rows are flipped here, which matches the
-                                // vertical flip of the temperatures; columns are not mirrored.
-                                zones[x, _IRT_FILE.HDR.H - 1 - y] = (int)((_IRT_FILE.HDR.ROW[y] >> (x * 2)) & 3);
+                                // 6) & 3. Rows and columns are both flipped here, which matches
+                                // the 180-degree turn of the temperatures.
+                                zones[_IRT_FILE.HDR.W - 1 - x, _IRT_FILE.HDR.H - 1 - y] = (int)((_IRT_FILE.HDR.ROW[y] >> (x * 2)) & 3);
                             }
                         }
                         _IRT_Zones = zones;
@@ -480,7 +480,7 @@ namespace JalvaRel.Server.Diagnostic.Tools.nsIRTWindowViewModel
                         var sheet = wb.Worksheets.Add(Resources.Thermogram + ",°C");
                         // Sheet rows follow the matrix y index and columns follow x, both 1-based,
                         // so the sheet holds the flipped orientation used for display. Any
-                        // failure, including a file already open elsewhere, is ignored silently.
+                        // failure, including a file already open elsewhere, is shown to the user.
                         for (int jw = 0; jw < _IRT_matrix_data.GetLength(1); jw++)// по строкам
                         {
                             for (int iw = 0; iw < _IRT_matrix_data.GetLength(0); iw++)
@@ -492,7 +492,7 @@ namespace JalvaRel.Server.Diagnostic.Tools.nsIRTWindowViewModel
                     }
                 }
             }
-            catch(Exception ) { }
+            catch(Exception ex) { MessageBox.Show(ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Error); }
         }
 
         private int _scaleColorMax = 100;
