@@ -173,6 +173,8 @@ namespace RENVITOR.DataReader
 			IsDisposed = true;
 			DatasetSaveTimer.Elapsed -= StartSaveDatasets;
 			DatasetSaveTimer.Dispose();
+			Communication?.Dispose();
+			DisposeDevices();
 		}
 	}
 }
