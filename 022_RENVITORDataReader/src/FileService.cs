@@ -63,6 +63,8 @@ namespace RENVITOR.DataReader
 				var time = set.TimeLocal;
 
 				var index = GetIndexByDevice(info.Id, out string path);
+				if (index == null)
+					return;
 				// Two datasets with the same local time overwrite one file, while the index gets a
 				// second entry.
 				var filename = Path.Combine(path, $"{time.Ticks}.{EXT}");
