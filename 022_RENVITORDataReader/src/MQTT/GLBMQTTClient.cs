@@ -43,11 +43,13 @@ namespace RENVITOR.DataReader.MQTT
 
         public MqttTopicFilter[] TopicFilter { get; set; }
         public IMqttClientOptions Options { get; private set; }
+        private volatile bool _stopRequested;
         /// <summary>
         /// Each call builds a new client and handler without disposing the previous one.
         /// </summary>
         public async Task Start()
         {
+            _stopRequested = false;
             Options = new MqttClientOptionsBuilder()
                 .WithTcpServer(Address, Port)
                 .WithCommunicationTimeout(TimeSpan.FromSeconds(60))
@@ -62,8 +64,11 @@ namespace RENVITOR.DataReader.MQTT
             // retrying depends on the client raising the handler again.
             Client.UseDisconnectedHandler(async (e) =>
             {
+                if (_stopRequested)
+                    return;
                 await Task.Delay(TimeSpan.FromSeconds(5));
-                await TryConnect(Options);
+                if (!_stopRequested)
+                    await TryConnect(Options);
             });
 
             await TryConnect(Options);
@@ -86,7 +91,10 @@ namespace RENVITOR.DataReader.MQTT
         }
        
         public async Task Stop()
-            => await (Client?.DisconnectAsync() ?? Task.CompletedTask);
+        {
+            _stopRequested = true;
+            await (Client?.DisconnectAsync() ?? Task.CompletedTask);
+        }
 
         #endregion
     }
