@@ -323,13 +323,16 @@ namespace Privilix.Portable
                 {
                     return;
                 }
-                // Acquisition is stopped and given one second before the new values are written.
-                _module.Stop();
-                Thread.Sleep(1000);
-                var info = new DevicePDCalibrationInfo();
-                // Only this one channel's calibration is sent to the device.
-                info.Items.Add(canal);
-                _module.Update(_connection, info);
+                lock (_lock)
+                {
+                    // Acquisition is stopped and given one second before the new values are written.
+                    _module.Stop();
+                    Thread.Sleep(1000);
+                    var info = new DevicePDCalibrationInfo();
+                    // Only this one channel's calibration is sent to the device.
+                    info.Items.Add(canal);
+                    _module.Update(_connection, info);
+                }
             }
             catch (Exception ex)
             {
@@ -352,7 +355,7 @@ namespace Privilix.Portable
 
         /// <summary>
         /// This is the shared tail of the load, upload and base-trace flows. It restarts
-        /// acquisition under _lock and always clears the busy indicator.
+        /// acquisition under _lock (none once Dispose has run) and always clears the busy indicator.
         /// </summary>
         private void ConnectAsync()
         {
@@ -360,7 +363,7 @@ namespace Privilix.Portable
             {
                 try
                 {
-                    _module.Start(_connection, null);
+                    _module?.Start(_connection, null);
                 }
                 catch (Exception ex)
                 {
