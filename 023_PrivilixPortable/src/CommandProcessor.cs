@@ -25,7 +25,7 @@ namespace Privilix.Portable
         {
             // Rows is cleared and refilled rather than replaced, so bindings to it stay attached.
             _rows.Clear();
-            var rows = GetRows(_source.Count, 3);
+            var rows = GetRows(_source.Count, _columns);
             var table = new List<ColumnCollectionViewRow<T>>();
             for (int r = 0; r < rows; r++)
             {
