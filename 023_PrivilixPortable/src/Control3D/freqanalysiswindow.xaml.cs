@@ -126,9 +126,10 @@ namespace Privilix.Portable.Control3D
                 if (s == null) return;
                 // PrepareData returns null for an empty measure list or an abort. In that case
                 // Init is skipped and the previous controls stay as they were.
-                _result = PrepareData(_measures, _isAborted, _progress, s.Item1, s.Item2);
-                if (_result != null)
+                var result = PrepareData(_measures, _isAborted, _progress, s.Item1, s.Item2);
+                if (result != null)
                 {
+                    _result = result;
                     Dispatcher.BeginInvoke(new Action(() =>
                     {
                         Init();
@@ -137,7 +138,6 @@ namespace Privilix.Portable.Control3D
             }
             catch (Exception e)
             {
-                _result = null;
                 MessageBox.Show(e.Message, Privilix.Portable.Properties.Resources.Error, MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
