@@ -18,18 +18,11 @@ namespace Privilix.Portable.DataModel {
         }
 
         /// <summary>
-        /// Removals are raised again as Reset so listeners enumerate afresh. Other actions pass on
-        /// the original arguments with this as sender.
+        /// Every change is raised again as Reset so listeners enumerate afresh, since source
+        /// indices do not match the combined order.
         /// </summary>
         private void Children_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e) {
-            if(CollectionChanged != null) {
-                if(e.Action == NotifyCollectionChangedAction.Remove) {
-                    OnCollectionChanged(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
-                }
-                else {
-                    OnCollectionChanged(this, e);
-                }
-            }
+            Reset();
         }
 
         public void Reset() {
