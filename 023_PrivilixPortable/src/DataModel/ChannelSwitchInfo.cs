@@ -98,7 +98,7 @@ namespace Privilix.Portable.DataModel {
         /// allowed give the first 6, and 4 allowed give all 4.
         /// </summary>
         private void FillEnabledChannels() {
-            if(_enabledChannels.Count == 0) {
+            if(_enabledChannels.Count == 0 && _allowedChannels != null) {
                 for(int i = 0; i < Math.Min(6, _allowedChannels.Length); i++) {
                     _enabledChannels.Add(_allowedChannels[i]);
                 }
