@@ -10,7 +10,7 @@ namespace Privilix.Portable.DataModel {
     /// is enabled.
     /// </summary>
     public class MeasureCollection : ObservableCollection<MeasureInfo> {
-        private bool _canSort = false;
+        private bool _canSort = true;
 
         public bool IsPaused { get; set; }
 
