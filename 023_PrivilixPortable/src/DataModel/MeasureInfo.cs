@@ -552,7 +552,7 @@ namespace Privilix.Portable.DataModel
 			get
 			{
 				return string.Format(
-					"{0} {1}", this.Time.ToLongDateString(), this.LocalTime.ToLongTimeString());
+					"{0} {1}", this.LocalTime.ToLongDateString(), this.LocalTime.ToLongTimeString());
 			}
 		}
 
