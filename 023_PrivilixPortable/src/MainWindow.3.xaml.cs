@@ -63,7 +63,7 @@ namespace Privilix.Portable
                             // Escape undoes an edit in progress by putting back the last path
                             // segment of the path saved when editing started, then closes the
                             // editor.
-                            if (deviceFolder != null && !string.IsNullOrEmpty(_nameBeforeRename))
+                            if (deviceFolder != null && deviceFolder.IsEditing && !string.IsNullOrEmpty(_nameBeforeRename))
                             {
                                 DirectoryInfo directoryInfo = new DirectoryInfo(_nameBeforeRename);
                                 deviceFolder.Name = directoryInfo.Name;
