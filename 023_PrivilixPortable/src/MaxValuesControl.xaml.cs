@@ -80,13 +80,16 @@ namespace Privilix.Portable
         /// </summary>
         private void InitParameters()
         {
+            var folder = _folder;
+            var folders = new List<Tuple<DeviceFolder, MeasureInfo, string>>();
+            var parameters = new List<NamedParameter>();
             try
             {
-                if (_folder == null)
+                if (folder == null)
                 {
                     return;
                 }
-                foreach (var fn in _folder.GetAllFolders()
+                foreach (var fn in folder.GetAllFolders()
                     .Where(f => f.Measures.Any()).Select(f => new { F = f, N = f.GetFullName() })
                     .OrderBy(f => f.N))
                 {
@@ -107,12 +110,12 @@ namespace Privilix.Portable
                                 // The combo list is the union of parameter ids over all kept
                                 // measurements. When ids repeat, the first instance seen is the
                                 // one listed.
-                                if (!_parameters.Any(p => p.Id == np.Id))
+                                if (!parameters.Any(p => p.Id == np.Id))
                                 {
-                                    _parameters.Add(np);
+                                    parameters.Add(np);
                                 }
                             }
-                            _folders.Add(new Tuple<DeviceFolder, MeasureInfo, string>(fn.F, minfo, fn.N));
+                            folders.Add(new Tuple<DeviceFolder, MeasureInfo, string>(fn.F, minfo, fn.N));
                             // Only the newest usable measurement per folder is charted.
                             break;
                         }
@@ -134,6 +137,14 @@ namespace Privilix.Portable
                 // dispatcher thread.
                 Dispatcher.BeginInvoke(new Action(() =>
                 {
+                    if (folder != _folder)
+                    {
+                        return;
+                    }
+                    _folders.Clear();
+                    _folders.AddRange(folders);
+                    _parameters.Clear();
+                    _parameters.AddRange(parameters);
                     simpleIndicator.IsBusy = false;
                     BindParameters();
                 }));
