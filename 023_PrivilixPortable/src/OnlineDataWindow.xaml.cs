@@ -1385,25 +1385,11 @@ namespace Privilix.Portable
                     Bs.Default.Save();
                 }
 
-                // Disposed without taking _lock, so closing does not block behind a StartAsync
-                // still in progress.
-                Task.Factory.StartNew(DisposeAsyncUnlocked);
+                // Disposed on a worker thread under _lock, so a StartAsync still in progress
+                // finishes first and closing does not block behind it.
+                Task.Factory.StartNew(DisposeAsync);
 
                 runtimeChannel.Dispose();
-            }
-            catch
-            {
-            }
-        }
-
-        private void DisposeAsyncUnlocked()
-        {
-            try
-            {
-                if (_loop != null)
-                {
-                    _loop.Dispose();
-                }
             }
             catch
             {
