@@ -320,8 +320,8 @@ namespace Privilix.Portable.Plugins
                 FirstOrDefault(b => b.Type == 3);
             I3Channel[] chans = new I3Channel[2];
 
-            var mode1 = ModeToChannel(false, data.setup.channelMode);
-            var mode2 = ModeToChannel(true, data.setup.channelMode);
+            var mode1 = data != null ? ModeToChannel(false, data.setup.channelMode) : ChannelModeType.None;
+            var mode2 = data != null ? ModeToChannel(true, data.setup.channelMode) : ChannelModeType.None;
 
             if (data != null)
             {
@@ -470,7 +470,7 @@ namespace Privilix.Portable.Plugins
                 controls.Add(a);
             }
             else
-            if (!p11)
+            if (!p11 && data != null)
             {
                 // Shown when neither pulse points nor a matrix exist. It shows only the energy and
                 // count figures, and the method then returns false.
