@@ -513,15 +513,17 @@ namespace Privilix.Portable.Plugins
           AddPoint(doc, folder, Ch.RFCT);
           break;
       }
+      bool hasChildren = false;
       foreach (DataModel.DeviceFolder subFolder in folder.Children)
       {
         AddItems(doc, subFolder);
-        // SaveEquipment runs after each child of an equipment folder, so an equipment with several
-        // points gets one row per child, and the aggregates keep building across those rows.
-        if (GetAttribute(folder) == "3") // Техническое средство
-        {
-          SaveEquipment();
-        }
+        hasChildren = true;
+      }
+      // SaveEquipment runs once after all children of an equipment folder, so an equipment with
+      // several points gets a single row built from the aggregates over all of them.
+      if (hasChildren && GetAttribute(folder) == "3") // Техническое средство
+      {
+        SaveEquipment();
       }
     }
 
