@@ -88,6 +88,9 @@ namespace Privilix.Portable.Plugins
                 WarningModeCombo.Items.Add(s);
                 AlarmModeCombo.Items.Add(s);
             }
+
+            // The threshold lists are filled only now, so select the stored values again.
+            PushData();
         }
     }
 }
