@@ -95,7 +95,7 @@ namespace Privilix.Portable.Plugins
                                     // The stored amplitude is multiplied by 1000 back to
                                     // millivolts, reversing the division made in
                                     // PostProcessMeasurementBlocks.
-                                    p.Parameters.Add(new NamedParameter(200, Resources.AmplitudeMv, ar700.AmplitudeAcoustic[i] * 1000, time, name, NamedParameterUnit.Miliamps, i));
+                                    p.Parameters.Add(new NamedParameter(200, Resources.AmplitudeMv, ar700.AmplitudeAcoustic[i] * 1000, time, name, NamedParameterUnit.None, i));
                                 }
                             }
                         }
