@@ -285,26 +285,27 @@ namespace Privilix.Portable.Plugins
                 Progn_MRZ = (int)Math.Round(2.5 * MRZ);
             }
             mt = DataUAR;
-            double[] time = new double[times.Length];
-            double[] npoints = new double[points.Length];
+            int off = times.Length - N;
+            double[] time = new double[N];
+            double[] npoints = new double[N];
             int _Sum = 0;
 
             for (int i = 0; i < N; i++)
             {
-                _UAR = times[i];
+                _UAR = times[off + i];
                 if (i == 0 || i == N - 1)
                     time[i] = DecDate(_UAR, mt) / Progn_MRZ;
                 else
                 {
-                    expms = times[i + 1];
-                    _Sum += (int)Math.Round(DecDate(expms, _UAR) - DecDate(expms, _UAR) * (K_Vkl / 100));
+                    expms = times[off + i + 1];
+                    _Sum += (int)Math.Round(DecDate(expms, _UAR) - DecDate(expms, _UAR) * (this.K_Vkl / 100));
                     time[i] = (DecDate(_UAR, mt) + _Sum) / Progn_MRZ;
                 }
             }
 
-            for (int i = 0; i < points.Length; i++)
+            for (int i = 0; i < N; i++)
             {
-                npoints[i] = points[i];
+                npoints[i] = points[off + i];
                 if (npoints[i] == 0)
                     npoints[i] = 0.01;
             }
@@ -324,7 +325,7 @@ namespace Privilix.Portable.Plugins
             }
             else
             {
-                tmp = points.First();//вытаскиваем первый элемент
+                tmp = points[off];//вытаскиваем первый элемент
                 Percent = sqr(B) - 4 * A * (C - tmp);
                 if (Percent >= 0)
                 {
@@ -374,12 +375,13 @@ namespace Privilix.Portable.Plugins
                 double min_expw = measures.Min(v => v.value);
                 if (min_expw >= 0)
                     min_expw = 0;
-                for (int i = 0; i < measures.Count() + 1 - Count; i += Count)
+                for (int i = 0; i < measures.Count(); i += Count)
                 {
+                    int s = Math.Min(i, measures.Count() - Count);
                     for (int j = 0; j < Count; j++)
                     {
-                        points[j] = measures.ElementAt(i + j).value - min_expw;
-                        times[j] = measures.ElementAt(i + j).savetime;
+                        points[j] = measures.ElementAt(s + j).value - min_expw;
+                        times[j] = measures.ElementAt(s + j).savetime;
                     }
                     rc.GetABC(points, times, Norm - min_expw);
                 }
