@@ -227,7 +227,7 @@ namespace Privilix.Portable
                 }
                 AppendMessage(Properties.Resources.MSG_Measure);
                 //Check response
-                for (int i = 0; i < 10; i++)
+                for (int i = 0; i < 10 && !_isDisposed; )
                 {
                     try
                     {
@@ -250,11 +250,12 @@ namespace Privilix.Portable
                     }
                     catch
                     {
-                        if (i >= 9)
+                        if (++i >= 10)
                         {
                             throw;
                         }
                     }
+                    Thread.Sleep(100);
                 }
             }
             catch
