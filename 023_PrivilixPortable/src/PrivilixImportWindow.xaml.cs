@@ -239,6 +239,8 @@ namespace Privilix.Portable
                         // earliest measurement.
                         lastTime = Convert.ToDateTime(cmd.ExecuteScalar());
                         lastTime = new DateTime(lastTime.Year, lastTime.Month, lastTime.Day);
+                        if (_from != null && _to != null && lastTime < _from.Value)
+                            lastTime = _from.Value;
                     }
                 }
 
@@ -251,7 +253,8 @@ namespace Privilix.Portable
                     // newest savetime already read. So if the last row was at 10:00, the next
                     // window runs from after 10:00 to 10:00 the next day.
                     DateTime start = lastTime, end = lastTime.AddDays(1);
-                    // There are up to 64 passes. A failing query is swallowed and retried. Each
+                    // There are up to 64 passes. A failing query is retried, and a failure on the
+                    // last pass goes to the outer catch. Each
                     // successful pass moves start past the newest row read, so a repeat pass adds
                     // only newer rows, and the first empty pass ends the loop.
                     for (var r = 0; r < 64; r++)
@@ -291,7 +294,7 @@ namespace Privilix.Portable
                                 }
                             }
                         }
-                        catch
+                        catch when (r < 63)
                         {
                         }
                     }
@@ -335,10 +338,13 @@ namespace Privilix.Portable
                         {
                             try
                             {
-                                // Returning ends Import entirely. The channel-name step is
-                                // skipped, but the finally still closes the window.
+                                // Passing _to ends the measurement loop. The channel-name step
+                                // still runs.
                                 if (_to != null && grp.Key > _to)
-                                    return;
+                                {
+                                    current = _max + 1;
+                                    break;
+                                }
 
                                 // Rows arrive ordered by savetime, so a new month folder opens
                                 // once, at the first timestamp of that month.
@@ -439,10 +445,9 @@ namespace Privilix.Portable
 
                 if (names.Items.Count > 0)
                 {
-                    // When a new subfolder was requested under a folder, the names become
-                    // attributes of that folder. Otherwise they are written to attributes.xml in
-                    // the target path.
-                    if (_folder != null && Settings.Default.ImportCreate)
+                    // When importing straight into a folder, the names become attributes of that
+                    // folder. Otherwise they are written to attributes.xml in the target path.
+                    if (_folder != null && !Settings.Default.ImportCreate)
                     {
                         _folder.AddAttribute("CHANNELNAME", names.StringSerializeAs());
                         _folder.SaveAttributes();
