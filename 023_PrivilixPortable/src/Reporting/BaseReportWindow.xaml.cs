@@ -121,6 +121,8 @@ namespace Privilix.Portable.Reporting {
                 
                 foreach (var file in Directory.EnumerateFiles(Path.GetTempPath(), "*.pdf").Concat(Directory.EnumerateFiles(Path.GetTempPath(), "*.docx"))) {                    
                     try {
+                        Guid previewId;
+                        if (!Guid.TryParseExact(Path.GetFileNameWithoutExtension(file), "D", out previewId)) continue;
                         if (String.Compare(Path.GetFullPath(file).TrimEnd('\\'), Path.GetFullPath(filename).TrimEnd('\\'), StringComparison.InvariantCultureIgnoreCase) == 0) continue;
                         File.Delete(file);
                     } catch { }
