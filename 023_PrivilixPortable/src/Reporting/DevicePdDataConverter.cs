@@ -15,21 +15,15 @@ namespace Privilix.Portable.Reporting
     /// </summary>
     public class DevicePdDataConverter
     {
-        /// <summary>
-        /// This is a static flag shared by every caller and set by each enumeration. Later LoadData
-        /// calls use whatever value was assigned last.
-        /// </summary>
-        private static bool canUseMatrix;
         public static IEnumerable<AsyncProcessorData> EnumeratePdData(IEnumerable<MeasureInfo> data, bool matrixAllowed, Func<object, ReportChannelParameters> channelParameterSelector)
         {
-            canUseMatrix = matrixAllowed;
             foreach (var info in data)
             {
-                yield return new AsyncProcessorData { Args = info, Selector = LoadData, Source = info, ChannelParameterSelector = channelParameterSelector };
+                yield return new AsyncProcessorData { Args = info, Selector = s => LoadData(s, matrixAllowed), Source = info, ChannelParameterSelector = channelParameterSelector };
             }
         }
 
-        public static SetPdProcessorData LoadData(object state)
+        public static SetPdProcessorData LoadData(object state, bool matrixAllowed)
         {
             var info = state as MeasureInfo;
 
@@ -37,7 +31,7 @@ namespace Privilix.Portable.Reporting
             List<byte[]> pulses;
             DeviceMeasurement measure;
             byte[] matrix;
-            if (!LoadBlocks(info, out header, out pulses, out measure, out matrix))
+            if (!LoadBlocks(info, matrixAllowed, out header, out pulses, out measure, out matrix))
             {
                 return null;
             }
@@ -52,7 +46,7 @@ namespace Privilix.Portable.Reporting
 
             // Returns null when the device type has no branch for the measure type, so a caller
             // cannot tell that case apart from a load failure.
-            var item = LoadDevice(info, header, pulses, matrix, info.Parent.ParentDevice.Type);
+            var item = LoadDevice(info, header, pulses, matrix, info.Parent.ParentDevice.Type, matrixAllowed);
             if (item == null)
             {
                 return null;
@@ -65,7 +59,7 @@ namespace Privilix.Portable.Reporting
             return item;
         }
 
-        private static SetPdProcessorData LoadDevice(MeasureInfo measure, DeviceMeasurement.Block header, List<byte[]> pulse, byte[] matrix, string deviceType)
+        private static SetPdProcessorData LoadDevice(MeasureInfo measure, DeviceMeasurement.Block header, List<byte[]> pulse, byte[] matrix, string deviceType, bool matrixAllowed)
         {
             try
             {
@@ -104,7 +98,7 @@ namespace Privilix.Portable.Reporting
 
                             // Matrix values win only when at least one matrix row is enabled.
                             // Otherwise the per-channel header parameters are used.
-                            if (canUseMatrix && item.Device.Matrix != null)
+                            if (matrixAllowed && item.Device.Matrix != null)
                             {
                                 if (item.Device.Matrix.Any(m => m.IsEnabled))
                                 {
@@ -150,7 +144,7 @@ namespace Privilix.Portable.Reporting
                                 item.Humidity = humidity.Value;
                             }
 
-                            if (canUseMatrix && item.Device.Matrix != null)
+                            if (matrixAllowed && item.Device.Matrix != null)
                             {
                                 if (item.Device.Matrix.Any(m => m.IsEnabled))
                                 {
@@ -202,7 +196,7 @@ namespace Privilix.Portable.Reporting
             }
         }
 
-        private static bool LoadBlocks(MeasureInfo info, out DeviceMeasurement.Block header, out List<byte[]> pulse, out DeviceMeasurement measure, out byte[] matrix)
+        private static bool LoadBlocks(MeasureInfo info, bool matrixAllowed, out DeviceMeasurement.Block header, out List<byte[]> pulse, out DeviceMeasurement measure, out byte[] matrix)
         {
             matrix = null;
             measure = null;
@@ -217,7 +211,7 @@ namespace Privilix.Portable.Reporting
                 measure = DeviceMeasurement.LoadUnlocked(info);
                 header = measure.Blocks.FirstOrDefault(b => b.Type == 0);
                 pulse = measure.Blocks.Where(b => b.Type == blockSelector.Pulse).Select(b => b.GetData()).ToList();
-                if (canUseMatrix)
+                if (matrixAllowed)
                 {
                     // Only the first matrix block is used, and it is read only when matrices are
                     // allowed.
