@@ -342,8 +342,14 @@ namespace Privilix.Portable.Reporting
                     // worker finish without waiting for the report window.
                     args.Item3.Caller.Dispatcher.BeginInvoke(new Action<PdExpertSetResult, DeviceFolder, CustomToolsExecutionContext, PDReportSettings>(SyncResult), result, args.Item2, args.Item3, settings);
                 }
-                catch
+                catch (Exception e)
                 {
+                    // The message box is shown on the window's UI thread, as the worker cannot
+                    // show UI itself.
+                    _progress.Dispatcher.BeginInvoke(new Action(() =>
+                    {
+                        MessageBox.Show(e.Message, Title, MessageBoxButton.OK, MessageBoxImage.Error);
+                    }));
                 }
                 finally
                 {
