@@ -134,7 +134,7 @@ namespace Privilix.Portable
             }
             catch (Exception ex)
             {
-                downloadControl .IsBusy = false;
+                Dispatcher.BeginInvoke(new Action(() => downloadControl .IsBusy = false));
                 MessageBox.Show(ex.Message, Properties.Resources.Error, MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
@@ -178,7 +178,7 @@ namespace Privilix.Portable
 
                 // Sync touches the grid, so it is queued to the UI thread.
                 Dispatcher  .BeginInvoke(new Action(Sync));
-                downloadControl.IsBusy = false;
+                Dispatcher  .BeginInvoke(new Action(() => downloadControl.IsBusy = false));
             }
             catch (Exception ex)
             {
