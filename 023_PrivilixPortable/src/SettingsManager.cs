@@ -204,7 +204,7 @@ namespace Privilix.Portable
 				response = response.OverrideType(out actualInCaseOverride);
 				if (!string.IsNullOrEmpty(response))
 				{
-					if (!CanHandleType(response, hardwaretype.TypeHardware))
+					if (!CanHandleType(response, string.IsNullOrEmpty(hardwaretype.TypeHardware) ? device.DeviceType : hardwaretype.TypeHardware))
 					{
 						throw new Exception(Properties.Resources.WrongDevice);
 					}
