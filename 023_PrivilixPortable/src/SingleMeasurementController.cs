@@ -45,6 +45,7 @@ namespace Privilix.Portable
 		public async Task<DeviceMeasurement> StartSingleAsync()
 		{
 			LastMeasurement = null;
+			IsAborted = false;
 			CurrentThread = new Thread(ThreadProc);
 			CurrentThread.IsBackground = true;
 			CurrentThread.Start();
