@@ -57,11 +57,13 @@ namespace Privilix.Portable
 		private readonly DispatcherTimer timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
 
 		/// <summary>
-		/// Refreshes the PC time display once a second.
+		/// Advances the device time and refreshes the PC time display once a second.
 		/// </summary>
 		private void Timer_Tick(object sender, EventArgs e)
 		{
-			lastSet = DateTime.Now;
+			var now = DateTime.Now;
+			Time += now - lastSet;
+			lastSet = now;
 			OnPropertyChanged("PcTime");
 		}
 
