@@ -180,6 +180,7 @@ namespace Privilix.Portable
             try
             {
                 lock (this.Data)
+                lock (this.Scatter?.PlotModel?.SyncRoot ?? this.Data)
                 {
                     this.Data.AddRange(data);
 
@@ -263,7 +264,7 @@ namespace Privilix.Portable
 
                         var max = 0;
 
-                        foreach (var point in data)
+                        foreach (var point in this.Data)
                         {
                             // нрмализуем значение
                             var nAmp = (int)Math.Round(Scale(point.Item1, maxAmp, minAmp, 0d, 15d));
