@@ -235,7 +235,7 @@ namespace Privilix.Portable
                         if (e.Tag.Current.Settings.Sensors.Count > 0)
                         {
                             data.Sensor = true;
-                            data.SelectedSensor = this.cableControl.designer.SensorNames.FirstOrDefault(
+                            data.SelectedSensor = this.cableControl.designer.SensorNames?.FirstOrDefault(
                                 s => s.Channel == e.Tag.Current.Settings.Sensors[0].Channel &&
                                     s.Key == e.Tag.Current.Settings.Sensors[0].Key);
                             // The edited element's own sensor is added back so it stays selectable
@@ -315,7 +315,7 @@ namespace Privilix.Portable
                     return;
 
                 var oldLength = this.ViewModel.Tree.MaxDistance();
-                if (oldLength == 0)
+                if (oldLength == 0 || this.ViewModel.LineLenght == 0)
                     return;
 
                 // Dividing every distance by koef makes the longest distance equal LineLenght. For
