@@ -363,7 +363,7 @@ namespace Privilix.Portable.ViewModels
                             var element = sourceTable.Rows[k].ItemArray[i] as UIElement;
                             if (element == null)
                             {
-                                par.Append(sourceTable.Rows[k].ItemArray[i] as string);
+                                par.Append(sourceTable.Rows[k].ItemArray[i].ToString());
                             }
                             else
                             {
@@ -377,8 +377,8 @@ namespace Privilix.Portable.ViewModels
                                     {
                                         // Only a FrameworkElement gives a size. It is scaled by
                                         // ImageScale: 400 x 300 at 0.5 becomes 200 x 150.
-                                        picture.Width = (int)(vis.Width * ImageScale);
-                                        picture.Height = (int)(vis.Height * ImageScale);
+                                        picture.Width = (int)((double.IsNaN(vis.Width) ? vis.ActualWidth : vis.Width) * ImageScale);
+                                        picture.Height = (int)((double.IsNaN(vis.Height) ? vis.ActualHeight : vis.Height) * ImageScale);
                                     }
 
 
@@ -430,8 +430,8 @@ namespace Privilix.Portable.ViewModels
                 var vis = visual as FrameworkElement;
                 if (vis != null)
                 {
-                    p.Width = (int)(vis.Width * ImageScale);
-                    p.Height = (int)(vis.Height * ImageScale);
+                    p.Width = (int)((double.IsNaN(vis.Width) ? vis.ActualWidth : vis.Width) * ImageScale);
+                    p.Height = (int)((double.IsNaN(vis.Height) ? vis.ActualHeight : vis.Height) * ImageScale);
                 }
 
                 par.AppendPicture(p);
