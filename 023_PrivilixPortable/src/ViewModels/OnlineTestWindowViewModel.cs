@@ -452,7 +452,7 @@ namespace Privilix.Portable.ViewModels
                     SelectedTabIndex = 0;
 
                     await LoadTestSettings();
-                    Info = $"{Properties.Resources.Connecting.TrimEnd('.')} ({Device.Name}: {CurrentConnecrion?.ValdConnection})";
+                    Info = $"{Properties.Resources.Connecting.TrimEnd('.')} ({Device?.Name}: {CurrentConnecrion?.ValdConnection})";
 
                     SelectedTemplate = Settings.Templates.FirstOrDefault(t => t.Id == Settings.SelectedTemplate);
                     SelectedTemplate?.Reset();
@@ -794,7 +794,7 @@ namespace Privilix.Portable.ViewModels
                         // With UsePeakAmp the stored value is the largest pulse amplitude in the
                         // frame, and stays 0 when the frame has no pulses; otherwise it is Q02 of
                         // the frame. Both are multiplied by the same factor.
-                        if (SelectedTemplate.UsePeakAmp)
+                        if (SelectedTemplate?.UsePeakAmp ?? false)
                         {
                             if (data.Pulses.Count > 0)
                             {
