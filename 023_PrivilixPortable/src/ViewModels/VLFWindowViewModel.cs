@@ -369,12 +369,13 @@ namespace Privilix.Portable.ViewModels
         /// The folder is looked up in this order: the opened measure's parent; the connection
         /// itself if it is a folder; a "Recording" child of the device matched case-insensitively;
         /// or a new folder created on the device. This returns null when the connection is neither
-        /// a device nor a folder. The first branch leaves RecFolder as it was.
+        /// a device nor a folder. The first branch sets RecFolder to the measure's parent.
         /// </summary>
         public string GetRecFolder()
         {
             if (CurrentMeasure?.Parent != null)
             {
+                RecFolder = CurrentMeasure.Parent as DeviceFolder;
                 return CurrentMeasure.Parent.GetFullPath();
             }
 
@@ -644,7 +645,8 @@ namespace Privilix.Portable.ViewModels
                 // This skips the recomputation when Options already holds the same rounded
                 // percent. Setting Att back to its stored value therefore leaves CalibrationFactor
                 // untouched.
-                if ((uint)Math.Round(this.Options.AttenuationFactorPercent.Value) == Att)
+                if (this.Options.AttenuationFactorPercent != null
+                    && (uint)Math.Round(this.Options.AttenuationFactorPercent.Value) == Att)
                 {
                     return;
                 }
@@ -1114,7 +1116,6 @@ namespace Privilix.Portable.ViewModels
 
         private void AutoAnalysis(List<TdrProcessingResult> pulses, double dt)
         {
-            double sumMeters = double.NaN;
             double maxValid = double.MinValue;
             try
             {
@@ -1157,7 +1158,7 @@ namespace Privilix.Portable.ViewModels
                     //Мы расчитываем положение, если найденная частота в диапазоне
                     //Иначе расчитывем как будто оно на конце кабеля
                     var freq = PulseFrequencyCalculator.GetFrequencyMhz(group.Source.TDR, dt, true);
-                    sumMeters = JalvaRel.Data.RFM.CWTReflectometer.GetPulseLocation(elements, probPulses,
+                    double sumMeters = JalvaRel.Data.RFM.CWTReflectometer.GetPulseLocation(elements, probPulses,
                         this._lineLenght, this._shortFactor,
                         0, 10, out maxValid, false);
 
@@ -1495,7 +1496,7 @@ namespace Privilix.Portable.ViewModels
                         DataReceived = true;
                         if (!this.IsPlayback)
                         {
-                            Storage.Append(Math.Abs(pulses.Max(p => p.Item2)), (e.Descriptor.Time), 0);
+                            Storage.Append(pulses.Max(p => Math.Abs(p.Item2)), (e.Descriptor.Time), 0);
                             Storage.Append(d.PDI, e.Descriptor.Time, 2);
                             Storage.Cleanup(this.KeepTrendSeconds);
                         }
