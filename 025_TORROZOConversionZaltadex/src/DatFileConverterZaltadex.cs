@@ -432,7 +432,7 @@ namespace TORROZO.Conversion.Zaltadex
             // With no matrix for the channel, the file falls back to phase-resolved patterns built
             // from the pulses.
             if (pdMatrix == null)
-                return ConvertPRPD(data, channel, sys, time, pdexpert, weather, hum, tem);
+                return ConvertPRPD(data, channel, sys, time, pdexpert, weather, hum, tem, forcePrps, prpdOnly);
 
             switch (pdMatrix.MeasurementType)
             {
@@ -563,8 +563,16 @@ namespace TORROZO.Conversion.Zaltadex
                         ptype = PatternType.AC_PRPD;
                         ptypePhase = PatternType.AC_PRPS;
                         {
-                            max = (float)pdMatrix.MaxAmp;
-                            min = (float)pdMatrix.MinAmp;
+                            if (pdMatrix != null)
+                            {
+                                max = (float)pdMatrix.MaxAmp;
+                                min = (float)pdMatrix.MinAmp;
+                            }
+                            else if (ipulse.Length > 0)
+                            {
+                                max = (float)ipulse.Max(i => i.ActualAmplitude);
+                                min = (float)ipulse.Min(i => i.ActualAmplitude);
+                            }
                         }
                     }
                     break;

@@ -136,6 +136,15 @@ namespace TORROZO.Conversion.Tests
         }
 
         [Fact]
+        public void AnAcousticChannelWithoutMatrixIsExportedFromItsPulses()
+        {
+            var device = Device(6, out var channel);
+            channel.MeasurementType = MeasurementType.AE;
+            var dat = DatFileConverterZaltadex.Convert(device, channel, new DeviceInfoZaltadex(), Time, null);
+            Assert.Equal(39, Counts(DatConverter.PdDeviceFromDatFile(Read(dat), null)));
+        }
+
+        [Fact]
         public void DamagedFilesAreDetectedOrYieldNoMatrix()
         {
             var device = Device(5, out var channel);
