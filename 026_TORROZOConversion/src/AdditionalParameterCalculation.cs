@@ -153,8 +153,8 @@ namespace TORROZO.Conversion
             // The peak search starts at min, so amplitudes at or below min never set pDPeak or the
             // phase taken from the peak.
             pDPeak = min;
-            // The running sum starts at max rather than zero, so max is included in the average.
-            pdAvg = max;
+            // The running sum starts at zero, so only the pulse amplitudes enter the average.
+            pdAvg = 0f;
             var prpd = new float[128];
             foreach (var item in pulseInfo)
             {
