@@ -323,7 +323,7 @@ namespace TORROZO.Conversion.Zaltadex
 
             // The length and count are recomputed here because each non-empty fly-time cell emits
             // its pair once per hit. The final size is only known after the loop.
-            acFlyPattern.dataLength = Marshal.SizeOf<ACPhasePattern>() + result2.Length;
+            acFlyPattern.dataLength = Marshal.SizeOf<ACFlyPattern>() + result2.Length;
             acFlyPattern.n = newcount;
 
             ACWaveform acWaveform = DatFileUtils.Create<ACWaveform>();

@@ -234,7 +234,7 @@ namespace TORROZO.Conversion
 
             // Fly-time data length and point count are set again from the bytes actually written,
             // because one pair is emitted per counted matrix hit, not per pulse.
-            flyPattern.dataLength = Marshal.SizeOf(phasePattern) + flyData.Length;
+            flyPattern.dataLength = Marshal.SizeOf(flyPattern) + flyData.Length;
             flyPattern.n = flycount;
 
             // The acoustic channel is matched by number; acChannel is dereferenced below without a
@@ -382,6 +382,8 @@ namespace TORROZO.Conversion
             // Only pulses accepted by CanUsePulse enter either pattern, and when none remain the
             // PRPS pattern is left out of the file.
             var pulses = channel.Where((c) => ComplexPulseTools.CanUsePulse(c)).ToArray();
+            if (pulses.Length == 0)
+                header.patternCount--; // PRPS pattern is not written
 
             if (devMatrix != null)
             {
@@ -658,8 +660,8 @@ namespace TORROZO.Conversion
 
 
 
-                // The PRPS pattern is written only when usable pulses exist, yet patternCount was
-                // set to 2 beforehand and is not lowered here.
+                // The PRPS pattern is written only when usable pulses exist; patternCount was
+                // lowered to match when the pulses were filtered.
                 if (pulses.Length > 0)
                 {
                     data2 = prps.Serialize();

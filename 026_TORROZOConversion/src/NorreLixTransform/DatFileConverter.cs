@@ -234,7 +234,7 @@ namespace TORROZO.Conversion.NorreLixTransform
 
             // These are the final values. n is the number of pairs actually written, and
             // dataLength is the structure size plus 8 bytes per pair.
-            pattern3.dataLength = Marshal.SizeOf<ACPhasePattern>() + pattern3ByteData.Length;
+            pattern3.dataLength = Marshal.SizeOf<ACFlyPattern>() + pattern3ByteData.Length;
             pattern3.n = num;
             // acDEvice must contain a channel with the same number, because its Points and
             // SamplingRate are read below without a null check.
@@ -370,6 +370,8 @@ namespace TORROZO.Conversion.NorreLixTransform
             var amplitudeunits = AmplitudeUnit.dBm;
             var timepattenrtpe = PatternType.RF_TimeDomain;
             var pulses = channel.Where(c => c.CanUsePulse()).ToArray();
+            if (pulses.Length == 0)
+                datfileheader.patternCount--; // PRPS pattern is not written
             if (matrix != null)
             {
                 switch (matrix.MeasurementType)
