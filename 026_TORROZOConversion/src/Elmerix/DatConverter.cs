@@ -171,7 +171,7 @@ namespace TORROZO.Conversion.Elmerix
                                         // gives about 2.81 degrees per column.
                                         var k = 360D / info.m;
 
-                                        System.Buffer.BlockCopy(block.Data, 0, m, 0, block.Data.Length);
+                                        System.Buffer.BlockCopy(block.Data, 0, m, 0, m.Length * sizeof(float));
 
                                         // PRPS phase columns map one-to-one onto matrix X, and
                                         // amplitude is always binned into 128 rows.
@@ -202,6 +202,7 @@ namespace TORROZO.Conversion.Elmerix
                                         switch (block.Type)
                                         {
                                             case PatternType.AC_PRPD:
+                                            case PatternType.AC_PRPS:
                                                 if (info.amplitudeUnit == (byte)AmplitudeUnit.dBuV)
                                                 {
                                                     matrix.Usage = ExpertUsage.TransformerDL;
@@ -214,13 +215,16 @@ namespace TORROZO.Conversion.Elmerix
                                                 }
                                                 break;
                                             case PatternType.TEV_PRPD:
+                                            case PatternType.TEV_PRPS:
                                                 matrix.Usage = ExpertUsage.TEV;
                                                 matrix.MeasurementType = MeasurementType.TEV;
                                                 break;
                                             case PatternType.HF_PRPD:
+                                            case PatternType.HF_PRPS:
                                                 matrix.MeasurementType = MeasurementType.CablesHF;
                                                 break;
                                             case PatternType.UHF_PRPD:
+                                            case PatternType.UHF_PRPS:
                                                 matrix.Usage = ExpertUsage.UHF;
                                                 matrix.MeasurementType = MeasurementType.UHF;
                                                 break;
