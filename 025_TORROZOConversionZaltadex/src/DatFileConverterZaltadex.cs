@@ -323,7 +323,7 @@ namespace TORROZO.Conversion.Zaltadex
 
             // The length and count are recomputed here because each non-empty fly-time cell emits
             // its pair once per hit. The final size is only known after the loop.
-            acFlyPattern.dataLength = Marshal.SizeOf<ACPhasePattern>() + result2.Length;
+            acFlyPattern.dataLength = Marshal.SizeOf<ACFlyPattern>() + result2.Length;
             acFlyPattern.n = newcount;
 
             ACWaveform acWaveform = DatFileUtils.Create<ACWaveform>();
@@ -432,7 +432,7 @@ namespace TORROZO.Conversion.Zaltadex
             // With no matrix for the channel, the file falls back to phase-resolved patterns built
             // from the pulses.
             if (pdMatrix == null)
-                return ConvertPRPD(data, channel, sys, time, pdexpert, weather, hum, tem);
+                return ConvertPRPD(data, channel, sys, time, pdexpert, weather, hum, tem, forcePrps, prpdOnly);
 
             switch (pdMatrix.MeasurementType)
             {
@@ -563,8 +563,16 @@ namespace TORROZO.Conversion.Zaltadex
                         ptype = PatternType.AC_PRPD;
                         ptypePhase = PatternType.AC_PRPS;
                         {
-                            max = (float)pdMatrix.MaxAmp;
-                            min = (float)pdMatrix.MinAmp;
+                            if (pdMatrix != null)
+                            {
+                                max = (float)pdMatrix.MaxAmp;
+                                min = (float)pdMatrix.MinAmp;
+                            }
+                            else if (ipulse.Length > 0)
+                            {
+                                max = (float)ipulse.Max(i => i.ActualAmplitude);
+                                min = (float)ipulse.Min(i => i.ActualAmplitude);
+                            }
                         }
                     }
                     break;

@@ -87,10 +87,10 @@ namespace JalvaRel.Server.ExpertKernelInterop
             string cachekey = string.Format("PD_EXPERT_SETTINGS_{0}_{1}", info.DeviceUniqueKey, equipmentType);
             if (ForcedPdExpertSettings != null)
             {
-                // This uses the same key as the load below. The string serialize/deserialize round
+                // This uses its own key, apart from the load below. The string serialize/deserialize round
                 // trip makes a separate copy, so PreparePdExpertSettings never changes
                 // ForcedPdExpertSettings itself.
-                _cacheManager.GetOrAddGet(cachekey, TimeSpan.FromMinutes(10), true, () =>
+                return _cacheManager.GetOrAddGet("FORCED_" + cachekey, TimeSpan.FromMinutes(10), true, () =>
                 {
                     var clone = ForcedPdExpertSettings.StringSerializeAs().StringDeserializeAs<PdExpertSettings>();
                     return PreparePdExpertSettings(info, clone, equipmentType);
@@ -212,14 +212,14 @@ namespace JalvaRel.Server.ExpertKernelInterop
             {
                 return _cacheManager.GetOrAddGet(string.Format("THRESHOLDS{0}_{1}", deviceKey, address), TimeSpan.FromMinutes(5), false, () =>
                 {
-                    // A failing query gives an empty list, so callers can enumerate the result
-                    // without a null check on this path.
+                    // A failing query gives null, which is not cached; callers still get an
+                    // empty list below.
                     try
                     {
                         return SqlCommands.GetSetpoints(deviceKey, address);
                     }
-                    catch { return new List<Tuple<int, double>>(); }
-                });
+                    catch { return null; }
+                }) ?? new List<Tuple<int, double>>();
 
             }
             catch
