@@ -61,8 +61,9 @@ namespace JalvaRel.Server.Diagnostic
                 if (trends.Count > 1)
                 {
                     // First and last by time, whatever order the history arrives in.
-                    var last = history.OrderBy(h => h.Time).LastOrDefault();
-                    var first = history.OrderBy(h => h.Time).FirstOrDefault();
+                    var byTime = history.OrderBy(h => h.Time).ToList();
+                    var last = byTime.LastOrDefault();
+                    var first = byTime.FirstOrDefault();
                     if (first != null && last != null)
                     {
                         if ((last.Time - first.Time).TotalDays > 15)

@@ -70,8 +70,9 @@ namespace JalvaRel.Server.Diagnostic
                 if (hours.Count > 1)
                 {
                     // Uses the raw history, not the hourly one, ordered by time.
-                    HistoryItem last = history.OrderBy(h => h.Time).LastOrDefault();
-                    HistoryItem first = history.OrderBy(h => h.Time).FirstOrDefault();
+                    List<HistoryItem> byTime = history.OrderBy(h => h.Time).ToList();
+                    HistoryItem last = byTime.LastOrDefault();
+                    HistoryItem first = byTime.FirstOrDefault();
                     if (first != null && last != null)
                     {
                         // Spans of 15 days or less return 0.

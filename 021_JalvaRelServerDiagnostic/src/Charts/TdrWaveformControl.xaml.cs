@@ -459,6 +459,21 @@ namespace JalvaRel.Server.Diagnostic.Charts
             return annotation;
         }
 
+        /// <summary>
+        /// The averaged waveform's line. Decimate thins the points to roughly one per screen pixel
+        /// column, which keeps long waveforms fast to render.
+        /// </summary>
+        private static FilteredLine CreateAveragedLine()
+        {
+            return new FilteredLine
+            {
+                StrokeThickness = 2,
+                Color = OxyColors.Blue,
+                Decimator = Decimator.Decimate,
+                Title = Tools.Properties.Resources.AveragedPulses
+            };
+        }
+
         private static double Scale(double value, double min, double max, double minScale, double maxScale)
         {
             // Maps value linearly from [min, max] onto [minScale, maxScale] and clamps the result.
@@ -549,13 +564,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
                     var s = model.Series.OfType<LineSeries>().FirstOrDefault();
                     if (s == null)
                     {
-                        s = new FilteredLine
-                        {
-                            StrokeThickness = 2,
-                            Color = OxyColors.Blue,
-                            Decimator = Decimator.Decimate,
-                            Title = Tools.Properties.Resources.AveragedPulses
-                        };
+                        s = CreateAveragedLine();
                         model.Series.Add(s);
                     }
                     s.Points.Clear();
@@ -624,15 +633,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
                 // created for an empty waveform.
                 if (context.Avg != null && context.Avg.Length != 0)
                 {
-                    // Decimate thins the points to roughly one per screen pixel column, which
-                    // keeps long waveforms fast to render.
-                    var s = new FilteredLine
-                    {
-                        StrokeThickness = 2,
-                        Color = OxyColors.Blue,
-                        Decimator = Decimator.Decimate,
-                        Title = Tools.Properties.Resources.AveragedPulses
-                    };
+                    var s = CreateAveragedLine();
 
                     for (int i = 0; i < context.Avg.Length; i++)
                     {
