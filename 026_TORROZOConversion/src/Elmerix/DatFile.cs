@@ -84,10 +84,9 @@ namespace TORROZO.Conversion.Elmerix
                     {
                         var buffer = new long[raw.Length / 8];
                         // BlockCopy copies only whole elements here, since the element count comes
-                        // from the integer division raw.Length / 8. A length that is not a
-                        // multiple of 8 makes BlockCopy throw, because the buffer is shorter than
-                        // raw.
-                        System.Buffer.BlockCopy(raw, 0, buffer, 0, raw.Length);
+                        // from the integer division raw.Length / 8. Trailing bytes of a length
+                        // that is not a multiple of 8 are left out of the copy.
+                        System.Buffer.BlockCopy(raw, 0, buffer, 0, buffer.Length * 8);
                         var array = new double[buffer.Length];
                         for (int i = 0; i < array.Length; i++)
                         {
@@ -118,7 +117,7 @@ namespace TORROZO.Conversion.Elmerix
                 case DataType.type_int16:
                     {
                         var buffer = new Int16[raw.Length / 2];
-                        System.Buffer.BlockCopy(raw, 0, buffer, 0, raw.Length);
+                        System.Buffer.BlockCopy(raw, 0, buffer, 0, buffer.Length * 2);
                         var array = new double[buffer.Length];
                         for (int i = 0; i < array.Length; i++)
                         {
@@ -129,7 +128,7 @@ namespace TORROZO.Conversion.Elmerix
                 case DataType.type_double:
                     {
                         var buffer = new double[raw.Length / 8];
-                        System.Buffer.BlockCopy(raw, 0, buffer, 0, raw.Length);
+                        System.Buffer.BlockCopy(raw, 0, buffer, 0, buffer.Length * 8);
                         var array = new double[buffer.Length];
                         for (int i = 0; i < array.Length; i++)
                         {
@@ -140,7 +139,7 @@ namespace TORROZO.Conversion.Elmerix
                 case DataType.type_float:
                     {
                         var buffer = new float[raw.Length / 4];
-                        System.Buffer.BlockCopy(raw, 0, buffer, 0, raw.Length);
+                        System.Buffer.BlockCopy(raw, 0, buffer, 0, buffer.Length * 4);
                         var array = new double[buffer.Length];
                         for (int i = 0; i < array.Length; i++)
                         {
@@ -152,7 +151,7 @@ namespace TORROZO.Conversion.Elmerix
                 default:
                     {
                         var buffer = new int[raw.Length / 4];
-                        System.Buffer.BlockCopy(raw, 0, buffer, 0, raw.Length);
+                        System.Buffer.BlockCopy(raw, 0, buffer, 0, buffer.Length * 4);
                         var array = new double[buffer.Length];
                         for (int i = 0; i < array.Length; i++)
                         {

@@ -18,10 +18,10 @@ namespace TORROZO.Conversion.NorreLixTransform
                 case DataType.type_int64:
                     {
                         var buffer = new long[(raw.Length / sizeof(long))];
-                        // BlockCopy copies raw.Length bytes, so raw.Length must be a whole
-                        // multiple of the element size or the destination is too small and
-                        // BlockCopy throws. Bytes are taken in the machine's native byte order.
-                        System.Buffer.BlockCopy(raw, 0, buffer, 0, raw.Length);
+                        // BlockCopy copies whole elements only, so trailing bytes of a length
+                        // that is not a multiple of the element size are left out. Bytes are taken
+                        // in the machine's native byte order.
+                        System.Buffer.BlockCopy(raw, 0, buffer, 0, buffer.Length * sizeof(long));
                         var ret = new double[buffer.Length];
                         for (var i = 0; i < ret.Length; i++)
                         {
@@ -55,7 +55,7 @@ namespace TORROZO.Conversion.NorreLixTransform
                 case DataType.type_int16:
                     {
                         var buffer = new short[(raw.Length / sizeof(short))];
-                        System.Buffer.BlockCopy(raw, 0, buffer, 0, raw.Length);
+                        System.Buffer.BlockCopy(raw, 0, buffer, 0, buffer.Length * sizeof(short));
                         var ret = new double[buffer.Length];
                         for (var i = 0; i < ret.Length; i++)
                         {
@@ -66,7 +66,7 @@ namespace TORROZO.Conversion.NorreLixTransform
                 case DataType.type_double:
                     {
                         var buffer = new double[(raw.Length / sizeof(double))];
-                        System.Buffer.BlockCopy(raw, 0, buffer, 0, raw.Length);
+                        System.Buffer.BlockCopy(raw, 0, buffer, 0, buffer.Length * sizeof(double));
                         var ret = new double[buffer.Length];
                         for (var i = 0; i < ret.Length; i++)
                         {
@@ -77,7 +77,7 @@ namespace TORROZO.Conversion.NorreLixTransform
                 case DataType.type_float:
                     {
                         var buffer = new float[(raw.Length / sizeof(float))];
-                        System.Buffer.BlockCopy(raw, 0, buffer, 0, raw.Length);
+                        System.Buffer.BlockCopy(raw, 0, buffer, 0, buffer.Length * sizeof(float));
                         var ret = new double[buffer.Length];
                         for (var i = 0; i < ret.Length; i++)
                         {
@@ -90,7 +90,7 @@ namespace TORROZO.Conversion.NorreLixTransform
                 default:
                     {
                         var buffer = new int[(raw.Length / sizeof(int))];
-                        System.Buffer.BlockCopy(raw, 0, buffer, 0, raw.Length);
+                        System.Buffer.BlockCopy(raw, 0, buffer, 0, buffer.Length * sizeof(int));
                         var ret = new double[buffer.Length];
                         for (var i = 0; i < ret.Length; i++)
                         {
