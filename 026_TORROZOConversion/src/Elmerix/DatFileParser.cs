@@ -35,9 +35,8 @@ namespace TORROZO.Conversion.Elmerix
                 var file = new DatFile();
                 var headerBuffer = new byte[Marshal.SizeOf<DatfileHeader>()];
 
-                // The return value of Read is not checked, so a short stream leaves zeroed header
-                // bytes.
-                stream.Read(headerBuffer, 0, headerBuffer.Length);
+                // A stream that ends early leaves zeroed header bytes.
+                ReadHeader(stream, headerBuffer);
 
                 file.Header = Deserialize<DatfileHeader>(headerBuffer);
 
@@ -50,7 +49,7 @@ namespace TORROZO.Conversion.Elmerix
                 for (int i = 0; i < file.Header.patternCount; i++)
                 {
                     var blockHeader = new byte[512];
-                    stream.Read(blockHeader, 0, blockHeader.Length);
+                    ReadHeader(stream, blockHeader);
 
                     var type = (PatternType)blockHeader[0];
                     // The stored length includes the 512-byte header, so subtracting it gives the
@@ -84,6 +83,16 @@ namespace TORROZO.Conversion.Elmerix
 
                 return null;
             }
+        }
+
+        /// <summary>
+        /// Fills the buffer over as many reads as the stream needs, stopping early at end of stream.
+        /// </summary>
+        private static void ReadHeader(Stream stream, byte[] buffer)
+        {
+            int filled = 0, count;
+            while (filled < buffer.Length && (count = stream.Read(buffer, filled, buffer.Length - filled)) > 0)
+                filled += count;
         }
 
         /// <summary>
