@@ -31,7 +31,7 @@ namespace DALNORIO.Data
                 double zoneDegTime = zoneInSeconds / 360;
 
                 var maxCycle = 0.0d;
-                var minu = 1000.0;
+                var minu = double.MaxValue;
                 double maxSeconds;
                 int maxIndex;
                 short amp;
