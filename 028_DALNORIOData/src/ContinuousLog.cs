@@ -95,6 +95,9 @@ namespace DALNORIO.Data
 
             lock (Lock)
             {
+                if (!File.Exists(Path))
+                    return result;
+
                 using (var sr = new StreamReader(Path, Encoding.UTF8))
                 {
                     string row;
