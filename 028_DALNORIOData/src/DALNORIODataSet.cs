@@ -100,17 +100,13 @@ namespace DALNORIO.Data
                                     //count max on each serie
                                     ret.Max = Math.Max(v, ret.Max);
 
-                                    // A value that lowers the running minimum only updates Min and
-                                    // is not added to histories. All other values are collected,
-                                    // as magnitudes when absAmp is set.
+                                    // A value that lowers the running minimum also updates Min.
+                                    // Every value is collected, as magnitudes when absAmp is set.
                                     if (v < ret.Min)
                                     {
                                         ret.Min = v;
                                     }
-                                    else
-                                    {
-                                        histories.Add(absAmp ? Math.Abs(v) : v);
-                                    }
+                                    histories.Add(absAmp ? Math.Abs(v) : v);
                                 }
                             }
                         }
