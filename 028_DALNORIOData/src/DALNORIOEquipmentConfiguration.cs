@@ -297,7 +297,7 @@ namespace DALNORIO.Data
                         case SNodeType.Dev:
                             if (IndexDevice.TryGetValue(query.Id, out SNode dev))
                             {
-                                return dev;
+                                return SNode.TransportFrom(dev, user);
                             }
                             break;
                     }

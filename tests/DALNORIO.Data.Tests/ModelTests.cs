@@ -46,11 +46,12 @@ namespace DALNORIO.Data.Tests
             Assert.Empty(eq.QueryBy(new SNodeQuery { Type = SNodeType.Sub, Id = "s1", User = "guest" }).Nodes);
             Assert.Equal("e1", eq.QueryBy(new SNodeQuery { Type = SNodeType.Sub, Id = "s1", User = "ops" }).Nodes.Single().Id);
             Assert.Null(eq.QueryBy(new SNodeQuery { Type = SNodeType.Dev, Id = "d9" }));
+            Assert.Null(eq.QueryBy(new SNodeQuery { Type = SNodeType.Dev, Id = "d1", User = "guest" }));
 
             eq.Update(new SNodeQuery { Action = QueryAction.Insert, Type = SNodeType.Dev, Id = "e1", Data = new SNode { Id = "d2", Type = SNodeType.Dev } });
             Assert.Throws<Exception>(() => eq.Update(new SNodeQuery { Action = QueryAction.Insert, Type = SNodeType.Dev, Id = "e1", Data = new SNode { Id = "d2", Type = SNodeType.Dev } }));
             eq.RebuildIndex(errors.Add);
-            Assert.Equal("e1", eq.QueryBy(new SNodeQuery { Type = SNodeType.Dev, Id = "d2" }).Parent.Id);
+            Assert.Equal(new[] { "d1", "d2" }, eq.QueryBy(new SNodeQuery { Type = SNodeType.Eq, Id = "e1" }).Nodes.Select(n => n.Id));
         }
 
         [Fact]
