@@ -195,7 +195,7 @@ namespace DALNORIO.Data
                                 if (hdr.Divider == 2 && hdr.NumOfData == 0)
                                 {
                                     PendingWaveform = waveform;
-                                    return;
+                                    continue;
                                 }
 
                                 if (hdr.Divider == 2 && hdr.NumOfData == 1 && PendingWaveform != null)
@@ -211,7 +211,7 @@ namespace DALNORIO.Data
                                 else if (hdr.Divider == 2)
                                 {
                                     //Ждем
-                                    return;
+                                    continue;
                                 }
                                 if (IsWaveformAutoStarted)
                                 {
@@ -342,7 +342,7 @@ namespace DALNORIO.Data
 
                                         // For AC and AE the reported FADC is divided by 1000
                                         // before use, e.g. 800 becomes 0.8.
-                                        if (hdr.FADC > 0)
+                                        if (maxAdc == 2048)
                                             args.FADC = args.FADC /= 1000f;
                                         break;
                                     case enMeasurementType.AE:
@@ -369,7 +369,7 @@ namespace DALNORIO.Data
                                             convert = AmpConverters.BaseAECallbackWaveform;
                                         }
 
-                                        if (hdr.FADC > 0)
+                                        if (maxAdc == 2048)
                                             args.FADC = args.FADC /= 1000f;
                                             
                                         break;
@@ -975,7 +975,7 @@ namespace DALNORIO.Data
 
                 // With an accumulator, audio chunks go to it up to MaxAudioChunk. Without one,
                 // they go to AudioCallback.
-                if (isAudio && Accumulator != null && accum.MaxAudioChunk > 0 && accum.Audio.Count < accum.MaxAudioChunk)
+                if (isAudio && accum != null && accum.MaxAudioChunk > 0 && accum.Audio.Count < accum.MaxAudioChunk)
                 {
                     var bytes = AudioConverter.Convert(additional, isAc,
                         header.Frequency, header.PeriodsInPacket, header.ZonesPerPeriod,
@@ -1002,7 +1002,7 @@ namespace DALNORIO.Data
                 {
                     try
                     {
-                        if (Accumulator != null) accum.IsCorrupted = true;
+                        if (accum != null) accum.IsCorrupted = true;
                         _port.Write(Frame.ConsoleCommand("RST;"));
                         Console.WriteLine(string.Format("Reboot device. Reason: max ADC value={0}", rebootMaxADC));
                     }
@@ -1224,7 +1224,7 @@ namespace DALNORIO.Data
             {
                 // This is the inverse of the logarithmic HF mapping at 32 codes per decade. 0.061
                 // V at 8192 and gain 1 gives log10(100) * 32 = 64.
-                return (ushort) Math.Round(Math.Log10((volts*(maxAdc/2f)*gain/5.0))*32);
+                return (ushort) Math.Round(Math.Log10((volts*maxAdc*gain/5.0))*32);
             }
 
             public static double HFADC16ToVolts(double adc, double gain, ushort maxAdc)

@@ -76,6 +76,33 @@ namespace DALNORIO.Data.Tests
         }
 
         [Fact]
+        public void A_waveform_split_in_two_waits_for_its_second_part_and_the_frames_after_the_first_still_parse()
+        {
+            using (var module = new StandInModule { Waveform = new byte[] { 245, 248 } })
+            {
+                module.Pulses[5] = 250;
+                var reader = new DALNORIOOnlineReader(module) { PhaseControllerEnabled = false };
+                var waveforms = new ConcurrentQueue<DALNORIOWaveformEventArgs>();
+                var data = 0;
+                reader.Waveform += (s, e) => waveforms.Enqueue(e);
+                reader.NewData += (s, e) => data++;
+
+                module.Header.Divider = 2;
+                var first = module.WaveformFrame();
+                module.Header.NumOfData = 1;
+                var second = module.WaveformFrame();
+                module.Header.Divider = 1;
+                module.Header.NumOfData = 0;
+
+                module.Send(first.Concat(module.DataFrame()).ToArray());
+                Assert.Equal(1, data);
+                Assert.Empty(waveforms);
+                module.Send(second);
+                Assert.Equal(4, waveforms.Single().Source.Length);
+            }
+        }
+
+        [Fact]
         public void Acoustic_data_is_rendered_to_audio_by_the_callback()
         {
             using (var module = new StandInModule())
