@@ -777,7 +777,7 @@ namespace DALNORIO.Data
 
             // Zero and dt are refreshed on every waveform, while Fadc, Badc and MaxAdc keep their
             // first-seen values.
-            adcInfo.Zero = zero;
+            adcInfo.Zero = zero == 0 ? (UInt16)(adcInfo.MaxAdc / 2) : zero;
             adcInfo.DT = dt;
         }
 
