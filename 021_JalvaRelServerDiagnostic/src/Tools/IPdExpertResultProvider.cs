@@ -15,6 +15,8 @@ namespace JalvaRel.Server.Diagnostic.Tools
         /// <summary>
         /// Analyses a single channel against the filtered pulses; result receives the full expert
         /// output.
+        /// The overloads take force120Shift and useFilters in different orders; both are bool, so
+        /// swapped arguments still compile.
         /// </summary>
         IEnumerable<ResultDescription>  GetResultDescription(IPdDevice<IComplexPulse> all, IEnumerable<IComplexPulse> filtered, long deviceId, int channel, bool useFilters, out PdExpertResult result, bool force120Shift);
 

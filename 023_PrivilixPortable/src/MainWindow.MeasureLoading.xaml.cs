@@ -15,7 +15,7 @@ using System.Windows.Controls;
 namespace Privilix.Portable
 {
     /// <summary>
-    /// The part of MainWindow that the other five parts call and the checkout lacked: the device tree
+    /// The part of MainWindow that the other five parts call: the device tree
     /// load from the working directory, the plug-in load, the tree selection and ShowMeasureAsync that
     /// show a measurement in the content area, copy/cut/paste of folders, and the reading of the
     /// measurements of a range from the device.

@@ -4,7 +4,7 @@ using DSOFile;
 namespace Privilix.Portable.DataModel
 {
     /// <summary>
-    /// The part of DeviceFolder that its other part calls and the checkout lacked.
+    /// The part of DeviceFolder that finds the folder joined to it and writes its OLE custom properties.
     /// </summary>
     public sealed partial class DeviceFolder
     {
