@@ -8,7 +8,7 @@ using JalvaRel.PdExpert;
 namespace JalvaRel.Classification.Tests
 {
     /// <summary>
-    /// Made-up PD patterns (HF, amplitudes in mV, 50 Hz) and the expert settings the jobs use.
+    /// Made-up PD patterns (HF, amplitudes in mV, 50 Hz) and the expert settings the tests use.
     /// </summary>
     internal static class Patterns
     {

@@ -10,7 +10,7 @@ using W = DocumentFormat.OpenXml.Wordprocessing;
 namespace JalvaRel.Server.Diagnostic.Tools.Tests
 {
     /// <summary>
-    /// Job 3, the Word export of reports: the table and paragraph marks that DocXExportDocumentcs adds through
+    /// The Word export of reports: the table and paragraph marks that DocXExportDocumentcs adds through
     /// XocXExtensions (a group column merged down its data rows, the header row repeated on each page, a heading
     /// kept with the next paragraph) are in the saved .docx. The rest of the export takes WPF brushes.
     /// </summary>

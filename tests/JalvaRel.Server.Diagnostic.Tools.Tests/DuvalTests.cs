@@ -7,7 +7,7 @@ using Xunit;
 namespace JalvaRel.Server.Diagnostic.Tools.Tests
 {
     /// <summary>
-    /// Job 5, the Duval triangle: a gas sample (ppm of CH4, C2H4, C2H2) is drawn at the point of its shares, inside
+    /// The Duval triangle: a gas sample (ppm of CH4, C2H4, C2H2) is drawn at the point of its shares, inside
     /// the fault zone that IEC 60599 gives for those shares.
     /// </summary>
     public class DuvalTests

@@ -17,7 +17,7 @@ using Xunit;
 namespace JalvaRel.Server.Diagnostic.Tools.Tests
 {
     /// <summary>
-    /// Job 1, the PD browser of a stored measurement: a signal-browser plug-in turns the raw blocks the adapter
+    /// The PD browser of a stored measurement: a signal-browser plug-in turns the raw blocks the adapter
     /// gives into the device's PD channels (what PdBrowser then shows), and CDM plug-ins list the save times.
     /// </summary>
     public class PdBrowserTests

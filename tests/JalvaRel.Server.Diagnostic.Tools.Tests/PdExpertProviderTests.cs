@@ -11,7 +11,7 @@ using Xunit;
 namespace JalvaRel.Server.Diagnostic.Tools.Tests
 {
     /// <summary>
-    /// Job 2, PD-Expert: the rules a device is diagnosed with come from a .pdes file (Privilix Portable) or from the
+    /// PD-Expert: the rules a device is diagnosed with come from a .pdes file (Privilix Portable) or from the
     /// server's data_store with the device's phase names and 120-degree channels from its bindings and groups.
     /// </summary>
     public class PdExpertProviderTests

@@ -15,7 +15,7 @@ using Xunit;
 namespace JalvaRel.Server.Diagnostic.Tools.Tests
 {
     /// <summary>
-    /// Job 3, reports: what each report provider loads for the report viewer from the server's database and the
+    /// Reports: what each report provider loads for the report viewer from the server's database and the
     /// site's data source (the per-culture diagnostic report hands the expert kernel the device's values as they
     /// were at the report time). Writing the rows into a document takes WPF brushes.
     /// </summary>

@@ -9,7 +9,7 @@ using Xunit;
 namespace JalvaRel.Server.Diagnostic.Tools.Tests
 {
     /// <summary>
-    /// Job 4, subsystem bindings: what the binding editor writes (a stand-alone binding of a subsystem to a device
+    /// Subsystem bindings: what the binding editor writes (a stand-alone binding of a subsystem to a device
     /// with its overridden threshold) is what the subsystem report reads back.
     /// </summary>
     public class SubsystemBindingTests

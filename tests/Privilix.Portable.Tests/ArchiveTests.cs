@@ -11,7 +11,7 @@ namespace Privilix.Portable.Tests
     /// UnzipArchiveAsync reads back to place a folder archive under its device. The rest of both jobs (the time filter, the
     /// entry names, the refusal of entries that leave the target) is MainWindow's own and followed through its code.
     /// </summary>
-    public class ArchiveJobTests
+    public class ArchiveTests
     {
         [Fact]
         public void AFolderArchiveTellsItsDeviceTypeAndPathToTheImport()

@@ -12,11 +12,11 @@ namespace Privilix.Portable.Tests
     /// The header cache's expiry: each tree load opens the working directory's index.sdf and drops the headers not read
     /// for 180 days. Storing and reading headers goes through MeasureInfo (WPF types), so it is followed through the code.
     /// </summary>
-    public class CacheJobTests : IDisposable
+    public class CacheTests : IDisposable
     {
         private readonly string _directory = Path.Combine(Path.GetTempPath(), "privilix-" + Guid.NewGuid().ToString("N"));
 
-        public CacheJobTests()
+        public CacheTests()
         {
             Directory.CreateDirectory(_directory);
         }

@@ -13,7 +13,7 @@ using Xunit;
 namespace Privilix.Portable.Tests
 {
     /// <summary>
-    /// Job 9 of issue 15: the device error texts of a status register (DeviceErrorManager over deviceerrormessages.xml
+    /// The device error texts of a status register (DeviceErrorManager over deviceerrormessages.xml
     /// beside the program) as the single-measurement and calibration code and the online windows read them, and the
     /// battery/GPS values of a device (DeviceInfoManager) as the main window's 30-second poll reads them.
     /// </summary>
@@ -25,7 +25,7 @@ namespace Privilix.Portable.Tests
             var culture = Thread.CurrentThread.CurrentUICulture;
             // GIS-DM family: status register 10 (offset 9); bits 0 and 2 set.
             using (var stand = new StandInDevice(0, false, 1, "GIS-DM"))
-            using (var master = SettingsManager.CreateMorbusMaster(new DeviceJobTests.Device("GIS-DM", stand.Port)))
+            using (var master = SettingsManager.CreateMorbusMaster(new DeviceModbusTests.Device("GIS-DM", stand.Port)))
             {
                 stand.DataStore.HoldingRegisters[10] = 0b101;
                 try
@@ -52,7 +52,7 @@ namespace Privilix.Portable.Tests
             using (var stand = new StandInDevice(0, false, 1, "GIS-DM"))
             {
                 stand.DataStore.HoldingRegisters[10] = 0b101;
-                var settings = new DeviceJobTests.Device("GIS-DM", stand.Port).ValdConnection;
+                var settings = new DeviceModbusTests.Device("GIS-DM", stand.Port).ValdConnection;
                 var reader = MonitoringDataReaderPlugins.GetMonitorDataReader("GIS-DM");
                 var told = new List<ushort>();
                 reader.DeviceError += (sender, e) => { if (e.Errors.HasValue) told.Add(e.Errors.Value); };
@@ -80,7 +80,7 @@ namespace Privilix.Portable.Tests
             {
                 stand.DataStore.HoldingRegisters[12] = 0b100111;
                 stand.DataStore.HoldingRegisters[13] = 83;
-                var info = DeviceInfoManager.GetBatteryInfo(new DeviceJobTests.Device("PDAnalyzer", stand.Port));
+                var info = DeviceInfoManager.GetBatteryInfo(new DeviceModbusTests.Device("PDAnalyzer", stand.Port));
                 Assert.True(info.IsSupportingBaterry);
                 Assert.Equal(83, info.Value);
                 Assert.True(info.IsCharging);
@@ -88,7 +88,7 @@ namespace Privilix.Portable.Tests
                 Assert.True(info.IsGPSEnabled && info.IsGPSSupported);
 
                 // Another type answering: no battery shown.
-                Assert.False(DeviceInfoManager.GetBatteryInfo(new DeviceJobTests.Device("FILTERPD", stand.Port)).IsSupportingBaterry);
+                Assert.False(DeviceInfoManager.GetBatteryInfo(new DeviceModbusTests.Device("FILTERPD", stand.Port)).IsSupportingBaterry);
             }
 
             // AR700: charge state at 0 (1 = normal charging), battery value at 1.
@@ -96,7 +96,7 @@ namespace Privilix.Portable.Tests
             {
                 stand.DataStore.HoldingRegisters[1] = 1;
                 stand.DataStore.HoldingRegisters[2] = 3900;
-                var info = DeviceInfoManager.GetBatteryInfo(new DeviceJobTests.Device("AR700", stand.Port));
+                var info = DeviceInfoManager.GetBatteryInfo(new DeviceModbusTests.Device("AR700", stand.Port));
                 Assert.Equal(3900, info.Value);
                 Assert.True(info.IsCharging);
             }
@@ -110,7 +110,7 @@ namespace Privilix.Portable.Tests
                 new ushort[] { 7, 45, 120, 0x0128, 0, 0, 0, 0, 7, 10, 10, 10, 9, 30, 200, 0x0014 }.CopyTo(gps, 9);
                 for (var i = 0; i < gps.Length; i++)
                     stand.DataStore.HoldingRegisters[51010 + 1 + i] = gps[i];
-                var device = new DeviceJobTests.Device("GIS-DM", stand.Port);
+                var device = new DeviceModbusTests.Device("GIS-DM", stand.Port);
                 var info = DeviceInfoManager.GetBatteryInfo(device);
                 Assert.True(info.IsGPSEnabled);
                 Assert.False(info.IsGPSSupported);
@@ -124,10 +124,10 @@ namespace Privilix.Portable.Tests
             }
 
             // A device that does not answer: the poll gets "no battery" instead of an error.
-            var silent = DeviceJobTests.Silent();
+            var silent = DeviceModbusTests.Silent();
             try
             {
-                Assert.False(DeviceInfoManager.GetBatteryInfo(new DeviceJobTests.Device("PDAnalyzer", ((IPEndPoint)silent.LocalEndpoint).Port)).IsSupportingBaterry);
+                Assert.False(DeviceInfoManager.GetBatteryInfo(new DeviceModbusTests.Device("PDAnalyzer", ((IPEndPoint)silent.LocalEndpoint).Port)).IsSupportingBaterry);
             }
             finally
             {

@@ -10,11 +10,11 @@ using Xunit;
 namespace Privilix.Portable.Tests
 {
     /// <summary>
-    /// Job 1 of issue 15: the talk with a device over Modbus TCP that the windows and the device tree run through
+    /// The talk with a device over Modbus TCP that the windows and the device tree run through
     /// SettingsManager (type check, version and serial, clock read and set, configuration read and write), against the
     /// stand-in device on loopback.
     /// </summary>
-    public class DeviceJobTests
+    public class DeviceModbusTests
     {
         /// <summary>
         /// A device of the tree as the windows hand it on (the tree's nodes, PortableDevice and DeviceFolder, hold WPF

@@ -13,20 +13,20 @@ using Xunit;
 namespace Privilix.Portable.Tests
 {
     /// <summary>
-    /// Job 2: the device's measurements read into a folder of the working directory. DeviceFolder, PortableDevice,
+    /// The device's measurements read into a folder of the working directory. DeviceFolder, PortableDevice,
     /// MeasureInfo and MainWindow do not load under Mono (members of WPF types), so the read runs as
     /// DeviceFolder.ReadRange sets it up (function 73, command 4, AllLost from the folder's newest measurement, retries
     /// with reconnect; LoadRange gives 2000-01-01 or, synchronizing, the newest held), each dataset handed on is kept
     /// as DeviceFolder.SaveData, SaveMeasurement and TryRepack write it (023's DeviceMeasurement in &lt;ticks&gt;.ms),
     /// and a corrupt dataset is answered as MainWindow's read-error handler answers (OK: Continue, Cancel: Cancel).
     /// </summary>
-    public class DownloadJobTests : IDisposable
+    public class DownloadTests : IDisposable
     {
         private static readonly DateTime T0 = new DateTime(2026, 3, 4, 10, 0, 0);
         private static readonly DateTime All = new DateTime(2000, 1, 1);
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "privilix-download-" + Guid.NewGuid().ToString("N"));
 
-        public DownloadJobTests()
+        public DownloadTests()
         {
             Directory.CreateDirectory(_folder);
         }

@@ -12,12 +12,12 @@ namespace Privilix.Portable.Tests
     /// them, the tree load reads them back) and the expanded nodes (saved before the tree is rebuilt, read by each device
     /// and folder as it is built). The folders themselves (DeviceFolder) hold WPF types and do not load under Mono.
     /// </summary>
-    public class FolderTreeJobTests : IDisposable
+    public class FolderTreeTests : IDisposable
     {
         private readonly string _directory = Path.Combine(Path.GetTempPath(), "privilix-" + Guid.NewGuid().ToString("N"));
         private readonly object _oldDirectory = WorkingDirectoryTests.Settings["WorkingDirectory"];
 
-        public FolderTreeJobTests()
+        public FolderTreeTests()
         {
             Directory.CreateDirectory(_directory);
             WorkingDirectoryTests.Settings["WorkingDirectory"] = _directory;

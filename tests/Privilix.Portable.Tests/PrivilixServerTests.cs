@@ -22,7 +22,7 @@ namespace Privilix.Portable.Tests
     /// Privilix server export and import (exportToPrivilix_Click → PrivilixExportWindow, importFromPrivilix_Click →
     /// PrivilixImportWindow): the windows' work outside the window, called in their order with their arguments.
     /// </summary>
-    public class PrivilixServerJobTests : IDisposable
+    public class PrivilixServerTests : IDisposable
     {
         private readonly string _directory = Path.Combine(Path.GetTempPath(), "privilix-server-" + Guid.NewGuid().ToString("N"));
 

@@ -11,12 +11,12 @@ using Xunit;
 namespace Privilix.Portable.Tests
 {
     /// <summary>
-    /// Job 4: route point parameters kept with the point's folder and written to the device. The handlers
+    /// Route point parameters kept with the point's folder and written to the device. The handlers
     /// (routePointParameters_Click, syncRoutes_Click, RoutePointOrderWindow) and DeviceFolder do not load under Mono;
     /// what they keep is the folder's attribute collection (attributes.xml), and what they call is 010's RouteFactory
     /// (its own calls are tested in tests/JalvaRel.Server.Tests/RouteTests.cs).
     /// </summary>
-    public class RouteJobTests : IDisposable
+    public class RouteTests : IDisposable
     {
         private readonly string _file = Path.Combine(Path.GetTempPath(), "privilix-route-" + Guid.NewGuid().ToString("N") + ".xml");
 

@@ -9,7 +9,7 @@ using Xunit;
 namespace Privilix.Portable.Tests
 {
     /// <summary>
-    /// Job 3 of issue 15: a single measurement as SingleMeasurementController runs it for the online 3-D location
+    /// A single measurement as SingleMeasurementController runs it for the online 3-D location
     /// (BaseLocationDataProvider): SINGLE, BUSY polled until the device is done, then the datasets saved since the
     /// device time of the start, read over function 73 from the stand-in device.
     /// </summary>
@@ -27,7 +27,7 @@ namespace Privilix.Portable.Tests
                 var before = stand.Clock.AddMinutes(-5);
                 var old = Pulses.Concat(Pulses.Select(p => Tuple.Create(1, p.Item2, p.Item3)));
                 PdDatasets.Add(stand, before, PdDatasets.Blocks("GIS-DM", 1, before, old));
-                var controller = new SingleMeasurementController(new DeviceJobTests.Device("GIS-DM", stand.Port));
+                var controller = new SingleMeasurementController(new DeviceModbusTests.Device("GIS-DM", stand.Port));
 
                 var measurement = controller.StartSingleAsync().Result;
 
@@ -45,13 +45,13 @@ namespace Privilix.Portable.Tests
             // BUSY never clears within the wait: no measurement when the wait runs out.
             using (var stand = new StandInDevice(0, false, 1, "GIS-DM") { MeasureTime = TimeSpan.FromHours(1), SinglePulses = Pulses })
             {
-                var controller = new SingleMeasurementController(new DeviceJobTests.Device("GIS-DM", stand.Port)) { WaitDatasetSeconds = 3 };
+                var controller = new SingleMeasurementController(new DeviceModbusTests.Device("GIS-DM", stand.Port)) { WaitDatasetSeconds = 3 };
                 var watch = Stopwatch.StartNew();
                 Assert.Null(controller.StartSingleAsync().Result);
                 Assert.InRange(watch.Elapsed.TotalSeconds, 3, 10);
 
                 // Aborted while the device measures: none, at once.
-                controller = new SingleMeasurementController(new DeviceJobTests.Device("GIS-DM", stand.Port));
+                controller = new SingleMeasurementController(new DeviceModbusTests.Device("GIS-DM", stand.Port));
                 var running = controller.StartSingleAsync();
                 System.Threading.Thread.Sleep(1500);
                 watch.Restart();
@@ -60,10 +60,10 @@ namespace Privilix.Portable.Tests
                 Assert.InRange(watch.Elapsed.TotalSeconds, 0, 1);
             }
 
-            var silent = DeviceJobTests.Silent();
+            var silent = DeviceModbusTests.Silent();
             try
             {
-                var controller = new SingleMeasurementController(new DeviceJobTests.Device("GIS-DM", ((IPEndPoint)silent.LocalEndpoint).Port)) { WaitDatasetSeconds = 5 };
+                var controller = new SingleMeasurementController(new DeviceModbusTests.Device("GIS-DM", ((IPEndPoint)silent.LocalEndpoint).Port)) { WaitDatasetSeconds = 5 };
                 Assert.Null(controller.StartSingleAsync().Result);
             }
             finally

@@ -50,7 +50,7 @@ namespace Privilix.Portable.Tests
                 foreach (var sample in Trace)
                     read.AddRange(BigEndian(BitConverter.GetBytes((float)sample)));
                 stand.Resources[Tuple.Create(Cdm6153045OnlineReader.TdrResource, (ushort)0, (ushort)0)] = read.ToArray();
-                var model = new VLFCalibrationWindowViewModel(new DeviceJobTests.Device("CDM-6/15/30/45", stand.Port), _root, null, 2, null, 100);
+                var model = new VLFCalibrationWindowViewModel(new DeviceModbusTests.Device("CDM-6/15/30/45", stand.Port), _root, null, 2, null, 100);
                 model.Start().Wait();
                 var watch = Stopwatch.StartNew();
                 while (model.Count == 0 && watch.Elapsed < TimeSpan.FromSeconds(10))
