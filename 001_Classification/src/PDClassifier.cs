@@ -24,8 +24,7 @@ namespace Classification
         public double[] CalculateVector(TransferMatrix matrix)
         {
             IFeatureExtracrorResult definition = FeatureExtracror.GetFeatures(matrix);
-            double[] inputVector = definition.GetVector(FeatureExtracror);
-            return inputVector;
+            return definition.GetVector(FeatureExtracror);
         }
         public Network Network { get; private set; }
 

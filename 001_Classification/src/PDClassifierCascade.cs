@@ -30,8 +30,7 @@ namespace Classification
         public double[] CalculateVector(TransferMatrix matrix)
         {
             IFeatureExtracrorResult definition = FeatureExtracror.GetFeatures(matrix);
-            double[] inputVector = definition.GetVector(FeatureExtracror);
-            return inputVector;
+            return definition.GetVector(FeatureExtracror);
         }
         private CascadeSettings CascadeSettings { get; set; }
         internal virtual IFeatureExtracror FeatureExtracror { get; } = new PDFeatureExtracror();

@@ -59,8 +59,7 @@ namespace Classification
         {
             var prop = FeatureExtracror.GetFeatures(matrix);
             if (prop == null) { return null; }
-            var result = GetClass(prop.GetVector(FeatureExtracror));
-            return result;
+            return GetClass(prop.GetVector(FeatureExtracror));
         }
 
         private ClassMapping GetTag(int classId)
@@ -255,8 +254,7 @@ namespace Classification
         {
             var prop = FeatureExtracror.GetFeatures(matrix);
             if (prop == null) { return null; }
-            var result = GetClass(prop.GetVector(FeatureExtracror));
-            return result;
+            return GetClass(prop.GetVector(FeatureExtracror));
         }
 
         private ClassMapping GetTag(int classId)

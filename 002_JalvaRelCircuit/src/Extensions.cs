@@ -249,8 +249,7 @@ namespace JalvaRel.Circuit
         {
             // Atan only returns -90..90 degrees, so opposite directions give the same angle. A
             // vertical item gives ±90, and coincident points give NaN.
-            var angle = Math.Atan((item.P1.Y - item.P0.Y) / (item.P1.X - item.P0.X)).RadianToDegree();
-            return angle;
+            return Math.Atan((item.P1.Y - item.P0.Y) / (item.P1.X - item.P0.X)).RadianToDegree();
         }
         public static double Distance(this Point point, double x, double y) => Math.Sqrt(Math.Pow(point.X - x, 2) + Math.Pow(point.Y - y, 2));
 

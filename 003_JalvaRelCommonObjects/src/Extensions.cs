@@ -92,8 +92,7 @@ namespace JalvaRel.CommonObjects
                 if (Adapter != null)
                 {
                     var r = Adapter.GetRootObjects();
-                    var device = r.SelectMany(o => o.GetInternalDevices()).FirstOrDefault(d => d.DeviceUniqueNumber == deviveUniqueId);
-                    return device;
+                    return r.SelectMany(o => o.GetInternalDevices()).FirstOrDefault(d => d.DeviceUniqueNumber == deviveUniqueId);
                 }
                 return null;
             }

@@ -115,8 +115,7 @@ namespace JalvaRel.Server.DB
                             // the entry is removed.
                             if (errentry.FireAnyEvent(span))
                             {
-                                var er = DataStorageService.Current.AlarmListDevice.Add(deviceId, 0, ((int)messageType), errentry.AlarmListTime, AlarmObject.Device, null);
-                                return er;
+                                return DataStorageService.Current.AlarmListDevice.Add(deviceId, 0, ((int)messageType), errentry.AlarmListTime, AlarmObject.Device, null);
                             }
                             else
                             {

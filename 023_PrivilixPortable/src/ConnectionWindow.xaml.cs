@@ -85,8 +85,7 @@ namespace Privilix.Portable
 			// dialog.
 			try
 			{
-				var ports = SerialPort.GetPortNames();
-				comCombo.ItemsSource = ports;
+				comCombo.ItemsSource = SerialPort.GetPortNames();
 			}
 			catch
 			{

@@ -170,8 +170,7 @@ namespace Privilix.Portable
                 {
                     // Reads start 10 s before the device's last stored time, so records near that
                     // boundary are not missed.
-                    var ct = SettingsManager.GetTime(_folder).Subtract(TimeSpan.FromSeconds(10));
-                    _folder.ParentDevice.LastSeriesTime = ct;
+                    _folder.ParentDevice.LastSeriesTime = SettingsManager.GetTime(_folder).Subtract(TimeSpan.FromSeconds(10));
                     _hasTime = true;
                 }
                 if (!_hasConfig)

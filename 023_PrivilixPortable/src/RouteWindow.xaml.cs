@@ -93,8 +93,7 @@ namespace Privilix.Portable
 					}
 					using (var master = GetMaster())
 					{
-						var routes = RouteFactory.GetRouteList(master, Address(), false);
-						_routes = routes;
+						_routes = RouteFactory.GetRouteList(master, Address(), false);
 						Dispatcher.BeginInvoke(new Action(() =>
 						{
 							// Clearing first makes the tree rebuild even when the same collection

@@ -91,8 +91,7 @@ namespace Privilix.Portable
 
 		public static ModbusMaster CreateMorbusMaster(JalvaRel.IO.IDeviceConnection device)
 		{
-			var port = device.ValdConnection.CreateModbusMaster();
-			return port;
+			return device.ValdConnection.CreateModbusMaster();
 		}
 
 		/// <summary>
@@ -231,8 +230,7 @@ namespace Privilix.Portable
 		{
 			if (string.IsNullOrEmpty(response))
 				return string.Empty;
-			var retmarker = response.Trim().ToUpperInvariant().Replace("DEVICETYPE", string.Empty).Replace(";", string.Empty).Trim();
-			return retmarker;
+			return response.Trim().ToUpperInvariant().Replace("DEVICETYPE", string.Empty).Replace(";", string.Empty).Trim();
 		}
 
 		private static bool CanHandleType(string response, string baseType)

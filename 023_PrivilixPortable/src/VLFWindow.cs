@@ -368,8 +368,7 @@ namespace Privilix.Portable
                     // The click's X position is mapped onto the slider range, so playback jumps to
                     // the clicked point instead of stepping.
                     var pos = e.GetPosition(this.slider);
-                    var val = Privilix.Portable.ViewModels.OnlineTestWindowViewModel.Scale(pos.X, 0, this.slider.ActualWidth, this.slider.Minimum, this.slider.Maximum);
-                    this.ViewModel.SVal = val;
+                    this.ViewModel.SVal = Privilix.Portable.ViewModels.OnlineTestWindowViewModel.Scale(pos.X, 0, this.slider.ActualWidth, this.slider.Minimum, this.slider.Maximum);
                     this.ViewModel.UpdateSlider();
                 }
             }

@@ -209,8 +209,7 @@ namespace DALNORIO.Data
                                 StreamConfirmed = true;
                                 break;
                             case StackCommand.Query:
-                                var r = Encoding.GetString(frame.Payload).StringDeserializeAs<TransportMessage>();
-                                Message = r;
+                                Message = Encoding.GetString(frame.Payload).StringDeserializeAs<TransportMessage>();
                                 break;
                             case StackCommand.Error:
                                 // An Error frame with an empty payload keeps the ErrorMessage

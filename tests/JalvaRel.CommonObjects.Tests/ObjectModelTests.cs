@@ -86,8 +86,7 @@ namespace JalvaRel.CommonObjects.Tests
         [Fact]
         public void RoleManagerFiltersDevicesAndObjects()
         {
-            var adapter = new SiteAdapter();
-            DataSourceAdapter.Current = adapter;
+            DataSourceAdapter.Current = new SiteAdapter();
             LocalRoleManager.UserManagers.Clear();
             var root = DataSourceAdapter.Current.GetRootObjects().Single();
             var devices = root.GetInternalDevices().ToList();

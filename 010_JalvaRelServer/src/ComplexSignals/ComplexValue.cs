@@ -739,8 +739,7 @@ namespace JalvaRel.Server.ComplexSignals
 										// The current Value is compared with the fitted past
 										// value; when no fit is available, the change is reported
 										// as 0.
-										var change = Value - valueIn.Value;
-										return change;
+										return Value - valueIn.Value;
 								}
 								return 0;
 						}

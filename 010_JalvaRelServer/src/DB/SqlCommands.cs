@@ -2495,8 +2495,7 @@ namespace JalvaRel.Server.DB
                     object result = command.ExecuteScalar();
                     if (result is DateTime)
                     {
-                        DateTime dt = (DateTime)result;
-                        return dt;
+                        return (DateTime)result;
                     }
                 }
             }

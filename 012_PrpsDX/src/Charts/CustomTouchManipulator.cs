@@ -90,8 +90,7 @@ namespace JalvaRel.Server.Diagnostic.Charts {
                 // tap can never be a double tap.
                 bool tapsQuickTogether = (timeBetweenTaps != TimeSpan.Zero && timeBetweenTaps < TimeSpan.FromSeconds(0.75));
 
-                bool isDoubleTap = tapsCloseTogether && tapsQuickTogether;
-                return isDoubleTap;
+                return tapsCloseTogether && tapsQuickTogether;
             }
             catch {
                 return false;

@@ -33,8 +33,7 @@ namespace RENVITOR.Data.CB
             var handlePtr = GCHandle.Alloc(data, GCHandleType.Pinned);
             try
             {
-                object result = Marshal.PtrToStructure(handlePtr.AddrOfPinnedObject(), type);
-                return result;
+                return Marshal.PtrToStructure(handlePtr.AddrOfPinnedObject(), type);
             }
             catch (Exception)
             {

@@ -404,8 +404,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
                 _lines.Add(new LineSegment(points[i], true));
             }
             PathFigure pathFigure = new PathFigure(_p0, _lines, true);
-            PathGeometry pathGeometry = new PathGeometry() { Figures = { pathFigure } };
-            return pathGeometry;
+            return new PathGeometry() { Figures = { pathFigure } };
         }
         #endregion Сектора
 

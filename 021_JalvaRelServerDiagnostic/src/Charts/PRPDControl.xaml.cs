@@ -1730,8 +1730,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
                 }
 
                 DataPoint point = _areaSeries.InverseTransform(e.Position);
-                DataPoint current = new DataPoint(CheckPhase(point.X), point.Y);
-                _areaSeries.Points[_areaPointIndex.Value] = current;
+                _areaSeries.Points[_areaPointIndex.Value] = new DataPoint(CheckPhase(point.X), point.Y);
 
                 _lastAreaMoved = DateTime.Now;
                 plot.InvalidatePlot(false);
@@ -1791,8 +1790,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
                 if (Mouse.LeftButton == MouseButtonState.Pressed)
                 {
                     DataPoint point = _areaSeries.InverseTransform(e.Position);
-                    DataPoint current = new DataPoint(CheckPhase(point.X), point.Y);
-                    _areaSeries.Points[_areaPointIndex.Value] = current;
+                    _areaSeries.Points[_areaPointIndex.Value] = new DataPoint(CheckPhase(point.X), point.Y);
                     // Dragging the selection removes any quadrant highlight, because it no longer
                     // matches the area.
                     ClearQuart();

@@ -1958,8 +1958,7 @@ namespace JalvaRel.Server.Diagnostic.Charts {
 
             // The touch may land on any child element, so the search walks up to the enclosing
             // SmallPrpd.
-            var small = dependency.FindVisualParent<SmallPrpd>();
-            return small;
+            return dependency.FindVisualParent<SmallPrpd>();
         }
 
         private void Slider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e) {

@@ -170,8 +170,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
                 OpenFileDialog ofd = new OpenFileDialog() { DefaultExt = ".xml", Filter = "XML (.xml)|*.xml" };
                 if (ofd.ShowDialog().GetValueOrDefault())
                 {
-                    var set = ofd.FileName.FileDeserializeAs<PDSensorPack>();
-                    ViewModel.SensorPack = set;
+                    ViewModel.SensorPack = ofd.FileName.FileDeserializeAs<PDSensorPack>();
                     await this.SaveHandler(ViewModel.SensorPack);
                     await this.ViewModel.Calculate(cube);
                 }

@@ -75,8 +75,7 @@ namespace Privilix.Portable.DataModel {
         /// </summary>
         public static DeviceMeasurement LoadUnlocked(MeasureInfo info) {
             if(info.Attribute == MeasureAttribute.Runtime) {
-                var content = new DeviceMeasurement(info);
-                return content;
+                return new DeviceMeasurement(info);
             }
             else {
                 var fileName = info.FileName;

@@ -356,8 +356,7 @@ namespace Privilix.Portable.DataModel
 				return null;
 			}
 
-			var mh = browser.ParseHeader(msheader, Time);
-			return mh;
+			return browser.ParseHeader(msheader, Time);
 		}
 
 		public DeviceMeasurement LoadHeader()

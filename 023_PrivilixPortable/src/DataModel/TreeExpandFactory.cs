@@ -142,8 +142,7 @@ namespace Privilix.Portable.DataModel
             string[] relativeParts = new string[relativePath.Count];
             relativePath.CopyTo(relativeParts, 0);
 
-            string newPath = string.Join(System.IO.Path.DirectorySeparatorChar.ToString(), relativeParts);
-            return newPath;
+            return string.Join(System.IO.Path.DirectorySeparatorChar.ToString(), relativeParts);
         }
 
         /// <summary>

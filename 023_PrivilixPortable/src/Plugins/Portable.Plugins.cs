@@ -43,8 +43,7 @@ namespace Privilix.Portable.Plugins
             var header = measurement.Blocks.FirstOrDefault(b => b.Type == (ushort)AR700BlockType.Config);
             if (header != null)
             {
-                var arc = header.GetData().Deserialize<stParameters>();
-                return arc;
+                return header.GetData().Deserialize<stParameters>();
             }
             return null;
         }

@@ -26,8 +26,7 @@ namespace TORROZO.Conversion.Elmerix
         {
             using (var fs = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read))
             {
-                var file = DatFileParser.Parse(fs);
-                return file;
+                return DatFileParser.Parse(fs);
             }
         }
 
@@ -35,8 +34,7 @@ namespace TORROZO.Conversion.Elmerix
         {
             using (var fs = new System.IO.MemoryStream(data))
             {
-                var file = DatFileParser.Parse(fs);
-                return file;
+                return DatFileParser.Parse(fs);
             }
         }
 

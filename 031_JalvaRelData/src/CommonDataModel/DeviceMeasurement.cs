@@ -76,8 +76,7 @@ namespace JalvaRel.Data.CommonDataModel {
                     if(data.Length < 1024) {
                         return;
                     }
-                    var compressed = Block.Compress(data);
-                    b.Data = compressed;
+                    b.Data = Block.Compress(data);
                     b.IsArchived = true;
                     rapacked = true;
                 }
