@@ -30,7 +30,7 @@ namespace Classification
                         avgamp += amp * prpd.Matrix[i, j];
                         rms += (amp * amp) * prpd.Matrix[i, j];
 
-                        count += (double) prpd.Matrix[i, j];
+                        count += prpd.Matrix[i, j];
                         countNzero++;
                     }
                 }

@@ -48,6 +48,6 @@ namespace JalvaRel.CommonObjects
         /// <summary>
         /// Root attributes are read once, when the class is first used, and never reloaded.
         /// </summary>
-        static readonly DbItemCollection<ObjectAttribute> rootAttrebutes = new DbItemCollection<ObjectAttribute>(GetRoot(), false, (System.Func<ObjectAttribute, int>) null);
+        static readonly DbItemCollection<ObjectAttribute> rootAttrebutes = new DbItemCollection<ObjectAttribute>(GetRoot(), false, null);
     }
 }

@@ -95,9 +95,9 @@ namespace JalvaRel.Server
         /// KB per second, for example 2048 bytes in 500 ms gives 4. A ReplyMs of 0 gives infinity
         /// or NaN.
         /// </summary>
-        public double? SpeedS => Modbus == null ? null : (double?)(Modbus.Sent / 1024.0 / (ReplyMs/1000.0)).SmartRound();
+        public double? SpeedS => Modbus == null ? null : (Modbus.Sent / 1024.0 / (ReplyMs / 1000.0)).SmartRound();
 
-        public double? SpeedR => Modbus == null ? null : (double?)(Modbus.Received / 1024.0 / (ReplyMs / 1000.0)).SmartRound();
+        public double? SpeedR => Modbus == null ? null : (Modbus.Received / 1024.0 / (ReplyMs / 1000.0)).SmartRound();
 
         /// <summary>
         /// Returns null when the device id field is missing or blank. Non-numeric fields throw from

@@ -135,7 +135,7 @@ namespace JalvaRel.Server
                         table.Header.Units = matrix.IsHf ? TablePRPDHeaderUnits.UnitsHFSensors : TablePRPDHeaderUnits.UnitsH1U1;
                         foreach (var point in matrix.Items)
                         {
-                            var x = Scale(point.X, 0, (double) table.Header.Mx, 0, 360);
+                            var x = Scale(point.X, 0, table.Header.Mx, 0, 360);
                             x = x.ShiftPhase(matrix.ChannelShift);
                             if(matrix.AdditionalShift != null)
                             {

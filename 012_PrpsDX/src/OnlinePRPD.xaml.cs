@@ -17,10 +17,10 @@ namespace PrpsDX
     {
         public static Color Interpolate(Color color1, Color color2, double t)
         {
-            double a = (double)color1.A * (1.0 - t) + (double)color2.A * t;
-            double r = (double)color1.R * (1.0 - t) + (double)color2.R * t;
-            double g = (double)color1.G * (1.0 - t) + (double)color2.G * t;
-            double b = (double)color1.B * (1.0 - t) + (double)color2.B * t;
+            double a = color1.A * (1.0 - t) + color2.A * t;
+            double r = color1.R * (1.0 - t) + color2.R * t;
+            double g = color1.G * (1.0 - t) + color2.G * t;
+            double b = color1.B * (1.0 - t) + color2.B * t;
             // Channels are truncated, not rounded, so a blend of 0.5 between 0 and 255 gives 127.
             return Color.FromArgb((byte)a, (byte)r, (byte)g, (byte)b);
         }
@@ -38,7 +38,7 @@ namespace PrpsDX
                 // At the last index the position equals the final anchor, so the upper neighbour
                 // is clamped to avoid reading past the array.
                 int num3 = (num2 + 1 < colors.Length) ? (num2 + 1) : num2;
-                array[i] = Interpolate(colors[num2], colors[num3], num - (double)num2);
+                array[i] = Interpolate(colors[num2], colors[num3], num - num2);
             }
             return array;
         }
@@ -159,7 +159,7 @@ namespace PrpsDX
 
                 // The model is mutated on the calling thread under the lock, but the view is
                 // invalidated only on the UI thread. The lock is released before this await.
-                await this.Dispatcher.BeginInvoke((Action)SyncRefresh);
+                await this.Dispatcher.BeginInvoke(SyncRefresh);
 
                 RedrawWatch.Restart();
             }
@@ -259,7 +259,7 @@ namespace PrpsDX
                     }
                 }
 
-                await this.Dispatcher.BeginInvoke((Action)SyncRefresh);
+                await this.Dispatcher.BeginInvoke(SyncRefresh);
 
                 RedrawWatch.Restart();
             }

@@ -71,14 +71,14 @@ namespace TR60.Core
                     // multiLocationCalc returns a new array, replacing the caller's Location;
                     // index 3 is set afterwards so it reports 2 rather than the 1.0 built in.
                     Location = multiLocationCalc(tempPos_Loc, DelayVals, CH56, CH56Location, true);
-                    Location[3] = (double)(2.0);
+                    Location[3] = 2.0;
                 }
                 else
                 {
                     Location[0] = Multiplier * tempPos_Loc[0][0];
                     Location[1] = Multiplier * tempPos_Loc[0][1];
                     Location[2] = Multiplier * tempPos_Loc[0][2];
-                    Location[3] = (double)(1.0);
+                    Location[3] = 1.0;
                 }
                 IsFound = true;
             }
@@ -112,14 +112,14 @@ namespace TR60.Core
                     {
                         Console.WriteLine("Multiple Locations found");
                         Location = multiLocationCalc(tempPos_Loc, DelayVals, CH56, CH56Location, false);
-                        Location[3] = (double)(4.0);
+                        Location[3] = 4.0;
                     }
                     else
                     {
                         Location[0] = Multiplier * tempPos_Loc[0][0];
                         Location[1] = Multiplier * tempPos_Loc[0][1];
                         Location[2] = Multiplier * tempPos_Loc[0][2];
-                        Location[3] = (double)(3.0);
+                        Location[3] = 3.0;
                     }
                     IsFound = true;
                 }
@@ -187,7 +187,7 @@ namespace TR60.Core
                         Location[0] = Multiplier * exactLocationDecoded[0];
                         Location[1] = Multiplier * exactLocationDecoded[1];
                         Location[2] = Multiplier * exactLocationDecoded[2];
-                        Location[3] = (double)5.0;
+                        Location[3] = 5.0;
                         IsFound = true;
                     }
                 }

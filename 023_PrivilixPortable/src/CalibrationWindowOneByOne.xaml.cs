@@ -137,11 +137,11 @@ namespace Privilix.Portable
             {
                 // Runs on every path, including the early return for an unsupported device and
                 // load failures, so the busy indicator is always cleared.
-                this.Dispatcher.Invoke((Action)(() =>
+                this.Dispatcher.Invoke(() =>
                 {
                     this.CanStart = true;
                     this.simpleIndicator.IsBusy = false;
-                }));
+                });
             }
         }
 
@@ -374,9 +374,10 @@ namespace Privilix.Portable
             }
             finally
             {
-                this.Dispatcher.BeginInvoke((Action)(() => {
+                this.Dispatcher.BeginInvoke(() =>
+                {
                     this.simpleIndicator.IsBusy = false;
-                }));
+                });
             }
         }
 

@@ -248,7 +248,7 @@ namespace Privilix.Portable
                     // Started before the blocking Invoke so the poller can find the editor while
                     // ShowExternalSettings is still open.
                     Task.Factory.StartNew(SetupExternalWindow);
-                    Dispatcher.Invoke((Action<byte[], string>)ShowExpernalWindow, config, typeOverride);
+                    Dispatcher.Invoke(ShowExpernalWindow, config, typeOverride);
 
                 }
                 else
@@ -260,7 +260,7 @@ namespace Privilix.Portable
                     if (block != null)
                     {
                         Task.Factory.StartNew(SetupExternalWindow);
-                        Dispatcher.Invoke((Action<byte[], string>)ShowExpernalWindow, block.GetData(), string.Empty);
+                        Dispatcher.Invoke(ShowExpernalWindow, block.GetData(), string.Empty);
                     }
                     else
                     {

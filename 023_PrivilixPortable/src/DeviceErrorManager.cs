@@ -61,7 +61,7 @@ namespace Privilix.Portable
 
             return reg != null
                 ? (ushort)reg.Register
-                : (ushort?)null;
+                : null;
         }
 
         public static List<string> GetMessage(string deviceType, ushort value)

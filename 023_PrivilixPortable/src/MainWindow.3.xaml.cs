@@ -247,7 +247,7 @@ namespace Privilix.Portable
                 {
                     // The label is a UI element, so it is updated through the dispatcher. All
                     // failures are swallowed and the label simply stays hidden.
-                    base.Dispatcher.BeginInvoke((Action<string>)delegate (string v)
+                    base.Dispatcher.BeginInvoke(delegate (string v)
                     {
                         try
                         {
@@ -402,7 +402,7 @@ namespace Privilix.Portable
                         {
                             // Selection and focus are queued on the dispatcher because the TextBox
                             // only becomes usable after the edit template has been applied.
-                            base.Dispatcher.BeginInvoke((Action<TextBox>)delegate (TextBox control)
+                            base.Dispatcher.BeginInvoke(delegate (TextBox control)
                             {
                                 try
                                 {

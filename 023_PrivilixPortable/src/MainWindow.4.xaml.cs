@@ -339,7 +339,8 @@ namespace Privilix.Portable
             {
                 // Invoke is synchronous, so the error box is shown before the finally block clears
                 // the busy indicator.
-                this.Dispatcher.Invoke((Action<Exception>)delegate (Exception e) {
+                this.Dispatcher.Invoke(delegate (Exception e)
+                {
                     MessageBox.Show(e.Message, Title, MessageBoxButton.OK, MessageBoxImage.Error);
                 }, ex);
             }

@@ -321,7 +321,7 @@ namespace Privilix.Portable
                         var ci = (int) Scale(val, mn, mx, 0, _palette.Length - 1);
                         // Alpha fades from 10 to 255 as _factor goes from 0 to 1.
                         var bb = new SolidColorBrush(
-                            Color.FromArgb((byte) Scale((double) _factor, 0, 1, 10, 255), _palette[ci].R, _palette[ci].G,
+                            Color.FromArgb((byte) Scale(_factor, 0, 1, 10, 255), _palette[ci].R, _palette[ci].G,
                                 _palette[ci].B));
                         drawingContext.DrawRoundedRectangle(bb,
                             new Pen(Brushes.White, 4),

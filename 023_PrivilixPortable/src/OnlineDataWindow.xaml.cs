@@ -230,10 +230,10 @@ namespace Privilix.Portable
 
         private void _loop_Started(object sender, EventArgs e)
         {
-            Dispatcher.BeginInvoke((Action)(() =>
+            Dispatcher.BeginInvoke(() =>
             {
                 runtimeChannel.IsFiltered = null;
-            }));
+            });
         }
 
         /// <summary>

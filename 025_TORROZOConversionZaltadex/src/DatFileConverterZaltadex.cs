@@ -199,7 +199,7 @@ namespace TORROZO.Conversion.Zaltadex
             if (pdexpert != null)
             {
                 foreach (var item in pdexpert)
-                    acFeaturePattern.PDTypeProbability[(int)item.Key] = (byte)item.Value;
+                    acFeaturePattern.PDTypeProbability[(int)item.Key] = item.Value;
             }
             DatFileUtils.CheckPrpb(acFeaturePattern.PDTypeProbability);
 
@@ -228,7 +228,7 @@ namespace TORROZO.Conversion.Zaltadex
             if (pdexpert != null)
             {
                 foreach (var item in pdexpert)
-                    acPhasePattern.PDTypeProbability[(int)item.Key] = (byte)item.Value;
+                    acPhasePattern.PDTypeProbability[(int)item.Key] = item.Value;
             }
             DatFileUtils.CheckPrpb(acPhasePattern.PDTypeProbability);
 
@@ -276,7 +276,7 @@ namespace TORROZO.Conversion.Zaltadex
             if (pdexpert != null)
             {
                 foreach (var item in pdexpert)
-                    acFlyPattern.PDTypeProbability[(int)item.Key] = (byte)item.Value;
+                    acFlyPattern.PDTypeProbability[(int)item.Key] = item.Value;
             }
             DatFileUtils.CheckPrpb(acFlyPattern.PDTypeProbability);
 
@@ -357,7 +357,7 @@ namespace TORROZO.Conversion.Zaltadex
                 if (pdexpert != null)
                 {
                     foreach (var item in pdexpert)
-                        acWaveform.PDTypeProbability[(int)item.Key] = (byte)item.Value;
+                        acWaveform.PDTypeProbability[(int)item.Key] = item.Value;
                 }
 
                 DatFileUtils.CheckPrpb(acWaveform.PDTypeProbability);
@@ -639,7 +639,7 @@ namespace TORROZO.Conversion.Zaltadex
             if (pdexpert != null)
             {
                 foreach (var item in pdexpert)
-                    prpdData.PDTypeProbability[(int)item.Key] = (byte)item.Value;
+                    prpdData.PDTypeProbability[(int)item.Key] = item.Value;
             }
             DatFileUtils.CheckPrpb(prpdData.PDTypeProbability);
             int[,] matrixPRPD = new int[prpdData.m, prpdData.n];
@@ -727,7 +727,7 @@ namespace TORROZO.Conversion.Zaltadex
             if (pdexpert != null)
             {
                 foreach (var item in pdexpert)
-                    prpsData.PDTypeProbability[(int)item.Key] = (byte)item.Value;
+                    prpsData.PDTypeProbability[(int)item.Key] = item.Value;
             }
             DatFileUtils.CheckPrpb(prpsData.PDTypeProbability);
 

@@ -645,9 +645,9 @@ namespace DALNORIO.Data
                         return FirCoefficients.BandStop(SAMPLINGRATE, settings.CutoffLow, settings.CutoffHigh, HALFORDER);
                     case DALNORIOFirFilterType.HighPass:
                         if (settings.CutoffLow > SAMPLINGRATE / 2) { return null; }
-                        return FirCoefficients.HighPass(SAMPLINGRATE, (double)settings.CutoffLow, HALFORDER);
+                        return FirCoefficients.HighPass(SAMPLINGRATE, settings.CutoffLow, HALFORDER);
                     case DALNORIOFirFilterType.LowPass:
-                        return FirCoefficients.LowPass(SAMPLINGRATE, (double)settings.CutoffHigh, 1.0, HALFORDER);
+                        return FirCoefficients.LowPass(SAMPLINGRATE, settings.CutoffHigh, 1.0, HALFORDER);
                     default:
                         return null;
 

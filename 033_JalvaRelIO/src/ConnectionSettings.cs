@@ -108,7 +108,7 @@ namespace JalvaRel.IO
                 case ConnectionType.TCPIP:
                 case ConnectionType.TCPClient:
                     var client = Connect();
-                    master = Protocol == Protocol.ModbusRtu ? (ModbusMaster)ModbusSerialMaster.CreateRtu(client) : ModbusIpMaster.CreateIp(client);
+                    master = Protocol == Protocol.ModbusRtu ? ModbusSerialMaster.CreateRtu(client) : ModbusIpMaster.CreateIp(client);
                     break;
                 default:
                     throw new NotSupportedException($"{Type} connections are not made by this program.");

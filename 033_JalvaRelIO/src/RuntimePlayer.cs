@@ -68,7 +68,7 @@ namespace JalvaRel.IO
         /// <summary>
         /// The frames recorded so far (recording); the frames of the index (converted recording); else null.
         /// </summary>
-        public int? IndexCount => _recording ? _appended : File.IsConverted ? Index.Count : (int?)null;
+        public int? IndexCount => _recording ? _appended : File.IsConverted ? Index.Count : null;
 
         public DateTime Min => Index.Count > 0 ? Index[0].Item1 : Created;
 

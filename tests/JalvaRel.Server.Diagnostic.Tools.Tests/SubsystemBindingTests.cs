@@ -67,7 +67,7 @@ namespace JalvaRel.Server.Diagnostic.Tools.Tests
                 SqlCommands.SetStandAloneSettings(new List<StandAloneSetting> { new StandAloneSetting { IdStandAlone = id, Key = "T1", Value = "25" } });
 
                 // The editor's reset of one setting: its row goes, the subsystem's own value shows again.
-                SqlCommands.DeleteStandAloneSettings((uint)id, "T1");
+                SqlCommands.DeleteStandAloneSettings(id, "T1");
                 var report = new SubsystemReport();
                 report.Load(CultureInfo.InvariantCulture);
 

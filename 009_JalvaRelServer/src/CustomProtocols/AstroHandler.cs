@@ -644,7 +644,7 @@ namespace JalvaRel.Server.CustomProtocols
                     data = master.ReadInputRegisters(
                         device.Info.Address,
                         (ushort)Math.Round(i + dist),
-                        (ushort)100);
+                        100);
                     var data2 = new short[data.Length];
                     // Reinterprets each unsigned register as a signed 16-bit value, so that
                     // negative temperatures keep their sign. A raw 0xFF9C becomes -100, which is

@@ -67,7 +67,7 @@ namespace JalvaRel.Server.CustomProtocols
                             // Register index times DistanceResolution gives the distance in whole
                             // units, e.g. index 250 at 0.4 gives 100.
                             var dist = (uint)Math.Round((i + j) * res);
-                            var temp = (double)results[j] / 100.0;
+                            var temp = results[j] / 100.0;
                             values.Add(new DB.DistValue(dist, temp));
                         }
                     }

@@ -185,7 +185,7 @@ namespace JalvaRel.Server.DB
 
             var pulse = new PdChannelCollection<IComplexPulse>()
             {
-                MaxChannels = (int)blocks.Count,
+                MaxChannels = blocks.Count,
                 PhaseShift = 0,
                 Period = 0.02,
             };

@@ -48,8 +48,8 @@ namespace JalvaRel.Server.Decimation
                 {
                     // The merged amplitude range is the union of the ranges of records where the
                     // channel was on.
-                    float min = allData.Select(j => j.Header.PDTableParam[i]).Where(j => j.On > 0).Min(j => (float)j.Min);
-                    float max = allData.Select(j => j.Header.PDTableParam[i]).Where(j => j.On > 0).Max(j => (float)j.Max);
+                    float min = allData.Select(j => j.Header.PDTableParam[i]).Where(j => j.On > 0).Min(j => j.Min);
+                    float max = allData.Select(j => j.Header.PDTableParam[i]).Where(j => j.On > 0).Max(j => j.Max);
 
                     double averages = 0;
                     double amp = 0;
@@ -65,10 +65,10 @@ namespace JalvaRel.Server.Decimation
                         averages += pd.Header.PDTableParam[i].PRPDAvgs;
                         // Scalar values are weighted by PRPDAvgs, so a record with 30 averages
                         // counts three times one with 10.
-                        amp += pd.Header.PDTableParam[i].Amplitude * (float)pd.Header.PDTableParam[i].PRPDAvgs;
-                        pdi += pd.Header.PDTableParam[i].PDI * (float)pd.Header.PDTableParam[i].PRPDAvgs;
-                        energy += pd.Header.PDTableParam[i].Energy * (float)pd.Header.PDTableParam[i].PRPDAvgs;
-                        q02mv += pd.Header.PDTableParam[i].Q02mV * (float)pd.Header.PDTableParam[i].PRPDAvgs;
+                        amp += pd.Header.PDTableParam[i].Amplitude * pd.Header.PDTableParam[i].PRPDAvgs;
+                        pdi += pd.Header.PDTableParam[i].PDI * pd.Header.PDTableParam[i].PRPDAvgs;
+                        energy += pd.Header.PDTableParam[i].Energy * pd.Header.PDTableParam[i].PRPDAvgs;
+                        q02mv += pd.Header.PDTableParam[i].Q02mV * pd.Header.PDTableParam[i].PRPDAvgs;
 
                         // Each record's amplitude bins are mapped onto the merged range: bin to
                         // value by that record's Min/Max, then value to bin by the union range.
@@ -127,7 +127,7 @@ namespace JalvaRel.Server.Decimation
                             stream.WriteByte((byte)phase);
                             stream.WriteByte((byte)att);
                             // Counts above 65535 are clamped to 65535.
-                            stream.Write(BitConverter.GetBytes((ushort)Math.Min((uint)ushort.MaxValue, data[phase, att])), 0, 2);
+                            stream.Write(BitConverter.GetBytes((ushort)Math.Min(ushort.MaxValue, data[phase, att])), 0, 2);
                         }
                     }
                 }

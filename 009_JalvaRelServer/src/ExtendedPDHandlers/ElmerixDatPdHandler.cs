@@ -49,7 +49,7 @@ namespace JalvaRel.Server.ExtendedPDHandlers
 					Q02Jump = new double[4]
 				};
 				// Параметры синхронизации
-				ushort sourcePd = (ushort)1;
+				ushort sourcePd = 1;
 				double scale = 1.0;
 
 				int index = 0;

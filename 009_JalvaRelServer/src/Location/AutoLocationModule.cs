@@ -57,7 +57,7 @@ namespace JalvaRel.Server.Location
                 var result = new PulseGroup();
                 foreach (var item in deviceData)
                 {
-                    var channelData = item.Item2.Values.FirstOrDefault(c => c.IsEnabled && c.Number == (long)id.C);
+                    var channelData = item.Item2.Values.FirstOrDefault(c => c.IsEnabled && c.Number == id.C);
                     if (channelData != null)
                     {
                         double amp;

@@ -419,7 +419,7 @@ namespace JalvaRel.Server.DB
                                 if (Device.Registers.Any(r => r.HasChanges))
                                 {
                                     ExecutionState newState = data.BlockResult == null ? new ExecutionState() { GotResult = false } :
-                                        new ExecutionState() { GotResult = true, IsResultNew = true, Time = ((Function73Result)data.BlockResult).Time };
+                                        new ExecutionState() { GotResult = true, IsResultNew = true, Time = data.BlockResult.Time };
 
                                     StartDiagnostic(newState, Device.Registers, Device.Registers, true, _registerPostProcessors.OfType<BaseItemProcessor>().FirstOrDefault());
                                 }

@@ -81,30 +81,30 @@ namespace JalvaRel.Server.DB
         /// </summary>
         public static ulong ToUInt64(ushort HiHi, ushort HiLo, ushort LoHi, ushort LoLo, float A, float B)
         {
-            return Convert.ToUInt64((float)BitConverter.ToUInt64(new byte[8] { (byte)(HiHi), (byte)(HiHi >> 8), (byte)(HiLo), (byte)(HiLo >> 8), (byte)(LoHi), (byte)(LoHi >> 8), (byte)(LoLo), (byte)(LoLo >> 8) }, 0) * A + B);
+            return Convert.ToUInt64(BitConverter.ToUInt64(new byte[8] { (byte)(HiHi), (byte)(HiHi >> 8), (byte)(HiLo), (byte)(HiLo >> 8), (byte)(LoHi), (byte)(LoHi >> 8), (byte)(LoLo), (byte)(LoLo >> 8) }, 0) * A + B);
         }
 
         #region Modbus Writters
 
         public static ushort FromUInt8(byte value)
         {
-            return (ushort)value;
+            return value;
         }
 
         public static ushort FromInt8(sbyte value)
         {
             // Goes through byte so -1 becomes 0x00FF instead of sign-extending to 0xFFFF.
-            return (ushort)((byte)value);
+            return (byte)value;
         }
 
         public static ushort FromInt16(short value)
         {
-            return (ushort)BitConverter.ToUInt16(BitConverter.GetBytes(value), 0);
+            return BitConverter.ToUInt16(BitConverter.GetBytes(value), 0);
         }
 
         public static ushort[] FromInt32(int value)
         {
-            uint temp = (uint)BitConverter.ToUInt32(BitConverter.GetBytes(value), 0);
+            uint temp = BitConverter.ToUInt32(BitConverter.GetBytes(value), 0);
             // Low word first, at index 0; the high word goes to index 1.
             ushort[] Result = new ushort[2] { 0, (ushort)(temp >> 16) };
             Result[0] = (ushort)temp;
@@ -126,7 +126,7 @@ namespace JalvaRel.Server.DB
         {
             if (A != 0)
                 value = (value - B) / A;
-            uint temp = (uint)BitConverter.ToUInt32(BitConverter.GetBytes(value), 0);
+            uint temp = BitConverter.ToUInt32(BitConverter.GetBytes(value), 0);
             return new ushort[2] { (ushort)(temp >> 16), (ushort)temp };
         }
 

@@ -218,12 +218,12 @@ namespace JalvaRel.Server.DB
                     }
                 case DataTypeModbus.i_8:
                     {
-                        master.WriteSingleRegister(deviceAddress, start, (ushort)Convert.ToByte(Math.Round(input)));
+                        master.WriteSingleRegister(deviceAddress, start, Convert.ToByte(Math.Round(input)));
                         break;
                     }
                 case DataTypeModbus.i_16:
                     {
-                        master.WriteSingleRegister(deviceAddress, start, (ushort)Convert.ToUInt16(Math.Round(input)));
+                        master.WriteSingleRegister(deviceAddress, start, Convert.ToUInt16(Math.Round(input)));
                         break;
                     }
                 case DataTypeModbus.u_i16:
@@ -340,7 +340,7 @@ namespace JalvaRel.Server.DB
         {
             foreach (var entry in map
                 .Where(r => r.Value.HasValue)
-                .Join(items, a => a.Address + 1, b => (uint)(ushort)(b.Address + shift), (a, b) => new
+                .Join(items, a => a.Address + 1, b => (ushort)(b.Address + shift), (a, b) => new
                 {
                     current = a,
                     next = a == null ? null : map.Next(a.Address),
@@ -394,12 +394,12 @@ namespace JalvaRel.Server.DB
                             {
                                 // The float cast keeps only 24 bits of precision, so counts above
                                 // 16,777,216 are rounded.
-                                entry.item.Value = (float)CustomConvert.ToUInt32(entry.current.Value.Value, entry.next.Value.Value) * entry.item.A + entry.item.B;
+                                entry.item.Value = CustomConvert.ToUInt32(entry.current.Value.Value, entry.next.Value.Value) * entry.item.A + entry.item.B;
                                 break;
                             }
                         case DataTypeModbus.i_32i:
                             {
-                                entry.item.Value = (float)CustomConvert.ToUInt32I(entry.current.Value.Value, entry.next.Value.Value) * entry.item.A + entry.item.B;
+                                entry.item.Value = CustomConvert.ToUInt32I(entry.current.Value.Value, entry.next.Value.Value) * entry.item.A + entry.item.B;
                                 break;
                             }
                         case DataTypeModbus.u_i32:
@@ -426,14 +426,14 @@ namespace JalvaRel.Server.DB
                             {
                                 // Registers at +2 and +3 come through AddAddr. If either lacks a
                                 // value, .Value throws and the catch skips the item.
-                                entry.item.Value = (float)CustomConvert.ToInt64(entry.current.Value.Value, entry.next.Value.Value
+                                entry.item.Value = CustomConvert.ToInt64(entry.current.Value.Value, entry.next.Value.Value
                                 , map.AddAddr(entry.current.Address, 2).Value.Value, map.AddAddr(entry.current.Address, 3).Value.Value, entry.item.A, entry.item.B);
                                 break;
                             }
                         case DataTypeModbus.i_64:
                         case DataTypeModbus.i_64_invalid:
                             {
-                                entry.item.Value = (float)CustomConvert.ToUInt64(entry.current.Value.Value, entry.next.Value.Value
+                                entry.item.Value = CustomConvert.ToUInt64(entry.current.Value.Value, entry.next.Value.Value
                                 , map.AddAddr(entry.current.Address, 2).Value.Value, map.AddAddr(entry.current.Address, 3).Value.Value, entry.item.A, entry.item.B);
                                 break;
                             }

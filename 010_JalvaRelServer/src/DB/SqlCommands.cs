@@ -3148,7 +3148,7 @@ namespace JalvaRel.Server.DB
 
             // The abs_change setting is applied to each register that has one; the others keep
             // their default.
-            foreach (var i in device.Registers.Join(abcChangeList, a => a.Id, b => (long)b.Item1, (a, b) => new { A = a, B = b }))
+            foreach (var i in device.Registers.Join(abcChangeList, a => a.Id, b => b.Item1, (a, b) => new { A = a, B = b }))
             {
                 i.A.AbsChange = i.B.Item2;
             }

@@ -175,7 +175,7 @@ namespace JalvaRel.Server.DeviceLog
                 // Reads one register more than Size/2, so an odd Size is still fully covered.
                 var logRaw = context.Master.ReadHoldingRegisters(context.Device.Address, 1800, (ushort)(stCdmLog.Size / 2 + 1));
                 stCdmLog data = Invert(logRaw).Deserialize<stCdmLog>();
-                DeviceLogEntry entry = new DeviceLogEntry() { Id = id, Time = GetTimeString(data.TimeFirst), LastTime = GetTimeString(data.TimeLast), Repeat = (int)data.EventCount, Code = (int)data.Code };
+                DeviceLogEntry entry = new DeviceLogEntry() { Id = id, Time = GetTimeString(data.TimeFirst), LastTime = GetTimeString(data.TimeLast), Repeat = (int)data.EventCount, Code = data.Code };
                 
                 string desc;
                 if (stCdmLog.ErrorCodes.TryGetValue(data.Code, out desc))
@@ -253,7 +253,7 @@ namespace JalvaRel.Server.DeviceLog
                     context.Master.WriteSingleRegister(context.Device.Address, 50009, (ushort)id);
                     var logRaw = context.Master.ReadHoldingRegisters(context.Device.Address, 50011, (ushort)(stLogData.Size / 2 + 1));
                     stLogData data = Invert(logRaw).Deserialize<stLogData>();
-                    DeviceLogEntry entry = new DeviceLogEntry() { Id = (int)data.LogID, Time = data.Time, LastTime = data.LastTime, Repeat = (int)data.RepeatCnt, Code = (int)data.LogCode };
+                    DeviceLogEntry entry = new DeviceLogEntry() { Id = (int)data.LogID, Time = data.Time, LastTime = data.LastTime, Repeat = (int)data.RepeatCnt, Code = data.LogCode };
                     string desc;
                     if (GetErrorCodeDescription(data.LogCode, out desc))
                     {

@@ -505,8 +505,8 @@ WHERE        (dat_device.unique_number = @uniqueKey)", conn))
                                             // t_col and t_row can be NULL and then map to a null
                                             // Column or Row; other columns are read without a null
                                             // check.
-                                            repEl.Column = r.IsNull("t_col") ? (int?) null : r.GetCellAs<int>("t_col");
-                                            repEl.Row = r.IsNull("t_row") ? (int?) null : r.GetCellAs<int>("t_row");
+                                            repEl.Column = r.IsNull("t_col") ? null : r.GetCellAs<int>("t_col");
+                                            repEl.Row = r.IsNull("t_row") ? null : r.GetCellAs<int>("t_row");
                                             repEl.Order = r.GetCellAs<int>("out_order");
 
                                             rep.Elements.Add(repEl);

@@ -119,7 +119,7 @@ namespace JalvaRel.Server.PostProcessors
                                         // Pair key is the control register address so the control
                                         // register itself stays visible even if it belongs to the
                                         // banned group.
-                                        bannedGroups.Add(new KeyValuePair<uint, long>((uint)ga.RegisterValue.Address, ga.GroupId));
+                                        bannedGroups.Add(new KeyValuePair<uint, long>(ga.RegisterValue.Address, ga.GroupId));
                                     }
                                 }
                                 else
@@ -129,7 +129,7 @@ namespace JalvaRel.Server.PostProcessors
                                     {
                                         // Example: rule value 1, register reads 0, so the group is
                                         // banned; a reading of 1 keeps it.
-                                        bannedGroups.Add(new KeyValuePair<uint, long>((uint)ga.RegisterValue.Address, ga.GroupId));
+                                        bannedGroups.Add(new KeyValuePair<uint, long>(ga.RegisterValue.Address, ga.GroupId));
                                     }
                                 }
                             }
@@ -178,7 +178,7 @@ namespace JalvaRel.Server.PostProcessors
                 IEnumerable<ushort> ignore = DeviceConditionPostProcessor.GetIgnoreList(device);
                 // Join matches every register sharing an ignored address, so duplicate addresses
                 // are all marked.
-                var z2 = ignore.Join(device.Registers, a => (uint)a, b => b.Address, (a, b) => new { a, b });
+                var z2 = ignore.Join(device.Registers, a => a, b => b.Address, (a, b) => new { a, b });
                 foreach (var r in z2)
                 {
                     // Invalid is set here but never cleared anywhere in this code.

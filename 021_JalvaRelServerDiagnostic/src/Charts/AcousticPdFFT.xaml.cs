@@ -222,7 +222,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
 
                 // Frequency step per FFT bin. With a 3000000 Hz rate and 4096 bins, each bin is
                 // about 732.4 Hz wide.
-                double k = (double)_samplingRate / (double)_input.Length;
+                double k = _samplingRate / (double)_input.Length;
                 double cur = 0.0;
                 double max = 0.0;
                 // Only the lower half of the spectrum is plotted, since for real input the upper
@@ -504,7 +504,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
                 // Converts the marker frequencies in Hz into bin indices. This uses the same bin
                 // width as the plot, so _input must still be the array that the markers were
                 // placed on.
-                double fk = (double)_samplingRate / (double)_input.Length;
+                double fk = _samplingRate / (double)_input.Length;
                 for (int j = 0; j < arr.Length; j++)
                 {
                     arr[j] = arr[j] / fk;

@@ -202,9 +202,9 @@ namespace JalvaRel.Server.Diagnostic.Charts
             // When both this device and others have segments on the channel and this device's
             // farthest segment end lies beyond the others', joints are measured from the opposite
             // end.
-            if (this.DeviceId.HasValue && segs.Any(i => (long)i.DeviceId == this.DeviceId.Value) && segs.Any(i => (long)i.DeviceId != this.DeviceId.Value))
+            if (this.DeviceId.HasValue && segs.Any(i => i.DeviceId == this.DeviceId.Value) && segs.Any(i => i.DeviceId != this.DeviceId.Value))
             {
-                inMainPath = !(segs.Where(i => (long)i.DeviceId == this.DeviceId.Value).Max(i => Math.Max(i.From, i.To)) > segs.Where(i => (long)i.DeviceId != this.DeviceId.Value).Max(i => Math.Max(i.From, i.To)));
+                inMainPath = !(segs.Where(i => i.DeviceId == this.DeviceId.Value).Max(i => Math.Max(i.From, i.To)) > segs.Where(i => i.DeviceId != this.DeviceId.Value).Max(i => Math.Max(i.From, i.To)));
             }
 
             var items = new List<KeyValuePair<JalvaRel.CommonObjects.DistJoint, double>>();

@@ -250,7 +250,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
             LocationTreeItem item;
             var sameDeviceId = false;
             var pos = _lineSettings.FirstOrDefault(l =>
-                l.Segments.Any(s => DeviceId != null && (long)s.DeviceId == DeviceId.Value && s.Channel == channel));
+                l.Segments.Any(s => DeviceId != null && s.DeviceId == DeviceId.Value && s.Channel == channel));
             if (pos == null)
             {
                 // With no line settings for this device and channel, the requested distance is
@@ -260,11 +260,11 @@ namespace JalvaRel.Server.Diagnostic.Charts
 
             pos.GetDistanceForCable(DeviceId.Value, (int)channel, out var @from, out var to);
             var segments = pos.Segments.OrderBy(s => Math.Min(s.From, s.To)).ToList();
-            if (DeviceId != null && segments.Any(s => (long)s.DeviceId == DeviceId.Value) &&
-                segments.Any(s => (long)s.DeviceId != DeviceId.Value))
+            if (DeviceId != null && segments.Any(s => s.DeviceId == DeviceId.Value) &&
+                segments.Any(s => s.DeviceId != DeviceId.Value))
             {
-                var currentMax = segments.Where(s => (long)s.DeviceId == DeviceId.Value).Max(i => Math.Max(i.From, i.To));
-                var alienMax = segments.Where(s => (long)s.DeviceId != DeviceId.Value).Max(i => Math.Max(i.From, i.To));
+                var currentMax = segments.Where(s => s.DeviceId == DeviceId.Value).Max(i => Math.Max(i.From, i.To));
+                var alienMax = segments.Where(s => s.DeviceId != DeviceId.Value).Max(i => Math.Max(i.From, i.To));
                 sameDeviceId = currentMax > alienMax;
             }
             
@@ -1843,7 +1843,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
                     var wnd = new GISLocationWindowAdd(settings, false,
                         e.Tag.IsElement && (e.Tag.Current.Type == LocationTreeItemType.Start || e.Tag.Current.Type==LocationTreeItemType.End))
                     {
-                        Owner = Window.GetWindow((DependencyObject) this)
+                        Owner = Window.GetWindow(this)
                     };
                     if (wnd.ShowDialog() == true)
                     {

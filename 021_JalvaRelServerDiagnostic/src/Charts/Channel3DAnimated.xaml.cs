@@ -430,7 +430,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
                                 {
                                     Amp = (float)(p.ActualAmplitude * factor),
                                     Phase = (float)data.GetPhase(p.Phase, channel),
-                                    Period = (float)p.SinCount
+                                    Period = p.SinCount
                                 }).ToArray(), Math.Max(data.Freq, 10), null, data);
         }
 

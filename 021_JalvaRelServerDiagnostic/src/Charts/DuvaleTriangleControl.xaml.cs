@@ -36,7 +36,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
 
             // The same DuvaleArea instances are the polygon tags and the list items, so setting
             // IsOpen on a tag opens the matching list row's popup.
-            list.ItemsSource = (System.Collections.IEnumerable)_areas;
+            list.ItemsSource = _areas;
             plot.SetCustomController();
         }
 
@@ -325,11 +325,11 @@ namespace JalvaRel.Server.Diagnostic.Charts
             return new Point
             {
                 X =
-                    (double)(int)(
+                    (int)(
                      (cosTheta * (pointToRotate.X - centerPoint.X) -
                      sinTheta * (pointToRotate.Y - centerPoint.Y) + centerPoint.X)),
                 Y =
-                    (double)(int)(
+                    (int)(
                      (sinTheta * (pointToRotate.X - centerPoint.X) +
                      cosTheta * (pointToRotate.Y - centerPoint.Y) + centerPoint.Y))
             };

@@ -465,7 +465,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
                     // The largest magnitude, in mV, maps to short.MaxValue. For example, 0.05
                     // becomes 50 mV / 32767 ≈ 0.001526 mV per count, and a 0.025 sample stores as
                     // about 16383.
-                    coeff = (float)(maxAmplitude * 1000 / (double)short.MaxValue);
+                    coeff = (float)(maxAmplitude * 1000 / short.MaxValue);
                     int size = Marshal.SizeOf(typeof(JalvaRel.Data.CDMv2.stTDRParam));
                     var tdrParam = Extensions.Deserialize<JalvaRel.Data.CDMv2.stTDRParam>(new byte[size]);
                     tdrParam.Coeff = coeff;
@@ -1026,7 +1026,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
                 }
                 else
                 {
-                    Reader.TdrControl.ForceSize = (ushort)0;
+                    Reader.TdrControl.ForceSize = 0;
                 }
             }
             catch

@@ -234,11 +234,11 @@ namespace JalvaRel.Server.Diagnostic.Charts
             // Only the shifts 0, 120 and 240 are recognised; any other value leaves phase A.
             switch ((int)shift)
             {
-                case (int)0:
+                case 0:
                     pp = PolarPrpdAreaPhase.A; break;
-                case (int)120:
+                case 120:
                     pp = PolarPrpdAreaPhase.B; break;
-                case (int)240:
+                case 240:
                     pp = PolarPrpdAreaPhase.C; break;
             }
             // Insulation zones are two opposite 30-degree sectors at 45 and 225 plus the shift.
@@ -639,7 +639,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
                                 aa[px, py] = true;
 
                                 // Positive amplitude is red; zero or negative is blue.
-                                bp = (item.Amp > 0) ? (SolidColorBrush)Brushes.Red : (SolidColorBrush)Brushes.Blue;
+                                bp = (item.Amp > 0) ? Brushes.Red : Brushes.Blue;
                                 sx = Scale(item.X, minv, maxv, 0, _bx);
                                 sy = Scale(item.Y, minv, maxv, 0, _by);
                                 // Scale clamps to the edges, so exactly 0 or the full size marks a

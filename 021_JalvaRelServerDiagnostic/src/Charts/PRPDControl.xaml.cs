@@ -1476,7 +1476,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
                         // Number of distinct amplitude rows in use. It decides whether rows get
                         // compacted.
                         var heightsMask = pdMatrix.Items.Select(i => i.Y).Distinct().Count();
-                        var currentFill = (double)heightsMask / (double)pdMatrix.My;
+                        var currentFill = heightsMask / (double)pdMatrix.My;
 
                         // Amplitude rows are compacted only for reconstructed matrices that have
                         // data and an amplitude span above 5% of the amp factor.
@@ -1514,7 +1514,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
                             // New row count is the larger of 75% of the occupied rows and
                             // heightCount. Example: 40 occupied rows with heightCount 64 gives
                             // max(30, 64) = 64 rows.
-                            var data = new double[mx, (int)Math.Max(Math.Round((double)heightsMask * 0.75), heightCount)];
+                            var data = new double[mx, (int)Math.Max(Math.Round(heightsMask * 0.75), heightCount)];
 
                             var maxY = data.GetLength(1) - 1;
 

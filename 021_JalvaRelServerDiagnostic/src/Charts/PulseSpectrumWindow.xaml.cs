@@ -263,7 +263,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
                     // Only the first half of the FFT result is plotted. X is Step divided by 1e6,
                     // so i = 10 with Step 500000 gives 5 MHz.
                     for (int i = 0; i < result.Result.Length / 2; i++)
-                        Line.Points.Add(new DataPoint((double)i * result.Step / 1000000.0, result.Result[i]));
+                        Line.Points.Add(new DataPoint(i * result.Step / 1000000.0, result.Result[i]));
                     PlotModel.InvalidatePlot(true);
                     await CalculateCWT();
                 }

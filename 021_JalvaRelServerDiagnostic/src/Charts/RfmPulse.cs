@@ -157,7 +157,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
 			get
 			{
 				// The stored phase is returned after ShiftPhase applies AdditionalShift.
-				return this.ShiftPhase((double)_phase, _additionalShift);
+				return this.ShiftPhase(_phase, _additionalShift);
 			}
 			set
 			{

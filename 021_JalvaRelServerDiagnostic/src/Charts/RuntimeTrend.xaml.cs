@@ -49,7 +49,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
               new FrameworkPropertyMetadata((UInt64)0, new PropertyChangedCallback(ValueChanged)));
         public static readonly DependencyProperty ValueProperty =
           DependencyProperty.Register("Value", typeof(double), typeof(RuntimeTrend),
-              new FrameworkPropertyMetadata((double)0.0, new PropertyChangedCallback(ValueChanged)));
+              new FrameworkPropertyMetadata(0.0, new PropertyChangedCallback(ValueChanged)));
 
         /// <summary>
         /// Shared callback for both Count and Value; it only queues the instance update on the

@@ -119,7 +119,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
             {
                 MajorGridlineStyle = LineStyle.Solid,
                 MinorGridlineStyle = LineStyle.Solid,
-                MinorGridlineColor = OxyColor.FromArgb((byte)128, (byte)211, (byte)211, (byte)211),
+                MinorGridlineColor = OxyColor.FromArgb(128, 211, 211, 211),
                 Position = AxisPosition.Bottom,
                 AxisTitleDistance = 0,
                 TextColor = OxyColors.Blue,
@@ -165,7 +165,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
                     Position = AxisPosition.Left,
                     MajorGridlineStyle = LineStyle.Solid,
                     MinorGridlineStyle = LineStyle.Solid,
-                    MinorGridlineColor = OxyColor.FromArgb((byte)128, (byte)211, (byte)211, (byte)211),
+                    MinorGridlineColor = OxyColor.FromArgb(128, 211, 211, 211),
                     TextColor = OxyColors.Red,
                     Title = $"{Properties.Resources.Amplitude}, {pair.Key}"
                 };

@@ -752,14 +752,14 @@ namespace JalvaRel.Server.Diagnostic.Charts
                         int nmin = 0;
                         int nmax = 1;
                         //scale factor
-                        float bx = (float)args.Bx;
+                        float bx = args.Bx;
                         // The bitmap height is derived from the width Bx: by = Bx + Bx/3.5 and byy
                         // = Bx * 1.1. For Bx = 200 this gives a 200×257 bitmap: the pattern square
                         // in rows 0–200, an empty strip to 220, and the trend band from 220 to
                         // 257.
-                        float by = (float)args.Bx;
+                        float by = args.Bx;
                         by = by + by / 3.5f;
-                        float byy = (float)args.Bx +((float)args.Bx * 0.1f);
+                        float byy = args.Bx + (args.Bx * 0.1f);
 
 
                         if (args.Data.Any())
@@ -897,8 +897,8 @@ namespace JalvaRel.Server.Diagnostic.Charts
 
                             DrawScales(args, min, max, bx, g, false, convertV2NC);
 
-                            float dbx = (float)(bx) / (float)_prpd_mx / 2;
-                            float dby = (float)(bx) / (float)_prpd_my / 2;
+                            float dbx = (float)(bx) / _prpd_mx / 2;
+                            float dby = (float)(bx) / _prpd_my / 2;
 
                             for (int i = 0; i < _prpd_mx; i++)
                             {

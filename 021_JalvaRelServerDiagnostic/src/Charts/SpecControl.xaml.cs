@@ -149,7 +149,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
                 }
                 // Points are 0.5 apart from x0, e.g. index 10 lands at 45 + 5 = 50, and with
                 // Version > 0 index 1328 lands at 200 + 664 = 864.
-                for (int x = 0; x < cnt; x++) s.Points.Add(new DataPoint(x0 + x * 0.5, (double)data.Pulses[x]));
+                for (int x = 0; x < cnt; x++) s.Points.Add(new DataPoint(x0 + x * 0.5, data.Pulses[x]));
                 if (s.Points.Count > 0)
                     s.ConstantY2 = s.Points.Min(p => p.Y);
                 model.Series.Add(s);
@@ -172,7 +172,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
                     cnt = 1329;
                     x0 = 200;
                 }
-                for (int x = 0; x < cnt; x++) s.Points.Add(new DataPoint(x0 + x * 0.5, (double)data.Power[x]));
+                for (int x = 0; x < cnt; x++) s.Points.Add(new DataPoint(x0 + x * 0.5, data.Power[x]));
                 if (s.Points.Count > 0)
                     s.ConstantY2 = s.Points.Min(p => p.Y);
                 model.Series.Add(s);

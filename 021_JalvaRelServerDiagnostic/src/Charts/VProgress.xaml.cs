@@ -34,7 +34,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
         private static void ValueChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             if (d is VProgress control)
-                control.Dispatcher.BeginInvoke((Action)(control.ValueChanged));
+                control.Dispatcher.BeginInvoke(control.ValueChanged);
         }
 
         internal void ValueChanged()

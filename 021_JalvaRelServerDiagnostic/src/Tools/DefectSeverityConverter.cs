@@ -21,11 +21,11 @@ namespace JalvaRel.Server.Diagnostic.Tools
                     // Any severity other than Normal and High, including values added later, falls
                     // here and shows as not dangerous in green.
                     default:
-                        return parameter == null ? Properties.Resources.PD_NotDangerous : (object)Brushes.Green;
+                        return parameter == null ? Properties.Resources.PD_NotDangerous : Brushes.Green;
                     case PdDefectSeverity.Normal:                        
-                        return parameter == null ? Properties.Resources.PD_LightDefect : (object)Brushes.Orange;
+                        return parameter == null ? Properties.Resources.PD_LightDefect : Brushes.Orange;
                     case PdDefectSeverity.High:
-                        return parameter == null ? Properties.Resources.PD_Dangerous : (object)Brushes.Red;
+                        return parameter == null ? Properties.Resources.PD_Dangerous : Brushes.Red;
                 }
             }
             // Non-severity values pass through unchanged, so the binding shows the raw value.

@@ -182,8 +182,8 @@ namespace JalvaRel.Server.Diagnostic.Tools
 						var rect = new RectangleAnnotation()
 						{
 							Fill = OxyColor.FromAColor(64, r.Color),
-							MinimumY = (double)-100000,
-							MaximumY = (double)100000,
+							MinimumY = -100000,
+							MaximumY = 100000,
 							MinimumX = r.Source.image_start * x,
 							MaximumX = (r.Source.image_start + r.Source.image_len) * x,
 							Text = r.Title,

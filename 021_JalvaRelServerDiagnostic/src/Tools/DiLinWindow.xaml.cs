@@ -273,7 +273,7 @@ namespace JalvaRel.Server.Diagnostic.Tools
 		public int? SelectedChannel { get; set; }
 		public void SelectChannel(DLinWaveformChannel channel, bool isSelected)
 		{
-			SelectedChannel = isSelected ? channel.Channel : (int?)null;
+			SelectedChannel = isSelected ? channel.Channel : null;
 			if (SelectedChannel == null)
 			{
 				ResetRowDefinitions(out _, out _, out _);

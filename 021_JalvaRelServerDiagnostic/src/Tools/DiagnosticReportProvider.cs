@@ -59,9 +59,9 @@ namespace JalvaRel.Server.Diagnostic.Tools
                 // roots; only the first instance is used.
                 foreach (IGrouping<long, Device> deviceGroup in roots.SelectMany(r => r.GetInternalDevices())
                     .Where(d =>
-                        ((BriefDeviceDescription) d).IsActive &&
-                        LocalRoleManager.Current.IsDeviceIdPermitted(((BaseDbObject) d).Id))
-                    .GroupBy(i => ((BaseDbObject) i).Id))
+                        d.IsActive &&
+                        LocalRoleManager.Current.IsDeviceIdPermitted(d.Id))
+                    .GroupBy(i => i.Id))
                 {
                     Device d = deviceGroup.FirstOrDefault();
                     if (d == null) continue;

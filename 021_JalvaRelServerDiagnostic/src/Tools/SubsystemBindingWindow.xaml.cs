@@ -704,7 +704,7 @@ namespace JalvaRel.Server.Diagnostic.Tools
 									{
 										if (!t.Val.Equals(o.Value, StringComparison.InvariantCultureIgnoreCase))
 										{
-											o.IdStandAlone = (long) insertedId;
+											o.IdStandAlone = insertedId;
 											insert.Add(o);
 										}
 									}
@@ -1145,7 +1145,7 @@ namespace JalvaRel.Server.Diagnostic.Tools
 							var insert = new List<StandAloneSetting>();
 							foreach (var s in i.Settings.Items)
 							{
-								insert.Add(new StandAloneSetting {IdStandAlone = (long) insertedId, DataType = (int) s.Type, Value = s.Val, Key = s.Key});
+								insert.Add(new StandAloneSetting {IdStandAlone = insertedId, DataType = (int) s.Type, Value = s.Val, Key = s.Key});
 							}
 							if (insert.Count > 0)
 							{

@@ -136,7 +136,7 @@ namespace JalvaRel.Server.Diagnostic.Tools
                     // Channel filtering applies only when the report recorded channels for this
                     // object and device; a signal or owner without a channel, or an empty channel
                     // list, passes through.
-                    var objSetpoints = report.Setpoints.Where(p => (long)p.ObjectId == groupObject.Id).Where(a => a.Signal.Device.Id == d.Id).Where(a => !a.Signal.Channel.HasValue || !channels.Any() || channels.Contains(a.Signal.Channel.Value)).Where(a => !a.Signal.Owner.Channel.HasValue || !channels.Any() || channels.Contains(a.Signal.Owner.Channel.Value));
+                    var objSetpoints = report.Setpoints.Where(p => p.ObjectId == groupObject.Id).Where(a => a.Signal.Device.Id == d.Id).Where(a => !a.Signal.Channel.HasValue || !channels.Any() || channels.Contains(a.Signal.Channel.Value)).Where(a => !a.Signal.Owner.Channel.HasValue || !channels.Any() || channels.Contains(a.Signal.Owner.Channel.Value));
                     setpoints.AddRange(objSetpoints);
                 }
 
@@ -155,8 +155,8 @@ namespace JalvaRel.Server.Diagnostic.Tools
                         // share a row group.
                         foreach (var grSgn in grDvc.OrderBy(g => g.Signal.Name.ToLowerInvariant()).GroupBy(s => s.Signal.Name.ToLowerInvariant()))
                         {
-                            var warningStates = grSgn.Where(s => s.Setpoint.Type == (int)SetpointType.Warning);
-                            var alarningStates = grSgn.Where(s => s.Setpoint.Type == (int)SetpointType.Alarming);
+                            var warningStates = grSgn.Where(s => s.Setpoint.Type == SetpointType.Warning);
+                            var alarningStates = grSgn.Where(s => s.Setpoint.Type == SetpointType.Alarming);
                             // If neither warning nor alarm values differ across the same-named
                             // signals of this device, one merged row is written using the first
                             // match; otherwise one row per signal id. An empty side yields zero
@@ -175,8 +175,8 @@ namespace JalvaRel.Server.Diagnostic.Tools
                                 foreach (var grState in grSgn.GroupBy(s => s.Signal.Id))
                                 {
                                     var any = grState.FirstOrDefault();
-                                    var w = grState.FirstOrDefault(s => s.Setpoint.Type == (int)SetpointType.Warning);
-                                    var a = grState.FirstOrDefault(s => s.Setpoint.Type == (int)SetpointType.Alarming);
+                                    var w = grState.FirstOrDefault(s => s.Setpoint.Type == SetpointType.Warning);
+                                    var a = grState.FirstOrDefault(s => s.Setpoint.Type == SetpointType.Alarming);
                                     AddSetpointRow(table, any, w, a);
                                 }
                             }

@@ -72,7 +72,7 @@ namespace Privilix.Portable.Calibration
                 if (!e.Descriptor.Data.Any(d => { return d.IsReady; })) return;
                 foreach (var ch in e.Descriptor.Data)
                 {
-                    var item = new DevicePDCalibration { IsReady = ch.IsReady, Count = (int)ch.FilteredPulseCount, IsHf = !ch.IsUHF, IsEnabled = ch.IsEnabled, Channel = ch.Channel, Amplitude = ch.Q02()};
+                    var item = new DevicePDCalibration { IsReady = ch.IsReady, Count = ch.FilteredPulseCount, IsHf = !ch.IsUHF, IsEnabled = ch.IsEnabled, Channel = ch.Channel, Amplitude = ch.Q02()};
                     // Amplitude times channel sensitivity, e.g. 0.5 × 20 = 10.
                     item.AmplitudeNc = item.Amplitude * ch.Sens;
                     info.Items.Add(item);

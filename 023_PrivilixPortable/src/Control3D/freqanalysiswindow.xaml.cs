@@ -173,7 +173,7 @@ namespace Privilix.Portable.Control3D
                     if (pdDevice == null) return;
                     result.Append(pdDevice, i.Time);
                     // Percentage of measures handled so far, for example 3 of 12 done gives 25.
-                    progress.Progress = (double)(counter + 1) / (double)items.Count * 100d;
+                    progress.Progress = (counter + 1) / (double)items.Count * 100d;
                     counter++;
                 }
                 catch 

@@ -509,7 +509,7 @@ namespace Privilix.Portable.DataModel
             string path = GetFullPath();
             // The snapshot is needed because the loop changes the Measures collections it
             // enumerates.
-            foreach (MeasureInfo info in GetAllFolders().SelectMany((Func<DeviceFolder, IEnumerable<MeasureInfo>>)((DeviceFolder f) => f.Measures)).ToArray())
+            foreach (MeasureInfo info in GetAllFolders().SelectMany((DeviceFolder f) => f.Measures).ToArray())
             {
                 string newPath = Path.Combine(path, Path.GetFileName(info.FileName));
                 if (!File.Exists(newPath))
@@ -550,7 +550,7 @@ namespace Privilix.Portable.DataModel
 
             // Sorting is required. Buckets only move forward, so an unsorted list would open
             // duplicate or overlapping folders.
-            MeasureInfo[] measures = Measures.OrderBy((Func<MeasureInfo, DateTime>)((MeasureInfo m) => m.Time)).ToArray();
+            MeasureInfo[] measures = Measures.OrderBy((MeasureInfo m) => m.Time).ToArray();
             DateTime date = measures[0].Time;
             foreach (MeasureInfo info in measures)
             {
@@ -960,7 +960,7 @@ namespace Privilix.Portable.DataModel
 
                         _attributes.Owner = this;
 
-                        ParentDevice.Dispatcher.BeginInvoke((Action)(() =>
+                        ParentDevice.Dispatcher.BeginInvoke(() =>
                         {
                             // Highlight is raised up the tree, because an ancestor's highlight is
                             // searched downward through this folder.
@@ -968,7 +968,7 @@ namespace Privilix.Portable.DataModel
                             OnPropertyChanged("Attributes");
                             OnPropertyChanged("FolderTag");
                             UpdateInfoImage();
-                        }));
+                        });
                     }
                 }
             }
@@ -1550,7 +1550,7 @@ namespace Privilix.Portable.DataModel
 
         private void ClearFileCache()
         {
-            FileCacheManager.Factory.Delete(GetAllFolders().SelectMany((Func<DeviceFolder, IEnumerable<MeasureInfo>>)((DeviceFolder f) => f.Measures)).ToArray());
+            FileCacheManager.Factory.Delete(GetAllFolders().SelectMany((DeviceFolder f) => f.Measures).ToArray());
         }
 
         /// <summary>
@@ -1705,7 +1705,7 @@ namespace Privilix.Portable.DataModel
                             // month, year minus 2000, hour, minute and second.
                             if (data.Count >= 20)
                             {
-                                DateTime localTime = new DateTime(data[16] + 2000, (int)data[15], (int)data[14], (int)data[17], (int)data[18], (int)data[19]);
+                                DateTime localTime = new DateTime(data[16] + 2000, data[15], data[14], data[17], data[18], data[19]);
 
                                 ret.Add(new MeasureInfo(folder, localTime, false));
                             }

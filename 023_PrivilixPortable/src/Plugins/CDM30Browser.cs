@@ -79,11 +79,11 @@ namespace Privilix.Portable.Plugins
                     }
                     // Ku is stored in hundredths, so 6700 becomes a velocity factor of 67.0, and
                     // the same value is copied onto the tree.
-                    def.VOP = (double)setup.PDSetupInfo.ChannelInfo[i].Ku / 100d;
+                    def.VOP = setup.PDSetupInfo.ChannelInfo[i].Ku / 100d;
                     var chSensors = new List<SensorDefinition>() { new SensorDefinition() { Channel = channel, IsEnabled = true, Key = "SENSOR" } };
                     // The tree is rebuilt from one sensor on this channel and the device cable
                     // length, replacing any tree already stored for the channel.
-                    def.Tree = LocationTree.Default(chSensors, (double)setup.PDSetupInfo.ChannelInfo[i].CableLength);
+                    def.Tree = LocationTree.Default(chSensors, setup.PDSetupInfo.ChannelInfo[i].CableLength);
                     def.Tree.Factor = def.VOP;
                 }
             }
@@ -116,12 +116,12 @@ namespace Privilix.Portable.Plugins
                         enabled.Add(j);
                     // PDI is stored in tenths, so 125 reads as 12.5; the charge is the Q02 voltage
                     // in volts times the channel sensitivity.
-                    result.Parameters.Add(new NamedParameter(0, Resources.PDIHF, (double)param.PDParameters.Param[j].PDI / 10d, time, channelName, NamedParameterUnit.Power, j));
-                    result.Parameters.Add(new NamedParameter(1, Resources.Q02HF, (double)param.PDParameters.Param[j].Q02mV / 1000d * param.PDParameters.Param[j].ChannelSensitivity, time, channelName, NamedParameterUnit.Nanoculons, j));
-                    result.Parameters.Add(new NamedParameter(2, Resources.Q02HFV, (double)param.PDParameters.Param[j].Q02mV / 1000d, time, channelName, NamedParameterUnit.Volts, j));
+                    result.Parameters.Add(new NamedParameter(0, Resources.PDIHF, param.PDParameters.Param[j].PDI / 10d, time, channelName, NamedParameterUnit.Power, j));
+                    result.Parameters.Add(new NamedParameter(1, Resources.Q02HF, param.PDParameters.Param[j].Q02mV / 1000d * param.PDParameters.Param[j].ChannelSensitivity, time, channelName, NamedParameterUnit.Nanoculons, j));
+                    result.Parameters.Add(new NamedParameter(2, Resources.Q02HFV, param.PDParameters.Param[j].Q02mV / 1000d, time, channelName, NamedParameterUnit.Volts, j));
                     // Trends are stored in hundredths, so 250 becomes 2.5 per year.
-                    result.Parameters.Add(new NamedParameter(500, Resources.PDITrend, (double)param.PDParameters.Param[j].PDI_t * 0.01d, time, channelName, NamedParameterUnit.TrendYear, j));
-                    result.Parameters.Add(new NamedParameter(501, Resources.Q02Trend, (double)param.PDParameters.Param[j].Q02_t * 0.01d, time, channelName, NamedParameterUnit.TrendYear, j));
+                    result.Parameters.Add(new NamedParameter(500, Resources.PDITrend, param.PDParameters.Param[j].PDI_t * 0.01d, time, channelName, NamedParameterUnit.TrendYear, j));
+                    result.Parameters.Add(new NamedParameter(501, Resources.Q02Trend, param.PDParameters.Param[j].Q02_t * 0.01d, time, channelName, NamedParameterUnit.TrendYear, j));
                     result.Parameters.Add(new NamedParameter(600, Resources.PdiJump, param.PDParameters.Param[j].PDI_j, time, channelName, NamedParameterUnit.Percent, j));
                     result.Parameters.Add(new NamedParameter(601, Resources.AmpJump, param.PDParameters.Param[j].Q02_j, time, channelName, NamedParameterUnit.Percent, j));
                     // The pulse count is the sum of positive and negative pulses.

@@ -63,14 +63,14 @@ namespace Privilix.Portable.Plugins
             if (typeof(T) == typeof(IPdDevice<IComplexPulse>))
             {
                 var measureBlock = measurement.Blocks.FirstOrDefault(b => b.Type == 0);
-                var pulseBlocks = measurement.Blocks.Where(b => b.Type == (int)PulseBlockType).Select(b => b.GetData()).ToList();
-                var sourceBlock = measurement.Blocks.FirstOrDefault(b => b.Type == (int)SourceBlockType);
-                var matrixBlock = measurement.Blocks.Where(b => b.Type == (int)MatrixBlockType).Select(b => b.GetData()).FirstOrDefault();
+                var pulseBlocks = measurement.Blocks.Where(b => b.Type == PulseBlockType).Select(b => b.GetData()).ToList();
+                var sourceBlock = measurement.Blocks.FirstOrDefault(b => b.Type == SourceBlockType);
+                var matrixBlock = measurement.Blocks.Where(b => b.Type == MatrixBlockType).Select(b => b.GetData()).FirstOrDefault();
                 // Without the measurement block or at least one pulse block (type 3), no device is
                 // built.
                 if (measureBlock == null || pulseBlocks.Count == 0)
                     return default(T);
-                var device = GetSignals(this.DeviceType, measureBlock.GetData(), pulseBlocks, null, sourceBlock == null ? null : sourceBlock.GetData(), matrixBlock, measurement) as IPdDevice<IComplexPulse>;
+                var device = GetSignals(this.DeviceType, measureBlock.GetData(), pulseBlocks, null, sourceBlock == null ? null : sourceBlock.GetData(), matrixBlock, measurement);
                 // A device whose ID fails the transfer check is dropped and the default is
                 // returned.
                 if (device != null)
@@ -129,7 +129,7 @@ namespace Privilix.Portable.Plugins
                     // Channels are listed as enabled by their index, but every channel still gets
                     // its readings, including disabled ones.
                     if (param.PDParameters[j])
-                        enabled.Add((UInt16)j);
+                        enabled.Add(j);
                     // PDI is stored in tenths (125 reads as 12.5); the charge is the Q02
                     // millivolts divided by 1000, times the channel sensitivity.
                     result.Parameters.Add(new NamedParameter(0, Resources.PDIHF, param.PDParameters.Param[j].PDI / 10d, time, channelName, NamedParameterUnit.Power, j));
@@ -238,9 +238,9 @@ namespace Privilix.Portable.Plugins
                     }
                     // Ku is in hundredths, so 6700 gives 67.0; the tree is then rebuilt from the
                     // cable length, discarding any earlier tree.
-                    def.VOP = (double)setup.PDSetupInfo.ChannelInfo[i].Ku / 100d;
+                    def.VOP = setup.PDSetupInfo.ChannelInfo[i].Ku / 100d;
                     var chSensors = new List<SensorDefinition>() { new SensorDefinition() { Channel = channel, IsEnabled = true, Key = "SENSOR" } };
-                    def.Tree = LocationTree.Default(chSensors, (double)setup.PDSetupInfo.ChannelInfo[i].CableLength);
+                    def.Tree = LocationTree.Default(chSensors, setup.PDSetupInfo.ChannelInfo[i].CableLength);
                     def.Tree.Factor = def.VOP;
                 }
             }

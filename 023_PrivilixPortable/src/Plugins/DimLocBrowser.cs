@@ -123,7 +123,7 @@ namespace Privilix.Portable.Plugins
                         {
                             // The as-cast to List<byte[]> holds because ToList on byte[] values
                             // returns that type, so pul is never null here.
-                            var pul = measurement.Blocks.Where(b => b.Type == 1).Select(b => b.GetData()).ToList() as List<byte[]>;
+                            var pul = measurement.Blocks.Where(b => b.Type == 1).Select(b => b.GetData()).ToList();
                             var blk2 = measurement.Blocks.FirstOrDefault(b => b.Type == 2);
 
                             if (pul.Any())
@@ -141,7 +141,7 @@ namespace Privilix.Portable.Plugins
 
                     case MeasTypes.Hearing:
                         {
-                            var pul = measurement.Blocks.Where(b => b.Type == 1).Select(b => b.GetData()).ToList() as List<byte[]>;
+                            var pul = measurement.Blocks.Where(b => b.Type == 1).Select(b => b.GetData()).ToList();
                             PdSettingsManager.Configure();
                             PdSettingsManager.ConfigureEquipment(measurement.ParentFolder);
                             // Settings are configured even when there are no pulses, so the
@@ -158,7 +158,7 @@ namespace Privilix.Portable.Plugins
 
                     case MeasTypes.Acoustic:
                         {
-                            var pul = measurement.Blocks.Where(b => b.Type == 1).Select(b => b.GetData()).ToList() as List<byte[]>;
+                            var pul = measurement.Blocks.Where(b => b.Type == 1).Select(b => b.GetData()).ToList();
                             PdSettingsManager.Configure();
                             PdSettingsManager.ConfigureEquipment(measurement.ParentFolder);
                             // A null or non-short pulse list falls through to the acoustic
@@ -182,7 +182,7 @@ namespace Privilix.Portable.Plugins
                                     // bits each; e.g. Pulses 5 and PulseLen 512 give 2048 samples,
                                     // 4096 bytes. Long arithmetic keeps the product from
                                     // overflowing int before the range check.
-                                    var sampleCount = ((long)par.Pulses - 1) * (long)par.PulseLen;
+                                    var sampleCount = ((long)par.Pulses - 1) * par.PulseLen;
                                     // The copy runs only when the block holds whole 16-bit samples
                                     // and at least sampleCount of them; a Pulses value of zero
                                     // makes sampleCount negative and skips the chart.
@@ -237,7 +237,7 @@ namespace Privilix.Portable.Plugins
                                 // block 3 exists.
                                 if (freqData.PRPD.MeasType != T_Tuner_PDMeasTypes.T_Tuner_PDMeasType_NONE)
                                 {
-                                    var pul = measurement.Blocks.Where(b => b.Type == 1).Select(b => b.GetData()).ToList() as List<byte[]>;
+                                    var pul = measurement.Blocks.Where(b => b.Type == 1).Select(b => b.GetData()).ToList();
                                     var blk2 = measurement.Blocks.FirstOrDefault(b => b.Type == 2);
 
                                     if (pul.Any())
@@ -284,7 +284,7 @@ namespace Privilix.Portable.Plugins
                         case MeasTypes.UHFPD:
                         case MeasTypes.HFPD:
                             {
-                                var pul = measurement.Blocks.Where(b => b.Type == 1).Select(b => b.GetData()).ToList() as List<byte[]>;
+                                var pul = measurement.Blocks.Where(b => b.Type == 1).Select(b => b.GetData()).ToList();
                                 var blk2 = measurement.Blocks.FirstOrDefault(b => b.Type == 2);
                                 if (pul.Any())
                                 {

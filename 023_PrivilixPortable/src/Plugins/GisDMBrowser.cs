@@ -117,8 +117,8 @@ namespace Privilix.Portable.Plugins
                             res.Parameters.Add(new NamedParameter((int)ParameterNames.HF_PDI_Trend, Properties.Resources.PDITrend, chenHeader.PDI_t * 0.01, time, chenName, NamedParameterUnit.TrendYear, i));
                             res.Parameters.Add(new NamedParameter((int)ParameterNames.HF_Q02_Trend, Properties.Resources.Q02Trend, chenHeader.Q02_t * 0.01, time, chenName, NamedParameterUnit.TrendYear, i));
 
-                            res.Parameters.Add(new NamedParameter((int)ParameterNames.HF_PDI_Jump, Properties.Resources.PdiJump, (double)chenHeader.PDI_j, time, chenName, NamedParameterUnit.Percent, i));
-                            res.Parameters.Add(new NamedParameter((int)ParameterNames.HF_Q02_Jump, Properties.Resources.AmpJump, (double)chenHeader.Q02_j, time, chenName, NamedParameterUnit.Percent, i));
+                            res.Parameters.Add(new NamedParameter((int)ParameterNames.HF_PDI_Jump, Properties.Resources.PdiJump, chenHeader.PDI_j, time, chenName, NamedParameterUnit.Percent, i));
+                            res.Parameters.Add(new NamedParameter((int)ParameterNames.HF_Q02_Jump, Properties.Resources.AmpJump, chenHeader.Q02_j, time, chenName, NamedParameterUnit.Percent, i));
                         }
                         else
                         {
@@ -131,8 +131,8 @@ namespace Privilix.Portable.Plugins
                             res.Parameters.Add(new NamedParameter((int)ParameterNames.HF_PDI_Trend, Properties.Resources.PDITrendUHF, chenHeader.PDI_t * 0.01, time, chenName, NamedParameterUnit.TrendYear, i));
                             res.Parameters.Add(new NamedParameter((int)ParameterNames.HF_Q02_Trend, Properties.Resources.Q02Trend, chenHeader.Q02_t * 0.01, time, chenName, NamedParameterUnit.TrendYear, i));
 
-                            res.Parameters.Add(new NamedParameter((int)ParameterNames.HF_PDI_Jump, Properties.Resources.EnergyJump, (double)chenHeader.PDI_j, time, chenName, NamedParameterUnit.Percent, i));
-                            res.Parameters.Add(new NamedParameter((int)ParameterNames.HF_Q02_Jump, Properties.Resources.AmpJump, (double)chenHeader.Q02_j, time, chenName, NamedParameterUnit.Percent, i));
+                            res.Parameters.Add(new NamedParameter((int)ParameterNames.HF_PDI_Jump, Properties.Resources.EnergyJump, chenHeader.PDI_j, time, chenName, NamedParameterUnit.Percent, i));
+                            res.Parameters.Add(new NamedParameter((int)ParameterNames.HF_Q02_Jump, Properties.Resources.AmpJump, chenHeader.Q02_j, time, chenName, NamedParameterUnit.Percent, i));
                         }
                     }
                 }
@@ -442,7 +442,7 @@ namespace Privilix.Portable.Plugins
                 var mayDate = new DateTime(2015, 1, 1);
                 // Writes month, day, year, hour, minute and second of 2015-01-01 00:00:00, then a
                 // final 1, to the block at 50000.
-                master.WriteMultipleRegisters(connection.ValdConnection.ModbusAddress, (ushort)50000,
+                master.WriteMultipleRegisters(connection.ValdConnection.ModbusAddress, 50000,
                     new ushort[]
                     {
                         (ushort)mayDate.Month,
@@ -461,7 +461,7 @@ namespace Privilix.Portable.Plugins
                 // reads 2. Registers 50007 and 50008 then hold the first and last log index.
                 for (int i = 0; i < 300; i++)
                 {
-                    logs = master.ReadHoldingRegisters(connection.ValdConnection.ModbusAddress, (ushort)50006, 3);
+                    logs = master.ReadHoldingRegisters(connection.ValdConnection.ModbusAddress, 50006, 3);
                     if (logs.Length != 0 && logs[0] == 2)
                     {
                         succes = true;
@@ -481,8 +481,8 @@ namespace Privilix.Portable.Plugins
                     {
                         // The index is selected through register 50009, and the record is then
                         // read from 50011 with one register more than half the record size.
-                        master.WriteSingleRegister(connection.ValdConnection.ModbusAddress, (ushort)50009, ind);
-                        var log = Invert(master.ReadHoldingRegisters(connection.ValdConnection.ModbusAddress, (ushort)50011, (ushort)(stLogData.Size / 2 + 1))).Deserialize<stLogData>();
+                        master.WriteSingleRegister(connection.ValdConnection.ModbusAddress, 50009, ind);
+                        var log = Invert(master.ReadHoldingRegisters(connection.ValdConnection.ModbusAddress, 50011, (ushort)(stLogData.Size / 2 + 1))).Deserialize<stLogData>();
                         var message = $"ID: {log.LogID}; First Event: {log.Time}; Last Event: {log.LastTime}; Repeat Count: {log.RepeatCnt}; Event code: {log.LogCode}";
                         string code;
                         if (stLogData.ErrorCodes.TryGetValue(log.LogCode, out code))

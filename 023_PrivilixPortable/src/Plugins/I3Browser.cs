@@ -333,7 +333,7 @@ namespace Privilix.Portable.Plugins
                     {
                         Frequency = IsAcoustic(mode) ? data.ACkHz * 1000 : data.TEVkHz * 1000,
                         Energy = data.E[i],
-                        Number = (int)data.N[i],
+                        Number = data.N[i],
                     };
 
                     if (block != null)
@@ -423,8 +423,8 @@ namespace Privilix.Portable.Plugins
                 AcoTevPdControl a = new AcoTevPdControl();
                 a.E1 = data.E[0];
                 a.E2 = data.E[1];
-                a.N1 = (int)data.N[0];
-                a.N2 = (int)data.N[1];
+                a.N1 = data.N[0];
+                a.N2 = data.N[1];
                 a.U1 = GetUnit(mode1, data.setup.unitMode);
                 a.U2 = GetUnit(mode2, data.setup.unitMode);
                 a.H1 = GetHeader(mode1);

@@ -364,7 +364,7 @@ namespace Privilix.Portable.Plugins
               Max.Value.ToString("F0"),
               Max.Warning.ToString() + "/" + Max.Alarm.ToString(),
               Alarm_State[res],
-              new DateTime(Max.Header.Year + 2000, (int)Max.Header.Month, (int)Max.Header.Day).ToShortDateString()
+              new DateTime(Max.Header.Year + 2000, Max.Header.Month, Max.Header.Day).ToShortDateString()
             });
           }
           break;

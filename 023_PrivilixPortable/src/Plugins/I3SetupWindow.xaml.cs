@@ -29,8 +29,8 @@ namespace Privilix.Portable.Plugins
         private void PushData()
         {
             ScaleModeCombo.SelectedIndex = (int)setup.scaleMode;
-            WarningModeCombo.SelectedIndex = (int)setup.thresholds.warning;
-            AlarmModeCombo.SelectedIndex = (int)setup.thresholds.alarm;
+            WarningModeCombo.SelectedIndex = setup.thresholds.warning;
+            AlarmModeCombo.SelectedIndex = setup.thresholds.alarm;
 
             BuzzerCombo.SelectedIndex = setup.buzzer_enable;
             MeasureCombo.SelectedIndex = setup.full_measure;

@@ -225,7 +225,7 @@ namespace Privilix.Portable.Plugins
 					var phTr = ComplexPulseTools.ToShift((ChannelPhase)header.CHPhase);
 					var rp = new RfmPackage
 					{
-						Sin = (int)init[i * 2],
+						Sin = init[i * 2],
 						Phase = (float)((phase - phMt - phTr) % 360.0)
 					};
 					// The % operator keeps the sign, so a negative remainder is moved into 0..360.
@@ -290,7 +290,7 @@ namespace Privilix.Portable.Plugins
 			{
 				// Если широкополосный канал, то коэффициент усиления фиксирован и
 				// равен единице
-				sens_Ku = (float)1;
+				sens_Ku = 1;
 			}
 			else
 			{

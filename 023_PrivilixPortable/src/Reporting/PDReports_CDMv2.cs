@@ -48,19 +48,19 @@ namespace Privilix.Portable.Reporting
                 // Speed thresholds are stored in hundredths, so a raw PSpeed of 250 reports as
                 // 2.5. Jump thresholds are taken as stored.
                 ReportChannelParameters reportChannelParameters = new ReportChannelParameters {
-                    TrendWarning = (float)parameters.PDParameters.PSpeed[0] * 0.01f,
-                    TrendAlarm = (float)parameters.PDParameters.PSpeed[1] * 0.01f,
-                    JumpWarning = (float)parameters.PDParameters.PJump[0],
-                    JumpAlarm = (float)parameters.PDParameters.PJump[1]
+                    TrendWarning = parameters.PDParameters.PSpeed[0] * 0.01f,
+                    TrendAlarm = parameters.PDParameters.PSpeed[1] * 0.01f,
+                    JumpWarning = parameters.PDParameters.PJump[0],
+                    JumpAlarm = parameters.PDParameters.PJump[1]
                 };
                 // Channel numbers become the dictionary keys, starting at 0 in table order. A
                 // disabled alarm reports its threshold as 0 instead of the stored value.
                 for (byte channel = 0; channel < parameters.PDParameters.PDTableParam.Length; channel = (byte)(channel + 1)) {
-                    float phase2Level = pdiLevelEnabled ? ((float)parameters.PDParameters.PDTableParam[(int)channel].PDI_t * 0.01f) : 0f;
-                    float phase2Jump = pdiJumpEnabled ? ((float)parameters.PDParameters.PDTableParam[(int)channel].PDI_j) : 0f;
-                    float phase3Level = q02LevelEnabled ? ((float)parameters.PDParameters.PDTableParam[(int)channel].Q02_t * 0.01f) : 0f;
-                    float phase3Jump = q02JumpEnabled ? ((float)parameters.PDParameters.PDTableParam[(int)channel].Q02_j) : 0f;
-                    ((Dictionary<int, ReportChannelData>)reportChannelParameters).Add(channel, new ReportChannelData(phase2Level, phase2Jump, phase3Level, phase3Jump));
+                    float phase2Level = pdiLevelEnabled ? (parameters.PDParameters.PDTableParam[channel].PDI_t * 0.01f) : 0f;
+                    float phase2Jump = pdiJumpEnabled ? parameters.PDParameters.PDTableParam[channel].PDI_j : 0f;
+                    float phase3Level = q02LevelEnabled ? (parameters.PDParameters.PDTableParam[channel].Q02_t * 0.01f) : 0f;
+                    float phase3Jump = q02JumpEnabled ? parameters.PDParameters.PDTableParam[channel].Q02_j : 0f;
+                    reportChannelParameters.Add(channel, new ReportChannelData(phase2Level, phase2Jump, phase3Level, phase3Jump));
                 }
                 return reportChannelParameters;
             }
@@ -104,17 +104,17 @@ namespace Privilix.Portable.Reporting
                 bool q02LevelEnabled = alarms[10];
                 bool q02JumpEnabled = alarms[14];
                 ReportChannelParameters reportChannelParameters = new ReportChannelParameters {
-                    TrendWarning = (float)parameters.PDParameters.PSpeed[0] * 0.01f,
-                    TrendAlarm = (float)parameters.PDParameters.PSpeed[1] * 0.01f,
-                    JumpWarning = (float)parameters.PDParameters.PJump[0],
-                    JumpAlarm = (float)parameters.PDParameters.PJump[1]
+                    TrendWarning = parameters.PDParameters.PSpeed[0] * 0.01f,
+                    TrendAlarm = parameters.PDParameters.PSpeed[1] * 0.01f,
+                    JumpWarning = parameters.PDParameters.PJump[0],
+                    JumpAlarm = parameters.PDParameters.PJump[1]
                 };
                 for (byte channel = 0; channel < parameters.PDParameters.Param.Length; channel = (byte)(channel + 1)) {
-                    float phase2Level = pdiLevelEnabled ? ((float)parameters.PDParameters.Param[(int)channel].PDI_t * 0.01f) : 0f;
-                    float phase2Jump = pdiJumpEnabled ? ((float)parameters.PDParameters.Param[(int)channel].PDI_j) : 0f;
-                    float phase3Level = q02LevelEnabled ? ((float)parameters.PDParameters.Param[(int)channel].Q02_t * 0.01f) : 0f;
-                    float phase3Jump = q02JumpEnabled ? ((float)parameters.PDParameters.Param[(int)channel].Q02_j) : 0f;
-                    ((Dictionary<int, ReportChannelData>)reportChannelParameters).Add(channel, new ReportChannelData(phase2Level, phase2Jump, phase3Level, phase3Jump));
+                    float phase2Level = pdiLevelEnabled ? (parameters.PDParameters.Param[channel].PDI_t * 0.01f) : 0f;
+                    float phase2Jump = pdiJumpEnabled ? parameters.PDParameters.Param[channel].PDI_j : 0f;
+                    float phase3Level = q02LevelEnabled ? (parameters.PDParameters.Param[channel].Q02_t * 0.01f) : 0f;
+                    float phase3Jump = q02JumpEnabled ? parameters.PDParameters.Param[channel].Q02_j : 0f;
+                    reportChannelParameters.Add(channel, new ReportChannelData(phase2Level, phase2Jump, phase3Level, phase3Jump));
                 }
                 return reportChannelParameters;
             }
@@ -156,17 +156,17 @@ namespace Privilix.Portable.Reporting
                 bool q02LevelEnabled = alarms[10];
                 bool q02JumpEnabled = alarms[14];
                 ReportChannelParameters reportChannelParameters = new ReportChannelParameters {
-                    TrendWarning = (float)parameters.PDParameters.PSpeed[0] * 0.01f,
-                    TrendAlarm = (float)parameters.PDParameters.PSpeed[1] * 0.01f,
-                    JumpWarning = (float)parameters.PDParameters.PJump[0],
-                    JumpAlarm = (float)parameters.PDParameters.PJump[1]
+                    TrendWarning = parameters.PDParameters.PSpeed[0] * 0.01f,
+                    TrendAlarm = parameters.PDParameters.PSpeed[1] * 0.01f,
+                    JumpWarning = parameters.PDParameters.PJump[0],
+                    JumpAlarm = parameters.PDParameters.PJump[1]
                 };
                 for (byte channel = 0; channel < parameters.PDParameters.Param.Length; channel = (byte)(channel + 1)) {
-                    float phase2Level = pdiLevelEnabled ? ((float)parameters.PDParameters.Param[(int)channel].PDI_t * 0.01f) : 0f;
-                    float phase2Jump = pdiJumpEnabled ? ((float)parameters.PDParameters.Param[(int)channel].PDI_j) : 0f;
-                    float phase3Level = q02LevelEnabled ? ((float)parameters.PDParameters.Param[(int)channel].Q02_t * 0.01f) : 0f;
-                    float phase3Jump = q02JumpEnabled ? ((float)parameters.PDParameters.Param[(int)channel].Q02_j) : 0f;
-                    ((Dictionary<int, ReportChannelData>)reportChannelParameters).Add(channel, new ReportChannelData(phase2Level, phase2Jump, phase3Level, phase3Jump));
+                    float phase2Level = pdiLevelEnabled ? (parameters.PDParameters.Param[channel].PDI_t * 0.01f) : 0f;
+                    float phase2Jump = pdiJumpEnabled ? parameters.PDParameters.Param[channel].PDI_j : 0f;
+                    float phase3Level = q02LevelEnabled ? (parameters.PDParameters.Param[channel].Q02_t * 0.01f) : 0f;
+                    float phase3Jump = q02JumpEnabled ? parameters.PDParameters.Param[channel].Q02_j : 0f;
+                    reportChannelParameters.Add(channel, new ReportChannelData(phase2Level, phase2Jump, phase3Level, phase3Jump));
                 }
                 return reportChannelParameters;
             }

@@ -375,7 +375,7 @@ namespace Privilix.Portable.ViewModels
         {
             if (CurrentMeasure?.Parent != null)
             {
-                RecFolder = CurrentMeasure.Parent as DeviceFolder;
+                RecFolder = CurrentMeasure.Parent;
                 return CurrentMeasure.Parent.GetFullPath();
             }
 

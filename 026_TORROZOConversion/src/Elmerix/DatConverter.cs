@@ -329,7 +329,7 @@ namespace TORROZO.Conversion.Elmerix
 
                                         // The block header gives the grid as m phase rows by n
                                         // amplitude columns.
-                                        var prpd = ShrinkTo(DatFileBlock.Parse((int)info.m, (int)info.n, block.Data, (DataType)info.dataType), 64, cleanup);
+                                        var prpd = ShrinkTo(DatFileBlock.Parse(info.m, info.n, block.Data, (DataType)info.dataType), 64, cleanup);
 
                                         memMx = prpd.GetLength(0);
                                         memMy = prpd.GetLength(1);

@@ -44,7 +44,7 @@ namespace JalvaRel.Data.CDMv2
 
         private static DateTime? ToTime(uint seconds)
         {
-            return seconds == 0 ? (DateTime?)null : DateTimeOffset.FromUnixTimeSeconds(seconds).DateTime;
+            return seconds == 0 ? null : DateTimeOffset.FromUnixTimeSeconds(seconds).DateTime;
         }
     }
 }

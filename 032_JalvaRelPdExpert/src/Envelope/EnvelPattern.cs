@@ -101,7 +101,7 @@ namespace JalvaRel.PdExpert
         public static int? CombinedRatioGroup(EnvelPattern a, EnvelPattern b)
         {
             var ra = a.GetRatioGroup();
-            return ra == b.GetRatioGroup() ? ra : (int?)null;
+            return ra == b.GetRatioGroup() ? ra : null;
         }
 
         internal IEnumerable<int> Bins() => _binsA.Concat(_binsB);

@@ -72,7 +72,7 @@ namespace JalvaRel.IO.F73
             var setup = ReadResource(SetupResource, 0);
             Setup = setup != null && setup.Length >= System.Runtime.InteropServices.Marshal.SizeOf(typeof(JalvaRel.Data.CDMv2.stSetup))
                 ? setup.Deserialize<JalvaRel.Data.CDMv2.stSetup>()
-                : (JalvaRel.Data.CDMv2.stSetup?)null;
+                : null;
             ReadSettings();
         }
 

@@ -343,7 +343,7 @@ namespace JalvaRel.IO.F73
         /// </summary>
         public static byte[] ReadComplexConfig(byte slaveAddress, ModbusMaster master, F73Data request, ushort[] header, Action<int> progress = null)
         {
-            uint? size = header != null && header.Length > 2 && header[2] > 0 ? header[2] : (uint?)null;
+            uint? size = header != null && header.Length > 2 && header[2] > 0 ? header[2] : null;
             var data = ReadResource(slaveAddress, master, request.Command, request.Param1, request.Param2, size);
             progress?.Invoke(data.Length);
             return data;

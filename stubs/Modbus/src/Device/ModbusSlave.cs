@@ -69,7 +69,7 @@ namespace Modbus.Device
         private void Serve(TcpClient client, bool rtu)
         {
             var stream = new TcpClientAdapter(client);
-            ModbusTransport transport = rtu ? (ModbusTransport)new ModbusRtuTransport(stream) : new ModbusIpTransport(stream);
+            ModbusTransport transport = rtu ? new ModbusRtuTransport(stream) : new ModbusIpTransport(stream);
             try
             {
                 while (true)
