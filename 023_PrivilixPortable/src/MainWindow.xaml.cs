@@ -370,7 +370,7 @@ namespace Privilix.Portable
                 }
                 // This is a debounce: arrivals within 0.5 s of the last check, or while a check is
                 // running, are ignored.
-                if ((DateTime.Now - this._lactUsbCheck).TotalSeconds < 0.5 || this._deviceDetectorChecking)
+                if ((DateTime.Now - this._lactUsbCheck).TotalSeconds < USB_CHECK_INTERVAL || this._deviceDetectorChecking)
                 {
                     return;
                 }
@@ -595,7 +595,7 @@ namespace Privilix.Portable
                     // The debounce is checked again under the lock, so tasks queued by one burst
                     // of arrivals run only once. The flag is cleared in finally even on this early
                     // return.
-                    if ((DateTime.Now - this._lactUsbCheck).TotalSeconds < 0.5 || DRUsbNet.Standard.UsbAdapterManager.HasConnected)
+                    if ((DateTime.Now - this._lactUsbCheck).TotalSeconds < USB_CHECK_INTERVAL || DRUsbNet.Standard.UsbAdapterManager.HasConnected)
                     {
                         return;
                     }

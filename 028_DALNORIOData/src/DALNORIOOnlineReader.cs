@@ -681,8 +681,8 @@ namespace DALNORIO.Data
                                         convert = AmpConverters.BaseUHFCallback;
                                     }
                                 }
-                                channelHeader.Min = -100;
-                                channelHeader.Max = 300;
+                                channelHeader.Min = RMIN;
+                                channelHeader.Max = RMAX;
                                 channelHeader.Units = UnitOfAmplitude.dBm;
                                 break;
                             //HF
@@ -739,8 +739,8 @@ namespace DALNORIO.Data
                                 {
                                     convert = AmpConverters.BaseTEVCallback;
                                 }
-                                channelHeader.Min = -100;
-                                channelHeader.Max = 300;
+                                channelHeader.Min = RMIN;
+                                channelHeader.Max = RMAX;
                                 channelHeader.Units = UnitOfAmplitude.dBmV;
                                 break;
                             //AC
@@ -764,8 +764,8 @@ namespace DALNORIO.Data
 
                                 if (header.FADC > 0)
                                     fadc /= 1000f;
-                                channelHeader.Min = -100;
-                                channelHeader.Max = 300;
+                                channelHeader.Min = RMIN;
+                                channelHeader.Max = RMAX;
                                 channelHeader.Units = UnitOfAmplitude.dBuV;
                                 isAc = true;
                                 isAudio = true;
@@ -792,8 +792,8 @@ namespace DALNORIO.Data
 
                                 if (header.FADC > 0)
                                     fadc /= 1000f;
-                                channelHeader.Min = -100;
-                                channelHeader.Max = 300;
+                                channelHeader.Min = RMIN;
+                                channelHeader.Max = RMAX;
                                 channelHeader.Units = UnitOfAmplitude.dBuV;
                                 isAc = true;
                                 isAudio = true;
@@ -1246,7 +1246,7 @@ namespace DALNORIO.Data
 
             public static ushort UHFToADC16(double dBm, double gain, ushort maxAdc)
             {
-                return (ushort) ((dBm/0.3412969410419464 + 245 + 72)*11);
+                return (ushort) ((dBm/UHF_K1 + UHF_K2 + 72)*11);
             }
 
 

@@ -71,7 +71,7 @@ namespace JalvaRel.Server.DB
                     DateTime now = DateTime.Now;
                     // Entries older than 12 hours are dropped, so a fault lasting longer starts
                     // counting again.
-                    foreach (ErrorServiceEntry entry in errors.Where(e => (now - e.Created).TotalHours > 12).ToArray())
+                    foreach (ErrorServiceEntry entry in errors.Where(e => (now - e.Created).TotalHours > ErrorServiceEntry.REMOVE_INACTIVE_MESSAGES_AFTER_HOURS).ToArray())
                     {
                         errors.Remove(entry);
                     }

@@ -1125,9 +1125,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
                     proc.Process();
                     List<PulseSubdvisionResult> pulses = null;
                     double[] filtered = null;
-                    // The same literal as MAXSTACKSIZE is passed as the stack size for this run of
-                    // the processor.
-                    FullParallel.Single(proc, 33554432, i =>
+                    FullParallel.Single(proc, MAXSTACKSIZE, i =>
                     {
                         proc.Process();
                         pulses = proc.FindPulses(out filtered, this.DT, this._lineLenght);

@@ -405,9 +405,8 @@ namespace JalvaRel.Server.Diagnostic.Charts
                     // Only the selected channel is marked as carrying TDR blocks.
                     sP.PDParameters.PDTableParam[channel.Key].TDRBlocks = (ushort)(channel.Key == Reader.SelectedChannel ? 1 : 0);
 
-                    // 256 * 96 * 2 bytes equals MX * MY ushort cells. If MX or MY changes, this
-                    // literal must change with them. The table is copied phase-major.
-                    byte[] data = new byte[256 * 96 * 2];
+                    // MX * MY ushort cells, copied phase-major.
+                    byte[] data = new byte[MX * MY * 2];
                     Buffer.BlockCopy(prpd, 0, data, 0, data.Length);
                     var compressed = Ionic.Zlib.ZlibStream.CompressBuffer(data);
                     sP.PDParameters.PDTableParam[channel.Key].PackedTableSize = (uint)compressed.Length;
