@@ -33,12 +33,12 @@ namespace PrpsDX
                 // Maps palette index i onto the anchor list. Example: size 5 with 3 anchors gives
                 // positions 0, 0.5, 1, 1.5, 2, so index 1 is the midpoint of the first two
                 // anchors. A palette size of 1 divides zero by zero and yields NaN.
-                double num = i / (double)(paletteSize - 1) * (colors.Length - 1);
-                int num2 = (int)num;
+                double position = i / (double)(paletteSize - 1) * (colors.Length - 1);
+                int lower = (int)position;
                 // At the last index the position equals the final anchor, so the upper neighbour
                 // is clamped to avoid reading past the array.
-                int num3 = (num2 + 1 < colors.Length) ? (num2 + 1) : num2;
-                array[i] = Interpolate(colors[num2], colors[num3], num - num2);
+                int upper = (lower + 1 < colors.Length) ? (lower + 1) : lower;
+                array[i] = Interpolate(colors[lower], colors[upper], position - lower);
             }
             return array;
         }

@@ -38,11 +38,11 @@ namespace JalvaRel.Server.Diagnostic.Charts
         /// </summary>
         private static Color Interpolate(Color color1, Color color2, double t)
         {
-            double num = color1.A * (1.0 - t) + color2.A * t;
-            double num2 = color1.R * (1.0 - t) + color2.R * t;
-            double num3 = color1.G * (1.0 - t) + color2.G * t;
-            double num4 = color1.B * (1.0 - t) + color2.B * t;
-            return Color.FromArgb((byte)num, (byte)num2, (byte)num3, (byte)num4);
+            double a = color1.A * (1.0 - t) + color2.A * t;
+            double r = color1.R * (1.0 - t) + color2.R * t;
+            double g = color1.G * (1.0 - t) + color2.G * t;
+            double b = color1.B * (1.0 - t) + color2.B * t;
+            return Color.FromArgb((byte)a, (byte)r, (byte)g, (byte)b);
         }
 
         /// <summary>
@@ -56,13 +56,10 @@ namespace JalvaRel.Server.Diagnostic.Charts
             Color[] array = new Color[paletteSize];
             for (int i = 0; i < paletteSize; i++)
             {
-                double num = i / (double)(paletteSize - 1) * (colors.Length - 1);
-                int num2 = (int)num;
-                int num3 = num2 + 1 < colors.Length ? (num2 + 1) : num2;
-                Color color = colors[num2];
-                Color color2 = colors[num3];
-                double t = num - num2;
-                array[i] = Interpolate(color, color2, t);
+                double position = i / (double)(paletteSize - 1) * (colors.Length - 1);
+                int lower = (int)position;
+                int upper = lower + 1 < colors.Length ? (lower + 1) : lower;
+                array[i] = Interpolate(colors[lower], colors[upper], position - lower);
             }
             return array;
         }
