@@ -274,8 +274,7 @@ namespace JalvaRel.Server.Exchange
         public byte[] ToByteArray()
         {
             // GetBytes does not add the preamble, so the array holds only the XML text.
-            var data = new UTF8Encoding(true).GetBytes(this.StringSerializeAs<ExchangeFactory>());
-            return data;
+            return new UTF8Encoding(true).GetBytes(this.StringSerializeAs<ExchangeFactory>());
         }
 
         public static ExchangeFactory FromByteArray(byte[] data)

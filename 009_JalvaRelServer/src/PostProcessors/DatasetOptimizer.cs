@@ -99,8 +99,7 @@ namespace JalvaRel.Server.PostProcessors
 
         public byte[] LZMA<T>(IEnumerable<T> blocks, Func<T, byte[]> dataSelector, Func<T, int> numberSelector, Func<T, bool> compressedSelector)
         {
-            var ret = BlockCompressor.Compress(blocks, dataSelector, numberSelector, compressedSelector);
-            return ret;
+            return BlockCompressor.Compress(blocks, dataSelector, numberSelector, compressedSelector);
         }
 
         public IEnumerable<DeviceMeasurement.Block> Optimize<T>(IEnumerable<T> blocks, Func<T, byte[]> dataSelector, Func<T, int> numberSelector, Func<T, bool> compressedSelector)
