@@ -9,7 +9,7 @@ using Xunit;
 namespace JalvaRel.Server.Diagnostic.Tools.Tests
 {
     /// <summary>
-    /// Job 4, subsystem bindings: what the binding editor writes (a stand-alone binding of a subsystem to a device
+    /// Subsystem bindings: what the binding editor writes (a stand-alone binding of a subsystem to a device
     /// with its overridden threshold) is what the subsystem report reads back.
     /// </summary>
     public class SubsystemBindingTests
@@ -67,7 +67,7 @@ namespace JalvaRel.Server.Diagnostic.Tools.Tests
                 SqlCommands.SetStandAloneSettings(new List<StandAloneSetting> { new StandAloneSetting { IdStandAlone = id, Key = "T1", Value = "25" } });
 
                 // The editor's reset of one setting: its row goes, the subsystem's own value shows again.
-                SqlCommands.DeleteStandAloneSettings((uint)id, "T1");
+                SqlCommands.DeleteStandAloneSettings(id, "T1");
                 var report = new SubsystemReport();
                 report.Load(CultureInfo.InvariantCulture);
 

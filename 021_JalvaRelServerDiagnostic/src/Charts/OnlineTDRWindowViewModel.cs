@@ -405,9 +405,8 @@ namespace JalvaRel.Server.Diagnostic.Charts
                     // Only the selected channel is marked as carrying TDR blocks.
                     sP.PDParameters.PDTableParam[channel.Key].TDRBlocks = (ushort)(channel.Key == Reader.SelectedChannel ? 1 : 0);
 
-                    // 256 * 96 * 2 bytes equals MX * MY ushort cells. If MX or MY changes, this
-                    // literal must change with them. The table is copied phase-major.
-                    byte[] data = new byte[256 * 96 * 2];
+                    // MX * MY ushort cells, copied phase-major.
+                    byte[] data = new byte[MX * MY * 2];
                     Buffer.BlockCopy(prpd, 0, data, 0, data.Length);
                     var compressed = Ionic.Zlib.ZlibStream.CompressBuffer(data);
                     sP.PDParameters.PDTableParam[channel.Key].PackedTableSize = (uint)compressed.Length;
@@ -465,7 +464,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
                     // The largest magnitude, in mV, maps to short.MaxValue. For example, 0.05
                     // becomes 50 mV / 32767 ≈ 0.001526 mV per count, and a 0.025 sample stores as
                     // about 16383.
-                    coeff = (float)(maxAmplitude * 1000 / (double)short.MaxValue);
+                    coeff = (float)(maxAmplitude * 1000 / short.MaxValue);
                     int size = Marshal.SizeOf(typeof(JalvaRel.Data.CDMv2.stTDRParam));
                     var tdrParam = Extensions.Deserialize<JalvaRel.Data.CDMv2.stTDRParam>(new byte[size]);
                     tdrParam.Coeff = coeff;
@@ -1026,7 +1025,7 @@ namespace JalvaRel.Server.Diagnostic.Charts
                 }
                 else
                 {
-                    Reader.TdrControl.ForceSize = (ushort)0;
+                    Reader.TdrControl.ForceSize = 0;
                 }
             }
             catch
