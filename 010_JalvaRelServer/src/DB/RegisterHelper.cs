@@ -392,7 +392,7 @@ namespace JalvaRel.Server.DB
                         case DataTypeModbus.i_32:
                         case DataTypeModbus.i_32_invalid:
                             {
-                                // The float cast keeps only 24 bits of precision, so counts above
+                                // Multiplied by the float A, the count keeps only 24 bits of precision, so counts above
                                 // 16,777,216 are rounded.
                                 entry.item.Value = CustomConvert.ToUInt32(entry.current.Value.Value, entry.next.Value.Value) * entry.item.A + entry.item.B;
                                 break;

@@ -121,8 +121,6 @@ namespace Privilix.Portable.Plugins
                     case MeasTypes.UHFPD:
                     case MeasTypes.HFPD:
                         {
-                            // The as-cast to List<byte[]> holds because ToList on byte[] values
-                            // returns that type, so pul is never null here.
                             var pul = measurement.Blocks.Where(b => b.Type == 1).Select(b => b.GetData()).ToList();
                             var blk2 = measurement.Blocks.FirstOrDefault(b => b.Type == 2);
 
