@@ -55,13 +55,13 @@ namespace Classification
                 var distributionParameters = result.Distributions[d];
 
                 // Each distribution is rotated so the window with the most activity sits in the
-                // middle, then centred on its squared-weight centroid, and finally reduced to 16
-                // bins.
+                // middle, then its squared-weight centroid is moved to the middle bin, and finally
+                // it is reduced to 16 bins.
                 var collapsed = Collapse(distributionParameters.Distrubution, 64);
                 var shift = GetFirstShift(collapsed);
                 var shifted1 = Shift(collapsed, shift);
                 var center = FindCenter(shifted1);
-                var shifted2 = Shift(shifted1, center);
+                var shifted2 = Shift(shifted1, center - shifted1.Length / 2);
 
                 // With 64 input bins every group of 4 bins becomes one output bin.
                 var twiced = Collapse(shifted2, 16);
@@ -178,7 +178,7 @@ namespace Classification
                 result += i * (data[i] * data[i]);
                 weight += data[i] * data[i];
             }
-            // All-zero input gives centre 0, so no rotation follows.
+            // All-zero input gives centre 0; rotating it changes nothing.
             if (weight == 0) return 0;
             return (int)Math.Round(result / weight);
         }

@@ -37,10 +37,14 @@ namespace TR60.Core
                 var tx = (int)(Math.Round(Scale(item.locx, 0, result.maxx, 0, Mx - 1.0)));
                 var ty = (int)(Math.Round(Scale(item.locy, 0, result.maxy, 0, Mx - 1.0)));
                 var tz = (int)(Math.Round(Scale(item.locz, 0, result.maxz, 0, Mx - 1.0)));
-                // The first item that lands in a cell is stored by reference, so the averaging
-                // below writes into that item from result.Items.
+                // The first item that lands in a cell is stored as a copy, so the averaging below
+                // leaves the items of result untouched.
                 if (Matrix[tx, ty, tz] == null)
-                    Matrix[tx, ty, tz] = item;
+                    Matrix[tx, ty, tz] = new DelayCalculationResultItem
+                    {
+                        locx = item.locx, locy = item.locy, locz = item.locz, Error = item.Error,
+                        delay21 = item.delay21, delay31 = item.delay31, delay41 = item.delay41, delay51 = item.delay51, delay61 = item.delay61
+                    };
                 else
                 {
                     // This is a running pairwise average, not a true mean: with three items a, b,

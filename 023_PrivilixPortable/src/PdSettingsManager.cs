@@ -16,6 +16,11 @@ namespace Privilix.Portable
 		public const string OVERRIDE_FOLDER = "PD Expert settings override";
 		public const string OVERRIDE_FILE = "override.pdeo";
 		public const string BASE_FILE = "override.pdes";
+		/// <summary>
+		/// Initialised above path, so the first GetPath already takes the file of the UI culture.
+		/// Setting Culture runs the lookup again.
+		/// </summary>
+		static CultureInfo culture = Thread.CurrentThread.CurrentUICulture;
 		private static string path = GetPath();
 
 		public static string BasePath
@@ -71,11 +76,6 @@ namespace Privilix.Portable
 				return System.IO.Path.Combine(folder, BASE_FILE);
 			}
 		}
-		/// <summary>
-		/// path is initialised above this field, so the first GetPath sees culture as null and
-		/// takes the English file. Setting Culture runs the lookup again.
-		/// </summary>
-		static CultureInfo culture = Thread.CurrentThread.CurrentUICulture;
 		public static CultureInfo Culture
 		{
 			get

@@ -332,8 +332,9 @@ namespace Privilix.Portable
                                 Directory.CreateDirectory(subPath);
                         }
 
-                        // All rows sharing one savetime form one measurement file. A failing group
-                        // is skipped and the rest continue.
+                        // All rows sharing one savetime form one measurement file. A group whose rows
+                        // fail is skipped and the rest continue; a file that cannot be written (a
+                        // full disk) ends the import with its error instead of being counted as done.
                         foreach (var grp in dt.Rows.Cast<DataRow>().GroupBy(r => Convert.ToDateTime(r["savetime"])))
                         {
                             try
@@ -395,7 +396,7 @@ namespace Privilix.Portable
                                 var fileName = Path.Combine(subPath, g.GetFileName());
                                 g.FileSerializeAs(fileName);
                             }
-                            catch
+                            catch (Exception ex) when (!(ex is IOException || ex.InnerException is IOException))
                             {
                             }
                         }

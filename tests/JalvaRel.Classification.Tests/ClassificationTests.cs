@@ -147,6 +147,18 @@ namespace JalvaRel.Classification.Tests
         }
 
         [Fact]
+        public void UnsortedFeaturesCentreEachPhaseDistribution()
+        {
+            // The three phase curves (10 points each) end the vector: a single cluster peaks in their middle, not split over both ends.
+            var vector = new SVMPDClassifierUnsorted().CalculateVector(Matrix(CoronaPulses(new Random(50))));
+            for (int d = 0; d < 3; d++)
+            {
+                var curve = vector.Skip(vector.Length - 30 + 10 * d).Take(10).ToList();
+                Assert.InRange(curve.IndexOf(curve.Max()), 3, 6);
+            }
+        }
+
+        [Fact]
         public void UnknownClassifierTypeLeavesPluginUnusableAndResultsEmpty()
         {
             var settings = Settings(new ClassifierSettings { ClassifierType = "Classification.NoSuchClassifier" });

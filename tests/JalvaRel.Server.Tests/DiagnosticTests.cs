@@ -92,5 +92,16 @@ namespace JalvaRel.Server.Tests
                 }
             }
         }
+
+        [Fact]
+        public void ReportCultureFollowsANewNameAsSoonAsItIsAnnounced()
+        {
+            var variables = new ServerVariables { ForceReportCulture = "en-US" };
+            Assert.Equal("en-US", variables.ReportCulture.Name);
+            string seen = null;
+            variables.PropertyChanged += (s, e) => seen = variables.ReportCulture?.Name;
+            variables.ForceReportCulture = "de-DE";
+            Assert.Equal("de-DE", seen);
+        }
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Net.Sockets;
 using JalvaRel.Data;
 using JalvaRel.Server.DB;
@@ -39,6 +40,29 @@ namespace JalvaRel.Server.Tests
                 Assert.Equal(3.5, items[2].Value, 3);
                 Assert.Equal(1.0, items[3].Value, 3);
                 Assert.All(items, i => Assert.True(i.HasChanges));
+            }
+        }
+
+        [Fact]
+        public void WrittenValuesReadBackInTheWordOrderOfTheirType()
+        {
+            using (var device = new StandInDevice(0, false))
+            using (var client = new TcpClient("127.0.0.1", device.Port))
+            using (var master = ModbusIpMaster.CreateIp(client))
+            {
+                var items = new List<ItemData>
+                {
+                    new ItemData { Address = 1, DataType = DataTypeModbus.i_32, A = 1, B = 0 },
+                    new ItemData { Address = 3, DataType = DataTypeModbus.i_32i, A = 1, B = 0 },
+                    new ItemData { Address = 5, DataType = DataTypeModbus.modbus_float_msb_msw, A = 1, B = 0 },
+                    new ItemData { Address = 7, DataType = DataTypeModbus.modbus_float_lsb_lsw, A = 1, B = 0 },
+                };
+                foreach (var item in items)
+                    RegisterHelper.Write(master, 1, 70000 + item.Address, (ushort)item.Address, item.DataType, 1, 0);
+
+                RegisterHelper.Read(master, 1, 0, items);
+
+                Assert.Equal(new[] { 70001.0, 70003.0, 70005.0, 70007.0 }, items.Select(i => i.Value));
             }
         }
     }

@@ -114,5 +114,20 @@ namespace TR60.Core.Tests
             var miss = Math.Sqrt(Math.Pow(best.locx - source[0], 2) + Math.Pow(best.locy - source[1], 2) + Math.Pow(best.locz - source[2], 2));
             Assert.True(miss < 0.15, $"found {best.locx} {best.locy} {best.locz}, {miss} m off");
         }
+
+        [Fact]
+        public void MapperAveragesACellWithoutChangingTheCalculatedDelays()
+        {
+            var delays = new DelayCalculationResult { maxx = 1, maxy = 1, maxz = 1 };
+            delays.Items.Add(new DelayCalculationResultItem { delay21 = 2 });
+            delays.Items.Add(new DelayCalculationResultItem { delay21 = 4 });
+            var mapper = new LocationMapper(2);
+            mapper.Init(delays);
+            Assert.Equal(3, mapper.Matrix[0, 0, 0].delay21);
+            Assert.Equal(2, delays.Items[0].delay21);
+            // A second Init on the same delays builds the same cell.
+            mapper.Init(delays);
+            Assert.Equal(3, mapper.Matrix[0, 0, 0].delay21);
+        }
     }
 }

@@ -111,13 +111,27 @@ namespace JalvaRel.Server.DB
                     }
                 case DataType.UINT32:
                     {
-                        // Low word is written first at start, high word at start+1.
-                        ushort[] data = ToWords(BitConverter.GetBytes(Convert.ToUInt32(Math.Round(input, 0))));
+                        // High word is written first at start, low word at start+1, as the read
+                        // takes them.
+                        ushort[] data = Enumerable.Reverse(ToWords(BitConverter.GetBytes(Convert.ToUInt32(Math.Round(input, 0))))).ToArray();
                         master.WriteMultipleRegisters(deviceAddress, start, data);
                         return;
                     }
                 case DataType.INT32:
 
+                    {
+                        ushort[] data = Enumerable.Reverse(ToWords(BitConverter.GetBytes(Convert.ToInt32(Math.Round(input, 0))))).ToArray();
+                        master.WriteMultipleRegisters(deviceAddress, start, data);
+                        return;
+                    }
+                case DataType.UINT32I:
+                    {
+                        // The word-swapped types take the low word first at start.
+                        ushort[] data = ToWords(BitConverter.GetBytes(Convert.ToUInt32(Math.Round(input, 0))));
+                        master.WriteMultipleRegisters(deviceAddress, start, data);
+                        return;
+                    }
+                case DataType.INT32I:
                     {
                         ushort[] data = ToWords(BitConverter.GetBytes(Convert.ToInt32(Math.Round(input, 0))));
                         master.WriteMultipleRegisters(deviceAddress, start, data);
@@ -141,6 +155,16 @@ namespace JalvaRel.Server.DB
                         ushort[] data = ToWords(BitConverter.GetBytes(Convert.ToSingle(input)));
                         master.WriteMultipleRegisters(deviceAddress, start, data);
                         break;
+                    }
+                case DataType.FLOAT0123:
+                case DataType.FLOAT1032:
+                case DataType.FLOAT2301:
+                case DataType.FLOAT3210:
+                    {
+                        // The byte order of the type, as the read takes it.
+                        ModbusFloat.Back(Convert.ToSingle(input), type, out ushort first, out ushort second);
+                        master.WriteMultipleRegisters(deviceAddress, start, new[] { first, second });
+                        return;
                     }
             }
         }

@@ -92,11 +92,12 @@ namespace JalvaRel.Server.DB
             }
             set
             {
-                // Clearing the cache makes the next ReportCulture read build a culture from the
-                // new name instead of returning the one built from the old name.
+                // Clearing the cache before the notification makes the next ReportCulture read,
+                // a listener's included, build a culture from the new name instead of returning
+                // the one built from the old name.
                 _forceReportCulture = value;
-                OnPropertyChanged("ForceReportCulture");
                 _reportCulture = null;
+                OnPropertyChanged("ForceReportCulture");
             }
         }
 

@@ -154,7 +154,7 @@ namespace JalvaRel.Server.Exchange
         {
             get
             {
-                if (_type == CommandType.A1) { return true; }
+                if (_type == CommandType.F71) { return true; }
                 return false;
             }
         }

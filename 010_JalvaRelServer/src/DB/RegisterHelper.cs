@@ -119,9 +119,9 @@ namespace JalvaRel.Server.DB
                 case DataTypeModbus.i_32:
                 case DataTypeModbus.i_32_invalid:
                     {
-                        // Written low word first at start. Convert throws for negative or
-                        // out-of-range input.
-                        var temp = ToWords(BitConverter.GetBytes(Convert.ToUInt32(Math.Round(input))));
+                        // Written high word first at start, as the read takes it. Convert throws
+                        // for negative or out-of-range input.
+                        var temp = Enumerable.Reverse(ToWords(BitConverter.GetBytes(Convert.ToUInt32(Math.Round(input))))).ToArray();
                         for (int i = 0; i < temp.Length; i++)
                         {
                             dataStore[start + i] = temp[i];
@@ -130,6 +130,25 @@ namespace JalvaRel.Server.DB
                     }
                 case DataTypeModbus.u_i32:
                 case DataTypeModbus.u_i32_invalid:
+                    {
+                        var temp = Enumerable.Reverse(ToWords(BitConverter.GetBytes(Convert.ToInt32(Math.Round(input))))).ToArray();
+                        for (int i = 0; i < temp.Length; i++)
+                        {
+                            dataStore[start + i] = temp[i];
+                        }
+                        break;
+                    }
+                case DataTypeModbus.i_32i:
+                    {
+                        // The word-swapped types are written low word first at start.
+                        var temp = ToWords(BitConverter.GetBytes(Convert.ToUInt32(Math.Round(input))));
+                        for (int i = 0; i < temp.Length; i++)
+                        {
+                            dataStore[start + i] = temp[i];
+                        }
+                        break;
+                    }
+                case DataTypeModbus.u_i32i:
                     {
                         var temp = ToWords(BitConverter.GetBytes(Convert.ToInt32(Math.Round(input))));
                         for (int i = 0; i < temp.Length; i++)
@@ -168,6 +187,21 @@ namespace JalvaRel.Server.DB
                         {
                             dataStore[start + i] = temp[i];
                         }
+                        break;
+                    }
+                case DataTypeModbus.modbus_float_msb_msw:
+                case DataTypeModbus.modbus_float_msb_lsw:
+                case DataTypeModbus.modbus_float_lsb_msw:
+                case DataTypeModbus.modbus_float_lsb_lsw:
+                case DataTypeModbus.modbus_float_msb_msw_invalid:
+                case DataTypeModbus.modbus_float_msb_lsw_invalid:
+                case DataTypeModbus.modbus_float_lsb_msw_invalid:
+                case DataTypeModbus.modbus_float_lsb_lsw_invalid:
+                    {
+                        // The byte order of the type, as the read takes it.
+                        ModbusFloat.Back(Convert.ToSingle(input), type, out ushort first, out ushort second);
+                        dataStore[start] = first;
+                        dataStore[start + 1] = second;
                         break;
                     }
                 default:
@@ -233,10 +267,22 @@ namespace JalvaRel.Server.DB
                     }
                 case DataTypeModbus.i_32:
                     {
-                        master.WriteMultipleRegisters(deviceAddress, start, ToWords(BitConverter.GetBytes(Convert.ToUInt32(Math.Round(input)))));
+                        // High word first at start, as the read takes it.
+                        master.WriteMultipleRegisters(deviceAddress, start, Enumerable.Reverse(ToWords(BitConverter.GetBytes(Convert.ToUInt32(Math.Round(input))))).ToArray());
                         break;
                     }
                 case DataTypeModbus.u_i32:
+                    {
+                        master.WriteMultipleRegisters(deviceAddress, start, Enumerable.Reverse(ToWords(BitConverter.GetBytes(Convert.ToInt32(Math.Round(input))))).ToArray());
+                        break;
+                    }
+                case DataTypeModbus.i_32i:
+                    {
+                        // The word-swapped types take the low word first at start.
+                        master.WriteMultipleRegisters(deviceAddress, start, ToWords(BitConverter.GetBytes(Convert.ToUInt32(Math.Round(input)))));
+                        break;
+                    }
+                case DataTypeModbus.u_i32i:
                     {
                         master.WriteMultipleRegisters(deviceAddress, start, ToWords(BitConverter.GetBytes(Convert.ToInt32(Math.Round(input)))));
                         break;
@@ -254,6 +300,16 @@ namespace JalvaRel.Server.DB
                 case DataTypeModbus.f:
                     {
                         master.WriteMultipleRegisters(deviceAddress, start, ToWords(BitConverter.GetBytes(Convert.ToSingle(input))));
+                        break;
+                    }
+                case DataTypeModbus.modbus_float_msb_msw:
+                case DataTypeModbus.modbus_float_msb_lsw:
+                case DataTypeModbus.modbus_float_lsb_msw:
+                case DataTypeModbus.modbus_float_lsb_lsw:
+                    {
+                        // The byte order of the type, as the read takes it.
+                        ModbusFloat.Back(Convert.ToSingle(input), type, out ushort first, out ushort second);
+                        master.WriteMultipleRegisters(deviceAddress, start, new[] { first, second });
                         break;
                     }
                 default:
@@ -295,8 +351,7 @@ namespace JalvaRel.Server.DB
                     case DataTypeModbus.modbus_float_msb_lsw:
                     case DataTypeModbus.modbus_float_lsb_msw:
                     case DataTypeModbus.modbus_float_lsb_lsw:
-                    // The 32-bit reversed-word types need the second register too, even though the
-                    // write path does not support them.
+                    // The 32-bit reversed-word types need the second register too.
                     case DataTypeModbus.u_i32i:
                     case DataTypeModbus.u_i32_invalid:
                     case DataTypeModbus.i_32i:

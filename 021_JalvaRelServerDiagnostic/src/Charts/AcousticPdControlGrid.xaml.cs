@@ -65,11 +65,11 @@ namespace JalvaRel.Server.Diagnostic.Charts
                 }
                 if (positionChanged)
                 {
+                    // Adding a frame resets any zoom, since the new frame must be visible in the
+                    // full grid; the zoom goes first, so the layout below is not skipped.
+                    _selected = null;
                     SetControlGridPosition();
                     SetAllVisible();
-                    // Adding a frame resets any zoom, since the new frame must be visible in the
-                    // full grid.
-                    _selected = null;
                 }
             }
             catch

@@ -2410,9 +2410,9 @@ namespace Privilix.Portable.DataModel
             var path = GetFullPath();
             if (!string.IsNullOrEmpty(path))
             {
-                if (!Directory.Exists(path))
+                if (Directory.Exists(path))
                 {
-                    return Path.Combine(path, string.Format("{0}.{1}", time, "ms"));
+                    return Path.Combine(path, string.Format("{0}.{1}", time.Ticks, "ms"));
                 }
             }
 

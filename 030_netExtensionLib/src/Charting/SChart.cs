@@ -197,7 +197,7 @@ namespace netExtensionLib.Charting
                     float fH = 0, fW = 0;
                     for (double i = 1; i <= 8; i++)
                     {
-                        SizeF f = graphics.MeasureString(FormatValue(DoubleTools.Scale(i, 0, 10, minY, maxY)), smallFont);
+                        SizeF f = graphics.MeasureString(FormatValue(DoubleTools.Scale(i, 0, 9, minY, maxY)), smallFont);
                         fH = Math.Max(fH, f.Height);
                         fW = Math.Max(fW, f.Width);
                     }
@@ -278,10 +278,10 @@ namespace netExtensionLib.Charting
                         }
                         for (double i = 0; i < 9; i++)
                         {
-                            // Values use a divisor of 10 while positions use 9, so the top
-                            // gridline does not show maxY.
+                            // Values and positions both use ninths, so each label shows the value
+                            // plotted at its gridline.
                             float f = y - (float)DoubleTools.Scale(i, 0, 9, 0, y) - size.Height / 2;
-                            double v = DoubleTools.Scale(i, 0, 10, first.MinY, first.MaxY);
+                            double v = DoubleTools.Scale(i, 0, 9, first.MinY, first.MaxY);
                             graphics.DrawString(FormatValue(v), smallFont, tbrush, new PointF((float)dxs, f));
                         }
                         dxs += first.AxisOffset;
