@@ -110,30 +110,20 @@ namespace JalvaRel.Server.DB
                         return;
                     }
                 case DataType.UINT32:
+                case DataType.UINT32I:
                     {
-                        // High word is written first at start, low word at start+1, as the read
-                        // takes them.
-                        ushort[] data = Enumerable.Reverse(ToWords(BitConverter.GetBytes(Convert.ToUInt32(Math.Round(input, 0))))).ToArray();
+                        // UINT32 is written high word first at start, as the read takes it; the
+                        // word-swapped UINT32I low word first.
+                        ushort[] data = ToWords(BitConverter.GetBytes(Convert.ToUInt32(Math.Round(input, 0))));
+                        if (type == DataType.UINT32) Array.Reverse(data);
                         master.WriteMultipleRegisters(deviceAddress, start, data);
                         return;
                     }
                 case DataType.INT32:
-
-                    {
-                        ushort[] data = Enumerable.Reverse(ToWords(BitConverter.GetBytes(Convert.ToInt32(Math.Round(input, 0))))).ToArray();
-                        master.WriteMultipleRegisters(deviceAddress, start, data);
-                        return;
-                    }
-                case DataType.UINT32I:
-                    {
-                        // The word-swapped types take the low word first at start.
-                        ushort[] data = ToWords(BitConverter.GetBytes(Convert.ToUInt32(Math.Round(input, 0))));
-                        master.WriteMultipleRegisters(deviceAddress, start, data);
-                        return;
-                    }
                 case DataType.INT32I:
                     {
                         ushort[] data = ToWords(BitConverter.GetBytes(Convert.ToInt32(Math.Round(input, 0))));
+                        if (type == DataType.INT32) Array.Reverse(data);
                         master.WriteMultipleRegisters(deviceAddress, start, data);
                         return;
                     }

@@ -118,10 +118,12 @@ namespace JalvaRel.Server.DB
                     }
                 case DataTypeModbus.i_32:
                 case DataTypeModbus.i_32_invalid:
+                case DataTypeModbus.i_32i:
                     {
-                        // Written high word first at start, as the read takes it. Convert throws
-                        // for negative or out-of-range input.
-                        var temp = Enumerable.Reverse(ToWords(BitConverter.GetBytes(Convert.ToUInt32(Math.Round(input))))).ToArray();
+                        // Written high word first at start, as the read takes it; the word-swapped
+                        // i_32i low word first. Convert throws for negative or out-of-range input.
+                        var temp = ToWords(BitConverter.GetBytes(Convert.ToUInt32(Math.Round(input))));
+                        if (type != DataTypeModbus.i_32i) Array.Reverse(temp);
                         for (int i = 0; i < temp.Length; i++)
                         {
                             dataStore[start + i] = temp[i];
@@ -130,27 +132,10 @@ namespace JalvaRel.Server.DB
                     }
                 case DataTypeModbus.u_i32:
                 case DataTypeModbus.u_i32_invalid:
-                    {
-                        var temp = Enumerable.Reverse(ToWords(BitConverter.GetBytes(Convert.ToInt32(Math.Round(input))))).ToArray();
-                        for (int i = 0; i < temp.Length; i++)
-                        {
-                            dataStore[start + i] = temp[i];
-                        }
-                        break;
-                    }
-                case DataTypeModbus.i_32i:
-                    {
-                        // The word-swapped types are written low word first at start.
-                        var temp = ToWords(BitConverter.GetBytes(Convert.ToUInt32(Math.Round(input))));
-                        for (int i = 0; i < temp.Length; i++)
-                        {
-                            dataStore[start + i] = temp[i];
-                        }
-                        break;
-                    }
                 case DataTypeModbus.u_i32i:
                     {
                         var temp = ToWords(BitConverter.GetBytes(Convert.ToInt32(Math.Round(input))));
+                        if (type != DataTypeModbus.u_i32i) Array.Reverse(temp);
                         for (int i = 0; i < temp.Length; i++)
                         {
                             dataStore[start + i] = temp[i];
@@ -266,25 +251,21 @@ namespace JalvaRel.Server.DB
                         break;
                     }
                 case DataTypeModbus.i_32:
+                case DataTypeModbus.i_32i:
                     {
-                        // High word first at start, as the read takes it.
-                        master.WriteMultipleRegisters(deviceAddress, start, Enumerable.Reverse(ToWords(BitConverter.GetBytes(Convert.ToUInt32(Math.Round(input))))).ToArray());
+                        // i_32 goes high word first at start, as the read takes it; the
+                        // word-swapped i_32i low word first.
+                        var words = ToWords(BitConverter.GetBytes(Convert.ToUInt32(Math.Round(input))));
+                        if (type == DataTypeModbus.i_32) Array.Reverse(words);
+                        master.WriteMultipleRegisters(deviceAddress, start, words);
                         break;
                     }
                 case DataTypeModbus.u_i32:
-                    {
-                        master.WriteMultipleRegisters(deviceAddress, start, Enumerable.Reverse(ToWords(BitConverter.GetBytes(Convert.ToInt32(Math.Round(input))))).ToArray());
-                        break;
-                    }
-                case DataTypeModbus.i_32i:
-                    {
-                        // The word-swapped types take the low word first at start.
-                        master.WriteMultipleRegisters(deviceAddress, start, ToWords(BitConverter.GetBytes(Convert.ToUInt32(Math.Round(input)))));
-                        break;
-                    }
                 case DataTypeModbus.u_i32i:
                     {
-                        master.WriteMultipleRegisters(deviceAddress, start, ToWords(BitConverter.GetBytes(Convert.ToInt32(Math.Round(input)))));
+                        var words = ToWords(BitConverter.GetBytes(Convert.ToInt32(Math.Round(input))));
+                        if (type == DataTypeModbus.u_i32) Array.Reverse(words);
+                        master.WriteMultipleRegisters(deviceAddress, start, words);
                         break;
                     }
                 case DataTypeModbus.i_64:
